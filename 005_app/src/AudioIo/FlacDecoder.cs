@@ -1,0 +1,10 @@
+namespace FlacBox
+{
+    #region Interface
+    interface IFrameSink
+    {
+        void StartFrame(long streamPosition, long startSample);
+        void EndFrame(long streamPosition, long endSample);
+    }
+    #endregion Interface
+}

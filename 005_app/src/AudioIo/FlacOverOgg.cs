@@ -1,0 +1,9 @@
+namespace FlacBox
+{
+    #region Interface
+    interface IPageble
+    {
+        void EndOfPage(bool last);
+    }
+    #endregion Interface
+}

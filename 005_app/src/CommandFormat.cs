@@ -1,0 +1,7 @@
+namespace Port
+{
+	public enum CommandFormat
+	{
+		Json = 0,
+	}
+}

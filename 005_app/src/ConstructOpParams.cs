@@ -1,0 +1,10 @@
+using System.Threading;
+
+namespace Port
+{
+	internal struct ConstructOpParams
+	{
+		public Progress progress;
+		public CancellationTokenSource cancellation;
+	}
+}

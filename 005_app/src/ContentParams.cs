@@ -1,0 +1,8 @@
+namespace Port
+{
+	public interface ContentParams
+	{
+		string Id();
+		string Name();
+	}
+}

@@ -1,0 +1,7 @@
+namespace Port
+{
+	public enum Fault
+	{
+		None, Faulting, Ok, Error
+	}
+}

@@ -1,0 +1,10 @@
+namespace Port
+{
+    public enum FileFormat
+    {
+        Unknown = 0,
+        Jpg,
+        Png,
+        UnityScene
+    }
+}

@@ -1,0 +1,9 @@
+namespace Port
+{
+    public enum Flow
+    {
+        Continue,
+        Trim,
+        Stop
+    }
+}

@@ -1,0 +1,8 @@
+namespace Port
+{
+	public interface IBinarySerializer
+	{
+		void SerializeToBytes(ByteSerializer bs);
+		void DeserializeFromBytes(ByteSerializer bs);
+	}
+}

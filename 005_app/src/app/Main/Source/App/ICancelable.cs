@@ -1,0 +1,8 @@
+namespace Port
+{
+	public interface ICancelable
+	{
+		void Cancel();
+		bool IsCanceled();
+	}
+}

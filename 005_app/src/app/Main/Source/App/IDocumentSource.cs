@@ -1,0 +1,7 @@
+namespace Port
+{
+    public interface IDocumentSource
+    {
+        Document[] GetDocuments(params string[] elements);
+    }
+}

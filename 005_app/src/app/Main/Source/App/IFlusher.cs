@@ -1,0 +1,7 @@
+namespace Port
+{
+	public interface IFlusher
+	{
+		void Flush();
+	}
+}

@@ -1,0 +1,8 @@
+namespace Port
+{
+	public interface IJsonSerializer
+	{
+		SimpleJSON.JSONNode SerializeToJson();
+		void DeserializeFromJson(SimpleJSON.JSONNode n);
+	}
+}

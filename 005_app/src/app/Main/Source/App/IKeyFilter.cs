@@ -1,0 +1,7 @@
+namespace Port
+{
+    public interface IKeyFilter
+    {
+        bool Accept(string key);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Port
+{
+    public interface ILogger
+    {
+        void Log(string message);
+    }
+}

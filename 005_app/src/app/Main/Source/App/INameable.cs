@@ -1,0 +1,7 @@
+namespace Port
+{
+    interface INameable
+    {
+        string GetName();
+    }
+}

@@ -1,0 +1,9 @@
+using Port.Worker;
+
+namespace Port
+{
+	public interface IWorkRunner
+	{
+		void RunWork(Input input);
+	}
+}

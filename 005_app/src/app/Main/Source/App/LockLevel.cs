@@ -1,0 +1,8 @@
+namespace Port
+{
+    public enum LockLevel
+    {
+        Authority, // do I have rights to perform this operation?
+        Ownership // no authority to write, is content locked by me
+    };
+}

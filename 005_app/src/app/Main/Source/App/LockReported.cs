@@ -1,0 +1,11 @@
+namespace Port
+{
+    public enum LockReported
+    {
+        Unknown,
+
+        LockedByMe,
+
+        LockedByPeer
+    }
+}

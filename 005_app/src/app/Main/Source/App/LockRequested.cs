@@ -1,0 +1,11 @@
+namespace Port
+{
+    public enum LockRequested
+    {
+        Unknown,
+
+        Lock,
+
+        Unlock
+    }
+}

@@ -1,0 +1,13 @@
+namespace Port
+{
+    public delegate void LoginStateChanged(LoginState s);
+
+    public enum LoginState
+    {
+        LoggedOut,
+        LoggingIn,
+        LoggingOut,
+        LoginFailed,
+        LoginSuccess
+    }
+}

@@ -1,0 +1,6 @@
+using Port.Mqtt;
+
+namespace Port
+{
+    public delegate void MqttMessage(Message msg);
+}

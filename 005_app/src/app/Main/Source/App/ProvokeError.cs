@@ -1,0 +1,10 @@
+namespace Port
+{
+    public enum ProvokeError
+    {
+        None,
+        Mqtt_NoConnectMsg,
+        
+        Mqtt_NoConnectedMsg
+    }
+}

@@ -1,0 +1,4 @@
+namespace Port
+{
+    public delegate void RawFileUploaded(UploadRawFileOutput r, Error err);
+}

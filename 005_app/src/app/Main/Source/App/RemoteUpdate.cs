@@ -1,0 +1,6 @@
+using Newtonsoft.Json.Linq;
+
+namespace Port
+{
+    public delegate void RemoteContentCreated(ContentUpdate upd);
+}

@@ -1,0 +1,10 @@
+namespace Port
+{
+    public enum RequestLoginResponse
+    {
+        Ok,
+        SameCredentials,        
+        LoggingIn,
+        LoggedIn
+    }
+}

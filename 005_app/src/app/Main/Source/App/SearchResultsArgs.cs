@@ -1,0 +1,7 @@
+namespace Port
+{
+	public struct SearchResultsArgs
+    {
+		public Content[] contents;
+	}
+}

@@ -1,0 +1,9 @@
+namespace Port
+{
+    internal enum ServiceAvailable
+    {
+        Waiting,
+        Ready,
+        Failed
+    }
+}

@@ -1,0 +1,7 @@
+namespace Port
+{
+    public enum SharingRole // least to most privilege
+    {
+        Empty, View, Edit, Admin, Owner,        
+    };
+}

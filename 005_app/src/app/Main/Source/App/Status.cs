@@ -1,0 +1,10 @@
+namespace Port
+{
+    public enum Status
+    {
+        Pending,
+        Busy,
+        Ok,
+        Failed
+    }
+}

@@ -1,0 +1,8 @@
+namespace Port
+{
+    public enum StorageAccess
+    {
+        Open,
+        Create
+    }
+}

@@ -1,0 +1,9 @@
+namespace Port
+{
+    internal enum TransportState
+    {
+        Running,
+        Initializing,
+        Error
+    }
+}

@@ -1,0 +1,8 @@
+namespace Port
+{
+    public enum Units
+    {
+        Imperial = 1,
+        Metric = 2
+    }
+}

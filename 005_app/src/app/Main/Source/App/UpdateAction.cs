@@ -1,0 +1,7 @@
+namespace Port
+{
+    public enum UpdateAction
+    {
+        Ignore, Set, Remove
+    }
+}

@@ -1,0 +1,4 @@
+namespace Port
+{
+    internal delegate void WalkTreeFn(Content c);
+}

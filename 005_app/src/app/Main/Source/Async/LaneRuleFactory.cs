@@ -1,0 +1,7 @@
+namespace Port.Async
+{
+    internal interface LaneRuleFactory
+    {
+        LaneRules RulesFor(string topic);
+    }
+}

@@ -1,0 +1,9 @@
+using System.Net.Http;
+
+namespace Port.HttpPrivate
+{
+    internal interface IAuth
+    {
+        void WriteTo(HttpRequestMessage req);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Port.Lifecycle
+{
+    internal interface ICloser
+    {
+        void Close();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Port.Lifecycle
+{
+    internal interface IManaged
+    {
+        void OnAdded();
+        void OnRemoved();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Port.Lifecycle
+{
+    internal interface IOpener
+    {
+        void Open(Api api);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Port.Lifecycle
+{
+    public interface IUpdater
+    {
+        void Update();
+    }
+}

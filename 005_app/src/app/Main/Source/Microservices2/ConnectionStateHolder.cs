@@ -1,0 +1,7 @@
+namespace Port.Microservices2
+{
+    internal interface ConnectionStateHolder
+    {
+        void SetState(ConnectionState state);
+    }
+}

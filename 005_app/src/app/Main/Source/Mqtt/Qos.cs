@@ -1,0 +1,7 @@
+namespace Port.Mqtt
+{
+    public enum Qos
+    {
+        Qos0, Qos1, Qos2,
+    }
+}

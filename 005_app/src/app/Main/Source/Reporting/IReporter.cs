@@ -1,0 +1,7 @@
+namespace Port.Reporting
+{
+    internal interface IReporter
+    {
+        void Report(Report r);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Port.Rest
+{
+    public enum Method
+    {
+        POST, GET, PUT, DELETE
+    }
+}

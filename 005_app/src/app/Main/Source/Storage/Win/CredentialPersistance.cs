@@ -1,0 +1,9 @@
+namespace Port.Storage.Win
+{
+    internal enum CredentialPersistance
+    {
+        Session = 1,
+        LocalMachine = 2,
+        Enterprise = 3
+    }
+}

@@ -1,0 +1,7 @@
+namespace Port.Strings
+{
+    public static class Feature
+    {
+        public const string CreateTeams = "createteams";
+    }
+}

@@ -1,0 +1,7 @@
+namespace Port.Strings
+{
+    internal static class ZTrigger
+    {
+        internal const string key = "-6";
+    }
+}

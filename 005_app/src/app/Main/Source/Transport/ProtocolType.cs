@@ -1,0 +1,7 @@
+namespace Port.Transport
+{
+    public enum ProtocolType
+    {
+        Empty, Mqtt, Udp, Ws, Wss
+    }
+}

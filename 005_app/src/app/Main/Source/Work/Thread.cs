@@ -1,0 +1,7 @@
+namespace Port.Work
+{
+    public enum Thread
+    {
+        Rest, Children, Upload, Edit, Download
+    }
+}

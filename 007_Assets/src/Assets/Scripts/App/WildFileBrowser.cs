@@ -1,0 +1,11 @@
+using UnityEngine;
+using UnityEngine.Events;
+using Port;
+using Port.Async;
+
+namespace Wild
+{
+	public class WildFileBrowser : WildspaceComponent
+	{
+	}
+}

@@ -1,0 +1,97 @@
+namespace Wild {
+	using System;
+	using UnityEngine;
+	using Port;
+	using SimpleJSON;
+
+	public class TrackpadSerializer : ISerializer, IBinarySerializer {
+
+		// Begin Fields
+
+		public bool pressing;
+		public int quadrant;
+
+		// End Fields
+
+		public const string ClassType = "tp";
+		public virtual string Type() { return ClassType; }
+
+		/// <summary>
+		/// Create a flat string representation of an object
+		/// </summary>
+		public string Flatten(IKeyFilter filter = null) {
+			return SerializeToJson(filter).ToString();
+		}
+
+		/// <summary>
+		/// Initialise an object from a flat string
+		/// </summary>
+		public void Unflatten(string data) {
+			try {
+				var node = JSON.Parse(data);
+				DeserializeFromJson(node);
+			} catch (Exception) {
+			}
+		}
+
+		public JSONNode SerializeToJson(IKeyFilter filter = null) {
+			JSONNode node = JSONNode.Parse("{}");
+			SerializeDataToJson(node);
+			return node;
+		}
+
+		protected virtual void SerializeDataToJson(JSONNode node) {
+
+			// Serialise Fields
+
+			node["pressing"].AsInt = pressing ? 1 : 0;
+			node["quadrant"].AsInt = quadrant;
+
+		}
+		public virtual void DeserializeFromJson(JSONNode node) {
+			try {
+
+				// Deserialise Fields
+
+				pressing = node["pressing"].AsInt > 0;
+				quadrant = node["quadrant"].AsInt;
+
+			} catch (Exception) {
+			}
+		}
+
+		/// <summary>
+		/// Functions for for Deserializing and Serializing to byte form.
+		/// </summary>
+
+		public void SerializeToBytes(ByteSerializer bs) { SerializeDataToBytes(bs); bs.WriteEndKey(); }
+		protected virtual void SerializeDataToBytes(ByteSerializer bs) {
+
+			// Serialise Fields
+
+			bs.WriteKey(1);
+			bs.Write(pressing);
+			bs.WriteKey(2);
+			bs.Write(quadrant);
+		}
+
+		public void DeserializeFromBytes(ByteSerializer bs) {
+			byte key;
+			while ((key = bs.ReadKey()) != bs.EndKey) {
+				DeserializeDataFromBytes(key, bs);
+			}
+		}
+
+		protected virtual void DeserializeDataFromBytes(byte key, ByteSerializer bs) {
+			switch (key) {
+
+			case 1:
+				pressing = bs.ReadBool();
+				break;
+			case 2:
+				quadrant = bs.ReadInt();
+				break;
+			}
+		}
+	}
+}

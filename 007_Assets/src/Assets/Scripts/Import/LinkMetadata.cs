@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Wild
+{
+	public class LinkMetadata : MonoBehaviour
+	{
+		public ContentMetadata source;
+	}
+}

@@ -1,0 +1,10 @@
+namespace Wild.Assets
+{
+	internal static class Topics
+	{
+		internal static string MaterialChanged(string wref)
+		{
+			return "twa-match/" + wref;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Wild {
+public class ExportInfo : MonoBehaviour {
+
+    public Color paintColor;
+}
+
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Wild {
+public class ExportSettings : MonoBehaviour {
+
+}
+
+}

@@ -1,0 +1,16 @@
+using static Port;
+using UnityEngine;
+
+namespace Wild
+{
+    public class CreateContent3dOptions
+    {
+        public string parentId;
+        public TRS localTransform;
+    }
+
+    public class CreateCameraOptions : CreateContent3dOptions
+    {
+        public bool requestThumbnailUpdate;
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using static Port;
+
+namespace Wild
+{
+    public class DeleteContent3dOptions
+    {
+        public string id;
+        public TRS undoTransform;
+        public Action undoCallback;
+    }
+}

@@ -1,0 +1,32 @@
+using UnityEngine;
+using static Port;
+
+namespace Wild
+{
+    /**Intended for measuring interactives*/
+    public class DistanceContentAbilities : SpaceObjectGrabbable, IGroupable
+    {
+        public Content3d groupableContent
+        {
+            get
+            {
+                return hierarchyContent;
+            }
+        }
+        public Bounds bounds
+        {
+            get
+            {
+                return so.GetBounds();
+            }
+        }
+
+        Transform IGroupable.transform
+        {
+            get
+            {
+                return transform;
+            }
+        }
+    }
+}

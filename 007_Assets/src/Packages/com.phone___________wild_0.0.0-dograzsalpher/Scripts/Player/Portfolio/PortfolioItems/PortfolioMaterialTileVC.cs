@@ -1,0 +1,10 @@
+using Port;
+using UnityEngine;
+
+namespace Wild
+{
+public class PortfolioMaterialTileVC : PortfolioTileVC
+{
+
+}
+}

@@ -1,0 +1,20 @@
+using UnityEngine;
+
+namespace Wild
+{
+	public class PortfolioConfirmModeVC : PortfolioModeVC
+	{
+		public override Port.Portfolio.Mode type { get { return Port.Portfolio.Mode.CONFIRM; } }
+
+		[Header("References")]
+		public TMPro.TextMeshPro messageTxt;
+
+		PortfolioConfirmSerializer data = new PortfolioConfirmSerializer();
+
+		public override void UpdateData(Port.ISerializer newData)
+		{
+			data = newData as PortfolioConfirmSerializer;
+			messageTxt.text = string.IsNullOrEmpty(data.message) ? "Are you sure?" : data.message;
+		}
+	}
+}

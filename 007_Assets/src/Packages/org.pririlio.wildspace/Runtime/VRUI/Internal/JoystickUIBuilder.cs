@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Wild.VRUI
+{
+    internal sealed class JoystickUIBuilder : ToolUIBuilder
+    {
+        
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Wild.VRUI
+{
+    [ExecuteAlways]
+    public abstract class ToolUIBuilder : MonoBehaviour
+    {
+        protected ToolUIBuilder() {}
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Wild.VRUI
+{
+    public class ToolUIModeVC : MonoBehaviour
+    {
+        public ToolUIIconVC[] icons;
+
+    }
+}

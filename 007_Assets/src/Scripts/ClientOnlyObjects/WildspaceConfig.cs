@@ -1,0 +1,45 @@
+using System;
+using UnityEngine;
+
+namespace Wild
+{
+  public class WildspaceConfig
+  {
+#if UNITY_EDITOR || DEVELOPMENT_BUILD
+    const string _PORT_SERVER = "PORT_Server";
+#endif
+
+#if UNITY_EDITOR || DEVELOPMENT_BUILD
+    const string _RECORDING_MODE = "WS_Recording";
+#endif
+
+#if UNITY_EDITOR || DEVELOPMENT_BUILD
+    public static string PORT_ServerAddress_deprecated
+    {
+      get { return GetVariable(_PORT_SERVER); }
+    }
+#endif
+
+    public static bool RecordingMode
+    {
+      get
+      {
+#if UNITY_EDITOR || DEVELOPMENT_BUILD
+        var v = GetVariable(_RECORDING_MODE);
+        if(v == null) return false;
+        v = v.ToLower();
+        return v == "true" || v == "t";
+#else
+        return false;
+#endif
+      }
+    }
+
+    static string GetVariable(string variableName)
+    {
+      var value = Environment.GetEnvironmentVariable(variableName, EnvironmentVariableTarget.User);
+      if(String.IsNullOrEmpty(value)) value = null;
+      return value;
+    }
+  }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Wild
+{
+  public class ARVideoMaterial : MonoBehaviour
+  {
+    public Material material;
+  }
+}

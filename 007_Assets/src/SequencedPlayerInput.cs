@@ -1,0 +1,7 @@
+using Port;
+using UnityEngine;
+
+namespace Wild {
+public class SequencedPlayerInput {
+}
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Net.Mime;
+using UnityEngine;
+
+namespace Wild
+{
+  [Serializable]
+  public abstract class StyleItemBase : ScriptableObject
+  {
+  }
+}

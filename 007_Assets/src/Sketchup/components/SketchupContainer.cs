@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Sketchup.Unity
+{
+	public class SketchupContainer: MonoBehaviour
+	{
+	}
+}

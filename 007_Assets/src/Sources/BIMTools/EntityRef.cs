@@ -1,0 +1,9 @@
+using System;
+
+namespace Sketchup.Interop
+{
+  public struct EntityRef
+  {
+    private UIntPtr ptr;
+  }
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+using UnityEngine.UI;
+using Sketchup.Interop;
+
+namespace Sketchup.Unity
+{
+    public struct SketchupLayerInfo
+    {
+        public string name;
+        public int srcIndex;
+    }
+}

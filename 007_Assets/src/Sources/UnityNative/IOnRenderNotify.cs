@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface IOnRenderNotify
+{
+	void OnObjectWillRender(Transform target);
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+using Port;
+
+namespace Wild
+{
+    public sealed class PointerToolVC : ToolVC
+    {
+    }
+}

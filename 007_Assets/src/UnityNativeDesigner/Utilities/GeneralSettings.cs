@@ -1,0 +1,11 @@
+namespace Wild
+{
+    public static class GeneralSettings
+    {
+        public enum Handedness
+        {
+            Right = 0,
+            Left
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace Wild {
+    [System.Serializable] public class CanvasEvent : UnityEvent<Canvas> {}
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace Wild {
+    public class DebugScreenButton : ToggleGameObjectButton {
+        void Start() { Destroy(gameObject); }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using Wild.Voice;
+
+
+namespace Wild.Audio
+{
+    internal interface IDeviceAudioStreamFloat : IAudioStreamFloat, IAudioStream<float>, IAudioStreamBase, IDisposable
+    {
+        int Channels { get; }
+        bool Enabled { get; }
+        bool HasAEC { get; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Wild
+{
+    internal interface IPaintController : IController
+    {
+        IUIntController colorIndex { get; }
+    }
+
+
+    internal interface IPaintView : IView
+    {
+        IUIntView colorIndex { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Wild
+{
+    public class Loading_Controller : SpaceVC
+    {
+    }
+}

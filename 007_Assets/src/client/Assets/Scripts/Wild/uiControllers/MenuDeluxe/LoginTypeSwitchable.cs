@@ -1,0 +1,13 @@
+using Port.Msg;
+
+namespace Wild
+{
+    class LoginTypeSwitchable : LoginSwitchable
+    {
+
+        protected override void CallToAction()
+        {
+            port.msg.Send("ws_slt");
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Wild.Unity {
+    public class EnumFlagsAttribute : PropertyAttribute {
+    }
+}

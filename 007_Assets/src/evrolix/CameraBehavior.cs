@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Wild
+{
+    public class CameraBehavior : MonoBehaviour
+    {
+        [Tooltip("Avatar nametags will be rotated to face this camera.")]
+        public bool attractNametags;
+    }
+}

@@ -1,0 +1,5 @@
+namespace Wild.Gltf {
+  public class Output {
+    public string filename { get; internal set; }
+  }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+using Wild;
+
+namespace Wild
+{
+    public enum HighlightState
+    {
+        Focused = 0,
+        Selected = 1
+    }
+}

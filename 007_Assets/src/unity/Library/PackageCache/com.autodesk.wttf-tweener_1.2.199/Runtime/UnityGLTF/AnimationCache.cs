@@ -1,0 +1,8 @@
+namespace UnityGLTF.Cache
+{
+	public struct AnimationSamplerCacheData
+	{
+        public GLTF.AttributeAccessor Input;
+        public GLTF.AttributeAccessor Output;
+    }
+}
