@@ -146,7 +146,19 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            if (typeof(Transform).IsAssignableFrom(type) && transformValue != null && !(type.IsSubclassOf(typeof(Transform)))) return transformValue;
+            if (typeof(Transform).IsAssignableFrom(type) && transformValue != null)
+            {
+                if (type.IsInstanceOfType(transformValue)) return transformValue;
+                // a RectTransform takes the place of the plain Transform, keeping its place in the hierarchy
+                var old = transformValue;
+                var rt = (Transform)Activator.CreateInstance(type, true);
+                rt.gameObjectValue = this;
+                rt.TakeOver(old);
+                components[components.IndexOf(old)] = rt;
+                transformValue = rt;
+                old.destroyed = true;
+                return rt;
+            }
             var c = AddComponentInternal(type);
             if (activeInHierarchy) Scene.Wake(c);
             return c;

@@ -16,6 +16,16 @@ namespace UnityEngine
         List<Transform> children = new List<Transform>();
 
         internal void ResetChildren() { children = new List<Transform>(); parentValue = null; }
+        internal void TakeOver(Transform old)
+        {
+            localPositionValue = old.localPositionValue;
+            localRotationValue = old.localRotationValue;
+            localScaleValue = old.localScaleValue;
+            children = old.children;
+            foreach (var c in children) c.parentValue = this;
+            parentValue = old.parentValue;
+            if (parentValue != null) parentValue.children[parentValue.children.IndexOf(old)] = this;
+        }
         internal IEnumerable<Transform> Children => children;
 
         public bool hasChanged { get; set; }

@@ -57,7 +57,7 @@ namespace Port {
 		    }
 	    }
 
-	    public string GetCacheFile(string cache, string id, string ext)
+	    public string GetCacheFile(string cache, string id, string ext = null)
         {
 		    if (string.IsNullOrEmpty(LocalPath))
 			    return null;

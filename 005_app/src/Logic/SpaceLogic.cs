@@ -104,7 +104,7 @@ namespace Port {
     public readonly string id;
     private readonly Api api;
     private readonly EnterSpaceResponse response;
-    private readonly Subscriptions subscriptions = new Subscriptions();
+    private readonly Mqtt.Subscriptions subscriptions = new Mqtt.Subscriptions();
     private readonly List<Content> parents = new List<Content>();
     private readonly string childrenChannel = "[cntchil-spacectx";
     private readonly Cancelable cancelable = new Cancelable();
@@ -144,7 +144,7 @@ namespace Port {
 
       MakeParents(api, response.parentUpdates, parents);
 
-      api.msg.Add(childrenChannel, new Router.Handler<GetContentChildrenOut>(OnStreamingContent));
+      api.msg.Add(childrenChannel, new Msg.Router.Handler<GetContentChildrenOut>(OnStreamingContent));
       api._mqtt.OnStatus += OnMqttStatus;
     }
 
@@ -208,7 +208,7 @@ namespace Port {
       cancelable.Cancel();
 
       api._mqtt.OnStatus -= OnMqttStatus;
-      api.msg.Remove(childrenChannel, new Router.Handler<GetContentChildrenOut>(OnStreamingContent));
+      api.msg.Remove(childrenChannel, new Msg.Router.Handler<GetContentChildrenOut>(OnStreamingContent));
       api.SendSpaceSessionChange(id, emptySession);
       api.msg.Send("_leavespace", space);
       api._mqtt.Unsubscribe(subscriptions);

@@ -23,8 +23,8 @@ namespace Port {
     private readonly Api api;
 
     private Cancelable connectionCanceleable;
-    private Subscriptions teamSubscriptions;
-    private Subscriptions licenseSubscription;
+    private Mqtt.Subscriptions teamSubscriptions;
+    private Mqtt.Subscriptions licenseSubscription;
     private readonly ChangeHandler changeHandler;
     private readonly OverflowHandler overflowHandler;
     private readonly bool useLicensing;
@@ -137,17 +137,17 @@ namespace Port {
         overflowHandler.Start(teamid, topic, opts.overflowToken, opts);
       } else {
         if (licenseSubscription != null) { api._mqtt.Unsubscribe(licenseSubscription); }
-        licenseSubscription = new Subscriptions().Add(topic, 1);
+        licenseSubscription = new Mqtt.Subscriptions().Add(topic, 1);
         api._mqtt.Subscribe(licenseSubscription);
         changeHandler.Start(teamid, topic, opts);
       }
     }
 
-    internal bool DirectSetTeam(string teamid, bool notifyBridge) {
+    internal bool DirectSetTeam(string teamid, bool notifyBridge = true) {
       if (string.IsNullOrEmpty(teamid)) { return false; }
       if (team != null && team.id == teamid) { return false; }
 
-      var newTeam = teams.FindById(teamid);
+      var newTeam = this.teams.FindById(teamid);
       if (newTeam == null) { return false; }
 
       team = newTeam;
@@ -158,7 +158,7 @@ namespace Port {
 
       if (teamSubscriptions != null) { api._mqtt.Unsubscribe(teamSubscriptions); }
       var shareTopic = api._mqtt.topicStart + Topic.Join("entity", teamid, "share", "#");
-      teamSubscriptions = new Subscriptions().Add(shareTopic, 1);
+      teamSubscriptions = new Mqtt.Subscriptions().Add(shareTopic, 1);
       api._mqtt.Subscribe(teamSubscriptions);
 
       api.msg.Send("_teamselected", team);

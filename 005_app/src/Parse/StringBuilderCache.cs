@@ -37,7 +37,7 @@ namespace Port.Parse
             }
         }
         
-        public static string GetStringAndRelease(StringBuilder sb) 
+        public static string GetStringAndRelease(this StringBuilder sb) 
         {
             string result = sb.ToString();
             Release(sb);

@@ -5,6 +5,8 @@ namespace Port
 {
     public class CameraSettings : ISerializer, IBinarySerializer
     {
+        enum Key : byte { Tabi = 1, Transform, Fov, Aspectratio, Lensshift, Gienabled }
+
         public int tabI;
         public float FOV;
         public float aspectRatio;

@@ -106,7 +106,7 @@ namespace Port
             }
         }
 
-        internal static string MakeSecureKeyFromUser(string userid, int size)
+        internal static string MakeSecureKeyFromUser(string userid, int size = 32)
         {
             if (string.IsNullOrEmpty(userid) || userid.Length < 3)
                 return string.Empty;

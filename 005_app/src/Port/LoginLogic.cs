@@ -11,7 +11,7 @@ namespace Port {
 		readonly RememberMe rememberMe;
 		internal readonly Port.LoginPrivate.Fsm _sm;
 		readonly SendUpdate sendUpdate;
-		Subscriptions _subscriptions = new Subscriptions();
+		Mqtt.Subscriptions _subscriptions = new Mqtt.Subscriptions();
 		internal bool isLoggedIn {
 			get {
 				return this.loginState.IsLoggedIn;

@@ -1,7 +1,7 @@
 namespace Port {
 	using Port.Lifecycle;
 	using Port.Mqtt;
-	using Port.Msg.Router;
+	using static Port.Msg.Router;
 	using Port.Time;
 	using System;
 	using System.Collections.Generic;
@@ -163,7 +163,7 @@ namespace Port {
 							if (u.colors != null) {
 								c.user.colors = u.colors;
 							}
-							if (u.language != Language.Unknown) {
+							if (u.language != (int)Language.Unknown) {
 								c.user.language = u.language;
 							}
 						}

@@ -1,4 +1,4 @@
-using Port.Net;
+//using Port.Net;
 using Port.Parse;
 
 namespace Port

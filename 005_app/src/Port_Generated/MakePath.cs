@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Port.Net;
+//using Port.Net;
 using Port.Parse;
 using Port.Exp;
 

@@ -1,6 +1,6 @@
 using SimpleJSON;
 using Port.Parse;
-using Port.Net;
+//using Port.Net;
 using Port.Exp;
 
 namespace Port

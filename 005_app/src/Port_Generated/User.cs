@@ -1,5 +1,5 @@
 using SimpleJSON;
-using Port.Net;
+//using Port.Net;
 
 using System;
 

@@ -7,7 +7,7 @@ using Port.Msg;
 using Port.Parse;
 using Port.Rest;
 using Port.Mqtt;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 
 namespace Port
 {

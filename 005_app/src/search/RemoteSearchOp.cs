@@ -44,11 +44,11 @@ namespace Port.SearchPrivate
           string id = opts.content;
           if (string.IsNullOrEmpty(id))
           {
-            id = Id.ReplaceType(opts.team, "tf");
+            id = Exp.Id.ReplaceType(opts.team, "tf");
           }
           string url = HttpLogic.Server + "content/" + id + "/search" + "?name_has=" + Uri.EscapeDataString(opts.filter.pattern ?? string.Empty);
           HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url);
-          request.Headers.Add("Cookie", Security.CookieJwt + "=" + Jwt);
+          request.Headers.Add("Cookie", Strings.Security.CookieJwt + "=" + Jwt);
           if (ctx != null)
           {
             request.Content = new StringContent(ctx.ToJSON(0), Encoding.UTF8, "application/json");

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Port.Async;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 
 namespace Port
 {

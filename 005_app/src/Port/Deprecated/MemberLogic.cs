@@ -1,4 +1,4 @@
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using System;
 namespace Port.Deprecated {
   class MemberLogic {

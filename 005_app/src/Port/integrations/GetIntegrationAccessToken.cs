@@ -4,7 +4,7 @@ using Port.IO;
 using Port.Worker;
 using SimpleJSON;
 using Port.Strings;
-using MeltaBex;
+//using MeltaBex;
 
 namespace Port.Rest
 {
@@ -25,13 +25,13 @@ namespace Port.Rest
 			Userid = api.userid;
 		}
 
-		public Integration GetIntegration(RunArgs args)
+		public Integration GetIntegration(Input.RunArgs args)
 		{
 			try
 			{
 				string uri = HttpLogic.Server + "integrations/" + Key + "/access";
 				var req = new HttpRequestMessage(HttpMethod.Get, uri);
-				req.Headers.Add("Cookie", Security.CookieJwt + "=" + Jwt);
+				req.Headers.Add("Cookie", Strings.Security.CookieJwt + "=" + Jwt);
 				HttpResponseMessage response = HttpLogic.GetClient().SendAsync(req).Result;
 				if (response == null)
 				{

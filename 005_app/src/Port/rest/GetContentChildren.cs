@@ -35,6 +35,23 @@ namespace Port.Rest
 			this.handler = handler;
 		}
 
+		public override void Run(Api api)
+		{
+			if (canceleable != null && canceleable.IsCanceled())
+				return;
+			HandleBadLinks(api);
+			if (finished)
+			{
+				if (error.IsOk)
+					fault = Fault.Ok;
+				SetFault(api);
+			}
+			if (handler != null)
+				handler(this);
+			if (!string.IsNullOrEmpty(channel))
+				api.msg.Send(channel, this);
+		}
+
 		public QueryContentChildrenResponse AsQueryContentChildrenResponse(Api api)
 		{
 			List<Content> list = new List<Content>();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 
 using Port.Parse;
+using Port.Lifecycle;
 
 
 namespace Port.Log

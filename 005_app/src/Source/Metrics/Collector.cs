@@ -1,6 +1,6 @@
 using InfluxDB.Collector;
-using Port.Data;
-using Port.Msg.Router;
+//using Port.Data;
+using static Port.Msg.Router;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,8 +8,8 @@ using Port.Transport;
 using SimpleJSON;
 using Port.Async;
 
-using Port.Data;
-using Port.JSON.Schema;
+//using Port.Data;
+//using Port.JSON.Schema;
 using Port.LoginPrivate;
 using Port.Lifecycle;
 

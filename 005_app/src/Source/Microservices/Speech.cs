@@ -6,7 +6,7 @@ using System.Linq;
 using Port.Transport;
 
 
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using Port.Mqtt;
 
 namespace Port.Microservices2

@@ -35,7 +35,7 @@ internal class Client : ICloser, IUpdater {
 	private readonly CancellationTokenSource Cts = new CancellationTokenSource();
 	private readonly CancellationToken Ct;
 	private StatusMsg.StatusCodes LastStatusCode;
-	private readonly IMqttClient MqttClient;
+	private readonly MQTTnet.Client.IMqttClient MqttClient;
 	private readonly ExtraDebug Dbg;
 	public readonly Shuttle<In> Input = new Shuttle<In>();
 	public readonly Shuttle<Message> Output = new Shuttle<Message>();

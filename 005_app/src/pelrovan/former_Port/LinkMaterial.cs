@@ -1,6 +1,6 @@
 namespace Port
 {
-  using Com.ValbeRex.Vsml;
+  //using Com.ValbeRex.Vsml;
 
   public class LinkMaterial : Link
   {

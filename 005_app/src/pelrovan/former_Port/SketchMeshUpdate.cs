@@ -1,6 +1,6 @@
 namespace Port
 {
-  using Com.ValbeRex.Vsml;
+  //using Com.ValbeRex.Vsml;
   using System.Collections.Generic;
   using System;
   using System.Linq;

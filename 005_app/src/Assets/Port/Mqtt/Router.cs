@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using SimpleJSON;
 
 namespace Port.Mqtt

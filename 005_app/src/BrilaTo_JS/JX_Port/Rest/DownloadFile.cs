@@ -2,7 +2,7 @@ using Port.Parse;
 using Port.Worker;
 using System.Collections.Generic;
 using System;
-using Port.Content;
+//using Port.Content;
 using System.Net.Http;
 using System.IO;
 

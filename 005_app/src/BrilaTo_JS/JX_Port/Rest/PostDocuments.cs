@@ -1,5 +1,5 @@
-using Port.Content;
-using Port.JX;
+//using Port.Content;
+//using Port.JX;
 using Port.Worker;
 using System;
 using System.Net.Http;

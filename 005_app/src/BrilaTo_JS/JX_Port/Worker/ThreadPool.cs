@@ -140,7 +140,7 @@ namespace Port.Worker
                 private bool RunOne()
                 {
 
-                    runner.input.PopTo(active, allowEmptyWait: false);
+                    runner.input.PopTo(active, clear: false);
                     if (active.Count < 1)
                         return false;
 

@@ -4,7 +4,7 @@ using System.Threading;
 using Port.Lifecycle;
 using Port.Rest;
 using Port.Worker;
-using Port.Worker.Input;
+using static Port.Worker.Input;
 using SimpleJSON;
 
 namespace Port.Operations {

@@ -2,7 +2,7 @@ using Port.Exp;
 using Port.Parse;
 using Port.Rest;
 using Port.Worker;
-using Port.Worker.Input;
+using static Port.Worker.Input;
 using SimpleJSON;
 using System;
 

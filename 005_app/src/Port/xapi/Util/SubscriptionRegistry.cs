@@ -7,7 +7,7 @@ namespace Port
     class SubscriptionRegistry
 	{
 		readonly Api _api;
-		readonly Dictionary<string, Subscriptions> _subscriptions = new Dictionary<string, Subscriptions>();
+		readonly Dictionary<string, Mqtt.Subscriptions> _subscriptions = new Dictionary<string, Mqtt.Subscriptions>();
 
 		internal SubscriptionRegistry(Api api)
 		{
@@ -25,7 +25,7 @@ namespace Port
 			{
 				return;
 			}
-			var s = new Subscriptions();
+			var s = new Mqtt.Subscriptions();
 			s.Add(_api._mqtt.topicStart + "content/" + content.sub + "/#", 1);
 			_api._mqtt.Subscribe(s);
 			_subscriptions[content.sub] = s;

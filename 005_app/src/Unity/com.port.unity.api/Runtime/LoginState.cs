@@ -4,6 +4,8 @@ using System.Net;
 
 namespace Port
 {
+	public delegate void LoginStateChanged(LoginState s);
+
 	public struct LoginState
 	{
 		public enum State
@@ -58,7 +60,7 @@ namespace Port
 			internal set { _responseBody = value; }
 		}
 
-		internal LoginState(State s)
+		internal LoginState(State s) : this()
 		{
 			state = s;
 			exception = null;
@@ -68,7 +70,7 @@ namespace Port
 			ResponseBody = null;
 		}
 
-		internal LoginState(LoginState s)
+		internal LoginState(LoginState s) : this()
 		{
 			state = s.state;
 			exception = s.exception;

@@ -24,7 +24,7 @@ namespace Port.Rest
             attemptReconnect = o.attemptReconnect;
         }
 
-        public RequestInput(Api api, ConstructArgs args, bool attemptReconnect) : base(args)
+        public RequestInput(Api api, ConstructArgs args, bool attemptReconnect = true) : base(args)
         {
             channels = Work.Thread.Rest;
             userid = api.userid;

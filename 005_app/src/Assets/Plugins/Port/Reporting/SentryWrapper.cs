@@ -83,7 +83,7 @@ internal class SentryWrapper : IReporter, ICloser, IDiagnosticLogger {
 		string email = string.Empty;
 		if (s.Connection.user != null) { email = s.Connection.user.username; }
 		SentrySdk.ConfigureScope(scope => {
-			scope.User = new User { Email = email };
+			scope.User = new Sentry.Protocol.User { Email = email };
 		});
 	}
 

@@ -6,6 +6,12 @@ namespace Port.Worker
         int Priority();
     }
 
+    public enum Running
+    {
+        Finished,
+        More,
+    };
+
     public class ConstantPriority : IPriority
     {
         readonly int priority;

@@ -9,7 +9,7 @@ namespace Port.HttpPrivate {
       this.Jwt = con.jwt;
     }
     public void WriteTo(HttpRequestMessage req) {
-      req.Headers.Add("Cookie", Security.CookieJwt + "=" + this.Jwt);
+      req.Headers.Add("Cookie", Strings.Security.CookieJwt + "=" + this.Jwt);
     }
   }
 
@@ -27,7 +27,7 @@ namespace Port.HttpPrivate {
       }
       var cookies = string.Empty;
       if (!string.IsNullOrEmpty(c.jwt)) {
-        cookies += Security.CookieJwt + "=" + c.jwt + ";";
+        cookies += Strings.Security.CookieJwt + "=" + c.jwt + ";";
       }
       if (!string.IsNullOrEmpty(c.assetKeyPairId) && !string.IsNullOrEmpty(c.assetPolicy) && !string.IsNullOrEmpty(c.assetSig)) {
         cookies += "CloudFront-Key-Pair-Id=" + c.assetKeyPairId + ";";

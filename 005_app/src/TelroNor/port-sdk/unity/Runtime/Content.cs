@@ -237,6 +237,7 @@ namespace Port
             Warning = 2,
             Error = 3,
             Fatal = 4,
+            Major = Error,
         }
         public Level level { get; set; }
         public string message { get; set; }
@@ -412,7 +413,7 @@ namespace Port
         }
         public readonly IList<Content> content;
         public readonly Error error;
-        internal QueryContentChildrenResponse(string id, IList<Content> c, Error e)
+        internal QueryContentChildrenResponse(string id, IList<Content> c, Error e) : this()
         {
             parentContentid = id;
             content = c;

@@ -47,7 +47,9 @@ namespace Port
 			{
 				Active = 0,
 				Trial,
-				Canceled
+				Canceled,
+				License = Active,
+				Expired = Canceled
 			}
 		}
 		public SparseTeam AsSparse()

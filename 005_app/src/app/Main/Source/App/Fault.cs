@@ -2,6 +2,6 @@ namespace Port
 {
 	public enum Fault
 	{
-		None, Faulting, Ok, Error
+		None, Faulting, Ok, Error, Loading = Faulting
 	}
 }

@@ -4,6 +4,7 @@ namespace Port
     {
         Continue,
         Trim,
-        Stop
+        Stop,
+        Descend
     }
 }

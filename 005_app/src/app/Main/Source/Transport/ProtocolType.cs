@@ -2,6 +2,6 @@ namespace Port.Transport
 {
     public enum ProtocolType
     {
-        Empty, Mqtt, Udp, Ws, Wss
+        Empty, Mqtt, Udp, Ws, Wss, Unknown = Empty
     }
 }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Port.Worker;
-using Port.Worker.Input;
+using static Port.Worker.Input;
 using Port.Work;
 using System;
 using System.Text;

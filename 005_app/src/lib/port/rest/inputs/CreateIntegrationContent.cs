@@ -1,6 +1,6 @@
 using System;
 using Port.Worker;
-using Port.Worker.Input;
+using static Port.Worker.Input;
 using SimpleJSON;
 
 namespace Port.Rest {

@@ -2,7 +2,7 @@ using System;
 using Port.Parse;
 using Port.Work;
 using Port.Worker;
-using Port.Worker.Input;
+using static Port.Worker.Input;
 using SimpleJSON;
 using System.Collections.Generic;
 using System.Linq;

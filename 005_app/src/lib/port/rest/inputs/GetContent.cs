@@ -1,7 +1,7 @@
 using System;
 using Port.Parse;
 using Port.Worker;
-using Port.Worker.Input;
+using static Port.Worker.Input;
 using SimpleJSON;
 using System.Collections.Generic;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Port.Work;
 using Port.Worker;
-using Port.Worker.Input;
+using static Port.Worker.Input;
 using SimpleJSON;
 using System;
 using Port.Parse;

@@ -17,11 +17,11 @@ using Port.Operations;
 using Port.Work;
 using Port.Lifecycle;
 using Port.Mqtt;
-using Port.Validation;
+//using Port.Validation;
 using Port.IO;
 using SimpleJSON;
 using Port.Exp;
-using Port.Render;
+//using Port.Render;
 using Port.Log;
 using Port.Parse;
 using Port.Security;
@@ -587,7 +587,7 @@ namespace Port
           }
           if(resp.content != null) {
             resp.content.WalkTree((Content child) => {
-              if (child.fault == Content.Fault.None)
+              if (child.fault == Fault.None)
               {
                 RunWork(new GetContentChildren(this, null, child.id, _contentLogic.recurseChannel));
               }
@@ -599,7 +599,7 @@ namespace Port
       {
         _contentLogic.query.AddListener(contentid, a);
         v.WalkTree((Content child) => {
-          if (child.fault == Content.Fault.None)
+          if (child.fault == Fault.None)
           {
             RunWork(new GetContentChildren(this, null, child.id, _contentLogic.recurseChannel));
           }
@@ -668,7 +668,7 @@ namespace Port
       if (string.IsNullOrEmpty(_mqtt.topicStart))
         return false;
       var start = _mqtt.topicStart;
-      var subs = new Subscriptions();
+      var subs = new Mqtt.Subscriptions();
       subs.Add(start + "content/" + spaceid + "{/#", 1);
       _mqtt.Subscribe(subs);
       return true;
@@ -679,7 +679,7 @@ namespace Port
       if (string.IsNullOrEmpty(_mqtt.topicStart))
         return false;
       var start = _mqtt.topicStart;
-      var subs = new Subscriptions();
+      var subs = new Mqtt.Subscriptions();
       subs.Add(start + "content/" + spaceid + "{/#", 1);
       _mqtt.Unsubscribe(subs);
       return true;
