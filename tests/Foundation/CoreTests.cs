@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using UnityEngine;
-using Wild.Audio;
+using Port.AudioIo;
 using Wild.Utils;
 using Xunit;
 

@@ -134,13 +134,13 @@ namespace Port {
 
 		void OnLoginSuccess(LoginState s) {
 			string root = this._api._mqtt.topicStart;
-			this._subscriptions.Add(root + "entity/" + s.Connection.user.userId + "/#", Qos.Qos1);
+			this._subscriptions.Add(root + "entity/" + s.Connection.user.userId + "/#", (byte)Qos.Qos1);
 			// Direct messages from server.
 			this.directMessageTopic = root + "devmsg/" + s.Connection.deviceid;
-			this._subscriptions.Add(Topic.Join(this.directMessageTopic, "#"), Qos.Qos1);
+			this._subscriptions.Add(Topic.Join(this.directMessageTopic, "#"), (byte)Qos.Qos1);
 			// Private message from api and client
 			this.privateMessageTopic = root + "devpmsg/" + s.Connection.deviceid;
-			this._subscriptions.Add(Topic.Join(this.privateMessageTopic, "#"), Qos.Qos1);
+			this._subscriptions.Add(Topic.Join(this.privateMessageTopic, "#"), (byte)Qos.Qos1);
 			this._api._mqtt.Subscribe(this._subscriptions);
 			if (s._connection.HasFeature("rangedassets")) {
 				Experimental.RangedAssets = true;

@@ -36,8 +36,6 @@ namespace Port.Mqtt
 			}
 		}
 
-		public Subscriptions Add(string topic, Qos qos) { return Add(topic, (byte)qos); }
-
 		/// <summary>
 		/// Subscribe ignores empty topics and duplicates 
 		/// </summary>

@@ -63,7 +63,7 @@ namespace Wild.Audio
 
         // notifications execute on a different thread
         // the callbacks will not perform a direct call to the user, but instead store data for later processing.
-        private delegate void WSAudioNotificationCallback( uint notification );
+        public delegate void WSAudioNotificationCallback( uint notification );
         private static WSAudioNotificationCallback notificationRef;
 
         [MonoPInvokeCallback(typeof(System.Action))]
@@ -336,7 +336,7 @@ namespace Wild.Audio
             ref WSAudioFormat format,
             uint bufferCount,
             ref uint enableAEC,
-            System.Action<uint> callback );
+            WSAudioNotificationCallback callback ); // generic delegates can't be marshalled
 
         [DllImport( dllName, CallingConvention = CallingConvention.Cdecl )]
         public static extern WSAudioResult ws_audio_stream_enqueue_buffer(
@@ -388,7 +388,7 @@ namespace Wild.Audio
                 bool requestAEC )
             {
                 var uenableAEC = (uint) (requestAEC ? 1 : 0);
-                System.Action<uint> nativeCallback = (handle) => {
+                WSAudioNotificationCallback nativeCallback = (handle) => {
                     callback();
                     return;
                 };

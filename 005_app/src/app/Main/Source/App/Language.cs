@@ -1,0 +1,7 @@
+namespace Port
+{
+    public enum Language
+    {
+        Unknown = 0
+    }
+}
