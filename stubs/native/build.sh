@@ -4,3 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p lib
 gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libws_native_image.so ws_native_image.c -ljpeg -lpng -lpthread
+gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -DKERNEL32 -o lib/libKernel32.so win32.c -ldl
+gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -DUSER32 -o lib/libUser32.so win32.c

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using UnityEngine;
 using Port.AudioIo;
 using Wild.Utils;
@@ -77,11 +78,25 @@ namespace Tests.Foundation
         class ReadOnlyUnseekable : MemoryStream { public override bool CanSeek => false; }
 
         [Fact]
-        public void LibraryLoadDiagnosisReportsWhatWentWrongInsteadOfThrowing()
+        public void LibraryLoadDiagnosisReportsTheFailedLoadAndItsError()
         {
             var report = Wild.Unity.Diagnostics.DiagnoseLibraryLoadFailure("ws_native_image");
-            Assert.Contains(Path.Combine(Application.dataPath, "Plugins", "x86_64", "ws_native_image.dll"), report);
-            Assert.Contains(OperatingSystem.IsWindows() ? "LoadLibrary" : "Diagnostics Exception", report);
+            var dll = Path.Combine(Application.dataPath, "Plugins", "x86_64", "ws_native_image.dll");
+            Assert.StartsWith($"LoadLibrary(\"{dll}\") failed.", report);
+            Assert.Contains("Error Code: 126", report);
+        }
+
+        [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+
+        [Fact]
+        public void ErrorModalShowsItsTitleAndMessage()
+        {
+            var log = Path.GetTempFileName();
+            setenv("WS_MESSAGEBOX_LOG", log, 1);
+            MessageBox.ErrorModal("The native library is missing");
+            setenv("WS_MESSAGEBOX_LOG", "", 1);
+            Assert.Equal("Error: The native library is missing\n", File.ReadAllText(log));
+            File.Delete(log);
         }
     }
 }
