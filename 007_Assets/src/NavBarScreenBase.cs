@@ -53,7 +53,7 @@ namespace Wild {
 			port.msg.Add<Content>("ws_EntrSp", OnEnterSpace);
 			port.msg.Add<bool>("ws_pushTalkSetting", OnPushTalkSetting);
 			port.msg.Add<bool>("ws_show_settings", OnShowSettings);
-			Jalvofen.Singleton<TelrebexController>.Instance.OnPlayerControllerLifecycle += OnPlayerControllerLifecycle;
+			Jalvofen.Singleton<WildspaceController>.Instance.OnPlayerControllerLifecycle += OnPlayerControllerLifecycle;
 		}
 
 		protected override void OnDestroy() {
@@ -62,7 +62,7 @@ namespace Wild {
 			port.msg.Remove<Content>("ws_EntrSp", OnEnterSpace);
 			port.msg.Remove<bool>("ws_pushTalkSetting", OnPushTalkSetting);
 			port.msg.Remove<bool>("ws_show_settings", OnShowSettings);
-			Jalvofen.Singleton<TelrebexController>.Instance.OnPlayerControllerLifecycle -= OnPlayerControllerLifecycle;
+			Jalvofen.Singleton<WildspaceController>.Instance.OnPlayerControllerLifecycle -= OnPlayerControllerLifecycle;
 		}
 
   	public RectTransform GetBarTransform() {
@@ -177,7 +177,7 @@ namespace Wild {
 
 		public virtual void ExitSpace() {
 			spaceTxt.text = "";
-		  Telrebex.Events.SendSpaceRequestSwitch("");
+		  Wildspace.Events.SendSpaceRequestSwitch("");
 		}
 
 	  public void ToggleMenuOpen() {

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Wild {
 public class PlayerOutputPort : IPlayerOutput {
 	public void UpdateData(string key, ISerializer data) {
-		Telrebex.port.UpdatePersonData(key, data);
+		Wildspace.port.UpdatePersonData(key, data);
 	}
 }
 }

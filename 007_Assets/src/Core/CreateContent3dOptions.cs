@@ -1,4 +1,4 @@
-using static Port;
+using Port;
 using UnityEngine;
 
 namespace Wild

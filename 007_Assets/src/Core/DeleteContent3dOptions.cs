@@ -1,5 +1,5 @@
 using System;
-using static Port;
+using Port;
 
 namespace Wild
 {

@@ -1,5 +1,5 @@
 using UnityEngine;
-using static Port;
+using Port;
 
 namespace Wild
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using WildMath;
 using Wild.UnityExtensions;
-using static Port;
+using Port;
 
 namespace Wild {
 

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using Wild.Assets;
-using static Port;
+using Port;
 
 namespace Wild 
 {

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using TMPro;
-using VR;
+using static Wild.VR;
 using Wild;
 using Wild.UtilExtMethods;
 using Wild.VRUI;
@@ -216,7 +216,7 @@ namespace Wild
 
             offhandUI.gameObject.SetActive(serializer.showOffhandUI);
 
-            if (serializer.activeOffhandUI == (int)PersonSerializer.ToolHandUIType.VisibilityToggle)
+            if (serializer.activeOffhandUI == (int)VRToolVC.ToolUIType.Visibility)
             {
                 if (!visibilityPanelVC.gameObject.activeSelf)
                 {
@@ -238,7 +238,7 @@ namespace Wild
                 }
             }
 
-            if (serializer.activeOffhandUI == (int)PersonSerializer.ToolHandUIType.VirtualInspect)
+            if (serializer.activeOffhandUI == (int)VRToolVC.ToolUIType.Inspect)
             {
                 if (!inspectPanelVC.gameObject.activeSelf)
                 {

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using UnityEngine;
-using Wild.Audio.Native;
+using static Wild.Audio.Native;
 using Wild.Voice;
 using AudioSource = UnityEngine.AudioSource;
 
 namespace Wild
 {
-    class AudioClipWrapper : IAudioStreamFloat
+    class AudioClipWrapper : IAudioStream<float>
     {
         public int SamplingRate => this.audioClip.frequency;
         public bool NeedsService => true;

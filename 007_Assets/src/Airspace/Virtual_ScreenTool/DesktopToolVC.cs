@@ -1,5 +1,5 @@
 using UnityEngine;
-using VR;
+using static Wild.VR;
 
 namespace Wild
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using VR;
+using static Wild.VR;
 using UnityEngine;
 
 namespace Wild
@@ -22,6 +22,9 @@ namespace Wild
         public const int kUILayer_Browse = 2;
 
         public const int kUILayer_Base_Count = 3;
+
+        // the offhand UI a tool hand shows (ToolHandSerializer.activeOffhandUI; -1 for none)
+        public enum ToolUIType { Visibility, Inspect }
 
         [Header("VRTool Templates")]
         [SerializeField]

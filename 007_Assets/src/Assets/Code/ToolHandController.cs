@@ -4,7 +4,6 @@ using UnityEngine;
 using System.Collections.Generic;
 
 using Port.Msg;
-using Port.Native;
 
 namespace Wild
 {
@@ -86,7 +85,7 @@ namespace Wild
 
       if(null != player && null != player.portfolio)
       {
-        data.libraryOpen = player.portfolio.state == global::Portfolio.State.OPEN;
+        data.libraryOpen = player.portfolio.state == Wild.Portfolio.State.OPEN;
       }
 
       port.msg.Add<int, int>("ws_undoChange", OnUndoHistoryChanged);
@@ -703,7 +702,7 @@ namespace Wild
 
 		if(null != player && null != player.portfolio)
 		{
-			data.libraryOpen = player.portfolio.state == global::Portfolio.State.OPEN;
+			data.libraryOpen = player.portfolio.state == Wild.Portfolio.State.OPEN;
 		}
 
 		RefreshLibraryButtonRot();
@@ -763,7 +762,7 @@ namespace Wild
       Tool.Mode toolmode = player.toolMode;
       switch(toolmode)
       {
-        case Tool.Mode.Regular:  return base.OnInputEvent(args);
+        case Tool.Mode.WorkSpace:  return base.OnInputEvent(args);
         default: break;
       }
 
@@ -772,10 +771,10 @@ namespace Wild
 
     void OnToggledPortfolio()
     {
-      if(player.portfolio.state == global::Portfolio.State.OPEN)
-        port.msg.Send<global::Portfolio.State>(global::Portfolio.GetEventKey(player.Id, global::Portfolio.Events.UPDATE_STATE), global::Portfolio.State.CLOSED);
+      if(player.portfolio.state == Wild.Portfolio.State.OPEN)
+        port.msg.Send<Wild.Portfolio.State>(Wild.Portfolio.GetEventKey(player.Id, Wild.Portfolio.Events.UPDATE_STATE), Wild.Portfolio.State.CLOSED);
       else
-        port.msg.Send<global::Portfolio.State>(global::Portfolio.GetEventKey(player.Id, global::Portfolio.Events.UPDATE_STATE), global::Portfolio.State.OPEN);
+        port.msg.Send<Wild.Portfolio.State>(Wild.Portfolio.GetEventKey(player.Id, Wild.Portfolio.Events.UPDATE_STATE), Wild.Portfolio.State.OPEN);
     }
 
 	void CheckWristTurnGesture()

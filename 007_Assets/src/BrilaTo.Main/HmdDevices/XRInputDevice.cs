@@ -1,8 +1,8 @@
 using System;
 using UnityEngine;
 using UnityEngine.XR;
-using VR;
-using DeviceType = VR.DeviceType;
+using static Wild.VR;
+using DeviceType = Wild.VR.DeviceType;
 
 using System.Diagnostics;
 using Port.Msg.Router;

@@ -4,8 +4,8 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.XR;
-using VR;
-using DeviceType = VR.DeviceType;
+using static Wild.VR;
+using DeviceType = Wild.VR.DeviceType;
 
 
 namespace Wild

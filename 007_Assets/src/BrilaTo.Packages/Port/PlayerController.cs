@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Libonati;
+using Jalvofen;
 using Port;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
-using VR;
-using DeviceType = VR.DeviceType;
+using static Wild.VR;
+using DeviceType = Wild.VR.DeviceType;
 
 namespace Wild
 {

@@ -27,7 +27,7 @@ namespace Wild
 			if (newRoom)
 			{
 				Tool.Mode curMode = newRoom.space.toolMode;
-				if (curMode == Tool.Mode.Portal)
+				if (curMode == Tool.Mode.HomeSpace)
 				{
 					toolBody.SetHelpVideoURL("https://downloads.example/product/help/PORTAL", howtoPortalTip);
 				}

@@ -69,7 +69,7 @@ namespace Wild
 
             var logger = new Logger();
 
-            string server = TelrebexConfig.PORT_ServerAddress_deprecated;
+            string server = WildspaceConfig.PORT_ServerAddress_deprecated;
             IStorage storage = null;
             if (forcedServer == ServerType.STAGING)
                 server = "https://staging.collab-server.example";

@@ -197,7 +197,7 @@ namespace Wild
             if (viewpointGroup == null)
             {
                 Debug.Log("No default viewpoint group");
-                api.Report(new Port.Report("No default Viewpoint Group", Port.Report.Level.ERROR));
+                api.Report(new Port.Report("No default Viewpoint Group", Port.Report.Level.Error));
                 undoRedoAction = null;
                 return null;
             }
@@ -216,7 +216,7 @@ namespace Wild
             if (viewpointGroup == null)
             {
                 Debug.Log("No default viewpoint group");
-                api.Report(new Port.Report("No default Viewpoint Group", Port.Report.Level.ERROR));
+                api.Report(new Port.Report("No default Viewpoint Group", Port.Report.Level.Error));
                 undoRedoAction = null;
                 return null;
             }
@@ -233,7 +233,7 @@ namespace Wild
             if (viewpointGroup == null)
             {
                 Debug.Log("No default viewpoint group");
-                api.Report(new Port.Report("No default Viewpoint Group", Port.Report.Level.ERROR));
+                api.Report(new Port.Report("No default Viewpoint Group", Port.Report.Level.Error));
                 undoRedoAction = null;
                 return;
             }

@@ -4,7 +4,7 @@ using Wild;
 using Port;
 using Port.Msg.Router;
 using Port.Data;
-using VR;
+using static Wild.VR;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.XR.iOS;
 
@@ -58,7 +58,7 @@ public partial class ARPlayerController : PlayerController {
         port.msg.Add<ARMode>("ws_Ar_Mode", OnARModeChange);
         port.msg.Add<GenericTouchInput>(InputRoute + 1, OnTouchInput);
         port.msg.Add<Content>("_spaceready", OnSpaceReady);
-        SetPresence(TelrebexController.presence);
+        SetPresence(WildspaceController.presence);
     }
 
     protected override void OnDestroy () {

@@ -81,7 +81,7 @@ public class RotateInput : GenericTouchInput{
 }
 
 
-public class TouchscreenInputController : TelrebexComponent
+public class TouchscreenInputController : WildspaceComponent
 {
     
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Port;
-using Wildspace;
+using static Wild.Wildspace;
 
 namespace Wild
 {

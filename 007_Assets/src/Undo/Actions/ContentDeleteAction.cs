@@ -1,7 +1,7 @@
 using Port;
 using Newtonsoft.Json;
 using UnityEngine;
-using Wildspace;
+using static Wild.Wildspace;
 
 namespace Wild
 {

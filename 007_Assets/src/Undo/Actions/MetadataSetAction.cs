@@ -1,6 +1,6 @@
 using Port;
 using UnityEngine;
-using Wildspace;
+using static Wild.Wildspace;
 
 namespace Wild
 {

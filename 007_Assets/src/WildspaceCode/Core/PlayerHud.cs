@@ -1,4 +1,4 @@
-using Libonati;
+using Jalvofen;
 using Port;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Libonati;
+using Jalvofen;
 using Port;
 using UnityEngine;
 using Wild.Math;

@@ -63,7 +63,7 @@ namespace Wild {
 
         public void Decrement(HighlightState state)
         {
-            if (state != HighlightState.POINTER || focusCount == 0)
+            if (state != HighlightState.Focused || focusCount == 0)
             {
                 return;
             }
@@ -76,7 +76,7 @@ namespace Wild {
 
         public void Increment(HighlightState state)
         {
-            if (state != HighlightState.POINTER)
+            if (state != HighlightState.Focused)
             {
                 return;
             }

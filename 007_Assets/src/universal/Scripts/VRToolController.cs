@@ -850,7 +850,7 @@ namespace Wild
         {
             switch (mode)
             {
-                case Tool.Mode.Menu:
+                case Tool.Mode.HomeSpace:
                     this.trackpadController.SetMode(this.recenterTrackpadMode);
                     break;
 

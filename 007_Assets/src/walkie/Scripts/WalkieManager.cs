@@ -138,7 +138,7 @@ namespace Wild
         //////////////////////////////////////////////////////////////////////////////////////
         #region IVoiceFrontend
 
-        public LocalVoice CreateLocalVoice(IAudioStreamFloat audioClip, VoiceInfo voiceInfo)
+        public LocalVoice CreateLocalVoice(IAudioStream<float> audioClip, VoiceInfo voiceInfo)
         {
             LocalVoice lv = _voiceClient.CreateLocalVoice(audioClip, voiceInfo);
             lv.Transmit = voiceOn;

@@ -38,7 +38,7 @@ namespace Wild
             {
                 output = args.output;
                 instance?._voiceClient.ProcessVoiceQueue(id, this);
-                return Running.Done;
+                return Running.Finished;
             }
         }
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using static Port;
+using Port;
 
 namespace Wild
 {

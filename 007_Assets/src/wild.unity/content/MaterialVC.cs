@@ -1,7 +1,7 @@
 using System;
 using Wild;
 using UnityEngine;
-using static Port;
+using Port;
 
 namespace Wild
 {

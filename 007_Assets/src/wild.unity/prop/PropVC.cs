@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Igloo.VR;
 using Port;
 using Port.Geometry3d;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Igloo.Loaders;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

@@ -92,7 +92,7 @@ namespace Wild
     {
       public int Compare(RaycastHit x, RaycastHit y)
       {
-        return Utils.NearToFar(x, y);
+        return Wild.Unity.Utils.NearToFar(x, y);
       }
     }
   }

@@ -50,7 +50,7 @@ namespace Wild.Metrics
         {
             try
             {
-                if (state.state == Port.LoginState.State.LoggedIn)
+                if (state.state == Port.LoginState.State.LoginSuccess)
                 {
                     Debug.Log("Setup mixpanel: " + state.Connection.mixpanel);
 

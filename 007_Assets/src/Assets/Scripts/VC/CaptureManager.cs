@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Wild.Native;
 using Wild.UnityExtensions;
-using Libonati;
+using Jalvofen;
 using Unity.Collections;
 using WildMath;
 
@@ -133,7 +133,7 @@ namespace Wild
                         // store first child bounds center in space space
                         spaceBounds.center = spaceObjectVC.spaceT.InverseTransformPoint(spaceObjectVC.transform.TransformPoint(childBounds.center));
                     }
-                    LibonatiHelper.EncapsulateFromOtherAxis(ref spaceBounds, rootT, spaceObjectVC.transform, childBounds);
+                    JalvofenHelper.EncapsulateFromOtherAxis(ref spaceBounds, rootT, spaceObjectVC.transform, childBounds);
                 }
             }
 

@@ -98,7 +98,7 @@ namespace Wild
         {
             switch (crowd.Mode)
             {
-                case CrowdManaged.Modes.Add:
+                case CrowdManaged.Modes.Added:
                     if (!playerRoutes.ContainsKey(crowd.Person.Id))
                     {
                         playerRoutes.Add(crowd.Person.Id, crowd.Route);
@@ -111,7 +111,7 @@ namespace Wild
                     }
                     OnVoiceAdded?.Invoke(crowd.Person.Id);
                     break;
-                case CrowdManaged.Modes.Remove:
+                case CrowdManaged.Modes.Removed:
                     RemoveRoute(crowd.Person.Id);
                     OnVoiceRemoved?.Invoke(crowd.Person.Id);
                     break;

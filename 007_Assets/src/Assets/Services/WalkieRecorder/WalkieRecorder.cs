@@ -8,7 +8,6 @@ using Wild;
 using Wild.Audio;
 using Wild.Voice;
 using Voice = Wild.Voice;
-using libwildC2CUnity;
 using Jalvofen;
 
 namespace Wild
@@ -142,7 +141,7 @@ namespace Wild
 
             Application.RequestUserAuthorization(UserAuthorization.Microphone);
 
-            IAudioStreamFloat audio;
+            IAudioStream<float> audio;
 
             // Using the Builtin Microphone
             bool aec = configDesktopAEC.Value;

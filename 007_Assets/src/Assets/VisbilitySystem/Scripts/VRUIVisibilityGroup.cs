@@ -1,6 +1,5 @@
 using UnityEngine;
 using TMPro;
-using Valve.VR.InteractionSystem;
 using UnityEngine.Events;
 using Port;
 

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Valve.VR.InteractionSystem;
 using TMPro;
 
 namespace Wild

@@ -1,8 +1,8 @@
-using Libonati;
+using Jalvofen;
 using Port;
 using Port.Msg.Router;
 using UnityEngine;
-using HandStateMachine = Libonati.StateMachine<Port.Tool.Mode, Wild.ToolVCManager>;
+using HandStateMachine = Jalvofen.StateMachine<Wild.Tool.Mode, Wild.ToolVCManager>;
 
 namespace Wild
 {

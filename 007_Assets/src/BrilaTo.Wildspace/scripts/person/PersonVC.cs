@@ -1,4 +1,4 @@
-using Libonati;
+using Jalvofen;
 using Port;
 using Port.Comms;
 using Port.Msg.Router;
@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using HandStateMachine = Libonati.StateMachine<Port.Tool.Mode, Wild.ToolVCManager>;
+using HandStateMachine = Jalvofen.StateMachine<Wild.Tool.Mode, Wild.ToolVCManager>;
 
 namespace Wild
 {

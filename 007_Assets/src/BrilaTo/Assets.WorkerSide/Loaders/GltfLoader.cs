@@ -530,12 +530,12 @@ namespace Wild.Assets
                     this.ConstructAttributesForMeshes();
                     this._LoadScene(args);
                     args.output.PushSafe(new GameObjectFinishedOutput(status, coord, null));
-                    return Worker.Running.Done;
+                    return Worker.Running.Finished;
                 }
                 catch (Exception e)
                 {
                     args.output.PushSafe(new GameObjectFinishedOutput(status, coord, e));
-                    return Worker.Running.Done;
+                    return Worker.Running.Finished;
                 }
             }
 

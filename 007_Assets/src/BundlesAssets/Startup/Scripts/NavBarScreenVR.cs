@@ -1,6 +1,5 @@
 using System;
 using Port;
-using Packages.RootMotion.FinalIK;
 using UnityEngine;
 using UnityEngine.UI;
 using Jalvofen;
@@ -75,7 +74,7 @@ namespace Wild
         }
         private void PortLoginState(Port.LoginState loginState)
         {
-            if (loginState.state == Port.LoginState.State.LoggedIn)
+            if (loginState.state == Port.LoginState.State.LoginSuccess)
             {
                 UpdateUserState();
             }

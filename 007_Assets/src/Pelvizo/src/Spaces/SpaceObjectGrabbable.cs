@@ -1,7 +1,5 @@
 using UnityEngine;
-using VRTK;
 using Port;
-using Luminis = Wild.Telrebex.Luminis;
 
 namespace Wild {
     public class SpaceObjectGrabbable : Throwable, ISpaceObjectAbility
@@ -151,7 +149,7 @@ namespace Wild {
             base.StopDrag(cancel);
             if (!cancel && !throwing) {
                 var undoAction = CreateDragUndoRedoAction(cursor);
-                Telrebex.Events.SendUndoRedoAction(port.msg, undoAction);
+                Wildspace.Events.SendUndoRedoAction(port.msg, undoAction);
                 ReleaseObject();
             }
         }
@@ -159,7 +157,7 @@ namespace Wild {
         protected override void StopScale() {
             base.StopScale();
             var undoAction = new ContentMoveAction(content.id, GetStartTransformUpdate(), GetCurrentTransformUpdate());
-            Telrebex.Events.SendUndoRedoAction(port.msg, undoAction);
+            Wildspace.Events.SendUndoRedoAction(port.msg, undoAction);
         }
 
         protected virtual Content3dUpdate GetStartTransformUpdate() {

@@ -82,7 +82,7 @@ namespace Wild {
             Vector3 ray0Dir = objToSnap.TransformVector(localCastDir);
             Ray ray0 = new Ray(objToSnap.TransformPoint(localRay.origin) + ray0Dir*rayOriginEpsilon, ray0Dir);
 
-            if (Raycast.RaycastNearest(ray0, scaleAverage / 2, castMask, QueryTriggerInteraction.Ignore, Telrebex.RaycastMask.SurfaceSnapping, out hitInfo, out hitCollider)) {
+            if (Raycast.RaycastNearest(ray0, scaleAverage / 2, castMask, QueryTriggerInteraction.Ignore, Wildspace.RaycastMask.SurfaceSnapping, out hitInfo, out hitCollider)) {
                 SnapToSurface(localRay, cursor, ref newTransform);
                 return true;
             }

@@ -1,6 +1,6 @@
 using UnityEngine;
 using Port;
-using VR;
+using static Wild.VR;
 
 namespace Wild
 {

@@ -1,7 +1,7 @@
 using UnityEngine;
 using Port;
 using Port.Msg;
-using VR;
+using static Wild.VR;
 
 namespace Wild
 {

@@ -1,4 +1,4 @@
-using Wildspace;
+using static Wild.Wildspace;
 
 namespace Wild {
 

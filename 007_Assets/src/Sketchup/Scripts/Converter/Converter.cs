@@ -222,7 +222,7 @@ namespace Sketchup.Unity
                 {
                     if (frontMaterial == backMaterial)
                     {
-                        bool colorMaterial = frontMaterial.GetType() == SUMaterialType.Color;
+                        bool colorMaterial = frontMaterial.GetType() == SUMaterialType.Colored;
 
                         if (colorMaterial)
                         {
@@ -243,7 +243,7 @@ namespace Sketchup.Unity
                     }
                     else
                     {
-                        if (frontMaterial.GetType() == SUMaterialType.Color)
+                        if (frontMaterial.GetType() == SUMaterialType.Colored)
                         {
                             posNormMesh.AddFacesReverse(new MeshHelperAccessor<VertexPosNorm>(meshHelper, FaceSide.Front), meshHelper.TriangleIndices, (frontMaterial, false));
                         }
@@ -252,7 +252,7 @@ namespace Sketchup.Unity
                             posNormUVMesh.AddFacesReverse(new MeshHelperAccessor<VertexPosNormUV>(meshHelper, FaceSide.Front), meshHelper.TriangleIndices, (frontMaterial, false));
                         }
 
-                        if (backMaterial.GetType() == SUMaterialType.Color)
+                        if (backMaterial.GetType() == SUMaterialType.Colored)
                         {
                             posNormMesh.AddFaces(new MeshHelperAccessor<VertexPosNorm>(meshHelper, FaceSide.Back), meshHelper.TriangleIndices, (backMaterial, false));
                         }
@@ -264,7 +264,7 @@ namespace Sketchup.Unity
                 }
                 else if (frontMaterial.IsValid())
                 {
-                    if (frontMaterial.GetType() == SUMaterialType.Color)
+                    if (frontMaterial.GetType() == SUMaterialType.Colored)
                     {
                         posNormMesh.AddFacesReverse(new MeshHelperAccessor<VertexPosNorm>(meshHelper, FaceSide.Front), meshHelper.TriangleIndices, (frontMaterial, false));
                     }
@@ -279,7 +279,7 @@ namespace Sketchup.Unity
                 {
                     defaultMesh.AddFacesReverse(new MeshHelperAccessor<VertexPosNormUV>(meshHelper, FaceSide.Front), meshHelper.TriangleIndices, (MaterialRef.invalid, false));
 
-                    if (backMaterial.GetType() == SUMaterialType.Color)
+                    if (backMaterial.GetType() == SUMaterialType.Colored)
                     {
                         posNormMesh.AddFaces(new MeshHelperAccessor<VertexPosNorm>(meshHelper, FaceSide.Back), meshHelper.TriangleIndices, (backMaterial, false));
                     }
@@ -775,16 +775,16 @@ namespace Sketchup.Unity
 
                 switch (skpMatRef.GetType())
                 {
-                    case SUMaterialType.Color:
+                    case SUMaterialType.Colored:
                         impMat.color = skpMatRef.GetColor().ToUnityColor();
                         break;
-                    case SUMaterialType.Texture:
-                    case SUMaterialType.ProjTexture:
+                    case SUMaterialType.Textured:
+                    case SUMaterialType.ColorizedTexture:
                         impMat.mainTexture = ConvertTexture(skpMatRef.GetTexture());
                         break;
                 }
 
-                Wild.Gltf.GLTFBlendMode blendMode = skpMatRef.IsDrawnTransparent() ? Wild.Gltf.GLTFBlendMode.BLEND : Wild.Gltf.GLTFBlendMode.OPAQUE;
+                Wild.Gltf.GLTFBlendMode blendMode = skpMatRef.IsDrawnTransparent() ? Wild.Gltf.GLTFBlendMode.Blend : Wild.Gltf.GLTFBlendMode.Opaque;
                 if (doubleSided)
                 {
                     impMat.SetInt("_Cull", /*UnityEngine.Rendering.CullMode.Off*/ 0);
@@ -836,7 +836,7 @@ namespace Sketchup.Unity
         {
             bool useOverride = defaultMesh && overrideMaterial.IsValid();
 
-            bool scaleTextureCoords = useOverride && overrideMaterial.GetType() != SUMaterialType.Color;
+            bool scaleTextureCoords = useOverride && overrideMaterial.GetType() != SUMaterialType.Colored;
             float s_scale = 1, t_scale = 1;
 
             if (scaleTextureCoords)

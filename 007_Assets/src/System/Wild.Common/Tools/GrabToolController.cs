@@ -5,7 +5,7 @@ using UnityEngine.Assertions;
 using Wild;
 using Port;
 using Jalvofen;
-using VR;
+using static Wild.VR;
 
 namespace Wild
 {

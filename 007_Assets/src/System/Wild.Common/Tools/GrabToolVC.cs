@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Port;
-using VR;
+using static Wild.VR;
 
 namespace Wild
 {

@@ -4,7 +4,7 @@ using UnityEngine.Assertions;
 using Wild;
 using Port;
 using Jalvofen;
-using VR;
+using static Wild.VR;
 
 using ColliderData = Wild.GridController.ColliderData;
 

@@ -4,7 +4,7 @@ using Wild.Voice;
 
 namespace Wild.Audio
 {
-    internal interface IDeviceAudioStreamFloat : IAudioStreamFloat, IAudioStream<float>, IAudioStreamBase, IDisposable
+    internal interface IDeviceAudioStreamFloat : IAudioStream<float>, IAudioStreamBase, IDisposable
     {
         int Channels { get; }
         bool Enabled { get; }

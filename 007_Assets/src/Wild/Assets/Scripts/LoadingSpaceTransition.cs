@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections;
-using Libonati;
+using Jalvofen;
 using System.Collections.Generic;
 
 namespace Wild
@@ -130,7 +130,7 @@ namespace Wild
 			foreach ( Rigidbody r in randomCubes )
 			{
 				r.isKinematic = false;
-				Vector3 randomVector = LibonatiHelper.getRandomVector3() * force;
+				Vector3 randomVector = JalvofenHelper.getRandomVector3() * force;
 				r.velocity = r.transform.localPosition * force + randomVector * 0.3f;
 				r.angularVelocity = randomVector;
 				if ( i % cubesPerFrame == 0)

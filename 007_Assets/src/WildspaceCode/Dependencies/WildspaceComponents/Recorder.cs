@@ -6,7 +6,7 @@ using Port.Msg;
 using static Wild.Fmm;
 using static Wild.Core;
 using static Wild.LoggerMessages;
-using Libonati;
+using Jalvofen;
 using Wild.Native;
 using static Wild.Logger;
 

@@ -2,7 +2,7 @@ using UnityEngine;
 using Wild;
 using Port;
 using Port.Msg;
-using VR;
+using static Wild.VR;
 using TMPro;
 using UnityEngine.Rendering.PostProcessing;
 

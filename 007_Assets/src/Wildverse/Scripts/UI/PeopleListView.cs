@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Libonati;
+using Jalvofen;
 using Port;
 using UnityEngine;
 
@@ -98,13 +98,13 @@ internal class PeopleListView : IPeopleListView {
   void OnCrowdManaged(CrowdManaged msg) {
     var person = msg.Person;
     switch (msg.Mode) {
-      case CrowdManaged.Modes.ADD:
+      case CrowdManaged.Modes.Added:
         if (!peopleDictionary.TryGetValue(person.Id, out var entry))
           peopleDictionary[person.Id] = entry = CreatePersonEntry(person);
         entry.UserFolderId = person.GetUserFolderId();
         UpdatePeopleList();
         break;
-      case CrowdManaged.Modes.REMOVE:
+      case CrowdManaged.Modes.Removed:
         if (peopleDictionary.TryGetValue(person.Id, out var person2)) {
           person2.Dispose();
         }

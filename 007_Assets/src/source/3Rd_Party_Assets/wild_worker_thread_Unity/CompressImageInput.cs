@@ -56,7 +56,7 @@ namespace Wild {
                     new CompressImageResult(e)));
             }
 
-            return Port.Worker.Running.FINISHED;
+            return Port.Worker.Running.Finished;
         }
     }
 

@@ -253,7 +253,7 @@ public abstract class SpaceController : WildspaceComponent {
 
   private void OnCrowdManaged(Port.CrowdManaged crowd) {
     switch (crowd.Mode) {
-      case Port.CrowdManaged.Modes.Add:
+      case Port.CrowdManaged.Modes.Added:
         foreach (var p in people) {
           if (p.Id == crowd.Person.Id) {
             return;//already managed
@@ -261,7 +261,7 @@ public abstract class SpaceController : WildspaceComponent {
         }
         people.Add(crowd.Person);
         break;
-      case Port.CrowdManaged.Modes.Remove:
+      case Port.CrowdManaged.Modes.Removed:
         people.Remove(crowd.Person);
         break;
       default:

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using VR;
+using static Wild.VR;
 using Port;
 
 namespace Wild 

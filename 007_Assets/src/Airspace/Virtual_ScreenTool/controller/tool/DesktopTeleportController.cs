@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Port;
-using VR;
+using static Wild.VR;
 
 namespace Wild
 {

@@ -39,7 +39,7 @@ namespace Wild
             if (dragging)
             {
                 if (!myLock.HasValue)
-                    myLock = port.Lock(contentId, LockLevel.SELF);
+                    myLock = port.Lock(contentId, LockLevel.self);
             }
         }
         protected override void StopDrag(bool cancel = false)
@@ -95,13 +95,13 @@ namespace Wild
         private void OnPressSetting(Switchable sender)
         {
            startContent = (Port.Camera)content.Clone();
-           port.Lock(contentId, LockLevel.SELF);
+           port.Lock(contentId, LockLevel.self);
         }
         private void OnPressToggleSetting(Switchable sender, WildCamera.Options optionType) // Only used for GI now
         {
             // Save initial state
             startContent = (Port.Camera)content.Clone();
-            port.Lock(contentId, LockLevel.SELF);
+            port.Lock(contentId, LockLevel.self);
 
             // Send update
             CameraUpdate update = new CameraUpdate(contentId);

@@ -71,7 +71,7 @@ namespace Wild
             catch (System.Exception e)
             {
                 Debug.LogException(e);
-                PortSdk.Instance.port.Report(new Report(e, Report.Level.NOTICE));
+                PortSdk.Instance.port.Report(new Report(e, Report.Level.Info));
             }
         }
 
@@ -102,7 +102,7 @@ namespace Wild
             catch (System.Exception e)
             {
                 Debug.LogException(e);
-                PortSdk.Instance.port.Report(new Report(e, Report.Level.NOTICE));
+                PortSdk.Instance.port.Report(new Report(e, Report.Level.Info));
             }
         }
 
@@ -194,7 +194,7 @@ namespace Wild
                     catch (Exception e)
                     {
                         Debug.LogException(e);
-                        PortSdk.Instance.port.Report(new Report(e, Report.Level.NOTICE));
+                        PortSdk.Instance.port.Report(new Report(e, Report.Level.Info));
                     }
                 }
                 participantList.Clear();

@@ -94,14 +94,14 @@ namespace Wild
         }
 
         void IHighlightable.Increment(HighlightState state) {
-            if (state == HighlightState.Hover) {
+            if (state == HighlightState.Focused) {
                 if (focusCount++ == 0)
                     Hovered = true;
             }
         }
 
         void IHighlightable.Decrement(HighlightState state) {
-            if (state == HighlightState.Hover) {
+            if (state == HighlightState.Focused) {
                 if (focusCount > 0 && --focusCount == 0)
                     Hovered = false;
             }

@@ -1,4 +1,4 @@
-using Libonati;
+using Jalvofen;
 
 namespace Wild
 {

@@ -71,13 +71,13 @@ namespace Wild {
             if (port.spaceid != space.id) return;
 
             switch (crowdmanaged.Mode) {
-                case Port.CrowdManaged.Modes.Enter:
+                case Port.CrowdManaged.Modes.Added:
                     if (AddPerson(crowdmanaged.Person.Id)) {
                         Port.Person p = crowdmanaged.Person;
                         port.msg.Send("ws_PEnter", p.Name.First + " " + p.Name.Last);
                     }
                     break;
-                case Port.CrowdManaged.Modes.Exit:
+                case Port.CrowdManaged.Modes.Removed:
                     if (RemovePerson(crowdmanaged.Person.Id)) {
                         Port.Person p = crowdmanaged.Person;
                         port.msg.Send("ws_PExit", p.Name.First + " " + p.Name.Last);

@@ -2,7 +2,7 @@ namespace Wild
 {
     using TMPro;
     using UnityEngine;
-    using Libonati;
+    using Jalvofen;
 
     public class DistanceVC : WildspaceComponent
     {

@@ -52,7 +52,7 @@ namespace Wild.Avatars {
 
         public override void Bind(IUIViewContext context) {
             if (context.TryGetView("AVUI", out settingsView)) {
-                PartList parts = TelrebexController.Instance.globalAssets.customAvatarParts;
+                PartList parts = WildspaceController.Instance.globalAssets.customAvatarParts;
 
                 InitAvatarPage(bodyPage, parts.bodyParts);
                 InitAvatarPage(clothingPage, parts.clothingParts);

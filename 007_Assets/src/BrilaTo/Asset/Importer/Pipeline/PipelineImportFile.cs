@@ -24,14 +24,14 @@ namespace Wild.Pipeline
     {
       public readonly GameObject gameObject;
       public readonly Importer.FileType fileType;
-      public readonly StatusListener listener;
+      public readonly Wild.Assets.StatusListener listener;
       public readonly Wild.Assets.Report report;
 
       public PipelineImportEndArgs(
         bool successful,
         GameObject gameObject,
         Importer.FileType fileType,
-        StatusListener listener,
+        Wild.Assets.StatusListener listener,
         Wild.Assets.Report report)
         : base(successful)
       {

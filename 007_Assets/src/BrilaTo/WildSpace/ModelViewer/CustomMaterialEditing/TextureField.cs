@@ -1,4 +1,3 @@
-using Igloo;
 using System;
 using Wild.Assets;
 using UnityEngine;

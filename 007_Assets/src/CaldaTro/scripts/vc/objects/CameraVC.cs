@@ -108,7 +108,7 @@ namespace Wild
         return;
       }
 
-      var stampLock = port.GenericLock(content.id + "ylazythumbgen", LockLevel.Self);
+      var stampLock = port.GenericLock(content.id + "ylazythumbgen", LockLevel.self);
       if (stampLock.isPeer)
       {
         return;

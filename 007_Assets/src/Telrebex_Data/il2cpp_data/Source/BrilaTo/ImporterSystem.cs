@@ -8,7 +8,7 @@ using Wild.Unity;
 
 namespace Wild
 {
-	public class ImporterSystem : TelrebexComponent
+	public class ImporterSystem : WildspaceComponent
 	{
 		public ImporterScreen importerScreen;
 

@@ -42,7 +42,7 @@ namespace Wild
 					switch (status.state)
 					{
 						case Status.State.Ok: {
-							var registry = Telrebex.fileRegistry;
+							var registry = Wildspace.fileRegistry;
 
 							if (request.index > currentRequestIndex)
 							{
@@ -113,7 +113,7 @@ namespace Wild
 					onCompleted = onCompleted,
 				};
 
-				var listener = Telrebex.fileRegistry.AddTextureListener(
+				var listener = Wildspace.fileRegistry.AddTextureListener(
 					filename,
 					s => OnTextureStatus(request, s),
 					texParams);
@@ -135,7 +135,7 @@ namespace Wild
 			{
 				if (currentListener)
 				{
-					Telrebex.fileRegistry.RemoveTextureListener(currentListener);
+					Wildspace.fileRegistry.RemoveTextureListener(currentListener);
 					currentListener = TextureStatus.InvalidListener;
 				}
 
@@ -190,7 +190,7 @@ namespace Wild
 
 					if (listener)
 					{
-						Telrebex.fileRegistry.RemoveTextureListener(listener);
+						Wildspace.fileRegistry.RemoveTextureListener(listener);
 						listener = TextureStatus.InvalidListener;
 
 						onCompleted?.Invoke(owner.mat, owner.param, null, null);
@@ -256,7 +256,7 @@ namespace Wild
 		}
 	}
 
-	public class MaterialEditTab : TelrebexComponent
+	public class MaterialEditTab : WildspaceComponent
 	{
 		public MaterialEditTabEditor materialEditor { get; private set; } = new MaterialEditTabEditor();
 

@@ -2,7 +2,7 @@ using CommonTools;
 using System;
 using UnityEngine;
 using Utils;
-using VR;
+using static Wild.VR;
 
 
 namespace Wild

@@ -1,4 +1,3 @@
-using Igloo;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Quaternion = UnityEngine.Quaternion;

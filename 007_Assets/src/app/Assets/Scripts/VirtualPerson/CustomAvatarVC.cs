@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Wild.Avatars;
 using UnityEngine;
 using RootMotion.FinalIK;
-using AvatarDesc = Wild.Avatars.AvatarDescription;
+using AvatarDesc = Wild.AvatarDescription;
 
 namespace Wild {
 	internal class CustomAvatarVC : BaseAvatarVC {

@@ -41,7 +41,7 @@ namespace Wild
             view = this.GetComponent<SketchMeshView>();
         }
 
-        public override void Init(SpaceVC space, Port.Content3d data, Port.Content3dUpdate update, Port.Content3d link3d, WildContentVC.InitParams initParams = null)
+        public override void Init(SpaceVC space, Port.Content3d data, Port.Content3dUpdate update, Port.Content3d link3d, InitParams initParams = null)
         {
             base.Init(space, data, update, link3d, initParams);
         }

@@ -2,7 +2,7 @@ namespace Wild
 {
     using System.Collections.Generic;
     using UnityEngine;
-    using Wildspace;
+    using static Wild.Wildspace;
 
     public class TriggerController : ControllerComponent
     {

@@ -1,6 +1,6 @@
 namespace Wild {
     using UnityEngine;
-    using Wildspace;
+    using static Wild.Wildspace;
     using Port.Hub;
     using Jalvofen;
 
@@ -114,7 +114,7 @@ namespace Wild {
                 Wildspace.Events.SendAddNotification(SelectSpaceNotification, true);
             }
 
-            if (this.toolMode == ToolMode.Environment) {
+            if (this.toolMode == Tool.Mode.WorkSpace) {
                 SelectDefaultTool();
             }
         }

@@ -165,7 +165,7 @@ namespace Wild
             SendWebCommand("loginstate_change", state.SerializeToJson());
             switch (state.state)
             {
-                case Port.LoginState.State.LoggedIn:
+                case Port.LoginState.State.LoginSuccess:
                     WildspaceController.navManager.OnNav += OnNav;
                     break;
                 case Port.LoginState.State.LoginError:
@@ -504,7 +504,7 @@ namespace Wild
             var errOpts = (SnackbarOptions)null;
 
             // No connection/not logged in?
-            if (port.loginState.state != Port.LoginState.State.LoggedIn)
+            if (port.loginState.state != Port.LoginState.State.LoginSuccess)
             {
                 errOpts = new SnackbarOptions
                 {
@@ -530,7 +530,7 @@ namespace Wild
 
                 var msg = $"WebsScreen.{nameof(DoHandleOpenSpaceCmd)}() error {(string.IsNullOrEmpty(errOpts.message) ? "?" : errOpts.message)} (space {id})";
                 Debug.Log(msg);
-                port.Report(new Port.Report(msg, Port.Report.Level.Erroring));
+                port.Report(new Port.Report(msg, Port.Report.Level.Error));
             }
         }
 

@@ -1,4 +1,3 @@
-using Igloo;
 using Jalvofen;
 using Newtonsoft.Json;
 using Port;
@@ -336,12 +335,12 @@ namespace Wild
         void OnLoginState(LoginState loginState, Connection connection)
         {
             Debug.Log($"LOGINSTATE: {loginState.state} {Time.time}");
-            if (loginState.state == LoginState.State.CONNECTED)
+            if (loginState.state == LoginState.State.LoginSuccess)
             {
                 // Do your Login thing here!
                 Port_OnLogin(connection);
             }
-            else if (loginState.state == LoginState.State.LOGOUT)
+            else if (loginState.state == LoginState.State.LoggedOut)
             {
                 // Do logout menu stuff
                 Port_OnLogout();
@@ -363,7 +362,7 @@ namespace Wild
                 KeyboardInputEvent kb = (KeyboardInputEvent)e;
                 if(iglooController != null)
                 {
-                    if(kb.action == SubInputAction.DOWN && kb.keycode == KeyCode.I)
+                    if(kb.action == InputEvent.Action.Down && kb.keycode == KeyCode.I)
                     {
                         iglooController.enabled = !iglooController.enabled;
                     }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Framework.UI;
 using Port;
 
 namespace Wild {

@@ -158,7 +158,7 @@ public static void Log(IEnumerable<string> lines)
             }
             catch (Exception e)
             {
-                PortSdk.Instance?.port?.Report(new Port.Report(e, Port.Report.Level.Critical));
+                PortSdk.Instance?.port?.Report(new Port.Report(e, Port.Report.Level.Fatal));
             }
         }
 
@@ -310,7 +310,7 @@ public static void Log(IEnumerable<string> lines)
                 catch (Exception e)
                 {
                     w.Reply(msg.Topic, null, Status.Error);
-                    PortSdk.Instance?.port?.Report(new Port.Report(e, Port.Report.Level.Critical));
+                    PortSdk.Instance?.port?.Report(new Port.Report(e, Port.Report.Level.Fatal));
                 }
             }
         }

@@ -2,7 +2,7 @@ using UnityEngine;
 using Port;
 
 namespace Wild {
-	public class PortfolioItemCreator : TelrebexComponent {
+	public class PortfolioItemCreator : WildspaceComponent {
 
 		private enum AddMode { Copy, Link }
 
@@ -139,7 +139,7 @@ namespace Wild {
 			sent = false;
 
 			if (content != null) {
-				Telrebex.port.Unlock(content.id);
+				Wildspace.port.Unlock(content.id);
 			}
 			content = null;
 

@@ -326,7 +326,7 @@ namespace Wild {
 		private void CreateContent(Content3dUpdate content) {
 			// create the content in the scene
 			port.CreateContent(content);
-			Telrebex.Events.SendUndoRedoAction(port.msg, new ContentCreateAction(content.id, content));
+			Wildspace.Events.SendUndoRedoAction(port.msg, new ContentCreateAction(content.id, content));
 		}
 
 		/// <summary>
@@ -362,7 +362,7 @@ namespace Wild {
 				Port.RemoteContentCreated cb = upd => {
 					Content3dUpdate cud = upd as Content3dUpdate;
 					if(cud != null) {
-						Telrebex.Events.SendUndoRedoAction(port.msg, new ContentCreateAction(cud.id, cud));
+						Wildspace.Events.SendUndoRedoAction(port.msg, new ContentCreateAction(cud.id, cud));
 					}
 				};
 				CopyFromLibrary(src, pos, rot, cb);
@@ -393,7 +393,7 @@ namespace Wild {
 		}
 
 		private static AddMode LinkMode(string contentid) {
-			if(!Telrebex.configEnableLinking.Value) {
+			if(!Wildspace.configEnableLinking.Value) {
 				return AddMode.Copy;
 			}
 			if (!string.IsNullOrEmpty(Port.Exp.Id.ExtractIntegration(contentid))) {
@@ -445,7 +445,7 @@ namespace Wild {
 				rcc
 			) as Content3d;
 			if (val != null) {
-				Telrebex.Events.SendUndoRedoAction(port.msg, new ContentCreateAction(val.id, val.content3d));
+				Wildspace.Events.SendUndoRedoAction(port.msg, new ContentCreateAction(val.id, val.content3d));
 			}
 		}
 
@@ -589,7 +589,7 @@ namespace Wild {
 			}
 			switch (type) {
 				case Portfolio.ItemType.SPACE:
-					Telrebex.Events.SendSpaceRequestSwitch(itemId);
+					Wildspace.Events.SendSpaceRequestSwitch(itemId);
 					break;
 				case Portfolio.ItemType.COLLECTION:
 					SelectCollection();

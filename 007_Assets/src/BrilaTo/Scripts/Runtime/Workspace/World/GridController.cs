@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using Port;
-using Libonati;
+using Jalvofen;
 using WildMath;
 
 
@@ -152,7 +152,7 @@ namespace Wild
 			Quaternion newRotation = SnapLocalRotation(localRotation, alwaysSnap);
 			Quaternion delta = newRotation*Quaternion.Inverse(localRotation);
 			result.rotation = newRotation;
-			result.position = LibonatiHelper.RotatePointAroundPivot(pos, origin, delta);
+			result.position = JalvofenHelper.RotatePointAroundPivot(pos, origin, delta);
 			return result;				
 		}
 

@@ -45,7 +45,7 @@ namespace Wild
             return new Bounds(collider.center, collider.size);
         }
 
-        public override void Init(SpaceVC space, Port.Content3d content, Port.Content3dUpdate update, Port.Content3d link3d, WildContentVC.InitParams initParams = null)
+        public override void Init(SpaceVC space, Port.Content3d content, Port.Content3dUpdate update, Port.Content3d link3d, InitParams initParams = null)
         {
             base.Init(space, content, update, link3d, initParams);
             if (_value == null) Value_OnChanged();

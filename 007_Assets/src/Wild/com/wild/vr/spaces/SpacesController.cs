@@ -75,7 +75,7 @@ namespace Wild
             State spaceState = StateForId(spaceId);
             if (spaceState == State.WORK)
             {
-                return port.loginState.state == LoginState.State.ACTIVE;
+                return port.loginState.state == LoginState.State.LoginSuccess;
             } else {
                 return true;
             }

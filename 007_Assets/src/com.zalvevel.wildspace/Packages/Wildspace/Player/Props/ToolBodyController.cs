@@ -1,8 +1,8 @@
 using System;
-using Zalvevel.Lib.Jalvofen.Base;
+using Jalvofen;
 using Port;
 using UnityEngine;
-using Wild.VR;
+using static Wild.VR;
 
 namespace Wild
 {

@@ -71,7 +71,7 @@ namespace Wild
 
         void IHighlightable.Decrement(HighlightState state)
         {
-            if (state != HighlightState.Targeted) return;
+            if (state != HighlightState.Focused) return;
             if (highlightCount == 0) return;
             if (--highlightCount == 0)
             {
@@ -81,7 +81,7 @@ namespace Wild
 
         void IHighlightable.Increment(HighlightState state)
         {
-            if (state != HighlightState.Targeted) return;
+            if (state != HighlightState.Focused) return;
             if (highlightCount++ == 0)
             {
                 UpdateStyle();

@@ -44,7 +44,7 @@ namespace Wild
             if (arrayToolTemplate)
             {
                 arrayTool = CreateSubtool(arrayToolTemplate);
-                toolBody.RegisterUIVC(ToolMode.MassAndCopy, arrayTool.ui2);
+                toolBody.RegisterUIVC(ToolBodyVC.kUILayer_Array, arrayTool.ui2);
             }
         }
 
@@ -52,7 +52,7 @@ namespace Wild
         {
 			if (arrayTool)
 			{
-				toolBody.UnregisterUIVC(ToolMode.MassAndCopy, arrayTool.ui2);
+				toolBody.UnregisterUIVC(ToolBodyVC.kUILayer_Array, arrayTool.ui2);
 				RemoveAndDestroySubTool(arrayTool);
 				arrayTool = null;
 			}

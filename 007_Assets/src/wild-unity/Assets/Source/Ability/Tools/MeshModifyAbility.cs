@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Port;
 using UnityEngine;
-using VRTK;
-using LightBuzz.Vitruvius;
 using Port.Msg;
 
 namespace Wild{

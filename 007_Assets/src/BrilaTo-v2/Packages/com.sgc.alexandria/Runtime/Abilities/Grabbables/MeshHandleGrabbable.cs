@@ -43,7 +43,7 @@ namespace Wild {
 
     protected override void StartDrag() {
       base.StartDrag();
-      port.Lock(cubitId, Port.LockLevel.TRANSFORM);
+      port.Lock(cubitId, Port.LockLevel.Transform);
     }
 
     protected override void StopDrag(bool cancel = false) {

@@ -1,4 +1,4 @@
-using Libonati;
+using Jalvofen;
 using Port;
 using System;
 using System.Collections.Generic;
@@ -512,7 +512,7 @@ namespace Wild
 		public void PlaceObject( Transform t, bool resetUnits = false )
 		{
 			// Go through all child mesh renderers, update bounds.
-			Bounds bounds = LibonatiHelper.GetLocalBounds(t);
+			Bounds bounds = JalvofenHelper.GetLocalBounds(t);
 			if ( resetUnits )
 			{
 				Units.UnitTypes units;
@@ -753,7 +753,7 @@ namespace Wild
 				
 				foreach (Exception ex in report.Exceptions)
 				{
-					port.Report(new Port.Report(ex, Port.Report.Level.ERROR));
+					port.Report(new Port.Report(ex, Port.Report.Level.Error));
 				}
 			}
 			

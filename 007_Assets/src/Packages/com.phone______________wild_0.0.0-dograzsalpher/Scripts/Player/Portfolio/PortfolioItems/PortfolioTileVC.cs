@@ -1,10 +1,9 @@
-using Mixpanel;
 using Port;
 using Port.Assets;
 using System.Collections.Generic;
 using UnityEngine;
 using Wild.Assets;
-using static Port.Exp;
+using Port.Exp;
 
 // portfolio tile view controller, contains and manages the item used in the library view currently, most files that inherit from PortfolioItemVC inherit from this
 //      also this is a IFacet and IHighlightable so some things that interact with it are Graspables and PortfolioModeControllers
@@ -125,7 +124,7 @@ namespace Wild
                     LoadImage(curThumbId);
                 }
             }
-            if (data.type == (int)Port.Portfolio.ItemType.ITEM)
+            if (data.type == (int)Portfolio.ItemType.ITEM)
             {
                 Portfolio.PropTypeFlags typeFlag = (Portfolio.PropTypeFlags)data.typeFlags;
                 bool isVideo = typeFlag.HasFlag(Portfolio.PropTypeFlags.VIDEO);
@@ -234,7 +233,7 @@ namespace Wild
 
         public void Increment(HighlightState state)
         {
-            if (state == HighlightState.NORMAL) {
+            if (state == HighlightState.Focused) {
                 // this means we're adding to the visual focus count so highlight
                 if (focusCount++ == 0) {
                     UpdateHighlight();
@@ -244,7 +243,7 @@ namespace Wild
 
         public void Decrement(HighlightState state)
         {
-            if (state == HighlightState.NORMAL && focusCount > 0) {
+            if (state == HighlightState.Focused && focusCount > 0) {
                 if (--focusCount == 0) {
                     UpdateHighlight();
                 }

@@ -4,7 +4,7 @@ namespace Wild
 {
     public class PortfolioToolVC : PortfolioItemVC
     {
-        public override Port.Portfolio.ItemType type { get { return Port.Portfolio.ItemType.TOOL; } }
+        public override Portfolio.ItemType type { get { return Portfolio.ItemType.TOOL; } }
         string curTool = null;
         ToolVC tool;
 

@@ -1,12 +1,12 @@
 using System;
 using Port;
 using UnityEngine;
-using static Port.Portfolio;
+using static Wild.Portfolio;
 namespace Wild
 {
     public class PortfolioConfirmModeController : PortfolioModeController
     {
-        public override Port.Portfolio.Mode type
+        public override Portfolio.Mode type
         {
             get
             {

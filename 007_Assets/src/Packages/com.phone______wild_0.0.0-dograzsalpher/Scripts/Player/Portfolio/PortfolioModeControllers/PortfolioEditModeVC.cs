@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Port;
-using static Port.Portfolio;
+using static Wild.Portfolio;
 
 namespace Wild
 {
     public class PortfolioEditModeVC : PortfolioItemModeVC
     {
-        public override Port.Portfolio.Mode type
+        public override Portfolio.Mode type
         {
             get
             {

@@ -4,7 +4,7 @@ namespace Wild
 {
 	public class PortfolioConfirmModeVC : PortfolioModeVC
 	{
-		public override Port.Portfolio.Mode type { get { return Port.Portfolio.Mode.CONFIRM; } }
+		public override Portfolio.Mode type { get { return Portfolio.Mode.CONFIRM; } }
 
 		[Header("References")]
 		public TMPro.TextMeshPro messageTxt;

@@ -5,7 +5,7 @@ namespace Wild
 {
     public class PortfolioEditModeController : PortfolioModeController
     {
-        public override Port.Portfolio.Mode type
+        public override Portfolio.Mode type
         {
             get
             {
@@ -141,7 +141,7 @@ namespace Wild
                     case Portfolio.EditState.EDIT_ITEM:
                         UnityEngine.Debug.Log("Deleting: " + editData.itemId);
                         Portfolio.ItemType type = (Portfolio.ItemType)editData.itemType;
-                        if (type == Port.Portfolio.ItemType.ITEM || type == Portfolio.ItemType.SPACE)
+                        if (type == Portfolio.ItemType.ITEM || type == Portfolio.ItemType.SPACE)
                         {
                             port.DeleteContent(editData.itemId);
                         }

@@ -1,5 +1,5 @@
 using System;
-using Libonati;
+using Jalvofen;
 using Wild.Location;
 using Wild.VRUI;
 using static Wild.VRUI.ToolUI2VC;

@@ -21,7 +21,7 @@ namespace Wild
             if (arrayToolTemplate)
             {
                 arrayTool = CreateSubtool<ArrayToolVC>(arrayToolTemplate);
-                toolBody.RegisterUIVC((int)ToolHeadVC.UIMode.EXTRA1, arrayTool.ui2);
+                toolBody.RegisterUIVC(ToolBodyVC.kUILayer_Array, arrayTool.ui2);
             }
         }
 
@@ -29,7 +29,7 @@ namespace Wild
         {
             if (arrayTool)
             {
-                toolBody.UnregisterUIVC((int)ToolHeadVC.UIMode.EXTRA1, arrayTool.ui2);
+                toolBody.UnregisterUIVC(ToolBodyVC.kUILayer_Array, arrayTool.ui2);
                 RemoveAndDestroySubTool(arrayTool);
                 arrayTool = null;
             }

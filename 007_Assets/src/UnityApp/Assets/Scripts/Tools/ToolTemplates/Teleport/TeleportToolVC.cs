@@ -1,4 +1,4 @@
-using Libonati;
+using Jalvofen;
 using Port;
 using Port.Msg;
 using Wild.Location;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Libonati;
+using Jalvofen;
 using Wild.Location;
 using Wild.VRUI;
 using TMPro;

@@ -318,7 +318,7 @@ namespace Wild
 
         void Port_LoginState(Port.LoginState loginState)
         {
-            if (loginState.state == Port.LoginState.State.Failed)
+            if (loginState.state == Port.LoginState.State.LoginFailed)
             {
                 port.Disconnect();
 

@@ -390,7 +390,7 @@ namespace Wild.Assets
 			{
 				args.output.Push(new GameObjectFinishedOutput(this.coordinator.status, null, null));
 			}
-			return Running.Done;
+			return Running.Finished;
 		}
 	}
 

@@ -8,7 +8,7 @@ namespace Wild
     public class VRUIAccordionGroup : WildspaceComponent
     {
         public GameObject header;
-        protected VRUIAccordionPanel headerAccordionPanel;
+        protected VRUIVisibilityPanel headerAccordionPanel;
         [SerializeField] protected TextMeshProUGUI headerText;
         public Transform body;
         [SerializeField] private VRUIAccordionButton accordionButton;
@@ -24,7 +24,7 @@ namespace Wild
             //Inits header buttons & panels
             accordionButton.gameObject.SetLayerRecursively(layer);
             accordionButton.Init(personId, index, false);
-            headerAccordionPanel = header.GetComponent<VRUIAccordionPanel>();
+            headerAccordionPanel = header.GetComponent<VRUIVisibilityPanel>();
             headerAccordionPanel.Init(personId, index);
             groupIndex = index;
         }

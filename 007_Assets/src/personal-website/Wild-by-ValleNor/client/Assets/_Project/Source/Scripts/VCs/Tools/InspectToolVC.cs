@@ -37,11 +37,11 @@ namespace Wild
                 {
                     newHighlightable = workspace.GetFacet(data.selectedId)
                         as IHighlightable;
-                    newHighlightable?.Increment(data.highlight ? HighlightState.Highlight : HighlightState.Idle);
+                    newHighlightable?.Increment(data.highlight ? HighlightState.Selected : HighlightState.Focused);
                 }
                 if(highlightable!=null)
                 {
-                    highlightable.Decrement(selecting ? HighlightState.Highlight : HighlightState.Idle);
+                    highlightable.Decrement(selecting ? HighlightState.Selected : HighlightState.Focused);
                     highlightable = null;
                 }
                 highlightable = newHighlightable;
@@ -54,8 +54,8 @@ namespace Wild
                 {
                     if(highlightable != null)
                     {
-                        highlightable.Increment(data.highlight ? HighlightState.Highlight : HighlightState.Idle);
-                        highlightable.Decrement(selecting ? HighlightState.Highlight : HighlightState.Idle);
+                        highlightable.Increment(data.highlight ? HighlightState.Selected : HighlightState.Focused);
+                        highlightable.Decrement(selecting ? HighlightState.Selected : HighlightState.Focused);
                     }
                     selecting = data.highlight;
                 }
@@ -72,7 +72,7 @@ namespace Wild
         {
             if(highlightable!=null)
             {
-                highlightable.Decrement(selecting ? HighlightState.Highlight : HighlightState.Idle);
+                highlightable.Decrement(selecting ? HighlightState.Selected : HighlightState.Focused);
                 highlightable = null;
             }
             base.Dettach(space);
