@@ -8,6 +8,9 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
     public class Camera : Behaviour
     {
@@ -30,9 +33,23 @@ namespace UnityEngine
         float? aspectValue;
         public float aspect { get => aspectValue ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => aspectValue = value; }
         public void ResetAspect() => aspectValue = null;
-        public int pixelWidth => (int)(rect.width * Screen.width);
-        public int pixelHeight => (int)(rect.height * Screen.height);
-        public Rect pixelRect => new Rect(rect.x * Screen.width, rect.y * Screen.height, pixelWidth, pixelHeight);
+        // a camera drawing into a texture measures in that texture's pixels
+        int TargetWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        int TargetHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public int pixelWidth => (int)(rect.width * TargetWidth);
+        public int pixelHeight => (int)(rect.height * TargetHeight);
+        public Rect pixelRect => new Rect(rect.x * TargetWidth, rect.y * TargetHeight, pixelWidth, pixelHeight);
+        public RenderTexture targetTexture { get; set; }
+        public RenderTexture activeTexture => targetTexture;
+        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
+        public Vector2 lensShift { get; set; }
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public DepthTextureMode depthTextureMode { get; set; }
+        public bool allowMSAA { get; set; } = true;
+
+        public enum StereoscopicEye { Left = 0, Right = 1 }
+        // no XR display: each eye sees through the camera's own projection
+        public Matrix4x4 GetStereoProjectionMatrix(StereoscopicEye eye) => projectionMatrix;
 
         Matrix4x4? projectionValue;
         public Matrix4x4 projectionMatrix
@@ -81,12 +98,25 @@ namespace UnityEngine
         }
         public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
 
+        // nothing is drawn: a target texture is cleared as the clear flags say, and the pipeline's events are raised
         public void Render()
         {
             var previous = current;
             current = this;
+            if (targetTexture != null && (clearFlags == CameraClearFlags.SolidColor || clearFlags == CameraClearFlags.Skybox)) targetTexture.Clear(backgroundColor);
             RenderPipelineManager.RenderCamera(this);
             current = previous;
+        }
+
+        // nothing is drawn: each face is cleared as the clear flags say
+        public bool RenderToCubemap(Cubemap cubemap) => RenderToCubemap(cubemap, 63);
+        public bool RenderToCubemap(Cubemap cubemap, int faceMask)
+        {
+            if (cubemap == null) return false;
+            if (clearFlags == CameraClearFlags.SolidColor || clearFlags == CameraClearFlags.Skybox)
+                for (var f = 0; f < 6; f++)
+                    if ((faceMask & (1 << f)) != 0) cubemap.SetPixels(Enumerable.Repeat(backgroundColor, cubemap.width * cubemap.width).ToArray(), (CubemapFace)f);
+            return true;
         }
 
         void OnEnable() { if (!enabledCameras.Contains(this)) enabledCameras.Add(this); }

@@ -82,8 +82,15 @@ namespace UnityEngine
                 var index = comp.gameObject.components.IndexOf(comp);
                 return clone.components[index];
             }
-            var copy = (Object)Cloner.ShallowCopy(original);
+            var copy = original.Copy();
             copy.name = original.name + "(Clone)";
+            return copy;
+        }
+        // an asset's copy for Instantiate: a new object with its own id; assets holding mutable data copy it too
+        internal virtual Object Copy()
+        {
+            var copy = (Object)Cloner.ShallowCopy(this);
+            typeof(Object).GetField("instanceId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, System.Threading.Interlocked.Increment(ref nextId));
             return copy;
         }
 
@@ -170,6 +177,7 @@ namespace UnityEngine
                     if (rt != null && GetComponent(rt) == null) AddComponent(rt);
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObjectValue = this;
+            if (c is MonoBehaviour) Scene.FillSerializedFields(c, typeof(MonoBehaviour));
             components.Add(c);
             if (c is Transform t && transformValue == null) transformValue = t;
             return c;
@@ -226,6 +234,7 @@ namespace UnityEngine
             }
             return Scene.gameObjects.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
         }
+        public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
         public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => Scene.gameObjects.FirstOrDefault(g => g && g.activeInHierarchy && g.tag == tag);
         public static GameObject[] FindGameObjectsWithTag(string tag) => Scene.gameObjects.Where(g => g && g.activeInHierarchy && g.tag == tag).ToArray();
@@ -347,6 +356,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Scene.FillSerializedFields(so, typeof(ScriptableObject));
             Scene.assets.Add(so);
             Scene.Invoke(so, "Awake", null);
             Scene.Invoke(so, "OnEnable", null);

@@ -1,4 +1,5 @@
-// Stand-in for Unity's scriptable render pipeline hooks (RenderPipelineManager, GraphicsSettings, URP's asset):
+// Stand-in for Unity's scriptable render pipeline hooks (RenderPipelineManager, GraphicsSettings, URP's asset and
+// camera data) and CullMode (the mesh layout types are in Mesh.cs, ShadowCastingMode in Renderers.cs):
 // no drawing; the pipeline's events are raised for each camera rendered.
 using System;
 using System.Collections.Generic;
@@ -7,6 +8,8 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public struct ScriptableRenderContext { }
+
+    public enum CullMode { Off = 0, Front = 1, Back = 2 }
 
     public abstract class RenderPipelineAsset : ScriptableObject
     {
@@ -79,6 +82,22 @@ namespace UnityEngine.Rendering.Universal
         public float renderScale { get; set; } = 1f;
         public int msaaSampleCount { get; set; } = 1;
         public bool supportsHDR { get; set; } = true;
+    }
+
+    // URP's per-camera settings component (renderPortals belongs to the project's fork of URP)
+    public sealed class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public bool renderPostProcessing { get; set; }
+        public bool renderPortals { get; set; }
+        public LayerMask volumeLayerMask { get; set; } = 1;
+        public int rendererIndex { get; private set; } = -1;
+        public void SetRenderer(int index) => rendererIndex = index;
+    }
+
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera) =>
+            camera.GetComponent<UniversalAdditionalCameraData>() ?? camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
     }
 }
 

@@ -97,6 +97,10 @@ namespace UnityEngine
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
         public static event Action<bool> focusChanged;
+        public delegate void LowMemoryCallback();
+        public static event LowMemoryCallback lowMemory;
+        public static event Action onBeforeRender;
+        internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
 
         internal static void Raise(string condition, string trace, LogType type)
         {
@@ -140,9 +144,12 @@ namespace UnityEngine
             quitRequested = true;
         }
         public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
+        // there is no device permission dialog here: the request completes at once
+        public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) { var op = new AsyncOperation(); op.isDone = true; return op; }
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
     }
 
+    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
     public enum StackTraceLogType { None = 0, ScriptOnly = 1, Full = 2 }
     public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
     public enum SystemLanguage { Afrikaans = 0, Arabic = 1, Chinese = 6, Dutch = 9, English = 10, French = 14, German = 15, Italian = 21, Japanese = 22, Korean = 23, Portuguese = 28, Russian = 30, Spanish = 34, Swedish = 35, Unknown = 42 }

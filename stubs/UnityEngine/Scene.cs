@@ -51,6 +51,29 @@ namespace UnityEngine
 
         internal static bool IsAwake(Object o) => awake.Contains(o);
 
+        // Unity's serializer hands a new component its serialized fields filled: strings empty, lists and arrays
+        // empty, [Serializable] classes (UnityEvents among them) created, their own fields likewise
+        internal static void FillSerializedFields(object target, Type stopAt, int depth = 0)
+        {
+            if (depth > 7) return;
+            for (var t = target.GetType(); t != null && t != stopAt && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly || f.IsNotSerialized || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) || f.GetValue(target) != null) continue;
+                    var ft = f.FieldType;
+                    object v = null;
+                    if (ft == typeof(string)) v = "";
+                    else if (ft.IsArray && ft.GetArrayRank() == 1) v = Array.CreateInstance(ft.GetElementType(), 0);
+                    else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) v = Activator.CreateInstance(ft);
+                    else if (ft.IsClass && !ft.IsAbstract && ft.IsSerializable && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && ft.GetConstructor(Type.EmptyTypes) != null)
+                    {
+                        v = Activator.CreateInstance(ft);
+                        FillSerializedFields(v, typeof(object), depth + 1);
+                    }
+                    if (v != null) f.SetValue(target, v);
+                }
+        }
+
         internal static void Wake(Component c)
         {
             if (!c || !c.gameObject.activeInHierarchy) return;
@@ -238,6 +261,8 @@ namespace UnityEngine
             }
             foreach (var d in delayed.Where(d => d.at <= Time.time).ToArray()) { delayed.Remove(d); d.action(); }
             Broadcast("LateUpdate");
+            Canvas.SendWillRenderCanvases();
+            Application.RaiseBeforeRender();
             Rendering.RenderPipelineManager.RenderCameras();
             RunCoroutines(true);
             DestroyPending();

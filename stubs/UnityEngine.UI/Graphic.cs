@@ -1,0 +1,72 @@
+// Stand-in for UnityEngine.UI's graphics (Graphic, MaskableGraphic, Image, RawImage, Text) and
+// GraphicRegistry: nothing is drawn; colour, sprite/texture and fill are stored and read back, the
+// graphics of a canvas are found from the hierarchy in drawing order, and raycasts hit enabled graphics.
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class Graphic : UIBehaviour
+    {
+        public virtual Color color { get; set; } = Color.white;
+        public virtual bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+        public Canvas canvas => GetComponentInParent<Canvas>();
+
+        // the order the graphic is drawn in within its canvas (-1 when it is not drawn)
+        public int depth
+        {
+            get
+            {
+                var c = canvas;
+                if (!IsActive() || c == null) return -1;
+                return GraphicRegistry.GetGraphicsForCanvas(c).IndexOf(this);
+            }
+        }
+
+        public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled;
+
+        // a graphic's size feeds the layout around it, as in Unity
+        protected override void OnEnable() { base.OnEnable(); LayoutRebuilder.MarkLayoutForRebuild(rectTransform); }
+        protected override void OnDisable() { LayoutRebuilder.MarkLayoutForRebuild(rectTransform); base.OnDisable(); }
+    }
+
+    public abstract class MaskableGraphic : Graphic { }
+
+    [RequireComponent(typeof(CanvasRenderer))]
+    public class Image : MaskableGraphic
+    {
+        float m_FillAmount = 1f;
+        public Sprite sprite { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
+    }
+
+    [RequireComponent(typeof(CanvasRenderer))]
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+    }
+
+    [RequireComponent(typeof(CanvasRenderer))]
+    public class Text : MaskableGraphic
+    {
+        string m_Text = "";
+        public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
+    }
+
+    public static class GraphicRegistry
+    {
+        // the active graphics under a canvas (not under a nested canvas), in drawing order
+        public static IList<Graphic> GetGraphicsForCanvas(Canvas canvas)
+        {
+            var result = new List<Graphic>();
+            if (canvas == null) return result;
+            foreach (var g in canvas.GetComponentsInChildren<Graphic>())
+                if (g.IsActive() && g.canvas == canvas) result.Add(g);
+            return result;
+        }
+    }
+}
