@@ -1,5 +1,7 @@
 using Port;
 using UnityEngine;
+using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
 
 namespace Wild {
 public class CursorVC : VCComponent {

@@ -4,6 +4,8 @@ using UnityEngine;
 using WildMath;
 using Wild.UnityExtensions;
 using Port;
+using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
 
 namespace Wild {
 

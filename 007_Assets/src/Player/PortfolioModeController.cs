@@ -1,5 +1,5 @@
 using UnityEngine;
-using Wild.Packages;
+//using Wild.Packages;
 
 namespace Wild {
 

@@ -7,6 +7,7 @@ using UnityEngine;
 using Port;
 using SimpleJSON;
 using BrilaTo.NamedPipe;
+using Status = BrilaTo.NamedPipe.Status; // not Port.Status
 
 namespace Wild
 {

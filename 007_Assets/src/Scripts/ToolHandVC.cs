@@ -3,7 +3,7 @@ using UnityEngine;
 using TMPro;
 using static Wild.VR;
 using Wild;
-using Wild.UtilExtMethods;
+//using Wild.UtilExtMethods;
 using Wild.VRUI;
 
 namespace Wild

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Port;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

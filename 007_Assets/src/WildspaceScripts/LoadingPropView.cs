@@ -1,5 +1,6 @@
 using UnityEngine;
 using Port;
+using Color = UnityEngine.Color;
 
 namespace Wild
 {

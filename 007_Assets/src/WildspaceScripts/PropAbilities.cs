@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Port;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 namespace Wild {
     public class PropAbilities : PaintableGrabbable, IGroupable {

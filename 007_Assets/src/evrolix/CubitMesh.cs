@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Wild
 {
-    using Rendering;
+    //using Rendering;
 
     public class CubitMesh : WildspaceComponent, ILayerMember
     {

@@ -5,6 +5,8 @@ using System.IO;
 using UnityEngine;
 using ICSharpCode.SharpZipLib.Zip;
 using Port;
+using Camera = UnityEngine.Camera;
+using Transform = UnityEngine.Transform;
 using SimpleJSON;
 
 namespace Wild {

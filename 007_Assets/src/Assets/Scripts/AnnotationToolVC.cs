@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using Port;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

@@ -2,6 +2,9 @@ using System;
 using Port;
 using Port.Msg;
 using UnityEngine;
+using Camera = UnityEngine.Camera;
+using Material = UnityEngine.Material;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

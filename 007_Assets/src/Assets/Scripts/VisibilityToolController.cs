@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Port;
 using UnityEngine;
-using Wild.Publish;
+//using Wild.Publish;
 
 namespace Wild
 {

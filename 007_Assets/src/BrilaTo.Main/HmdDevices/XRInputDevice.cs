@@ -5,7 +5,7 @@ using static Wild.VR;
 using DeviceType = Wild.VR.DeviceType;
 
 using System.Diagnostics;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 
 namespace Wild
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using Jalvofen;
 using Port;
 using UnityEngine;
+using Material = UnityEngine.Material;
 using UnityEngine.Rendering.Universal;
 using static Wild.VR;
 using DeviceType = Wild.VR.DeviceType;

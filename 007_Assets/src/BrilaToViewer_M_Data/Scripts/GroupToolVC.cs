@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Port;
+using Color = UnityEngine.Color;
 
 namespace Wild
 {

@@ -8,6 +8,11 @@ namespace Wild.Pipeline
             MODELVIEWER
         }
 
+        public enum OutPins
+        {
+            IMPORT_OBJECT
+        }
+
         public override string friendlyName
         {
             get

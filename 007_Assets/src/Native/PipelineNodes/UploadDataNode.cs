@@ -6,6 +6,8 @@ namespace Wild.Pipeline
     {
         public const string Fingerprint = "uploaddata:fingerprint";
 
+        public enum InOutPins { IMPORT_OBJECT }
+
         List<(string, GLTF.Schema.GLTFRoot)> gltfList = new List<(string, GLTF.Schema.GLTFRoot)>();
 
         List<Port.UploadRawFileInput> uploadQueue = new List<Port.UploadRawFileInput>();

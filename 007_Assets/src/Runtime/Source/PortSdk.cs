@@ -2,13 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using System.IO;
 using System.Diagnostics;
 using Port;
+using Color = UnityEngine.Color;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BrilaTo.NamedPipe;
+using Status = BrilaTo.NamedPipe.Status; // not Port.Status
 using Wild.Audio;
 using Wild.Metrics;
 using Wild;

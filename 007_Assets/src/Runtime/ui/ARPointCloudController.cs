@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Port;
-using Port.Msg.Router;
+using Transform = UnityEngine.Transform;
+using static Port.Msg.Router;
 using UnityEngine.XR.iOS;
 
 namespace Wild {

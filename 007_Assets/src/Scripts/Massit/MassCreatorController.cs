@@ -1,6 +1,8 @@
 using UnityEngine;
 
 using Port;
+using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
 
 namespace Wild {
 

@@ -20,21 +20,21 @@ namespace Wild.Pipeline {
             var uploadDataNode = new UploadDataNode();
             var uploadFilesNode = new UploadFilesNode();
 
-            startNode.ConnectTo(prepareImportNode, (int)PipelineUploadStartNode.InOutPins.IMPORT_OBJECT, (int)PrepareContentNode.InPins.IMPORT_ROOT);
+            startNode.ConnectTo(prepareImportNode, (int)PipelineUploadStartNode.InOutPins.IMPORT_OBJECT, (int)PrepareContentNode.InPins.IMPORT_OBJECT);
             startNode.ConnectTo(prepareImportNode, (int)PipelineUploadStartNode.InOutPins.PROPTYPE_STRING, (int)PrepareContentNode.InPins.PROPTYPE_STRING);
             startNode.ConnectTo(prepareImportNode, (int)PipelineUploadStartNode.InOutPins.IMPORTASSETS_FLAGS,
-                                                  (int)PrepareContentNode.InPins.STORE_ASSET);
+                                                  (int)PrepareContentNode.InPins.IMPORTASSETS_FLAGS);
 
-            prepareImportNode.ConnectTo(conditionalCombineMeshNode, (int)PrepareContentNode.OutPins.IMPORT_ROOT,
-                                                                  (int)ConditionalCombineMeshNode.InPins.IMPORT_ROOT)
-                            .ConnectTo(conditionalCreateBoundsNode, (int)ConditionalCombineMeshNode.OutPins.IMPORT_ROOT,
-                                                                    (int)ConditionalCreateBoundsNode.InPins.IMPORT_OBJECT)
-                            .ConnectTo(createThumbailNode, (int)ConditionalCreateBoundsNode.OutPins.IMPORT_OBJECT,
+            prepareImportNode.ConnectTo(conditionalCombineMeshNode, (int)PrepareContentNode.OutPins.IMPORT_OBJECT,
+                                                                  (int)CombineMeshNode.InPins.IMPORT_OBJECT)
+                            .ConnectTo(conditionalCreateBoundsNode, (int)CombineMeshNode.OutPins.IMPORT_OBJECT,
+                                                                    (int)CreateBoundsNode.InPins.IMPORT_OBJECT)
+                            .ConnectTo(createThumbailNode, (int)CreateBoundsNode.OutPins.IMPORT_OBJECT,
                                                            (int)CreateThumbnail2Node.InPins.IMPORT_OBJECT);
-            prepareImportNode.ConnectTo(conditionalCombineMeshNode, (int)PrepareContentNode.OutPins.MODELVIEWER,
-                                                                   (int)ConditionalCombineMeshNode.InPins.MODELVIEWER)
-                            .ConnectTo(conditionalCreateBoundsNode, (int)PrepareContentNode.OutPins.MODELVIEWER,
-                                                                    (int)ConditionalCreateBoundsNode.InPins.MODELVIEWER);
+            prepareImportNode.ConnectTo(conditionalCombineMeshNode, (int)PrepareContentNode.OutPins.REOPTIMIZE_BOOL,
+                                                                   (int)ConditionalCombineMeshNode.InPins.ENABLE_BOOL)
+                            .ConnectTo(conditionalCreateBoundsNode, (int)PrepareContentNode.OutPins.REOPTIMIZE_BOOL,
+                                                                    (int)ConditionalCreateBoundsNode.InPins.ENABLE_BOOL);
 
             startNode.ConnectTo(createThumbailNode, (int)PipelineUploadStartNode.InOutPins.MODELVIEWER, (int)CreateThumbnail2Node.InPins.MODELVIEWER);
             createThumbailNode.ConnectTo(transformModel2Node, 0,
@@ -47,15 +47,15 @@ namespace Wild.Pipeline {
                                                             (int)ConvertToGLTF2Node.InPins.IMPORT_OBJECT);
 
             convertToGLTFNode.ConnectTo(createContentNode, (int)ConvertToGLTF2Node.OutPins.IMPORT_OBJECT,
-                                                          (int)CreateContentNode.InPins.IMPORT_OBJECT);
+                                                          (int)CreateContent2Node.InPins.IMPORT_OBJECT);
             convertToGLTFNode.ConnectTo(uploadDataNode, (int)ConvertToGLTF2Node.OutPins.IMPORT_OBJECT, (int)UploadDataNode.InOutPins.IMPORT_OBJECT);
 
-            startNode.ConnectTo(createContentNode, (int)PipelineUploadStartNode.InOutPins.PARENTID_STRING, (int)CreateContentNode.InPins.PARENTID_STRING);
-            createContentNode.ConnectTo(uploadFilesNode, (int)CreateContentNode.OutPins.IMPORT_OBJECT, (int)UploadFilesNode.InPins.IMPORT_OBJECT);
-            createContentNode.ConnectTo(uploadFilesNode, (int)CreateContentNode.OutPins.SPACE_TO_UPDATE, (int)UploadFilesNode.InPins.SPACE_TO_UPDATE);
-            createContentNode.ConnectTo(uploadFilesNode, (int)CreateContentNode.OutPins.PARENT_ID, (int)UploadFilesNode.InPins.PARENT_ID);
+            startNode.ConnectTo(createContentNode, (int)PipelineUploadStartNode.InOutPins.PARENTID_STRING, (int)CreateContent2Node.InPins.PARENTID_STRING);
+            createContentNode.ConnectTo(uploadFilesNode, (int)CreateContent2Node.OutPins.IMPORT_OBJECT, (int)UploadFilesNode.InPins.IMPORT_OBJECT);
+            createContentNode.ConnectTo(uploadFilesNode, (int)CreateContent2Node.OutPins.IMPORTTAG_STRING, (int)UploadFilesNode.InPins.IMPORTTAG_STRING);
+            createContentNode.ConnectTo(uploadFilesNode, (int)CreateContent2Node.OutPins.END_IMPORT_ID, (int)UploadFilesNode.InPins.END_IMPORT_ID);
 
-            uploadDataNode.ConnectTo(uploadFilesNode, (int)UploadDataNode.InOutPins.VIRTUALFILES, (int)UploadFilesNode.InPins.VIRTUALFILES);
+            uploadDataNode.ConnectTo(uploadFilesNode, (int)UploadDataNode.InOutPins.IMPORT_OBJECT, (int)UploadFilesNode.InPins.DUMMY_WAIT);
 
             uploadFilesNode.ConnectTo(endNode, (int)UploadFilesNode.OutPins.IMPORT_OBJECT, 0);
         }

@@ -1,5 +1,5 @@
 using System;
-using Cross.Le;
+//using Cross.Le;
 using Sketchup.Interop;
 using UnityEngine;
 

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using UnityEngine.Assertions;
 using static Wild.Logger;
 

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 
-using Port = global::Port;
 
 namespace Wild
 {

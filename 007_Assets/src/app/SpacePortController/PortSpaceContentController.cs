@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using Port = global::Port;
 
 namespace Wild
 {

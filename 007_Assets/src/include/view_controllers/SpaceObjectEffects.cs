@@ -1,6 +1,8 @@
 using HighlightingSystem;
 using Port;
 using UnityEngine;
+using Color = UnityEngine.Color;
+using Material = UnityEngine.Material;
 
 namespace Wild
 {

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using Jalvofen;
 using Port;
 using UnityEngine;
-using Wild.Math;
+using Color = UnityEngine.Color;
+//using Wild.Math;
 
 namespace Wild
 {

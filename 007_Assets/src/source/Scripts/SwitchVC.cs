@@ -1,6 +1,8 @@
 using UnityEngine;
 using Port;
-using Port.Msg.Router;
+using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
+using static Port.Msg.Router;
 using WildMath;
 
 namespace Wild {

@@ -1,8 +1,9 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using System;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using Port;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

@@ -1,5 +1,5 @@
 using Port;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using UnityEngine;
 using Wild.Audio;
 using Wild.Voice;

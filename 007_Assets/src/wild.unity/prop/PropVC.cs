@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using Port;
-using Port.Geometry3d;
+//using Port.Geometry3d;
 using UnityEngine;
 using UnityEngine.Assertions;
 using Wild.Assets;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-using Port = global::Port;
 
 namespace Wild
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 
-using Port = global::Port;
 
 namespace Wild
 {

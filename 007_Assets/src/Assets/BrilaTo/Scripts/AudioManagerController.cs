@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Port;
 using Port.Msg;
-using Serializer;
+//using Serializer;
 using UnityEngine;
 using UnityEngine.Assertions;
 using Wild.Audio;

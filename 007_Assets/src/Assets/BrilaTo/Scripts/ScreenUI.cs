@@ -1,6 +1,7 @@
 using Port;
 using System;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using UnityEngine.Assertions;
 using UnityEngine.UI;
 using TMPro;
@@ -598,7 +599,7 @@ namespace Wild
 
         private bool CreateARPermissionsScreen()
         {
-            if (MobileAppPermissions.GetPermissionLevel() != AppPermissionState.Granted)
+            if (MobileAppPermissions.GetPermissionLevel() != MobileAppPermissions.PermissionLevel.GRANTED)
             {
                 Debug.Log("Showing Permissions Screen");
                 arPermissions = Instantiate(arPermissionsTemplate, this.transform);

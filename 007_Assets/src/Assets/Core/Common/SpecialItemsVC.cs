@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
-using Wild.UX;
+//using Wild.UX;
 
 namespace Wild
 {

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Wild.Util;
+//using Wild.Util;
 using Wild.Avatars;
 
 namespace Wild

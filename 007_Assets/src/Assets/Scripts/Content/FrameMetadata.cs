@@ -1,5 +1,6 @@
 using Port;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using Wild.Loading;
 
 namespace Wild

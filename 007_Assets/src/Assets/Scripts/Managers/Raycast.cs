@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Wild.Packages;
+//using Wild.Packages;
 using Wild.Unity;
 
 namespace Wild

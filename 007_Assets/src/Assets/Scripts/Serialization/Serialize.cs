@@ -1,6 +1,7 @@
 using Port;
 using SimpleJSON;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 namespace Wild
 {

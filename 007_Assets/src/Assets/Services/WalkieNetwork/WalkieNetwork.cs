@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Port;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using UnityEngine;
 
 namespace Wild

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Port;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using UnityEngine;
 using Wild;
 using Wild.Audio;

@@ -6,7 +6,7 @@ using UnityEngine;
 
 using WildMath;
 
-using Units;
+//using Units;
 using Wild.UnityExtensions;
 using Wild.Unity;
 

@@ -1,6 +1,7 @@
 using System;
 using Port;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 namespace Wild {
 	public class ColliderVC : VCComponent {

@@ -2,6 +2,7 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.Events;
 using Port;
+using Color = UnityEngine.Color;
 
 namespace Wild
 {

@@ -1,6 +1,7 @@
 using Port;
 using Port.Msg;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

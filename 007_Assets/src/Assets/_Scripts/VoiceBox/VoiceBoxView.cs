@@ -5,8 +5,9 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using Port;
+using Color = UnityEngine.Color;
 using Port.Msg;
-using Port.Ext;
+//using Port.Ext;
 
 namespace Wild
 {

@@ -1,6 +1,6 @@
 using Jalvofen;
 using Port;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 using UnityEngine;
 using HandStateMachine = Jalvofen.StateMachine<Wild.Tool.Mode, Wild.ToolVCManager>;
 

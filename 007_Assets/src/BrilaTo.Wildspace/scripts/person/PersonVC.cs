@@ -1,10 +1,11 @@
 using Jalvofen;
 using Port;
-using Port.Comms;
-using Port.Msg.Router;
+//using Port.Comms;
+using static Port.Msg.Router;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using UnityEngine.UI;
 using HandStateMachine = Jalvofen.StateMachine<Wild.Tool.Mode, Wild.ToolVCManager>;
 

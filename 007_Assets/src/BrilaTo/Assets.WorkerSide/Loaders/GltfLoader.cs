@@ -5,7 +5,7 @@ namespace Wild.Assets
     using System.IO;
     using Loading;
     using Mock.Unity;
-    using Mock.Unity.Geom;
+    //using Mock.Unity.Geom;
     using Newtonsoft.Json.Linq;
     using Port;
     using Port.Work;

@@ -2,6 +2,7 @@ using Port;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using UnityEngine;
+using Color = UnityEngine.Color;
 using Wild.Assets.Throttle;
 using Wild.Gltf.Unity;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrilaTo.Assets;
+//using BrilaTo.Assets;
 using UnityEngine;
 using UnityEngine.Video;
 using File = System.IO.File;

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Port;
+using Transform = UnityEngine.Transform;
 using Wild.Voice;
 using Port.Msg;
 

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Port;
+using Color = UnityEngine.Color;
 using Wild.Voice;
 using Port.Msg;
 using Wild.Assets;

@@ -1,6 +1,7 @@
 using System;
 using Port;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using UnityEngine.UI;
 using Jalvofen;
 using TMPro;

@@ -52,8 +52,8 @@ namespace Wild.Pipeline {
             startNode.ConnectTo(glueNode, (int)PipelineImportDirectStartNode.InOutPins.FILEPATH_STRING, (int)DirectGlueNode.InPins.FILEPATH_STRING);
             startNode.ConnectTo(glueNode, (int)PipelineImportDirectStartNode.InOutPins.MODELVIEWER, (int)DirectGlueNode.InPins.MODELVIEWER);
             startNode.ConnectTo(zeroNode, (int)PipelineImportDirectStartNode.InOutPins.FILETYPE_STRING, 1);
-            startNode.ConnectTo(updateNode, (int)PipelineImportDirectStartNode.InOutPins.PARENTID_STRING, (int)CreateContentNode.InPins.PARENTID_STRING);
-            startNode.ConnectTo(prepNode, (int)PipelineImportDirectStartNode.InOutPins.IMPORTASSETS_FLAGS, (int)PrepareContentNode.InPins.STORE_ASSET);
+            startNode.ConnectTo(updateNode, (int)PipelineImportDirectStartNode.InOutPins.PARENTID_STRING, (int)CreateContent2Node.InPins.PARENTID_STRING);
+            startNode.ConnectTo(prepNode, (int)PipelineImportDirectStartNode.InOutPins.IMPORTASSETS_FLAGS, (int)PrepareContentNode.InPins.IMPORTASSETS_FLAGS);
             startNode.ConnectTo(thumbNode3, (int)PipelineImportDirectStartNode.InOutPins.MODELVIEWER, (int)CreateThumbnail2Node.InPins.MODELVIEWER);
 
             importNode.ConnectTo(waitNode, 1, 0);
@@ -64,16 +64,16 @@ namespace Wild.Pipeline {
             int thumbnailsOnly = 0;
             bool do2D = false;
 
-            glueNode.ConnectTo(prepNode, (int)DirectGlueNode.OutPins.IMPORT_OBJECT, (int)PrepareContentNode.InPins.IMPORT_ROOT);
+            glueNode.ConnectTo(prepNode, (int)DirectGlueNode.OutPins.IMPORT_OBJECT, (int)PrepareContentNode.InPins.IMPORT_OBJECT);
             glueNode.ConnectTo(endNode, (int)DirectGlueNode.OutPins.IMPORT_OBJECT, (int)PipelineImportDirectEndNode.InOutPins.IMPORT_ROOT);
             glueNode.ConnectTo(prepNode, (int)DirectGlueNode.OutPins.PROPTYPE_STRING, (int)PrepareContentNode.InPins.PROPTYPE_STRING);
 
-            prepNode.ConnectTo(conCombineNode, (int)PrepareContentNode.OutPins.IMPORT_ROOT, (int)ConditionalCombineMeshNode.InPins.IMPORT_ROOT)
-               .ConnectTo(conBoundsNode, (int)ConditionalCombineMeshNode.OutPins.IMPORT_ROOT, (int)ConditionalCreateBoundsNode.InPins.IMPORT_OBJECT)
-               .ConnectTo(thumbNode3, (int)ConditionalCreateBoundsNode.OutPins.IMPORT_OBJECT, (int)CreateThumbnail2Node.InPins.IMPORT_OBJECT);
+            prepNode.ConnectTo(conCombineNode, (int)PrepareContentNode.OutPins.IMPORT_OBJECT, (int)CombineMeshNode.InPins.IMPORT_OBJECT)
+               .ConnectTo(conBoundsNode, (int)CombineMeshNode.OutPins.IMPORT_OBJECT, (int)CreateBoundsNode.InPins.IMPORT_OBJECT)
+               .ConnectTo(thumbNode3, (int)CreateBoundsNode.OutPins.IMPORT_OBJECT, (int)CreateThumbnail2Node.InPins.IMPORT_OBJECT);
 
-            prepNode.ConnectTo(conCombineNode, (int)PrepareContentNode.OutPins.MODELVIEWER, (int)ConditionalCombineMeshNode.InPins.MODELVIEWER);
-            prepNode.ConnectTo(conBoundsNode, (int)PrepareContentNode.OutPins.MODELVIEWER, (int)ConditionalCreateBoundsNode.InPins.MODELVIEWER);
+            prepNode.ConnectTo(conCombineNode, (int)PrepareContentNode.OutPins.REOPTIMIZE_BOOL, (int)ConditionalCombineMeshNode.InPins.ENABLE_BOOL);
+            prepNode.ConnectTo(conBoundsNode, (int)PrepareContentNode.OutPins.REOPTIMIZE_BOOL, (int)ConditionalCreateBoundsNode.InPins.ENABLE_BOOL);
 
             if (thumbnailsOnly != 0) {
                 thumbNode3.ConnectTo(endNode, 0, (int)PipelineImportDirectEndNode.InOutPins.IMPORT_OBJECT);
@@ -86,12 +86,12 @@ namespace Wild.Pipeline {
             if (do2D) {
                 convGltfNode.ConnectTo(endNode, (int)ConvertToGLTF2Node.OutPins.IMPORT_OBJECT, (int)PipelineImportDirectEndNode.InOutPins.IMPORT_OBJECT);
             } else {
-                convGltfNode.ConnectTo(updateNode, (int)ConvertToGLTF2Node.OutPins.IMPORT_OBJECT, (int)CreateContentNode.InPins.IMPORT_OBJECT);
+                convGltfNode.ConnectTo(updateNode, (int)ConvertToGLTF2Node.OutPins.IMPORT_OBJECT, (int)CreateContent2Node.InPins.IMPORT_OBJECT);
                 convGltfNode.ConnectTo(uploadDataNode, (int)ConvertToGLTF2Node.OutPins.IMPORT_OBJECT, (int)UploadDataNode.InOutPins.IMPORT_OBJECT)
-                   .ConnectTo(uploadFilesNode, (int)UploadDataNode.InOutPins.VIRTUALFILES, (int)UploadFilesNode.InPins.VIRTUALFILES);
-                updateNode.ConnectTo(uploadFilesNode, (int)CreateContentNode.OutPins.IMPORT_OBJECT, (int)UploadFilesNode.InPins.IMPORT_OBJECT);
-                updateNode.ConnectTo(uploadFilesNode, (int)CreateContentNode.OutPins.SPACE_TO_UPDATE, (int)UploadFilesNode.InPins.SPACE_TO_UPDATE);
-                updateNode.ConnectTo(uploadFilesNode, (int)CreateContentNode.OutPins.PARENT_ID, (int)UploadFilesNode.InPins.PARENT_ID);
+                   .ConnectTo(uploadFilesNode, (int)UploadDataNode.InOutPins.IMPORT_OBJECT, (int)UploadFilesNode.InPins.DUMMY_WAIT);
+                updateNode.ConnectTo(uploadFilesNode, (int)CreateContent2Node.OutPins.IMPORT_OBJECT, (int)UploadFilesNode.InPins.IMPORT_OBJECT);
+                updateNode.ConnectTo(uploadFilesNode, (int)CreateContent2Node.OutPins.IMPORTTAG_STRING, (int)UploadFilesNode.InPins.IMPORTTAG_STRING);
+                updateNode.ConnectTo(uploadFilesNode, (int)CreateContent2Node.OutPins.END_IMPORT_ID, (int)UploadFilesNode.InPins.END_IMPORT_ID);
                 uploadFilesNode.ConnectTo(documents, (int)UploadFilesNode.OutPins.IMPORT_OBJECT, (int)PostDocumentsNode.InPins.IMPORT_OBJECT)
                     .ConnectTo(endNode, (int)PostDocumentsNode.OutPins.IMPORT_OBJECT, (int)PipelineImportDirectEndNode.InOutPins.IMPORT_OBJECT);
             }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Port.Msg;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 
 namespace Wild {
     public class Triggerable : Ability {

@@ -1,5 +1,5 @@
 using Port;
-using Port.Ext;
+//using Port.Ext;
 using UnityEngine;
 
 namespace Wild

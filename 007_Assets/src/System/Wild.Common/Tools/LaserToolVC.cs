@@ -1,5 +1,6 @@
 using UnityEngine;
 using Port;
+using Transform = UnityEngine.Transform;
 using Jalvofen;
 
 namespace Wild

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Port;
+using Transform = UnityEngine.Transform;
 using Wild.VRUI;
 
 namespace Wild

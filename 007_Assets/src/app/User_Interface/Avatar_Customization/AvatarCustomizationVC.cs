@@ -1,6 +1,7 @@
 using UnityEngine;
 using Jalvofen;
 using Port;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 
 namespace Wild
 {

@@ -4,6 +4,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
+using Camera = UnityEngine.Camera;
+using Color = UnityEngine.Color;
+using Material = UnityEngine.Material;
+using Transform = UnityEngine.Transform;
 using Jalvofen;
 using Debug = UnityEngine.Debug;
 

@@ -1,5 +1,7 @@
 using UnityEngine;
 using Port;
+using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
 using Jalvofen;
 
 namespace Wild {

@@ -1,6 +1,7 @@
 using Port;
 using System;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

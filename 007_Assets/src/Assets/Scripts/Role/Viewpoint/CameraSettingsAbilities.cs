@@ -2,6 +2,7 @@ using Port;
 using System;
 using System.IO;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 
 namespace Wild

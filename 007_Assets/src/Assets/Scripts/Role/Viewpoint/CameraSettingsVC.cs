@@ -2,6 +2,7 @@ using Port;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.UI;

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using System;
 using Port;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 
 namespace Wild
 {

@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Port;
-using PortSerialization;
+//using PortSerialization;
 using TMPro;
 using UnityEngine;
+using Color = UnityEngine.Color;
 using Wild.Assets;
 
 namespace Wild

@@ -3,6 +3,7 @@ namespace Wild
     using UnityEngine;
     
     using Port;
+    using Transform = UnityEngine.Transform;
 
     public class DeviceVC : VCComponent
     {

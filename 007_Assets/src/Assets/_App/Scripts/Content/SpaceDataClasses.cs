@@ -2,6 +2,7 @@ namespace Wild
 {
     using Port;
     using UnityEngine;
+    using Material = UnityEngine.Material;
     using System.Collections.Generic;
     using Wild.Assets;
     using Wild.Utils;

@@ -24,6 +24,8 @@ namespace Wild.Pipeline
 			IMPORTTAG_STRING
 		}
 
+		public enum OutPins { IMPORT_OBJECT }
+
 		private Error err;
 		private List<UploadFileInput> uploadQueue = new List<UploadFileInput>();
 		private Dictionary<string, Content> uploadFiles = new Dictionary<string, Content>();

@@ -6,6 +6,7 @@ using UnityEngine;
 using Newtonsoft.Json.Linq;
 using Wild.Gltf.Unity;
 using Port;
+using Material = UnityEngine.Material;
 using Wild.Assets;
 using WildMath;
 using Wild.Gltf;

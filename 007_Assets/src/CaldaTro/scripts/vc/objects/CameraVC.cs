@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using Port;
 using UnityEngine;
+using Camera = UnityEngine.Camera;
+using Material = UnityEngine.Material;
 using UnityEngine.Serialization;
 using WildMath;
 

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using Port;
-using Wild.LowLevel;
+//using Wild.LowLevel;
 using UnityEngine.Rendering;
 
 namespace Wild.VRUI

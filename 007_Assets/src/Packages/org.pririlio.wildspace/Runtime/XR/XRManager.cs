@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using UnityEngine.XR;
-using Wild.LowLevel;
+//using Wild.LowLevel;
 using UnityEngine.Experimental.XR;
 
 namespace Wild {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.XR;
-using Wild.LowLevel;
+//using Wild.LowLevel;
 
 namespace Wild {
 	static class XRDevice {

@@ -12,6 +12,7 @@ using Wild.Gltf.Unity;
 using Newtonsoft.Json.Linq;
 using static TMPro.TMP_Dropdown;
 using Port;
+using Material = UnityEngine.Material;
 
 namespace Wild
 {

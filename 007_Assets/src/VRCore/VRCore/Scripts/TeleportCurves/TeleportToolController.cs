@@ -1,7 +1,7 @@
-using CommonTools;
+//using CommonTools;
 using System;
 using UnityEngine;
-using Utils;
+//using Utils;
 using static Wild.VR;
 
 

@@ -1,7 +1,7 @@
 namespace Wild {
     using UnityEngine;
     using static Wild.Wildspace;
-    using Port.Hub;
+    //using Port.Hub;
     using Jalvofen;
 
     public class VRPlayerController : PlayerController

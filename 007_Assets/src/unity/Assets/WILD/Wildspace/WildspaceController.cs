@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using Report = Port.Report;
 using UnityEngine.CrashReportHandler;
 using UnityEngine.EventSystems;
 using UnityEngine.Profiling;

@@ -3,6 +3,9 @@ using Wild.Assets.GltfExtensions;
 
 namespace Wild.Pipeline {
   public class ConvertToGLTF2Node : ImporterPipelineNode {
+    public enum InPins { IMPORT_OBJECT }
+    public enum OutPins { IMPORT_OBJECT }
+
     static ConvertToGLTF2Node() {
       // Extension registration for GLTFSchemaExtensions.ExtensionFactory (these register themselves upon their first use in C# code):
       Wild.Assets.GltfExtensions.Boundsi.Factory.Register();

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using BrilaTo;
 using BrilaTo.NamedPipe;
+using Status = BrilaTo.NamedPipe.Status; // not Port.Status
 using UnityEngine;
 using UnityEngine.UI;
 

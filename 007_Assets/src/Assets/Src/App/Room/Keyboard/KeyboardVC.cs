@@ -2,6 +2,7 @@ using Normal.UI;
 using Port;
 using Port.Msg;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 namespace Wild
 {

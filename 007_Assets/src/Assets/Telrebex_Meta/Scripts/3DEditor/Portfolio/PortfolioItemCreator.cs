@@ -1,5 +1,7 @@
 using UnityEngine;
 using Port;
+using Camera = UnityEngine.Camera;
+using Transform = UnityEngine.Transform;
 
 namespace Wild {
 	public class PortfolioItemCreator : WildspaceComponent {

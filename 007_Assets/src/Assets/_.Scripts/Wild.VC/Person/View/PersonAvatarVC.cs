@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using TMPro;
 using UnityEngine;
+using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
 using Wild.Unity;
 
 namespace Wild

@@ -1,5 +1,7 @@
 using Port;
 using UnityEngine;
+using Color = UnityEngine.Color;
+using Material = UnityEngine.Material;
 using Wild.Assets;
 
 namespace Wild

@@ -2,6 +2,7 @@ using System;
 using Jalvofen;
 using Port;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using static Wild.VR;
 
 namespace Wild

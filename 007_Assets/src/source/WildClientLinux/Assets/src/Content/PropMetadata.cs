@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using GLTF.Schema;
 using Port;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

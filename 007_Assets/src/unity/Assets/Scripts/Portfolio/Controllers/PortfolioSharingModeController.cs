@@ -1,6 +1,6 @@
 using Port;
-using Port.Msg.Broadcast;
-using Port.Sync.Space;
+//using Port.Msg.Broadcast;
+//using Port.Sync.Space;
 using UnityEngine;
 
 namespace Wild

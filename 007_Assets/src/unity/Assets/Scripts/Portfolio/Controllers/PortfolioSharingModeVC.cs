@@ -1,5 +1,5 @@
 using Port;
-using Port.Avatar;
+//using Port.Avatar;
 using TMPro;
 
 namespace Wild

@@ -2,6 +2,8 @@ using Port;
 using Port.Msg;
 using System;
 using UnityEngine;
+using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

@@ -3,6 +3,7 @@ using System.Xml.Serialization;
 using Port;
 using SimpleJSON;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 namespace Wild {
 	/// <summary>

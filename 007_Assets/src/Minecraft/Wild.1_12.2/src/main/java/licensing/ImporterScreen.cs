@@ -6,6 +6,7 @@ using System.IO;
 using SimpleJSON;
 using TMPro;
 using UnityEngine;
+using Material = UnityEngine.Material;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Wild.Assets;

@@ -1,7 +1,9 @@
 using Port;
-using Port.Assets;
+//using Port.Assets;
 using System.Collections.Generic;
 using UnityEngine;
+using Color = UnityEngine.Color;
+using Material = UnityEngine.Material;
 using Wild.Assets;
 using Port.Exp;
 

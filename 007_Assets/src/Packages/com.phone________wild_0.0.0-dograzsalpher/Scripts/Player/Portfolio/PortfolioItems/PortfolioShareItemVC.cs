@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.Video;
 using Port;
+using Color = UnityEngine.Color;
 
 namespace Wild
 {

@@ -1,6 +1,7 @@
 using UnityEngine;
 using Port;
-using Port.Assets;
+using Transform = UnityEngine.Transform;
+//using Port.Assets;
 using System;
 
 namespace Wild

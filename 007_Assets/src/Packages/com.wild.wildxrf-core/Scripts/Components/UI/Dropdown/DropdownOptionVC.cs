@@ -1,7 +1,7 @@
 using TMPro;
 using UnityEngine;
-using Protoo.Serializer;
-using Port.Msg.Router;
+//using Protoo.Serializer;
+using static Port.Msg.Router;
 
 namespace Wild
 {

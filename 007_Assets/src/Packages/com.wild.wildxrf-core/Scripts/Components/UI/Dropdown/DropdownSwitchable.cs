@@ -1,5 +1,5 @@
 using UnityEngine;
-using Port.Msg.Router;
+using static Port.Msg.Router;
 
 namespace Wild
 {

@@ -3,6 +3,8 @@ using Port;
 using Port.Msg;
 using Wild.Location;
 using UnityEngine;
+using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

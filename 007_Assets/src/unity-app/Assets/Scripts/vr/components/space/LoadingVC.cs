@@ -1,6 +1,7 @@
 using Port;
 using TMPro;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using Wild;
 using Wild.Unity;
-using Wild.Unity.Standalone;
+//using Wild.Unity.Standalone;
 using Object = Wild.Mock.Unity.Object;
 
 namespace Wild.Assets
