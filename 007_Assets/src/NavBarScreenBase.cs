@@ -3,7 +3,7 @@ using UnityEngine.UI;
 using TMPro;
 using Port.Msg;
 using Port;
-using PackageMode = Port.InputMode.PackageMode;
+//using PackageMode = Port.InputMode.PackageMode;
 using Jalvofen;
 
 namespace Wild {

@@ -146,6 +146,7 @@ namespace UnityEngine
         public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
         // there is no device permission dialog here: the request completes at once
         public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) { var op = new AsyncOperation(); op.isDone = true; return op; }
+        public static bool HasUserAuthorization(UserAuthorization mode) => false; // nothing is granted here
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
     }
 

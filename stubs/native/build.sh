@@ -6,3 +6,6 @@ mkdir -p lib
 gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libws_native_image.so ws_native_image.c -ljpeg -lpng -lpthread
 gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -DKERNEL32 -o lib/libKernel32.so win32.c -ldl
 gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -DUSER32 -o lib/libUser32.so win32.c
+gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libAudioPluginOculusSpatializer.so oculus_spatializer.c
+gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libWildNative.so wild_native.c
+gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libassimp.so ws_assimp_helper.c -Wl,--no-as-needed -l:libassimp.so.5

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.Rendering;
-//using Wild.RenderPipelines.Universal;
+using Wild.RenderPipelines.Universal;
 
 namespace Wild {
 	// New hotness renderer that should be ported to stereo and improved with misc scripts eventually.

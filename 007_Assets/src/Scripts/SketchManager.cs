@@ -6,7 +6,7 @@ namespace Wild {
 
     // Controller
 
-    class SketchController : ISketchController {
+    class SketchController : ISketchController, ISketchView {
         IUIntView ISketchView.colorIndex => _colorIndex;
         public IUIntView colorIndexView => _colorIndex;
         public IUIntController colorIndexController => _colorIndex;

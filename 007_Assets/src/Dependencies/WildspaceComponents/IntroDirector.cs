@@ -2,8 +2,8 @@ using Port;
 using UnityEngine;
 using UnityEngine.Playables;
 using static Wild.Logger;
-using static Wild.Fmm;
-using static Wild.Core;
+//using static Wild.Fmm;
+//using static Wild.Core;
 
 namespace Wild
 {

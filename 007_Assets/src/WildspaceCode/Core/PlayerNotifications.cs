@@ -1,7 +1,7 @@
 using Port;
 using UnityEngine;
 using Port.Msg;
-using static Wild.LoggerMessages;
+//using static Wild.LoggerMessages;
 using Wild;
 using static Wild.Logger;
 

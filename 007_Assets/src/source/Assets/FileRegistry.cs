@@ -6,7 +6,6 @@ using Port;
 
 namespace Wild.Assets
 {
-    using Throttle = Assets.Throttle;
 
     public class FileRegistry : IExtension
     {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Wild.Voice;
 using System.Collections.Concurrent;
+using Input = Port.Worker.Input;
 
 namespace Wild
 {

@@ -7,7 +7,7 @@ using UnityEngine.Assertions;
 using Wild.Assets;
 using Color = UnityEngine.Color;
 using Debug = UnityEngine.Debug;
-using static Port.UUID.UUID4;
+//using static Port.UUID.UUID4;
 using Object = UnityEngine.Object;
 
 namespace Wild

@@ -31,6 +31,7 @@ namespace Wild
         public QuickAccessVC quickAccessTemplate; private QuickAccessVC quickAccess;
         public PeopleMoverVC moverTemplate; private PeopleMoverVC mover;
         public KeyboardVC keyboardTemplate; private KeyboardVC keyboard;
+        private LoginVC loginVC;
 
         private AvatarCustomizationVC avatarCustomizationVC;
         private CentralMenuVC centralMenuVC;
@@ -224,6 +225,13 @@ namespace Wild
                 keyboard.Init(this);
 
                 callbacks["Ke"] = (data) => { keyboard.UpdateData(data); };
+            }
+
+            /* Login (VR sign-in panel, typed on the keyboard above) */
+            if (isSelf && !isLoggedIn)
+            {
+                loginVC = Instantiate(Singleton<WildspaceController>.Instance.xrAssets.loginVCTemplate, transform, false).GetComponent<LoginVC>();
+                loginVC.Init(this);
             }
 
             /* Items in focus */

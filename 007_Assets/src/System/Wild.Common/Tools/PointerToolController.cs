@@ -6,7 +6,7 @@ using Port;
 using Jalvofen;
 using static Wild.VR;
 
-using ColliderData = Wild.GridController.ColliderData;
+using ColliderData = Wild.ColliderData;
 
 /// <summary>
 /// Controller for 2D pointer object in VR, applies over all devices

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Port.SystemExtensions;
+//using static Port.SystemExtensions;
 
 namespace Wild
 {

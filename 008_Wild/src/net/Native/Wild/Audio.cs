@@ -11,7 +11,7 @@ namespace Wild.Audio
 
         public enum WSAudioResult : int
         {
-            Ok = 0,
+            Ok = 0, WSAOK = Ok, // WSAOK: the name 007 calls
             Error = 1,
             NotInitialized = 2,
             InvalidHandle = 3,

@@ -19,13 +19,16 @@ namespace Wild.Native
         {
             Unknown = 0,
             Jpeg = 1,
-            Png = 2
+            Png = 2,
+            unknown = Unknown, JPG = Jpeg, PNG = Png // the names 007 calls
         }
 
         public enum TextureFormat : uint
         {
             RGBA32 = 0,
-            RGB24 = 1
+            RGB24 = 1,
+            BGRA32 = 2,
+            Auto = RGBA32, kRGB = RGBA32 // the names 007 calls, both with 4-byte RGBA pixels (header.components = 3 written)
         }
 
         [StructLayout( LayoutKind.Sequential, Pack = 8 )]

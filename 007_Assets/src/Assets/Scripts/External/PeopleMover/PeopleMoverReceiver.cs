@@ -1,5 +1,5 @@
 using UnityEngine;
-using NamedPipe;
+//using NamedPipe;
 using Jalvofen;
 
 namespace Wild

@@ -5,6 +5,7 @@ using Port;
 using TMPro;
 using UnityEngine;
 using Color = UnityEngine.Color;
+using Transform = UnityEngine.Transform;
 using Wild.Assets;
 
 namespace Wild

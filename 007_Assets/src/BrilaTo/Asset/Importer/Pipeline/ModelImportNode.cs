@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using Wild.Gltf.Unity;
 using Port;
 using Material = UnityEngine.Material;
+using Transform = UnityEngine.Transform;
 using Wild.Assets;
 using WildMath;
 using Wild.Gltf;

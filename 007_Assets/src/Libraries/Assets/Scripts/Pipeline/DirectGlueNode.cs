@@ -76,7 +76,7 @@ namespace Wild.Pipeline {
                     if (importMeta != null && importMeta.unitHint != null) {
                         unit = (Units.UnitTypes)importMeta.unitHint;
                     } else {
-                        unit = Importer.GuessUnits(importObject.transform.GetLocalBounds());
+                        unit = Importer.GuessUnits(JalvofenHelper.GetLocalBounds(importObject.transform));
                     }
 
                     viewer.SetModelUnits(unit);

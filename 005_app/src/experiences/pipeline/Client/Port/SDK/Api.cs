@@ -531,6 +531,21 @@ namespace Port
       return null;
     }
 
+    // query contentid, then each id the callback returns (its parent, say) until it returns none
+    public void QueryContentAncestors(string contentid, Func<List<QueryContentResponse>, string> a)
+    {
+      var responses = new List<QueryContentResponse>();
+      Action<QueryContentResponse> next = null;
+      next = resp =>
+      {
+        responses.Add(resp);
+        var id = a(responses);
+        if (!string.IsNullOrEmpty(id))
+          QueryContent(id, next);
+      };
+      QueryContent(contentid, next);
+    }
+
     public void QueryContent(string contentid, Action<QueryContentResponse> a, QueryContentOpts opts = null)
     {
       Query query = null;

@@ -1,4 +1,4 @@
-using Pose = Port.Pose;
+//using Pose = Port.Pose;
 
 namespace Wild.VRUI {
     /// <summary>

@@ -7,6 +7,7 @@ using SimpleJSON;
 using TMPro;
 using UnityEngine;
 using Material = UnityEngine.Material;
+using Transform = UnityEngine.Transform;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Wild.Assets;

@@ -91,6 +91,7 @@ namespace Wild
             port.OnLoginStateChanged += Port_LoginState;
             port.msg.Add<Switch>("ws_loginkey", SetActiveTextField);
             port.msg.Add("ws_rememberme", OnRememberMeToggled);
+            port.msg.Add("ws_slt", OnLoginTypeToggled);
         }
 
         void Start()
@@ -104,6 +105,7 @@ namespace Wild
             port.msg.Remove<Switch>("ws_loginkey", SetActiveTextField);
             port.msg.Remove<Keyboard.KeyPress>("ke_key_" + personId, OnKeyPress);
             port.msg.Remove("ws_rememberme", OnRememberMeToggled);
+            port.msg.Remove("ws_slt", OnLoginTypeToggled);
         }
 
         void OnRememberMeToggled()
@@ -111,6 +113,11 @@ namespace Wild
             rememberLogin = !rememberLogin;
             rememberMeSpriteOff.enabled = !rememberLogin;
             rememberMeSpriteOn.enabled = rememberLogin;
+        }
+
+        void OnLoginTypeToggled()
+        {
+            PinLogin = !PinLogin;
         }
 
         void ToggleLoginType()

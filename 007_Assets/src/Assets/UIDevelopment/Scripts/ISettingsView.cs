@@ -1,0 +1,11 @@
+namespace Wild
+{
+    internal interface ISettingsController : IController
+    {
+    }
+
+
+    internal interface ISettingsView : IView
+    {
+    }
+}
