@@ -51,6 +51,7 @@ namespace StandIn.Server
                             .WithTopicFilter(store.channel + "/+/content/+/+/upd/#", MqttQualityOfServiceLevel.AtMostOnce)
                             .WithTopicFilter(store.channel + "/+/space1/+/dbg/#", MqttQualityOfServiceLevel.AtMostOnce)
                             .WithTopicFilter(store.channel + "/+/log/#", MqttQualityOfServiceLevel.AtMostOnce)
+                            .WithTopicFilter(store.channel + "/dbg/#", MqttQualityOfServiceLevel.AtMostOnce) // devices' remote logs
                             .Build();
                         await client.SubscribeAsync(s, cts.Token);
                     }
@@ -86,13 +87,16 @@ namespace StandIn.Server
             return Task.CompletedTask;
         }
 
-        public void Publish(string topic, string payload, int qos = 1)
+        public void Publish(string topic, string payload, int qos = 1) => PublishRaw(store.channel + "/v1/" + topic, payload, qos);
+
+        // To a whole topic, as a device gave it (e.g. a microservice request's hook)
+        public void PublishRaw(string topic, string payload, int qos = 1)
         {
             var c = client;
             if (c == null || !c.IsConnected) return;
             try
             {
-                var m = new MqttApplicationMessageBuilder().WithTopic(store.channel + "/v1/" + topic)
+                var m = new MqttApplicationMessageBuilder().WithTopic(topic)
                     .WithPayload(Encoding.UTF8.GetBytes(payload ?? ""))
                     .WithQualityOfServiceLevel(qos == 0 ? MqttQualityOfServiceLevel.AtMostOnce : MqttQualityOfServiceLevel.AtLeastOnce).Build();
                 c.PublishAsync(m).Wait(2000);

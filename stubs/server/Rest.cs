@@ -1,6 +1,7 @@
 // Stands in for the backend's REST API (/api/v1/...) in the forms the SDK's work items send and read, plus
-// /standin/... calls with which tests and people set up what a real backend's admin pages would (users, teams, PIN
-// confirmation, licence fields) and read back what arrived (jobs, logs, reports, metrics).
+// /standin/... calls with which tests and people set up what a real backend's admin pages would (users, teams, an
+// integration's team, PIN confirmation, licence fields, asking a user's devices for their logs) and read back what
+// arrived (jobs, logs, reports, metrics).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -71,6 +72,7 @@ namespace StandIn.Server
         static async Task ServeBytes(HttpContext ctx, byte[] data)
         {
             ctx.Response.Headers["Accept-Ranges"] = "bytes";
+            ctx.Response.Headers["Content-Lengthhack"] = data.Length.ToString(); // the SDK reads the length from the response headers
             var range = ctx.Request.Headers.Range.ToString();
             long from = 0, to = data.Length - 1;
             if (range.StartsWith("bytes=") && ctx.Response.StatusCode == 200)
@@ -104,7 +106,7 @@ namespace StandIn.Server
         {
             var g = r.seg;
             if (g[0] == "standin") return Admin(r, g.Skip(1).ToArray());
-            if (g[0] == "assets" && g.Length == 2) return GetAsset(g[1]);
+            if (g[0] == "assets" && g.Length == 2) return GetAsset(r, g[1]);
             if (g[0] == "write" || (g.Length >= 3 && g[0] == "api" && g[1] == "v2" && g[2] == "write")) return Metrics(r);
             if (g[0] != "api" || g.Length < 3) return Status(404);
             var rest = g.Skip(2).ToArray();
@@ -304,7 +306,7 @@ namespace StandIn.Server
         {
             if (!s.content.TryGetValue(id, out var c) || Store.IsDeleted(c) || !CanRead(me, id)) return Status(404, "No such space");
             var parents = s.Ancestors(id).Where(p => s.content.ContainsKey(p)).Select(p => (JsonNode)s.Out(s.content[p], me.id)).ToArray();
-            s.Activity(me.id, id, "enter");
+            s.Activity(me.id, id, "visited");
             s.Record("enterspace", new JsonObject { ["wid"] = id, ["device"] = r.session.deviceid, ["mode"] = r.H("Ws-Mode") });
             var o = new JsonObject { ["space"] = s.Out(c, me.id), ["parents"] = new JsonArray(parents) };
             if (s.sessionSettings.TryGetValue(id, out var ss)) o["session"] = ss.DeepClone();
@@ -356,7 +358,7 @@ namespace StandIn.Server
                                 var imp = r.Q("wimporttag");
                                 if (!string.IsNullOrEmpty(imp)) c["wimporttag"] = imp;
                                 s.content[id] = c;
-                                s.Activity(me.id, id, "create");
+                                s.Activity(me.id, id, "created");
                                 pub.Add(("content/" + s.NotifyOf(id) + "/s/create/" + id + "/" + meta, c.ToJsonString(Store.Opts)));
                                 break;
                             }
@@ -369,7 +371,7 @@ namespace StandIn.Server
                                 var moved = Store.Str(upd, "wparent");
                                 if (moved != null && moved != Store.Str(c, "wparent") && !CanWrite(me, moved)) return Status(403, "Not allowed");
                                 Store.Merge(c, upd);
-                                s.Activity(me.id, id, "update");
+                                s.Activity(me.id, id, "updated");
                                 pub.Add(("content/" + s.NotifyOf(id) + "/s/upd/" + id + "/" + meta, o.ToJsonString(Store.Opts)));
                                 break;
                             }
@@ -383,7 +385,7 @@ namespace StandIn.Server
                                 if (del && LockedByOther(id, dev)) return Status(423, "Locked");
                                 var p = Store.Str(c, "wparent") ?? "";
                                 c["wparent"] = del ? "*" + p : p.TrimStart('*');
-                                s.Activity(me.id, id, del ? "delete" : "undelete");
+                                s.Activity(me.id, id, del ? "deleted" : "undeleted");
                                 pub.Add(("content/" + s.NotifyOf(id) + "/s/" + (del ? "del" : "udel") + "/" + id + "/" + meta, ""));
                                 break;
                             }
@@ -465,28 +467,29 @@ namespace StandIn.Server
             if (over != null) Store.Merge(c, over);
             c["wid"] = nid; c["wparent"] = dst; c["wcreated"] = DateTime.UtcNow.ToString("o"); c["wcreator"] = me.id; c["wcopyof"] = sid;
             s.content[nid] = c;
-            s.Activity(me.id, nid, "copy");
+            s.Activity(me.id, nid, "created");
             pub.Add(("content/" + s.NotifyOf(nid) + "/s/create/" + nid + "/" + meta, c.ToJsonString(Store.Opts)));
             foreach (var child in s.Children(sid).ToList()) Copy(me, child, nid, null, meta, pub);
         }
 
         // ---- documents ----
 
+        // A document lives at its trail: POSTed to T with wid W it is at T/W; GET T answers [the document at T]
         Reply Documents(Req r, User me, string trail)
         {
             if (string.IsNullOrEmpty(trail)) return Status(400);
-            if (!s.documents.TryGetValue(trail, out var list)) s.documents[trail] = list = new List<JsonObject>();
             if (r.method == "POST")
             {
                 if (r.JsonBody is not JsonArray docs) return Status(400, "Bad request");
                 foreach (var d in docs.OfType<JsonObject>())
                 {
                     var wid = Store.Str(d, "wid");
-                    int i = wid == null ? -1 : list.FindIndex(x => Store.Str(x, "wid") == wid);
-                    if (i >= 0) list[i] = (JsonObject)d.DeepClone(); else list.Add((JsonObject)d.DeepClone());
+                    if (string.IsNullOrEmpty(wid)) return Status(400, "Document without wid");
+                    s.documents[me.id + "/" + trail + "/" + wid] = new List<JsonObject> { (JsonObject)d.DeepClone() };
                 }
                 return Ok();
             }
+            if (!s.documents.TryGetValue(me.id + "/" + trail, out var list)) return Status(404, "No such document");
             return Json(new JsonArray(list.Select(d => (JsonNode)d.DeepClone()).ToArray()));
         }
 
@@ -533,7 +536,7 @@ namespace StandIn.Server
             if (string.IsNullOrEmpty(target))
             {
                 var a = NewAsset(data, r.H("Ws-Ext"), r.H("Ws-Content-Type"), r.H("Ws-Hash"));
-                if (r.Q("log") == "true") s.Record("log", new JsonObject { ["asset"] = a.id, ["user"] = me.id, ["text"] = Encoding.UTF8.GetString(data) });
+                if (r.Q("log") == "true") s.Record("log", new JsonObject { ["asset"] = a.id, ["user"] = me.id, ["text"] = LogText(data) });
                 return Json(AssetJson(a));
             }
             // contentid_key: the asset becomes the content's ref "key"
@@ -554,6 +557,18 @@ namespace StandIn.Server
             return Json(upd);
         }
 
+        // A device's log upload: text, or a zip of text files
+        static string LogText(byte[] data)
+        {
+            if (data.Length < 4 || data[0] != 'P' || data[1] != 'K') return Encoding.UTF8.GetString(data);
+            try
+            {
+                using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(data));
+                return string.Concat(zip.Entries.Select(e => { using var rd = new StreamReader(e.Open()); return rd.ReadToEnd(); }));
+            }
+            catch (Exception) { return Encoding.UTF8.GetString(data); }
+        }
+
         Reply CheckFiles(Req r)
         {
             var hashes = (r.JsonBody?["hashes"] as JsonArray)?.Select(h => h?.ToString()).ToList() ?? new List<string>();
@@ -569,7 +584,7 @@ namespace StandIn.Server
                     {
                         var b = r.JsonBody;
                         var ext = Store.Str(b, "content_ext") ?? "";
-                        var m = new Multi { id = Store.NewId("mu"), assetid = Store.NewId("a") + (ext.Length > 0 ? "." + ext.TrimStart('.') : ""), contentType = Store.Str(b, "content_type") ?? ContentTypeOf(ext.TrimStart('.')) };
+                        var m = new Multi { log = r.Q("log") == "true", userid = r.session.userid, id = Store.NewId("mu"), assetid = Store.NewId("a") + (ext.Length > 0 ? "." + ext.TrimStart('.') : ""), contentType = Store.Str(b, "content_type") ?? ContentTypeOf(ext.TrimStart('.')) };
                         s.multis[m.id] = m;
                         return Json(new JsonObject { ["multiid"] = m.id, ["assetid"] = m.assetid, ["content_type"] = m.contentType });
                     }
@@ -589,15 +604,17 @@ namespace StandIn.Server
                         var a = new Asset { id = m.assetid, contentType = m.contentType, data = data, hash = Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant() };
                         s.assets[a.id] = a;
                         s.multis.Remove(m.id);
+                        if (m.log) s.Record("log", new JsonObject { ["asset"] = a.id, ["user"] = m.userid, ["text"] = LogText(data) });
                         return Json(AssetJson(a));
                     }
             }
             return Status(404);
         }
 
-        Reply GetAsset(string id)
+        Reply GetAsset(Req r, string id)
         {
             if (!s.assets.TryGetValue(id, out var a)) return Status(404);
+            if (r.method == "GET") s.Record("downloads", new JsonObject { ["asset"] = id, ["range"] = r.H("Range") });
             return new Reply { bytes = a.data, type = a.contentType ?? "application/octet-stream" };
         }
 
@@ -637,6 +654,7 @@ namespace StandIn.Server
             if (!s.content.ContainsKey(cid) || !CanWrite(me, cid)) return Status(403, "Not allowed");
             if (!s.roles.TryGetValue(cid, out var m)) s.roles[cid] = m = new Dictionary<string, string>();
             if (delete) m.Remove(entity); else m[entity] = r.Q("roles") ?? "";
+            if (!delete) s.Activity(me.id, cid, "shared");
             var t = s.TeamOf(cid);
             if (t != null) s.bus.Publish("entity/" + t.id + "/share", new JsonArray(cid).ToJsonString(Store.Opts));
             s.bus.Publish("entity/" + entity + "/rc/" + cid, "");
@@ -645,7 +663,7 @@ namespace StandIn.Server
 
         Reply Recents(Req r, User me, string[] rest, bool recents)
         {
-            var owner = rest.Length > 1 && rest[1].Length > 0 ? rest[1] : me.id;
+            var owner = rest.Length > 1 && rest[1].Length > 0 && rest[1] != "me" ? rest[1] : me.id;
             IEnumerable<JsonObject> a = s.activity;
             a = a.Where(x => Store.Str(x, "owner") == owner || !recents);
             if (r.Q("team") != null) a = a.Where(x => Store.Str(x, "team") == r.Q("team"));
@@ -731,7 +749,9 @@ namespace StandIn.Server
                     }
                 case "teams":
                     {
-                        var t = new Team { id = Store.NewId("t"), name = Store.Str(b, "name") ?? "team" };
+                        // an integration's team (e.g. a cloud drive's) has the integration's key in its id: t.{key}-{id}
+                        var key = Store.Str(b, "integration");
+                        var t = new Team { id = string.IsNullOrEmpty(key) ? Store.NewId("t") : "t." + key + "-" + Store.NewId(null), name = Store.Str(b, "name") ?? "team" };
                         foreach (var m in (b["members"] as JsonArray) ?? new JsonArray()) if (s.users.ContainsKey(m.ToString())) t.members.Add(m.ToString());
                         if (b["fields"] is JsonObject f) foreach (var kv in f) t.fields[kv.Key] = kv.Value?.DeepClone();
                         s.teams[t.id] = t;
@@ -758,6 +778,13 @@ namespace StandIn.Server
                         var uid = Store.Str(b, "userid"); var key = Store.Str(b, "key");
                         if (uid == null || key == null || !s.users.ContainsKey(uid)) return Status(400);
                         s.integrations[uid + "/" + key] = (b["access"] as JsonObject)?.DeepClone() as JsonObject ?? new JsonObject();
+                        return Ok();
+                    }
+                case "flushlogs":
+                    {
+                        // what the support page does: ask a user's devices to send their logs
+                        if (!s.users.ContainsKey(Store.Str(b, "userid") ?? "")) return Status(404);
+                        s.bus.Publish("entity/" + Store.Str(b, "userid") + "/flushlogs", "");
                         return Ok();
                     }
                 case "record":

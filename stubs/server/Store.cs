@@ -12,7 +12,7 @@ namespace StandIn.Server
     public class Team { public string id, name; public List<string> members = new List<string>(); public JsonObject fields = new JsonObject(); }
     public class Asset { public string id, contentType, hash; public byte[] data; }
     public class Pin { public string pin, secret, userid; }
-    public class Multi { public string id, assetid, contentType; public SortedDictionary<int, byte[]> parts = new SortedDictionary<int, byte[]>(); }
+    public class Multi { public bool log; public string id, assetid, contentType, userid; public SortedDictionary<int, byte[]> parts = new SortedDictionary<int, byte[]>(); }
 
     public class Store
     {
@@ -33,7 +33,7 @@ namespace StandIn.Server
         public readonly Dictionary<string, Dictionary<string, string>> roles = new Dictionary<string, Dictionary<string, string>>(); // contentid -> entity -> roles
         public readonly Dictionary<string, JsonObject> integrations = new Dictionary<string, JsonObject>(); // userid/key -> access
         public readonly List<JsonObject> activity = new List<JsonObject>();
-        // what arrived for the record (jobs, logs, reports, metrics, debug commands, presence): readable at /standin/record/{kind}
+        // what arrived for the record (jobs, logs, reports, metrics, downloads, speech, debug commands, MQTT logs): readable at /standin/record/{kind}
         public readonly Dictionary<string, List<JsonNode>> record = new Dictionary<string, List<JsonNode>>();
 
         public static readonly System.Text.Json.JsonSerializerOptions Opts = new System.Text.Json.JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -75,13 +75,15 @@ namespace StandIn.Server
         }
 
         // Roles a user has on content: "rw" for the owning team's members, else what acl/roles gave on it or an ancestor
+        // (roles a(dmin) and e(dit) write, v(iew) reads)
         public string Rights(string userid, string id)
         {
             if (id.StartsWith("uf.") && id == ReplaceType(userid, "uf")) return "rw";
             var t = TeamOf(id);
             if (t != null && t.members.Contains(userid)) return "rw";
             foreach (var x in new[] { id }.Concat(Ancestors(id)))
-                if (roles.TryGetValue(x, out var r) && r.TryGetValue(userid, out var s)) return s.Contains("edit") || s.Contains("owner") ? "rw" : "r";
+                if (roles.TryGetValue(x, out var r) && r.TryGetValue(userid, out var s))
+                    return s.Split(',').Any(k => k == "a" || k == "e" || k == "admin" || k == "edit" || k == "owner") ? "rw" : "r"; // the SDK sends a/e/v
             return null;
         }
 

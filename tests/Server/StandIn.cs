@@ -91,7 +91,7 @@ namespace Tests.Server
             return p;
         }
 
-        static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -128,6 +128,13 @@ namespace Tests.Server
             return (t["wid"].ToString(), t["wcontent"].ToString());
         }
 
+        // A team of an integration (a cloud drive's): its id carries the integration's key, t.{key}-…
+        public (string id, string folder) IntegrationTeam(string key, string name, params string[] members)
+        {
+            var t = Post("standin/teams", new JsonObject { ["name"] = name, ["integration"] = key, ["members"] = new JsonArray(Array.ConvertAll(members, m => (JsonNode)m)) });
+            return (t["wid"].ToString(), t["wcontent"].ToString());
+        }
+
         public void Dispose()
         {
             try { if (server != null && !server.HasExited) { server.Kill(); server.WaitForExit(); } } catch (Exception) { }
@@ -153,7 +160,7 @@ namespace Tests.Server
         public readonly Lines log = new Lines();
         readonly bool ownDir;
 
-        public Sdk(StandIn si, string dir = null, Action<ApiArgs> more = null)
+        public Sdk(StandIn si, string dir = null, Func<ApiArgs, ApiArgs> more = null)
         {
             ownDir = dir == null;
             this.dir = dir ?? Path.Combine(Path.GetTempPath(), "portsdk-" + Guid.NewGuid().ToString("N"));
@@ -163,7 +170,7 @@ namespace Tests.Server
             args2.appFilesPath = this.dir;
             args2.appCachePath = this.dir;
             args2.incrementalEdits = true;
-            more?.Invoke(args2);
+            if (more != null) args2 = more(args2);
             api = new Api(args2);
         }
 
