@@ -381,18 +381,25 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 
-    // Deep copy of a GameObject tree for Instantiate: fields that point inside the source tree point inside the copy.
+    // Copy of a GameObject tree for Instantiate, as Unity makes it: engine components are copied whole; the
+    // project's components are created anew (their field initializers run) and get their serialized fields
+    // copied (lists, arrays and [Serializable] classes deep, UnityEvents fresh); references to objects inside
+    // the tree point inside the copy.
     static class Cloner
     {
         static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly Assembly engine = typeof(Object).Assembly;
+        static readonly object Skip = new object();
         internal static object ShallowCopy(object o) => memberwiseClone.Invoke(o, null);
 
         internal static GameObject CloneGameObject(GameObject original, Transform parent, bool worldPositionStays)
         {
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            var clone = CopyTree(original, map);
-            foreach (var pair in map.ToArray())
-                if (pair.Value is Component c) Remap(c, map);
+            var pairs = new List<(Component src, Component dst)>();
+            var clone = CopyTree(original, map, pairs);
+            foreach (var (src, dst) in pairs)
+                if (dst.GetType().Assembly == engine) Remap(dst, map);
+                else CopyProjectFields(src, dst, map);
             clone.name = original.name + "(Clone)";
             clone.transform.SetParent(parent, worldPositionStays);
             var before = new Dictionary<GameObject, bool>();
@@ -401,7 +408,7 @@ namespace UnityEngine
             return clone;
         }
 
-        static GameObject CopyTree(GameObject src, Dictionary<object, object> map)
+        static GameObject CopyTree(GameObject src, Dictionary<object, object> map, List<(Component, Component)> pairs)
         {
             var dst = (GameObject)Activator.CreateInstance(typeof(GameObject), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new object[] { null, Array.Empty<Type>() }, null);
             Scene.gameObjects.Remove(dst);
@@ -412,24 +419,81 @@ namespace UnityEngine
             map[src] = dst;
             foreach (var c in src.components)
             {
-                var cc = (Component)ShallowCopy(c);
-                typeof(Object).GetField("instanceId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(cc, System.Threading.Interlocked.Increment(ref Scene.cloneIds) + 1000000000);
+                Component cc;
+                if (c.GetType().Assembly == engine)
+                {
+                    cc = (Component)ShallowCopy(c);
+                    typeof(Object).GetField("instanceId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(cc, System.Threading.Interlocked.Increment(ref Scene.cloneIds) + 1000000000);
+                }
+                else
+                {
+                    cc = (Component)Activator.CreateInstance(c.GetType(), true);
+                    // the engine's own state of the component (enabled, …)
+                    for (var t = c.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+                        if (t.Assembly == engine)
+                            foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                                f.SetValue(cc, f.GetValue(c));
+                }
                 cc.gameObjectValue = dst;
                 dst.components.Add(cc);
                 map[c] = cc;
-                if (cc is Transform t)
+                pairs.Add((c, cc));
+                if (cc is Transform t2)
                 {
-                    typeof(GameObject).GetField("transformValue", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dst, t);
-                    t.ResetChildren();
+                    typeof(GameObject).GetField("transformValue", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dst, t2);
+                    t2.ResetChildren();
                 }
             }
             Scene.gameObjects.Add(dst);
             foreach (var child in src.transform.Children)
             {
-                var cg = CopyTree(child.gameObject, map);
+                var cg = CopyTree(child.gameObject, map, pairs);
                 cg.transform.SetParentInternal(dst.transform);
             }
             return dst;
+        }
+
+        static bool Serialized(FieldInfo f) =>
+            !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
+
+        static void CopyProjectFields(object src, object dst, Dictionary<object, object> map, int depth = 0)
+        {
+            for (var t = src.GetType(); t != null && t.Assembly != engine; t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!Serialized(f)) continue;
+                    var v = CopyValue(f.GetValue(src), map, depth);
+                    if (v != Skip) f.SetValue(dst, v);
+                }
+        }
+
+        static object CopyValue(object v, Dictionary<object, object> map, int depth)
+        {
+            if (v == null) return null;
+            if (v is Object o) return map.TryGetValue(o, out var m) ? m : o;
+            var type = v.GetType();
+            if (type.IsPrimitive || type.IsEnum || type.IsValueType || v is string) return v;
+            if (depth > 7) return Skip;
+            if (v is Array arr && arr.Rank == 1)
+            {
+                var copy = Array.CreateInstance(type.GetElementType(), arr.Length);
+                for (var i = 0; i < arr.Length; i++) { var e = CopyValue(arr.GetValue(i), map, depth + 1); copy.SetValue(e == Skip ? null : e, i); }
+                return copy;
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var copy = (IList)Activator.CreateInstance(type);
+                foreach (var item in (IList)v) { var e = CopyValue(item, map, depth + 1); copy.Add(e == Skip ? null : e); }
+                return copy;
+            }
+            if (!type.IsSerializable || typeof(Delegate).IsAssignableFrom(type)) return Skip;
+            if (v is UnityEngine.Events.UnityEventBase) return Activator.CreateInstance(type, true);
+            if (type.Assembly == engine) return ShallowCopy(v);
+            var obj = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+            if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+                obj = Activator.CreateInstance(type, true);
+            CopyProjectFields(v, obj, map, depth + 1);
+            return obj;
         }
 
         static void Remap(Component c, Dictionary<object, object> map)

@@ -64,7 +64,7 @@ namespace Tests.Server
             }
         }
 
-        class Fetch : Port.Work.DownloadFile
+        class Fetch : global::Port.Work.DownloadFile
         {
             public string file; public Exception error; public bool done;
             public Fetch(Api api, string assetid) : base(api, assetid, null) { }
@@ -154,13 +154,13 @@ namespace Tests.Server
             a.Pump(1500);
 
             SearchResultsArgs? local = null;
-            var run = a.api.StartSearch(new SearchOpts { team = team.id, filter = new Port.Parse.StringFilter { pattern = "blue" } }, r => local = r);
+            var run = a.api.StartSearch(new SearchOpts { team = team.id, filter = new global::Port.Parse.StringFilter { pattern = "blue" } }, r => local = r);
             Assert.True(a.Until(() => local != null), "no local results");
             run.Cancel();
             Assert.Equal(new[] { blue.id }, local.Value.contents.Select(c => c.id));
 
             SearchResultsArgs? remote = null;
-            a.api.StartSearch(new SearchOpts { team = drive.id, filter = new Port.Parse.StringFilter { pattern = "blue" } }, r => remote = r);
+            a.api.StartSearch(new SearchOpts { team = drive.id, filter = new global::Port.Parse.StringFilter { pattern = "blue" } }, r => remote = r);
             Assert.True(a.Until(() => remote != null), "no remote results");
             Assert.Equal(new[] { plan.id }, remote.Value.contents.Select(c => c.id));
             Assert.ThrowsAny<Exception>(() => a.api.StartSearch(new SearchOpts(), r => { }));

@@ -78,8 +78,8 @@ namespace Tests.Server
 
             // integrations: the access token of a connected integration; none for one not connected
             si.Post("standin/integrations", new JsonObject { ["userid"] = ann.id, ["key"] = "bim360", ["access"] = new JsonObject { ["access_token"] = "tok-123" } });
-            Assert.Equal("tok-123", new Port.Rest.GetIntegrationAccessToken(a.api, "bim360").GetIntegration(default)?.AccessToken);
-            Assert.Null(new Port.Rest.GetIntegrationAccessToken(b.api, "bim360").GetIntegration(default));
+            Assert.Equal("tok-123", new global::Port.Rest.GetIntegrationAccessToken(a.api, "bim360").GetIntegration(default)?.AccessToken);
+            Assert.Null(new global::Port.Rest.GetIntegrationAccessToken(b.api, "bim360").GetIntegration(default));
         }
 
         // 13. logs: to a file (refused on a machine not on the SDK's allow list), uploaded over HTTP when the backend asks,
