@@ -2,6 +2,7 @@ using Jalvofen;
 using Port;
 using TMPro;
 using UnityEngine;
+using Color = UnityEngine.Color;
 using UnityEngine.UI;
 
 namespace Wild {

@@ -9,3 +9,4 @@ gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -DUSER32 -o lib/libUser32.so win
 gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libAudioPluginOculusSpatializer.so oculus_spatializer.c
 gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libWildNative.so wild_native.c
 gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libassimp.so ws_assimp_helper.c -Wl,--no-as-needed -l:libassimp.so.5
+gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o lib/libSketchUpAPI2.so sketchup_api.c -lm

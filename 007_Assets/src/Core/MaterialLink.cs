@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using Status = Wild.Assets.Status;
 using Wild.Assets;
 using Port;
 
@@ -112,7 +113,7 @@ namespace Wild
 
         void OnGameObject( GameObjectStatus status ) {
             if( status.mockRegistry != null && status.state == Status.State.Ok ) {
-                OnMaterialReady?.Invoke( status.mockRegistry.GetMaterial( 0 ) );
+                OnMaterialReady?.Invoke( status.mockRegistry.GetMaterial( 0, false ) );
             }
         }
     }

@@ -116,7 +116,7 @@ namespace Wild {
         /// Nodes and/or assets whose visibility follows the hidden count
         /// </summary>
         List<ILayerMember> members;
-        internal List<(string, PseudoLayerMember)> layers = new List<(string, PseudoLayerMember)>();
+        internal List<(string layerId, PseudoLayerMember layerMember)> layers = new List<(string, PseudoLayerMember)>();
         bool membersVisible {
             get {
                 return hiddenCount == 0;

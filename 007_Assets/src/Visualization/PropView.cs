@@ -4,6 +4,7 @@ using Jalvofen;
 using Port;
 using Unity.Collections;
 using UnityEngine;
+using Material = UnityEngine.Material;
 using Color = UnityEngine.Color;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

@@ -1,6 +1,7 @@
 using Port;
 using TMPro;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using UnityEngine.UI;
 using System;
 using System.Linq;
@@ -122,7 +123,7 @@ namespace Wild
                     VRUIVisibilityGroup.PackedFlags packedState = (VRUIVisibilityGroup.PackedFlags)grp.packedState;
 
                     visibilityGroup.gameObject.SetLayerRecursively(inheritedLayer);
-                    visibilityGroup.Init(person.id, grp.groupIndex, inheritedLayer, 0);
+                    visibilityGroup.Init(person.id, grp.groupIndex, inheritedLayer, 0, grp.rows.Count);
                     visibilityGroup.SetHeaderText(grp.name);
                     visibilityGroup.ApplyPackedFlags(packedState);
                     bool groupVisible = packedState.HasFlag(VRUIVisibilityGroup.PackedFlags.Visible);

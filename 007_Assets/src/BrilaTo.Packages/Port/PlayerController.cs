@@ -4,6 +4,7 @@ using System.Linq;
 using Jalvofen;
 using Port;
 using UnityEngine;
+using Color = UnityEngine.Color;
 using Material = UnityEngine.Material;
 using UnityEngine.Rendering.Universal;
 using static Wild.VR;

@@ -58,7 +58,7 @@ namespace Wild.Mock.Unity
         public int mipmapCount { get; protected set; }
         public TextureFormat format { get; protected set; }
 
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int mipLevel)
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int mipLevel = 0)
         {
             if (mipLevel < 0 || mipLevel >= mipmapCount)
             {

@@ -15,6 +15,8 @@ namespace Wild
 			TOOL_HEAD,
 			// When you are on VR UI mode
 			VRUI,
+			// Light: the VR UI cursor, Off: back to the default one; likewise while the quick access canvas is open / closed
+			Light = VRUI, Off = DEFAULT, CanvasOpen = VRUI, CanvasClosed = DEFAULT,
 		}
 
 

@@ -59,7 +59,7 @@ namespace Wild.Pipeline {
             ++maxConcurrentRequests;
             if (requestsCompleted == assetMap.Count) {
                 outPins[0].data = importObj;
-                Finish();
+                Finish(new NodeResult());
             }
         }
 
@@ -84,7 +84,7 @@ namespace Wild.Pipeline {
         public void RunWork(RunArgs args, Api port) {
             if (assetMap.Count <= 0) {
                 outPins[0].data = importObj;
-                Finish();
+                Finish(new NodeResult());
                 return;
             }
             args.coroutineRunner.StartCoroutine(RunWorkCoroutine(args, port));

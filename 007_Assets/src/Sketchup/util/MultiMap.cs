@@ -39,6 +39,16 @@ namespace Sketchup.Unity
 			}
 		}
 
+		public bool Contains(KeyValuePair<K, V> item)
+		{
+			return map.TryGetValue(item.Key, out var collection) && collection.Contains(item.Value);
+		}
+
+		public bool Remove(KeyValuePair<K, V> item)
+		{
+			return map.TryGetValue(item.Key, out var collection) && collection.Remove(item.Value);
+		}
+
 		public IEnumerator<KeyValuePair<K, V>> GetEnumerator()
 		{
 			using (var mapEnumerator = map.GetEnumerator())

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using Port;
 
 namespace Wild

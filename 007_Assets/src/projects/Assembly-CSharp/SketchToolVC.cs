@@ -1,5 +1,6 @@
 using Port;
 using UnityEngine;
+using Color = UnityEngine.Color;
 using Material = UnityEngine.Material;
 
 namespace Wild

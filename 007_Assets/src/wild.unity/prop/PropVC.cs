@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Port;
 //using Port.Geometry3d;
 using UnityEngine;
+using Status = Wild.Assets.Status;
 using UnityEngine.Assertions;
 using Wild.Assets;
 using Color = UnityEngine.Color;

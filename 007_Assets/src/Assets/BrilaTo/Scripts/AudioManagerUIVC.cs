@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Port;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 using UnityEngine.UI;
 using TMPro;
 

@@ -566,12 +566,12 @@ namespace Wild
 
         void HideWebScreen()
         {
-            webScreen.Hide(animated:false);
+            webScreen.Hide(animate:false);
         }
 
         void ShowWebScreen()
         {
-            webScreen.Show(animated:false);
+            webScreen.Show(animate:false);
         }
 
         // Used for resizing the webscreen when the window resizes

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Port;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 namespace Wild
 {

@@ -18,9 +18,9 @@ namespace Wild
         private string instanceId;
         private bool bound;
 
-        private readonly List<UIViewElementVC> elements = new List<UIViewElementVC>();
-        private readonly List<UIViewBinder> binders = new List<UIViewBinder>();
-        private readonly List<UIViewPrefab> children = new List<UIViewPrefab>();
+        private List<UIViewElementVC> elements;
+        private List<UIViewBinder> binders;
+        private List<UIViewPrefab> children;
 
         #region IUIViewContext
         public virtual string id => parentContext.id + "_" + instanceId;
@@ -48,6 +48,9 @@ namespace Wild
         protected virtual void BindInternal(IUIViewContext context)
         {
             bound = true;
+            elements = new List<UIViewElementVC>();
+            binders = new List<UIViewBinder>();
+            children = new List<UIViewPrefab>();
             var nested = new List<UIViewPrefab>();
             Collect(transform, nested);
             foreach (var element in elements)
@@ -82,8 +85,6 @@ namespace Wild
             {
                 element.Unbind(this);
             }
-            elements.Clear();
-            binders.Clear();
             parentPrefab?.children.Remove(this);
             parentPrefab = null;
             parentContext = null;

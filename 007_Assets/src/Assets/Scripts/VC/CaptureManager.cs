@@ -637,5 +637,15 @@ namespace Wild
         {
             RemoveAndCancelDelayedThumbnailRequest(viewpointId);
         }
+
+        // Drops every thumbnail job not yet captured (waiting or queued), cancelling each.
+        public void Flush()
+        {
+            if (delayedThumbnailRequests != null)
+                foreach (var viewpointId in new List<string>(delayedThumbnailRequests.Keys))
+                    RemoveAndCancelDelayedThumbnailRequest(viewpointId);
+            while (viewpointThumbnailUpdateQueue != null && viewpointThumbnailUpdateQueue.Count > 0)
+                viewpointThumbnailUpdateQueue.Dequeue().job.Cancel();
+        }
     }
 }

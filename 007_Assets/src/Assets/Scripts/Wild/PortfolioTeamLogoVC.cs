@@ -163,7 +163,7 @@ namespace Wild
 			base.CallToAction();
 			if (isMine)
 			{
-				port.RequestTeamChange(team.id);
+				port.RequestTeamChange(team.id, new Port.RequestTeamChangeOpts());
 			}
 		}
 	}

@@ -11,6 +11,7 @@ using Wild.UnityExtensions;
 using Wild.Unity;
 
 using Sketchup.Unity;
+using UnitTypes = Wild.Units.UnitTypes;
 
 namespace Wild {
 	public class SketchupImporter {

@@ -1,6 +1,7 @@
 using Port;
 using TMPro;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 namespace Wild
 {

@@ -62,7 +62,7 @@ namespace Wild
         public bool isSelf { get; private set; }
         public float localScale { get { return transform.localScale.y; } }
         public float scale { get { return transform.lossyScale.y; } }
-        public Person data => port.GetPerson(id);
+        public Port.Person data => port.GetPerson(id);
         public bool inWorkshop => roomVC.inWorkshop;
         public bool isLoggedIn => id != "-" && id != "";
         public bool isInWelcomeSpace => space.isWelcomeSpace;
@@ -279,7 +279,7 @@ namespace Wild
             viewRegistry.Add("AUDS", audioSettingsView);
             callbacks["As"] = audioSettingsView.OnAudioSettingsSerializer;
 
-            if(data is Person pers)
+            if(data is Port.Person pers)
             {
                 this.PerformCallback(this.spaceId + "R", pers.GetData(this.spaceId + "R"));
                 this.PerformCallback("Ki", pers.GetData("Ki"));
@@ -548,7 +548,7 @@ namespace Wild
                 {
                     userIconLoader = new TaggedRefLoader(
                         tag: "thumbnail",
-                        params_: new Assets.TextureParams()
+                        texParams: new Assets.TextureParams()
                         {
                             filter = FilterMode.Bilinear,
                             mipmap = true,

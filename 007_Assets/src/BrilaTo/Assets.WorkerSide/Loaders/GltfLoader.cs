@@ -15,10 +15,16 @@ namespace Wild.Assets
     using UnityGLTF.Extensions;
     using Utils;
     using GltfExtensions;
-    using Loader;
-    using URI;
+    //using Loader;
+    //using URI;
     using Material = UnityEngine.Material;
     using Color = UnityEngine.Color;
+    using Texture = UnityEngine.Texture;
+    using Texture2D = UnityEngine.Texture2D;
+    using Worker = Port.Worker;
+    using AssetMetadata = Wild.AssetMetadata;
+    using NodeData = Wild.NodeData;
+    using MeshSubdata = Wild.MeshSubdata;
 
     public class GltfLoader : IGameObjectLoader
     {

@@ -13,7 +13,7 @@ namespace Wild
 			return index < 0 ? "" : uri.Substring(0, index + 1);
 		}
 
-		public static bool IsBase64Uri(string uri)
+		public static bool IsBase64Uri(this string uri)
 		{
 			return uri.StartsWith("data:", StringComparison.Ordinal) && uri.IndexOf(Base64Marker, StringComparison.Ordinal) > 0;
 		}

@@ -11,7 +11,7 @@ namespace Wild.Assets
 	/// <summary>
 	/// A mock registry that stores results in a dictionary.  Will dynamically create results.
 	/// </summary>
-	class MockRegistry : IGameObjectMockRegistry
+	class MockRegistry : IGameObjectMockRegistry, Wild.Mock.Unity.ITextureProvider
 	{
 		public MockRegistry(FileRegistry fileRegistry, string wrefBase, MaterialVariantRegistry materialVariantRegistry = null)
 		{
@@ -62,6 +62,14 @@ namespace Wild.Assets
 				materialMap[mockMaterial] = unityMat = mockMaterial.Construct(this);
 			}
 			return unityMat;
+		}
+
+		/// <summary>
+		/// Gets the id-th material built so far (in the order the mock materials were constructed)
+		/// </summary>
+		public UnityEngine.Material GetMaterial(int id, bool enableVertexColors)
+		{
+			return id >= 0 && id < materialMap.Count ? materialMap.Values.ElementAt(id) : null;
 		}
 
 		private void SetMaterialTexture(UnityEngine.Material unityMat,

@@ -178,11 +178,11 @@ internal class ToursController : IToursController {
   }
 
   public void PresentNextViewpoint() {
-    pc.primaryRoom.PresentNextViewpoint();
+    pc.primaryRoom.PresentNextViewpoint(true);
   }
 
   public void PresentPrevViewpoint() {
-    pc.primaryRoom.PresentPrevViewpoint();
+    pc.primaryRoom.PresentPrevViewpoint(true);
   }
 }
 }

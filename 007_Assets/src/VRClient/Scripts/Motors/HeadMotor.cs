@@ -151,7 +151,7 @@ namespace Wild {
 
       newPosesEvent = new DevicesEvent(this,
         DummyVRDevice.offlineLeftHand,
-        DummyVRDevice.offlineRightHand);
+        DummyVRDevice.offlineRightHand, null);
 
       teleportFloorMask = 1 << (int)LayerManager.WALL;
 

@@ -44,7 +44,7 @@ namespace Wild
 
     public interface IViewpointManager
     {
-        IViewpointGroup GetDefaultViewpointGroup( bool create );
+        IViewpointGroup GetDefaultViewpointGroup( bool create = false );
         bool TryGetViewpoint( string id, out IViewpoint viewpoint );
         void RegisterViewpoint( IViewpointData viewpoint );
         void UnregisterViewpoint( IViewpointData viewpoint );

@@ -67,7 +67,7 @@ internal class PeopleListView : IPeopleListView {
     UpdatePeopleList();
   }
 
-  MyPerson CreatePersonEntry(Person person) {
+  MyPerson CreatePersonEntry(Port.Person person) {
     return new MyPerson {DeviceId = person.Id, FullName = person.Name.ToString(), UserFolderId = person.GetUserFolderId()};
   }
 

@@ -48,7 +48,7 @@ namespace Wild
             }
         }
 
-        public (V[],MeshBuilderSubmesh<M>[])[] Build(Func<M,bool> filter) {
+        public (V[],MeshBuilderSubmesh<M>[])[] Build(Func<M,bool> filter = null) {
             var remap = new int[vertexMap.Count];
             var rremap = new int[vertexMap.Count];
             var kvps = filter == null ? indexListMap : indexListMap.Where(kvp => filter(kvp.Key));

@@ -53,7 +53,7 @@ public abstract class SpaceController : WildspaceComponent {
   public string id { get; private set; }
   public virtual bool canEdit => false;
 
-  readonly List<Person> people = new List<Person>();
+  readonly List<Port.Person> people = new List<Port.Person>();
 
   private Dictionary<PlayerController, RoomController> rooms;
 
@@ -182,7 +182,7 @@ public abstract class SpaceController : WildspaceComponent {
     // Project to XZ plane.
     var rot = Quaternion.LookRotation(new Vector3(gaze.x, 0.0f, gaze.z), Vector3.up);
     int index = 0;
-    foreach (Person p in port.people) {
+    foreach (Port.Person p in port.people) {
       if (p.Id == gathererDeviceId) continue;
       pms.currentTransform.position = GetGatherPosition(index, pos, rot, scale);
       pms.currentTransform.rotation = Quaternion.LookRotation(pos - pms.currentTransform.position, Vector3.up);

@@ -200,7 +200,7 @@ namespace Wild.Pipeline
 								}
 							}
 
-							updateCommands.AddSetMetadata(propContent.id + "_" + r.name, metadata, replaceExisting: true);
+							updateCommands.AddSetMetadata(propContent.id + "_" + r.name, metadata, atomic: true);
 
 							if (updateCommands.count >= commandBatchLimit)
 							{

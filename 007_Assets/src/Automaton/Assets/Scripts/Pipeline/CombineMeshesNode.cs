@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
+using Wild.Unity;
 
 namespace Wild.Pipeline
 {

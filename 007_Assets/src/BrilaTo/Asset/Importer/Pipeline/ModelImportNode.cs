@@ -8,6 +8,7 @@ using Wild.Gltf.Unity;
 using Port;
 using Material = UnityEngine.Material;
 using Transform = UnityEngine.Transform;
+using Color = UnityEngine.Color;
 using Wild.Assets;
 using WildMath;
 using Wild.Gltf;

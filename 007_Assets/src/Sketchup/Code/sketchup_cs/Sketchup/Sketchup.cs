@@ -291,7 +291,7 @@ namespace Sketchup.Interop
             return rslt;
         }
 
-        public (int, int) GetImageDimensions()
+        public (int width, int height) GetImageDimensions()
         {
             int width;
             int height;
@@ -448,7 +448,7 @@ namespace Sketchup.Interop
             return transformation;
         }
 
-        public (double, double) GetDimensions()
+        public (double width, double height) GetDimensions()
         {
             double width;
             double height;

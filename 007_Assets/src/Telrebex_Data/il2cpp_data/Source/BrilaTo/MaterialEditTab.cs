@@ -5,6 +5,7 @@ using AdvancedColorPicker;
 using Wild.Assets;
 using TMPro;
 using UnityEngine;
+using Status = Wild.Assets.Status;
 using UnityEngine.UI;
 using Color = UnityEngine.Color;
 using Wild.Unity;

@@ -1,6 +1,7 @@
 //using CommonTools;
 using System;
 using UnityEngine;
+using WildMath;
 //using Utils;
 using static Wild.VR;
 
@@ -303,7 +304,7 @@ namespace Wild
                     // Do a viewpoint adjustment
                     if (!string.IsNullOrEmpty(targetViewpointId))
                     {
-                        device.room.PresentViewpointId(targetViewpointId, adjustElevation:true);
+                        device.room.PresentViewpointId(targetViewpointId);
                         return;
                     }
 

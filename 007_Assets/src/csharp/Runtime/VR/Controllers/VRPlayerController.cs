@@ -23,7 +23,7 @@ namespace Wild {
                         "",
                         NotificationTargets.HMD,
                         NotificationLevel.Critical,
-                        duration: 0);
+                        priority: 0);
                 }
                 return selectSpaceNotification;
             }

@@ -207,7 +207,7 @@ namespace Wild
                     try
                     {
                         string teamId = data["id"].Value;
-                        port.RequestTeamChange(teamId);
+                        port.RequestTeamChange(teamId, new Port.RequestTeamChangeOpts());
                     }
                     catch
                     {

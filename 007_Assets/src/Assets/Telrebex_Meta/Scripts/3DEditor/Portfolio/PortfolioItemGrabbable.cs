@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 using Port;
 using Port.Msg;
@@ -422,7 +423,7 @@ namespace Wild {
 					cud.rotation = rot;
 					float s;
 
-					var p = src as Prop;
+					var p = src as Port.Prop;
 					if (p != null && p.proptype == MATERIAL) {
 						s = MaterialSpawnScale * currentRoom.transform.lossyScale.x / currentRoom.space.spaceTransform.lossyScale.x;
 					} else if (src is Browser) {
@@ -462,7 +463,7 @@ namespace Wild {
 			update.position = pos;
 			update.rotation = rot;
 
-			Prop p = src as Prop;
+			Port.Prop p = src as Port.Prop;
 			if (p != null && p.proptype == MATERIAL) {
 				var s = MaterialSpawnScale * currentRoom.transform.lossyScale.x / currentRoom.space.spaceTransform.lossyScale.x;
 				update.scale = PortSdk.PortVec(Vector3.one * s);

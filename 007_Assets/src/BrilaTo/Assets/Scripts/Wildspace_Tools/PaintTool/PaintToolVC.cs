@@ -1,5 +1,6 @@
 using Port;
 using UnityEngine;
+using Status = Wild.Assets.Status;
 using Color = UnityEngine.Color;
 using Material = UnityEngine.Material;
 using Wild.Assets;

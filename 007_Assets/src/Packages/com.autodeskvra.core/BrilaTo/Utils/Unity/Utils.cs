@@ -13,20 +13,20 @@ namespace Wild.Unity {
     /// Set an object rotated, scaled and positioned by the matrix. If *mangleNames* is true, the game object will be
     /// renamed with the suffix ".QS".
     /// </summary>
-    public static GameObject SetAffineTransform(GameObject obj, Matrix4x4 mat, bool mangleNames = true) {
+    public static GameObject SetAffineTransform(this GameObject obj, Matrix4x4 mat, bool mangleNames = true) {
       // rotation components + scale
       mat.RotationComponent().SingularValueDecomposition(out var Q, out var S, out var V, Utils.epsilonSVD);
       return SetAffineTransform(obj, mat.GetColumn(3), Q, S, V, mangleNames);
     }
 
-    public static GameObject SetAffineTransform(GameObject obj, Matrix4x4 mat, out Quaternion Q, out Vector3 S, out Quaternion V, bool mangleNames = true)
+    public static GameObject SetAffineTransform(this GameObject obj, Matrix4x4 mat, out Quaternion Q, out Vector3 S, out Quaternion V, bool mangleNames = true)
     {
       // rotation components + scale
       mat.RotationComponent().SingularValueDecomposition(out Q, out S, out V, Utils.epsilonSVD);
       return SetAffineTransform(obj, mat.GetColumn(3), Q, S, V, mangleNames);
     }
 
-    public static GameObject SetAffineTransform(GameObject obj, Vector3 localPosition, Quaternion Q, Vector3 S, Quaternion V, bool mangleNames = false) {
+    public static GameObject SetAffineTransform(this GameObject obj, Vector3 localPosition, Quaternion Q, Vector3 S, Quaternion V, bool mangleNames = false) {
       var parent = obj.transform.parent;
       var name = obj.name;
 
@@ -54,7 +54,7 @@ namespace Wild.Unity {
       return obj;
     }
 
-    public static GameObject SetAffineTransform(GameObject obj, Quaternion Q, Vector3 S, Quaternion V, bool mangleNames = true) {
+    public static GameObject SetAffineTransform(this GameObject obj, Quaternion Q, Vector3 S, Quaternion V, bool mangleNames = true) {
       return SetAffineTransform(obj, Vector3.zero, Q, S, V, mangleNames);
     }
 

@@ -6,7 +6,7 @@ public static class PrimitiveHelper
 {
 	static readonly Dictionary<PrimitiveType, Mesh> meshes = new Dictionary<PrimitiveType, Mesh>();
 
-	public static Mesh GetPrimitiveMesh(PrimitiveType type)
+	public static Mesh GetPrimitiveMesh(this PrimitiveType type)
 	{
 		if (!meshes.TryGetValue(type, out Mesh mesh) || mesh == null)
 		{

@@ -317,7 +317,7 @@ namespace Wild
         {
             DetachTool();
             tool = Instantiate(template, transform, false);
-            tool.Attach(this);
+            tool.Attach(this, null);
             if(player.room != null)
             {
                 tool.canEdit = player.room.space.canEdit;

@@ -72,7 +72,7 @@ namespace Wild {
     private void OnMeshEnter(IAbility f, Triggerable c) {
       if(f is CubitAbilities) {
         CubitAbilities cubit = (CubitAbilities)f;
-        if(cubit != null && cubit.readyToGrab()) {
+        if(cubit != null && cubit.readyToGrab(null)) {
           CubitVC vc = cubit.GetComponent<CubitVC>();
           if (!activeCubits.Contains(vc)) {
             activeCubits.Add(vc);

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using MeshRenderer = UnityEngine.MeshRenderer;
+using MeshFilter = UnityEngine.MeshFilter;
 using Wild.Mock.Unity;
 using Object = Wild.Mock.Unity.Object;
 using Component = Wild.Mock.Unity.Component;

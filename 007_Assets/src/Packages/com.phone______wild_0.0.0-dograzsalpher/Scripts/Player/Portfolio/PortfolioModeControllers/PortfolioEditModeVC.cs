@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Events = Wild.Portfolio.Events;
 using Port;
 using Transform = UnityEngine.Transform;
 using static Wild.Portfolio;

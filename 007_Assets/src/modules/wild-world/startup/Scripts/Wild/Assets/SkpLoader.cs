@@ -45,9 +45,9 @@ namespace Wild.Assets
 			{
 				// use same file for now.  In future we may need a different file
 				// depending on the platform
-				int convertSegment = this.status.progress.AddSegment();
-				int loadModelSegment = this.status.progress.AddSegment();
-				int textureProgressSegment = this.status.progress.AddSegment();
+				int convertSegment = this.status.progress.AddSegment(1);
+				int loadModelSegment = this.status.progress.AddSegment(1);
+				int textureProgressSegment = this.status.progress.AddSegment(1);
 
 				var skpConverter = Converter.StartConvert(filename, Converter.ConvertOptions.LoadScene | Converter.ConvertOptions.LoadTopLevelInstancedComponents);
 				this.status.progress.EndSegment(convertSegment);
