@@ -40,7 +40,7 @@ public class NavBarScreenAR: NavBarScreenBase
 
         port.msg.Add<float>("ws_Ar_Scale", OnARScale);
         port.msg.Add<ARMode>("ws_Ar_Mode", OnARModeChange);
-        port.msg.Add<GenericTouchInput>("ws_inputT_" + Wild.Screen.MAIN, OnTouchInput);
+        port.msg.Add<GenericTouchInput>("ws_inputT_" + 1, OnTouchInput);
         port.msg.Add<bool>("ws_PresentationActive", OnPresentationActive);
     }
 
@@ -49,7 +49,7 @@ public class NavBarScreenAR: NavBarScreenBase
         
         port.msg.Remove<float>("ws_Ar_Scale", OnARScale);
         port.msg.Remove<ARMode>("ws_Ar_Mode", OnARModeChange);
-        port.msg.Remove<GenericTouchInput>("ws_inputT_" + Wild.Screen.MAIN, OnTouchInput);
+        port.msg.Remove<GenericTouchInput>("ws_inputT_" + 1, OnTouchInput);
         port.msg.Remove<bool>("ws_PresentationActive", OnPresentationActive);
     }
 

@@ -16,6 +16,7 @@ namespace RootMotion.FinalIK
         public Arm leftArm = new Arm();
         public Arm rightArm = new Arm();
         public float scale = 1f;
+        public int LOD; // 0..2: how much of the body the (absent) solver would solve
 
         [System.Serializable] public class Spine { public Transform headTarget; }
         [System.Serializable] public class Arm { public Transform target; }

@@ -17,6 +17,7 @@ public class TKTouch
 {
     public int fingerId;
     public Vector2 position;
+    public Vector2 startPosition;
 }
 
 public abstract class TKAbstractGestureRecognizer
@@ -32,6 +33,15 @@ public abstract class TKAbstractGestureRecognizer
         if (_trackingTouches.Count == 0) return Vector2.zero;
         var sum = Vector2.zero;
         foreach (var t in _trackingTouches) sum += t.position;
+        return sum / _trackingTouches.Count;
+    }
+
+    // the centre of the tracked touches where they began
+    public Vector2 startTouchLocation()
+    {
+        if (_trackingTouches.Count == 0) return Vector2.zero;
+        var sum = Vector2.zero;
+        foreach (var t in _trackingTouches) sum += t.startPosition;
         return sum / _trackingTouches.Count;
     }
 }
@@ -62,6 +72,7 @@ public class TKPanRecognizer : TKAbstractGestureRecognizer
     public float minimumDistanceToRecognize;
     public int minimumNumberOfTouches = 1;
     public int maximumNumberOfTouches = 2;
+    public Vector2 deltaTranslation;
     public TKPanRecognizer(float minPanDistanceCm = 0.5f) { minimumDistanceToRecognize = minPanDistanceCm; }
 }
 
@@ -70,6 +81,7 @@ public class TKPinchRecognizer : TKAbstractGestureRecognizer
     public event Action<TKPinchRecognizer> gestureRecognizedEvent;
     public event Action<TKPinchRecognizer> gestureCompleteEvent;
     public float minimumScaleDistanceToRecognize;
+    public float deltaScale;
 }
 
 public class TKRotationRecognizer : TKAbstractGestureRecognizer
@@ -77,6 +89,7 @@ public class TKRotationRecognizer : TKAbstractGestureRecognizer
     public event Action<TKRotationRecognizer> gestureRecognizedEvent;
     public event Action<TKRotationRecognizer> gestureCompleteEvent;
     public float minimumRotationToRecognize;
+    public float deltaRotation;
 }
 
 public class TouchKit

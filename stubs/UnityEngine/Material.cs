@@ -171,12 +171,16 @@ namespace UnityEngine
             data = new byte[count * stride];
         }
         public void Dispose() => data = null;
-        public void SetData(Array values)
+        public void SetData(Array values) => SetData(values, 0, 0, values.Length);
+        public void SetData(Array values, int managedBufferStartIndex, int computeBufferStartIndex, int count)
         {
             if (data == null) throw new ObjectDisposedException(nameof(ComputeBuffer));
             var size = System.Runtime.InteropServices.Marshal.SizeOf(values.GetType().GetElementType());
-            if (values.Length * size > data.Length) throw new ArgumentException("ComputeBuffer.SetData() : Accessing more data than the buffer holds");
-            Buffer.BlockCopy(values, 0, data, 0, values.Length * size);
+            if ((computeBufferStartIndex + count) * size > data.Length || managedBufferStartIndex + count > values.Length)
+                throw new ArgumentException("ComputeBuffer.SetData() : Accessing more data than the buffer holds");
+            var pin = System.Runtime.InteropServices.GCHandle.Alloc(values, System.Runtime.InteropServices.GCHandleType.Pinned);
+            try { System.Runtime.InteropServices.Marshal.Copy(pin.AddrOfPinnedObject() + managedBufferStartIndex * size, data, computeBufferStartIndex * size, count * size); }
+            finally { pin.Free(); }
         }
     }
 

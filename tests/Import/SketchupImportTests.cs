@@ -51,7 +51,7 @@ namespace Tests.Import
             "instance 0 0 -1 0 " + Identity + " 10 0 0 1 chair one\n" +
             "instance 0 2 -1 0 " + Identity + " 20 0 0 1 chair two\n";
 
-        static IEnumerable<Wild.Assets.Transform> Tree(Wild.Assets.Transform t)
+        static IEnumerable<global::Wild.Assets.Transform> Tree(global::Wild.Assets.Transform t)
         {
             yield return t;
             foreach (Wild.Assets.Transform child in t)

@@ -9,7 +9,7 @@ using Port.Time;
 using SimpleJSON;
 using Xunit;
 
-namespace Tests.Port
+namespace Tests.SdkApi
 {
     // The Port SDK (005_app) on its own: no backend here, the server address is loopback.
     public class ApiTests : IDisposable

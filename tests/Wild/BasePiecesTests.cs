@@ -8,7 +8,7 @@ using UnityEngine.StandIn;
 using Wild;
 using Xunit;
 
-namespace Tests.Wild
+namespace Tests.BasePieces
 {
     public class BasePiecesTests : IDisposable
     {

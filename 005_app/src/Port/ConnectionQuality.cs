@@ -21,7 +21,8 @@ namespace Port
             Disconnecting,
             Ok,
             Degraded,
-            Error
+            Error,
+            Disconnected = Disconnecting, Green = Ok, MissingHidden = Degraded
         };
 
         internal struct RestStatus

@@ -9,6 +9,7 @@ public struct EnterSpaceOpts
 		Normal      = 0,
 		Lurker      = 1,
 		Private     = 2,
+		JOIN_NO_NOTIF = Lurker, // join without notifying the others
 	}
 	public Mode mode     { get; set; }
 }

@@ -87,14 +87,14 @@ namespace Wild {
             });
         }
 
-        public Units GetCurrentUnit() {
-            var units = Units.Inches;
+        public Port.Units GetCurrentUnit() {
+            var units = Port.Units.Inches;
             switch ((uint)this.units.Value) {
                 case 0:
-                    units = Units.Feet;
+                    units = Port.Units.Feet;
                     break;
                 case 1:
-                    units = Units.Inches;
+                    units = Port.Units.Inches;
                     break;
             }
             return units;

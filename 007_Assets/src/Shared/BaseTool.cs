@@ -12,6 +12,7 @@ namespace Wild
     public bool squeezingGrip { get; protected set; }
     public bool squeezingTrigger { get; protected set; }
     public float squeezingTriggerAxis { get; protected set; }
+    public virtual bool uiMode { get; set; }
 
     public override void Attach(DeviceController device, CursorController rootCursor)
     {

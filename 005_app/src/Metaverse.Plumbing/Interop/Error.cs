@@ -20,6 +20,7 @@ namespace Port
 			UploadTooLarge,
 			UserAuthMissing,
 			UserSigninFailed,
+			CLOUD_FILE_UPLOAD_FAILED = UploadFailed,
 		}
 
 		// Status of the operation
@@ -149,7 +150,8 @@ namespace Port
 		public enum Modes
 		{
 			Me,
-			Peer
+			Peer,
+			Offline = Me, // my own notification, echoed locally
 		}
 		public Modes Mode { get; internal set; }
 
@@ -274,6 +276,7 @@ namespace Port
 		{
 			Added,
 			Removed,
+			Add = Added,
 		}
 		public Mode mode { get; private set; }
 		public UserList users { get; private set; }

@@ -29,6 +29,7 @@ namespace Port
     {
       Completed = 0,
       Drawing = 1,
+      COMPLETE = Completed, End = Completed, IN_PROGRESS = Drawing, Start = Drawing,
     }
 
     public SketchMeshUpdate() : base() { }

@@ -134,7 +134,7 @@ namespace Wild {
             transform.localScale = new Vector3(contentScale, contentScale, contentScale);
             transform.rotation = t.rotation;
             transform.position = t.position;
-            transform.Translate(nudge, Space.Self);
+            transform.Translate(nudge, UnityEngine.Space.Self);
 
             yield return new WaitForEndOfFrame();
 

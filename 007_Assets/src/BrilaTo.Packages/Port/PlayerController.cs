@@ -272,8 +272,8 @@ namespace Wild
             head.OnSkyBoxChanged += OnSkyboxChanged;
 
             // Set correct mouse locking
-            Cursor.lockState = CursorLockMode.None;
-            Cursor.visible = true;
+            UnityEngine.Cursor.lockState = CursorLockMode.None;
+            UnityEngine.Cursor.visible = true;
 
             port.OnTeamChangeRequested += OnTeamChangeRequested;
         }
@@ -384,7 +384,7 @@ namespace Wild
             if (iglooCam && e.GetKey() == InputKey.KEYBOARD)
             {
                 var kbe = (KeyboardInputEvent)e;
-                if (kbe.action == InputAction.BUTTON_DOWN && kbe.keycode == KeyCode.P)
+                if (kbe.action == InputEvent.Action.Down && kbe.keycode == KeyCode.P)
                 {
                     ToggleIglooPP();
                 }
@@ -754,7 +754,7 @@ namespace Wild
         {
             if (isGhost)
             {
-                this.platformSr.state = (int)PlayerPlatform.Ghost;
+                this.platformSr.state = (int)WildspaceController.PlatformMode.GHOST;
             }
             else
             {

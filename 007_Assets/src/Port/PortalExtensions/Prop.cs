@@ -35,7 +35,9 @@ namespace Wild
             MODEL,
             IMAGE,
             MATERIAL,
-            VIDEO
+            VIDEO,
+            GAME,
+            PLACE
         }
 
         public static readonly Vec4 identityQuatVec = PortSdk.PortVec(Quaternion.identity);

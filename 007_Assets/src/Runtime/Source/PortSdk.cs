@@ -95,8 +95,8 @@ namespace Wild
 
             port = new Port.Api(args2);
 
-            if (port.AcceptModule(Modules.voice))
-                port.LogM(Modules.voice, "Inputs: " + AudioInputDevices());
+            if (port.AcceptModule(Modules.audio))
+                port.LogM(Modules.audio, "Inputs: " + AudioInputDevices());
 
 
             port.msg.Add<PipeRequest>("ws_preq", OnPipeRequest);

@@ -328,6 +328,14 @@ public partial class ARPlayerController : PlayerController {
         didStartCalibration = true;
     }
 
+    // The tapped point on the floor becomes the space's origin
+    void SelectCalibrationPoint (Vector2 screenPoint) {
+        TouchSpaceResult result = GetTouchWorldPosition(screenPoint);
+        if (result.foundResult) {
+            StopCalibration(result.worldPosition, Quaternion.identity);
+        }
+    }
+
     void StopCalibration (Vector3 originPosition, Quaternion originRotation) {
         lastOriginPoint = originPosition;
         if (didStartCalibration) {

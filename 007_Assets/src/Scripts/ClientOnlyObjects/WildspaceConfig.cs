@@ -18,6 +18,8 @@ namespace Wild
     {
       get { return GetVariable(_PORT_SERVER); }
     }
+#else
+    public static string PORT_ServerAddress_deprecated => null; // release builds take the server from the command line only
 #endif
 
     public static bool RecordingMode

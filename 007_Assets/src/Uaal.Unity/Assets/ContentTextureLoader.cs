@@ -6,7 +6,7 @@ namespace Wild
 {
 	abstract class ContentTextureLoader : AssetTextureLoader
 	{
-		protected Port.Api port => Port.PortSdk.Instance.port;
+		protected Port.Api port => PortSdk.Instance.port;
 
 		string queriedContentId = null;
 		Port.Content content = null;

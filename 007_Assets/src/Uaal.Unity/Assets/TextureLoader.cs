@@ -18,8 +18,8 @@ namespace Wild
 		protected static Wild.Assets.FileRegistry fileRegistry => Wildspace.fileRegistry;
 
 		bool loadCompleted = false;
-		Wild.Assets.TextureStatus.ListenerHandle pendingStatusHandle = null;
-		Wild.Assets.TextureStatus.ListenerHandle loadedStatusHandle = null;
+		Wild.Assets.TextureStatus.ListenerHandle pendingStatusHandle = Wild.Assets.TextureStatus.InvalidListener;
+		Wild.Assets.TextureStatus.ListenerHandle loadedStatusHandle = Wild.Assets.TextureStatus.InvalidListener;
 
 		UnityEngine.Texture2D defaultTex;
 		UnityEngine.Texture2D texture;

@@ -40,7 +40,7 @@ namespace Wild
 		{
 			ColliderJob job;
 
-			public ColliderJobInput(ColliderJob job) : base(new Worker.Input.ConstructArgs())
+			public ColliderJobInput(ColliderJob job) : base(new Port.Worker.Input.ConstructArgs())
 			{
 				this.job = job;
 			}

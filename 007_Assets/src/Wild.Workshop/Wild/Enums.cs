@@ -14,6 +14,9 @@ namespace Wild
 
     public static class Room
     {
+        // route on which a destroyed ability announces itself (IAbility)
+        public const string AbilityDestroySelName = Wildspace.Events.AbilityDestroyed;
+
         public enum ParentState
         {
             WORKSHOP = 0,
@@ -38,6 +41,7 @@ namespace Wild
             DISTANCE = 7,
             VALUE = 8,
             BROWSER = 9,
+            TABLE = 10,
         }
     }
 

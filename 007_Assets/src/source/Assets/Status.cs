@@ -86,7 +86,8 @@ namespace Wild.Assets
 
         public enum State
         {
-            Busy = 0, Ok, Failed, Canceled
+            Busy = 0, Ok, Failed, Canceled,
+            Streaming = Busy
         };
 
         protected LinkedList<Report> reports;

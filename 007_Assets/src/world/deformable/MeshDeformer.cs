@@ -11,7 +11,9 @@ namespace Wild
     {
       FORWARD,    // the object's forward can change
       REVERSE,    // the object's forward can change, backward only
-      NONE        // the object's forward CANNOT change
+      NONE,       // the object's forward CANNOT change
+      BOTH,       // the object's forward can change either way
+      POSITIVE = FORWARD, NEGATIVE = REVERSE
     }
 
     [HideInInspector]

@@ -14,7 +14,9 @@ namespace Port
 			LoginSuccess,
 			LoginFailed,
 			LoggingOut,
-			LoggedOut
+			LoggedOut,
+			Transferred, RefreshError, // no SDK state sets these yet
+			Online = LoginSuccess, JOINED = LoginSuccess, LoginError = LoginFailed, Disconnected = LoggedOut, LEFT_SPACE = LoggedOut
 		}
 
 		private State _state;

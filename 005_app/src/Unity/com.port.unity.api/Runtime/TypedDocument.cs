@@ -89,7 +89,8 @@ namespace Port
 				Attribute,
 				Bool,
 				Int,
-				String
+				String,
+				INTEGER = Int
 			}
 
 			public abstract ValueTypes ValueType { get; }

@@ -22,7 +22,7 @@ namespace Wild
             }
 
             // Initialize the Meta Quest SDK if it is on the device
-            var loader = manager.loaders.Find(loader => loader is Unity.XR.Oculus.OculusLoader);
+            var loader = manager.loaders.Find(loader => loader is global::Unity.XR.Oculus.OculusLoader);
             if (loader && loader.Initialize())
             {
                 initLoader = loader;
@@ -30,7 +30,7 @@ namespace Wild
             }
 
             // Initialize the SteamVR SDK if it is on the device
-            loader = manager.loaders.Find(loader => loader is Unity.XR.OpenVR.OpenVRLoader);
+            loader = manager.loaders.Find(loader => loader is global::Unity.XR.OpenVR.OpenVRLoader);
             if (loader && loader.Initialize())
             {
                 initLoader = loader;

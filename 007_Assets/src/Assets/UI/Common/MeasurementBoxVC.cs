@@ -37,7 +37,7 @@ namespace Wild
 
         Port.Units GetUnits()
         {
-            return Port.Space.GetDefaultSpace( port.spacename )
+            return Space.GetDefaultSpace( port.spacename )
                 .units.value;
         }
 

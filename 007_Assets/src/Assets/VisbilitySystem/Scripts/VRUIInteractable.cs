@@ -22,7 +22,8 @@ namespace Wild
     {
         public enum VRUIType
         {
-            BUTTON, HEADER, ROW
+            BUTTON, HEADER, ROW,
+            Button = BUTTON, Panel = HEADER, ScrollPanel = ROW // a group's header panel; a row of the scrolling list
         }
         public enum VRUIPanelype
         {
@@ -30,7 +31,8 @@ namespace Wild
         }
         public enum VRUIEventType
         {
-            Press, Hover, Grab
+            Press, Hover, Grab,
+            ButtonPress = Press
         }
         public enum VRUIButtonType
         {

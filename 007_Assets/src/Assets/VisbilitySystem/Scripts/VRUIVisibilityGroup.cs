@@ -23,6 +23,7 @@ namespace Wild
 			VisButtonHighlight = 1 << 4,
 
 			HeaderHighlight = 1 << 5,
+			HasRows = ExpandButtonEnabled, // a group with rows can be expanded
 		}
 
 		public void ApplyPackedFlags(PackedFlags flags) {

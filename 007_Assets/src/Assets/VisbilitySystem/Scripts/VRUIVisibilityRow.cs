@@ -11,7 +11,8 @@ namespace Wild
 		{
 			NONE = 0,
 			HIDDEN = 1 << 0,
-			HIDDEN_BY_ANCESTOR = 1 << 1
+			HIDDEN_BY_ANCESTOR = 1 << 1,
+			None = NONE
 		}
 
         [SerializeField]

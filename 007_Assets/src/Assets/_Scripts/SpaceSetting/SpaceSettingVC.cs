@@ -25,7 +25,7 @@ namespace Wild
             ability = GetComponent<SpaceSettingButtonable>();
             if (ability == null)
                 ability = GetComponentInParent<SpaceSettingButtonable>();
-            ability.Init(space, buttonI, setting, value, switchType);
+            ability.Init((WorkspaceVC)space, buttonI, setting, value, switchType);
 
             Hover(false);
 
@@ -41,11 +41,11 @@ namespace Wild
             highlightGraphic.SetActive(currentGrabState == GrabbableView.State.FOCUSED || currentGrabState == GrabbableView.State.GRABBED);
         }
 
-        public static float MetricValueRemapHack(Units units, float value)
+        public static float MetricValueRemapHack(Port.Units units, float value)
         {
             // SendToClients parses app settings onto the Space's values, and we don't SendToClients as often
             // that means Individual Space.settings won't match the app unless we add custom unit checks
-            if (units == Units.UNITS_METRIC)
+            if (units == Port.Units.UNITS_METRIC)
             {
                 if (Mathf.Approximately(value, 0.0254f)) { return 0.1f; }
                 if (Mathf.Approximately(value, 0.1524f)) { return 0.5f; }
@@ -67,17 +67,17 @@ namespace Wild
                     {
                         if (Mathf.Approximately(0.0254f, value))
                         {
-                            text.text = spaceUpdate.units.value == Units.UNITS_METRIC ? "0.1m" : "1\"";
-                            text.fontSize = spaceUpdate.units.value == Units.UNITS_METRIC ? 4 : 5;
+                            text.text = spaceUpdate.units.value == Port.Units.UNITS_METRIC ? "0.1m" : "1\"";
+                            text.fontSize = spaceUpdate.units.value == Port.Units.UNITS_METRIC ? 4 : 5;
                         }
                         else if (Mathf.Approximately(0.1524f, value))
                         {
-                            text.text = spaceUpdate.units.value == Units.UNITS_METRIC ? "0.5m" : "1/2'";
-                            text.fontSize = spaceUpdate.units.value == Units.UNITS_METRIC ? 4 : 5;
+                            text.text = spaceUpdate.units.value == Port.Units.UNITS_METRIC ? "0.5m" : "1/2'";
+                            text.fontSize = spaceUpdate.units.value == Port.Units.UNITS_METRIC ? 4 : 5;
                         }
                         else if (Mathf.Approximately(0.3048f, value))
                         {
-                            text.text = spaceUpdate.units.value == Units.UNITS_METRIC ? "1m" : "1'";
+                            text.text = spaceUpdate.units.value == Port.Units.UNITS_METRIC ? "1m" : "1'";
                         }
                     }
 
@@ -94,7 +94,7 @@ namespace Wild
                     break;
                 case Space.Setting.UNITS:
                     if (!spaceUpdate.units.isSet) return;
-                    if (spaceUpdate.units.value == (Units)value)
+                    if (spaceUpdate.units.value == (Port.Units)value)
                         refresh = true;
                     break;
             }

@@ -554,7 +554,7 @@ namespace Wild
                             mipmap = true,
                             bounds = new Vector2Int(256, 256)
                         },
-                        fallback: Singleton<WildspaceController>.Instance.globalAssets.fallbackUserIcon
+                        defaultTex: Singleton<WildspaceController>.Instance.globalAssets.fallbackUserIcon
                     );
                 }
 
@@ -615,7 +615,7 @@ namespace Wild
                 + dir * offset.z;
 
             t.rotation = Quaternion.LookRotation(dir, Vector3.up);
-            t.Rotate(pitch, 0f, 0f, Space.Self);
+            t.Rotate(pitch, 0f, 0f, UnityEngine.Space.Self);
             t.parent = parent;
 
             return t;

@@ -296,7 +296,7 @@ namespace Wild.Assets
 
             public ParserWork(Api api, GameObjectStatus status, GltfCoordinator coord, Worker.IPriority priority) :
                 base(api, status.wref,
-                    null, priority, Thread.CPU)
+                    null, priority, Thread.Download)
             {
                 this.status = status;
                 this.coord = coord;

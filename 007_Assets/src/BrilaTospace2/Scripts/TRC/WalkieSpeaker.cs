@@ -1,7 +1,7 @@
 using UnityEngine;
 
 using Wild.Audio;
-//using Wild.Audio.Unity;
+using Wild.Audio.Unity;
 
 using Port;
 using Port.Msg;

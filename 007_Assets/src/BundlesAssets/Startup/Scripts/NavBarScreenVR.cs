@@ -203,8 +203,8 @@ namespace Wild
         protected override void SetScreenActive(bool active)
         {
             base.SetScreenActive(active);
-            Cursor.lockState = (active) ? CursorLockMode.None : CursorLockMode.Locked;
-            Cursor.visible = active;
+            UnityEngine.Cursor.lockState = (active) ? CursorLockMode.None : CursorLockMode.Locked;
+            UnityEngine.Cursor.visible = active;
             port.msg.Send("ws_LockScreen", active);
         }
 

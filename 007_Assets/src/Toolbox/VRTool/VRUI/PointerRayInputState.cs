@@ -64,6 +64,12 @@ namespace Wild
     ///   * Exit(Target 2), Up(Target 2, Mouse 0) - Forced to ne sent or pairing becomes difficult
     ///   * Target 2 is No Longer Bound
     /// </summary>
+    /// <summary>Pointer ray buttons (the button index of IPointerRayAbility's events).</summary>
+    internal static class PointerRayInputKey
+    {
+        public const int Click = 0;
+    }
+
     internal class PointerRayInputState
     {
         public IPointerRayAbility pointerTarget;

@@ -260,12 +260,12 @@ namespace Wild {
         visible = true;
       }
 
-      if (Cursor.lockState != lockState) {
-        Cursor.lockState = lockState;
+      if (UnityEngine.Cursor.lockState != lockState) {
+        UnityEngine.Cursor.lockState = lockState;
       }
 
-      if (mouseMoveActive && Cursor.visible != visible) {
-        Cursor.visible = visible;
+      if (mouseMoveActive && UnityEngine.Cursor.visible != visible) {
+        UnityEngine.Cursor.visible = visible;
       }
     }
 

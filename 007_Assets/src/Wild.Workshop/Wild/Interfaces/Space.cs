@@ -86,6 +86,7 @@ namespace Wild
         None = 0,
         Collection = 1,
         Materials = 2,
+        IMPORT_LIBRARY = Collection, IMPORT_MATERIALS = Materials,
     }
 
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Port;
+using Port.Msg;
+
 
 namespace Wild
 {

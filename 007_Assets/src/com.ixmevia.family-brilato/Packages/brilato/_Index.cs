@@ -541,7 +541,9 @@ namespace Wild
             SurfaceSketch = 1 << 4,
             SurfaceSnapping = 1 << 5,
             Pointer = 1 << 6,
-            Default = Touch + Teleport + Inspect + Measure + SurfaceSketch + SurfaceSnapping
+            Default = Touch + Teleport + Inspect + Measure + SurfaceSketch + SurfaceSnapping,
+            Device = Touch | Pointer, // what a device's own pointer ray looks for
+            Environment = Touch // hovering and grabbing
         }
     }
 

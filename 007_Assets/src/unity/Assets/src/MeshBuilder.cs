@@ -53,7 +53,7 @@ namespace Wild
             var rremap = new int[vertexMap.Count];
             var kvps = filter == null ? indexListMap : indexListMap.Where(kvp => filter(kvp.Key));
             var submeshes = new MeshBuilderSubmesh<M>[kvps.Count()];
-            remap.Fill(-1);
+            Array.Fill(remap, -1);
             int oc = 0;
             int osm = 0;
             foreach(var kvp in kvps) {

@@ -10,6 +10,7 @@ namespace Port.Worker
     {
         Finished,
         More,
+        no = Finished,
     };
 
     public class ConstantPriority : IPriority

@@ -2,6 +2,6 @@ namespace Port
 {
     public enum SharingRole // least to most privilege
     {
-        Empty, View, Edit, Admin, Owner, None = Empty,
+        Empty, View, Edit, Admin, Owner, None = Empty, Sender = View,
     };
 }

@@ -3,6 +3,7 @@ namespace Port
     public enum StorageAccess
     {
         Open,
-        Create
+        Create,
+        Committed = Open
     }
 }

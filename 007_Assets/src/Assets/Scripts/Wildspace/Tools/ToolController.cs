@@ -153,6 +153,9 @@ namespace Wild
 			HomeSpace,
 			WorkSpace
 		}
+
+		// trackpad buttons of a VR tool's base mode, as laid out by VRToolController (0: top, teleport)
+		public enum ButtonBinding { ROTATE_LEFT = 1, CONTEXT = 2, ROTATE_RIGHT = 3 }
 	}
 
 	public abstract class ToolController : ControllerComponent

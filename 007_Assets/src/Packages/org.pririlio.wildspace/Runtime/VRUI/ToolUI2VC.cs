@@ -31,6 +31,9 @@ namespace Wild.VRUI
         
         public ToolUIModeVC[] Overlays => modes;
 
+        // icon layers (IconInfoPacked.Layer) beyond VRToolVC's base ones
+        public enum IconsPackedTexture { ToolsIcons = VRToolVC.kUILayer_Base_Count }
+
         public struct IconInfoPacked
         {
             uint val;

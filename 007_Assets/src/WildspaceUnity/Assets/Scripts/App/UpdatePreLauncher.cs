@@ -18,7 +18,7 @@ namespace Wild
 			}
 			else
 			{
-				Nav.Log( "UpdatePreLauncher done" );
+				Nav.Log( new[] { "UpdatePreLauncher done" } );
 			}
 		}
 

@@ -161,7 +161,8 @@ namespace Wild
             COLLECTION,
             MATERIAL,
             PROJECT,
-            EMPTY
+            EMPTY,
+            ITEM = PROP
         }
 
         public enum ItemUpdateType

@@ -329,7 +329,7 @@ namespace Wild
             catch(Exception e)
             {
                 Debug.LogException(e);
-                port.Report(e);
+                port.Report(new Report(e, Report.Level.Error));
             }
         }
 
@@ -514,7 +514,7 @@ namespace Wild
         public void BeginExport(string spaceID, Action<SpaceVC> spaceLoadedCallback)
         {
             Wildspace.Events.SendAddNotification(ExportNotification, false);
-            instance.spacesController.GetSpaceForExport(spaceID, spaceLoadedCallback);
+            Instance.spacesController.GetSpaceForExport(spaceID, spaceLoadedCallback);
         }
 
         public void EndExport()

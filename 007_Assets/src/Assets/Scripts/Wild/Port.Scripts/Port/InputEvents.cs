@@ -158,13 +158,13 @@ namespace Wild
 
     static public class InputKey
     {
-        public readonly static long TRIGGER_AXIS = InputEvent.GetKey(InputEvent.Type.Axis1, InputEvent.Source.Trigger);
+        public const long TRIGGER_AXIS = (long)InputEvent.Type.Axis1 << 32 | (uint)InputEvent.Source.Trigger;
         public readonly static long TRACKPAD_AXIS = InputEvent.GetKey(InputEvent.Type.Axis2, InputEvent.Source.Trackpad);
         public readonly static long JOYSTICK1_AXIS2 = InputEvent.GetKey(InputEvent.Type.Axis2, InputEvent.Source.Joystick1);
         public readonly static long JOYSTICK2_AXIS2 = InputEvent.GetKey(InputEvent.Type.Axis2, InputEvent.Source.Joystick2);
         public readonly static long JOYSTICK1_AXIS3 = InputEvent.GetKey(InputEvent.Type.Axis3, InputEvent.Source.JoystickMovement);
         public readonly static long DPAD_AXIS2 = InputEvent.GetKey(InputEvent.Type.Axis2, InputEvent.Source.Dpad);
-        public readonly static long GRIP_AXIS = InputEvent.GetKey(InputEvent.Type.Axis1, InputEvent.Source.Grip);
+        public const long GRIP_AXIS = (long)InputEvent.Type.Axis1 << 32 | (uint)InputEvent.Source.Grip;
         public readonly static long KEYBOARD_AXIS2 = InputEvent.GetKey(InputEvent.Type.Axis2, InputEvent.Source.KeyboardMovement);
         public readonly static long KEYBOARD_AXIS3 = InputEvent.GetKey(InputEvent.Type.Axis3, InputEvent.Source.KeyboardMovement);
         public readonly static long MOUSE_AXIS = InputEvent.GetKey(InputEvent.Type.Axis2, InputEvent.Source.MouseMovement);
@@ -177,7 +177,7 @@ namespace Wild
         public readonly static long UNITY = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.UnityKey);
         public readonly static long MOUSE_0 = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.Mouse0);
         public readonly static long MOUSE_1 = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.Mouse1);
-        public readonly static long COLLISION = InputEvent.GetKey(InputEvent.Type.Collision, InputEvent.Source.Object);
-        public readonly static long RAYHIT = InputEvent.GetKey(InputEvent.Type.RayHit, InputEvent.Source.Object);
+        public const long COLLISION = (long)InputEvent.Type.Collision << 32 | (uint)InputEvent.Source.Object;
+        public const long RAYHIT = (long)InputEvent.Type.RayHit << 32 | (uint)InputEvent.Source.Object;
     }
 }

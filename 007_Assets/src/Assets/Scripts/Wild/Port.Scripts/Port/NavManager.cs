@@ -418,7 +418,7 @@ public static void Log(IEnumerable<string> lines)
             foreach (var arg in args)
             {
                 string arg2 = StripProtocolHandler(arg);
-                if (!String.IsNullOrEmpty(arg2) && arg2 != arg)
+                if (!String.IsNullOrEmpty(arg2) && arg2 != arg && arg.StartsWith("brilato")) // the app's own links, not -server http://…
                 {
                     AddBuffer(arg);
                 }

@@ -40,8 +40,8 @@ namespace Wild
             return FileType.UNKNOWN;
         }
 
-        public enum FileType { IMAGE, GLTF, SKP, MODEL, VIDEO, EXTENDED_IMAGE, EXTENDED_VIDEO, UNKNOWN };
-        public enum FileTypeMask { IMAGE = 1 << (int)FileType.IMAGE, EXTENDED_IMAGE = 1 << (int)FileType.EXTENDED_IMAGE, GLTF = 1 << (int)FileType.GLTF, SKP = 1 << (int)FileType.SKP, MODEL = 1 << (int)FileType.MODEL, VIDEO = 1 << (int)FileType.VIDEO, EXTENDED_VIDEO = 1 << (int)FileType.EXTENDED_VIDEO, ALL = IMAGE | GLTF | SKP | MODEL | VIDEO }
+        public enum FileType { IMAGE, GLTF, SKP, MODEL, VIDEO, EXTENDED_IMAGE, EXTENDED_VIDEO, UNKNOWN, ZIP };
+        public enum FileTypeMask { IMAGE = 1 << (int)FileType.IMAGE, EXTENDED_IMAGE = 1 << (int)FileType.EXTENDED_IMAGE, GLTF = 1 << (int)FileType.GLTF, SKP = 1 << (int)FileType.SKP, MODEL = 1 << (int)FileType.MODEL, VIDEO = 1 << (int)FileType.VIDEO, EXTENDED_VIDEO = 1 << (int)FileType.EXTENDED_VIDEO, ALL = IMAGE | GLTF | SKP | MODEL | VIDEO, IMPORT_3D = GLTF | SKP | MODEL, IMPORT_MULTIPLE = ALL }
         static public Dictionary<string, FileType> availableExtensions = new Dictionary<string, FileType>
         {
             {     "skp", FileType.SKP     },

@@ -83,7 +83,7 @@ namespace Wild
         private const float vruiHoverExitDelay = 0.2f;
         private const float vruiCursorMinScale = 0.1f;
 
-        public bool uiMode
+        public override bool uiMode
         {
             get
             {
@@ -94,14 +94,14 @@ namespace Wild
 				if (value)
 				{
 					vruiHovering = true;
-					data.cursor.state = Cursor.State.Light;
+					data.cursor.state = (int)Cursor.State.Light;
 					data.showVRUICursor = true;
 					data.showControllerModel = false;
 				}
 				else
 				{
 					vruiHovering = false;
-					data.cursor.state = Cursor.State.Off;
+					data.cursor.state = (int)Cursor.State.Off;
 					data.showVRUICursor = false;
 					data.showControllerModel = true;
 				}
@@ -185,7 +185,7 @@ namespace Wild
         {
             if (vruiEvent.selected)
             {
-                data.cursor.state = Cursor.State.Light;
+                data.cursor.state = (int)Cursor.State.Light;
                 data.showVRUICursor = true;
                 vruiHovering = true;
                 data.showControllerModel = false;
@@ -291,7 +291,7 @@ namespace Wild
                 {
                     data.showControllerModel = true;
                     data.showVRUICursor = false;
-                    data.cursor.state = Cursor.State.Off;
+                    data.cursor.state = (int)Cursor.State.Off;
                 }
             }
         }

@@ -16,6 +16,9 @@ namespace Wild
 		const int kUIOverlay_DoneContext = 1;
 		const int kUIOverlay_MeasureContext = 2;
 
+		// tool UI submodes (data.ui.submode); NONE is the serializer's initial value
+		static class UIMode { public const int NONE = 0; }
+
 		static ToolUI2VC.IconInfoPacked kUIIcon_EditContext = new ToolUI2VC.IconInfoPacked(3, 0);
 		static ToolUI2VC.IconInfoPacked kUIIcon_DoneContext = new ToolUI2VC.IconInfoPacked(3, 1);
 		static ToolUI2VC.IconInfoPacked kUIIcon_MeasureContext = new ToolUI2VC.IconInfoPacked(3, 2);

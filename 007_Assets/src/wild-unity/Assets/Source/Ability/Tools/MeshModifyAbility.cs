@@ -19,6 +19,8 @@ namespace Wild{
         public Vector3 dragOffset { get; private set; }
         public bool dirty { get; private set; }
         private Massit.MeshMode mode;
+        // handle states (data.state); OTHER is the serializer's initial value
+        static class HandleState { public const int OTHER = 0; }
         [Header("Variables")]
         public float faceSize = 0.6f;
         public float vertSize = 0.35f;

@@ -105,7 +105,7 @@ namespace Wild
 
         static readonly string[] UnityKeyTypes = {Select, Start, A, B, X, Y, LeftBumper, RightBumper};
 
-        public enum UnityKeyType { Select, Start, A, B, X, Y, LeftBumper, RightBumper }
+        public enum UnityKeyType { Select, Start, A, B, X, Y, LeftBumper, RightBumper, V }
 
         class UnityKey
         {

@@ -13,7 +13,7 @@ namespace Wild {
       grabbable = gameObject.GetComponent<MeshHandleGrabbable>();
       string viewId = person.id + "_" + cubitId + "_" + handleI;
 
-      grabbable.Init(person.space, person.id, viewId);
+      grabbable.Init((WorkspaceVC)person.space, person.id, viewId);
       grabbable.handleI = handleI;
       grabbable.cubitId = cubitId;
 

@@ -1165,7 +1165,7 @@ namespace Wild
 			catch (Exception e)
 			{
 				ExitImportContext();
-				port.Report(e);
+				port.Report(new Port.Report(e, Port.Report.Level.Error));
 				ShowSimpleSnackbar(SnackbarOptions.SnackbarType.Error, GetErrorMessage(e));
 			}
 		}
@@ -1283,7 +1283,7 @@ namespace Wild
 				}
 				catch (Exception e)
 				{
-					port.Report(e);
+					port.Report(new Port.Report(e, Port.Report.Level.Error));
 					ShowSimpleSnackbar(SnackbarOptions.SnackbarType.Error, GetErrorMessage(e));
 				}
 

@@ -45,7 +45,7 @@ namespace Wild
         {
             string count = null;
 			Content content = port.FindContent(data.id);
-			if (content != null && !content.IsProjectFolder() && !Exp.Id.HasIntegration(content.id)) {
+			if (content != null && !content.IsProjectFolder() && !Port.Exp.Id.HasIntegration(content.id)) {
 				count = content.childCount.ToString();
 			}
 			if (string.IsNullOrEmpty(count)) {
@@ -75,7 +75,7 @@ namespace Wild
             if (wrefs == null) {
                 wrefs = new string[childRenderers.Length];
             } else {
-                SystemExtensions.Fill<string>(wrefs, null);
+                Array.Fill<string>(wrefs, null);
 			}
             foreach (Content child in content.children) {
                 if (wrefCount >= wrefs.Length) {

@@ -2,6 +2,7 @@ using System;
 using Jalvofen;
 using Wild.Location;
 using Wild.VRUI;
+using ISerializer = Port.ISerializer;
 using static Wild.VRUI.ToolUI2VC;
 
 namespace Wild

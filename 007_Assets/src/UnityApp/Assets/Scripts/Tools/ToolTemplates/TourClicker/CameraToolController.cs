@@ -4,6 +4,7 @@ using Jalvofen;
 using Wild.Location;
 using Wild.VRUI;
 using TMPro;
+using ISerializer = Port.ISerializer;
 using static Wild.VRUI.ToolUI2VC;
 
 namespace Wild

@@ -29,7 +29,7 @@ namespace Wild.Assets
 		Report report = new Report();
 
 		public SkpSceneWork(Port.Api api, GameObjectStatus s)
-		: base(api, s.wref, null, null, Thread.LoadModel)
+		: base(api, s.wref, null, null, Thread.Download)
 		{
 			this.status = s;
 		}

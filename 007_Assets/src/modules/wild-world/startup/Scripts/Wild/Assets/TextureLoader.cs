@@ -99,7 +99,7 @@ namespace Wild.Assets
 			private readonly ResampleParams resampleParams;
 
 			public TextureWork(Port.Api api, TextureStatus status, TextureParams p, byte[] data, IPriority priority)
-			: base(api, status.wref, status.DownloadQuery(p), priority, Thread.LoadImage)
+			: base(api, status.wref, status.DownloadQuery(p), priority, Thread.Download)
 			{
 				this.status = status;
 				this.p = p;
@@ -107,7 +107,7 @@ namespace Wild.Assets
 			}
 
 			public TextureWork(Port.Api api, TextureStatus status, TextureParams p, Wild.Mock.Unity.Texture mockTex, ResampleParams resampleParams)
-			: base(api, status.wref, status.DownloadQuery(p), null, Thread.LoadImage)
+			: base(api, status.wref, status.DownloadQuery(p), null, Thread.Download)
 			{
 				this.status = status;
 				this.p = p;

@@ -14,7 +14,7 @@ public class ByteLoader : IByteLoader
 	{
 		ByteStatus status;
 
-		public ByteWork(Api api, ByteStatus status) : base(api, status.wref, null, null, Port.Work.Thread.Background)
+		public ByteWork(Api api, ByteStatus status) : base(api, status.wref, null, null, Port.Work.Thread.Download)
 		{
 			this.status = status;
 		}

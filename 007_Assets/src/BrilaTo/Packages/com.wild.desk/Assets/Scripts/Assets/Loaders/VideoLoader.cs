@@ -19,7 +19,7 @@ public class VideoLoader : IVideoLoader
 	{
 		VideoStatus status;
 
-		public VideoWork(Api api, VideoStatus status) : base(api, status.wref, null, null, Port.Work.Thread.Background)
+		public VideoWork(Api api, VideoStatus status) : base(api, status.wref, null, null, Port.Work.Thread.Download)
 		{
 			this.status = status;
 		}

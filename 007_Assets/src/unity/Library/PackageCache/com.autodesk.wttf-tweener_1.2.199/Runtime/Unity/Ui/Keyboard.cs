@@ -11,7 +11,7 @@ namespace Wild {
 		}
 
 		public struct KeyPress {
-			public enum KeyType { Key = 0, Backspace = 1, Clear = 2, Close = 3 }
+			public enum KeyType { Key = 0, Backspace = 1, Clear = 2, Close = 3, Input = Key }
 			public KeyType type;
 			public string value;
 			public KeyPress(string command) {

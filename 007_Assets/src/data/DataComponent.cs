@@ -1,0 +1,7 @@
+using System;
+
+// Base of the data items kept in the project's data lists (MaterialData).
+[Serializable]
+public class DataComponent
+{
+}
