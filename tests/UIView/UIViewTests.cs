@@ -72,13 +72,14 @@ namespace Tests.UIView
             return go.AddComponent<T>();
         }
 
-        // a radio group whose items are its children, as the settings prefabs have them
+        // a radio group whose items are its children, as the settings prefabs have them (each item takes its
+        // index from its place among its siblings when it wakes: the index itself isn't serialized)
         static RadioGroupVC Radio(Transform parent, string name, int count)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
             for (int i = 0; i < count; i++)
-                Child<RadioItemEventVC>(go.transform, name + i).Index = (uint)i;
+                Child<RadioItemEventVC>(go.transform, name + i).useChildIndexValue = true;
             return go.AddComponent<RadioGroupVC>();
         }
 
