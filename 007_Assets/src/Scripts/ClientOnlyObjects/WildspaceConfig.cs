@@ -18,8 +18,6 @@ namespace Wild
     {
       get { return GetVariable(_PORT_SERVER); }
     }
-#else
-    public static string PORT_ServerAddress_deprecated => null; // release builds take the server from the command line only
 #endif
 
     public static bool RecordingMode
@@ -39,7 +37,7 @@ namespace Wild
 
     static string GetVariable(string variableName)
     {
-      var value = Environment.GetEnvironmentVariable(variableName, EnvironmentVariableTarget.User);
+      var value = Environment.GetEnvironmentVariable(variableName, EnvironmentVariableTarget.User) ?? Environment.GetEnvironmentVariable(variableName); // User target is Windows-only
       if(String.IsNullOrEmpty(value)) value = null;
       return value;
     }

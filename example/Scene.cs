@@ -1,0 +1,231 @@
+// The start scene and what the player carries, as the Unity project set them up: the scene's root objects
+// (PortSdk, WildspaceController) with the fields the scene set, and the templates those fields name — GameObjects
+// carrying the project's own components that the code looks up. There is no art: meshes, materials, textures and
+// sounds stay blank. Templates are kept under an inactive holder, as prefabs are kept out of the scene: they are
+// not awake, their copies (Instantiate) are.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.PostProcessing;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.UI;
+using Wild;
+using Wild.ZFBrowser;
+using ZenFulcrum.EmbeddedBrowser;
+using Object = UnityEngine.Object;
+
+namespace Example
+{
+    public static class StartScene
+    {
+        const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        static readonly Assembly engine = typeof(Object).Assembly;
+        static GameObject holder;
+
+        // the project settings the code reads: layer names, the render pipeline
+        public static void Project()
+        {
+            UnityEngine.StandIn.Layers.Set(8, "BaseSpace");
+            UnityEngine.StandIn.Layers.Set(9, "Wall");
+            for (var i = 10; i < 32; i++) UnityEngine.StandIn.Layers.Set(i, "x" + i); // the layers handed out to spaces
+            var pipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            pipeline.name = "UniversalRP";
+            GraphicsSettings.renderPipelineAsset = pipeline;
+
+            holder = new GameObject("Templates");
+            holder.SetActive(false);
+
+            // the bundles OnBeforeSceneLoad opens, in StreamingAssets/Bundles
+            var bundles = Path.Combine(Application.streamingAssetsPath, "Bundles");
+            UnityEngine.StandIn.Assets.RegisterBundle(Path.Combine(bundles, "screen"), "screen", new Dictionary<string, Object>
+            {
+                ["Assets/WILD/_Wildspace/Assets/UI/ScreenUI/ScreenController.prefab"] = ScreenControllerTemplate(),
+            });
+            UnityEngine.StandIn.Assets.RegisterBundle(Path.Combine(bundles, WildBundleManager.PlatformBundleName), WildBundleManager.PlatformBundleName,
+                new Dictionary<string, Object>());
+            UnityEngine.StandIn.Assets.RegisterResource("ZFLibraryBrowser", BrowserTemplate());
+        }
+
+        // the scene's root objects, awake in the scene's order
+        public static void Load()
+        {
+            var sdk = new GameObject("PortSdk");
+            sdk.SetActive(false);
+            sdk.AddComponent<PortSdk>();
+
+            var ws = new GameObject("WildspaceController");
+            ws.SetActive(false);
+            var controller = ws.AddComponent<WildspaceController>();
+            Fill(ws.AddComponent<LightingManager>());
+            Set(controller, "spacesControllerTemplate", SpacesControllerTemplate());
+            Set(controller, "playerControllerVRTemplate", PlayerTemplate());
+            Set(controller, "sessionManagersTemplate", SessionManagersTemplate());
+            Set(controller, "faceMaskTemplate", Fill(Template("FaceMask").AddComponent(Own("FaceMask"))).gameObject);
+            controller.postProcessResources = ScriptableObject.CreateInstance<PostProcessResources>();
+            controller.globalAssets = Assets(ScriptableObject.CreateInstance<WildAssets>());
+            controller.globalAssets.NotifcationSoundFX = new[] { Silence("PersonEnter"), Silence("PersonExit") };
+            controller.xrAssets = Assets(ScriptableObject.CreateInstance<IxmeViaAssets>());
+
+            sdk.SetActive(true);
+            ws.SetActive(true);
+        }
+
+        static GameObject ScreenControllerTemplate()
+        {
+            var screen = Template("ScreenController", typeof(RectTransform)).AddComponent<ScreenController>();
+            Fill(screen);
+            return screen.gameObject;
+        }
+
+        // the web view's prefab: the browser and the image it draws into
+        static GameObject BrowserTemplate()
+        {
+            var go = Template("ZFLibraryBrowser", typeof(RectTransform));
+            var browser = go.AddComponent<Browser>();
+            var image = new GameObject("Image", typeof(RectTransform)).AddComponent<RawImage>();
+            image.transform.SetParent(go.transform, false);
+            Set(go.AddComponent<ZFLibraryBrowserHandler>(), "browser", browser);
+            return go;
+        }
+
+        static GameObject SpacesControllerTemplate()
+        {
+            var spaces = Template("SpacesController").AddComponent<SpacesController>();
+            var work = Template("WorkSpace");
+            work.AddComponent<SpaceMessageManager>();
+            Fill(work.AddComponent<WorkspaceController>());
+            Fill(work.AddComponent<WorkspaceVC>());
+            var local = Template("LocalSpace");
+            Fill(local.AddComponent(Own("EmptySpaceController")));
+            Fill(local.AddComponent(Own("EmptySpaceVC")));
+            Set(spaces, "workSpaceTemplate", work.GetComponent<WorkspaceController>());
+            Set(spaces, "localSpaceTemplate", local.GetComponent(Own("EmptySpaceController")));
+            return spaces.gameObject;
+        }
+
+        static GameObject PlayerTemplate()
+        {
+            var go = Template("PlayerControllerVR");
+            var player = go.AddComponent<VRPlayerController>();
+            foreach (var t in new[] { typeof(PortfolioController), typeof(PortfolioAudioController), typeof(AudioManagerController), typeof(QuickAccessController) })
+                go.AddComponent(t);
+            Fill(player);
+            foreach (var c in go.GetComponents<MonoBehaviour>()) Fill(c);
+            var portal = new GameObject("Portal");
+            portal.transform.SetParent(go.transform, false);
+            Fill(portal.AddComponent<PortalController>());
+            return go;
+        }
+
+        static GameObject SessionManagersTemplate()
+        {
+            var go = Template("SessionManagers");
+            Fill(go.AddComponent<WalkieSettings>());
+            Fill(go.AddComponent<WalkieManager>());
+            return go;
+        }
+
+        static T Assets<T>(T assets) where T : ScriptableObject
+        {
+            foreach (var f in typeof(T).GetFields(Fields).Where(f => f.FieldType == typeof(GameObject)))
+                f.SetValue(assets, Template(f.Name));
+            return assets;
+        }
+
+        static AudioClip Silence(string name) => AudioClip.Create(name, 4410, 1, 44100, false);
+
+        // a component of the program's that is internal to it
+        static Type Own(string name) => typeof(WildspaceController).Assembly.GetType("Wild." + name, true);
+
+        // a prefab: an object of its own, outside the scene
+        static GameObject Template(string name, params Type[] components)
+        {
+            var go = new GameObject(name, components);
+            go.transform.SetParent(holder.transform, false);
+            return go;
+        }
+
+        static void Set(object target, string field, object value)
+        {
+            for (var t = target.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(field, Fields);
+                if (f != null) { f.SetValue(target, value); return; }
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        // what a component finds beside it on its object (GetComponent in Awake) where the prefabs had it
+        static readonly (Type component, Type needs, Type with)[] companions =
+        {
+            (typeof(AudioManagerController), typeof(IAudioManagerReciever), typeof(AudioManagerUIVC)),
+            (typeof(AudioManagerController), typeof(AudioSource), typeof(AudioSource)),
+        };
+
+        // a component as the editor adds it: with what it needs beside it, renderers with a blank material
+        static Component Add(GameObject go, Type type)
+        {
+            foreach (var (component, needs, with) in companions)
+                if (component == type && go.GetComponent(needs) == null) { var w = go.AddComponent(with); if (w.GetType().Assembly != engine) Fill(w, 2); }
+            var c = go.AddComponent(type);
+            if (c is Renderer r) r.sharedMaterial = new Material(Shader.Find("Standard"));
+            return c;
+        }
+
+        static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsNotSerialized && !f.IsStatic && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
+
+        static Transform PrefabRoot(Transform t)
+        {
+            while (t.parent != null && t.parent != holder.transform) t = t.parent;
+            return t;
+        }
+
+        // the references a prefab's component holds, as the prefab was made: each object and component field that
+        // the editor left set points at an object in the prefab carrying that component (one the prefab already
+        // has, where another field doesn't hold it yet), and fields naming templates point at prefabs of their own
+        static T Fill<T>(T component, int depth = 4) where T : Component
+        {
+            if (depth <= 0) return component;
+            var used = new HashSet<Object>();
+            for (var t = component.GetType(); t != null && t.Assembly != engine; t = t.BaseType)
+                foreach (var f in t.GetFields(Fields))
+                {
+                    if (!Serialized(f) || f.GetValue(component) is Object o && o) continue;
+                    var type = f.FieldType;
+                    bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+                    if (type == typeof(GameObject))
+                    {
+                        if (template) continue; // a template has components the editor chose: the scene sets those
+                        var child = component.transform is RectTransform ? new GameObject(f.Name, typeof(RectTransform)) : new GameObject(f.Name);
+                        child.transform.SetParent(component.transform, false);
+                        f.SetValue(component, child);
+                        continue;
+                    }
+                    if (type.IsAbstract && type.Assembly == engine) type = new[] { typeof(Image), typeof(MeshRenderer), typeof(BoxCollider) }.FirstOrDefault(type.IsAssignableFrom) ?? type;
+                    if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsGenericType) continue;
+                    Component value;
+                    bool ui = component.transform is RectTransform;
+                    if (template)
+                        value = Fill(Add(ui ? Template(f.Name, typeof(RectTransform)) : Template(f.Name), type), depth - 1);
+                    else
+                    {
+                        value = type.Assembly == engine ? null : PrefabRoot(component.transform).GetComponentsInChildren<Component>(true).FirstOrDefault(c => type.IsInstanceOfType(c) && !used.Contains(c));
+                        if (value == null)
+                        {
+                            var child = ui ? new GameObject(f.Name, typeof(RectTransform)) : new GameObject(f.Name);
+                            child.transform.SetParent(component.transform, false);
+                            value = type == typeof(Transform) ? child.transform : Add(child, type);
+                            if (type.Assembly != engine) Fill(value, depth - 1);
+                        }
+                    }
+                    used.Add(value);
+                    f.SetValue(component, value);
+                }
+            return component;
+        }
+    }
+}
