@@ -139,9 +139,15 @@ namespace Tests.Import
             Assert.True(File.Exists(path));
             string[] lines = File.ReadAllLines(path);
             Assert.Contains(lines, l => l.StartsWith("# File produced by Open Asset Import Library"));
-            Assert.Equal(24, lines.Count(l => l.StartsWith("v ")));
+            // assimp's OBJ writer lists each distinct position/normal once: the cube's 24 vertices are its 8 corners
+            // (moved by the node's transform) and 6 normals; the faces name the mesh's material, not the node
+            var corners = lines.Where(l => l.StartsWith("v ")).Select(l => l.Split(' ').Skip(1).Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
+            Assert.Equal(8, corners.Count);
+            Assert.Equal(8, corners.Select(c => (c[0], c[1], c[2])).Distinct().Count());
+            Assert.All(corners, c => Assert.True((c[0] == 0.5f || c[0] == 1.5f) && Math.Abs(c[1]) == 0.5f && Math.Abs(c[2]) == 0.5f));
+            Assert.Equal(6, lines.Count(l => l.StartsWith("vn ")));
             Assert.Equal(12, lines.Count(l => l.StartsWith("f ")));
-            Assert.Contains(lines, l => l.StartsWith("o box") || l.StartsWith("g box") || l.Contains("box"));
+            Assert.Contains(lines, l => l.StartsWith("usemtl " + cube.GetComponent<MeshRenderer>().sharedMaterial.name + "_"));
         }
 
         // A format libassimp doesn't have: nothing is written and the export reports the error.
