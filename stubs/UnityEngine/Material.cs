@@ -72,6 +72,7 @@ namespace UnityEngine
             if (ReferenceEquals(shader, null)) throw new ArgumentNullException(nameof(shader), "Creating a material requires a shader");
             shaderValue = shader;
             name = "";
+            properties.Set(colorId, (Vector4)Color.white); // the shaders' default colour
         }
         public Material(Material source)
         {

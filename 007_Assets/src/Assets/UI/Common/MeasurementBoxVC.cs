@@ -29,6 +29,11 @@ namespace Wild
             Z.SetColor ( colorZ );
         }
 
+        // the space's units switched (Units.UpdateUnits)
+        void OnEnable () => port.msg.Add<Port.Units>("ws_SwitchUnits", SetUnits);
+
+        void OnDisable () => port.msg.Remove<Port.Units>("ws_SwitchUnits", SetUnits);
+
         void Update ()
         {
             if ( autoFollowTarget != null )
