@@ -1,4 +1,5 @@
-// Stands in for the backend's REST API (/api/v1/...) in the forms the SDK's work items send and read, plus
+// Stands in for the backend's REST API (/api/v1/...) in the forms the SDK's work items send and read, and for the
+// Model Derivative service's manifest and derivative downloads that the BIM 360 integration reads, plus
 // /standin/... calls with which tests and people set up what a real backend's admin pages would (users, teams, an
 // integration's team, PIN confirmation, licence fields, asking a user's devices for their logs) and read back what
 // arrived (jobs, logs, reports, metrics).
@@ -108,6 +109,7 @@ namespace StandIn.Server
             if (g[0] == "standin") return Admin(r, g.Skip(1).ToArray());
             if (g[0] == "assets" && g.Length == 2) return GetAsset(r, g[1]);
             if (g[0] == "write" || (g.Length >= 3 && g[0] == "api" && g[1] == "v2" && g[2] == "write")) return Metrics(r);
+            if (g.Length >= 5 && g[0] == "modelderivative" && g[1] == "v2" && g[2] == "designdata" && g[4] == "manifest") return Derivative(r, g[3], g.Length > 5 ? string.Join("/", g.Skip(5)) : null);
             if (g[0] != "api" || g.Length < 3) return Status(404);
             var rest = g.Skip(2).ToArray();
             if (rest[0] == "store" || rest[0] == "envelope") return Report(r, g[1], rest[0]);
@@ -704,6 +706,20 @@ namespace StandIn.Server
             return Status(404);
         }
 
+        // ---- the Model Derivative service (BIM 360's): GET .../designdata/{urn}/manifest[/{derivative urn}] with an integration's access token ----
+
+        static string DerivativeKey(string urn, string file) => file == null ? urn : urn + "\n" + file;
+
+        Reply Derivative(Req r, string urn, string file)
+        {
+            var auth = r.H("Authorization") ?? "";
+            var token = auth.StartsWith("Bearer ") ? auth.Substring(7) : null;
+            if (r.method != "GET") return Status(405);
+            if (string.IsNullOrEmpty(token) || !s.integrations.Values.Any(a => Store.Str(a, "access_token") == token)) return Status(401, "Unauthorized");
+            if (!s.derivatives.TryGetValue(DerivativeKey(urn, file), out var data)) return Status(404);
+            return new Reply { bytes = data, type = file == null ? "application/json" : "application/octet-stream" };
+        }
+
         // ---- reports (Sentry's store/envelope) and metrics (InfluxDB line protocol) ----
 
         Reply Report(Req r, string project, string kind)
@@ -778,6 +794,14 @@ namespace StandIn.Server
                         var uid = Store.Str(b, "userid"); var key = Store.Str(b, "key");
                         if (uid == null || key == null || !s.users.ContainsKey(uid)) return Status(400);
                         s.integrations[uid + "/" + key] = (b["access"] as JsonObject)?.DeepClone() as JsonObject ?? new JsonObject();
+                        return Ok();
+                    }
+                case "derivatives":
+                    {
+                        // what the Model Derivative service has for urn: its manifest (no file) or one derivative file
+                        var urn = Store.Str(b, "urn"); var data = Store.Str(b, "data");
+                        if (string.IsNullOrEmpty(urn) || data == null) return Status(400);
+                        s.derivatives[DerivativeKey(urn, Store.Str(b, "file"))] = Convert.FromBase64String(data);
                         return Ok();
                     }
                 case "flushlogs":

@@ -32,6 +32,7 @@ namespace StandIn.Server
         public readonly Dictionary<string, JsonObject> sessionSettings = new Dictionary<string, JsonObject>();
         public readonly Dictionary<string, Dictionary<string, string>> roles = new Dictionary<string, Dictionary<string, string>>(); // contentid -> entity -> roles
         public readonly Dictionary<string, JsonObject> integrations = new Dictionary<string, JsonObject>(); // userid/key -> access
+        public readonly Dictionary<string, byte[]> derivatives = new Dictionary<string, byte[]>(); // the Model Derivative service's: urn (its manifest) or urn + "\n" + derivative urn -> bytes
         public readonly List<JsonObject> activity = new List<JsonObject>();
         // what arrived for the record (jobs, logs, reports, metrics, downloads, speech, debug commands, MQTT logs): readable at /standin/record/{kind}
         public readonly Dictionary<string, List<JsonNode>> record = new Dictionary<string, List<JsonNode>>();

@@ -158,6 +158,9 @@ namespace Tests.Svf
         [Fact]
         public void AMissingPackIsReportedNotThrown()
         {
+            // a file that isn't beside the .svf is asked of the server as an asset: that takes a signed-in SDK
+            var user = si.NewUser("svf");
+            sdk.SignIn(user.name, user.password);
             new SvfModel(dir, withPack: false);
             var status = Load(cb => registry.AddGameObjectListener(Path.Combine(dir, "0.svf"), false, cb));
             Assert.True(status.failed);
