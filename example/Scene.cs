@@ -70,6 +70,12 @@ namespace Example
             controller.globalAssets.NotifcationSoundFX = new[] { Silence("PersonEnter"), Silence("PersonExit") };
             controller.xrAssets = Assets(ScriptableObject.CreateInstance<IxmeViaAssets>());
 
+            // the scene's material pack: the colours avatars get
+            var materials = new GameObject("MaterialPack");
+            materials.SetActive(false);
+            Fill(materials.AddComponent<MaterialPack>()).colorPalette = new[] { new Color(0.9f, 0.3f, 0.2f), new Color(0.2f, 0.6f, 0.9f), new Color(0.3f, 0.8f, 0.4f), new Color(0.95f, 0.8f, 0.2f) };
+            materials.SetActive(true);
+
             sdk.SetActive(true);
             ws.SetActive(true);
         }
@@ -118,6 +124,15 @@ namespace Example
             var portal = new GameObject("Portal");
             portal.transform.SetParent(go.transform, false);
             Fill(portal.AddComponent<PortalController>());
+            // the presentation views: off until chosen (PresentationMode.Init), each with its own camera following the head's
+            var first = player.presentation.firstPerson; var third = player.presentation.thirdPerson;
+            Object.DestroyImmediate(first.targetCamera.gameObject); Object.DestroyImmediate(third.targetCamera.gameObject);
+            foreach (var view in new Component[] { first, third })
+            {
+                new GameObject("Camera", typeof(Camera)).transform.SetParent(view.transform, false);
+                view.gameObject.SetActive(false);
+            }
+            first.targetCamera = third.targetCamera = player.head.vrCamera;
             return go;
         }
 
@@ -131,9 +146,20 @@ namespace Example
 
         static T Assets<T>(T assets) where T : ScriptableObject
         {
-            foreach (var f in typeof(T).GetFields(Fields).Where(f => f.FieldType == typeof(GameObject)))
-                f.SetValue(assets, Template(f.Name));
+            foreach (var f in typeof(T).GetFields(Fields))
+                if (f.FieldType == typeof(GameObject)) f.SetValue(assets, Named(f.Name));
+                else if (typeof(Component).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly != engine) f.SetValue(assets, Fill(Add(Template(f.Name), f.FieldType)));
+                else if (typeof(ScriptableObject).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly != engine) f.SetValue(assets, ScriptableObject.CreateInstance(f.FieldType));
             return assets;
+        }
+
+        // a prefab named after the component it carries (legacyAvatarVC: a LegacyAvatarVC), else a blank one
+        static GameObject Named(string name)
+        {
+            var type = typeof(WildspaceController).Assembly.GetType("Wild." + char.ToUpperInvariant(name[0]) + name.Substring(1));
+            var go = Template(name);
+            if (type != null && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract) Fill(Add(go, type));
+            return go;
         }
 
         static AudioClip Silence(string name) => AudioClip.Create(name, 4410, 1, 44100, false);
@@ -164,13 +190,26 @@ namespace Example
         {
             (typeof(AudioManagerController), typeof(IAudioManagerReciever), typeof(AudioManagerUIVC)),
             (typeof(AudioManagerController), typeof(AudioSource), typeof(AudioSource)),
+            (typeof(HeadVC), typeof(Triggerable), typeof(Triggerable)),
+            (typeof(HeadController), typeof(TriggerController), typeof(TriggerController)),
+            (typeof(DropdownSwitchVC), typeof(Switchable), typeof(DropdownSwitchable)),
+            (typeof(SwitchVC), typeof(Switchable), Own("PortfolioSwitchable")),
+            (typeof(PortfolioVC), typeof(GrabbableView), typeof(GrabbableView)),
+            (typeof(PortfolioItemVC), typeof(PortfolioItemGrabbable), typeof(PortfolioItemGrabbable)),
+            (typeof(PortfolioVC), typeof(PortfolioGrabbable), typeof(PortfolioGrabbable)),
+            (typeof(PortfolioVC), typeof(PortfolioScrollable), typeof(PortfolioScrollable)),
+            (typeof(QuickAccessVC), typeof(PortfolioScrollable), typeof(PortfolioScrollable)),
+            (typeof(QuickAccessVC), typeof(QuickAccessScrollVC), typeof(QuickAccessScrollVC)),
+            (typeof(PortalVC), typeof(GrabbableView), typeof(GrabbableView)),
+            (typeof(PortalVC), typeof(PortalGrabbable), typeof(PortalGrabbable)),
+            (typeof(PortalVC), typeof(Rigidbody), typeof(Rigidbody)),
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material
         static Component Add(GameObject go, Type type)
         {
             foreach (var (component, needs, with) in companions)
-                if (component == type && go.GetComponent(needs) == null) { var w = go.AddComponent(with); if (w.GetType().Assembly != engine) Fill(w, 2); }
+                if (component.IsAssignableFrom(type) && go.GetComponent(needs) == null) { var w = go.AddComponent(with); if (w.GetType().Assembly != engine) Fill(w, 2); }
             var c = go.AddComponent(type);
             if (c is Renderer r) r.sharedMaterial = new Material(Shader.Find("Standard"));
             return c;
@@ -187,7 +226,7 @@ namespace Example
         // the references a prefab's component holds, as the prefab was made: each object and component field that
         // the editor left set points at an object in the prefab carrying that component (one the prefab already
         // has, where another field doesn't hold it yet), and fields naming templates point at prefabs of their own
-        static T Fill<T>(T component, int depth = 4) where T : Component
+        static T Fill<T>(T component, int depth = 8) where T : Component
         {
             if (depth <= 0) return component;
             var used = new HashSet<Object>();
@@ -225,7 +264,31 @@ namespace Example
                     used.Add(value);
                     f.SetValue(component, value);
                 }
+            if (component is ToolControllerManager) Set(component, "toolTemplates", Tools<ToolController>("Controller", depth - 1));
+            if (component is ToolVCManager) Set(component, "toolTemplates", Tools<ToolVC>("VC", depth - 1));
+            if (component is PortfolioItemModeVC) Set(component, "itemTemplates", Items(depth - 1));
             return component;
         }
+
+        // the item templates a portfolio mode lists: the tool item, and a tile for each other item type
+        static PortfolioItemVC[] Items(int depth)
+            => Enum.GetValues(typeof(Portfolio.ItemType)).Cast<Portfolio.ItemType>().Distinct().Select(t =>
+            {
+                if (t == Portfolio.ItemType.TOOL) return Fill((PortfolioItemVC)Add(Template("PortfolioToolVC"), typeof(PortfolioToolVC)), depth);
+                var tile = (PortfolioTileVC)Add(Template("PortfolioTileVC " + t), typeof(PortfolioTileVC));
+                Set(tile, "itemType", t);
+                return Fill((PortfolioItemVC)tile, depth);
+            }).ToArray();
+
+        // the tool templates a tool manager lists, one per tool type (TEXT is the annotation tool)
+        static T[] Tools<T>(string suffix, int depth) where T : Component
+            => Enum.GetValues(typeof(Tool.Type)).Cast<Tool.Type>().Where(t => t != Tool.Type.NONE && t.ToString() != "PEOPLE").Select(t =>
+            {
+                var name = t switch { Tool.Type.HAND => "ToolHand", Tool.Type.BODY => "ToolBody", Tool.Type.TEXT => "AnnotationTool", Tool.Type.AR => "ARTool",
+                    _ => t.ToString()[0] + t.ToString().Substring(1).ToLowerInvariant() + "Tool" } + suffix;
+                var tool = (T)Add(Template(name), Own(name));
+                Set(tool, "_type", t);
+                return Fill(tool, depth);
+            }).ToArray();
     }
 }

@@ -216,7 +216,7 @@ namespace UnityEngine
         }
         public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
-            foreach (var c in Scene.InChildren(this, typeof(MonoBehaviour), false).ToArray()) Scene.Invoke(c, methodName, parameter);
+            foreach (var c in Scene.InChildren(this, typeof(MonoBehaviour), false, self: false).ToArray()) Scene.Invoke(c, methodName, parameter);
         }
 
         public static GameObject Find(string name)

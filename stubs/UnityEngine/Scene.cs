@@ -130,13 +130,14 @@ namespace UnityEngine
             started.Remove(c);
         }
 
-        internal static IEnumerable<Component> InChildren(GameObject g, Type type, bool includeInactive)
+        // as Unity: the object called on is always searched; its children only while active, unless includeInactive
+        internal static IEnumerable<Component> InChildren(GameObject g, Type type, bool includeInactive, bool self = true)
         {
-            if (!includeInactive && !g.activeInHierarchy) yield break;
+            if (!includeInactive && !self && !g.activeInHierarchy) yield break;
             foreach (var c in g.components.ToArray())
                 if (c && type.IsInstanceOfType(c)) yield return c;
             foreach (var child in g.transform.Children.ToArray())
-                foreach (var c in InChildren(child.gameObject, type, includeInactive)) yield return c;
+                foreach (var c in InChildren(child.gameObject, type, includeInactive, false)) yield return c;
         }
 
         internal static IEnumerable<Component> InParents(GameObject g, Type type, bool includeInactive)

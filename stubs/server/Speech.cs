@@ -1,7 +1,8 @@
 // Stands in for the backend's speech microservice (websocket transport of Port.Microservices2): the audio that arrives
 // (16-bit mono at the message's frequency) is handed to Debian's pocketsphinx (pocketsphinx_continuous, en-us model) and
 // its text is published to the message's hook topic (the device's devmsg/{device}/sdk_speech_resp), where the SDK reads it.
-// Recognition runs when the audio pauses (no frame for a moment) and when the session closes.
+// Recognition runs when the audio pauses (no frame for a moment, or a microphone's frames gone quiet after speech)
+// and when the session closes.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -22,7 +23,7 @@ namespace StandIn.Server
         const int ActionAudio = 1, ActionClose = 2;
 
         class Msg { public int action, session, frequency; public string connection, hook; public byte[] audio; }
-        class Session { public string hook, lastText; public int frequency; public readonly MemoryStream audio = new MemoryStream(); public int generation; }
+        class Session { public string hook, lastText; public int frequency; public readonly MemoryStream audio = new MemoryStream(); public int generation, quiet; public bool heard; }
 
         public static async Task Serve(Store s, HttpContext ctx)
         {
@@ -57,6 +58,15 @@ namespace StandIn.Server
                             if (!string.IsNullOrEmpty(m.hook)) se.hook = m.hook;
                             if (m.frequency > 0) se.frequency = m.frequency;
                             se.audio.Write(m.audio);
+                            bool loud = false;
+                            for (int i = 0; i + 1 < m.audio.Length && !loud; i += 2) loud = Math.Abs((short)(m.audio[i] | (m.audio[i + 1] << 8))) > 1000;
+                            if (loud) { se.heard = true; se.quiet = 0; }
+                            else if (se.heard && (se.quiet += m.audio.Length / 2) >= (se.frequency > 0 ? se.frequency : 16000) * 2 / 5)
+                            {
+                                se.heard = false; // 0.4 s of quiet after speech: the utterance has ended
+                                var said = se;
+                                _ = Task.Run(() => Recognise(s, said, 0));
+                            }
                         }
                         int gen = ++se.generation;
                         _ = Task.Delay(400).ContinueWith(_ => { lock (sessions) if (se.generation != gen) return; Recognise(s, se, gen); });

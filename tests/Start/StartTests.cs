@@ -45,7 +45,15 @@ namespace Tests.Start
             Layers.Reset();
         }
 
-        void Log(string message, string trace, LogType type) { lock (log) log.Add(type + ": " + message); }
+        // the program's log; an exception with where it was thrown, the same one again in a row only counted
+        void Log(string message, string trace, LogType type)
+        {
+            var line = type + ": " + message + (type == LogType.Exception ? "\n" + trace : "");
+            lock (log)
+                if (log.Count > 0 && log[log.Count - 1].StartsWith(line)) log[log.Count - 1] = line + " (again " + ++repeats + ")";
+                else { repeats = 0; log.Add(line); }
+        }
+        int repeats;
         bool Logged(string text) { lock (log) return log.Any(l => l.Contains(text)); }
 
         static bool Frames(Func<bool> until, float seconds = 20f) => Player.FramesUntil(until, seconds);

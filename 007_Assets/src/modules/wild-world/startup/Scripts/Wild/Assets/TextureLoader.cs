@@ -151,7 +151,7 @@ namespace Wild.Assets
 
 									fixed (Color32* colorsp = &colors[0])
 									{
-										Image.Decompress(ptrToDecodedImage, Image.TextureFormat.BGRA32, (byte*)colorsp, header.width * 4);
+										Image.Decompress(ptrToDecodedImage, Image.TextureFormat.RGBA32, (byte*)colorsp, header.width * 4);
 									}
 								}
 							} // unsafe
