@@ -506,7 +506,8 @@ namespace UnityEngine
                     var v = f.GetValue(c);
                     if (v == null) continue;
                     if (map.TryGetValue(v, out var mapped)) f.SetValue(c, mapped);
-                    else if (v is IList list && !(v is Array) && list.Count > 0 && list[0] is Object)
+                    else if (v is UnityEngine.Events.UnityEventBase) f.SetValue(c, Activator.CreateInstance(v.GetType(), true)); // runtime listeners stay behind
+                    else if (v is IList list && !(v is Array) && v.GetType().IsGenericType)
                     {
                         var copy = (IList)Activator.CreateInstance(v.GetType());
                         foreach (var item in list) copy.Add(item != null && map.TryGetValue(item, out var m) ? m : item);
