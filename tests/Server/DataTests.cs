@@ -89,7 +89,7 @@ namespace Tests.Server
             var (ann, folder, a) = Crew();
             using (a)
             {
-                var space = a.api.CreateContent(Space(folder, "Room"));
+                var space = a.api.CreateContent(StandIn.Space(folder, "Room"));
                 var box = a.api.CreateContent(Prop(space.id, "Box"));
                 a.Pump(300);
                 var bytes = new byte[300_000];
@@ -133,7 +133,6 @@ namespace Tests.Server
             }
         }
 
-        static ContentUpdate Space(string parent, string name) { var u = new SpaceUpdate(); u.name.Set(name); u.parentid.Set(parent); return u; }
         static ContentUpdate Prop(string parent, string name) { var u = new PropUpdate(); u.name.Set(name); u.parentid.Set(parent); return u; }
 
         // 8. search: local (the content this device holds) and remote (an integration's team, searched by the server);
@@ -147,8 +146,8 @@ namespace Tests.Server
             using var a = new Sdk(si);
             a.SignIn(ann.name, ann.password);
             a.api.SetTeam(team.id);
-            var blue = a.api.CreateContent(Space(team.folder, "Blue Room"));
-            var red = a.api.CreateContent(Space(team.folder, "Red Room"));
+            var blue = a.api.CreateContent(StandIn.Space(team.folder, "Blue Room"));
+            var red = a.api.CreateContent(StandIn.Space(team.folder, "Red Room"));
             var plan = a.api.CreateContent(Prop(drive.folder, "Blue Plan.pdf")); // a drive's files
             a.api.CreateContent(Prop(drive.folder, "Red Plan.pdf"));
             a.Pump(1500);
@@ -183,7 +182,7 @@ namespace Tests.Server
             var team = si.NewTeam("Crew", ann.id, bob.id);
             using var a = new Sdk(si); using var b = new Sdk(si);
             a.SignIn(ann.name, ann.password); b.SignIn(bob.name, bob.password);
-            var space = a.api.CreateContent(Space(team.folder, "Room"));
+            var space = a.api.CreateContent(StandIn.Space(team.folder, "Room"));
             var box = a.api.CreateContent(Prop(space.id, "Box"));
             a.Pump(300);
             a.api.EnterSpace(space.id); b.api.EnterSpace(space.id);

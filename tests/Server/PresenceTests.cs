@@ -13,21 +13,6 @@ namespace Tests.Server
         readonly StandIn si;
         public PresenceTests(StandIn si) { this.si = si; }
 
-        static ContentUpdate Space(string parent, string name) { var u = new SpaceUpdate(); u.name.Set(name); u.parentid.Set(parent); return u; }
-
-        (Sdk a, Sdk b, string space) TwoInASpace()
-        {
-            var ann = si.NewUser("ann"); var bob = si.NewUser("bob");
-            var team = si.NewTeam("Crew", ann.id, bob.id);
-            var a = new Sdk(si); var b = new Sdk(si);
-            a.SignIn(ann.name, ann.password); b.SignIn(bob.name, bob.password);
-            var space = a.api.CreateContent(Space(team.folder, "Room"));
-            a.Pump(300);
-            a.api.EnterSpace(space.id); b.api.EnterSpace(space.id);
-            Assert.True(a.Until(() => a.api.space != null && a.api.spaceid == space.id));
-            Assert.True(b.Until(() => b.api.space != null && b.api.spaceid == space.id));
-            return (a, b, space.id);
-        }
 
         static bool Both(Sdk a, Sdk b, Func<bool> done, int ms = 15000)
         {
@@ -46,7 +31,7 @@ namespace Tests.Server
         public void PresenceAcrossDevices()
         {
             Api.RegisterSerializer(() => new CameraSettings(), 201, "cr"); // person data travel under their Type()
-            var (a, b, _) = TwoInASpace();
+            var (a, b, _) = si.TwoInASpace();
             using (a) using (b)
             {
                 a.api.AnnouncePerson();
@@ -78,7 +63,7 @@ namespace Tests.Server
         [Fact]
         public void ConnectionQualityAndReconnect()
         {
-            var (a, b, space) = TwoInASpace();
+            var (a, b, space) = si.TwoInASpace();
             using (a) using (b)
             {
                 Assert.True(a.Until(() => a.api.connectionQuality.restHealth == ConnectionQuality.Health.Ok && a.api.connectionQuality.mqttHealth == ConnectionQuality.Health.Ok));

@@ -102,10 +102,6 @@ namespace Tests.Server
             Assert.NotNull(members.Value.exception);
         }
 
-        static ContentUpdate Space(string parent, string name)
-        {
-            var u = new SpaceUpdate(); u.name.Set(name); u.parentid.Set(parent); return u;
-        }
         static ContentUpdate Prop(string parent, string name)
         {
             var u = new PropUpdate(); u.name.Set(name); u.parentid.Set(parent); return u;
@@ -120,7 +116,7 @@ namespace Tests.Server
             using var a = new Sdk(si);
             a.SignIn(ann.name, ann.password);
             bool done = false; Error err = Error.ok;
-            var space = a.api.CreateContent(Space(team.folder, "Room"));
+            var space = a.api.CreateContent(StandIn.Space(team.folder, "Room"));
             a.api.RunCommands(new CommandBuilder(), e => { });
             Assert.NotNull(space);
             Assert.True(a.Until(() => Has(space.id)));
@@ -146,7 +142,7 @@ namespace Tests.Server
             var team = si.NewTeam("Crew", ann.id, bob.id);
             using var a = new Sdk(si); using var b = new Sdk(si);
             a.SignIn(ann.name, ann.password); b.SignIn(bob.name, bob.password);
-            var space = a.api.CreateContent(Space(team.folder, "Room"));
+            var space = a.api.CreateContent(StandIn.Space(team.folder, "Room"));
             var box = a.api.CreateContent(Prop(space.id, "Box"));
             Assert.True(a.Until(() => Has(box.id)));
 
@@ -180,7 +176,7 @@ namespace Tests.Server
             si.NewTeam("Other", eve.id);
             using var a = new Sdk(si);
             a.SignIn(ann.name, ann.password);
-            var space = a.api.CreateContent(Space(team.folder, "Room"));
+            var space = a.api.CreateContent(StandIn.Space(team.folder, "Room"));
             var box = a.api.CreateContent(Prop(space.id, "Box"));
             Assert.True(a.Until(() => Has(box.id)));
 

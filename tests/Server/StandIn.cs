@@ -17,6 +17,23 @@ namespace Tests.Server
     // PORT_StandInMqtt=host:port uses a broker that is already running instead.
     public sealed class StandIn : IDisposable
     {
+        public static ContentUpdate Space(string parent, string name) { var u = new SpaceUpdate(); u.name.Set(name); u.parentid.Set(parent); return u; }
+
+        // two people of one team, each signed in on a device of their own, both in one new space
+        public (Sdk a, Sdk b, string space) TwoInASpace()
+        {
+            var ann = NewUser("ann"); var bob = NewUser("bob");
+            var team = NewTeam("Crew", ann.id, bob.id);
+            var a = new Sdk(this); var b = new Sdk(this);
+            a.SignIn(ann.name, ann.password); b.SignIn(bob.name, bob.password);
+            var space = a.api.CreateContent(Space(team.folder, "Room"));
+            a.Pump(300);
+            a.api.EnterSpace(space.id); b.api.EnterSpace(space.id);
+            Assert.True(a.Until(() => a.api.space != null && a.api.spaceid == space.id));
+            Assert.True(b.Until(() => b.api.space != null && b.api.spaceid == space.id));
+            return (a, b, space.id);
+        }
+
         public readonly string url;
         public readonly int mqttPort;
         readonly string dir = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));

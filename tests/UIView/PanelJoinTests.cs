@@ -24,22 +24,6 @@ namespace Tests.UIView
 
         public void Dispose() => Player.Reset();
 
-        static void Set(object target, string field, object value)
-        {
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-                if (f != null) { f.SetValue(target, value); return; }
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
-
-        static T Child<T>(Transform parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            return go.AddComponent<T>();
-        }
 
         // The avatar editor, opened from the desktop nav bar as NavBarScreenVR.ToggleAvatarEditor opens it (its own
         // UIViewVCLocalHost, the views and controllers of WildspaceController's registry): its "legacy avatar"
@@ -62,13 +46,13 @@ namespace Tests.UIView
             var binding = template.AddComponent<AvatarCustomizationUIBinding>();
             foreach (var page in new[] { "bodyPage", "clothingPage", "eyesPage", "browPage", "mouthPage", "hairPage", "facialHairPage", "glassesPage" })
             {
-                var p = Child<AvatarCategoryPage>(template.transform, page);
-                Set(p, "partTileGroup", Child<RadioGroupVC>(p.transform, "parts"));
-                Set(p, "swatchGroup", Child<RadioGroupVC>(p.transform, "swatches"));
-                Set(binding, page, p);
+                var p = UIViewTests.Child<AvatarCategoryPage>(template.transform, page);
+                UIViewTests.Set(p, "partTileGroup", UIViewTests.Child<RadioGroupVC>(p.transform, "parts"));
+                UIViewTests.Set(p, "swatchGroup", UIViewTests.Child<RadioGroupVC>(p.transform, "swatches"));
+                UIViewTests.Set(binding, page, p);
             }
-            Set(binding, "legacyAvatarCheckbox", Child<CheckboxVC>(template.transform, "legacy"));
-            Set(binding, "tabSwitch", Child<UIViewSerializableSwitch>(template.transform, "tabs"));
+            UIViewTests.Set(binding, "legacyAvatarCheckbox", UIViewTests.Child<CheckboxVC>(template.transform, "legacy"));
+            UIViewTests.Set(binding, "tabSwitch", UIViewTests.Child<UIViewSerializableSwitch>(template.transform, "tabs"));
             wildspace.globalAssets.avatarCustomizationUIViewVC = template;
 
             // PlayerController.Init registers the editor's controller (and view) under "AVUI"
@@ -107,8 +91,8 @@ namespace Tests.UIView
         public void MeasurementsFollowTheSpaceUnits()
         {
             var distance = new GameObject("distance");
-            Child<TextMeshPro>(distance.transform, "label");
-            Child<Jalvofen.LineObject>(distance.transform, "line");
+            UIViewTests.Child<TextMeshPro>(distance.transform, "label");
+            UIViewTests.Child<Jalvofen.LineObject>(distance.transform, "line");
             var distanceTemplate = distance.AddComponent<DistanceVC>();
 
             var boxObject = new GameObject("measurement");

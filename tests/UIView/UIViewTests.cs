@@ -55,7 +55,7 @@ namespace Tests.UIView
         }
 
         // a prefab's [SerializeField] set as the editor would
-        static void Set(object target, string field, object value)
+        internal static void Set(object target, string field, object value)
         {
             for (var t = target.GetType(); t != null; t = t.BaseType)
             {
@@ -65,7 +65,7 @@ namespace Tests.UIView
             throw new MissingFieldException(target.GetType().Name, field);
         }
 
-        static T Child<T>(Transform parent, string name) where T : Component
+        internal static T Child<T>(Transform parent, string name) where T : Component
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);

@@ -25,24 +25,7 @@ namespace Tests.Voice
         public VoiceTests(StandIn si) { this.si = si; }
         public void Dispose() => Player.Reset();
 
-        static ContentUpdate Space(string parent, string name) { var u = new SpaceUpdate(); u.name.Set(name); u.parentid.Set(parent); return u; }
 
-        (Sdk a, Sdk b) TwoInASpace()
-        {
-            var ann = si.NewUser("ann"); var bob = si.NewUser("bob");
-            var team = si.NewTeam("Crew", ann.id, bob.id);
-            var a = new Sdk(si); var b = new Sdk(si);
-            a.SignIn(ann.name, ann.password); b.SignIn(bob.name, bob.password);
-            var space = a.api.CreateContent(Space(team.folder, "Room"));
-            a.Pump(300);
-            a.api.EnterSpace(space.id); b.api.EnterSpace(space.id);
-            Assert.True(a.Until(() => a.api.space != null && a.api.spaceid == space.id));
-            Assert.True(b.Until(() => b.api.space != null && b.api.spaceid == space.id));
-            // voice goes out only to a space with others in it
-            a.api.AnnouncePerson(); b.api.AnnouncePerson();
-            Assert.True(Both(a, b, () => a.api.people.GetPeerIds().Contains(b.api.deviceid) && b.api.people.GetPeerIds().Contains(a.api.deviceid)), "people not seen");
-            return (a, b);
-        }
 
         static bool Both(Sdk a, Sdk b, Func<bool> done, int ms = 15000)
         {
@@ -111,7 +94,7 @@ namespace Tests.Voice
         [Fact]
         public void PushToTalkFramesReachTheOtherPlayersSpeaker()
         {
-            var (a, b) = TwoInASpace();
+            var (a, b, _) = si.TwoInASpace();
             using (a) using (b)
             {
                 var talker = new Walkie(a.api); var listener = new Walkie(b.api);
@@ -166,7 +149,7 @@ namespace Tests.Voice
         [Fact]
         public void VoiceDetectionSendsSpeechAndNotSilence()
         {
-            var (a, b) = TwoInASpace();
+            var (a, b, _) = si.TwoInASpace();
             using (a) using (b)
             {
                 var talker = new Walkie(a.api); var listener = new Walkie(b.api);
