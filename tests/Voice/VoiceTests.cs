@@ -25,6 +25,14 @@ namespace Tests.Voice
         public VoiceTests(StandIn si) { this.si = si; }
         public void Dispose() => Player.Reset();
 
+        (Sdk a, Sdk b) TwoInASpace()
+        {
+            var (a, b, _) = si.TwoInASpace();
+            // voice goes out only to a space with others in it
+            a.api.AnnouncePerson(); b.api.AnnouncePerson();
+            Assert.True(Both(a, b, () => a.api.people.GetPeerIds().Contains(b.api.deviceid) && b.api.people.GetPeerIds().Contains(a.api.deviceid)), "people not seen");
+            return (a, b);
+        }
 
 
         static bool Both(Sdk a, Sdk b, Func<bool> done, int ms = 15000)
@@ -94,7 +102,7 @@ namespace Tests.Voice
         [Fact]
         public void PushToTalkFramesReachTheOtherPlayersSpeaker()
         {
-            var (a, b, _) = si.TwoInASpace();
+            var (a, b) = TwoInASpace();
             using (a) using (b)
             {
                 var talker = new Walkie(a.api); var listener = new Walkie(b.api);
@@ -149,7 +157,7 @@ namespace Tests.Voice
         [Fact]
         public void VoiceDetectionSendsSpeechAndNotSilence()
         {
-            var (a, b, _) = si.TwoInASpace();
+            var (a, b) = TwoInASpace();
             using (a) using (b)
             {
                 var talker = new Walkie(a.api); var listener = new Walkie(b.api);
