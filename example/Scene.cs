@@ -48,6 +48,9 @@ namespace Example
             UnityEngine.StandIn.Assets.RegisterBundle(Path.Combine(bundles, WildBundleManager.PlatformBundleName), WildBundleManager.PlatformBundleName,
                 new Dictionary<string, Object>());
             UnityEngine.StandIn.Assets.RegisterResource("ZFLibraryBrowser", BrowserTemplate());
+            UnityEngine.StandIn.Assets.RegisterResource("ZF3DBrowser", Browser3DTemplate());
+            foreach (var name in new[] { "NormalMapAGToRGB", "MetallicRGlossAToMetallicRoughnessBG" }) // the material converter's blit materials
+                UnityEngine.StandIn.Assets.RegisterResource(name, new Material(Shader.Find("Hidden/" + name)) { name = name });
         }
 
         // the scene's root objects, awake in the scene's order
@@ -98,6 +101,30 @@ namespace Example
             return go;
         }
 
+        // the browser in a space (BrowserVC): the browser on the quad it draws on
+        static GameObject Browser3DTemplate()
+        {
+            var go = Template("ZF3DBrowser");
+            go.AddComponent<MeshFilter>();
+            Add(go, typeof(MeshRenderer));
+            go.AddComponent<Browser>();
+            return go;
+        }
+
+        // the web screen's import screen: ImporterSystem with the screen and its pipeline; the units dropdown lists Units.UnitTypes
+        static GameObject ImportScreenTemplate(int depth)
+        {
+            var go = Template("ImportScreen", typeof(RectTransform), typeof(CanvasGroup));
+            var system = go.AddComponent<ImporterSystem>();
+            go.AddComponent<Wild.Pipeline.ImporterPipeline>();
+            system.importerScreen = Fill(go.AddComponent<ImporterScreen>(), depth);
+            var overview = (ModelOverviewTab)typeof(ImporterScreen).GetField("modelOverviewTab", Fields).GetValue(system.importerScreen);
+            var units = (TMPro.TMP_Dropdown)typeof(ModelOverviewTab).GetField("unitDropdown", Fields).GetValue(overview);
+            foreach (var u in Enum.GetNames(typeof(Units.UnitTypes))) units.options.Add(new TMPro.TMP_Dropdown.OptionData(u));
+            units.onValueChanged.AddListener(_ => overview.OnUnitsChanged()); // the prefab's inspector-set listener
+            return go;
+        }
+
         static GameObject SpacesControllerTemplate()
         {
             var spaces = Template("SpacesController").AddComponent<SpacesController>();
@@ -118,7 +145,7 @@ namespace Example
             var go = Template("PlayerControllerVR");
             var player = go.AddComponent<VRPlayerController>();
             foreach (var t in new[] { typeof(PortfolioController), typeof(PortfolioAudioController), typeof(AudioManagerController), typeof(QuickAccessController) })
-                go.AddComponent(t);
+                if (go.GetComponent(t) == null) go.AddComponent(t); // those PlayerController requires are there already
             Fill(player);
             foreach (var c in go.GetComponents<MonoBehaviour>()) Fill(c);
             var portal = new GameObject("Portal");
@@ -153,10 +180,11 @@ namespace Example
             return assets;
         }
 
-        // a prefab named after the component it carries (legacyAvatarVC: a LegacyAvatarVC), else a blank one
+        // a prefab named after the component it carries (legacyAvatarVC, VRHudPrefab: a LegacyAvatarVC, a VRHud), else a blank one
         static GameObject Named(string name)
         {
-            var type = typeof(WildspaceController).Assembly.GetType("Wild." + char.ToUpperInvariant(name[0]) + name.Substring(1));
+            var root = name.EndsWith("Prefab") ? name.Substring(0, name.Length - 6) : name.EndsWith("Template") ? name.Substring(0, name.Length - 8) : name;
+            var type = typeof(WildspaceController).Assembly.GetType("Wild." + char.ToUpperInvariant(root[0]) + root.Substring(1));
             var go = Template(name);
             if (type != null && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract) Fill(Add(go, type));
             return go;
@@ -203,15 +231,41 @@ namespace Example
             (typeof(PortalVC), typeof(GrabbableView), typeof(GrabbableView)),
             (typeof(PortalVC), typeof(PortalGrabbable), typeof(PortalGrabbable)),
             (typeof(PortalVC), typeof(Rigidbody), typeof(Rigidbody)),
+            (typeof(SpaceSunVC), typeof(SpaceSunGrabbable), typeof(SpaceSunGrabbable)),
+            (typeof(CubitVC), typeof(CubitMesh), typeof(CubitMesh)),
+            (typeof(PropVC), typeof(PropView), typeof(PropView)),
+            (typeof(AnnotationVC), typeof(AnnotationView), typeof(AnnotationView)),
+            (typeof(AnnotationVC), typeof(ContentImageLoader), typeof(ContentImageLoader)),
+            (typeof(SketchMeshVC), typeof(SketchMeshView), typeof(SketchMeshView)),
+            (typeof(AnnotationView), Own("Colliders"), Own("Colliders")),
+            (typeof(AnnotationView), typeof(Animator), typeof(Animator)),
+            (typeof(PropView), Own("Colliders"), Own("Colliders")),
+            (typeof(SketchMeshView), Own("Colliders"), Own("Colliders")),
+            (typeof(VoiceBoxVC), typeof(Animator), typeof(Animator)),
+            (typeof(PortfolioTeamOpenSwitchVC), typeof(PortfolioTeamLogoVC), typeof(PortfolioTeamLogoVC)),
+            (typeof(PortalView), typeof(Renderer), typeof(MeshRenderer)),
+            (typeof(PortalView), typeof(MeshFilter), typeof(MeshFilter)),
+        };
+
+        // the objects that fields name (templates, children), by the component the code looks up on them
+        static readonly (Type component, string field, Type carries)[] prefabs =
+        {
+            (typeof(CameraVC), "SnapshotButton", typeof(CameraSwitchable)),
+            (typeof(PropView), "loadingGraphicsPrefab", typeof(LoadingPropView)),
+            (typeof(ImportLog), "importMessageTemplate", typeof(TMPro.TextMeshProUGUI)),
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material
-        static Component Add(GameObject go, Type type)
+        static Component Add(GameObject go, Type type, int depth = 3)
         {
+            var beside = new List<Component>();
             foreach (var (component, needs, with) in companions)
-                if (component.IsAssignableFrom(type) && go.GetComponent(needs) == null) { var w = go.AddComponent(with); if (w.GetType().Assembly != engine) Fill(w, 2); }
+                if (component.IsAssignableFrom(type) && go.GetComponent(needs) == null) beside.Add(Add(go, with, depth - 1));
+            var abilities = typeof(SpaceObjectVC).IsAssignableFrom(type) ? typeof(WildspaceController).Assembly.GetType("Wild." + type.Name.Substring(0, type.Name.Length - 2) + "Abilities") : null;
+            if (abilities != null && go.GetComponent(abilities) == null) beside.Add(go.AddComponent(abilities)); // a content view's grab abilities (PropVC: PropAbilities)
             var c = go.AddComponent(type);
             if (c is Renderer r) r.sharedMaterial = new Material(Shader.Find("Standard"));
+            foreach (var w in beside) if (w.GetType().Assembly != engine) Fill(w, depth - 1); // filled once the component is there to be found
             return c;
         }
 
@@ -238,18 +292,22 @@ namespace Example
                     bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
                     if (type == typeof(GameObject))
                     {
-                        if (template) continue; // a template has components the editor chose: the scene sets those
-                        var child = component.transform is RectTransform ? new GameObject(f.Name, typeof(RectTransform)) : new GameObject(f.Name);
-                        child.transform.SetParent(component.transform, false);
+                        // a template has components the editor chose, a child what the editor put on it: those the code looks up are listed
+                        var carries = prefabs.FirstOrDefault(p => p.component.IsInstanceOfType(component) && p.field == f.Name).carries;
+                        if (template && carries == null) continue;
+                        var rect = component.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0];
+                        var child = template ? Template(f.Name, rect) : new GameObject(f.Name, rect);
+                        if (!template) child.transform.SetParent(component.transform, false);
+                        if (carries != null) Fill(Add(child, carries, depth), depth - 1);
                         f.SetValue(component, child);
                         continue;
                     }
-                    if (type.IsAbstract && type.Assembly == engine) type = new[] { typeof(Image), typeof(MeshRenderer), typeof(BoxCollider) }.FirstOrDefault(type.IsAssignableFrom) ?? type;
+                    if (type.IsAbstract && type.Assembly == engine) type = new[] { typeof(Image), typeof(TMPro.TextMeshProUGUI), typeof(MeshRenderer), typeof(BoxCollider) }.FirstOrDefault(type.IsAssignableFrom) ?? type;
                     if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsGenericType) continue;
                     Component value;
                     bool ui = component.transform is RectTransform;
                     if (template)
-                        value = Fill(Add(ui ? Template(f.Name, typeof(RectTransform)) : Template(f.Name), type), depth - 1);
+                        value = Fill(Add(ui ? Template(f.Name, typeof(RectTransform)) : Template(f.Name), type, depth), depth - 1);
                     else
                     {
                         value = type.Assembly == engine ? null : PrefabRoot(component.transform).GetComponentsInChildren<Component>(true).FirstOrDefault(c => type.IsInstanceOfType(c) && !used.Contains(c));
@@ -257,7 +315,7 @@ namespace Example
                         {
                             var child = ui ? new GameObject(f.Name, typeof(RectTransform)) : new GameObject(f.Name);
                             child.transform.SetParent(component.transform, false);
-                            value = type == typeof(Transform) ? child.transform : Add(child, type);
+                            value = type == typeof(Transform) ? child.transform : Add(child, type, depth);
                             if (type.Assembly != engine) Fill(value, depth - 1);
                         }
                     }
@@ -267,6 +325,16 @@ namespace Example
             if (component is ToolControllerManager) Set(component, "toolTemplates", Tools<ToolController>("Controller", depth - 1));
             if (component is ToolVCManager) Set(component, "toolTemplates", Tools<ToolVC>("VC", depth - 1));
             if (component is PortfolioItemModeVC) Set(component, "itemTemplates", Items(depth - 1));
+            if (component.GetType() == Own("VRHud") && component.GetComponentInChildren<Canvas>(true) == null) // the hud's canvas
+                new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform.SetParent(component.transform, false);
+            if (component is WebScreen && !(typeof(WebScreen).GetField("importScreenTemplate", Fields).GetValue(component) is GameObject))
+                Set(component, "importScreenTemplate", ImportScreenTemplate(depth - 1));
+            if (component is SketchToolVC sketch && (sketch.toolHeadBrushRenderer?.Length ?? 0) == 0) // the brush head's renderer
+            {
+                var brush = new GameObject("Brush");
+                brush.transform.SetParent(sketch.transform, false);
+                sketch.toolHeadBrushRenderer = new[] { (Renderer)Add(brush, typeof(MeshRenderer)) };
+            }
             return component;
         }
 

@@ -241,14 +241,19 @@ namespace UnityEngine
         static void Broadcast(string message)
         {
             foreach (var mb in LiveBehaviours())
-                if (mb && mb.isActiveAndEnabled) Invoke(mb, message, null);
+                if (mb && mb.isActiveAndEnabled && started.Contains(mb)) Invoke(mb, message, null);
         }
 
         internal static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
-            foreach (var mb in LiveBehaviours())
-                if (started.Add(mb)) Invoke(mb, "Start", null);
+            // Start before a behaviour's first Update: those made during another's Start are started in this pass too
+            for (var more = true; more;)
+            {
+                more = false;
+                foreach (var mb in LiveBehaviours())
+                    if (mb && mb.isActiveAndEnabled && started.Add(mb)) { more = true; Invoke(mb, "Start", null); }
+            }
             Time.fixedStep = true;
             for (Time.fixedAccumulator += deltaTime; Time.fixedAccumulator >= Time.fixedDeltaTime; Time.fixedAccumulator -= Time.fixedDeltaTime)
                 Broadcast("FixedUpdate");

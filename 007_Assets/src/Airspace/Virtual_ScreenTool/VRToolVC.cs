@@ -23,8 +23,8 @@ namespace Wild
 
         public const int kUILayer_Base_Count = 3;
 
-        // the offhand UI a tool hand shows (ToolHandSerializer.activeOffhandUI; -1 for none)
-        public enum ToolUIType { Visibility, Inspect }
+        // the offhand UI a tool hand shows (ToolHandSerializer.activeOffhandUI; 0, as a new hand has it, and -1 for none)
+        public enum ToolUIType { Visibility = 1, Inspect = 2 }
 
         [Header("VRTool Templates")]
         [SerializeField]
