@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Port;
+using Tests.Server;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Wild;
+using Xunit;
+using ZenFulcrum.EmbeddedBrowser;
+using Browser = ZenFulcrum.EmbeddedBrowser.Browser;
+using JSONNode = ZenFulcrum.EmbeddedBrowser.JSONNode;
+using Object = UnityEngine.Object;
+
+namespace Tests.InSpace
+{
+    // The program started as example/ starts it, signed in through its web screen, a team chosen and a space of it
+    // entered (as tests/Start runs it), for the jobs done in a space. A second person (bob, on a device of his own)
+    // shares the team; the space is made by him before the start.
+    public sealed class Running : IDisposable
+    {
+        public readonly StandIn si;
+        public readonly Sdk other;
+        public readonly (string id, string name, string password) me, bob;
+        public readonly (string id, string folder) team;
+        public WildspaceController controller;
+        public Api port;
+        public Browser browser;
+        public string spaceId;
+        readonly List<string> log = new List<string>();
+        readonly List<JSONNode> page = new List<JSONNode>();
+        readonly Xunit.Abstractions.ITestOutputHelper output;
+
+        public Running(StandIn si, Xunit.Abstractions.ITestOutputHelper output)
+        {
+            this.si = si;
+            this.output = output;
+            Environment.SetEnvironmentVariable("PORT_Server", si.url);
+            Application.logMessageReceived += Log;
+            me = si.NewUser("ann");
+            bob = si.NewUser("bob");
+            team = si.NewTeam("Site Crew", me.id, bob.id);
+            other = new Sdk(si);
+            other.SignIn(bob.name, bob.password);
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= Log;
+            lock (log) foreach (var l in log) output?.WriteLine(l);
+            other.Dispose();
+            WildspaceController.navManager.OnDestroy();
+            Player.Reset();
+            UnityEngine.StandIn.Assets.Clear();
+            Layers.Reset();
+        }
+
+        void Log(string message, string trace, LogType type)
+        {
+            var line = type + ": " + message + (type == LogType.Exception ? "\n" + trace : "");
+            lock (log) log.Add(line);
+        }
+        public bool Logged(string text) { lock (log) return log.Any(l => l.Contains(text)); }
+        public bool PageHeard(string command) { lock (page) return page.Any(n => n.ToString().Contains("\"" + command + "\"")); }
+        public static bool Frames(Func<bool> until, float seconds = 20f) => Player.FramesUntil(until, seconds);
+        public static ContentUpdate In(ContentUpdate u, string parent, string name) { u.name.Set(name); u.parentid.Set(parent); return u; }
+
+        // the page's script calling into the program
+        public void Send(string command, string json)
+            => browser.PageCall("UnityChannel.sendCommand", JSONNode.Parse("[{\"" + command + "\":" + json + "}]"));
+
+        // makes content in bob's space (before or after the start); the program hears it live
+        public Content Make(ContentUpdate u, string name, string parent = null)
+        {
+            var made = other.api.CreateContent(In(u, parent ?? spaceId, name));
+            other.Pump(200);
+            return made;
+        }
+
+        // starts the program, signs in, chooses the team and enters a new space of it holding what `fill` makes
+        public WorkspaceVC StartInASpace(Action<Running> fill = null)
+        {
+            spaceId = other.api.CreateContent(In(new SpaceUpdate(), team.folder, "Site Visit")).id;
+            fill?.Invoke(this);
+            other.Pump(300);
+
+            Example.Host.Start();
+            Player.Frames(5);
+            controller = WildspaceController.Instance;
+            port = controller.port;
+            browser = Object.FindObjectOfType<Browser>();
+            browser.PageDefine("UnityChannel.receiveCommand", a => { lock (page) page.Add(a); return null; });
+            Send("login_req", "{\"req_id\":1,\"username\":\"" + me.name + "\",\"password\":\"" + me.password + "\",\"remember_me\":false}");
+            Assert.True(Frames(() => port.loginState.IsLoggedIn && controller.playerController != null), "sign-in failed: " + port.loginState.ErrorMessage);
+            Assert.True(Frames(() => { var found = false; port.teams.Walk(t => found |= t.id == team.id); return found; }), "no team list");
+            Send("change_team", "{\"id\":\"" + team.id + "\"}");
+            Assert.True(Frames(() => port.team?.id == team.id), "the team was not chosen");
+            Send("open_space", "{\"id\":\"" + spaceId + "\"}");
+            Assert.True(Frames(() => port.spaceid == spaceId && controller.spacesController.currentWorkspace != null), "the space was not entered");
+            return controller.spacesController.currentWorkspace;
+        }
+    }
+}
