@@ -1,9 +1,11 @@
 // Stand-in for the Igloo Toolkit's camera rig (IglooCameraCreator, IglooCamera), used when WILD_IGLOO is
 // set. The creator makes the rig when it starts: one IglooCamera following followTransform, which then
-// makes its Unity cameras (one per projector view) and reports them. Projection warping is rendering.
+// makes its Unity cameras (one per projector view, with URP's per-camera data as the toolkit sets them up in a URP
+// project) and reports them. Projection warping is rendering.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 public class IglooCameraCreator : MonoBehaviour
 {
@@ -51,6 +53,7 @@ public class IglooCamera : MonoBehaviour
             go.transform.localRotation = Quaternion.Euler(0f, 360f / count * i, 0f);
             var cam = go.AddComponent<Camera>();
             cam.fieldOfView = 360f / count;
+            go.AddComponent<UniversalAdditionalCameraData>();
             cameras.Add(cam);
         }
         OnCamerasCreated?.Invoke(this);

@@ -77,7 +77,7 @@ namespace Wild
 			var tempUpdateExePath = Path.Combine( streamingAssetsFolderDir, "update.exe" );
 			var wildUpdateExePath = Path.Combine( updateDir, "update.exe" );
 
-			File.Copy( tempUpdateExePath, wildUpdateExePath, true );
+			if ( File.Exists( tempUpdateExePath ) ) File.Copy( tempUpdateExePath, wildUpdateExePath, true );
 
 			rootDir = wildExe.Parent.FullName;
 			updateExePath = wildUpdateExePath;
