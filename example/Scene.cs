@@ -130,8 +130,10 @@ namespace Example
             var spaces = Template("SpacesController").AddComponent<SpacesController>();
             var work = Template("WorkSpace");
             work.AddComponent<SpaceMessageManager>();
-            Fill(work.AddComponent<WorkspaceController>());
-            Fill(work.AddComponent<WorkspaceVC>());
+            Fill(work.AddComponent<WorkspaceController>()).toolMode = Tool.Mode.WorkSpace; // the work space's tools (the home space recenters)
+            var view = work.AddComponent<WorkspaceVC>();
+            view.viewT = work.GetComponent<WorkspaceController>().spaceTransform; // one transform: ArtboardVC scales viewT, the tools read spaceTransform
+            Fill(view);
             var local = Template("LocalSpace");
             Fill(local.AddComponent(Own("EmptySpaceController")));
             Fill(local.AddComponent(Own("EmptySpaceVC")));
@@ -144,13 +146,25 @@ namespace Example
         {
             var go = Template("PlayerControllerVR");
             var player = go.AddComponent<VRPlayerController>();
-            foreach (var t in new[] { typeof(PortfolioController), typeof(PortfolioAudioController), typeof(AudioManagerController), typeof(QuickAccessController) })
+            foreach (var t in new[] { typeof(PortfolioController), typeof(PortfolioAudioController), typeof(AudioManagerController), typeof(QuickAccessController), typeof(AvatarCustomizationController) })
                 if (go.GetComponent(t) == null) go.AddComponent(t); // those PlayerController requires are there already
+            go.AddComponent<WalkieRecorder>(); // the microphone beside the player (registers "AUDS", announces the voice format)
             Fill(player);
             foreach (var c in go.GetComponents<MonoBehaviour>()) Fill(c);
             var portal = new GameObject("Portal");
             portal.transform.SetParent(go.transform, false);
             Fill(portal.AddComponent<PortalController>());
+            // the tracked devices (made once the platform is known): on the desktop, a head and two hands following the camera; it adds the keyboard's input
+            var devices = new GameObject("Devices");
+            devices.transform.SetParent(go.transform, false);
+            var desktop = Template("DesktopTrackedObjects");
+            foreach (var t in new[] { VR.DeviceType.Head, VR.DeviceType.Hand1, VR.DeviceType.Hand2 })
+            {
+                var d = new GameObject(t.ToString()).AddComponent<DesktopDevice>();
+                d.transform.SetParent(desktop.transform, false);
+                d._type = t;
+            }
+            devices.AddComponent<DeviceManager>().desktopTrackedObjects = desktop;
             // the presentation views: off until chosen (PresentationMode.Init), each with its own camera following the head's
             var first = player.presentation.firstPerson; var third = player.presentation.thirdPerson;
             Object.DestroyImmediate(first.targetCamera.gameObject); Object.DestroyImmediate(third.targetCamera.gameObject);
@@ -174,7 +188,7 @@ namespace Example
         static T Assets<T>(T assets) where T : ScriptableObject
         {
             foreach (var f in typeof(T).GetFields(Fields))
-                if (f.FieldType == typeof(GameObject)) f.SetValue(assets, Named(f.Name));
+                if (f.FieldType == typeof(GameObject)) f.SetValue(assets, prefabs.FirstOrDefault(p => p.component == typeof(T) && p.field == f.Name).carries is Type carries ? Fill(Add(Template(f.Name), carries)).gameObject : Named(f.Name));
                 else if (typeof(Component).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly != engine) f.SetValue(assets, Fill(Add(Template(f.Name), f.FieldType)));
                 else if (typeof(ScriptableObject).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly != engine) f.SetValue(assets, ScriptableObject.CreateInstance(f.FieldType));
             return assets;
@@ -221,8 +235,12 @@ namespace Example
             (typeof(HeadVC), typeof(Triggerable), typeof(Triggerable)),
             (typeof(HeadController), typeof(TriggerController), typeof(TriggerController)),
             (typeof(DropdownSwitchVC), typeof(Switchable), typeof(DropdownSwitchable)),
+            (typeof(PortfolioModeSwitchVC), typeof(Switchable), Own("PortfolioModeSwitchable")),
+            (typeof(PortfolioTeamSwitchVC), typeof(Switchable), typeof(PortfolioTeamSwitchable)),
+            (typeof(PortfolioTeamSwitchVC), typeof(PortfolioTeamLogoVC), typeof(PortfolioTeamLogoVC)),
             (typeof(SwitchVC), typeof(Switchable), Own("PortfolioSwitchable")),
             (typeof(PortfolioVC), typeof(GrabbableView), typeof(GrabbableView)),
+            (typeof(PortfolioToolVC), typeof(PortfolioItemGrabbable), typeof(PortfolioToolGrabbable)),
             (typeof(PortfolioItemVC), typeof(PortfolioItemGrabbable), typeof(PortfolioItemGrabbable)),
             (typeof(PortfolioVC), typeof(PortfolioGrabbable), typeof(PortfolioGrabbable)),
             (typeof(PortfolioVC), typeof(PortfolioScrollable), typeof(PortfolioScrollable)),
@@ -233,6 +251,8 @@ namespace Example
             (typeof(PortalVC), typeof(Rigidbody), typeof(Rigidbody)),
             (typeof(SpaceSunVC), typeof(SpaceSunGrabbable), typeof(SpaceSunGrabbable)),
             (typeof(CubitVC), typeof(CubitMesh), typeof(CubitMesh)),
+            (Own("MassitToolController"), typeof(MassCreatorController), typeof(MassCreatorController)),
+            (typeof(MaterialVC), typeof(Collider), typeof(SphereCollider)), // the material swatch's ball, touched to take its material
             (typeof(PropVC), typeof(PropView), typeof(PropView)),
             (typeof(AnnotationVC), typeof(AnnotationView), typeof(AnnotationView)),
             (typeof(AnnotationVC), typeof(ContentImageLoader), typeof(ContentImageLoader)),
@@ -251,8 +271,15 @@ namespace Example
         static readonly (Type component, string field, Type carries)[] prefabs =
         {
             (typeof(CameraVC), "SnapshotButton", typeof(CameraSwitchable)),
+            (typeof(ViewpointParticipantsVC), "personIconPrefab", Own("PersonIconVC")), // an icon for each person at a viewpoint
             (typeof(PropView), "loadingGraphicsPrefab", typeof(LoadingPropView)),
             (typeof(ImportLog), "importMessageTemplate", typeof(TMPro.TextMeshProUGUI)),
+            (typeof(IxmeViaAssets), "hudVRNotificationPrefab", Own("HudNotification")), // a notification on the hud: its text
+            (typeof(IxmeViaAssets), "hudDesktopNotificationPrefab", Own("HudNotification")),
+            (typeof(IxmeViaAssets), "hudARNotificationPrefab", Own("HudNotification")),
+            (typeof(WildAssets), "uiPanelVC", Own("UIPanelVC")), // the panels that DynamicVC shows by id (WildspaceController.InitPrefabRegistry)
+            (typeof(WildAssets), "uiPanelToolVC", Own("UIPanelVC")),
+            (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("UIViewVC")),
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material
@@ -302,7 +329,10 @@ namespace Example
                         f.SetValue(component, child);
                         continue;
                     }
+                    if (type == typeof(Shader)) { f.SetValue(component, Shader.Find(f.Name)); continue; } // a shader the editor chose: blank
+                    if (type.IsAbstract && prefabs.FirstOrDefault(p => p.component.IsInstanceOfType(component) && p.field == f.Name).carries is Type chosen) type = chosen; // the kind the editor chose
                     if (type.IsAbstract && type.Assembly == engine) type = new[] { typeof(Image), typeof(TMPro.TextMeshProUGUI), typeof(MeshRenderer), typeof(BoxCollider) }.FirstOrDefault(type.IsAssignableFrom) ?? type;
+                    if (type == typeof(TextView)) type = typeof(Wild.VRUI.ToolUITooltipVC); // the project's one text view (a measurement's label)
                     if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsGenericType) continue;
                     Component value;
                     bool ui = component.transform is RectTransform;
@@ -324,19 +354,50 @@ namespace Example
                 }
             if (component is ToolControllerManager) Set(component, "toolTemplates", Tools<ToolController>("Controller", depth - 1));
             if (component is ToolVCManager) Set(component, "toolTemplates", Tools<ToolVC>("VC", depth - 1));
+            if (component is ScreenUI screenUI && screenUI.modalPopup) screenUI.modalPopup.gameObject.SetActive(false); // the prefab's popup: hidden until shown
             if (component is PortfolioItemModeVC) Set(component, "itemTemplates", Items(depth - 1));
+            if (component is PortfolioVC && (typeof(PortfolioVC).GetField("modeTemplates", Fields).GetValue(component) as GameObject[])?.Length is null or 0)
+                Set(component, "modeTemplates", Modes(depth - 1));
             if (component.GetType() == Own("VRHud") && component.GetComponentInChildren<Canvas>(true) == null) // the hud's canvas
                 new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform.SetParent(component.transform, false);
             if (component is WebScreen && !(typeof(WebScreen).GetField("importScreenTemplate", Fields).GetValue(component) is GameObject))
                 Set(component, "importScreenTemplate", ImportScreenTemplate(depth - 1));
+            if (component is CubitMesh cubit && cubit.filter && !cubit.filter.sharedMesh) // the massing cube's box, the mesh CubitMesh.CreateBoxMesh makes
+                cubit.filter.sharedMesh = CubitMesh.CreateBoxMesh();
             if (component is SketchToolVC sketch && (sketch.toolHeadBrushRenderer?.Length ?? 0) == 0) // the brush head's renderer
             {
                 var brush = new GameObject("Brush");
                 brush.transform.SetParent(sketch.transform, false);
                 sketch.toolHeadBrushRenderer = new[] { (Renderer)Add(brush, typeof(MeshRenderer)) };
             }
+            if (component.GetType() == Own("PaintToolController") || component.GetType() == Own("SketchToolController")) // the paint and sketch tools' swatches
+                Set(component, "colorValues", new[] { Color.white, Color.black, new Color(0.8f, 0.2f, 0.2f), new Color(0.2f, 0.6f, 0.3f), new Color(0.2f, 0.4f, 0.8f), new Color(0.95f, 0.8f, 0.2f) });
+            if (component is PersonAvatarVC && (((SpriteRenderer[])typeof(PersonAvatarVC).GetField("voiceBars", Fields).GetValue(component))?.Length ?? 0) == 0) // the bars showing one speaks
+                Set(component, "voiceBars", new[] { -1f, 0f, 1f }.Select(x => { var bar = new GameObject("VoiceBar"); bar.transform.SetParent(component.transform, false); bar.transform.localPosition = new Vector3(x, 0, 0); return (SpriteRenderer)Add(bar, typeof(SpriteRenderer)); }).ToArray());
+            if (component is VoiceBoxVC voiceBox && (voiceBox.waveRen?.Length ?? 0) == 0) // the box's two sound waves
+            {
+                voiceBox.waveRen = new[] { "Wave1", "Wave2" }.Select(n => { var w = new GameObject(n); w.transform.SetParent(voiceBox.transform, false); return (MeshRenderer)Add(w, typeof(MeshRenderer)); }).ToArray();
+                Set(voiceBox, "shaderParams", new VoiceBoxVC.VoiceShaderParams[2]);
+            }
+            if (Own("UIPanelVC").IsInstanceOfType(component) && !(Own("UIPanelVC").GetField("style", Fields).GetValue(component) is Object)) // the panel's style asset; its cursor's image
+            {
+                Set(component, "style", ScriptableObject.CreateInstance<UIPanelStyle>());
+                var cursor = (RectTransform)Own("UIPanelVC").GetField("cursorTransform", Fields).GetValue(component);
+                if (cursor.GetComponent<Image>() == null) cursor.gameObject.AddComponent<Image>();
+            }
             return component;
         }
+
+        // the portfolio's modes (PortfolioController's): the tools, library, people and sharing lists, the edit and confirm panels
+        static GameObject[] Modes(int depth)
+            => new (Portfolio.Mode mode, Type vc)[] { (Portfolio.Mode.TOOLS, typeof(PortfolioScrollVC)), (Portfolio.Mode.LIBRARY, typeof(PortfolioLibraryVC)),
+                (Portfolio.Mode.PEOPLE, typeof(PortfolioScrollVC)), (Portfolio.Mode.SHARING, typeof(PortfolioSharingModeVC)),
+                (Portfolio.Mode.EDIT, typeof(PortfolioEditModeVC)), (Portfolio.Mode.CONFIRM, typeof(PortfolioConfirmModeVC)) }.Select(m =>
+            {
+                var vc = Add(Template("Portfolio" + m.mode + "Mode"), m.vc);
+                if (vc is PortfolioScrollVC) { Set(vc, "_type", m.mode); Set(vc, "rows", 2); Set(vc, "rowSpacing", 0.12f); Set(vc, "colSpacing", 0.12f); } // its grid of tiles
+                return Fill(vc, depth).gameObject;
+            }).ToArray();
 
         // the item templates a portfolio mode lists: the tool item, and a tile for each other item type
         static PortfolioItemVC[] Items(int depth)
@@ -356,6 +417,7 @@ namespace Example
                     _ => t.ToString()[0] + t.ToString().Substring(1).ToLowerInvariant() + "Tool" } + suffix;
                 var tool = (T)Add(Template(name), Own(name));
                 Set(tool, "_type", t);
+                if (tool is VRToolController) { var cursor = new GameObject("Cursor"); cursor.transform.SetParent(tool.transform, false); Add(cursor, typeof(CursorController)); } // a hand's cursor (ToolController.Attach finds it)
                 return Fill(tool, depth);
             }).ToArray();
     }

@@ -513,6 +513,12 @@ namespace UnityEngine
                         foreach (var item in list) copy.Add(item != null && map.TryGetValue(item, out var m) ? m : item);
                         f.SetValue(c, copy);
                     }
+                    else if (v is IDictionary dict && v.GetType().IsGenericType) // a dictionary of its own (a browser's registered functions)
+                    {
+                        var copy = (IDictionary)Activator.CreateInstance(v.GetType());
+                        foreach (DictionaryEntry e in dict) copy[e.Key] = e.Value != null && map.TryGetValue(e.Value, out var m) ? m : e.Value;
+                        f.SetValue(c, copy);
+                    }
                     else if (v is Array arr && typeof(Object).IsAssignableFrom(f.FieldType.GetElementType()))
                     {
                         var copy = (Array)arr.Clone();
@@ -523,6 +529,7 @@ namespace UnityEngine
                         }
                         f.SetValue(c, copy);
                     }
+                    else if (v is Array values && values.Rank == 1 && f.FieldType.GetElementType().IsValueType) f.SetValue(c, values.Clone()); // its own state (a renderer's instanced slots)
                 }
             }
         }

@@ -110,12 +110,12 @@ namespace UnityEngine
         Mesh meshValue;
         bool own;
         public Mesh sharedMesh { get => meshValue; set { meshValue = value; own = false; } }
-        // the first read gives this filter its own copy of the shared mesh, as Unity does
+        // the first read gives this filter its own copy of the shared mesh (a new mesh where none is set), as Unity does
         public Mesh mesh
         {
             get
             {
-                if (meshValue == null) return null;
+                if (meshValue == null) { meshValue = new Mesh(); own = true; }
                 if (!own)
                 {
                     var copy = (Mesh)Instantiate(meshValue);

@@ -130,10 +130,11 @@ namespace UnityEngine
             started.Remove(c);
         }
 
-        // as Unity: the object called on is always searched; its children only while active, unless includeInactive
+        // as Unity: the object called on is always searched; its children only while active below it (an inactive
+        // object's own active children are found: PortfolioVC and PortfolioModeVC look theirs up once they're off), unless includeInactive
         internal static IEnumerable<Component> InChildren(GameObject g, Type type, bool includeInactive, bool self = true)
         {
-            if (!includeInactive && !self && !g.activeInHierarchy) yield break;
+            if (!includeInactive && !self && !g.activeSelf) yield break;
             foreach (var c in g.components.ToArray())
                 if (c && type.IsInstanceOfType(c)) yield return c;
             foreach (var child in g.transform.Children.ToArray())

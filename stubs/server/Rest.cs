@@ -525,6 +525,7 @@ namespace StandIn.Server
         Asset NewAsset(byte[] data, string ext, string contentType, string hash)
         {
             ext = (ext ?? "").TrimStart('.');
+            if (ext.Length == 0) ext = contentType switch { "image/png" => "png", "image/jpeg" => "jpg", _ => "" }; // the SDK sends a known type instead of the extension
             var a = new Asset { id = Store.NewId("a") + (ext.Length > 0 ? "." + ext : ""), data = data, contentType = contentType ?? ContentTypeOf(ext), hash = hash ?? Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant() };
             s.assets[a.id] = a;
             return a;

@@ -131,6 +131,7 @@ namespace StandIn.Server
             foreach (var kv in upd.ToList())
             {
                 if (kv.Value is JsonObject o && Str(o, "rule") == "del") into.Remove(kv.Key);
+                else if (kv.Value is JsonObject a && a.ContainsKey("value")) { if (Str(a, "rule") != "ne" || !into.ContainsKey(kv.Key)) into[kv.Key] = a["value"]?.DeepClone(); } // a rule's value (TypedDocument.NewSet, NewNotExists)
                 else into[kv.Key] = kv.Value?.DeepClone();
             }
         }

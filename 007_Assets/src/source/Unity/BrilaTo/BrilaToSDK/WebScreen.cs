@@ -140,6 +140,7 @@ namespace Wild
                 webLibraryBrowser = null;
             }
             WildspaceController.navManager.OnNav -= OnSigninNav;
+            WildspaceController.navManager.OnNav -= OnNav; // added on sign-in
             port.OnUnauthorizedError -= Port_OnUnauthorizedError;
             port.OnLoginStateChanged -= Port_OnLoginStateChanged;
             port.OnConnectionQualityChanged -= Port_OnConnectionQualityChanged;

@@ -502,6 +502,9 @@ namespace Wild {
 						SelectCollection();
 						break;
 					}
+				case Portfolio.ItemType.TOOL:
+					SpawnItem(false);
+					break;
 				default: {
 					port.msg.Send(
 						Portfolio.GetEventKey(personId, Portfolio.Events.EDIT_ITEM),

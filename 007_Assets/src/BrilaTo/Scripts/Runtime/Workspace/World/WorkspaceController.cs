@@ -17,7 +17,7 @@ namespace Wild
 
 		public override IViewpointManager ViewpointManager => contentController?.viewpointManager;
 		protected override ISpaceContentController SpaceContentController => contentController;
-		public override bool canEdit => portSpace.editable;
+		public override bool canEdit => portSpace != null && portSpace.editable; // not yet entered (ws_SpSwitch comes before ws_EntrSp): no edits
 		public override void Init(string spaceId)
 		{
 			base.Init(spaceId);

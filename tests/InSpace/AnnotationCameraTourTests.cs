@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Port;
+using Tests.Server;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Wild;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests.InSpace
+{
+    // Jobs 9–11 of issue 13 in a space entered from the start: comments (typed and dictated), cameras and photos,
+    // tours and presentation mode. The hand's controller is what XRInputDevice sends on "ws_input_<device>"; a tool is
+    // chosen as the portfolio's tool item chooses it (ToolControllerManager.SelectToolHead).
+    [Collection("StandIn")]
+    public class AnnotationCameraTourTests : IDisposable
+    {
+        readonly Running run;
+        readonly string dir = Path.Combine(Path.GetTempPath(), "inannot-" + Guid.NewGuid().ToString("N"));
+        public AnnotationCameraTourTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { run = new Running(si, output); Directory.CreateDirectory(dir); }
+        public void Dispose()
+        {
+            run.Dispose();
+            setenv("WS_AUDIO_INPUT_FILE", "", 1);
+            try { Directory.Delete(dir, true); } catch (Exception) { }
+        }
+
+        // the stand-in microphone reads its input file from the process's environment
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+
+        // "hello world" said by espeak-ng, as float samples at the given rate after a second and a half of quiet
+        // (as tests/Voice/VoiceJobsTests.cs makes it)
+        static string Speech(string dir, int rate)
+        {
+            var wav = Path.Combine(dir, "said.wav");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("espeak-ng", $"-v en-us -s 150 -w \"{wav}\" \"hello world\"") { UseShellExecute = false }).WaitForExit();
+            var b = File.ReadAllBytes(wav);
+            int wrate = BitConverter.ToInt32(b, 24), at = 12;
+            while (Encoding.ASCII.GetString(b, at, 4) != "data") at += 8 + BitConverter.ToInt32(b, at + 4);
+            int n = Math.Min(BitConverter.ToInt32(b, at + 4), b.Length - at - 8) / 2;
+            Func<int, float> sample = i => BitConverter.ToInt16(b, at + 8 + 2 * Math.Min(i, n - 1)) / 32768f;
+            var samples = new List<float>(new float[rate * 3 / 2]);
+            for (int i = 0; i < (long)n * rate / wrate; i++)
+            {
+                double t = (double)i * wrate / rate; int k = (int)t;
+                samples.Add((float)(sample(k) + (sample(k + 1) - sample(k)) * (t - k)));
+            }
+            samples.AddRange(new float[rate]);
+            var raw = Path.Combine(dir, "microphone.raw");
+            File.WriteAllBytes(raw, samples.SelectMany(BitConverter.GetBytes).ToArray());
+            return raw;
+        }
+
+        // what the hand's controller sends for its trigger (XRInputDevice → "ws_input_<device>")
+        void Trigger(VR.DeviceType hand, InputEvent.Action action)
+            => run.port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)hand, new Axis1InputEvent(InputEvent.Source.Trigger, action, action == InputEvent.Action.Up ? 0f : 1f), hand);
+
+        // the hand's trackpad pressed at a point (x, y) of the pad: where the thumb is, then the click
+        void Trackpad(VR.DeviceType hand, float x, float y)
+        {
+            var route = Wildspace.Events.Input + (int)hand;
+            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down, x, y), hand);
+            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down), hand);
+            Player.Frame();
+            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up), hand);
+            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up, 0, 0), hand);
+        }
+
+        ToursController Tours() => run.controller.TryGetInterface<IToursController>("TO", out var tours) ? (ToursController)tours : null;
+
+        bool Frames(Func<bool> until, float seconds = 20f) => Running.Frames(() => { run.other.api.Update(); return until(); }, seconds);
+
+        IEnumerable<T> Contents<T>() where T : Content
+        {
+            var space = run.port.FindContent(run.spaceId);
+            return space == null ? Enumerable.Empty<T>() : space.children.OfType<T>().ToList();
+        }
+
+        // 9. a comment typed by bob shows with its text; one dictated with the comment tool (trigger held,
+        // words said, trigger let go) is made where the tool points and reaches bob; a press with nothing said makes none
+        [Fact]
+        public void CommentsTypedAndDictated()
+        {
+            setenv("WS_AUDIO_INPUT_FILE", Speech(dir, WalkieSettings.Instance?.OptimalSamplingRate ?? 48000), 1);
+            var space = run.StartInASpace();
+            var typed = new AnnotationUpdate(); typed.text = "Check the beam"; typed.userId = run.bob.id;
+            var bobs = run.Make(typed, "comment");
+            Assert.True(Frames(() => space.FindObject(bobs.id) is AnnotationVC), "bob's comment has no view");
+            var vc = (AnnotationVC)space.FindObject(bobs.id);
+            Assert.Equal("Check the beam", vc.annotationText);
+
+            var player = run.controller.playerController;
+            player.toolManager.SelectToolHead(Tool.Type.TEXT, VR.DeviceType.Hand2);
+            Player.Frames(3);
+
+            // pressed and let go with nothing said: no comment
+            Trigger(VR.DeviceType.Hand2, InputEvent.Action.Down);
+            Player.Frames(2);
+            Trigger(VR.DeviceType.Hand2, InputEvent.Action.Up);
+            Player.Frames(10);
+            Assert.Single(Contents<Annotation>());
+
+            // held while the words are said
+            Trigger(VR.DeviceType.Hand2, InputEvent.Action.Down);
+            string heard = null;
+            run.port.msg.Add<string>("_speech2txt", t => heard = t);
+            // (frames at the pace of the clock: the microphone gives its samples as they are said)
+            Assert.True(Frames(() => { System.Threading.Thread.Sleep(15); Trigger(VR.DeviceType.Hand2, InputEvent.Action.HeldDown); return heard == "hello world"; }), "the words were not heard: " + heard);
+            Trigger(VR.DeviceType.Hand2, InputEvent.Action.Up);
+            Annotation said = null;
+            Assert.True(Frames(() => (said = Contents<Annotation>().FirstOrDefault(a => a.text == "hello world")) != null), "no dictated comment");
+            Assert.True(Frames(() => space.FindObject(said.id) is AnnotationVC), "the dictated comment has no view");
+            Assert.True(Frames(() => run.other.api.FindContent(said.id) is Annotation a && a.text == "hello world" && a.userId == run.port.userid), "bob did not get the comment");
+        }
+
+        // 10. the camera tool's context button (the bottom of the trackpad) makes a camera where the hand is: a viewpoint
+        // of the space's tour, with its view, a thumbnail rendered, uploaded and set on it, and bob gets it; the tours
+        // panel ("TO") lists it. Without the tool the button makes nothing.
+        [Fact]
+        public void TheCameraToolMakesAViewpointWithAThumbnail()
+        {
+            var space = run.StartInASpace();
+            var player = run.controller.playerController;
+            Assert.True(Frames(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
+            Trackpad(VR.DeviceType.Hand2, 0, -1); // the idle tool: nothing
+            Player.Frames(10);
+            Assert.Empty(Contents<Port.Camera>());
+
+            player.toolManager.SelectToolHead(Tool.Type.CAMERA, VR.DeviceType.Hand2);
+            Player.Frames(3);
+            Trackpad(VR.DeviceType.Hand2, 0, -1);
+            Port.Camera camera = null;
+            Assert.True(Frames(() => (camera = Contents<Port.Camera>().FirstOrDefault()) != null), "no camera was made");
+            Assert.True(Frames(() => space.FindObject(camera.id) is CameraVC), "the camera has no view");
+            Assert.True(Frames(() => run.other.api.FindContent(camera.id) is Port.Camera), "bob did not get the camera");
+            Assert.True(Frames(() => run.other.api.FindContent(camera.id)?.FindRef("thumbnail") != null, 30f), "no thumbnail reached bob");
+            Assert.True(run.controller.TryGetInterface<IToursController>("TO", out var tours), "no tours panel");
+            Assert.True(Frames(() => ((ToursController)tours).viewThumbs.Count == 1), "the tour does not list the viewpoint");
+
+            // the camera's snapshot button: a photo rendered, saved in the pictures folder, put in the space as a prop
+            // and made the camera's thumbnail
+            var pictures = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), Application.productName);
+            var before = Directory.Exists(pictures) ? Directory.GetFiles(pictures).ToList() : new List<string>();
+            var thumbnail = run.other.api.FindContent(camera.id).FindRef("thumbnail").metadata.Get("wref");
+            run.port.msg.Send(Wildspace.Events.TakePhoto, camera.id);
+            Content photo = null;
+            Assert.True(Frames(() => (photo = run.other.api.FindContent(run.spaceId)?.children.FirstOrDefault(c => !string.IsNullOrEmpty(c.FindRef("photo")?.metadata.Get("wref")))) != null, 30f), "no photo reached bob");
+            var wref = photo.FindRef("photo").metadata.Get("wref");
+            Assert.True(Frames(() => run.other.api.FindContent(camera.id).FindRef("thumbnail").metadata.Get("wref") == wref), "the photo is not the camera's thumbnail");
+            Assert.NotEqual(thumbnail, wref);
+            Assert.True(Frames(() => space.FindObject(photo.id) is PropVC p && p.loadedWref == wref), "the photo is not shown in the space");
+            Assert.False(run.Logged("Unsupported file type"));
+            string saved = null;
+            Assert.True(Frames(() => (saved = Directory.Exists(pictures) ? Directory.GetFiles(pictures, "*.jpg").Except(before).FirstOrDefault() : null) != null), "the photo was not saved");
+            try { Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(saved).Take(2).ToArray()); } // a JPEG
+            finally { File.Delete(saved); }
+        }
+
+        // 11. the tours panel ("TO", which the camera tool brings): its tour button with no viewpoint starts nothing; with
+        // two it starts a presentation led by ann, who moves it on (a viewpoint that isn't there changes nothing) and
+        // ends it; then bob leads one from his own device: ann follows, held from teleporting, her desktop tour camera
+        // flying to the view
+        [Fact]
+        public void ATourIsPresentedAndFollowed()
+        {
+            var space = run.StartInASpace();
+            var player = run.controller.playerController;
+            Assert.True(Frames(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
+            run.other.api.EnterSpace(run.spaceId); // bob comes in too
+            var bobId = run.other.api.people.Id;
+            Assert.True(Frames(() => run.port.GetPerson(bobId) != null), "bob is not in the space");
+            Player.Frames(10);
+            var room = player.primaryRoom;
+            var ws = (WorkspaceController)room.space;
+            player.toolManager.SelectToolHead(Tool.Type.CAMERA, VR.DeviceType.Hand2);
+            Player.Frames(3);
+            Assert.NotNull(Tours()); // (looked up each time, as the panel does: a camera tool attached anew brings its own)
+            Tours().DoTourButtonAction(); // no viewpoint yet
+            Player.Frames(30);
+            Assert.False(ws.PresentationActive);
+            Assert.Equal(Wildspace.TourButtonState.Start, Tours().tourButtonState.Value);
+
+            Trackpad(VR.DeviceType.Hand2, 0, -1);
+            Assert.True(Frames(() => Tours().viewThumbs.Count == 1), "no first viewpoint");
+            Trackpad(VR.DeviceType.Hand2, 0, -1);
+            Assert.True(Frames(() => Tours().viewThumbs.Count == 2), "no second viewpoint");
+            var views = ws.ViewpointManager.GetDefaultViewpointGroup().Viewpoints.Select(v => v.Id).ToList();
+
+            Tours().DoTourButtonAction();
+            Assert.True(Frames(() => ws.PresentationActive && room.IsPresenter), "ann's tour did not start");
+            Assert.Equal(Wildspace.TourButtonState.End, Tours().tourButtonState.Value);
+            var first = ws.PresentationViewId;
+            Assert.Contains(first, views);
+            Tours().Present(7); // no such viewpoint
+            Player.Frames(20);
+            Assert.Equal(first, ws.PresentationViewId);
+            Tours().PresentNextViewpoint();
+            Assert.True(Frames(() => ws.PresentationViewId != first && views.Contains(ws.PresentationViewId)), "the tour did not move on");
+            Assert.True(Frames(() => room.ViewpointId == ws.PresentationViewId), "ann is not at the tour's view");
+            Tours().DoTourButtonAction();
+            Assert.True(Frames(() => !ws.PresentationActive && !room.IsPresenter), "ann's tour did not end");
+            Assert.True(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport));
+
+            // bob leads
+            var session = new TypedDocument();
+            session.Set("wp_" + bobId, TypedDocument.NewSet(1));
+            session.Set("tourid", TypedDocument.NewSet(views[1]));
+            run.other.api.WriteSpaceSessionSettings(session);
+            Assert.True(Frames(() => ws.PresentationActive && ws.HasPresenter(bobId) && !room.IsPresenter), "bob's tour did not reach ann");
+            Assert.Equal(Wildspace.TourButtonState.Join, Tours().tourButtonState.Value);
+            Assert.False(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport)); // held: no teleporting while following
+            Assert.True(Frames(() => room.ViewpointId == views[1]), "ann was not taken to bob's view");
+            var tourCamera = Object.FindObjectOfType<DesktopTourCamera>();
+            Assert.NotNull(tourCamera);
+            var target = ws.spaceTransform.TransformPoint(room.viewpoint.Position);
+            Assert.True(Frames(() => (tourCamera.transform.position - target).magnitude < 0.01f), "the tour camera did not fly to the view");
+        }
+    }
+}

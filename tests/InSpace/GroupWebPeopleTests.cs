@@ -1,0 +1,125 @@
+using System;
+using System.Linq;
+using Port;
+using Tests.Server;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Wild;
+using Xunit;
+using Object = UnityEngine.Object;
+using Transform = UnityEngine.Transform;
+
+namespace Tests.InSpace
+{
+    // Jobs in a space from the program's start: web pages in a space;
+    // other people (avatars, presence) and avatar customization.
+    [Collection("StandIn")]
+    public class GroupWebPeopleTests : IDisposable
+    {
+        readonly Running run;
+        public GroupWebPeopleTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { run = new Running(si, output); }
+        public void Dispose() { run.Dispose(); InputState.Reset(); }
+
+        // frames of the program with bob's device kept running beside it
+        bool Both(Func<bool> until, float seconds = 20f) => Running.Frames(() => { run.other.api.Update(); return until(); }, seconds);
+
+        // 14. another person comes into the space: announced, shown with his name and his avatar; he leaves and is gone
+        [Fact]
+        public void AnotherPersonIsShownWithHisAvatarAndLeaves()
+        {
+            var ws = run.StartInASpace();
+            var entered = new System.Collections.Generic.List<string>();
+            var exited = new System.Collections.Generic.List<string>();
+            run.port.msg.Add<string>("ws_PEnter", n => entered.Add(n));
+            run.port.msg.Add<string>("ws_PExit", n => exited.Add(n));
+            var bob = run.other.api;
+            bob.EnterSpace(run.spaceId);
+            Assert.True(Both(() => bob.spaceid == run.spaceId && bob.space != null), "bob did not enter");
+            bob.AnnouncePerson();
+            bob.UpdatePersonData("N", new StringSerializer { value = "Bob B" });
+            bob.UpdatePersonData("A", new LegacyAvatarDescSerializer());
+            Assert.True(Both(() => ws.people.players.ContainsKey(bob.deviceid)), "bob is not among the people: " + string.Join(", ", ws.people.players.Keys));
+            var person = ws.people.players[bob.deviceid];
+            Assert.False(person.isSelf);
+            Assert.True(Both(() => entered.Count > 0), "bob's coming in was not announced");
+            Assert.True(Both(() => person.GetComponentInChildren<LegacyAvatarVC>(true) != null), "bob has no avatar");
+            Assert.True(Both(() => person.GetComponentInChildren<TMPro.TextMeshPro>(true)?.text == "Bob B"), "bob's name is not shown");
+
+            bob.LeaveSpace();
+            Assert.True(Both(() => !ws.people.players.ContainsKey(bob.deviceid)), "bob is still shown after leaving");
+            Assert.NotEmpty(exited);
+        }
+
+        // 14. avatar customization: the central menu's avatar button (ws_ac) opens the panel with a likeness of oneself, bob's
+        //     device hears it open; pressed again it closes. Closing what is not open (a teleport closes it) changes nothing.
+        [Fact]
+        public void AvatarCustomizationOpensAndCloses()
+        {
+            var ws = run.StartInASpace();
+            var bob = run.other.api;
+            bob.EnterSpace(run.spaceId);
+            Assert.True(Both(() => bob.spaceid == run.spaceId && ws.playerVC != null));
+            var self = ws.playerVC;
+            Transform Panel() => self.transform.Find("Avatar UI Parent");
+            AvatarCustomizationSerializer Seen() => bob.GetPerson(run.port.deviceid)?.GetData("AvCS") as AvatarCustomizationSerializer;
+
+            run.port.msg.Send("ws_ac");
+            Assert.True(Both(() => Panel() != null), "the avatar panel did not open");
+            Assert.True(Panel().GetComponentsInChildren<PersonVC>(true).Any(p => p != self && p.id == run.port.deviceid), "no likeness in the panel");
+            Assert.True(Both(() => Seen()?.open == true), "bob's device did not hear the panel open");
+
+            run.port.msg.Send("ws_ac");
+            Assert.True(Both(() => Panel() == null), "the avatar panel did not close");
+            Assert.True(Both(() => Seen()?.open == false));
+
+            run.port.msg.Send("ws_cm"); // the central menu opened: the closed panel stays closed
+            Player.Frames(5);
+            Assert.Null(Panel());
+        }
+
+        static ZenFulcrum.EmbeddedBrowser.JSONNode Js(string json) => ZenFulcrum.EmbeddedBrowser.JSONNode.Parse(json);
+
+        // 13. web pages in a space: each shows its address; the pages talk through the program (SdkBackend: init, subscribe,
+        //     event); a page followed to another address is kept for everyone (bob's device gets the new address).
+        //     A command without a topic or name is let be.
+        [Fact]
+        public void WebPagesInASpaceTalkAndKeepTheirAddress()
+        {
+            Port.Content a = null, b = null;
+            string Url(string path) => run.si.url + "/standin/" + path;
+            BrowserUpdate Page(string path) { var u = new BrowserUpdate(); u.url.Set(Url(path)); u.xres.Set(800); u.yres.Set(600); return u; }
+            var ws = run.StartInASpace(r => { a = r.Make(Page("health"), "Plan page"); b = r.Make(Page("health?b"), "Chat page"); });
+            Assert.True(Running.Frames(() => ws.FindObject(a.id) != null && ws.FindObject(b.id) != null), "the web pages are not in the space");
+            ZenFulcrum.EmbeddedBrowser.Browser Shown(Port.Content c) => ((Component)ws.FindObject(c.id)).GetComponentInChildren<ZenFulcrum.EmbeddedBrowser.Browser>(true);
+            Assert.Equal(Url("health"), Shown(a).Url);
+            Assert.Equal(Url("health?b"), Shown(b).Url);
+
+            // the pages' script: each acks the program's init; page a subscribes, page b sends an event
+            var heard = new System.Collections.Generic.List<string>();
+            foreach (var c in new[] { a, b })
+            {
+                var page = Shown(c);
+                page.PageDefine("UnityChannel.receiveCommand", args =>
+                {
+                    for (var k = 0; (string)args[0][k]["cmd"] != null; k++)
+                    {
+                        var cmd = args[0][k];
+                        if ((string)cmd["cmd"] == "init") page.PageCall("UnityChannel.sendCommand", ZenFulcrum.EmbeddedBrowser.JSONNode.Parse("{\"cmd\":\"initack\"}"));
+                        if (c == a && (string)cmd["cmd"] == "event") heard.Add((string)cmd["topic"] + ":" + (string)cmd["payload"]);
+                    }
+                    return null;
+                });
+            }
+            // (the page's script passes its commands as the arguments of UnityChannel.sendCommand; SdkBackend reads them as one list)
+            Shown(a).PageCall("UnityChannel.sendCommand", Js("{\"cmd\":\"subscribe\",\"topic\":\"content/wb/chat/#\"}"));
+            Shown(b).PageCall("UnityChannel.sendCommand", Js("{\"cmd\":\"event\"}"), Js("{\"nocmd\":1}"), Js("{\"cmd\":\"event\",\"topic\":\"content/wb/chat/room\",\"payload\":\"hello\"}"));
+            Assert.True(Running.Frames(() => heard.Count > 0, 5), "page a did not hear page b");
+            Assert.Equal(new[] { "content/wb/chat/room:hello" }, heard);
+
+            // a link followed in page b: the space keeps the new address, bob's device gets it
+            Shown(b).Url = Url("health?next");
+            Assert.True(Both(() => (run.other.api.FindContent(b.id) as Port.Browser)?.navurl == Url("health?next")), "the followed address did not reach bob");
+            Assert.Equal(Url("health?next"), (run.port.FindContent(b.id) as Port.Browser).EffectiveURL());
+        }
+    }
+}
