@@ -22,6 +22,7 @@ namespace Example
 {
     public static class StartScene
     {
+        static Mesh Quad => new Mesh { vertices = new[] { new Vector3(-.5f, -.5f), new Vector3(-.5f, .5f), new Vector3(.5f, .5f), new Vector3(.5f, -.5f) }, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         static readonly Assembly engine = typeof(Object).Assembly;
         static GameObject holder;
@@ -362,6 +363,8 @@ namespace Example
                 new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform.SetParent(component.transform, false);
             if (component is WebScreen && !(typeof(WebScreen).GetField("importScreenTemplate", Fields).GetValue(component) is GameObject))
                 Set(component, "importScreenTemplate", ImportScreenTemplate(depth - 1));
+            if (Own("RectSwitchVC").IsInstanceOfType(component) && Own("RectSwitchVC").GetField("buttonMeshFilter", Fields).GetValue(component) is MeshFilter button && !button.sharedMesh)
+                button.sharedMesh = Quad; // a button's blank face: a unit quad
             if (component is CubitMesh cubit && cubit.filter && !cubit.filter.sharedMesh) // the massing cube's box, the mesh CubitMesh.CreateBoxMesh makes
                 cubit.filter.sharedMesh = CubitMesh.CreateBoxMesh();
             if (component is SketchToolVC sketch && (sketch.toolHeadBrushRenderer?.Length ?? 0) == 0) // the brush head's renderer

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -142,42 +141,6 @@ namespace Tests.Pipe
             {
                 nav.SendNav("open?done=1"); // the nav manager tells its last nav to later listeners: leave an empty one
             }
-        }
-
-        [Fact(Skip = "the space needs the program's start scene (example/), not yet reachable from here")]
-        public void PortalToASecondSpaceIsShownAndJumpingThroughItSwitchesSpace()
-        {
-            var ann = si.NewUser("ann");
-            var team = si.NewTeam("Crew", ann.id);
-            var nav = Start();
-            SignIn(nav, ann.name, ann.password);
-            var blue = sdk.port.CreateContent(Space(team.folder, "Blue Room"));
-            var red = sdk.port.CreateContent(Space(team.folder, "Red Room"));
-
-            LayerManager.Reset(); // as WildspaceController does before it makes the SpacesController
-            var template = new GameObject("WorkSpace");
-            template.SetActive(false);
-            template.AddComponent<WorkspaceController>();
-            template.AddComponent<WorkspaceVC>();
-            var spacesObject = new GameObject("Spaces");
-            spacesObject.SetActive(false);
-            var spaces = spacesObject.AddComponent<SpacesController>();
-            typeof(SpacesController).GetField("workSpaceTemplate", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(spaces, template.GetComponent<WorkspaceController>());
-            spacesObject.SetActive(true);
-            Player.Frame();
-
-            sdk.port.msg.Send("ws_SpReqS", blue.id);
-            Assert.True(Frames(nav, () => sdk.port.spaceid == blue.id && spaces.foregroundSpace != null && spaces.foregroundSpace.id == blue.id));
-
-            // PortalVC's show request: the exit side's space is made (in the background) before the portal shows
-            bool shown = false;
-            sdk.port.msg.Send<string, Action>("ws_SpReqC", red.id, () => shown = true);
-            Assert.True(Frames(nav, () => shown), "the portal's space was not made");
-            Assert.Equal(blue.id, sdk.port.spaceid);
-
-            // SpaceJumpable: the head went through the portal
-            sdk.port.msg.Send<string>("ws_SpReqS", red.id);
-            Assert.True(Frames(nav, () => sdk.port.spaceid == red.id && spaces.foregroundSpace.id == red.id), "jumping did not switch space");
         }
     }
 }
