@@ -1,0 +1,228 @@
+using System;
+using System.Linq;
+using Port;
+using Tests.Server;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Wild;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests.InSpace
+{
+    // Group, inspect, visibility and layers (12) and the space's settings (16) of issue 13 in a space entered from the
+    // start. The hand's controller is what XRInputDevice sends on "ws_input_<device>"; a tool is chosen as the
+    // portfolio's tool item chooses it (ToolControllerManager.SelectToolHead); the hand touching an object is what its
+    // Triggerable sends when the physics engine reports the contact ("ws_te_<cursor>").
+    [Collection("StandIn")]
+    public class GroupSettingsTests : IDisposable
+    {
+        readonly Running run;
+        readonly Xunit.Abstractions.ITestOutputHelper output;
+        public GroupSettingsTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { this.output = output; run = new Running(si, output); }
+        public void Dispose() { InputState.Reset(); run.Dispose(); }
+
+        const VR.DeviceType Hand = VR.DeviceType.Hand2;
+        DeviceController hand => run.controller.playerController.hands.hand2;
+
+        void Select(Tool.Type tool)
+        {
+            run.controller.playerController.toolManager.SelectToolHead(tool, Hand);
+            Player.Frames(2);
+        }
+
+        void Trigger(InputEvent.Action action, float value = 1f)
+        {
+            run.port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)Hand, new Axis1InputEvent(InputEvent.Source.Trigger, action, action == InputEvent.Action.Up ? 0f : value), Hand);
+            Player.Frames(1);
+        }
+
+        void Touch(Component view, bool enter = true)
+        {
+            var cursor = hand.tool.rootCursor;
+            foreach (var col in view.GetComponentsInChildren<Collider>())
+                foreach (var ability in Triggerable.GetFocus(col) ?? new IAbility[0])
+                    run.port.msg.Send<IAbility, Triggerable>((enter ? Wildspace.Events.TriggerEnter : Wildspace.Events.TriggerExit) + cursor.id, ability, null);
+            Player.Frames(1);
+        }
+
+        // a press of the trackpad where the tool shows its context button
+        void Context()
+        {
+            var route = Wildspace.Events.Input + (int)Hand;
+            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down, 0f, -1f), Hand);
+            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down), Hand);
+            Player.Frames(1);
+            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up), Hand);
+            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up, 0f, 0f), Hand);
+            Player.Frames(1);
+        }
+
+        Content Served(string id)
+        {
+            var done = false;
+            run.other.api.QueryContent(id, r => done = true, new QueryContentOpts { cacheless = true });
+            run.other.Until(() => done);
+            return run.other.api.FindContent(id);
+        }
+
+        // 12. two cubes picked with the group tool (trigger held, the hand passing over them) and grouped with the context
+        //     button: the server keeps them in a new group. A locked cube passed over is not picked.
+        [Fact]
+        public void GroupsTwoCubesAndLeavesALockedOneOut()
+        {
+            Content a = null, b = null, fixedOne = null;
+            var ws = run.StartInASpace(r =>
+            {
+                a = r.Make(new CubeUpdate(), "A");
+                b = r.Make(new CubeUpdate(), "B");
+                var locked = new CubeUpdate(); locked.transformLocked.Set(true);
+                fixedOne = r.Make(locked, "Fixed");
+            });
+            Assert.True(Running.Frames(() => ws.FindObject(a.id) is CubitVC && ws.FindObject(b.id) is CubitVC && ws.FindObject(fixedOne.id) is CubitVC), "the cubes have no views");
+
+            Select(Tool.Type.GROUP);
+            Assert.NotNull(hand.tool.GetComponentInChildren<GroupToolController>());
+            Trigger(InputEvent.Action.Down);
+            Trigger(InputEvent.Action.HeldDown);
+            foreach (var id in new[] { a.id, b.id, fixedOne.id }) { Touch(ws.FindObject(id)); Touch(ws.FindObject(id), false); }
+            Trigger(InputEvent.Action.Up);
+            Context();
+
+            Assert.True(Running.Frames(() => run.port.FindContent(a.id).parentid != run.spaceId && run.port.FindContent(a.id).parentid == run.port.FindContent(b.id).parentid), "the cubes were not grouped here");
+            var group = run.port.FindContent(a.id).parentid;
+            Assert.IsAssignableFrom<Group3d>(run.port.FindContent(group));
+            Assert.Equal(run.spaceId, run.port.FindContent(fixedOne.id).parentid);
+            Assert.True(Running.Frames(() => Served(a.id)?.parentid == group && Served(b.id)?.parentid == group, 10f), "the group did not reach the server");
+            Assert.Equal(run.spaceId, Served(fixedOne.id).parentid);
+        }
+
+        // 12. the visibility tool: the other hand's panel lists the space's layers; the masses' visibility button pressed
+        //     hides the cubes here and keeps the hidden layer in the space on the server. A press by someone else's
+        //     panel (another person's id) changes nothing.
+        [Fact]
+        public void HidesTheMassesLayerWithTheVisibilityTool()
+        {
+            Content a = null;
+            var ws = run.StartInASpace(r => a = r.Make(new CubeUpdate(), "A"));
+            Assert.True(Running.Frames(() => ws.FindObject(a.id) is CubitVC), "the cube has no view");
+            var view = (CubitVC)ws.FindObject(a.id);
+
+            Select(Tool.Type.VISIBILITY);
+            Assert.NotNull(hand.tool.GetComponentInChildren<VisibilityToolController>());
+            var panelHand = run.controller.playerController.hands.hand1.tool.GetComponentInChildren<ToolHandController>();
+            Assert.NotNull(panelHand);
+            var panel = (VisibilityUISerializer)typeof(ToolHandController).GetField("fullVisibilityUISerializer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(panelHand);
+            Assert.True(Running.Frames(() => panel != null && panel.groups.Any(g => g.name == "masses")), "the panel does not list the masses");
+            var index = panel.groups.FindIndex(g => g.name == "masses");
+
+            VRUIInteractableEvent Press(string person) => new VRUIInteractableEvent { personId = person, uiType = VRUIInteractable.VRUIType.Button, uiPanelType = VRUIInteractable.VRUIPanelype.Visibility, uiEventType = VRUIInteractable.VRUIEventType.ButtonPress, uiButtonType = VRUIInteractable.VRUIButtonType.VISIBILITY, groupIndex = index, cursor = hand.tool.rootCursor };
+            run.port.msg.Send("ws_vruievent", Press("someone-else"));
+            Player.Frames(5);
+            Assert.True(view.gameObject.activeSelf);
+
+            run.port.msg.Send("ws_vruievent", Press(run.controller.playerController.Id));
+            Assert.True(Running.Frames(() => !view.gameObject.activeSelf), "the cube is still shown");
+            Assert.True(Running.Frames(() => Served(run.spaceId) is Port.Space sp && sp.space.refs.Any(r => r.name == "_masses_" && r.metadata.Get("v") == "False"), 10f), "the hidden layer did not reach the server");
+            // another tool chosen: the visibility tool lets go of its messages (Detach), which the torn-down program's
+            // router would otherwise keep calling into in the next test
+            Select(Tool.Type.GROUP);
+        }
+            // 12. the inspect tool: its ray pointed at a cube (no imported metadata) picks it and the other hand's panel says
+        //     it can't be inspected (the one harmless case reachable: pointed past everything, the ray meets the table's
+        //     collider, which has neither ColliderData nor a rigidbody, and TryGetSpaceObjectVC throws; see the report).
+        [Fact]
+        public void InspectsACubeWithoutMetadata()
+        {
+            var ws = run.StartInASpace();
+            Select(Tool.Type.INSPECT);
+            var inspect = hand.tool.GetComponentInChildren<InspectToolController>();
+            Assert.NotNull(inspect);
+            var panel = (ToolHandSerializer)run.controller.playerController.hands.hand1.tool.GetComponentInChildren<ToolHandController>().serializer;
+            var picked = (InspectToolSerializer)inspect.serializer;
+
+            void Pull() { Trigger(InputEvent.Action.Down); Trigger(InputEvent.Action.HeldDown); Trigger(InputEvent.Action.Up); Player.Frames(2); }
+            var cube = run.Make(new CubeUpdate(), "Block");
+            Assert.True(Running.Frames(() => ws.FindObject(cube.id) is CubitVC), "the cube has no view");
+            var view = ws.FindObject(cube.id).transform;
+            var ray = inspect.inspectRayOrigin;
+            var at = view.parent.InverseTransformPoint(ray.position + ray.forward * 0.3f);
+            var u = new CubeUpdate(); u.id = cube.id; u.position.Set(new Vec3(at.x, at.y, at.z));
+            run.other.api.UpdateAtomicContent(u, null);
+            run.other.Pump(200);
+            Assert.True(Running.Frames(() => (view.position - (ray.position + ray.forward * 0.3f)).magnitude < 0.01f), "the cube was not moved before the ray");
+            Pull();
+            Assert.True(Running.Frames(() => panel.accordionData.objectNotSupported), "the panel does not say the cube can't be inspected");
+            Assert.Equal(cube.id, picked.selectedId);
+            Select(Tool.Type.GROUP); // (lets go of its messages, as above)
+        }
+            // 16. the nav bar's full screen button (its onClick: NavBarScreenVR.ToggleFullscreen) puts the window in full
+        //     screen at the monitor's size and the window manager tells the nav bar (its icon); pressed again the window goes
+        //     back to its size.
+        [Fact]
+        public void FullScreenButtonTogglesTheWindow()
+        {
+            Screen.SetResolution(1280, 720, FullScreenMode.Windowed);
+            run.StartInASpace();
+            var nav = Object.FindObjectOfType<NavBarScreenVR>();
+            Assert.NotNull(nav);
+            var heard = new System.Collections.Generic.List<bool>(); // what the nav bar's icon follows (OnWindowFullScreenToggled)
+            run.controller.windowManager.OnToggleFullScreen += heard.Add;
+            Assert.False(Screen.fullScreen);
+
+            nav.ToggleFullscreen();
+            Player.Frames(2);
+            Assert.True(Screen.fullScreen);
+            Assert.Equal(Screen.currentResolution.width, Screen.width);
+            Assert.Equal(new[] { true }, heard);
+
+            nav.ToggleFullscreen();
+            Player.Frames(2);
+            Assert.False(Screen.fullScreen);
+            Assert.Equal(1280, Screen.width);
+            Assert.Equal(new[] { true, false }, heard);
+        }
+            // 16. the table's menu shows the space's name, and follows a rename made by another person (bob's device); a
+        //     change of the space's units (no name in it) leaves the title as it is.
+        [Fact]
+        public void TableMenuShowsTheSpacesNameAndFollowsARename()
+        {
+            run.StartInASpace();
+            var menu = Object.FindObjectsOfType<TableMenuVC>().Single(m => m.space != null); // the one the space made on its table
+            Assert.Equal(run.spaceId, menu.space.id);
+            Assert.Equal("SITE VISIT", menu.spaceTitle.text);
+
+            var space = (Port.Space)run.port.FindContent(run.spaceId);
+            var units = space.units == Port.Units.UNITS_METRIC ? Port.Units.Imperial : Port.Units.UNITS_METRIC;
+            var other = new SpaceUpdate(run.spaceId); other.units.Set(units);
+            run.other.api.UpdateAtomicContent(other, null);
+            run.other.Pump(200);
+            Assert.True(Running.Frames(() => space.units == units), "the change did not arrive");
+            Assert.Equal("SITE VISIT", menu.spaceTitle.text);
+
+            var rename = new SpaceUpdate(run.spaceId); rename.name.Set("Roof Survey");
+            run.other.api.UpdateAtomicContent(rename, null);
+            run.other.Pump(200);
+            Assert.True(Running.Frames(() => menu.spaceTitle.text == "ROOF SURVEY"), "the table's menu does not show the new name");
+        }
+            // 16. notifications: another person coming in shows "… is here" on the player's HUD, going away "… left"; each
+        //     goes after its few seconds.
+        [Fact]
+        public void HudNotifiesOfAPersonComingAndGoing()
+        {
+            run.StartInASpace();
+            bool Both(Func<bool> until, float seconds = 20f) => Running.Frames(() => { run.other.api.Update(); return until(); }, seconds);
+            string[] Shown() => Object.FindObjectsOfType<HudNotification>().Select(n => ((TMPro.TMP_Text)typeof(HudNotification).GetField("textMesh", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(n)).text).ToArray();
+            var bob = run.other.api;
+            bob.EnterSpace(run.spaceId);
+            Assert.True(Both(() => bob.spaceid == run.spaceId && bob.space != null), "bob did not enter");
+            bob.AnnouncePerson();
+            bob.UpdatePersonData("N", new StringSerializer { value = "Bob B" });
+            Assert.True(Both(() => Shown().Any(t => t.EndsWith(" is here") || t.EndsWith(" entered"))), "no notice of bob coming in: " + string.Join(", ", Shown()));
+            Assert.True(Both(() => Shown().Length == 0, 10f), "the notice stays");
+
+            bob.LeaveSpace();
+            Assert.True(Both(() => Shown().Any(t => t.EndsWith(" left"))), "no notice of bob leaving");
+        }
+    }
+}
