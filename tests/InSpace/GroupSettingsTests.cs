@@ -25,47 +25,6 @@ namespace Tests.InSpace
         const VR.DeviceType Hand = VR.DeviceType.Hand2;
         DeviceController hand => run.controller.playerController.hands.hand2;
 
-        void Select(Tool.Type tool)
-        {
-            run.controller.playerController.toolManager.SelectToolHead(tool, Hand);
-            Player.Frames(2);
-        }
-
-        void Trigger(InputEvent.Action action, float value = 1f)
-        {
-            run.port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)Hand, new Axis1InputEvent(InputEvent.Source.Trigger, action, action == InputEvent.Action.Up ? 0f : value), Hand);
-            Player.Frames(1);
-        }
-
-        void Touch(Component view, bool enter = true)
-        {
-            var cursor = hand.tool.rootCursor;
-            foreach (var col in view.GetComponentsInChildren<Collider>())
-                foreach (var ability in Triggerable.GetFocus(col) ?? new IAbility[0])
-                    run.port.msg.Send<IAbility, Triggerable>((enter ? Wildspace.Events.TriggerEnter : Wildspace.Events.TriggerExit) + cursor.id, ability, null);
-            Player.Frames(1);
-        }
-
-        // a press of the trackpad where the tool shows its context button
-        void Context()
-        {
-            var route = Wildspace.Events.Input + (int)Hand;
-            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down, 0f, -1f), Hand);
-            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down), Hand);
-            Player.Frames(1);
-            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up), Hand);
-            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up, 0f, 0f), Hand);
-            Player.Frames(1);
-        }
-
-        Content Served(string id)
-        {
-            var done = false;
-            run.other.api.QueryContent(id, r => done = true, new QueryContentOpts { cacheless = true });
-            run.other.Until(() => done);
-            return run.other.api.FindContent(id);
-        }
-
         // 12. two cubes picked with the group tool (trigger held, the hand passing over them) and grouped with the context
         //     button: the server keeps them in a new group. A locked cube passed over is not picked.
         [Fact]
@@ -81,20 +40,20 @@ namespace Tests.InSpace
             });
             Assert.True(Running.Frames(() => ws.FindObject(a.id) is CubitVC && ws.FindObject(b.id) is CubitVC && ws.FindObject(fixedOne.id) is CubitVC), "the cubes have no views");
 
-            Select(Tool.Type.GROUP);
+            run.Select(Tool.Type.GROUP);
             Assert.NotNull(hand.tool.GetComponentInChildren<GroupToolController>());
-            Trigger(InputEvent.Action.Down);
-            Trigger(InputEvent.Action.HeldDown);
-            foreach (var id in new[] { a.id, b.id, fixedOne.id }) { Touch(ws.FindObject(id)); Touch(ws.FindObject(id), false); }
-            Trigger(InputEvent.Action.Up);
-            Context();
+            run.Trigger(InputEvent.Action.Down);
+            run.Trigger(InputEvent.Action.HeldDown);
+            foreach (var id in new[] { a.id, b.id, fixedOne.id }) { run.Touch(ws.FindObject(id)); run.Touch(ws.FindObject(id), false); }
+            run.Trigger(InputEvent.Action.Up);
+            run.Context();
 
             Assert.True(Running.Frames(() => run.port.FindContent(a.id).parentid != run.spaceId && run.port.FindContent(a.id).parentid == run.port.FindContent(b.id).parentid), "the cubes were not grouped here");
             var group = run.port.FindContent(a.id).parentid;
             Assert.IsAssignableFrom<Group3d>(run.port.FindContent(group));
             Assert.Equal(run.spaceId, run.port.FindContent(fixedOne.id).parentid);
-            Assert.True(Running.Frames(() => Served(a.id)?.parentid == group && Served(b.id)?.parentid == group, 10f), "the group did not reach the server");
-            Assert.Equal(run.spaceId, Served(fixedOne.id).parentid);
+            Assert.True(Running.Frames(() => run.Served(a.id)?.parentid == group && run.Served(b.id)?.parentid == group, 10f), "the group did not reach the server");
+            Assert.Equal(run.spaceId, run.Served(fixedOne.id).parentid);
         }
 
         // 12. the visibility tool: the other hand's panel lists the space's layers; the masses' visibility button pressed
@@ -108,7 +67,7 @@ namespace Tests.InSpace
             Assert.True(Running.Frames(() => ws.FindObject(a.id) is CubitVC), "the cube has no view");
             var view = (CubitVC)ws.FindObject(a.id);
 
-            Select(Tool.Type.VISIBILITY);
+            run.Select(Tool.Type.VISIBILITY);
             Assert.NotNull(hand.tool.GetComponentInChildren<VisibilityToolController>());
             var panelHand = run.controller.playerController.hands.hand1.tool.GetComponentInChildren<ToolHandController>();
             Assert.NotNull(panelHand);
@@ -123,10 +82,10 @@ namespace Tests.InSpace
 
             run.port.msg.Send("ws_vruievent", Press(run.controller.playerController.Id));
             Assert.True(Running.Frames(() => !view.gameObject.activeSelf), "the cube is still shown");
-            Assert.True(Running.Frames(() => Served(run.spaceId) is Port.Space sp && sp.space.refs.Any(r => r.name == "_masses_" && r.metadata.Get("v") == "False"), 10f), "the hidden layer did not reach the server");
+            Assert.True(Running.Frames(() => run.Served(run.spaceId) is Port.Space sp && sp.space.refs.Any(r => r.name == "_masses_" && r.metadata.Get("v") == "False"), 10f), "the hidden layer did not reach the server");
             // another tool chosen: the visibility tool lets go of its messages (Detach), which the torn-down program's
             // router would otherwise keep calling into in the next test
-            Select(Tool.Type.GROUP);
+            run.Select(Tool.Type.GROUP);
         }
             // 12. the inspect tool: its ray pointed at a cube (no imported metadata) picks it and the other hand's panel says
         //     it can't be inspected (the one harmless case reachable: pointed past everything, the ray meets the table's
@@ -135,13 +94,13 @@ namespace Tests.InSpace
         public void InspectsACubeWithoutMetadata()
         {
             var ws = run.StartInASpace();
-            Select(Tool.Type.INSPECT);
+            run.Select(Tool.Type.INSPECT);
             var inspect = hand.tool.GetComponentInChildren<InspectToolController>();
             Assert.NotNull(inspect);
             var panel = (ToolHandSerializer)run.controller.playerController.hands.hand1.tool.GetComponentInChildren<ToolHandController>().serializer;
             var picked = (InspectToolSerializer)inspect.serializer;
 
-            void Pull() { Trigger(InputEvent.Action.Down); Trigger(InputEvent.Action.HeldDown); Trigger(InputEvent.Action.Up); Player.Frames(2); }
+            void Pull() { run.Trigger(InputEvent.Action.Down); run.Trigger(InputEvent.Action.HeldDown); run.Trigger(InputEvent.Action.Up); Player.Frames(2); }
             var cube = run.Make(new CubeUpdate(), "Block");
             Assert.True(Running.Frames(() => ws.FindObject(cube.id) is CubitVC), "the cube has no view");
             var view = ws.FindObject(cube.id).transform;
@@ -154,7 +113,7 @@ namespace Tests.InSpace
             Pull();
             Assert.True(Running.Frames(() => panel.accordionData.objectNotSupported), "the panel does not say the cube can't be inspected");
             Assert.Equal(cube.id, picked.selectedId);
-            Select(Tool.Type.GROUP); // (lets go of its messages, as above)
+            run.Select(Tool.Type.GROUP); // (lets go of its messages, as above)
         }
             // 16. the nav bar's full screen button (its onClick: NavBarScreenVR.ToggleFullscreen) puts the window in full
         //     screen at the monitor's size and the window manager tells the nav bar (its icon); pressed again the window goes

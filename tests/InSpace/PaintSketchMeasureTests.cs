@@ -27,51 +27,7 @@ namespace Tests.InSpace
         const VR.DeviceType Hand = VR.DeviceType.Hand2;
         DeviceController hand => run.controller.playerController.hands.hand2;
 
-        void Select(Tool.Type tool)
-        {
-            run.controller.playerController.toolManager.SelectToolHead(tool, Hand);
-            Player.Frames(2);
-        }
-
-        // the trigger of the hand's controller
-        void Trigger(InputEvent.Action action, float value = 1f)
-        {
-            run.port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)Hand, new Axis1InputEvent(InputEvent.Source.Trigger, action, action == InputEvent.Action.Up ? 0f : value), Hand);
-            Player.Frames(1);
-        }
-        void Pull() { Trigger(InputEvent.Action.Down); Trigger(InputEvent.Action.HeldDown); Trigger(InputEvent.Action.Up); }
-
-        // the hand's cursor touching (or leaving) the abilities on a view's colliders
-        void Touch(Component view, bool enter = true)
-        {
-            var cursor = hand.tool.rootCursor;
-            foreach (var col in view.GetComponentsInChildren<Collider>())
-                foreach (var ability in Triggerable.GetFocus(col) ?? new IAbility[0])
-                    run.port.msg.Send<IAbility, Triggerable>((enter ? Wildspace.Events.TriggerEnter : Wildspace.Events.TriggerExit) + cursor.id, ability, null);
-            Player.Frames(1);
-        }
-
-        // a press of the trackpad where the tool shows its context button (the lower quarter: Tool.ButtonBinding.CONTEXT)
-        void Context()
-        {
-            var route = Wildspace.Events.Input + (int)Hand;
-            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down, 0f, -1f), Hand);
-            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down), Hand);
-            Player.Frames(1);
-            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up), Hand);
-            run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up, 0f, 0f), Hand);
-            Player.Frames(1);
-        }
-
-        // the content as the server has it now, fetched anew by bob (who has not entered the space: his SDK shares this
-        // process's message router with the program, so entering would enter ann's program too)
-        Content Served(string id)
-        {
-            var done = false;
-            run.other.api.QueryContent(id, r => done = true, new QueryContentOpts { cacheless = true });
-            run.other.Until(() => done);
-            return run.other.api.FindContent(id); // his copy, refreshed from the server's
-        }
+        void Pull() { run.Trigger(InputEvent.Action.Down); run.Trigger(InputEvent.Action.HeldDown); run.Trigger(InputEvent.Action.Up); }
 
         static bool Same(Vec4 a, Color c) => Mathf.Abs(a.X - c.r) < 1e-3f && Mathf.Abs(a.Y - c.g) < 1e-3f && Mathf.Abs(a.Z - c.b) < 1e-3f;
 
@@ -88,39 +44,39 @@ namespace Tests.InSpace
             });
             Assert.True(Running.Frames(() => ws.FindObject(block.id) is CubitVC && ws.FindObject(fixedOne.id) is CubitVC && ws.FindObject(brick.id) is MaterialVC), "the cubes and the material have no views");
 
-            Select(Tool.Type.PAINT);
+            run.Select(Tool.Type.PAINT);
             Assert.True(run.controller.TryGetInterface<IPaintController>("PA", out var swatches), "the paint tool has no panel");
             swatches.colorIndex.Value = 2; // the panel's third swatch
             var chosen = run.controller.playerController.room.materialPack.currentColor;
 
             var view = (CubitVC)ws.FindObject(block.id);
-            Touch(view);
+            run.Touch(view);
             Pull();
             Assert.True(Running.Frames(() => Same(((ContentPainted)run.port.FindContent(block.id)).color, chosen)), "the cube was not painted here");
-            Assert.True(Running.Frames(() => Served(block.id) is ContentPainted p && Same(p.color, chosen), 10f), "the paint did not reach the server");
+            Assert.True(Running.Frames(() => run.Served(block.id) is ContentPainted p && Same(p.color, chosen), 10f), "the paint did not reach the server");
             Assert.True(Same(PortSdk.PortVec(view.color), chosen), "the cube does not show the paint");
-            Touch(view, false);
+            run.Touch(view, false);
 
             // the material swatch's material taken with the eyedropper, then painted on the cube
             var swatch = ws.FindObject(brick.id);
-            Touch(swatch);
-            Context();
+            run.Touch(swatch);
+            run.Context();
             Assert.Equal("brick", run.controller.playerController.room.materialPack.currentMaterialId);
-            Touch(swatch, false);
-            Touch(view);
+            run.Touch(swatch, false);
+            run.Touch(view);
             Pull();
             Assert.True(Running.Frames(() => view.materialId == "brick"), "the cube does not show the material");
-            Assert.True(Running.Frames(() => (Served(block.id) as ContentPainted)?.materialId == "brick", 10f), "the material did not reach the server");
-            Touch(view, false);
+            Assert.True(Running.Frames(() => (run.Served(block.id) as ContentPainted)?.materialId == "brick", 10f), "the material did not reach the server");
+            run.Touch(view, false);
 
             // the locked cube keeps its colour
             var before = ((ContentPainted)run.port.FindContent(fixedOne.id)).color;
-            Touch(ws.FindObject(fixedOne.id));
+            run.Touch(ws.FindObject(fixedOne.id));
             Assert.Contains(hand.tool.rootCursor.focus, a => a is CubitAbilities c && c.content.id == fixedOne.id);
             Pull();
             Player.Frames(30);
             Assert.Equal(before, ((ContentPainted)run.port.FindContent(fixedOne.id)).color);
-            Assert.Equal(before, ((ContentPainted)Served(fixedOne.id)).color);
+            Assert.Equal(before, ((ContentPainted)run.Served(fixedOne.id)).color);
         }
 
         // the sketches in the space, as the program has them
@@ -130,7 +86,7 @@ namespace Tests.InSpace
         public void SketchesAStrokeThatReachesTheServerAndDropsAClickWithoutAStroke()
         {
             var ws = run.StartInASpace();
-            Select(Tool.Type.SKETCH);
+            run.Select(Tool.Type.SKETCH);
             Assert.True(run.controller.TryGetInterface<ISketchController>("SK", out var panel), "the sketch tool has no panel");
             panel.colorIndex.Value = 4; // the panel's fifth swatch
             var blue = new Color(0.2f, 0.4f, 0.8f);
@@ -138,25 +94,25 @@ namespace Tests.InSpace
             // the trigger held while the hand draws a short line, at a hand's pace (the stroke is made at the server first:
             // the stand-in server drops MQTT updates of content its REST create has not stored yet)
             var start = hand.transform.position;
-            Trigger(InputEvent.Action.Down);
-            Assert.True(Running.Frames(() => Sketches().Length == 1 && Served(Sketches()[0].id) != null), "the stroke was not started at the server");
+            run.Trigger(InputEvent.Action.Down);
+            Assert.True(Running.Frames(() => Sketches().Length == 1 && run.Served(Sketches()[0].id) != null), "the stroke was not started at the server");
             for (var i = 1; i <= 5; i++)
             {
                 hand.transform.position = start + new Vector3(0.05f * i, 0.02f * i, 0);
-                Trigger(InputEvent.Action.HeldDown);
+                run.Trigger(InputEvent.Action.HeldDown);
                 Running.Frames(() => false, 0.1f);
             }
-            Trigger(InputEvent.Action.Up);
+            run.Trigger(InputEvent.Action.Up);
             Assert.True(Running.Frames(() => Sketches().Length == 1), "no sketch was made");
             var sketch = Sketches()[0];
             Assert.True(Running.Frames(() => ws.FindObject(sketch.id) is SketchMeshVC), "the sketch has no view");
-            Assert.True(Running.Frames(() => Served(sketch.id) is SketchMesh m && m.state == SketchMeshUpdate.SketchState.End && m.vertices.points.Count == 6, 10f),
-                "the finished stroke did not reach the server: " + (Served(sketch.id) is SketchMesh n ? n.state + " " + n.vertices?.points?.Count : "none"));
-            Assert.True(Same(((SketchMesh)Served(sketch.id)).color, blue), "the stroke is not in the chosen colour");
+            Assert.True(Running.Frames(() => run.Served(sketch.id) is SketchMesh m && m.state == SketchMeshUpdate.SketchState.End && m.vertices.points.Count == 6, 10f),
+                "the finished stroke did not reach the server: " + (run.Served(sketch.id) is SketchMesh n ? n.state + " " + n.vertices?.points?.Count : "none"));
+            Assert.True(Same(((SketchMesh)run.Served(sketch.id)).color, blue), "the stroke is not in the chosen colour");
 
             // a click without moving the hand leaves no sketch behind
-            Trigger(InputEvent.Action.Down);
-            Trigger(InputEvent.Action.Up);
+            run.Trigger(InputEvent.Action.Down);
+            run.Trigger(InputEvent.Action.Up);
             Player.Frames(30);
             Assert.Single(Sketches());
         }
@@ -168,7 +124,7 @@ namespace Tests.InSpace
             hand.transform.rotation = Quaternion.LookRotation(at - from);
             Player.Frames(2);
         }
-        void Click() { Trigger(InputEvent.Action.Down); Trigger(InputEvent.Action.Up); Player.Frames(2); }
+        void Click() { run.Trigger(InputEvent.Action.Down); run.Trigger(InputEvent.Action.Up); Player.Frames(2); }
         Distance[] Distances() => run.port.FindContent(run.spaceId).children.OfType<Distance>().ToArray();
 
         [Fact]
@@ -181,7 +137,7 @@ namespace Tests.InSpace
                 var b = new CubeUpdate(); b.position.Set(new Vec3(3, 0, 0)); b.scale.Set(new Vec3(1, 1, 1)); east = r.Make(b, "East");
             });
             Assert.True(Running.Frames(() => ws.FindObject(west.id) is CubitVC && ws.FindObject(east.id) is CubitVC), "the cubes have no views");
-            Select(Tool.Type.MEASURE);
+            run.Select(Tool.Type.MEASURE);
             Assert.True(run.controller.TryGetInterface<IMeasureController>("ME", out var panel), "the measure tool has no panel");
             panel.units.Value = Wildspace.MeasureUnits.Imperial; // the panel's units switch
 
@@ -196,7 +152,7 @@ namespace Tests.InSpace
             // west's face picked, then (once the server has the measurement, as for the sketch) the distance to the face opposite it
             Point(between, w);
             Click();
-            Assert.True(Running.Frames(() => Distances().Length == 1 && Served(Distances()[0].id) != null), "picking a face started no measurement");
+            Assert.True(Running.Frames(() => Distances().Length == 1 && run.Served(Distances()[0].id) != null), "picking a face started no measurement");
             Click();
             var d = Distances()[0];
             Assert.True(Running.Frames(() => ws.FindObject(d.id) is DistanceContentVC), "the measurement has no view");
@@ -204,7 +160,7 @@ namespace Tests.InSpace
             var gap = 2f; // between the cubes' facing sides, in the space's metres
             var feet = Wild.Utils.Units.FormatDistance(Wild.Utils.Units.DistanceSystem.Imperial, gap);
             Assert.True(Running.Frames(() => label.text == feet), "the label shows " + label.text + ", not " + feet);
-            Assert.True(Running.Frames(() => Served(d.id) is Distance s && Mathf.Abs(s.length - gap) < 1e-3f && s.displayUnit == "imperial", 10f), "the measurement did not reach the server");
+            Assert.True(Running.Frames(() => run.Served(d.id) is Distance s && Mathf.Abs(s.length - gap) < 1e-3f && s.displayUnit == "imperial", 10f), "the measurement did not reach the server");
         }
     }
 }

@@ -77,6 +77,53 @@ namespace Tests.InSpace
             return made;
         }
 
+        // the tool hand (hand 2) as a headset's controller drives it: what XRInputDevice sends on "ws_input_<device>", a tool
+        // chosen as the portfolio's tool item chooses it, the cursor touching what its Triggerable reports on "ws_te_<cursor>"
+        public const VR.DeviceType ToolHand = VR.DeviceType.Hand2;
+
+        public void Select(Tool.Type tool)
+        {
+            controller.playerController.toolManager.SelectToolHead(tool, ToolHand);
+            Player.Frames(2);
+        }
+
+        public void Trigger(InputEvent.Action action, float value = 1f)
+        {
+            port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)ToolHand, new Axis1InputEvent(InputEvent.Source.Trigger, action, action == InputEvent.Action.Up ? 0f : value), ToolHand);
+            Player.Frames(1);
+        }
+
+        public void Touch(Component view, bool enter = true)
+        {
+            var cursor = controller.playerController.hands.hand2.tool.rootCursor;
+            foreach (var col in view.GetComponentsInChildren<Collider>())
+                foreach (var ability in Triggerable.GetFocus(col) ?? new IAbility[0])
+                    port.msg.Send<IAbility, Triggerable>((enter ? Wildspace.Events.TriggerEnter : Wildspace.Events.TriggerExit) + cursor.id, ability, null);
+            Player.Frames(1);
+        }
+
+        // a press of the trackpad where the tool shows its context button
+        public void Context()
+        {
+            var route = Wildspace.Events.Input + (int)ToolHand;
+            port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down, 0f, -1f), ToolHand);
+            port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down), ToolHand);
+            Player.Frames(1);
+            port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up), ToolHand);
+            port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up, 0f, 0f), ToolHand);
+            Player.Frames(1);
+        }
+
+        // the content as the server has it now, fetched anew by bob (his SDK shares the process's message router with
+        // the program, so he doesn't enter the space: that would enter ann's program too)
+        public Content Served(string id)
+        {
+            var done = false;
+            other.api.QueryContent(id, r => done = true, new QueryContentOpts { cacheless = true });
+            other.Until(() => done);
+            return other.api.FindContent(id);
+        }
+
         // starts the program, signs in, chooses the team and enters a new space of it holding what `fill` makes
         public WorkspaceVC StartInASpace(Action<Running> fill = null)
         {
