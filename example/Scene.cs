@@ -299,6 +299,14 @@ namespace Example
 
         static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsNotSerialized && !f.IsStatic && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
 
+        // a part of another component of this one's kind (the password switch's field is not the user name switch's)
+        static bool PartOfAnother(Component owner, Component c)
+        {
+            for (var t = c.transform; t != null; t = t.parent)
+                if (t.GetComponent(owner.GetType()) is Component o && o != owner) return true;
+            return false;
+        }
+
         static Transform PrefabRoot(Transform t)
         {
             while (t.parent != null && t.parent != holder.transform) t = t.parent;
@@ -307,7 +315,7 @@ namespace Example
 
         // the references a prefab's component holds, as the prefab was made: each object and component field that
         // the editor left set points at an object in the prefab carrying that component (one the prefab already
-        // has, where another field doesn't hold it yet), and fields naming templates point at prefabs of their own
+        // has, where another field doesn't hold it yet and it isn't part of another of its kind), and fields naming templates point at prefabs of their own
         static T Fill<T>(T component, int depth = 8) where T : Component
         {
             if (depth <= 0) return component;
@@ -341,7 +349,7 @@ namespace Example
                         value = Fill(Add(ui ? Template(f.Name, typeof(RectTransform)) : Template(f.Name), type, depth), depth - 1);
                     else
                     {
-                        value = type.Assembly == engine ? null : PrefabRoot(component.transform).GetComponentsInChildren<Component>(true).FirstOrDefault(c => type.IsInstanceOfType(c) && !used.Contains(c));
+                        value = type.Assembly == engine ? null : PrefabRoot(component.transform).GetComponentsInChildren<Component>(true).FirstOrDefault(c => type.IsInstanceOfType(c) && !used.Contains(c) && !PartOfAnother(component, c));
                         if (value == null)
                         {
                             var child = ui ? new GameObject(f.Name, typeof(RectTransform)) : new GameObject(f.Name);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Port;
 using Tests.Server;
 using UnityEngine;
@@ -47,9 +48,9 @@ namespace Tests.InSpace
 
         // Before sign-in the port's device id is NoLogin's "-"; the SpacesController (made at the start) enters a local
         // space on a deep link's "enter" without sign-in (ReadyToEnter), and its people view adds the player's own
-        // person: PersonVC builds the VR sign-in panel for it.
+        // person: PersonVC builds the VR sign-in panel for it, typed on by the VR keyboard (KeyboardVC's "ke_key_<person>").
         [Fact]
-        public void DeepLinkToALocalSpaceBeforeSignInShowsTheVRSignInPanel()
+        public void DeepLinkToALocalSpaceBeforeSignInShowsTheVRSignInPanelWhichSignsIn()
         {
             Example.Host.Start();
             Player.Frames(5);
@@ -67,9 +68,22 @@ namespace Tests.InSpace
                 Assert.True(login != null, "no sign-in panel");
                 Assert.True(Frames(() => login.gameObject.activeInHierarchy), "the sign-in panel is not shown");
                 run.port = controller.port;
-                var pin = login.PinLogin; // Init opens it on PIN sign-in
-                controller.port.msg.Send("ws_slt"); // LoginTypeSwitchable: the other sign-in type
-                Assert.True(Frames(() => login.PinLogin != pin), "the login type did not switch");
+                Assert.True(login.PinLogin); // Init opens it on PIN sign-in
+                controller.port.msg.Send("ws_slt"); // LoginTypeSwitchable: typed sign-in
+                Assert.True(Frames(() => !login.PinLogin), "the login type did not switch");
+
+                var error = (GameObject)typeof(LoginVC).GetField("errorMessageObject", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(login);
+                void Type(string keys) { foreach (var k in keys) Key(k.ToString()); Key("_e"); }
+                void Key(string k) { controller.port.msg.Send("ke_key_" + self.id, new Keyboard.KeyPress(k)); Player.Frames(1); }
+                // name, then (enter moves on to the password) a wrong password: refused, the panel says so
+                Type(run.me.name);
+                Type("wrong");
+                Assert.True(Frames(() => error.activeSelf), "a wrong password showed no error");
+                Assert.False(controller.port.loginState.IsLoggedIn);
+                Key("_c");
+                Type(run.me.password);
+                Assert.True(Frames(() => controller.port.loginState.IsLoggedIn), "the panel did not sign in: " + controller.port.loginState.ErrorMessage);
+                Assert.Equal(run.me.id, controller.port.userid);
             }
             finally { WildspaceController.navManager.SendNav("open?done=1"); }
         }
