@@ -50,6 +50,7 @@ namespace Example
                 new Dictionary<string, Object>());
             UnityEngine.StandIn.Assets.RegisterResource("ZFLibraryBrowser", BrowserTemplate());
             UnityEngine.StandIn.Assets.RegisterResource("ZF3DBrowser", Browser3DTemplate());
+            UnityEngine.StandIn.Assets.RegisterResource("SpaceObject\\Axis", Template("Axis")); // the axis a grab under an axis lock shows (Wildspace.axisPrefab)
             foreach (var name in new[] { "NormalMapAGToRGB", "MetallicRGlossAToMetallicRoughnessBG" }) // the material converter's blit materials
                 UnityEngine.StandIn.Assets.RegisterResource(name, new Material(Shader.Find("Hidden/" + name)) { name = name });
         }
@@ -150,6 +151,7 @@ namespace Example
             foreach (var t in new[] { typeof(PortfolioController), typeof(PortfolioAudioController), typeof(AudioManagerController), typeof(QuickAccessController), typeof(AvatarCustomizationController) })
                 if (go.GetComponent(t) == null) go.AddComponent(t); // those PlayerController requires are there already
             go.AddComponent<WalkieRecorder>(); // the microphone beside the player (registers "AUDS", announces the voice format)
+            go.AddComponent<AxisConstraints>(); // the axis lock a grab follows (PlayerController.axis)
             Fill(player);
             foreach (var c in go.GetComponents<MonoBehaviour>()) Fill(c);
             var portal = new GameObject("Portal");
@@ -250,8 +252,10 @@ namespace Example
             (typeof(PortalVC), typeof(GrabbableView), typeof(GrabbableView)),
             (typeof(PortalVC), typeof(PortalGrabbable), typeof(PortalGrabbable)),
             (typeof(PortalVC), typeof(Rigidbody), typeof(Rigidbody)),
+            (typeof(SpaceObjectVC), typeof(Rigidbody), typeof(Rigidbody)), // a content view's body: its colliders are one with it, a grouped view's with the group's (SpaceObjectVC.parent)
             (typeof(SpaceSunVC), typeof(SpaceSunGrabbable), typeof(SpaceSunGrabbable)),
             (typeof(CubitVC), typeof(CubitMesh), typeof(CubitMesh)),
+            (Own("BrowserVC"), typeof(ColliderData), typeof(ColliderData)), // the web page's pointer target: the hand's pointer ray finds its abilities through it (TriggerController)
             (Own("MassitToolController"), typeof(MassCreatorController), typeof(MassCreatorController)),
             (typeof(MaterialVC), typeof(Collider), typeof(SphereCollider)), // the material swatch's ball, touched to take its material
             (typeof(PropVC), typeof(PropView), typeof(PropView)),
@@ -324,6 +328,7 @@ namespace Example
                 foreach (var f in t.GetFields(Fields))
                 {
                     if (!Serialized(f) || f.GetValue(component) is Object o && o) continue;
+                    if (f.Name == "rootTransform" && t == typeof(Grabbable)) continue; // a grabbable moves its own object (grabTransform) where no root was set
                     var type = f.FieldType;
                     bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
                     if (type == typeof(GameObject))

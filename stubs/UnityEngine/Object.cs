@@ -120,7 +120,7 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        bool activeSelfValue = true;
+        bool activeSelfValue = true, destroying;
         Transform transformValue;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -140,7 +140,7 @@ namespace UnityEngine
         public Transform transform => transformValue;
         public GameObject gameObject => this;
         public bool activeSelf => activeSelfValue;
-        public bool activeInHierarchy => activeSelfValue && !destroyed && (transformValue.parent == null || transformValue.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => activeSelfValue && !destroyed && !destroying && (transformValue.parent == null || transformValue.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
         {
@@ -238,12 +238,26 @@ namespace UnityEngine
         public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => Scene.gameObjects.FirstOrDefault(g => g && g.activeInHierarchy && g.tag == tag);
         public static GameObject[] FindGameObjectsWithTag(string tag) => Scene.gameObjects.Where(g => g && g.activeInHierarchy && g.tag == tag).ToArray();
+        // as Unity: the hierarchy is deactivated first (OnDisable), then every object in it gets OnDestroy, parents before
+        // children, and only then is any of it gone (a parent's OnDestroy still finds its children, a child's its parent)
         internal override void DestroyNow()
         {
-            if (destroyed) return;
-            foreach (Transform child in transform.Children.ToArray()) child.gameObject.DestroyNow();
-            var wasActive = activeInHierarchy;
-            foreach (var c in components.ToArray()) Scene.DestroyComponent(c, wasActive);
+            if (destroyed || destroying) return;
+            var tree = Scene.Tree(this).ToArray();
+            var active = tree.Where(g => g.activeInHierarchy).ToArray();
+            foreach (var g in tree) g.destroying = true;
+            foreach (var g in active)
+                foreach (var c in g.components.ToArray())
+                    if (c && Scene.IsAwake(c) && (!(c is Behaviour b) || b.enabled)) Scene.Invoke(c, "OnDisable", null);
+            foreach (var g in tree)
+                foreach (var c in g.components.ToArray())
+                    if (c && Scene.awake.Remove(c)) Scene.Invoke(c, "OnDestroy", null);
+            Remove();
+        }
+        void Remove()
+        {
+            foreach (Transform child in transform.Children.ToArray()) if (!child.gameObject.destroyed) child.gameObject.Remove();
+            foreach (var c in components.ToArray()) Scene.DestroyComponent(c, false);
             transform.SetParentInternal(null);
             base.DestroyNow();
             Scene.gameObjects.Remove(this);

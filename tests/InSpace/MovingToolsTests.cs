@@ -23,10 +23,10 @@ namespace Tests.InSpace
         void Key(KeyCode key) { InputState.Press(key); Player.Frames(2); InputState.Release(key); Player.Frames(2); }
 
         // 1. R takes the desktop user to the table (recenter); bob gathers her into the space (immersive, life size); the Y button goes back to the workshop
-        [Fact(Skip = "passes alone; in the full suite the workshop and the inside are seen at one scale (state left by an earlier test; cause not found yet)")]
+        [Fact]
         public void RecentersGathersIntoTheSpaceAndReturnsToTheWorkshop()
         {
-            run.StartInASpace();
+            var view = run.StartInASpace().viewT;
             Assert.True(Running.Frames(() => !ScreenUI.mainMenuOverlayed), "the menu still covers the space");
             var player = run.controller.playerController;
             var room = player.room;
@@ -49,7 +49,7 @@ namespace Tests.InSpace
             Assert.Equal(run.spaceId, room.currentParent.id);
 
             Assert.True(Running.Frames(() => teleported.Count > 0 && !teleported[^1].workshop), "the move into the space was not announced");
-            var immersive = teleported[^1].scale;
+            var inside = view.lossyScale.y;
             Assert.Equal(1f, room.localScale, 3); // at the size bob gathered her at
 
             // moving a person who was never picked up (no preview, no landing spot) is refused: the mover cancels
@@ -61,11 +61,11 @@ namespace Tests.InSpace
             InputState.PressButton("Y"); Player.Frames(2); InputState.ReleaseButton("Y"); Player.Frames(2);
             Assert.True(Running.Frames(() => room.inWorkshop), "Y did not return to the workshop");
             Assert.True(Running.Frames(() => teleported.Count > 0 && teleported[^1].workshop));
-            Assert.True(teleported[^1].scale < immersive, "the workshop is not seen smaller than the space's inside: " + teleported[^1].scale + " / " + immersive);
+            Assert.True(view.lossyScale.y < inside, "the workshop does not show the space smaller than its inside: " + view.lossyScale.y + " / " + inside);
         }
 
         // 2. a TOOL item of the portfolio (here in quick access, opened by its message) grabbed by the hand chooses its tool head; quick access closes
-        [Fact(Skip = "passes alone; after StartTests in one process ws_quickAccess throws in QuickAccessController.Toggle (cause not found yet)")]
+        [Fact]
         public void APortfolioToolItemChoosesTheHandsToolHeadAndClosesQuickAccess()
         {
             run.StartInASpace();

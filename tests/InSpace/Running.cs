@@ -114,14 +114,16 @@ namespace Tests.InSpace
             Player.Frames(1);
         }
 
-        // the content as the server has it now, fetched anew by bob (his SDK shares the process's message router with
-        // the program, so he doesn't enter the space: that would enter ann's program too)
+        // the content as the server has it now, fetched anew by bob: the answer itself with its refs read (as the SDK's search
+        // reads them), since a cacheless answer is not put in his cache (his SDK shares the process's message router with the
+        // program, so he doesn't enter the space: that would enter ann's program too)
         public Content Served(string id)
         {
+            Content got = null;
             var done = false;
-            other.api.QueryContent(id, r => done = true, new QueryContentOpts { cacheless = true });
+            other.api.QueryContent(id, r => { got = r.content; got?.content.RefsFromUpdates(); done = true; }, new QueryContentOpts { cacheless = true });
             other.Until(() => done);
-            return other.api.FindContent(id);
+            return got;
         }
 
         // starts the program, signs in, chooses the team and enters a new space of it holding what `fill` makes

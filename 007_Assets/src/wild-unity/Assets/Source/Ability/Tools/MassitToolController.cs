@@ -230,6 +230,11 @@ namespace Wild
         }
 
 		void Update() {
+			if (Mode == Massit.Mode.EDITING_FACES && editingCubitAbilities != null && editingCubitAbilities.enableFaceEditing && !editingCubitAbilities.dragging)
+			{
+					data.activeFaceIndex = editingCubitAbilities.OnFaceHover();
+			}
+
             if (currentPartner == null) {
                 return;
             }
@@ -243,11 +248,6 @@ namespace Wild
                         twoHandedMassing = false;
                     }
                 }
-
-			if (Mode == Massit.Mode.EDITING_FACES && editingCubitAbilities != null && editingCubitAbilities.enableFaceEditing && !editingCubitAbilities.dragging)
-			{
-					data.activeFaceIndex = editingCubitAbilities.OnFaceHover();
-			}
 		}
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace Wild
                     if (touchedCubitAbilities && !arrayTool.CopyToggleOn)
                     {
 						var grabbing = device.tool.grab.data.grabbingIds.Count > 0;
-						Mode = grabbing ? triggerMode : Massit.Mode.EDITING_FACES;
+						Mode = grabbing ? triggerMode : Massit.Mode.TOUCHING_CUBIT;
                     }
                 }
                 else if (Mode == Massit.Mode.TOUCHING_CUBIT)

@@ -1,0 +1,202 @@
+using System;
+using System.Linq;
+using Port;
+using Tests.Server;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Wild;
+using Xunit;
+
+namespace Tests.InSpace
+{
+    // The hand's pointer (2), axis lock while moving (3), face editing and array copies with the massing tool (5) and
+    // ungrouping (12) of issue 13, in a space entered from the start, with the hands of a VR user as Running drives them.
+    [Collection("StandIn")]
+    public class ToolEditTests : IDisposable
+    {
+        readonly Running run;
+        readonly Xunit.Abstractions.ITestOutputHelper output;
+        public ToolEditTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { this.output = output; run = new Running(si, output); }
+        public void Dispose() { InputState.Reset(); run.Dispose(); }
+
+        DeviceController hand => run.controller.playerController.hands.hand2;
+
+        // what the tool hand's cursor sends when its pointer ray meets a collider, or leaves it (CursorController.SetRayHitTarget,
+        // from the raycast TriggerController makes each few frames while a headset's hand is tracked)
+        readonly RayHitInputEvent ray = new RayHitInputEvent();
+        void Point(Collider at)
+        {
+            RaycastHit? hit = null;
+            ColliderData data = null;
+            if (at != null && at.Raycast(hand.tool.rootCursor.pointerWorldRay, out var h, 100f)) { hit = h; data = at.GetComponent<ColliderData>() ?? at.attachedRigidbody?.GetComponent<ColliderData>(); }
+            if (ray.Update(hit, data)) run.port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)Running.ToolHand, ray, VR.DeviceType.None);
+            Player.Frames(1);
+        }
+
+        // 2. the hand's pointer ray on a web page in the space: the trigger presses the page's mouse button where the ray
+        //    meets it, and lets go. Pulled while the ray meets nothing, the trigger presses nothing.
+        [Fact]
+        public void ThePointerClicksAWebPageInTheSpace()
+        {
+            Content page = null;
+            var ws = run.StartInASpace(r => { var u = new BrowserUpdate(); u.url.Set(r.si.url + "/standin/health"); u.xres.Set(800); u.yres.Set(600); page = r.Make(u, "Plan page"); });
+            Assert.True(Running.Frames(() => ws.FindObject(page.id) != null), "the page is not in the space");
+            var view = ws.FindObject(page.id);
+            var mouse = (ZenFulcrum.EmbeddedBrowser.IBrowserUI)view.GetComponentInChildren<ZenFulcrum.EmbeddedBrowser.Browser>().UIHandler;
+            var cursor = hand.tool.rootCursor.transform;
+            cursor.position = view.transform.position + new Vector3(0.01f, 0.02f, 0.5f); // the hand before the page, pointing at it
+            cursor.rotation = Quaternion.LookRotation(-Vector3.forward);
+
+            run.Trigger(InputEvent.Action.Down);
+            Player.Frames(2);
+            Assert.Equal(0, (int)mouse.MouseButtons);
+            run.Trigger(InputEvent.Action.Up);
+
+            Point(view.GetComponentInChildren<BoxCollider>());
+            run.Trigger(InputEvent.Action.Down);
+            Player.Frames(2);
+            Assert.Equal(ZenFulcrum.EmbeddedBrowser.MouseButton.Left, mouse.MouseButtons);
+            output.WriteLine("pressed at " + mouse.MousePosition);
+            run.Trigger(InputEvent.Action.Up);
+            Player.Frames(2);
+            Assert.Equal(0, (int)mouse.MouseButtons);
+        }
+
+        // 3. axis lock: a cube held by the tool hand and moved on a slant follows the hand; the other (empty) hand's trigger
+        //    held a moment locks the move to one axis: the cube goes on along the hand's main direction only, on the line
+        //    through where it was taken, and that place reaches the server. The holding hand's own trigger locks nothing.
+        [Fact]
+        public void AnAxisLockedMoveReachesTheServer()
+        {
+            Content cube = null;
+            var ws = run.StartInASpace(r => { var u = new CubeUpdate(); u.position.Set(new Vec3(0, 0.8f, 0)); cube = r.Make(u, "Block"); });
+            Assert.True(Running.Frames(() => ws.FindObject(cube.id) is CubitVC), "no cube view");
+            var vc = ws.FindObject(cube.id).transform;
+            var axis = run.controller.playerController.axis;
+            var other = run.controller.playerController.hands.hand1;
+            void Other(InputEvent.Action a) => run.port.msg.Send<InputEvent, VR.DeviceType>(other.InputRoute, new Axis1InputEvent(InputEvent.Source.Trigger, a, a == InputEvent.Action.Up ? 0f : 1f), other.deviceType);
+            void Move(bool both) { for (var i = 0; i < 20; i++) { hand.transform.position += new Vector3(0.003f, 0.0015f, 0); run.Trigger(InputEvent.Action.HeldDown); if (both) Other(InputEvent.Action.HeldDown); } }
+
+            hand.transform.position = vc.position;
+            run.Touch(ws.FindObject(cube.id));
+            run.Trigger(InputEvent.Action.Down);
+            Move(false);
+            var free = vc.localPosition;
+            Assert.False(axis.constraintsOn);
+            Assert.True(free.y > 0.85f && free.x > 0.3f, "the held cube does not follow the hand: " + free);
+
+            Other(InputEvent.Action.Down);
+            Move(true);
+            Assert.True(axis.constraintsOn);
+            var locked = vc.localPosition;
+            output.WriteLine("free " + free + " locked " + locked);
+            Assert.True(locked.x > free.x + 0.2f, "the cube does not go on along x");
+            Assert.Equal(0.8f, locked.y, 3);
+            Assert.True(Running.Frames(() => run.Served(cube.id) is Content3d c && Math.Abs(c.position.X - locked.x) < 1e-3f && Math.Abs(c.position.Y - 0.8f) < 1e-3f, 10f),
+                "the server does not have the locked move: " + (run.Served(cube.id) as Content3d)?.position);
+            Other(InputEvent.Action.Up);
+            Player.Frames(1);
+            Assert.False(axis.constraintsOn);
+            run.Trigger(InputEvent.Action.Up);
+        }
+
+        // 5. face editing with the massing tool: the hand touching a cube offers the edit button (context); pressed, the
+        //    cube's faces are edited: the trigger takes the face the hand is at and drawing the hand out pulls it, the cube
+        //    growing on that side only; the new size and place reach the server. Pressed while the hand holds the cube,
+        //    the edit button starts nothing.
+        [Fact]
+        public void PullsACubesFaceOutAndTheServerHasIt()
+        {
+            Content cube = null;
+            var ws = run.StartInASpace(r => { var u = new CubeUpdate(); u.position.Set(new Vec3(0, 0.8f, 0)); u.scale.Set(new Vec3(0.4f, 0.4f, 0.4f)); cube = r.Make(u, "Block"); });
+            Assert.True(Running.Frames(() => ws.FindObject(cube.id) is CubitVC), "no cube view");
+            var vc = ws.FindObject(cube.id);
+            run.Select(Tool.Type.MASSIT);
+            var massit = (MassitToolSerializer)hand.tool.GetComponentInChildren<MassitToolController>().serializer;
+            Massit.Mode Mode() => (Massit.Mode)massit.mode;
+            hand.transform.position = vc.transform.TransformPoint(new Vector3(0.4f, 0, 0)); // inside, by its +x face
+            run.Touch(vc);
+
+            run.Trigger(InputEvent.Action.Down); // held: the hand holds the cube
+            run.Context();
+            Assert.NotEqual(Massit.Mode.EDITING_FACES, Mode());
+            run.Trigger(InputEvent.Action.Up);
+            Player.Frames(2);
+
+            run.Context();
+            Assert.Equal(Massit.Mode.EDITING_FACES, Mode());
+            Player.Frames(2);
+            run.Trigger(InputEvent.Action.Down);
+            Assert.Equal(Massit.Mode.DRAGGING_FACE, Mode());
+            for (var i = 0; i < 10; i++) { hand.transform.position += vc.transform.parent.TransformVector(new Vector3(0.02f, 0, 0)); run.Trigger(InputEvent.Action.HeldDown); }
+            run.Trigger(InputEvent.Action.Up);
+            var local = vc.transform.localPosition; var size = vc.transform.localScale;
+            output.WriteLine("edited " + local + " " + size);
+            Assert.True(size.x > 0.55f && Math.Abs(size.y - 0.4f) < 1e-3f, "the face was not pulled: " + size);
+            Assert.True(Running.Frames(() => run.Served(cube.id) is Content3d c && Math.Abs(c.scale.X - size.x) < 1e-3f && Math.Abs(c.position.X - local.x) < 1e-3f, 10f),
+                "the server does not have the edited cube: " + (run.Served(cube.id) as Content3d)?.scale);
+            run.Context(); // done
+            Assert.NotEqual(Massit.Mode.EDITING_FACES, Mode());
+        }
+
+        // 5. array copies with the massing tool: the copy button (context, the hand touching nothing) on, the trigger on a
+        //    cube starts a copy that follows the hand; let go, the copy stays where it was drawn to, on the server too, and
+        //    the cube stays put. A cube locked in place is not copied.
+        [Fact]
+        public void CopiesACubeWithTheArrayTool()
+        {
+            Content cube = null, fixedOne = null;
+            var ws = run.StartInASpace(r =>
+            {
+                var u = new CubeUpdate(); u.position.Set(new Vec3(0, 0.8f, 0)); cube = r.Make(u, "Block");
+                var l = new CubeUpdate(); l.position.Set(new Vec3(-2f, 0.8f, 0)); l.transformLocked.Set(true); fixedOne = r.Make(l, "Fixed");
+            });
+            Assert.True(Running.Frames(() => ws.FindObject(cube.id) is CubitVC && ws.FindObject(fixedOne.id) is CubitVC), "no cube views");
+            run.Select(Tool.Type.MASSIT);
+            run.Context(); // copy on
+            Content3d[] Copies() => run.port.FindContent(run.spaceId).children.OfType<Cube>().Where(c => c.id != cube.id && c.id != fixedOne.id).ToArray();
+            void CopyFrom(Component vc)
+            {
+                hand.transform.position = vc.transform.position;
+                run.Touch(vc);
+                run.Trigger(InputEvent.Action.Down);
+                for (var i = 0; i < 10; i++) { hand.transform.position += vc.transform.parent.TransformVector(new Vector3(0.1f, 0, 0)); run.Trigger(InputEvent.Action.HeldDown); }
+                run.Trigger(InputEvent.Action.Up);
+                run.Touch(vc, false);
+                Player.Frames(5);
+            }
+
+            CopyFrom(ws.FindObject(fixedOne.id));
+            Assert.Empty(Copies());
+            CopyFrom(ws.FindObject(cube.id));
+            Assert.True(Running.Frames(() => Copies().Length == 1), "no copy");
+            var copy = Copies()[0];
+            output.WriteLine("copy at " + copy.position);
+            Assert.True(copy.position.X > 0.9f, "the copy did not follow the hand: " + copy.position);
+            Assert.True(Running.Frames(() => run.Served(copy.id) is Cube c && c.parentid == run.spaceId && Math.Abs(c.position.X - copy.position.X) < 1e-3f, 10f),
+                "the server does not have the copy where it was drawn: " + (run.Served(copy.id) as Content3d)?.position);
+            Assert.Equal(0f, ((Content3d)run.Served(cube.id)).position.X);
+        }
+
+        // 12. ungrouping: the group tool's hand touching a cube of a group touches the group (the cube's collider is one
+        //     body with the group's); picked with the trigger, the context button ungroups it: on the server the cubes are
+        //     back in the space and the group is gone. A lone cube picked offers no ungrouping.
+        [Fact]
+        public void UngroupsAGroupTouchedThroughOneOfItsCubes()
+        {
+            Content g = null, a = null, b = null, lone = null;
+            var ws = run.StartInASpace(r => { g = r.Make(new Group3dUpdate(), "Pair"); a = r.Make(new CubeUpdate(), "A", g.id); b = r.Make(new CubeUpdate(), "B", g.id); lone = r.Make(new CubeUpdate(), "Lone"); });
+            Assert.True(Running.Frames(() => ws.FindObject(a.id) is CubitVC && ws.FindObject(b.id) is CubitVC && ws.FindObject(g.id) is GroupVC && ws.FindObject(lone.id) is CubitVC), "the views are not there");
+            run.Select(Tool.Type.GROUP);
+
+            void Pick(string id) { run.Touch(ws.FindObject(id)); run.Trigger(InputEvent.Action.Down); run.Trigger(InputEvent.Action.Up); run.Touch(ws.FindObject(id), false); run.Context(); }
+            Pick(a.id);
+            Assert.True(Running.Frames(() => run.Served(a.id)?.parentid == run.spaceId && run.Served(b.id)?.parentid == run.spaceId, 10f), "the cubes are not back in the space on the server");
+            Assert.StartsWith("*", run.Served(g.id).parentid); // deleted (the server marks a deleted item's parent)
+
+            Pick(lone.id);
+            Player.Frames(5);
+            Assert.Equal(run.spaceId, run.Served(lone.id).parentid);
+        }
+    }
+}
