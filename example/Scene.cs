@@ -73,7 +73,10 @@ namespace Example
             controller.postProcessResources = ScriptableObject.CreateInstance<PostProcessResources>();
             controller.globalAssets = Assets(ScriptableObject.CreateInstance<WildAssets>());
             controller.globalAssets.NotifcationSoundFX = new[] { Silence("PersonEnter"), Silence("PersonExit") };
+            controller.globalAssets.deviceModelTemplates = new[] { "Oculus", "Vive", "WMR" } // a headset's hand controllers as others see them, by VR.ControllerModel
+                .Select(m => Fill(Template(m + "Controller").AddComponent<ControllerModelVC>()).gameObject).ToArray();
             controller.xrAssets = Assets(ScriptableObject.CreateInstance<IxmeViaAssets>());
+            controller.xrAssets.xrPluginTrackedDevices = XRTrackedDevicesTemplate();
 
             // the scene's material pack: the colours avatars get
             var materials = new GameObject("MaterialPack");
@@ -180,6 +183,21 @@ namespace Example
             return go;
         }
 
+        // a headset's tracked devices (DeviceManager makes them when XR Management started one): the head and the hands
+        static GameObject XRTrackedDevicesTemplate()
+        {
+            var go = Template("XRPluginTrackedDevices");
+            var devices = go.AddComponent<XRInputTrackedDevices>();
+            foreach (var (field, type) in new[] { ("head", VR.DeviceType.Head), ("leftHand", VR.DeviceType.Hand1), ("rightHand", VR.DeviceType.Hand2) })
+            {
+                var d = new GameObject(field).AddComponent<XRInputDevice>();
+                d.transform.SetParent(go.transform, false);
+                Set(d, "deviceType", type);
+                Set(devices, field, d);
+            }
+            return go;
+        }
+
         static GameObject SessionManagersTemplate()
         {
             var go = Template("SessionManagers");
@@ -236,6 +254,7 @@ namespace Example
             (typeof(AudioManagerController), typeof(IAudioManagerReciever), typeof(AudioManagerUIVC)),
             (typeof(AudioManagerController), typeof(AudioSource), typeof(AudioSource)),
             (typeof(HeadVC), typeof(Triggerable), typeof(Triggerable)),
+            (typeof(CursorVC), typeof(Triggerable), typeof(Triggerable)), // a hand's cursor as others see it: what it touches
             (typeof(HeadController), typeof(TriggerController), typeof(TriggerController)),
             (typeof(DropdownSwitchVC), typeof(Switchable), typeof(DropdownSwitchable)),
             (typeof(PortfolioModeSwitchVC), typeof(Switchable), Own("PortfolioModeSwitchable")),
@@ -380,6 +399,12 @@ namespace Example
                 button.sharedMesh = Quad; // a button's blank face: a unit quad
             if (component is CubitMesh cubit && cubit.filter && !cubit.filter.sharedMesh) // the massing cube's box, the mesh CubitMesh.CreateBoxMesh makes
                 cubit.filter.sharedMesh = CubitMesh.CreateBoxMesh();
+            if (component is GrabToolVC grabVC && (grabVC.graphicStates?.Length ?? 0) == 0) // the grab tool's look (GrabToolSerializer.state stays 0: one)
+            {
+                var idle = new GameObject("Idle");
+                idle.transform.SetParent(grabVC.transform, false);
+                grabVC.graphicStates = new[] { idle };
+            }
             if (component is SketchToolVC sketch && (sketch.toolHeadBrushRenderer?.Length ?? 0) == 0) // the brush head's renderer
             {
                 var brush = new GameObject("Brush");
@@ -433,7 +458,12 @@ namespace Example
                     _ => t.ToString()[0] + t.ToString().Substring(1).ToLowerInvariant() + "Tool" } + suffix;
                 var tool = (T)Add(Template(name), Own(name));
                 Set(tool, "_type", t);
-                if (tool is VRToolController) { var cursor = new GameObject("Cursor"); cursor.transform.SetParent(tool.transform, false); Add(cursor, typeof(CursorController)); } // a hand's cursor (ToolController.Attach finds it)
+                if (tool is VRToolController || tool is VRToolVC) // a hand's cursor (ToolController.Attach, ToolVC.Init find it)
+                {
+                    var cursor = new GameObject("Cursor");
+                    cursor.transform.SetParent(tool.transform, false);
+                    if (tool is VRToolVC) Fill((CursorVC)Add(cursor, typeof(CursorVC)), depth - 1); else Add(cursor, typeof(CursorController));
+                }
                 return Fill(tool, depth);
             }).ToArray();
     }

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's physics queries and components (Physics, Collider, BoxCollider, SphereCollider,
-// CapsuleCollider, MeshCollider, Rigidbody, RaycastHit, LayerMask): no simulation runs; the queries are computed
-// over the enabled colliders of active objects (box, sphere, capsule exactly; mesh colliders by their triangles).
+// CapsuleCollider, MeshCollider, Rigidbody, RaycastHit, LayerMask): the queries are computed over the enabled
+// colliders of active objects (box, sphere, capsule exactly; mesh colliders by their triangles). The only simulation
+// is a non-kinematic body moving by its velocity and spin (slowed by its drag) each physics step; no gravity, no contacts.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -256,7 +257,7 @@ namespace UnityEngine
     }
 
 
-    // no simulation: the body's state is kept for the code that reads it back
+    // the body's state is kept for the code that reads it back; a non-kinematic body moves by its velocity
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
@@ -268,6 +269,16 @@ namespace UnityEngine
         public float angularDrag { get; set; } = 0.05f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+
+        // one physics step
+        internal void Step(float dt)
+        {
+            if (isKinematic || !gameObject.activeInHierarchy) return;
+            velocity *= Mathf.Clamp01(1f - drag * dt);
+            angularVelocity *= Mathf.Clamp01(1f - angularDrag * dt);
+            if (velocity != Vector3.zero) position += velocity * dt;
+            if (angularVelocity != Vector3.zero) rotation = Quaternion.AngleAxis(angularVelocity.magnitude * dt * Mathf.Rad2Deg, angularVelocity.normalized) * rotation;
+        }
     }
 
     public static class Physics

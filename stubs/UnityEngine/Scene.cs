@@ -257,7 +257,11 @@ namespace UnityEngine
             }
             Time.fixedStep = true;
             for (Time.fixedAccumulator += deltaTime; Time.fixedAccumulator >= Time.fixedDeltaTime; Time.fixedAccumulator -= Time.fixedDeltaTime)
+            {
                 Broadcast("FixedUpdate");
+                foreach (var g in gameObjects.ToArray()) // the physics step after the scripts' (bodies move)
+                    if (g) foreach (var c in g.components.ToArray()) if (c is Rigidbody body && body) body.Step(Time.fixedDeltaTime);
+            }
             Time.fixedStep = false;
             Broadcast("Update");
             RunCoroutines(false);

@@ -12,7 +12,7 @@ using Transform = UnityEngine.Transform;
 namespace Tests.InSpace
 {
     // Grab, move and two-handed scale (3) and massing cubes on the grid (5) in a space entered from the start, with the
-    // hands of a VR user; axis lock, face editing and array copies are in ToolEditTests (a throw needs a tracked hand's speed).
+    // hands of a VR user; axis lock, throwing (with a headset's tracked hand), face editing and array copies are in ToolEditTests.
     [Collection("StandIn")]
     public class GrabBuildTests : IDisposable
     {

@@ -4,20 +4,23 @@ using Port;
 using Tests.Server;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.XR;
+using UnityEngine.XR.Management;
 using Wild;
 using Xunit;
 
 namespace Tests.InSpace
 {
-    // The hand's pointer (2), axis lock while moving (3), face editing and array copies with the massing tool (5) and
-    // ungrouping (12) of issue 13, in a space entered from the start, with the hands of a VR user as Running drives them.
+    // The hand's pointer (2), axis lock while moving and throwing (3), face editing and array copies with the massing tool
+    // (5) and ungrouping (12) of issue 13, in a space entered from the start, with the hands of a VR user as Running drives
+    // them (the throw with a headset's tracked hand).
     [Collection("StandIn")]
     public class ToolEditTests : IDisposable
     {
         readonly Running run;
         readonly Xunit.Abstractions.ITestOutputHelper output;
         public ToolEditTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { this.output = output; run = new Running(si, output); }
-        public void Dispose() { InputState.Reset(); run.Dispose(); }
+        public void Dispose() { InputState.Reset(); run.Dispose(); XRRuntime.Reset(); }
 
         DeviceController hand => run.controller.playerController.hands.hand2;
 
@@ -98,6 +101,49 @@ namespace Tests.InSpace
             Player.Frames(1);
             Assert.False(axis.constraintsOn);
             run.Trigger(InputEvent.Action.Up);
+        }
+
+        // 3. throwing: with a headset on (XR Management starts it, the hands are its tracked controllers), a cube held by the
+        //    tool hand and let go while the hand swings flies on the way it was carried, its places reaching the server, and is
+        //    deleted when the throw ends (a throw deletes: SpaceObjectGrabbable.StartThrow). Let go once the hand has slowed
+        //    (only the last 0.07 s of its speed counts), it is put down where it is and stays.
+        [Fact]
+        public void ACubeThrownFliesOnAndIsDeleted()
+        {
+            const InputDeviceCharacteristics held = InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Controller | InputDeviceCharacteristics.TrackedDevice;
+            XRGeneralSettings.Instance.Manager.loaders.Add(ScriptableObject.CreateInstance<Unity.XR.Oculus.OculusLoader>());
+            XRRuntime.SetFeatureValue(XRRuntime.AddDevice("Quest", InputDeviceCharacteristics.HeadMounted | InputDeviceCharacteristics.TrackedDevice, "oculus input"), CommonUsages.devicePosition, new Vector3(0, 1.6f, 0));
+            XRRuntime.AddDevice("Touch L", held | InputDeviceCharacteristics.Left, "oculus input");
+            var right = XRRuntime.AddDevice("Touch R", held | InputDeviceCharacteristics.Right, "oculus input");
+            Content cube = null;
+            var ws = run.StartInASpace(r => { var u = new CubeUpdate(); u.position.Set(new Vec3(0, 0.8f, 0)); cube = r.Make(u, "Block"); });
+            Assert.Equal(PlayerController.Presence.VR, WildspaceController.presence);
+            Assert.True(Running.Frames(() => ws.FindObject(cube.id) is CubitVC), "no cube view");
+            var vc = ws.FindObject(cube.id);
+            var at = hand.room.transform.InverseTransformPoint(vc.transform.position); // the controller's pose, in the room's space
+            void Track(Vector3 v, int frames) { for (var i = 0; i < frames; i++) { at += v / 60f; XRRuntime.SetFeatureValue(right, CommonUsages.devicePosition, at); XRRuntime.SetFeatureValue(right, CommonUsages.deviceVelocity, v); Player.Frame(); } }
+            void Hold(bool on) { XRRuntime.SetFeatureValue(right, CommonUsages.trigger, on ? 1f : 0f); Player.Frames(2); }
+            Vector3 Served() => PortSdk.PortVec(((Content3d)run.Served(cube.id)).position);
+
+            Track(Vector3.zero, 2);
+            run.Touch(vc);
+            var start = vc.transform.localPosition;
+            Hold(true);
+            Track(new Vector3(0, 0, 3f), 6);
+            Track(new Vector3(0, 0, 0.5f), 6);
+            Hold(false);
+            var put = vc.transform.localPosition;
+            Player.Frames(10);
+            Assert.Equal(put, vc.transform.localPosition);
+            Assert.True(Running.Frames(() => (Served() - put).magnitude < 1e-3f, 10f), "the server does not have the cube put down: " + Served() + " here " + put);
+
+            Hold(true);
+            Track(new Vector3(0, 0, 3f), 6);
+            var carry = vc.transform.localPosition - put;
+            Hold(false);
+            Assert.True(Running.Frames(() => Vector3.Dot(Served() - put, carry) > 2 * carry.sqrMagnitude, 10f), "the server does not have the cube flying on: " + Served() + " let go at " + (put + carry));
+            Assert.True(Running.Frames(() => run.Served(cube.id).parentid.StartsWith("*") && ws.FindObject(cube.id) == null, 10f), "the thrown cube is not deleted");
+            output.WriteLine("carried " + start + " -> " + put + " -> " + (put + carry));
         }
 
         // 5. face editing with the massing tool: the hand touching a cube offers the edit button (context); pressed, the

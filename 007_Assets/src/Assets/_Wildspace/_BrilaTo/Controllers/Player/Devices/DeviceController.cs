@@ -120,7 +120,7 @@ namespace Wild
             this.device = device;
             if(device.validPose && device.online && !device.ignoreTransform)
             {
-                transform.SetPosRot(device.position, device.rotation);
+                transform.SetPosRot(device.position, device.rotation, true);
             }
         }
 
