@@ -273,6 +273,10 @@ namespace Example
             (typeof(PortalVC), typeof(Rigidbody), typeof(Rigidbody)),
             (typeof(SpaceObjectVC), typeof(Rigidbody), typeof(Rigidbody)), // a content view's body: its colliders are one with it, a grouped view's with the group's (SpaceObjectVC.parent)
             (typeof(SpaceSunVC), typeof(SpaceSunGrabbable), typeof(SpaceSunGrabbable)),
+            (typeof(SpaceSunVC), typeof(Collider), typeof(SphereCollider)), // the sun's ball, taken by the hand to move it
+            (typeof(TableSizeSettingVC), typeof(SpaceSettingButtonable), typeof(TableSizeButtonable)), // the table's size knob, taken by the hand
+            (typeof(SpaceSettingVC), typeof(GrabbableView), typeof(GrabbableView)),
+            (typeof(SpaceSettingVC), typeof(Collider), typeof(BoxCollider)),
             (typeof(CubitVC), typeof(CubitMesh), typeof(CubitMesh)),
             (Own("BrowserVC"), typeof(ColliderData), typeof(ColliderData)), // the web page's pointer target: the hand's pointer ray finds its abilities through it (TriggerController)
             (Own("MassitToolController"), typeof(MassCreatorController), typeof(MassCreatorController)),
@@ -389,6 +393,12 @@ namespace Example
             if (component is ToolVCManager) Set(component, "toolTemplates", Tools<ToolVC>("VC", depth - 1));
             if (component is ScreenUI screenUI && screenUI.modalPopup) screenUI.modalPopup.gameObject.SetActive(false); // the prefab's popup: hidden until shown
             if (component is PortfolioItemModeVC) Set(component, "itemTemplates", Items(depth - 1));
+            if (component is TableMenuVC && component.GetComponentInChildren<SpaceSettingVC>(true) == null) // the table menu's size knob (TableMenuVC.Init finds its settings)
+            {
+                var knob = new GameObject("TableSize");
+                knob.transform.SetParent(component.transform, false);
+                Fill((SpaceSettingVC)Add(knob, typeof(TableSizeSettingVC), depth), depth - 1).setting = Wild.Space.Setting.SPACESIZE;
+            }
             if (component is PortfolioVC && (typeof(PortfolioVC).GetField("modeTemplates", Fields).GetValue(component) as GameObject[])?.Length is null or 0)
                 Set(component, "modeTemplates", Modes(depth - 1));
             if (component.GetType() == Own("VRHud") && component.GetComponentInChildren<Canvas>(true) == null) // the hud's canvas

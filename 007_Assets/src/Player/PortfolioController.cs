@@ -340,6 +340,7 @@ namespace Wild {
 				runningSearchResults.Add(content);
 			}
 			SortContent();
+			UpdateNetwork();
 		}
 
 		void CancelSearch() {
