@@ -22,6 +22,7 @@ namespace UnityEngine
     public class AnimationCurve
     {
         readonly List<Keyframe> k;
+        public AnimationCurve() : this(Array.Empty<Keyframe>()) { } // what a serialized field left empty holds
         public AnimationCurve(params Keyframe[] keys) { k = (keys ?? Array.Empty<Keyframe>()).OrderBy(x => x.time).ToList(); }
         public int length => k.Count;
 
