@@ -72,8 +72,6 @@ namespace Tests.InSpace
 
         ToursController Tours() => run.controller.TryGetInterface<IToursController>("TO", out var tours) ? (ToursController)tours : null;
 
-        bool Frames(Func<bool> until, float seconds = 20f) => Running.Frames(() => { run.other.api.Update(); return until(); }, seconds);
-
         IEnumerable<T> Contents<T>() where T : Content
         {
             var space = run.port.FindContent(run.spaceId);
@@ -89,7 +87,7 @@ namespace Tests.InSpace
             var space = run.StartInASpace();
             var typed = new AnnotationUpdate(); typed.text = "Check the beam"; typed.userId = run.bob.id;
             var bobs = run.Make(typed, "comment");
-            Assert.True(Frames(() => space.FindObject(bobs.id) is AnnotationVC), "bob's comment has no view");
+            Assert.True(run.Both(() => space.FindObject(bobs.id) is AnnotationVC), "bob's comment has no view");
             var vc = (AnnotationVC)space.FindObject(bobs.id);
             Assert.Equal("Check the beam", vc.annotationText);
 
@@ -109,12 +107,12 @@ namespace Tests.InSpace
             string heard = null;
             run.port.msg.Add<string>("_speech2txt", t => heard = t);
             // (frames at the pace of the clock: the microphone gives its samples as they are said)
-            Assert.True(Frames(() => { System.Threading.Thread.Sleep(15); Trigger(VR.DeviceType.Hand2, InputEvent.Action.HeldDown); return heard == "hello world"; }), "the words were not heard: " + heard);
+            Assert.True(run.Both(() => { System.Threading.Thread.Sleep(15); Trigger(VR.DeviceType.Hand2, InputEvent.Action.HeldDown); return heard == "hello world"; }), "the words were not heard: " + heard);
             Trigger(VR.DeviceType.Hand2, InputEvent.Action.Up);
             Annotation said = null;
-            Assert.True(Frames(() => (said = Contents<Annotation>().FirstOrDefault(a => a.text == "hello world")) != null), "no dictated comment");
-            Assert.True(Frames(() => space.FindObject(said.id) is AnnotationVC), "the dictated comment has no view");
-            Assert.True(Frames(() => run.other.api.FindContent(said.id) is Annotation a && a.text == "hello world" && a.userId == run.port.userid), "bob did not get the comment");
+            Assert.True(run.Both(() => (said = Contents<Annotation>().FirstOrDefault(a => a.text == "hello world")) != null), "no dictated comment");
+            Assert.True(run.Both(() => space.FindObject(said.id) is AnnotationVC), "the dictated comment has no view");
+            Assert.True(run.Both(() => run.other.api.FindContent(said.id) is Annotation a && a.text == "hello world" && a.userId == run.port.userid), "bob did not get the comment");
         }
 
         // 10. the camera tool's context button (the bottom of the trackpad) makes a camera where the hand is: a viewpoint
@@ -125,7 +123,7 @@ namespace Tests.InSpace
         {
             var space = run.StartInASpace();
             var player = run.controller.playerController;
-            Assert.True(Frames(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
+            Assert.True(run.Both(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
             Trackpad(VR.DeviceType.Hand2, 0, -1); // the idle tool: nothing
             Player.Frames(10);
             Assert.Empty(Contents<Port.Camera>());
@@ -134,12 +132,12 @@ namespace Tests.InSpace
             Player.Frames(3);
             Trackpad(VR.DeviceType.Hand2, 0, -1);
             Port.Camera camera = null;
-            Assert.True(Frames(() => (camera = Contents<Port.Camera>().FirstOrDefault()) != null), "no camera was made");
-            Assert.True(Frames(() => space.FindObject(camera.id) is CameraVC), "the camera has no view");
-            Assert.True(Frames(() => run.other.api.FindContent(camera.id) is Port.Camera), "bob did not get the camera");
-            Assert.True(Frames(() => run.other.api.FindContent(camera.id)?.FindRef("thumbnail") != null, 30f), "no thumbnail reached bob");
+            Assert.True(run.Both(() => (camera = Contents<Port.Camera>().FirstOrDefault()) != null), "no camera was made");
+            Assert.True(run.Both(() => space.FindObject(camera.id) is CameraVC), "the camera has no view");
+            Assert.True(run.Both(() => run.other.api.FindContent(camera.id) is Port.Camera), "bob did not get the camera");
+            Assert.True(run.Both(() => run.other.api.FindContent(camera.id)?.FindRef("thumbnail") != null, 30f), "no thumbnail reached bob");
             Assert.True(run.controller.TryGetInterface<IToursController>("TO", out var tours), "no tours panel");
-            Assert.True(Frames(() => ((ToursController)tours).viewThumbs.Count == 1), "the tour does not list the viewpoint");
+            Assert.True(run.Both(() => ((ToursController)tours).viewThumbs.Count == 1), "the tour does not list the viewpoint");
 
             // the camera's snapshot button: a photo rendered, saved in the pictures folder, put in the space as a prop
             // and made the camera's thumbnail
@@ -148,14 +146,14 @@ namespace Tests.InSpace
             var thumbnail = run.other.api.FindContent(camera.id).FindRef("thumbnail").metadata.Get("wref");
             run.port.msg.Send(Wildspace.Events.TakePhoto, camera.id);
             Content photo = null;
-            Assert.True(Frames(() => (photo = run.other.api.FindContent(run.spaceId)?.children.FirstOrDefault(c => !string.IsNullOrEmpty(c.FindRef("photo")?.metadata.Get("wref")))) != null, 30f), "no photo reached bob");
+            Assert.True(run.Both(() => (photo = run.other.api.FindContent(run.spaceId)?.children.FirstOrDefault(c => !string.IsNullOrEmpty(c.FindRef("photo")?.metadata.Get("wref")))) != null, 30f), "no photo reached bob");
             var wref = photo.FindRef("photo").metadata.Get("wref");
-            Assert.True(Frames(() => run.other.api.FindContent(camera.id).FindRef("thumbnail").metadata.Get("wref") == wref), "the photo is not the camera's thumbnail");
+            Assert.True(run.Both(() => run.other.api.FindContent(camera.id).FindRef("thumbnail").metadata.Get("wref") == wref), "the photo is not the camera's thumbnail");
             Assert.NotEqual(thumbnail, wref);
-            Assert.True(Frames(() => space.FindObject(photo.id) is PropVC p && p.loadedWref == wref), "the photo is not shown in the space");
+            Assert.True(run.Both(() => space.FindObject(photo.id) is PropVC p && p.loadedWref == wref), "the photo is not shown in the space");
             Assert.False(run.Logged("Unsupported file type"));
             string saved = null;
-            Assert.True(Frames(() => (saved = Directory.Exists(pictures) ? Directory.GetFiles(pictures, "*.jpg").Except(before).FirstOrDefault() : null) != null), "the photo was not saved");
+            Assert.True(run.Both(() => (saved = Directory.Exists(pictures) ? Directory.GetFiles(pictures, "*.jpg").Except(before).FirstOrDefault() : null) != null), "the photo was not saved");
             try { Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(saved).Take(2).ToArray()); } // a JPEG
             finally { File.Delete(saved); }
         }
@@ -169,10 +167,10 @@ namespace Tests.InSpace
         {
             var space = run.StartInASpace();
             var player = run.controller.playerController;
-            Assert.True(Frames(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
+            Assert.True(run.Both(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
             run.other.api.EnterSpace(run.spaceId); // bob comes in too
             var bobId = run.other.api.people.Id;
-            Assert.True(Frames(() => run.port.GetPerson(bobId) != null), "bob is not in the space");
+            Assert.True(run.Both(() => run.port.GetPerson(bobId) != null), "bob is not in the space");
             Player.Frames(10);
             var room = player.primaryRoom;
             var ws = (WorkspaceController)room.space;
@@ -185,13 +183,13 @@ namespace Tests.InSpace
             Assert.Equal(Wildspace.TourButtonState.Start, Tours().tourButtonState.Value);
 
             Trackpad(VR.DeviceType.Hand2, 0, -1);
-            Assert.True(Frames(() => Tours().viewThumbs.Count == 1), "no first viewpoint");
+            Assert.True(run.Both(() => Tours().viewThumbs.Count == 1), "no first viewpoint");
             Trackpad(VR.DeviceType.Hand2, 0, -1);
-            Assert.True(Frames(() => Tours().viewThumbs.Count == 2), "no second viewpoint");
+            Assert.True(run.Both(() => Tours().viewThumbs.Count == 2), "no second viewpoint");
             var views = ws.ViewpointManager.GetDefaultViewpointGroup().Viewpoints.Select(v => v.Id).ToList();
 
             Tours().DoTourButtonAction();
-            Assert.True(Frames(() => ws.PresentationActive && room.IsPresenter), "ann's tour did not start");
+            Assert.True(run.Both(() => ws.PresentationActive && room.IsPresenter), "ann's tour did not start");
             Assert.Equal(Wildspace.TourButtonState.End, Tours().tourButtonState.Value);
             var first = ws.PresentationViewId;
             Assert.Contains(first, views);
@@ -199,10 +197,10 @@ namespace Tests.InSpace
             Player.Frames(20);
             Assert.Equal(first, ws.PresentationViewId);
             Tours().PresentNextViewpoint();
-            Assert.True(Frames(() => ws.PresentationViewId != first && views.Contains(ws.PresentationViewId)), "the tour did not move on");
-            Assert.True(Frames(() => room.ViewpointId == ws.PresentationViewId), "ann is not at the tour's view");
+            Assert.True(run.Both(() => ws.PresentationViewId != first && views.Contains(ws.PresentationViewId)), "the tour did not move on");
+            Assert.True(run.Both(() => room.ViewpointId == ws.PresentationViewId), "ann is not at the tour's view");
             Tours().DoTourButtonAction();
-            Assert.True(Frames(() => !ws.PresentationActive && !room.IsPresenter), "ann's tour did not end");
+            Assert.True(run.Both(() => !ws.PresentationActive && !room.IsPresenter), "ann's tour did not end");
             Assert.True(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport));
 
             // bob leads
@@ -210,14 +208,14 @@ namespace Tests.InSpace
             session.Set("wp_" + bobId, TypedDocument.NewSet(1));
             session.Set("tourid", TypedDocument.NewSet(views[1]));
             run.other.api.WriteSpaceSessionSettings(session);
-            Assert.True(Frames(() => ws.PresentationActive && ws.HasPresenter(bobId) && !room.IsPresenter), "bob's tour did not reach ann");
+            Assert.True(run.Both(() => ws.PresentationActive && ws.HasPresenter(bobId) && !room.IsPresenter), "bob's tour did not reach ann");
             Assert.Equal(Wildspace.TourButtonState.Join, Tours().tourButtonState.Value);
             Assert.False(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport)); // held: no teleporting while following
-            Assert.True(Frames(() => room.ViewpointId == views[1]), "ann was not taken to bob's view");
+            Assert.True(run.Both(() => room.ViewpointId == views[1]), "ann was not taken to bob's view");
             var tourCamera = Object.FindObjectOfType<DesktopTourCamera>();
             Assert.NotNull(tourCamera);
             var target = ws.spaceTransform.TransformPoint(room.viewpoint.Position);
-            Assert.True(Frames(() => (tourCamera.transform.position - target).magnitude < 0.01f), "the tour camera did not fly to the view");
+            Assert.True(run.Both(() => (tourCamera.transform.position - target).magnitude < 0.01f), "the tour camera did not fly to the view");
         }
     }
 }

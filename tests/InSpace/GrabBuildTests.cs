@@ -28,9 +28,6 @@ namespace Tests.InSpace
             return c;
         }
 
-        // frames of the program (which sends what it queued) and of bob's client, until bob sees it
-        bool Both(Func<bool> seen) => Running.Frames(() => { run.other.api.Update(); return seen(); });
-
         static CubeUpdate Cube(float size, Vec3 at) { var u = new CubeUpdate(); u.vertices.Set(Box(size)); u.position.Set(at); return u; }
 
         // A hand as its device drives it: the code grabs only with a hand (there is no mouse grab on the desktop, where the
@@ -94,7 +91,7 @@ namespace Tests.InSpace
             output.WriteLine("scaled " + scale + " -> " + vc.transform.localScale.x);
             Assert.True(vc.transform.localScale.x > scale * 1.5f, "the cube did not grow");
             var local = vc.transform.localPosition; var size = vc.transform.localScale.x;
-            Assert.True(Both(() => run.other.api.FindContent(cube.id) is Content3d c && Math.Abs(c.position.X - local.x) < 1e-3f && Math.Abs(c.scale.X - size) < 1e-3f),
+            Assert.True(run.Both(() => run.other.api.FindContent(cube.id) is Content3d c && Math.Abs(c.position.X - local.x) < 1e-3f && Math.Abs(c.scale.X - size) < 1e-3f),
                 "bob does not see the cube moved and grown: " + (run.other.api.FindContent(cube.id) as Content3d)?.position + " " + (run.other.api.FindContent(cube.id) as Content3d)?.scale + " here " + local + " " + size);
         }
 
@@ -143,7 +140,7 @@ namespace Tests.InSpace
             output.WriteLine("made " + made.id + " at " + made.position + " scale " + made.scale);
             foreach (var corner in new[] { made.position.X - made.scale.X / 2, made.position.Y - made.scale.Y / 2, made.position.Z - made.scale.Z / 2, made.scale.X, made.scale.Y, made.scale.Z })
                 Assert.True(Math.Abs(corner * 10 - Math.Round(corner * 10)) < 1e-3, "not on the 10 cm grid: " + corner); // corner and size on the grid
-            Assert.True(Both(() => run.other.api.FindContent(made.id) is Cube c && Math.Abs(c.scale.X - made.scale.X) < 1e-3f), "bob does not see the cube: " + run.other.api.FindContent(made.id)?.GetType().Name + " " + (run.other.api.FindContent(made.id) as Content3d)?.scale);
+            Assert.True(run.Both(() => run.other.api.FindContent(made.id) is Cube c && Math.Abs(c.scale.X - made.scale.X) < 1e-3f), "bob does not see the cube: " + run.other.api.FindContent(made.id)?.GetType().Name + " " + (run.other.api.FindContent(made.id) as Content3d)?.scale);
         }
 
         // 3, the mistake its code checks for: a cube that bob locked in place is not taken by the hand (Grab: isLocked)

@@ -170,18 +170,17 @@ namespace Tests.InSpace
         public void HudNotifiesOfAPersonComingAndGoing()
         {
             run.StartInASpace();
-            bool Both(Func<bool> until, float seconds = 20f) => Running.Frames(() => { run.other.api.Update(); return until(); }, seconds);
             string[] Shown() => Object.FindObjectsOfType<HudNotification>().Select(n => ((TMPro.TMP_Text)typeof(HudNotification).GetField("textMesh", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(n)).text).ToArray();
             var bob = run.other.api;
             bob.EnterSpace(run.spaceId);
-            Assert.True(Both(() => bob.spaceid == run.spaceId && bob.space != null), "bob did not enter");
+            Assert.True(run.Both(() => bob.spaceid == run.spaceId && bob.space != null), "bob did not enter");
             bob.AnnouncePerson();
             bob.UpdatePersonData("N", new StringSerializer { value = "Bob B" });
-            Assert.True(Both(() => Shown().Any(t => t.EndsWith(" is here") || t.EndsWith(" entered"))), "no notice of bob coming in: " + string.Join(", ", Shown()));
-            Assert.True(Both(() => Shown().Length == 0, 10f), "the notice stays");
+            Assert.True(run.Both(() => Shown().Any(t => t.EndsWith(" is here") || t.EndsWith(" entered"))), "no notice of bob coming in: " + string.Join(", ", Shown()));
+            Assert.True(run.Both(() => Shown().Length == 0, 10f), "the notice stays");
 
             bob.LeaveSpace();
-            Assert.True(Both(() => Shown().Any(t => t.EndsWith(" left"))), "no notice of bob leaving");
+            Assert.True(run.Both(() => Shown().Any(t => t.EndsWith(" left"))), "no notice of bob leaving");
         }
     }
 }

@@ -20,9 +20,6 @@ namespace Tests.InSpace
         public GroupWebPeopleTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { run = new Running(si, output); }
         public void Dispose() { run.Dispose(); InputState.Reset(); }
 
-        // frames of the program with bob's device kept running beside it
-        bool Both(Func<bool> until, float seconds = 20f) => Running.Frames(() => { run.other.api.Update(); return until(); }, seconds);
-
         // 14. another person comes into the space: announced, shown with his name and his avatar; he leaves and is gone
         [Fact]
         public void AnotherPersonIsShownWithHisAvatarAndLeaves()
@@ -34,19 +31,19 @@ namespace Tests.InSpace
             run.port.msg.Add<string>("ws_PExit", n => exited.Add(n));
             var bob = run.other.api;
             bob.EnterSpace(run.spaceId);
-            Assert.True(Both(() => bob.spaceid == run.spaceId && bob.space != null), "bob did not enter");
+            Assert.True(run.Both(() => bob.spaceid == run.spaceId && bob.space != null), "bob did not enter");
             bob.AnnouncePerson();
             bob.UpdatePersonData("N", new StringSerializer { value = "Bob B" });
             bob.UpdatePersonData("A", new LegacyAvatarDescSerializer());
-            Assert.True(Both(() => ws.people.players.ContainsKey(bob.deviceid)), "bob is not among the people: " + string.Join(", ", ws.people.players.Keys));
+            Assert.True(run.Both(() => ws.people.players.ContainsKey(bob.deviceid)), "bob is not among the people: " + string.Join(", ", ws.people.players.Keys));
             var person = ws.people.players[bob.deviceid];
             Assert.False(person.isSelf);
-            Assert.True(Both(() => entered.Count > 0), "bob's coming in was not announced");
-            Assert.True(Both(() => person.GetComponentInChildren<LegacyAvatarVC>(true) != null), "bob has no avatar");
-            Assert.True(Both(() => person.GetComponentInChildren<TMPro.TextMeshPro>(true)?.text == "Bob B"), "bob's name is not shown");
+            Assert.True(run.Both(() => entered.Count > 0), "bob's coming in was not announced");
+            Assert.True(run.Both(() => person.GetComponentInChildren<LegacyAvatarVC>(true) != null), "bob has no avatar");
+            Assert.True(run.Both(() => person.GetComponentInChildren<TMPro.TextMeshPro>(true)?.text == "Bob B"), "bob's name is not shown");
 
             bob.LeaveSpace();
-            Assert.True(Both(() => !ws.people.players.ContainsKey(bob.deviceid)), "bob is still shown after leaving");
+            Assert.True(run.Both(() => !ws.people.players.ContainsKey(bob.deviceid)), "bob is still shown after leaving");
             Assert.NotEmpty(exited);
         }
 
@@ -58,19 +55,19 @@ namespace Tests.InSpace
             var ws = run.StartInASpace();
             var bob = run.other.api;
             bob.EnterSpace(run.spaceId);
-            Assert.True(Both(() => bob.spaceid == run.spaceId && ws.playerVC != null));
+            Assert.True(run.Both(() => bob.spaceid == run.spaceId && ws.playerVC != null));
             var self = ws.playerVC;
             Transform Panel() => self.transform.Find("Avatar UI Parent");
             AvatarCustomizationSerializer Seen() => bob.GetPerson(run.port.deviceid)?.GetData("AvCS") as AvatarCustomizationSerializer;
 
             run.port.msg.Send("ws_ac");
-            Assert.True(Both(() => Panel() != null), "the avatar panel did not open");
+            Assert.True(run.Both(() => Panel() != null), "the avatar panel did not open");
             Assert.True(Panel().GetComponentsInChildren<PersonVC>(true).Any(p => p != self && p.id == run.port.deviceid), "no likeness in the panel");
-            Assert.True(Both(() => Seen()?.open == true), "bob's device did not hear the panel open");
+            Assert.True(run.Both(() => Seen()?.open == true), "bob's device did not hear the panel open");
 
             run.port.msg.Send("ws_ac");
-            Assert.True(Both(() => Panel() == null), "the avatar panel did not close");
-            Assert.True(Both(() => Seen()?.open == false));
+            Assert.True(run.Both(() => Panel() == null), "the avatar panel did not close");
+            Assert.True(run.Both(() => Seen()?.open == false));
 
             run.port.msg.Send("ws_cm"); // the central menu opened: the closed panel stays closed
             Player.Frames(5);
@@ -118,7 +115,7 @@ namespace Tests.InSpace
 
             // a link followed in page b: the space keeps the new address, bob's device gets it
             Shown(b).Url = Url("health?next");
-            Assert.True(Both(() => (run.other.api.FindContent(b.id) as Port.Browser)?.navurl == Url("health?next")), "the followed address did not reach bob");
+            Assert.True(run.Both(() => (run.other.api.FindContent(b.id) as Port.Browser)?.navurl == Url("health?next")), "the followed address did not reach bob");
             Assert.Equal(Url("health?next"), (run.port.FindContent(b.id) as Port.Browser).EffectiveURL());
         }
     }

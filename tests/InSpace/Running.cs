@@ -63,6 +63,8 @@ namespace Tests.InSpace
         public bool Logged(string text) { lock (log) return log.Any(l => l.Contains(text)); }
         public bool PageHeard(string command) { lock (page) return page.Any(n => n.ToString().Contains("\"" + command + "\"")); }
         public static bool Frames(Func<bool> until, float seconds = 20f) => Player.FramesUntil(until, seconds);
+        // frames of the program (which sends what it queued) and of bob's client, until the condition holds
+        public bool Both(Func<bool> until, float seconds = 20f) => Frames(() => { other.api.Update(); return until(); }, seconds);
         public static ContentUpdate In(ContentUpdate u, string parent, string name) { u.name.Set(name); u.parentid.Set(parent); return u; }
 
         // the page's script calling into the program
