@@ -129,8 +129,8 @@ namespace Tests.InSpace
             Assert.True(Frames(() => knob.text.text == "1:33"), "the knob shows '" + knob.text.text + "'");
             Assert.Equal(Wild.Space.defaultSunPos, ws.sun.transform.localPosition);
             var hand = run.controller.playerController.hands.hand1; // the grab tool's hand
-            void Touch(Collider c, bool enter) { foreach (var a in Triggerable.GetFocus(c)) run.port.msg.Send<IAbility, Triggerable>((enter ? "ws_te_" : "ws_tx_") + hand.tool.rootCursor.id, a, null); Player.Frames(1); }
-            void Trigger(InputEvent.Action a) { run.port.msg.Send<InputEvent, VR.DeviceType>(hand.InputRoute, new Axis1InputEvent(InputEvent.Source.Trigger, a, a == InputEvent.Action.Up ? 0f : 1f), hand.deviceType); Player.Frames(1); }
+            void Touch(Collider c, bool enter) => run.Touch(c, enter, hand.deviceType);
+            void Trigger(InputEvent.Action a) => run.Trigger(a, hand: hand.deviceType);
             Port.Space Served() => (Port.Space)run.Served(run.spaceId);
 
             var collider = knob.GetComponent<Collider>();

@@ -89,15 +89,16 @@ namespace Tests.InSpace
             Player.Frames(2);
         }
 
-        public void Trigger(InputEvent.Action action, float value = 1f)
+        public void Trigger(InputEvent.Action action, float value = 1f, VR.DeviceType hand = ToolHand)
         {
-            port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)ToolHand, new Axis1InputEvent(InputEvent.Source.Trigger, action, action == InputEvent.Action.Up ? 0f : value), ToolHand);
+            port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)hand, new Axis1InputEvent(InputEvent.Source.Trigger, action, action == InputEvent.Action.Up ? 0f : value), hand);
             Player.Frames(1);
         }
 
-        public void Touch(Component view, bool enter = true)
+        public void Touch(Component view, bool enter = true, VR.DeviceType hand = ToolHand)
         {
-            var cursor = controller.playerController.hands.hand2.tool.rootCursor;
+            var hands = controller.playerController.hands;
+            var cursor = (hand == VR.DeviceType.Hand1 ? hands.hand1 : hands.hand2).tool.rootCursor;
             foreach (var col in view.GetComponentsInChildren<Collider>())
                 foreach (var ability in Triggerable.GetFocus(col) ?? new IAbility[0])
                     port.msg.Send<IAbility, Triggerable>((enter ? Wildspace.Events.TriggerEnter : Wildspace.Events.TriggerExit) + cursor.id, ability, null);
