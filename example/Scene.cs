@@ -13,6 +13,7 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
+using UnityEngine.XR.Management;
 using Wild;
 using Wild.ZFBrowser;
 using ZenFulcrum.EmbeddedBrowser;
@@ -36,6 +37,9 @@ namespace Example
             var pipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
             pipeline.name = "UniversalRP";
             GraphicsSettings.renderPipelineAsset = pipeline;
+            // XR Plug-in Management's loaders, those XRInit looks for (each starts only with its headset connected)
+            XRGeneralSettings.Instance.Manager.loaders.Add(ScriptableObject.CreateInstance<Unity.XR.Oculus.OculusLoader>());
+            XRGeneralSettings.Instance.Manager.loaders.Add(ScriptableObject.CreateInstance<Unity.XR.OpenVR.OpenVRLoader>());
 
             holder = new GameObject("Templates");
             holder.SetActive(false);

@@ -5,7 +5,6 @@ using Tests.Server;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.XR;
-using UnityEngine.XR.Management;
 using Wild;
 using Xunit;
 
@@ -111,7 +110,6 @@ namespace Tests.InSpace
         public void ACubeThrownFliesOnAndIsDeleted()
         {
             const InputDeviceCharacteristics held = InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Controller | InputDeviceCharacteristics.TrackedDevice;
-            XRGeneralSettings.Instance.Manager.loaders.Add(ScriptableObject.CreateInstance<Unity.XR.Oculus.OculusLoader>());
             XRRuntime.SetFeatureValue(XRRuntime.AddDevice("Quest", InputDeviceCharacteristics.HeadMounted | InputDeviceCharacteristics.TrackedDevice, "oculus input"), CommonUsages.devicePosition, new Vector3(0, 1.6f, 0));
             XRRuntime.AddDevice("Touch L", held | InputDeviceCharacteristics.Left, "oculus input");
             var right = XRRuntime.AddDevice("Touch R", held | InputDeviceCharacteristics.Right, "oculus input");
