@@ -297,6 +297,7 @@ namespace Example
             (typeof(PortfolioTeamOpenSwitchVC), typeof(PortfolioTeamLogoVC), typeof(PortfolioTeamLogoVC)),
             (typeof(PortalView), typeof(Renderer), typeof(MeshRenderer)),
             (typeof(PortalView), typeof(MeshFilter), typeof(MeshFilter)),
+            (typeof(PortalView), typeof(MeshDeformer), typeof(MeshDeformer)), // the portal's face, bent as the head goes through
         };
 
         // the objects that fields name (templates, children), by the component the code looks up on them
@@ -350,6 +351,13 @@ namespace Example
         static T Fill<T>(T component, int depth = 8) where T : Component
         {
             if (depth <= 0) return component;
+            if (component is PortalJumpable door && !door.col) // the portal's doorway: its collider beside it, carrying the abilities Init picks (the jumpable's own, either side)
+            {
+                door.col = door.gameObject.AddComponent<BoxCollider>();
+                door.col.isTrigger = true;
+                door.abilities = door.gameObject.AddComponent<ColliderAbilities>();
+                door.entranceAbilities = door.exitAbilities = new Ability[] { door };
+            }
             var used = new HashSet<Object>();
             for (var t = component.GetType(); t != null && t.Assembly != engine; t = t.BaseType)
                 foreach (var f in t.GetFields(Fields))

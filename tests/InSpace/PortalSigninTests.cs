@@ -41,9 +41,10 @@ namespace Tests.InSpace
             // the two sides joined (PortalVC.SetPartner): each one's view looks through to the other
             Assert.True(Frames(() => Portal(blue).GetComponentInChildren<PortalView>(true).enabled && Portal(red).GetComponentInChildren<PortalView>(true).enabled), "the portal's sides were not joined");
 
-            // the head through it (SpaceJumpable's switch request)
-            run.port.msg.Send<string>("ws_SpReqS", red);
+            // the head through it: the head's trigger meets the entrance's doorway (its jumpable asks to switch space)
+            run.Touch(Portal(blue).GetComponentInChildren<SpaceJumpable>(), hand: VR.DeviceType.Head);
             Assert.True(Frames(() => run.port.spaceid == red && run.controller.spacesController.foregroundSpace?.id == red), "jumping did not switch space");
+            Assert.False(run.Logged("is missing a"), "the portal's view is missing a part");
         }
 
         // Before sign-in the port's device id is NoLogin's "-"; the SpacesController (made at the start) enters a local

@@ -98,7 +98,7 @@ namespace Tests.InSpace
         public void Touch(Component view, bool enter = true, VR.DeviceType hand = ToolHand)
         {
             var hands = controller.playerController.hands;
-            var cursor = (hand == VR.DeviceType.Hand1 ? hands.hand1 : hands.hand2).tool.rootCursor;
+            var cursor = hand == VR.DeviceType.Head ? controller.playerController.head.GetComponent<TriggerController>() : (hand == VR.DeviceType.Hand1 ? hands.hand1 : hands.hand2).tool.rootCursor; // the head's own trigger
             foreach (var col in view.GetComponentsInChildren<Collider>())
                 foreach (var ability in Triggerable.GetFocus(col) ?? new IAbility[0])
                     port.msg.Send<IAbility, Triggerable>((enter ? Wildspace.Events.TriggerEnter : Wildspace.Events.TriggerExit) + cursor.id, ability, null);
