@@ -51,7 +51,10 @@ namespace Example
                 ["Assets/WILD/_Wildspace/Assets/UI/ScreenUI/ScreenController.prefab"] = ScreenControllerTemplate(),
             });
             UnityEngine.StandIn.Assets.RegisterBundle(Path.Combine(bundles, WildBundleManager.PlatformBundleName), WildBundleManager.PlatformBundleName,
-                new Dictionary<string, Object>());
+                new Dictionary<string, Object>
+                {
+                    [WildIglooController.IglooPrefabAsset] = Template("Igloo", typeof(IglooCameraCreator)), // the Igloo toolkit's rig (WILD_IGLOO): its camera creator
+                });
             UnityEngine.StandIn.Assets.RegisterResource("ZFLibraryBrowser", BrowserTemplate());
             UnityEngine.StandIn.Assets.RegisterResource("ZF3DBrowser", Browser3DTemplate());
             UnityEngine.StandIn.Assets.RegisterResource("SpaceObject\\Axis", Template("Axis")); // the axis a grab under an axis lock shows (Wildspace.axisPrefab)
@@ -160,6 +163,7 @@ namespace Example
             go.AddComponent<WalkieRecorder>(); // the microphone beside the player (registers "AUDS", announces the voice format)
             go.AddComponent<AxisConstraints>(); // the axis lock a grab follows (PlayerController.axis)
             Fill(player);
+            player.head.vrCamera.gameObject.AddComponent<Skybox>().material = new Material(Shader.Find("Skybox/Procedural")); // the head camera's sky (HeadController reads it)
             foreach (var c in go.GetComponents<MonoBehaviour>()) Fill(c);
             var portal = new GameObject("Portal");
             portal.transform.SetParent(go.transform, false);

@@ -13,7 +13,6 @@ using Wild;
 using Xunit;
 using Browser = ZenFulcrum.EmbeddedBrowser.Browser;
 using Camera = UnityEngine.Camera;
-using Material = UnityEngine.Material;
 using JSONNode = ZenFulcrum.EmbeddedBrowser.JSONNode;
 using Object = UnityEngine.Object;
 
@@ -87,7 +86,7 @@ namespace Tests.InSpace
         }
 
         // signs in on the web screen as the page does and opens a space of the user's team
-        WildspaceController SignInAndEnterASpace(Action<WildspaceController> beforeSignIn = null)
+        WildspaceController SignInAndEnterASpace()
         {
             var ann = si.NewUser("ann");
             var team = si.NewTeam("Dome Crew", ann.id);
@@ -101,7 +100,6 @@ namespace Tests.InSpace
                 b.Pump(300);
                 Player.Frames(5);
                 var controller = WildspaceController.Instance;
-                beforeSignIn?.Invoke(controller);
                 var browser = Object.FindObjectOfType<Browser>();
                 browser.PageDefine("UnityChannel.receiveCommand", a => null);
                 Send(browser, "login_req", "{\"req_id\":1,\"username\":\"" + ann.name + "\",\"password\":\"" + ann.password + "\",\"remember_me\":false}");
@@ -219,31 +217,15 @@ namespace Tests.InSpace
             }
         }
 
-        // 18. The Igloo room: started with WILD_IGLOO set, the platform bundle holding the Igloo prefab; in a space the
+        // 18. The Igloo room: started with WILD_IGLOO set (the platform bundle holds the Igloo prefab); in a space the
         // desktop user presses I: the Igloo rig follows the head with its cameras showing what the head shows; P
         // switches their post-processing; I again takes the rig down. P before the Igloo is on does nothing.
         [Fact]
         public void WithWildIglooSetTheIglooRigIsToggledWithIInASpace()
         {
             Environment.SetEnvironmentVariable("WILD_IGLOO", "1");
-            Start(() =>
-            {
-                // the platform bundle as the player carries it, with the Igloo toolkit's prefab (kept inactive)
-                var igloo = new GameObject("Igloo");
-                igloo.SetActive(false);
-                igloo.AddComponent<IglooCameraCreator>();
-                UnityEngine.StandIn.Assets.RegisterBundle(Path.Combine(Application.streamingAssetsPath, "Bundles", WildBundleManager.PlatformBundleName),
-                    WildBundleManager.PlatformBundleName, new Dictionary<string, Object> { [WildIglooController.IglooPrefabAsset] = igloo });
-            });
-            var controller = SignInAndEnterASpace(c =>
-            {
-                // the player prefab's head camera carries a Skybox (HeadController reads it; the Igloo views copy its material);
-                // example/'s template has none yet, so it is added here
-                var template = (GameObject)typeof(WildspaceController).GetField("playerControllerVRTemplate",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(c);
-                var cam = template.GetComponent<PlayerController>().head.vrCamera;
-                if (!cam.GetComponent<Skybox>()) cam.gameObject.AddComponent<Skybox>().material = new Material(Shader.Find("Skybox/Procedural"));
-            });
+            Start();
+            var controller = SignInAndEnterASpace();
             Assert.NotNull(controller.iglooController);
             Assert.NotNull(WildIglooController.iglooPrefab);
             var head = controller.playerController.head;
