@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.XR.Management;
 using Wild;
@@ -43,6 +44,8 @@ namespace Example
 
             holder = new GameObject("Templates");
             holder.SetActive(false);
+            SceneManager.sceneLoaded -= UpdateScene; // the build's other scene, built as it loads (once, however often the player starts)
+            SceneManager.sceneLoaded += UpdateScene;
 
             // the bundles OnBeforeSceneLoad opens, in StreamingAssets/Bundles
             var bundles = Path.Combine(Application.streamingAssetsPath, "Bundles");
@@ -93,6 +96,16 @@ namespace Example
 
             sdk.SetActive(true);
             ws.SetActive(true);
+        }
+
+        // the "Update" scene (UpdatePreLauncher loads it when the updater has an update): the launcher with its texts and progress bar
+        static void UpdateScene(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != "Update") return;
+            var launcher = new GameObject("UpdateLauncher", typeof(RectTransform));
+            launcher.SetActive(false);
+            Fill(launcher.AddComponent<UpdateLauncher>());
+            launcher.SetActive(true);
         }
 
         static GameObject ScreenControllerTemplate()

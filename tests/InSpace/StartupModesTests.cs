@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Port;
 using Tests.Server;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -139,26 +138,8 @@ namespace Tests.InSpace
                 "esac\n");
             File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-            // the "Update" scene as the project had it: the launcher with its texts and progress bar
-            UpdateLauncher launcher = null;
             var scenes = new List<string>();
-            Action<Scene, LoadSceneMode> loaded = (scene, mode) =>
-            {
-                scenes.Add(scene.name);
-                if (scene.name != "Update") return;
-                var go = new GameObject("UpdateLauncher", typeof(RectTransform));
-                go.SetActive(false);
-                launcher = go.AddComponent<UpdateLauncher>();
-                foreach (var name in new[] { "displayTxt", "displayPostUpdateTxt", "errorTxt" })
-                {
-                    var t = new GameObject(name, typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
-                    t.transform.SetParent(go.transform, false);
-                    typeof(UpdateLauncher).GetField(name).SetValue(launcher, t);
-                }
-                launcher.progressBar = new GameObject("ProgressBar", typeof(RectTransform)).transform;
-                launcher.progressBar.SetParent(go.transform, false);
-                go.SetActive(true);
-            };
+            Action<Scene, LoadSceneMode> loaded = (scene, mode) => scenes.Add(scene.name);
             var quits = 0;
             Func<bool> quit = () => { quits++; return false; }; // the quit request, seen and held back so that the test goes on
             SceneManager.sceneLoaded += loaded;
@@ -171,7 +152,8 @@ namespace Tests.InSpace
                 Assert.True(Frames(() => (browser = Object.FindObjectOfType<Browser>()) != null, 5), "no web screen");
                 var page = new List<string>();
                 browser.PageDefine("UnityChannel.receiveCommand", a => { lock (page) page.Add(a.AsJSON); return null; });
-                Assert.True(Frames(() => launcher != null, 5), "the Update scene was not loaded: " + string.Join(",", scenes));
+                UpdateLauncher launcher = null; // the "Update" scene's, as the host builds it
+                Assert.True(Frames(() => (launcher = Object.FindObjectOfType<UpdateLauncher>()) != null, 5), "the Update scene was not loaded: " + string.Join(",", scenes));
                 Assert.True(Frames(() => quits > 0), "the update was not installed");
                 Assert.Equal(1f, launcher.progressBar.localScale.x);
                 Assert.True(Frames(() => { lock (page) return page.Any(p => p.Contains("appstarted") && p.Contains("1.0 beta " + si.url)); }, 5),
