@@ -126,7 +126,7 @@ namespace Example
             var overview = (ModelOverviewTab)typeof(ImporterScreen).GetField("modelOverviewTab", Fields).GetValue(system.importerScreen);
             var units = (TMPro.TMP_Dropdown)typeof(ModelOverviewTab).GetField("unitDropdown", Fields).GetValue(overview);
             foreach (var u in Enum.GetNames(typeof(Units.UnitTypes))) units.options.Add(new TMPro.TMP_Dropdown.OptionData(u));
-            units.onValueChanged.AddListener(_ => overview.OnUnitsChanged()); // the prefab's inspector-set listener
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(units.onValueChanged, overview.OnUnitsChanged); // the prefab's inspector-set listener (copied with it)
             return go;
         }
 
@@ -308,6 +308,7 @@ namespace Example
             (typeof(WildAssets), "uiPanelVC", Own("UIPanelVC")), // the panels that DynamicVC shows by id (WildspaceController.InitPrefabRegistry)
             (typeof(WildAssets), "uiPanelToolVC", Own("UIPanelVC")),
             (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("UIViewVC")),
+            (typeof(SnackbarManager), "snackbarTemplate", typeof(Snackbar)), // the screen's notice (an import's "created")
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material

@@ -397,7 +397,7 @@ namespace UnityEngine
 
     // Copy of a GameObject tree for Instantiate, as Unity makes it: engine components are copied whole; the
     // project's components are created anew (their field initializers run) and get their serialized fields
-    // copied (lists, arrays and [Serializable] classes deep, UnityEvents fresh); references to objects inside
+    // copied (lists, arrays and [Serializable] classes deep, UnityEvents with their persistent listeners only); references to objects inside
     // the tree point inside the copy.
     static class Cloner
     {
@@ -501,7 +501,7 @@ namespace UnityEngine
                 return copy;
             }
             if (!type.IsSerializable || typeof(Delegate).IsAssignableFrom(type)) return Skip;
-            if (v is UnityEngine.Events.UnityEventBase) return Activator.CreateInstance(type, true);
+            if (v is UnityEngine.Events.UnityEventBase ev) return ev.Copy(map);
             if (type.Assembly == engine) return ShallowCopy(v);
             var obj = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
             if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
@@ -520,7 +520,7 @@ namespace UnityEngine
                     var v = f.GetValue(c);
                     if (v == null) continue;
                     if (map.TryGetValue(v, out var mapped)) f.SetValue(c, mapped);
-                    else if (v is UnityEngine.Events.UnityEventBase) f.SetValue(c, Activator.CreateInstance(v.GetType(), true)); // runtime listeners stay behind
+                    else if (v is UnityEngine.Events.UnityEventBase ev) f.SetValue(c, ev.Copy(map)); // runtime listeners stay behind
                     else if (v is IList list && !(v is Array) && v.GetType().IsGenericType)
                     {
                         var copy = (IList)Activator.CreateInstance(v.GetType());

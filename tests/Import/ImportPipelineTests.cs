@@ -26,6 +26,7 @@ namespace Tests.Import
     // What the program's start (example/) would give is set up here as its prefabs had it: the import screen's
     // template, the web view's resource, the file registry, and WildspaceController as the pipelines' coroutine host.
     // PortSdk takes its server from PORT_Server (WildspaceConfig), so that is pointed at the stand-in backend.
+    // The glTF import runs in the program as it starts (tests/InSpace/Running.cs), with the import screen of example/.
     [Collection("StandIn")]
     public class ImportPipelineTests : IDisposable
     {
@@ -200,16 +201,13 @@ namespace Tests.Import
             port.msg.Add<SnackbarOptions>("WS_ShowSnackbar", o => snackbars.Add(o));
             screen.SetActive(true);
             web.Init(ui);
-            // the prefab's inspector-set listener (the stand-in has no persistent listeners): a change of units reaches the tab
-            var overview = Get<ModelOverviewTab>(Screen, "modelOverviewTab");
-            Get<TMPro.TMP_Dropdown>(overview, "unitDropdown").onValueChanged.AddListener(_ => overview.OnUnitsChanged());
             Player.Frame();
             return (team.id, team.folder);
         }
 
         Wild.Assets.FileRegistry registry;
 
-        bool Frames(Func<bool> until, float seconds = 20f) => Player.FramesUntil(() => { registry.Update(); registry.LateUpdate(); return until(); }, seconds);
+        bool Frames(Func<bool> until, float seconds = 20f) => Player.FramesUntil(() => { registry?.Update(); registry?.LateUpdate(); return until(); }, seconds);
 
         ImporterScreen Screen => Get<ImporterScreen>(web, "importScreen");
 
@@ -230,20 +228,20 @@ namespace Tests.Import
 
         // ---- files ----------------------------------------------------------------------------------------------------
 
-        // a glTF of one red triangle under a node "Root"
+        // a glTF of one red quad, 2 m × 3 m, under a node "Root"
         string WriteGltf(string name)
         {
-            var bin = new byte[44];
-            Buffer.BlockCopy(new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, bin, 0, 36);
-            Buffer.BlockCopy(new ushort[] { 0, 1, 2, 0 }, 0, bin, 36, 8);
+            var bin = new byte[60];
+            Buffer.BlockCopy(new float[] { 0, 0, 0, 2, 0, 0, 2, 3, 0, 0, 3, 0 }, 0, bin, 0, 48);
+            Buffer.BlockCopy(new ushort[] { 0, 1, 2, 0, 2, 3 }, 0, bin, 48, 12);
             var json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}]," +
                 "\"nodes\":[{\"name\":\"Root\",\"children\":[1]},{\"name\":\"Tri\",\"mesh\":0}]," +
                 "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0},\"indices\":1,\"material\":0}]}]," +
                 "\"materials\":[{\"name\":\"Red\",\"pbrMetallicRoughness\":{\"baseColorFactor\":[1,0,0,1]}}]," +
-                "\"buffers\":[{\"uri\":\"data:application/octet-stream;base64," + Convert.ToBase64String(bin) + "\",\"byteLength\":44}]," +
-                "\"bufferViews\":[{\"buffer\":0,\"byteLength\":36},{\"buffer\":0,\"byteOffset\":36,\"byteLength\":6}]," +
-                "\"accessors\":[{\"bufferView\":0,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\",\"min\":[0,0,0],\"max\":[1,1,0]}," +
-                "{\"bufferView\":1,\"componentType\":5123,\"count\":3,\"type\":\"SCALAR\"}]}";
+                "\"buffers\":[{\"uri\":\"data:application/octet-stream;base64," + Convert.ToBase64String(bin) + "\",\"byteLength\":60}]," +
+                "\"bufferViews\":[{\"buffer\":0,\"byteLength\":48},{\"buffer\":0,\"byteOffset\":48,\"byteLength\":12}]," +
+                "\"accessors\":[{\"bufferView\":0,\"componentType\":5126,\"count\":4,\"type\":\"VEC3\",\"min\":[0,0,0],\"max\":[2,3,0]}," +
+                "{\"bufferView\":1,\"componentType\":5123,\"count\":6,\"type\":\"SCALAR\"}]}";
             var path = Path.Combine(dir, name);
             File.WriteAllText(path, json);
             return path;
@@ -291,27 +289,34 @@ namespace Tests.Import
             return Assert.Single(Assert.Single(gltf["meshes"].AsArray())["primitives"].AsArray());
         }
 
-        // open_import with a glTF file: the import pipeline loads it and the preview shows it; "save" runs the
-        // upload pipeline, which creates the asset under the folder and uploads its glTF and thumbnail.
+        // open_import with a glTF file, from the page of the program as it starts (example/): the import pipeline loads
+        // it and the preview shows it; "save" runs the upload pipeline, which creates the asset under the folder in its
+        // own size (the units the screen picks reach its model tab) and uploads its glTF and thumbnail.
         [Fact]
         public void GltfImportIsPreviewedThenCreatedAndUploaded()
         {
-            var team = Start();
-            var file = WriteGltf("chair.gltf");
-            Command("open_import", "{\"path\":" + Path1((team.folder, "Drawing Office")) + ",\"filename\":\"" + file + "\",\"import_as\":\"asset\"}");
+            PlayerPrefs.DeleteKey("Wild_Import_Units"); // a player that has not imported before (the screen keeps the units last picked)
+            using var run = new InSpace.Running(si, null);
+            run.StartInASpace();
+            sdk = Object.FindObjectOfType<PortSdk>();
+            web = Object.FindObjectOfType<WebScreen>();
+            port.msg.Add<SnackbarOptions>("WS_ShowSnackbar", o => snackbars.Add(o));
+            var team = run.team;
+            var file = WriteGltf("wall.gltf");
+            run.Send("open_import", "{\"path\":" + Path1((team.folder, "Site Crew")) + ",\"filename\":\"" + file + "\",\"import_as\":\"asset\"}");
             var viewer = Preview();
             Assert.Equal(ModelViewer.ViewMode.Model, viewer.currentViewMode);
             Assert.Equal(Wild.Prop.PropType.MODEL, viewer.currentMode);
 
             Save();
             Assert.True(snackbars.Any(o => o.message == "Your asset has been created."), string.Join("; ", snackbars.Select(o => o.message)) + "\n" + Log());
-            var asset = Assert.Single(Children(team.folder), c => (string)c["wname"] == "chair");
+            var asset = Assert.Single(Children(team.folder), c => (string)c["wname"] == "wall");
             Assert.Equal("MODEL", (string)asset["proptype"]);
             Assert.StartsWith("p.", (string)asset["wid"]);
             // a glTF in metres (its unit), centred on the origin
-            Assert.StartsWith("cen:0,0,0;size:1,1,", (string)asset["wref-GLTFX"]["wmd"]["bounds"]);
+            Assert.StartsWith("cen:0,0,0;size:2,3,", (string)asset["wref-GLTFX"]["wmd"]["bounds"]);
             var primitive = Primitive(asset, out var gltf);
-            Assert.Equal(3, (int)gltf["accessors"][(int)primitive["indices"]]["count"]);
+            Assert.Equal(6, (int)gltf["accessors"][(int)primitive["indices"]]["count"]);
             Assert.Contains(gltf["materials"].AsArray(), m => (string)m["name"] == "Red");
             // the preview's picture
             var jpg = Asset((string)asset["wref-thumbnail"]["wref"]);
