@@ -293,6 +293,8 @@ namespace Example
             (typeof(PortfolioTeamOpenSwitchVC), typeof(PortfolioTeamLogoVC), typeof(PortfolioTeamLogoVC)),
             (typeof(PortalView), typeof(Renderer), typeof(MeshRenderer)),
             (typeof(PortalView), typeof(MeshFilter), typeof(MeshFilter)),
+            (Own("UIViewBinder"), Own("UIViewPrefab"), Own("UIViewVC")), // a panel's binding beside its view
+            (Own("FrameItem"), Own("UIViewPrefab"), Own("UIViewPrefab")),
         };
 
         // the objects that fields name (templates, children), by the component the code looks up on them
@@ -309,6 +311,9 @@ namespace Example
             (typeof(WildAssets), "uiPanelToolVC", Own("UIPanelVC")),
             (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("UIViewVC")),
             (typeof(SnackbarManager), "snackbarTemplate", typeof(Snackbar)), // the screen's notice (an import's "created")
+            (typeof(WildAssets), "vrToursUIViewVC", Own("ToursUIBinding")), // the tours panel ("TO"): its binding, beside its view
+            (Own("ToursUIBinding"), "frameItem", Own("FrameItem")), // a viewpoint's item in the tours panel, copied from a prefab of its own
+            (typeof(PlayerHud), "statusUI", typeof(TMPro.TextMeshProUGUI)), // the hud's tour status: its text
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material
@@ -354,7 +359,8 @@ namespace Example
                     if (!Serialized(f) || f.GetValue(component) is Object o && o) continue;
                     if (f.Name == "rootTransform" && t == typeof(Grabbable)) continue; // a grabbable moves its own object (grabTransform) where no root was set
                     var type = f.FieldType;
-                    bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0
+                        || prefabs.Any(p => p.component.IsInstanceOfType(component) && p.field == f.Name && p.carries == type); // a component listed with its own kind: a prefab of its own
                     if (type == typeof(GameObject))
                     {
                         // a template has components the editor chose, a child what the editor put on it: those the code looks up are listed
