@@ -314,6 +314,7 @@ namespace Example
             (typeof(WildAssets), "vrToursUIViewVC", Own("ToursUIBinding")), // the tours panel ("TO"): its binding, beside its view
             (Own("ToursUIBinding"), "frameItem", Own("FrameItem")), // a viewpoint's item in the tours panel, copied from a prefab of its own
             (typeof(PlayerHud), "statusUI", typeof(TMPro.TextMeshProUGUI)), // the hud's tour status: its text
+            (typeof(WildAssets), "protoUIViewVC", Own("GeneralSettingsUIBinding")), // the nav bar's settings panel: the general settings
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material

@@ -141,6 +141,26 @@ namespace Tests.InSpace
             Assert.Equal(1280, Screen.width);
             Assert.Equal(new[] { true, false }, heard);
         }
+
+        // 6 (issue 18). the nav bar's settings button (its onClick: NavBarScreenVR.ToggleProtoUI) opens the general settings
+        //    panel; its tooltips checkbox, toggled, reaches the player's settings ("UGS"); pressed again the panel closes.
+        [Fact]
+        public void NavBarSettingsPanelOpensAndAChoiceReachesTheSettings()
+        {
+            run.StartInASpace();
+            var nav = Object.FindObjectOfType<NavBarScreenVR>();
+            nav.ToggleProtoUI();
+            Player.Frames(2);
+            var panel = nav.protoUITransform.GetComponentInChildren<GeneralSettingsUIBinding>();
+            Assert.NotNull(panel);
+            Assert.True(run.controller.TryGetInterface<IGeneralSettingsView>("UGS", out var settings), "no general settings");
+            var tips = settings.showTooltips.Value;
+            ((CheckboxVC)typeof(GeneralSettingsUIBinding).GetField("showTooltips", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel)).ControllerToggleValue();
+            Assert.Equal(!tips, settings.showTooltips.Value);
+
+            nav.ToggleProtoUI();
+            Assert.False(panel.gameObject.activeSelf);
+        }
             // 16. the table's menu shows the space's name, and follows a rename made by another person (bob's device); a
         //     change of the space's units (no name in it) leaves the title as it is.
         [Fact]

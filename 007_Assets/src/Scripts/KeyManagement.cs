@@ -47,7 +47,7 @@ namespace Wild {
 
     // Controller
 
-    class GeneralSettingsController : IGeneralSettingsController {
+    class GeneralSettingsController : IGeneralSettingsController, IGeneralSettingsView {
         IBoolController IGeneralSettingsController.showCentralMenu { get { return _showCentralMenu; } }
         public IBoolView showCentralMenu => _showCentralMenu;
 
