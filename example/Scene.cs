@@ -309,7 +309,7 @@ namespace Example
             (typeof(IxmeViaAssets), "hudARNotificationPrefab", Own("HudNotification")),
             (typeof(WildAssets), "uiPanelVC", Own("UIPanelVC")), // the panels that DynamicVC shows by id (WildspaceController.InitPrefabRegistry)
             (typeof(WildAssets), "uiPanelToolVC", Own("UIPanelVC")),
-            (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("UIViewVC")),
+            (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("Avatars.AvatarCustomizationUIBinding")), // the avatar editor: its pages and choices, beside its view
             (typeof(SnackbarManager), "snackbarTemplate", typeof(Snackbar)), // the screen's notice (an import's "created")
             (typeof(WildAssets), "vrToursUIViewVC", Own("ToursUIBinding")), // the tours panel ("TO"): its binding, beside its view
             (Own("ToursUIBinding"), "frameItem", Own("FrameItem")), // a viewpoint's item in the tours panel, copied from a prefab of its own

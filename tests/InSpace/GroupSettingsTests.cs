@@ -161,6 +161,26 @@ namespace Tests.InSpace
             nav.ToggleProtoUI();
             Assert.False(panel.gameObject.activeSelf);
         }
+
+        // 7 (issue 18). the avatar editor the nav bar opens (NavBarScreenVR.ToggleAvatarEditor, the editor's own host with the
+        //    player's "AVUI"): its "legacy avatar" checkbox is the setting Config.Avatar.CustomAvatar (inverted), and a toggle
+        //    in the panel reaches it.
+        [Fact]
+        public void AvatarEditorChoiceReachesItsConfig()
+        {
+            run.StartInASpace();
+            var config = Assert.IsType<ConfigBool>(Config.GetVariable("Config.Avatar.CustomAvatar"));
+            var custom = config.Value;
+            var nav = Object.FindObjectOfType<NavBarScreenVR>();
+            nav.ToggleAvatarEditor();
+            Player.Frames(2);
+            var editor = nav.uivcTransform.GetComponentInChildren<Wild.Avatars.AvatarCustomizationUIBinding>();
+            Assert.NotNull(editor);
+            var legacy = (CheckboxVC)typeof(Wild.Avatars.AvatarCustomizationUIBinding).GetField("legacyAvatarCheckbox", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(editor);
+            legacy.ControllerToggleValue();
+            Assert.Equal(!custom, config.Value);
+            config.Value = custom;
+        }
             // 16. the table's menu shows the space's name, and follows a rename made by another person (bob's device); a
         //     change of the space's units (no name in it) leaves the title as it is.
         [Fact]
