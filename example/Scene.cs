@@ -146,7 +146,7 @@ namespace Example
             var overview = (ModelOverviewTab)typeof(ImporterScreen).GetField("modelOverviewTab", Fields).GetValue(system.importerScreen);
             var units = (TMPro.TMP_Dropdown)typeof(ModelOverviewTab).GetField("unitDropdown", Fields).GetValue(overview);
             foreach (var u in Enum.GetNames(typeof(Units.UnitTypes))) units.options.Add(new TMPro.TMP_Dropdown.OptionData(u));
-            units.onValueChanged.AddListener(_ => overview.OnUnitsChanged()); // the prefab's inspector-set listener
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(units.onValueChanged, overview.OnUnitsChanged); // the prefab's inspector-set listener (copied with it)
             return go;
         }
 
@@ -315,6 +315,8 @@ namespace Example
             (typeof(PortalView), typeof(Renderer), typeof(MeshRenderer)),
             (typeof(PortalView), typeof(MeshFilter), typeof(MeshFilter)),
             (typeof(PortalView), typeof(MeshDeformer), typeof(MeshDeformer)), // the portal's face, bent as the head goes through
+            (Own("UIViewBinder"), Own("UIViewPrefab"), Own("UIViewVC")), // a panel's binding beside its view
+            (Own("FrameItem"), Own("UIViewPrefab"), Own("UIViewPrefab")),
         };
 
         // the objects that fields name (templates, children), by the component the code looks up on them
@@ -329,7 +331,12 @@ namespace Example
             (typeof(IxmeViaAssets), "hudARNotificationPrefab", Own("HudNotification")),
             (typeof(WildAssets), "uiPanelVC", Own("UIPanelVC")), // the panels that DynamicVC shows by id (WildspaceController.InitPrefabRegistry)
             (typeof(WildAssets), "uiPanelToolVC", Own("UIPanelVC")),
-            (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("UIViewVC")),
+            (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("Avatars.AvatarCustomizationUIBinding")), // the avatar editor: its pages and choices, beside its view
+            (typeof(SnackbarManager), "snackbarTemplate", typeof(Snackbar)), // the screen's notice (an import's "created")
+            (typeof(WildAssets), "vrToursUIViewVC", Own("ToursUIBinding")), // the tours panel ("TO"): its binding, beside its view
+            (Own("ToursUIBinding"), "frameItem", Own("FrameItem")), // a viewpoint's item in the tours panel, copied from a prefab of its own
+            (typeof(PlayerHud), "statusUI", typeof(TMPro.TextMeshProUGUI)), // the hud's tour status: its text
+            (typeof(WildAssets), "protoUIViewVC", Own("GeneralSettingsUIBinding")), // the nav bar's settings panel: the general settings
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material
@@ -382,7 +389,8 @@ namespace Example
                     if (!Serialized(f) || f.GetValue(component) is Object o && o) continue;
                     if (f.Name == "rootTransform" && t == typeof(Grabbable)) continue; // a grabbable moves its own object (grabTransform) where no root was set
                     var type = f.FieldType;
-                    bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0
+                        || prefabs.Any(p => p.component.IsInstanceOfType(component) && p.field == f.Name && p.carries == type); // a component listed with its own kind: a prefab of its own
                     if (type == typeof(GameObject))
                     {
                         // a template has components the editor chose, a child what the editor put on it: those the code looks up are listed
