@@ -282,6 +282,7 @@ namespace Example
             (Own("MassitToolController"), typeof(MassCreatorController), typeof(MassCreatorController)),
             (typeof(MaterialVC), typeof(Collider), typeof(SphereCollider)), // the material swatch's ball, touched to take its material
             (typeof(PropVC), typeof(PropView), typeof(PropView)),
+            (typeof(PropVC), typeof(SpaceObjectEffects), typeof(PropEffects)), // the prop's effects: PropView hands them a loaded model's LOD renderers
             (typeof(AnnotationVC), typeof(AnnotationView), typeof(AnnotationView)),
             (typeof(AnnotationVC), typeof(ContentImageLoader), typeof(ContentImageLoader)),
             (typeof(SketchMeshVC), typeof(SketchMeshView), typeof(SketchMeshView)),

@@ -129,6 +129,24 @@ namespace Tests.InSpace
             return got;
         }
 
+        // starts the program as example/ does, its web screen's page listening
+        public void Start()
+        {
+            Example.Host.Start();
+            Player.Frames(5);
+            controller = WildspaceController.Instance;
+            port = controller.port;
+            browser = Object.FindObjectOfType<Browser>();
+            browser.PageDefine("UnityChannel.receiveCommand", a => { lock (page) page.Add(a); return null; });
+        }
+
+        // signs in on the web screen as the page does
+        public void SignIn(string name, string password, bool remember = false)
+        {
+            Send("login_req", "{\"req_id\":1,\"username\":\"" + name + "\",\"password\":\"" + password + "\",\"remember_me\":" + (remember ? "true" : "false") + "}");
+            Assert.True(Frames(() => port.loginState.IsLoggedIn && controller.playerController != null), "sign-in failed: " + port.loginState.ErrorMessage);
+        }
+
         // starts the program, signs in, chooses the team and enters a new space of it holding what `fill` makes
         public WorkspaceVC StartInASpace(Action<Running> fill = null)
         {
@@ -136,14 +154,8 @@ namespace Tests.InSpace
             fill?.Invoke(this);
             other.Pump(300);
 
-            Example.Host.Start();
-            Player.Frames(5);
-            controller = WildspaceController.Instance;
-            port = controller.port;
-            browser = Object.FindObjectOfType<Browser>();
-            browser.PageDefine("UnityChannel.receiveCommand", a => { lock (page) page.Add(a); return null; });
-            Send("login_req", "{\"req_id\":1,\"username\":\"" + me.name + "\",\"password\":\"" + me.password + "\",\"remember_me\":false}");
-            Assert.True(Frames(() => port.loginState.IsLoggedIn && controller.playerController != null), "sign-in failed: " + port.loginState.ErrorMessage);
+            Start();
+            SignIn(me.name, me.password);
             Assert.True(Frames(() => { var found = false; port.teams.Walk(t => found |= t.id == team.id); return found; }), "no team list");
             Send("change_team", "{\"id\":\"" + team.id + "\"}");
             Assert.True(Frames(() => port.team?.id == team.id), "the team was not chosen");

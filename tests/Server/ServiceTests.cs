@@ -82,9 +82,9 @@ namespace Tests.Server
             Assert.Null(new global::Port.Rest.GetIntegrationAccessToken(b.api, "bim360").GetIntegration(default));
         }
 
-        // 13. logs: to a file (refused on a machine not on the SDK's allow list), uploaded over HTTP when the backend asks,
-        //     sent over MQTT while remote logging is on; error reports to the Sentry DSN setting; metrics in InfluxDB's
-        //     line protocol, and a failing metrics endpoint reported as an error
+        // 13. logs: to a file (refused on a machine not on the SDK's allow list), sent over MQTT while remote logging is on;
+        //     a failing metrics endpoint reported as an error to the Sentry DSN (the upload of logs, reports and metrics
+        //     reaching the backend are tested from the program's start: tests/InSpace/AccountServicesTests)
         [Fact]
         public void LogsReportsAndMetrics()
         {
@@ -93,21 +93,13 @@ namespace Tests.Server
             var logdir = Path.Combine(Path.GetTempPath(), "portlog-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("BRILATO_VR_LOGPATH", logdir);
             Sdk a;
-            try { a = new Sdk(si, more: x => { x.reportTo = si.url.Replace("http://", "http://public@") + "/7"; return x; }); }
+            try { a = new Sdk(si, more: x => { x.reportTo = si.sentryDsn; x.metricsTo = "http://127.0.0.1:9/"; return x; }); }
             finally { Environment.SetEnvironmentVariable("BRILATO_VR_LOGPATH", null); }
             using (a)
             {
                 Assert.False(Directory.Exists(logdir) && Directory.EnumerateFiles(logdir, "*", SearchOption.AllDirectories).Any());
                 Assert.Contains(a.log.lines, l => l.StartsWith("Not allowed: "));
                 a.SignIn(ann.name, ann.password);
-
-                // HTTP log upload: the backend asks the user's devices to flush their logs
-                Api.Logger.SetLogger("http", true);
-                Api.Log("log line for upload");
-                a.Pump(300);
-                si.Post("standin/flushlogs", new JsonObject { ["userid"] = ann.id });
-                Assert.True(a.Until(() => si.Record("log").Any(x => x["user"].ToString() == ann.id && x["text"].ToString().Contains("log line for upload"))), "log not uploaded");
-                Api.Logger.SetLogger("http", false);
 
                 // MQTT remote log: switched on for a space, the device's presence traffic is logged to the backend
                 var space = a.api.CreateContent(Space(team.folder, "Room"));
@@ -121,24 +113,9 @@ namespace Tests.Server
                 Assert.True(a.Until(() => si.Record("mqtt").Any(x => x["topic"].ToString() == "p/dbg/" + a.api.deviceid && x["payload"].ToString().Contains("/mupdb/"))), "remote log not received");
                 a.api.DisableSpaceRemoteLogging();
 
-                // error report to the DSN
-                a.api.Report(new Report(new InvalidOperationException("boom in test")) { message = "report from test" });
-                Assert.True(a.Until(() => si.Record("reports").Any(x => x["project"].ToString() == "7" && x["body"].ToString().Contains("boom in test"))), "report not received");
-
-                // metrics: the SDK's tags (the signed-in user) on what the app counts
-                var old = InfluxDB.Collector.Metrics.Collector;
-                try
-                {
-                    InfluxDB.Collector.Metrics.Collector = new InfluxDB.Collector.CollectorConfiguration().Batch.AtInterval(TimeSpan.FromMilliseconds(200)).WriteTo.InfluxDB(si.url + "/", "api").CreateCollector();
-                    a.api.Increment("jumps", 3);
-                    Assert.True(a.Until(() => si.Record("metrics").Any(x => x["db"].ToString() == "api" && x["line"].ToString().StartsWith("jumps,") && x["line"].ToString().Contains("userid=" + ann.id) && x["line"].ToString().Contains("count=3i"))), "metrics not received");
-
-                    // an endpoint that does not answer: reported as an error
-                    InfluxDB.Collector.Metrics.Collector = new InfluxDB.Collector.CollectorConfiguration().Batch.AtInterval(TimeSpan.FromMilliseconds(200)).WriteTo.InfluxDB("http://127.0.0.1:9/", "api").CreateCollector();
-                    a.api.Increment("jumps");
-                    Assert.True(a.Until(() => si.Record("reports").Any(x => x["body"].ToString().Contains("Metrics endpoint failure"))), "metrics failure not reported");
-                }
-                finally { InfluxDB.Collector.Metrics.Collector = old; }
+                // metrics to an endpoint that does not answer (the SDK's metrics setting): reported as an error
+                a.api.Increment("jumps");
+                Assert.True(a.Until(() => si.Record("reports").Any(x => x["body"].ToString().Contains("Metrics endpoint failure"))), "metrics failure not reported");
             }
         }
 

@@ -54,10 +54,20 @@ namespace Tests.Server
             var until = DateTime.UtcNow.AddSeconds(30);
             while (DateTime.UtcNow < until)
             {
-                try { if (Get("standin/health")?["mqtt"]?.GetValue<bool>() == true) return; } catch (Exception) { }
+                try { if (Get("standin/health")?["mqtt"]?.GetValue<bool>() == true) { PointProgramHere(); return; } } catch (Exception) { }
                 Thread.Sleep(100);
             }
             throw new Exception("stand-in server did not come up (or has no broker) at " + url);
+        }
+
+        // the program's outside services are the stand-in's too: BIM 360's Model Derivative files, metrics and error reports
+        // (its Sentry project 1)
+        public string sentryDsn => url.Replace("http://", "http://public@") + "/1";
+        void PointProgramHere()
+        {
+            Environment.SetEnvironmentVariable("PORT_Bim360", url + "/");
+            Environment.SetEnvironmentVariable("PORT_Metrics", url + "/");
+            Environment.SetEnvironmentVariable("PORT_Sentry", sentryDsn);
         }
 
         static string RepoRoot()
@@ -130,10 +140,10 @@ namespace Tests.Server
         public JsonArray Record(string kind) => (JsonArray)Get("standin/record/" + kind);
 
         // A user whose name the SDK's sign-in rule lets in on a non-production server
-        public (string id, string name, string password) NewUser(string who = "ann")
+        public (string id, string name, string password) NewUser(string who = "ann", JsonObject fields = null)
         {
             var name = who + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@studio.example";
-            var u = Post("standin/users", new JsonObject { ["username"] = name, ["password"] = "pw-" + who });
+            var u = Post("standin/users", new JsonObject { ["username"] = name, ["password"] = "pw-" + who, ["fields"] = fields });
             return (u["wid"].ToString(), name, "pw-" + who);
         }
 
@@ -150,6 +160,14 @@ namespace Tests.Server
         {
             var t = Post("standin/teams", new JsonObject { ["name"] = name, ["integration"] = key, ["members"] = new JsonArray(Array.ConvertAll(members, m => (JsonNode)m)) });
             return (t["wid"].ToString(), t["wcontent"].ToString());
+        }
+
+        // What the Model Derivative service has for urn: its manifest (file null) or a derivative file
+        public void Derivative(string urn, string file, byte[] data)
+        {
+            var o = new JsonObject { ["urn"] = urn, ["data"] = Convert.ToBase64String(data) };
+            if (file != null) o["file"] = file;
+            Post("standin/derivatives", o);
         }
 
         public void Dispose()
@@ -187,6 +205,7 @@ namespace Tests.Server
             args2.appFilesPath = this.dir;
             args2.appCachePath = this.dir;
             args2.incrementalEdits = true;
+            args2.metricsTo = si.url + "/";
             if (more != null) args2 = more(args2);
             api = new Api(args2);
         }

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Text.Json.Nodes;
 using Port;
 using Tests.Foundation;
 using Tests.Server;
@@ -165,40 +164,6 @@ namespace Tests.Svf
             var status = Load(cb => registry.AddGameObjectListener(Path.Combine(dir, "0.svf"), false, cb));
             Assert.True(status.failed);
             Assert.Contains("0.pf", status.error.ToString());
-        }
-
-        [Fact]
-        public void ABim360ItemLoadsThroughTheIntegration()
-        {
-            var user = si.NewUser("svf");
-            si.Post("standin/integrations", new JsonObject { ["userid"] = user.id, ["key"] = "bim360", ["access"] = new JsonObject { ["access_token"] = "tok-" + user.id } });
-            sdk.SignIn(user.name, user.password);
-
-            var model = new SvfModel(dir);
-            string urn = "dXJuOmFkc2sud2lwcHJvZDpmcy5maWxlOnZmLnN2Zg-" + Guid.NewGuid().ToString("N") + ".svf";
-            string svfUrn = "urn:adsk.viewing:fs.file:" + urn + "/output/0/0.svf";
-            string manifest = "{\"derivatives\":[{\"outputType\":\"svf\",\"name\":\"Model.rvt\",\"children\":[" +
-                "{\"role\":\"3d\",\"name\":\"{3D}\",\"children\":[{\"mime\":\"application/autodesk-svf\",\"urn\":\"" + svfUrn + "\",\"guid\":\"g-1\"}]}]}]}";
-            Derivative(urn, null, Encoding.UTF8.GetBytes(manifest));
-            foreach (var kv in model.files)
-            {
-                Derivative(urn, "urn:adsk.viewing:fs.file:" + urn + "/output/0/" + kv.Key, kv.Value);
-            }
-            Port.Work.Bim360Integration.Server = si.url + "/";
-
-            var md = new Metadata();
-            md.Set("wref", urn);
-            md.Set("wview", "{3D}");
-            var status = Load(cb => registry.AddGameObjectListener(new Ref("model", md), null, "Model.rvt", cb));
-            AssertModel(status);
-        }
-
-        // What the Model Derivative service has for urn: its manifest (file null) or a derivative file
-        void Derivative(string urn, string file, byte[] data)
-        {
-            var o = new JsonObject { ["urn"] = urn, ["data"] = Convert.ToBase64String(data) };
-            if (file != null) o["file"] = file;
-            si.Post("standin/derivatives", o);
         }
     }
 }

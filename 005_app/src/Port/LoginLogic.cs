@@ -142,6 +142,7 @@ namespace Port {
 			this.privateMessageTopic = root + "devpmsg/" + s.Connection.deviceid;
 			this._subscriptions.Add(Topic.Join(this.privateMessageTopic, "#"), (byte)Qos.Qos1);
 			this._api._mqtt.Subscribe(this._subscriptions);
+			Api.Logger.SetLogger(Log.HttpLogger.Key, s.Connection.logging);
 			if (s._connection.HasFeature("rangedassets")) {
 				Experimental.RangedAssets = true;
 			} else {

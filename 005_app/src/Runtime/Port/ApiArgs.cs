@@ -25,6 +25,7 @@ namespace Port
     public string reportRelease { get; set; }
     public string reportEnvironment { get; set; }
     public bool reportDebug { get; set; }
+    public string metricsTo { get; set; }
     public bool incrementalEdits { get; set; }
     public string appFilesPath;
     public string appCachePath;
@@ -60,6 +61,7 @@ namespace Port
       reportRelease = null;
       reportEnvironment = null;
       reportDebug = false;
+      metricsTo = null;
       incrementalEdits = false;
       appCachePath = string.Empty;
       appFilesPath = string.Empty;

@@ -40,6 +40,11 @@ namespace Port.Metrics
 					break;
 			}
 
+			if (!string.IsNullOrEmpty(args.metricsTo))
+			{
+				url = args.metricsTo;
+			}
+
 			if (string.IsNullOrEmpty(url))
 			{
 				return;

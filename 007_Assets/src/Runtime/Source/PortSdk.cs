@@ -94,6 +94,8 @@ namespace Wild
             args2.incrementalEdits = true;
 
             port = new Port.Api(args2);
+            if (port.rememberedLogin != null)
+                port.Connect(port.rememberedLogin, new LoginOpts { RememberMe = true });
 
             if (port.AcceptModule(Modules.audio))
                 port.LogM(Modules.audio, "Inputs: " + AudioInputDevices());
@@ -137,8 +139,9 @@ namespace Wild
         static void SetupReporting(ref ApiArgs args)
         {
             string reportTo = null;
-            reportTo = "production";
+            reportTo = WildspaceConfig.PORT_SentryDsn ?? "production";
             args.reportTo = reportTo;
+            args.metricsTo = WildspaceConfig.PORT_MetricsAddress;
             args.reportRelease = Application.version;
         }
 

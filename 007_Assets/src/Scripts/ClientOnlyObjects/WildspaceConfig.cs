@@ -7,6 +7,9 @@ namespace Wild
   {
 #if UNITY_EDITOR || DEVELOPMENT_BUILD
     const string _PORT_SERVER = "PORT_Server";
+    const string _PORT_BIM360 = "PORT_Bim360";
+    const string _PORT_METRICS = "PORT_Metrics";
+    const string _PORT_SENTRY = "PORT_Sentry";
 #endif
 
 #if UNITY_EDITOR || DEVELOPMENT_BUILD
@@ -17,6 +20,21 @@ namespace Wild
     public static string PORT_ServerAddress_deprecated
     {
       get { return GetVariable(_PORT_SERVER); }
+    }
+
+    public static string PORT_Bim360Address
+    {
+      get { return GetVariable(_PORT_BIM360); }
+    }
+
+    public static string PORT_MetricsAddress
+    {
+      get { return GetVariable(_PORT_METRICS); }
+    }
+
+    public static string PORT_SentryDsn
+    {
+      get { return GetVariable(_PORT_SENTRY); }
     }
 #endif
 

@@ -31,7 +31,7 @@ namespace Port.Work
 				}
 				AccessToken = access.AccessToken;
 			}
-			string uri = Server + "modelderivative/v2/designdata/" + Uri.EscapeDataString(urn) + "/manifest";
+			string uri = (Wild.WildspaceConfig.PORT_Bim360Address ?? Server) + "modelderivative/v2/designdata/" + Uri.EscapeDataString(urn) + "/manifest";
 			if (derivativeUrn != null)
 			{
 				uri += "/" + Uri.EscapeDataString(derivativeUrn);
