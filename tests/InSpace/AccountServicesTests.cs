@@ -29,28 +29,16 @@ namespace Tests.InSpace
         [Fact]
         public void ARememberedSignInSignsInAgainAtTheNextStart()
         {
-            var prefs = Application.persistentDataPath;
-            Application.persistentDataPath = Directory.CreateTempSubdirectory("prefs").FullName; // the player's prefs of this test only
-            try
-            {
-                run.Start();
-                run.SignIn(run.me.name, run.me.password, remember: true);
+            run.Start();
+            run.SignIn(run.me.name, run.me.password, remember: true);
 
-                Player.Quit();
-                WildspaceController.navManager.OnDestroy();
-                UnityEngine.StandIn.Assets.Clear();
-                Layers.Reset();
-                run.Start();
-                Assert.True(Frames(() => run.port.loginState.IsLoggedIn && run.controller.playerController != null), "not signed in at the restart: " + run.port.loginState.state);
-                Assert.Equal(run.me.id, run.port.userid);
-                run.port.msg.Send("ws_logout"); // forgets them
-                Assert.True(Frames(() => run.port.loginState.IsLoggedOut));
-            }
-            finally
-            {
-                Directory.Delete(Application.persistentDataPath, true);
-                Application.persistentDataPath = prefs;
-            }
+            Player.Quit();
+            WildspaceController.navManager.OnDestroy();
+            UnityEngine.StandIn.Assets.Clear();
+            Layers.Reset();
+            run.Start();
+            Assert.True(Frames(() => run.port.loginState.IsLoggedIn && run.controller.playerController != null), "not signed in at the restart: " + run.port.loginState.state);
+            Assert.Equal(run.me.id, run.port.userid);
         }
 
         // a user whose logs are kept (wlogging): the support page asks for them, the device uploads what it logged (its requests)

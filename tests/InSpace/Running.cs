@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Port;
 using Tests.Server;
@@ -30,11 +31,13 @@ namespace Tests.InSpace
         readonly List<string> log = new List<string>();
         readonly List<JSONNode> page = new List<JSONNode>();
         readonly Xunit.Abstractions.ITestOutputHelper output;
+        readonly string persistent = Application.persistentDataPath;
 
         public Running(StandIn si, Xunit.Abstractions.ITestOutputHelper output)
         {
             this.si = si;
             this.output = output;
+            Application.persistentDataPath = Directory.CreateTempSubdirectory("player").FullName; // a fresh player's own data (PlayerPrefs: a remembered sign-in)
             Environment.SetEnvironmentVariable("PORT_Server", si.url);
             Application.logMessageReceived += Log;
             me = si.NewUser("ann");
@@ -53,6 +56,8 @@ namespace Tests.InSpace
             Player.Reset();
             UnityEngine.StandIn.Assets.Clear();
             Layers.Reset();
+            try { Directory.Delete(Application.persistentDataPath, true); } catch (Exception) { }
+            Application.persistentDataPath = persistent;
         }
 
         void Log(string message, string trace, LogType type)
