@@ -32,7 +32,7 @@ namespace Tests.InSpace
             run.Start();
             run.SignIn(run.me.name, run.me.password, remember: true);
 
-            Player.Quit();
+            Player.Reset(); // the process ends with a quit (the audio device shut with it): here the scene goes, the player's data stays
             WildspaceController.navManager.OnDestroy();
             UnityEngine.StandIn.Assets.Clear();
             Layers.Reset();
