@@ -84,6 +84,11 @@ namespace Example
             Fill(materials.AddComponent<MaterialPack>()).colorPalette = new[] { new Color(0.9f, 0.3f, 0.2f), new Color(0.2f, 0.6f, 0.9f), new Color(0.3f, 0.8f, 0.4f), new Color(0.95f, 0.8f, 0.2f) };
             materials.SetActive(true);
 
+            // the workshop's floor: the base space's ground, on its layer (the teleport lands on it); blank, a collider only
+            var floor = new GameObject("Floor", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("BaseSpace") };
+            floor.GetComponent<BoxCollider>().center = new Vector3(0, -0.5f, 0);
+            floor.GetComponent<BoxCollider>().size = new Vector3(100, 1, 100);
+
             sdk.SetActive(true);
             ws.SetActive(true);
         }

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests.InSpace
 {
-    // Moving about a space, choosing tools and undoing, from the start (issue 13, jobs 1, 2 and 4), driven as a
+    // Moving about a space, choosing tools and undoing, from the start (issue 13, jobs 1, 2 and 4; issue 19, job 5), driven as a
     // desktop user drives them: keys through the stand-in's input, the messages the UI sends, and bob (another
     // client) sending what his program sends.
     [Collection("StandIn")]
@@ -137,6 +137,30 @@ namespace Tests.InSpace
             undo.Redo();
             Assert.Equal((1, 0), history[^1]);
             Assert.True(BobSees("Table"), "the redo did not reach bob");
+        }
+
+        // issue 19, 5: the tool hand's trackpad top held while the hand points down and ahead at the workshop's floor, then
+        // let go: the player stands where it pointed
+        [Fact]
+        public void TeleportsWhereTheToolHandPointsAtTheFloor()
+        {
+            run.StartInASpace();
+            var player = run.controller.playerController;
+            var room = player.room;
+            var teleported = new List<(bool workshop, float scale)>();
+            run.port.msg.Add<bool, float>("ws_ptel_", (w, s) => teleported.Add((w, s)));
+            var from = room.transform.position;
+            var hand = player.hands.hand2.transform;
+            hand.position = from + Vector3.up;
+            hand.rotation = Quaternion.LookRotation(room.transform.forward - Vector3.up);
+            Player.Frames(2);
+
+            run.Pad(0f, 1f, 3);
+            Assert.True(Running.Frames(() => teleported.Count > 0), "letting go of the teleport moved nothing");
+            var moved = room.transform.position - from;
+            Assert.InRange(Vector3.Dot(moved, room.transform.forward), 0.3f, 1.5f); // ahead, where the arc meets the floor
+            Assert.Equal(0f, moved.y, 3);
+            Assert.True(teleported[0].workshop);
         }
     }
 }

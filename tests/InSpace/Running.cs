@@ -106,12 +106,21 @@ namespace Tests.InSpace
         }
 
         // a press of the trackpad where the tool shows its context button
-        public void Context()
+        public void Context() => Pad(0f, -1f);
+
+        // a press of the trackpad at (x, y), held for `held` frames as the device sends them
+        public void Pad(float x, float y, int held = 0)
         {
             var route = Wildspace.Events.Input + (int)ToolHand;
-            port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down, 0f, -1f), ToolHand);
+            port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down, x, y), ToolHand);
             port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Down), ToolHand);
             Player.Frames(1);
+            for (var i = 0; i < held; i++)
+            {
+                port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.HeldDown, x, y), ToolHand);
+                port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.HeldDown), ToolHand);
+                Player.Frames(1);
+            }
             port.msg.Send<InputEvent, VR.DeviceType>(route, new KeyInputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up), ToolHand);
             port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up, 0f, 0f), ToolHand);
             Player.Frames(1);
