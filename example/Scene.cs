@@ -396,12 +396,14 @@ namespace Example
                 }
             if (component is ToolControllerManager) Set(component, "toolTemplates", Tools<ToolController>("Controller", depth - 1));
             if (component is ToolVCManager) Set(component, "toolTemplates", Tools<ToolVC>("VC", depth - 1));
+            if (component is ArtboardVC artboard) artboard.tableCollider.center = new Vector3(0, -0.5f, 0); // the table under the space: its top is the space's ground
             if (component is ScreenUI screenUI && screenUI.modalPopup) screenUI.modalPopup.gameObject.SetActive(false); // the prefab's popup: hidden until shown
             if (component is PortfolioItemModeVC) Set(component, "itemTemplates", Items(depth - 1));
             if (component is TableMenuVC && component.GetComponentInChildren<SpaceSettingVC>(true) == null) // the table menu's size knob (TableMenuVC.Init finds its settings)
             {
                 var knob = new GameObject("TableSize");
                 knob.transform.SetParent(component.transform, false);
+                knob.transform.localPosition = new Vector3(0, -0.5f, 0); // by the table, under the space's ground
                 Fill((SpaceSettingVC)Add(knob, typeof(TableSizeSettingVC), depth), depth - 1).setting = Wild.Space.Setting.SPACESIZE;
             }
             if (component is PortfolioVC && (typeof(PortfolioVC).GetField("modeTemplates", Fields).GetValue(component) as GameObject[])?.Length is null or 0)

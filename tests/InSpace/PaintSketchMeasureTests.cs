@@ -130,11 +130,12 @@ namespace Tests.InSpace
         [Fact]
         public void MeasuresFaceToFaceInFeetAndIgnoresAClickIntoTheVoid()
         {
+            // two cubes standing on the space's ground, their facing sides 2.5 m apart (at the workshop's scale, past the table's middle)
             Content west = null, east = null;
             var ws = run.StartInASpace(r =>
             {
-                var a = new CubeUpdate(); a.position.Set(new Vec3(0, 0, 0)); a.scale.Set(new Vec3(1, 1, 1)); west = r.Make(a, "West");
-                var b = new CubeUpdate(); b.position.Set(new Vec3(3, 0, 0)); b.scale.Set(new Vec3(1, 1, 1)); east = r.Make(b, "East");
+                var a = new CubeUpdate(); a.position.Set(new Vec3(4, 0.5f, 0)); a.scale.Set(new Vec3(1, 1, 1)); west = r.Make(a, "West");
+                var b = new CubeUpdate(); b.position.Set(new Vec3(7.5f, 0.5f, 0)); b.scale.Set(new Vec3(1, 1, 1)); east = r.Make(b, "East");
             });
             Assert.True(Running.Frames(() => ws.FindObject(west.id) is CubitVC && ws.FindObject(east.id) is CubitVC), "the cubes have no views");
             run.Select(Tool.Type.MEASURE);
@@ -157,7 +158,7 @@ namespace Tests.InSpace
             var d = Distances()[0];
             Assert.True(Running.Frames(() => ws.FindObject(d.id) is DistanceContentVC), "the measurement has no view");
             var label = ws.FindObject(d.id).GetComponentInChildren<TextView>(true);
-            var gap = 2f; // between the cubes' facing sides, in the space's metres
+            var gap = 2.5f; // between the cubes' facing sides, in the space's metres
             var feet = Wild.Utils.Units.FormatDistance(Wild.Utils.Units.DistanceSystem.Imperial, gap);
             Assert.True(Running.Frames(() => label.text == feet), "the label shows " + label.text + ", not " + feet);
             Assert.True(Running.Frames(() => run.Served(d.id) is Distance s && Mathf.Abs(s.length - gap) < 1e-3f && s.displayUnit == "imperial", 10f), "the measurement did not reach the server");
