@@ -94,6 +94,11 @@ namespace Example
             Fill(materials.AddComponent<MaterialPack>()).colorPalette = new[] { new Color(0.9f, 0.3f, 0.2f), new Color(0.2f, 0.6f, 0.9f), new Color(0.3f, 0.8f, 0.4f), new Color(0.95f, 0.8f, 0.2f) };
             materials.SetActive(true);
 
+            // the workshop's floor: the base space's ground, on its layer (the teleport lands on it); blank, a collider only
+            var floor = new GameObject("Floor", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("BaseSpace") };
+            floor.GetComponent<BoxCollider>().center = new Vector3(0, -0.5f, 0);
+            floor.GetComponent<BoxCollider>().size = new Vector3(100, 1, 100);
+
             sdk.SetActive(true);
             ws.SetActive(true);
         }
@@ -429,12 +434,14 @@ namespace Example
                 }
             if (component is ToolControllerManager) Set(component, "toolTemplates", Tools<ToolController>("Controller", depth - 1));
             if (component is ToolVCManager) Set(component, "toolTemplates", Tools<ToolVC>("VC", depth - 1));
+            if (component is ArtboardVC artboard) artboard.tableCollider.center = new Vector3(0, -0.5f, 0); // the table under the space: its top is the space's ground
             if (component is ScreenUI screenUI && screenUI.modalPopup) screenUI.modalPopup.gameObject.SetActive(false); // the prefab's popup: hidden until shown
             if (component is PortfolioItemModeVC) Set(component, "itemTemplates", Items(depth - 1));
             if (component is TableMenuVC && component.GetComponentInChildren<SpaceSettingVC>(true) == null) // the table menu's size knob (TableMenuVC.Init finds its settings)
             {
                 var knob = new GameObject("TableSize");
                 knob.transform.SetParent(component.transform, false);
+                knob.transform.localPosition = new Vector3(0, -0.5f, 0); // by the table, under the space's ground
                 Fill((SpaceSettingVC)Add(knob, typeof(TableSizeSettingVC), depth), depth - 1).setting = Wild.Space.Setting.SPACESIZE;
             }
             if (component is PortfolioVC && (typeof(PortfolioVC).GetField("modeTemplates", Fields).GetValue(component) as GameObject[])?.Length is null or 0)
