@@ -161,7 +161,8 @@ namespace Tests.InSpace
                 Assert.Equal("Installing...", launcher.displayTxt.text);
                 Assert.True(File.Exists(Path.Combine(root, "update", "1.1.pkg")));
                 Assert.True(File.Exists(Path.Combine(root, "update", "update.exe")), "the updater was not copied beside the launcher");
-                var calls = File.ReadAllLines(Path.Combine(root, "update", "calls.txt"));
+                string[] calls = null; // the install runs on its own, the program quitting beside it
+                Frames(() => (calls = File.ReadAllLines(Path.Combine(root, "update", "calls.txt"))).Length > 3, 5);
                 Assert.Equal(new[] { "isreadyd", "isreadyd", "download", "install " + Environment.ProcessId }, calls.Select(c => c.Trim()).ToArray());
                 Assert.Empty(Exceptions());
             }
