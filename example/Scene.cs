@@ -253,6 +253,7 @@ namespace Example
         {
             (typeof(AudioManagerController), typeof(IAudioManagerReciever), typeof(AudioManagerUIVC)),
             (typeof(AudioManagerController), typeof(AudioSource), typeof(AudioSource)),
+            (typeof(Wild.Audio.Unity.DirectStreamPlayer), typeof(AudioSource), typeof(AudioSource)), // a speaker's player: the volume and settings beside it
             (typeof(HeadVC), typeof(Triggerable), typeof(Triggerable)),
             (typeof(CursorVC), typeof(Triggerable), typeof(Triggerable)), // a hand's cursor as others see it: what it touches
             (typeof(HeadController), typeof(TriggerController), typeof(TriggerController)),

@@ -20,7 +20,8 @@ namespace Tests.InSpace
         public GroupWebPeopleTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { run = new Running(si, output); }
         public void Dispose() { run.Dispose(); InputState.Reset(); }
 
-        // 14. another person comes into the space: announced, shown with his name and his avatar; he leaves and is gone
+        // 14. another person comes into the space (speaking in a known voice format): announced, shown with his name and his
+        //     avatar, which follows him as he walks; he leaves and is gone
         [Fact]
         public void AnotherPersonIsShownWithHisAvatarAndLeaves()
         {
@@ -35,12 +36,17 @@ namespace Tests.InSpace
             bob.AnnouncePerson();
             bob.UpdatePersonData("N", new StringSerializer { value = "Bob B" });
             bob.UpdatePersonData("A", new LegacyAvatarDescSerializer());
+            bob.UpdatePersonData("Vi", new Wild.Voice.VoiceInfo(48000, 1, 20000, 30000));
             Assert.True(run.Both(() => ws.people.players.ContainsKey(bob.deviceid)), "bob is not among the people: " + string.Join(", ", ws.people.players.Keys));
             var person = ws.people.players[bob.deviceid];
             Assert.False(person.isSelf);
             Assert.True(run.Both(() => entered.Count > 0), "bob's coming in was not announced");
             Assert.True(run.Both(() => person.GetComponentInChildren<LegacyAvatarVC>(true) != null), "bob has no avatar");
             Assert.True(run.Both(() => person.GetComponentInChildren<TMPro.TextMeshPro>(true)?.text == "Bob B"), "bob's name is not shown");
+            bob.UpdatePersonData("Hs", new StringSerializer { value = run.spaceId });
+            bob.UpdatePersonData("H", new DeviceSerializer { online = true, validPose = true, position = new Vector3(2f, 1.6f, 3f), rotation = Quaternion.identity });
+            var avatar = person.GetComponentInChildren<LegacyAvatarVC>(true).ik.transform;
+            Assert.True(run.Both(() => Vector3.Distance(avatar.position, new Vector3(2f, avatar.position.y, 3f)) < 0.01f), "bob's avatar did not follow him: " + avatar.position);
 
             bob.LeaveSpace();
             Assert.True(run.Both(() => !ws.people.players.ContainsKey(bob.deviceid)), "bob is still shown after leaving");
