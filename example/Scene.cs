@@ -303,6 +303,7 @@ namespace Example
             (typeof(ViewpointParticipantsVC), "personIconPrefab", Own("PersonIconVC")), // an icon for each person at a viewpoint
             (typeof(PropView), "loadingGraphicsPrefab", typeof(LoadingPropView)),
             (typeof(ImportLog), "importMessageTemplate", typeof(TMPro.TextMeshProUGUI)),
+            (typeof(SnackbarManager), "snackbarTemplate", typeof(Snackbar)), // a message at the foot of the screen (WS_ShowSnackbar)
             (typeof(IxmeViaAssets), "hudVRNotificationPrefab", Own("HudNotification")), // a notification on the hud: its text
             (typeof(IxmeViaAssets), "hudDesktopNotificationPrefab", Own("HudNotification")),
             (typeof(IxmeViaAssets), "hudARNotificationPrefab", Own("HudNotification")),

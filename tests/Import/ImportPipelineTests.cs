@@ -370,25 +370,32 @@ namespace Tests.Import
             Assert.Equal(File.ReadAllBytes(green), Asset(byName["green tile"]));
         }
 
-        // a file that isn't there, or isn't a model: the import fails with the error shown, nothing is created, and
-        // the screen is free for the next import
+        // a file that isn't there, or isn't a model, opened from the web screen of the program's start: the import fails
+        // with the error shown on the screen, nothing is created, and the screen takes the next import
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void MissingOrBadFileFailsTheImportAndCreatesNothing(bool exists)
         {
-            var team = Start();
+            using var run = new Tests.InSpace.Running(si, null);
+            run.StartInASpace();
             var file = Path.Combine(dir, "broken.gltf");
             if (exists) File.WriteAllText(file, "{ this is not json");
-            Command("open_import", "{\"path\":" + Path1((team.folder, "Drawing Office")) + ",\"filename\":\"" + file + "\",\"import_as\":\"asset\"}");
-            var screen = Screen;
-            Assert.True(Frames(() => screen.currentStage == ImporterScreen.Stage.NONE), "the import did not end");
-            var error = Assert.Single(snackbars, o => o.snackbarType == SnackbarOptions.SnackbarType.Error);
-            Assert.False(string.IsNullOrEmpty(error.message));
-            Assert.Null(Get<ModelViewer>(screen, "viewer").currentModel);
-            Assert.Empty(Children(team.folder));
+            string Import(string f) => "{\"path\":" + Path1((run.team.folder, "Site Crew")) + ",\"filename\":\"" + f + "\",\"import_as\":\"asset\"}";
+            run.Send("open_import", Import(file));
+            var screen = Get<ImporterScreen>(Object.FindObjectOfType<WebScreen>(), "importScreen");
+            Assert.True(Tests.InSpace.Running.Frames(() => screen.currentStage == ImporterScreen.Stage.NONE), "the import did not end");
             // the screen shows its own words for an error that carries no message for the user
-            Assert.Equal("An unknown error occurred.", error.message);
+            var shown = Object.FindObjectOfType<ScreenUI>().snackbarManager.GetComponentsInChildren<Snackbar>();
+            Assert.Equal("An unknown error occurred.", Assert.Single(shown).text);
+            Assert.Null(Get<ModelViewer>(screen, "viewer").currentModel);
+            IList<Content> children = null;
+            run.port.QueryContentChildren(run.team.folder, r => children = r.content);
+            Assert.True(Tests.InSpace.Running.Frames(() => children != null));
+            Assert.DoesNotContain(children, c => c.name == "broken");
+
+            run.Send("open_import", Import(WriteGltf("chair.gltf")));
+            Assert.True(Tests.InSpace.Running.Frames(() => Get<ModelViewer>(screen, "viewer").currentModel != null), "the next import was refused");
         }
 
         // export_comments: WebScreen asks (ws_SpReqE) for the space's comments; ScreenUI has the space loaded for
