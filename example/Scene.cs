@@ -265,6 +265,7 @@ namespace Example
             (typeof(PortfolioVC), typeof(GrabbableView), typeof(GrabbableView)),
             (typeof(PortfolioToolVC), typeof(PortfolioItemGrabbable), typeof(PortfolioToolGrabbable)),
             (typeof(PortfolioItemVC), typeof(PortfolioItemGrabbable), typeof(PortfolioItemGrabbable)),
+            (typeof(PortfolioItemVC), typeof(Collider), typeof(BoxCollider)), // an item (a tool, a tile), touched or pointed at by the hand
             (typeof(PortfolioVC), typeof(PortfolioGrabbable), typeof(PortfolioGrabbable)),
             (typeof(PortfolioVC), typeof(PortfolioScrollable), typeof(PortfolioScrollable)),
             (typeof(QuickAccessVC), typeof(PortfolioScrollable), typeof(PortfolioScrollable)),

@@ -89,9 +89,9 @@ namespace Tests.InSpace
             // the hand touches the quick access's measure tool and grabs it
             var item = FindItem("Mts");
             Assert.IsType<PortfolioToolGrabbable>(item);
-            item.OnCursorEnter(hand.rootCursor);
-            Assert.True(hand.grab.Grab(item), "the hand could not grab the tool item");
-            hand.grab.Release(item);
+            run.Touch(item);
+            run.Trigger(InputEvent.Action.Down);
+            run.Trigger(InputEvent.Action.Up);
             Player.Frames(2);
             body = (ToolBodyController)player.hands.hand2.tool;
             Assert.Equal(Tool.Type.MEASURE, body.attachedToolType);
