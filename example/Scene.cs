@@ -290,6 +290,7 @@ namespace Example
             (typeof(AnnotationView), Own("Colliders"), Own("Colliders")),
             (typeof(AnnotationView), typeof(Animator), typeof(Animator)),
             (typeof(PropView), Own("Colliders"), Own("Colliders")),
+            (typeof(PropView), typeof(ColliderData), typeof(ColliderData)), // what a ray may do on the prop (an image is made sketchable)
             (typeof(SketchMeshView), Own("Colliders"), Own("Colliders")),
             (typeof(VoiceBoxVC), typeof(Animator), typeof(Animator)),
             (typeof(PortfolioTeamOpenSwitchVC), typeof(PortfolioTeamLogoVC), typeof(PortfolioTeamLogoVC)),
@@ -303,6 +304,7 @@ namespace Example
             (typeof(CameraVC), "SnapshotButton", typeof(CameraSwitchable)),
             (typeof(ViewpointParticipantsVC), "personIconPrefab", Own("PersonIconVC")), // an icon for each person at a viewpoint
             (typeof(PropView), "loadingGraphicsPrefab", typeof(LoadingPropView)),
+            (typeof(PropView), "cutoutTemplate", typeof(MeshRenderer)), // an image prop's picture: the renderer its texture goes on
             (typeof(ImportLog), "importMessageTemplate", typeof(TMPro.TextMeshProUGUI)),
             (typeof(SnackbarManager), "snackbarTemplate", typeof(Snackbar)), // a message at the foot of the screen (WS_ShowSnackbar)
             (typeof(IxmeViaAssets), "hudVRNotificationPrefab", Own("HudNotification")), // a notification on the hud: its text

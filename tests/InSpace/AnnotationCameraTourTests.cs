@@ -150,7 +150,8 @@ namespace Tests.InSpace
             var wref = photo.FindRef("photo").metadata.Get("wref");
             Assert.True(run.Both(() => run.other.api.FindContent(camera.id).FindRef("thumbnail").metadata.Get("wref") == wref), "the photo is not the camera's thumbnail");
             Assert.NotEqual(thumbnail, wref);
-            Assert.True(run.Both(() => space.FindObject(photo.id) is PropVC p && p.loadedWref == wref), "the photo is not shown in the space");
+            Assert.True(run.Both(() => space.FindObject(photo.id) is PropVC p && p.loadedWref == wref
+                && p.GetComponentsInChildren<MeshRenderer>().Any(r => r.sharedMaterial?.mainTexture != null) && p.GetComponentInChildren<LoadingPropView>(true) == null), "the photo is not shown in the space");
             Assert.False(run.Logged("Unsupported file type"));
             string saved = null;
             Assert.True(run.Both(() => (saved = Directory.Exists(pictures) ? Directory.GetFiles(pictures, "*.jpg").Except(before).FirstOrDefault() : null) != null), "the photo was not saved");
