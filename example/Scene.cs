@@ -357,6 +357,7 @@ namespace Example
                 {
                     if (!Serialized(f) || f.GetValue(component) is Object o && o) continue;
                     if (f.Name == "rootTransform" && t == typeof(Grabbable)) continue; // a grabbable moves its own object (grabTransform) where no root was set
+                    if (f.Name == "tableMenu" && t == typeof(WorkspaceVC)) continue; // the space's table menu is made from tableMenuTemplate (WorkspaceVC.Init): the prefab left it empty
                     var type = f.FieldType;
                     bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
                     if (type == typeof(GameObject))

@@ -44,6 +44,7 @@ namespace Tests.InSpace
             // the head through it (SpaceJumpable's switch request)
             run.port.msg.Send<string>("ws_SpReqS", red);
             Assert.True(Frames(() => run.port.spaceid == red && run.controller.spacesController.foregroundSpace?.id == red), "jumping did not switch space");
+            Assert.False(run.Logged("Exception: "), "the switch threw"); // (the first space's parts let go of their abilities)
         }
 
         // Before sign-in the port's device id is NoLogin's "-"; the SpacesController (made at the start) enters a local
