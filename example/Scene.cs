@@ -313,6 +313,8 @@ namespace Example
             (typeof(WildAssets), "uiPanelVC", Own("UIPanelVC")), // the panels that DynamicVC shows by id (WildspaceController.InitPrefabRegistry)
             (typeof(WildAssets), "uiPanelToolVC", Own("UIPanelVC")),
             (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("UIViewVC")),
+            (typeof(ToolVC), "trackpadUITemplate", typeof(Wild.VRUI.ToolUI2VC)), // a tool's buttons on a headset controller's trackpad or joystick (ToolVC.SpawnUIForController)
+            (typeof(ToolVC), "joystickUITemplate", typeof(Wild.VRUI.ToolUI2VC)),
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material
@@ -442,6 +444,19 @@ namespace Example
                 var cursor = (RectTransform)Own("UIPanelVC").GetField("cursorTransform", Fields).GetValue(component);
                 if (cursor.GetComponent<Image>() == null) cursor.gameObject.AddComponent<Image>();
             }
+            if (component is Wild.VRUI.ToolUI2VC toolUI && (toolUI.ButtonLayouts?.Length ?? 0) == 0) // its button layouts by the count of buttons shown (ToolUIVCManager: the trackpad's 1, 2 and 4, the joystick's 4); no icon overlays
+            {
+                Set(toolUI, "buttonLayouts", (toolUI.name.StartsWith("joystick") ? new[] { 4 } : new[] { 1, 2, 4 }).Select(n =>
+                {
+                    var layout = new GameObject(n + "Buttons").AddComponent<Wild.VRUI.ToolUIButtonVCSet>();
+                    layout.transform.SetParent(toolUI.transform, false);
+                    layout.gameObject.SetActive(false); // shown when its count of buttons is used
+                    Set(layout, "buttons", Enumerable.Range(0, n).Select(i => { var b = new GameObject("Button" + i); b.transform.SetParent(layout.transform, false); return Fill((Wild.VRUI.ToolUIButtonVC)Add(b, typeof(Wild.VRUI.ToolUIButtonVC)), 3); }).ToArray());
+                    return layout;
+                }).ToArray());
+            }
+            if (component is Wild.VRUI.ToolUIElementVC && !(typeof(Wild.VRUI.ToolUIElementVC).GetField("style", Fields).GetValue(component) is Object)) // the tool UI's style asset
+                Set(component, "style", ScriptableObject.CreateInstance<Wild.VRUI.ToolUIStyle>());
             return component;
         }
 

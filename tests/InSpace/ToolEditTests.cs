@@ -126,6 +126,9 @@ namespace Tests.InSpace
             Vector3 Served() => PortSdk.PortVec(((Content3d)run.Served(cube.id)).position);
 
             Track(Vector3.zero, 2);
+            // the tool hand's controller shows the tool's trackpad buttons; the start threw nothing
+            Assert.True(ws.playerVC.hands.hand2.tool.ui2?.ButtonLayouts.Any(l => l.gameObject.activeSelf) == true, "the tool hand shows no trackpad buttons");
+            Assert.False(run.Logged("Exception: "), "the VR start threw");
             run.Touch(vc);
             var start = vc.transform.localPosition;
             Hold(true);
