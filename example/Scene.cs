@@ -279,6 +279,7 @@ namespace Example
         {
             (typeof(AudioManagerController), typeof(IAudioManagerReciever), typeof(AudioManagerUIVC)),
             (typeof(AudioManagerController), typeof(AudioSource), typeof(AudioSource)),
+            (typeof(Wild.Audio.Unity.DirectStreamPlayer), typeof(AudioSource), typeof(AudioSource)), // a speaker's player: the volume and settings beside it
             (typeof(HeadVC), typeof(Triggerable), typeof(Triggerable)),
             (typeof(CursorVC), typeof(Triggerable), typeof(Triggerable)), // a hand's cursor as others see it: what it touches
             (typeof(HeadController), typeof(TriggerController), typeof(TriggerController)),
@@ -290,6 +291,7 @@ namespace Example
             (typeof(PortfolioVC), typeof(GrabbableView), typeof(GrabbableView)),
             (typeof(PortfolioToolVC), typeof(PortfolioItemGrabbable), typeof(PortfolioToolGrabbable)),
             (typeof(PortfolioItemVC), typeof(PortfolioItemGrabbable), typeof(PortfolioItemGrabbable)),
+            (typeof(PortfolioItemVC), typeof(Collider), typeof(BoxCollider)), // an item (a tool, a tile), touched or pointed at by the hand
             (typeof(PortfolioVC), typeof(PortfolioGrabbable), typeof(PortfolioGrabbable)),
             (typeof(PortfolioVC), typeof(PortfolioScrollable), typeof(PortfolioScrollable)),
             (typeof(QuickAccessVC), typeof(PortfolioScrollable), typeof(PortfolioScrollable)),
@@ -315,6 +317,7 @@ namespace Example
             (typeof(AnnotationView), Own("Colliders"), Own("Colliders")),
             (typeof(AnnotationView), typeof(Animator), typeof(Animator)),
             (typeof(PropView), Own("Colliders"), Own("Colliders")),
+            (typeof(PropView), typeof(ColliderData), typeof(ColliderData)), // what a ray may do on the prop (an image is made sketchable)
             (typeof(SketchMeshView), Own("Colliders"), Own("Colliders")),
             (typeof(VoiceBoxVC), typeof(Animator), typeof(Animator)),
             (typeof(PortfolioTeamOpenSwitchVC), typeof(PortfolioTeamLogoVC), typeof(PortfolioTeamLogoVC)),
@@ -331,18 +334,21 @@ namespace Example
             (typeof(CameraVC), "SnapshotButton", typeof(CameraSwitchable)),
             (typeof(ViewpointParticipantsVC), "personIconPrefab", Own("PersonIconVC")), // an icon for each person at a viewpoint
             (typeof(PropView), "loadingGraphicsPrefab", typeof(LoadingPropView)),
+            (typeof(PropView), "cutoutTemplate", typeof(MeshRenderer)), // an image prop's picture: the renderer its texture goes on
             (typeof(ImportLog), "importMessageTemplate", typeof(TMPro.TextMeshProUGUI)),
+            (typeof(SnackbarManager), "snackbarTemplate", typeof(Snackbar)), // a message at the foot of the screen (WS_ShowSnackbar)
             (typeof(IxmeViaAssets), "hudVRNotificationPrefab", Own("HudNotification")), // a notification on the hud: its text
             (typeof(IxmeViaAssets), "hudDesktopNotificationPrefab", Own("HudNotification")),
             (typeof(IxmeViaAssets), "hudARNotificationPrefab", Own("HudNotification")),
             (typeof(WildAssets), "uiPanelVC", Own("UIPanelVC")), // the panels that DynamicVC shows by id (WildspaceController.InitPrefabRegistry)
             (typeof(WildAssets), "uiPanelToolVC", Own("UIPanelVC")),
             (typeof(WildAssets), "avatarCustomizationUIViewVC", Own("Avatars.AvatarCustomizationUIBinding")), // the avatar editor: its pages and choices, beside its view
-            (typeof(SnackbarManager), "snackbarTemplate", typeof(Snackbar)), // the screen's notice (an import's "created")
             (typeof(WildAssets), "vrToursUIViewVC", Own("ToursUIBinding")), // the tours panel ("TO"): its binding, beside its view
             (Own("ToursUIBinding"), "frameItem", Own("FrameItem")), // a viewpoint's item in the tours panel, copied from a prefab of its own
             (typeof(PlayerHud), "statusUI", typeof(TMPro.TextMeshProUGUI)), // the hud's tour status: its text
             (typeof(WildAssets), "protoUIViewVC", Own("GeneralSettingsUIBinding")), // the nav bar's settings panel: the general settings
+            (typeof(ToolVC), "trackpadUITemplate", typeof(Wild.VRUI.ToolUI2VC)), // a tool's buttons on a headset controller's trackpad or joystick (ToolVC.SpawnUIForController)
+            (typeof(ToolVC), "joystickUITemplate", typeof(Wild.VRUI.ToolUI2VC)),
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material
@@ -394,6 +400,7 @@ namespace Example
                 {
                     if (!Serialized(f) || f.GetValue(component) is Object o && o) continue;
                     if (f.Name == "rootTransform" && t == typeof(Grabbable)) continue; // a grabbable moves its own object (grabTransform) where no root was set
+                    if (f.Name == "tableMenu" && t == typeof(WorkspaceVC)) continue; // the space's table menu is made from tableMenuTemplate (WorkspaceVC.Init): the prefab left it empty
                     var type = f.FieldType;
                     bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0
                         || prefabs.Any(p => p.component.IsInstanceOfType(component) && p.field == f.Name && p.carries == type); // a component listed with its own kind: a prefab of its own
@@ -481,6 +488,19 @@ namespace Example
                 var cursor = (RectTransform)Own("UIPanelVC").GetField("cursorTransform", Fields).GetValue(component);
                 if (cursor.GetComponent<Image>() == null) cursor.gameObject.AddComponent<Image>();
             }
+            if (component is Wild.VRUI.ToolUI2VC toolUI && (toolUI.ButtonLayouts?.Length ?? 0) == 0) // its button layouts by the count of buttons shown (ToolUIVCManager: the trackpad's 1, 2 and 4, the joystick's 4); no icon overlays
+            {
+                Set(toolUI, "buttonLayouts", (toolUI.name.StartsWith("joystick") ? new[] { 4 } : new[] { 1, 2, 4 }).Select(n =>
+                {
+                    var layout = new GameObject(n + "Buttons").AddComponent<Wild.VRUI.ToolUIButtonVCSet>();
+                    layout.transform.SetParent(toolUI.transform, false);
+                    layout.gameObject.SetActive(false); // shown when its count of buttons is used
+                    Set(layout, "buttons", Enumerable.Range(0, n).Select(i => { var b = new GameObject("Button" + i); b.transform.SetParent(layout.transform, false); return Fill((Wild.VRUI.ToolUIButtonVC)Add(b, typeof(Wild.VRUI.ToolUIButtonVC)), 3); }).ToArray());
+                    return layout;
+                }).ToArray());
+            }
+            if (component is Wild.VRUI.ToolUIElementVC && !(typeof(Wild.VRUI.ToolUIElementVC).GetField("style", Fields).GetValue(component) is Object)) // the tool UI's style asset
+                Set(component, "style", ScriptableObject.CreateInstance<Wild.VRUI.ToolUIStyle>());
             return component;
         }
 

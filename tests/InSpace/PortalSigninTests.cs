@@ -45,6 +45,7 @@ namespace Tests.InSpace
             run.Touch(Portal(blue).GetComponentInChildren<SpaceJumpable>(), hand: VR.DeviceType.Head);
             Assert.True(Frames(() => run.port.spaceid == red && run.controller.spacesController.foregroundSpace?.id == red), "jumping did not switch space");
             Assert.False(run.Logged("is missing a"), "the portal's view is missing a part");
+            Assert.False(run.Logged("Exception: "), "the switch threw"); // (the first space's parts let go of their abilities)
         }
 
         // Before sign-in the port's device id is NoLogin's "-"; the SpacesController (made at the start) enters a local
