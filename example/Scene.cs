@@ -467,6 +467,12 @@ namespace Example
                 idle.transform.SetParent(grabVC.transform, false);
                 grabVC.graphicStates = new[] { idle };
             }
+            if (component.GetType() == Own("ToolHandVC") && typeof(VRToolVC).GetField("librarySwitch", Fields).GetValue(component) is SwitchVC library && library.transform.parent == component.transform) // the hand's virtual menu, the library switch on it (ToolHandVC shows and hides the switch's parent)
+            {
+                var menu = new GameObject("VirtualMenu");
+                menu.transform.SetParent(component.transform, false);
+                library.transform.SetParent(menu.transform, false);
+            }
             if (component is SketchToolVC sketch && (sketch.toolHeadBrushRenderer?.Length ?? 0) == 0) // the brush head's renderer
             {
                 var brush = new GameObject("Brush");
@@ -488,6 +494,10 @@ namespace Example
                 var cursor = (RectTransform)Own("UIPanelVC").GetField("cursorTransform", Fields).GetValue(component);
                 if (cursor.GetComponent<Image>() == null) cursor.gameObject.AddComponent<Image>();
             }
+            if (Own("UIPanelButtonVC").IsInstanceOfType(component) && !(Own("UIPanelButtonVC").GetField("style", Fields).GetValue(component) is Object)) // a panel button's style asset
+                Set(component, "style", ScriptableObject.CreateInstance<UIPanelStyle>());
+            if (component.GetType() == Own("ToursUIBinding")) // the tours panel's frames: the binding gives the group its items (none are children of the prefab)
+                Set(Own("ToursUIBinding").GetField("frameGroup", Fields).GetValue(component), "prepopulatedRadioGroup", false);
             if (component is Wild.VRUI.ToolUI2VC toolUI && (toolUI.ButtonLayouts?.Length ?? 0) == 0) // its button layouts by the count of buttons shown (ToolUIVCManager: the trackpad's 1, 2 and 4, the joystick's 4); no icon overlays
             {
                 Set(toolUI, "buttonLayouts", (toolUI.name.StartsWith("joystick") ? new[] { 4 } : new[] { 1, 2, 4 }).Select(n =>
