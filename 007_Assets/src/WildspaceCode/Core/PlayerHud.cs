@@ -81,7 +81,7 @@ namespace Wild
 
 		private protected virtual void OnRoomSwitch(RoomController oldRoom, RoomController newRoom)
 		{
-			if (oldRoom != null)
+			if (oldRoom != null && oldRoom != newRoom)
 			{
 				oldRoom.OnViewpointPresenceChanged -= OnViewpointPresenceChanged;
 				var presentationManager = oldRoom.space.PresentationManager;
