@@ -6,8 +6,10 @@ using System.Text;
 using Port;
 using Tests.Server;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using Wild;
+using UnityEngine.XR;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -159,48 +161,61 @@ namespace Tests.InSpace
             finally { File.Delete(saved); }
         }
 
-        // 11. the tours panel ("TO", which the camera tool brings): its tour button with no viewpoint starts nothing; with
-        // two it starts a presentation led by ann, who moves it on (a viewpoint that isn't there changes nothing) and
-        // ends it; then bob leads one from his own device: ann follows, held from teleporting, her desktop tour camera
-        // flying to the view
+        // 11. the tours panel ("TO"), which the camera tool hands to the other hand, shown there as a headset's user sees it
+        // (the wrist turned over) and its buttons pressed as the panel's input module presses them (UIPanelVRInputModule): the
+        // tour button with no viewpoint starts nothing; with two it starts a presentation led by ann, the hud saying so,
+        // moved on by the next button and ended; then, bob leading, the hud says a tour is on, ann is held from teleporting
+        // and taken to his view, and the button (now "join") makes her a guide beside him
         [Fact]
         public void ATourIsPresentedAndFollowed()
         {
+            var (head, left, right) = Running.Headset();
             var space = run.StartInASpace();
             var player = run.controller.playerController;
+            for (var i = 0; i < 10; i++) // the hands tracked, the left one's wrist turned over towards the head
+            {
+                XRRuntime.SetFeatureValue(head, CommonUsages.devicePosition, new Vector3(0, 1.6f, i * 0.001f));
+                XRRuntime.SetFeatureValue(left, CommonUsages.devicePosition, new Vector3(-0.2f, 1.2f, 0.3f + i * 0.01f));
+                XRRuntime.SetFeatureValue(left, CommonUsages.deviceRotation, Quaternion.Euler(0, 0, 180));
+                XRRuntime.SetFeatureValue(right, CommonUsages.devicePosition, new Vector3(0.2f, 1.2f, 0.3f + i * 0.01f));
+                Player.Frame();
+            }
             Assert.True(run.Both(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
             run.other.api.EnterSpace(run.spaceId); // bob comes in too
             var bobId = run.other.api.people.Id;
             Assert.True(run.Both(() => run.port.GetPerson(bobId) != null), "bob is not in the space");
-            Player.Frames(10);
             var room = player.primaryRoom;
             var ws = (WorkspaceController)room.space;
-            player.toolManager.SelectToolHead(Tool.Type.CAMERA, VR.DeviceType.Hand2);
-            Player.Frames(3);
-            Assert.NotNull(Tours()); // (looked up each time, as the panel does: a camera tool attached anew brings its own)
-            Tours().DoTourButtonAction(); // no viewpoint yet
+            run.Select(Tool.Type.CAMERA);
+            ToursUIBinding panel = null;
+            Assert.True(Running.Frames(() => (panel = space.playerVC.hands.hand1.tool.GetComponentInChildren<ToursUIBinding>())?.gameObject.activeInHierarchy == true), "the other hand shows no tours panel");
+            T Part<T>(string name) => (T)typeof(ToursUIBinding).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel);
+            void Press(string button) { ExecuteEvents.Execute(Part<UIPanelButtonVC>(button).gameObject, new PointerEventData(panel.GetComponentInParent<EventSystem>()) { pointerId = 0 }, ExecuteEvents.pointerClickHandler); Player.Frames(1); }
+            string TourButton() => Part<TMPro.TextMeshProUGUI>("tourButtonText").text;
+            var status = (GameObject)typeof(PlayerHud).GetField("statusUI", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindObjectOfType<VRHud>());
+            string Status() => status.activeInHierarchy ? status.GetComponentInChildren<TMPro.TextMeshProUGUI>().text : null; // the headset's hud: its tour status, while shown
+            Press("tourButton"); // no viewpoint yet
             Player.Frames(30);
             Assert.False(ws.PresentationActive);
-            Assert.Equal(Wildspace.TourButtonState.Start, Tours().tourButtonState.Value);
+            Assert.Equal("START GUIDED TOUR", TourButton());
 
-            Trackpad(VR.DeviceType.Hand2, 0, -1);
+            run.Context();
             Assert.True(run.Both(() => Tours().viewThumbs.Count == 1), "no first viewpoint");
-            Trackpad(VR.DeviceType.Hand2, 0, -1);
+            run.Context();
             Assert.True(run.Both(() => Tours().viewThumbs.Count == 2), "no second viewpoint");
+            Assert.False(Part<GameObject>("emptyState").activeSelf, "the panel lists no viewpoints");
             var views = ws.ViewpointManager.GetDefaultViewpointGroup().Viewpoints.Select(v => v.Id).ToList();
 
-            Tours().DoTourButtonAction();
+            Press("tourButton");
             Assert.True(run.Both(() => ws.PresentationActive && room.IsPresenter), "ann's tour did not start");
-            Assert.Equal(Wildspace.TourButtonState.End, Tours().tourButtonState.Value);
+            Assert.Equal("You are guiding a tour", Status());
+            Assert.Equal("END GUIDED TOUR", TourButton());
             var first = ws.PresentationViewId;
             Assert.Contains(first, views);
-            Tours().Present(7); // no such viewpoint
-            Player.Frames(20);
-            Assert.Equal(first, ws.PresentationViewId);
-            Tours().PresentNextViewpoint();
+            Press("nextButton");
             Assert.True(run.Both(() => ws.PresentationViewId != first && views.Contains(ws.PresentationViewId)), "the tour did not move on");
             Assert.True(run.Both(() => room.ViewpointId == ws.PresentationViewId), "ann is not at the tour's view");
-            Tours().DoTourButtonAction();
+            Press("tourButton");
             Assert.True(run.Both(() => !ws.PresentationActive && !room.IsPresenter), "ann's tour did not end");
             Assert.True(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport));
 
@@ -210,13 +225,13 @@ namespace Tests.InSpace
             session.Set("tourid", TypedDocument.NewSet(views[1]));
             run.other.api.WriteSpaceSessionSettings(session);
             Assert.True(run.Both(() => ws.PresentationActive && ws.HasPresenter(bobId) && !room.IsPresenter), "bob's tour did not reach ann");
-            Assert.Equal(Wildspace.TourButtonState.Join, Tours().tourButtonState.Value);
+            Assert.Equal("Tour in progress", Status());
+            Assert.Equal("JOIN AS GUIDE", TourButton());
             Assert.False(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport)); // held: no teleporting while following
             Assert.True(run.Both(() => room.ViewpointId == views[1]), "ann was not taken to bob's view");
-            var tourCamera = Object.FindObjectOfType<DesktopTourCamera>();
-            Assert.NotNull(tourCamera);
-            var target = ws.spaceTransform.TransformPoint(room.viewpoint.Position);
-            Assert.True(run.Both(() => (tourCamera.transform.position - target).magnitude < 0.01f), "the tour camera did not fly to the view");
+            Press("tourButton"); // join
+            Assert.True(run.Both(() => room.IsPresenter && ws.HasPresenter(bobId)), "ann did not join bob as a guide");
+            Assert.False(run.Logged("Exception: "), "the tour threw");
         }
     }
 }

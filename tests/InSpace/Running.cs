@@ -6,6 +6,7 @@ using Port;
 using Tests.Server;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.XR;
 using Wild;
 using Xunit;
 using ZenFulcrum.EmbeddedBrowser;
@@ -49,6 +50,7 @@ namespace Tests.InSpace
 
         public void Dispose()
         {
+            XRRuntime.Reset();
             Application.logMessageReceived -= Log;
             lock (log) foreach (var l in log) output?.WriteLine(l);
             other.Dispose();
@@ -82,6 +84,16 @@ namespace Tests.InSpace
             var made = other.api.CreateContent(In(u, parent ?? spaceId, name));
             other.Pump(200);
             return made;
+        }
+
+        // a headset with its two controllers connected, as its XR runtime reports them: the program started after it is the VR
+        // start (XR Management's loader starts the headset; the hands are its tracked controllers)
+        public static (InputDevice head, InputDevice left, InputDevice right) Headset()
+        {
+            const InputDeviceCharacteristics held = InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Controller | InputDeviceCharacteristics.TrackedDevice;
+            var head = XRRuntime.AddDevice("Quest", InputDeviceCharacteristics.HeadMounted | InputDeviceCharacteristics.TrackedDevice, "oculus input");
+            XRRuntime.SetFeatureValue(head, CommonUsages.devicePosition, new Vector3(0, 1.6f, 0));
+            return (head, XRRuntime.AddDevice("Touch L", held | InputDeviceCharacteristics.Left, "oculus input"), XRRuntime.AddDevice("Touch R", held | InputDeviceCharacteristics.Right, "oculus input"));
         }
 
         // the tool hand (hand 2) as a headset's controller drives it: what XRInputDevice sends on "ws_input_<device>", a tool

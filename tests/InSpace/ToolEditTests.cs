@@ -19,7 +19,7 @@ namespace Tests.InSpace
         readonly Running run;
         readonly Xunit.Abstractions.ITestOutputHelper output;
         public ToolEditTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { this.output = output; run = new Running(si, output); }
-        public void Dispose() { InputState.Reset(); run.Dispose(); XRRuntime.Reset(); }
+        public void Dispose() { InputState.Reset(); run.Dispose(); }
 
         DeviceController hand => run.controller.playerController.hands.hand2;
 
@@ -109,10 +109,7 @@ namespace Tests.InSpace
         [Fact]
         public void ACubeThrownFliesOnAndIsDeleted()
         {
-            const InputDeviceCharacteristics held = InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Controller | InputDeviceCharacteristics.TrackedDevice;
-            XRRuntime.SetFeatureValue(XRRuntime.AddDevice("Quest", InputDeviceCharacteristics.HeadMounted | InputDeviceCharacteristics.TrackedDevice, "oculus input"), CommonUsages.devicePosition, new Vector3(0, 1.6f, 0));
-            XRRuntime.AddDevice("Touch L", held | InputDeviceCharacteristics.Left, "oculus input");
-            var right = XRRuntime.AddDevice("Touch R", held | InputDeviceCharacteristics.Right, "oculus input");
+            var right = Running.Headset().right;
             Content cube = null;
             var ws = run.StartInASpace(r => { var u = new CubeUpdate(); u.position.Set(new Vec3(0, 0.8f, 0)); cube = r.Make(u, "Block"); });
             Assert.Equal(PlayerController.Presence.VR, WildspaceController.presence);
