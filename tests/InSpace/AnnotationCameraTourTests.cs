@@ -233,5 +233,40 @@ namespace Tests.InSpace
             Assert.True(run.Both(() => room.IsPresenter && ws.HasPresenter(bobId)), "ann did not join bob as a guide");
             Assert.False(run.Logged("Exception: "), "the tour threw");
         }
+
+        // 12. on the desktop, bob leading a tour from his own device: ann follows, held from teleporting, her desktop tour
+        // camera flying to the view, the nav bar's hud saying a tour is on
+        [Fact]
+        public void ATourLedByAnotherIsFollowedOnTheDesktop()
+        {
+            run.StartInASpace();
+            var player = run.controller.playerController;
+            Assert.True(run.Both(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
+            run.other.api.EnterSpace(run.spaceId);
+            var bobId = run.other.api.people.Id;
+            Assert.True(run.Both(() => run.port.GetPerson(bobId) != null), "bob is not in the space");
+            var room = player.primaryRoom;
+            var ws = (WorkspaceController)room.space;
+            run.Select(Tool.Type.CAMERA);
+            run.Context();
+            Assert.True(run.Both(() => Tours().viewThumbs.Count == 1), "no viewpoint");
+            var view = ws.ViewpointManager.GetDefaultViewpointGroup().Viewpoints.Single().Id;
+
+            var session = new TypedDocument();
+            session.Set("wp_" + bobId, TypedDocument.NewSet(1));
+            session.Set("tourid", TypedDocument.NewSet(view));
+            run.other.api.WriteSpaceSessionSettings(session);
+            Assert.True(run.Both(() => ws.PresentationActive && ws.HasPresenter(bobId) && !room.IsPresenter), "bob's tour did not reach ann");
+            Assert.False(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport)); // held: no teleporting while following
+            Assert.True(run.Both(() => room.ViewpointId == view), "ann was not taken to bob's view");
+            var tourCamera = Object.FindObjectOfType<DesktopTourCamera>();
+            Assert.NotNull(tourCamera);
+            var target = ws.spaceTransform.TransformPoint(room.viewpoint.Position);
+            Assert.True(run.Both(() => (tourCamera.transform.position - target).magnitude < 0.01f), "the tour camera did not fly to the view");
+            var status = (GameObject)typeof(PlayerHud).GetField("statusUI", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .GetValue(Object.FindObjectsOfType<PlayerHud>().Single(h => !(h is VRHud)));
+            Assert.True(status.activeInHierarchy, "the nav bar's hud shows no tour status");
+            Assert.Equal("Tour in progress", status.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        }
     }
 }
