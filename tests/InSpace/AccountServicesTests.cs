@@ -87,17 +87,14 @@ namespace Tests.InSpace
             Assert.True(Frames(() => vc.GetComponentInChildren<LoadingPropView>(true) == null), "the prop is still loading");
         }
 
-        // the program's error report (a tour started in a space without viewpoints) and its metric of the sign-in reach the backend
+        // the program's error report (the page asking for a space before sign-in) and its metric of the sign-in reach the backend
         [Fact]
         public void TheProgramsReportsAndMetricsReachTheBackend()
         {
-            run.StartInASpace();
-            var player = run.controller.playerController;
-            Assert.True(Frames(() => player.hands.hand2.room?.space is WorkspaceController w && w.isReady), "the space is not ready");
-            run.Select(Tool.Type.CAMERA);
-            Assert.True(run.controller.TryGetInterface<IToursController>("TO", out var tours), "no tours panel");
-            ((ToursController)tours).DoTourButtonAction();
-            Assert.True(Frames(() => run.si.Record("reports").Any(x => x["project"].ToString() == "1" && x["body"].ToString().Contains("viewpoint"))), "no report");
+            run.Start();
+            run.Send("open_space", "{\"id\":\"s.elsewhere\"}");
+            Assert.True(Frames(() => run.si.Record("reports").Any(x => x["project"].ToString() == "1" && x["body"].ToString().Contains("Not logged in"))), "no report");
+            run.SignIn(run.me.name, run.me.password);
             Assert.True(Frames(() => run.si.Record("metrics").Any(x => x["db"].ToString() == "api" && x["line"].ToString().StartsWith("login,") && x["line"].ToString().Contains("userid=" + run.me.id))), "no metric");
         }
     }
