@@ -6,73 +6,39 @@ using System.Reflection;
 using Port;
 using Tests.Server;
 using UnityEngine;
-using UnityEngine.StandIn;
-using UnityEngine.UI;
 using Wild;
-using Wild.ZFBrowser;
 using Xunit;
-using ZenFulcrum.EmbeddedBrowser;
+using static Tests.InSpace.Running;
 using Object = UnityEngine.Object;
-using Transform = UnityEngine.Transform;
-using Material = UnityEngine.Material;
 using Color = UnityEngine.Color;
-using Browser = ZenFulcrum.EmbeddedBrowser.Browser;
 
 namespace Tests.Import
 {
-    // The import jobs run as the program joins them: a web page command reaches WebScreen (port.OnHandleJsonCommand),
-    // which opens the import screen (ImporterSystem/ImporterScreen, spawned from WebScreen's template) and runs the
-    // pipelines (PipelineImportFile for the preview, PipelineUploadContent for the upload) against the stand-in server.
-    // What the program's start (example/) would give is set up here as its prefabs had it: the import screen's
-    // template, the web view's resource, the file registry, and WildspaceController as the pipelines' coroutine host.
-    // PortSdk takes its server from PORT_Server (WildspaceConfig), so that is pointed at the stand-in backend.
-    // The glTF import runs in the program as it starts (tests/InSpace/Running.cs), with the import screen of example/.
+    // The import jobs run in the program as it starts (tests/InSpace/Running.cs, example/): a command of the web screen's
+    // page reaches WebScreen, which opens the import screen (ImporterSystem/ImporterScreen, spawned from WebScreen's
+    // template) and runs the pipelines (PipelineImportFile for the preview, PipelineUploadContent for the upload)
+    // against the stand-in server; the comments export runs from the page's export_comments through ScreenUI.
     [Collection("StandIn")]
     public class ImportPipelineTests : IDisposable
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-        static readonly Assembly engine = typeof(Object).Assembly;
         readonly string dir = Path.Combine(Path.GetTempPath(), "importpipe-" + Guid.NewGuid().ToString("N"));
+        readonly InSpace.Running run;
         readonly StandIn si;
-        readonly GameObject holder;
-        PortSdk sdk;
-        Api port => sdk.port;
-        WebScreen web;
-        ScreenUI ui;
-        readonly List<string> log = new List<string>();
-        void OnLog(string condition, string trace, LogType type) { lock (log) log.Add(type + ": " + condition + (type == LogType.Exception ? "\n" + trace : "")); }
-        string Log() { lock (log) return string.Join("\n", log); }
+        Api port => run.port;
+        readonly List<SnackbarOptions> snackbars = new List<SnackbarOptions>();
 
-        public ImportPipelineTests(StandIn si)
+        public ImportPipelineTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output)
         {
-            Application.logMessageReceivedThreaded += OnLog;
             this.si = si;
             Directory.CreateDirectory(dir);
-            Player.Reset();
-            Environment.SetEnvironmentVariable("PORT_Server", si.url);
-            holder = new GameObject("Templates");
-            holder.SetActive(false);
+            run = new InSpace.Running(si, output);
         }
 
         public void Dispose()
         {
-            Application.logMessageReceivedThreaded -= OnLog;
-            Player.Reset();
-            Wildspace.fileRegistry = null;
-            UnityEngine.StandIn.Assets.Clear();
+            run.Dispose();
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        }
-
-        // ---- the program's parts, as the prefabs set them up -------------------------------------------------------
-
-        static void Set(object target, string field, object value)
-        {
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, Fields);
-                if (f != null) { f.SetValue(target, value); return; }
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
         }
 
         static T Get<T>(object target, string field)
@@ -85,131 +51,14 @@ namespace Tests.Import
             throw new MissingFieldException(target.GetType().Name, field);
         }
 
-        GameObject Template(string name, params Type[] components)
+        // the program started in a space of the team, the snackbars it shows heard
+        void Start()
         {
-            var go = new GameObject(name, components);
-            go.transform.SetParent(holder.transform, false);
-            return go;
-        }
-
-        static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsNotSerialized && !f.IsStatic && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
-
-        // the references a prefab's component holds: each object and component field the editor set points at a child
-        // carrying that component; template fields at an object of their own outside the scene
-        T Fill<T>(T component, int depth = 4) where T : Component
-        {
-            if (depth <= 0) return component;
-            bool ui = component.transform is RectTransform;
-            for (var t = component.GetType(); t != null && t.Assembly != engine; t = t.BaseType)
-                foreach (var f in t.GetFields(Fields))
-                {
-                    if (!Serialized(f) || f.GetValue(component) is Object o && o) continue;
-                    var type = f.FieldType;
-                    bool template = f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0;
-                    if (type == typeof(GameObject))
-                    {
-                        if (template) continue;
-                        var child = ui ? new GameObject(f.Name, typeof(RectTransform)) : new GameObject(f.Name);
-                        child.transform.SetParent(component.transform, false);
-                        f.SetValue(component, child);
-                        continue;
-                    }
-                    if (type.IsAbstract && type.Assembly == engine) type = new[] { typeof(Image), typeof(TMPro.TextMeshProUGUI), typeof(MeshRenderer), typeof(BoxCollider) }.FirstOrDefault(type.IsAssignableFrom) ?? type;
-                    if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsGenericType) continue;
-                    GameObject go;
-                    if (template) go = Template(f.Name, ui ? new[] { typeof(RectTransform) } : new Type[0]);
-                    else
-                    {
-                        go = ui ? new GameObject(f.Name, typeof(RectTransform)) : new GameObject(f.Name);
-                        go.transform.SetParent(component.transform, false);
-                    }
-                    Component value = type == typeof(Transform) ? go.transform : type == typeof(RectTransform) ? go.GetComponent<RectTransform>() ?? go.AddComponent<RectTransform>() : go.AddComponent(type);
-                    if (value is Renderer r) r.sharedMaterial = new Material(Shader.Find("Standard"));
-                    if (type.Assembly != engine) Fill(value, depth - 1);
-                    f.SetValue(component, value);
-                }
-            return component;
-        }
-
-        // the import screen's prefab: ImporterSystem with the screen and its pipeline
-        GameObject ImportScreenTemplate()
-        {
-            var go = Template("ImportScreen", typeof(RectTransform), typeof(CanvasGroup));
-            var system = go.AddComponent<ImporterSystem>();
-            go.AddComponent<Wild.Pipeline.ImporterPipeline>();
-            system.importerScreen = Fill(go.AddComponent<ImporterScreen>());
-            var importLog = Get<ImportLog>(system.importerScreen, "importLog");
-            var message = new GameObject("ImportMessage", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
-            message.transform.SetParent(importLog.transform, false);
-            Set(importLog, "importMessageTemplate", message.gameObject);
-            // the units dropdown lists Units.UnitTypes
-            var units = Get<TMPro.TMP_Dropdown>(Get<ModelOverviewTab>(system.importerScreen, "modelOverviewTab"), "unitDropdown");
-            foreach (var u in Enum.GetNames(typeof(Wild.Units.UnitTypes))) units.options.Add(new TMPro.TMP_Dropdown.OptionData(u));
-            return go;
-        }
-
-        // the web view's prefab (Resources/ZFLibraryBrowser): the browser and the image it draws into
-        void BrowserResource()
-        {
-            var go = Template("ZFLibraryBrowser", typeof(RectTransform));
-            var browser = go.AddComponent<Browser>();
-            var image = new GameObject("Image", typeof(RectTransform)).AddComponent<RawImage>();
-            image.transform.SetParent(go.transform, false);
-            Set(go.AddComponent<ZFLibraryBrowserHandler>(), "browser", browser);
-            UnityEngine.StandIn.Assets.RegisterResource("ZFLibraryBrowser", go);
-            // the material converter's blit materials (Resources/*.mat), blank
-            foreach (var name in new[] { "NormalMapAGToRGB", "MetallicRGlossAToMetallicRoughnessBG" })
-                UnityEngine.StandIn.Assets.RegisterResource(name, new Material(Shader.Find("Hidden/" + name)) { name = name });
-        }
-
-        // PortSdk, signed in, and the screen UI's web screen with its import screen, as ScreenUI.Init starts it
-        (string id, string folder) Start()
-        {
-            var ann = si.NewUser("ann");
-            var team = si.NewTeam("Drawing Office", ann.id);
-            sdk = new GameObject("PortSdk").AddComponent<PortSdk>();
-            port.Connect(CredentialFactory.Basic(ann.name, ann.password), new LoginOpts());
-            Assert.True(Player.FramesUntil(() => port.loginState.IsLoggedIn || port.loginState.IsError, 15f), "no sign-in answer");
-            Assert.True(port.loginState.IsLoggedIn, "sign-in failed: " + port.loginState.ErrorMessage);
-            Assert.True(Player.FramesUntil(() => port.connected, 15f));
-            Player.Frames(12);
-
-            // what WildspaceController.Start and Update do for imports: the main-thread queue, the file registry updated each frame
-            UnityThread.initUnityThread(false);
-            registry = Wildspace.fileRegistry = new Wild.Assets.FileRegistry();
-            registry.Initialize(port);
-            // WildspaceController.Instance: the host of the pipeline nodes' coroutines. Its Start builds the whole
-            // program (example/ gives it its templates); here it wakes and is found, but is not started.
-            var host = new GameObject("WildspaceController").AddComponent<WildspaceController>();
-            Assert.Same(host, WildspaceController.Instance);
-            host.enabled = false;
-
-            BrowserResource();
-            var screen = new GameObject("ScreenUI", typeof(RectTransform));
-            screen.SetActive(false);
-            ui = screen.AddComponent<ScreenUI>();
-            ui.modalPopup = Fill(new GameObject("ModalPopup", typeof(RectTransform)).AddComponent<ModalPopup>());
-            ui.modalPopup.transform.SetParent(screen.transform, false);
-            var webObject = new GameObject("WebScreen", typeof(RectTransform), typeof(CanvasGroup));
-            webObject.transform.SetParent(screen.transform, false);
-            web = webObject.AddComponent<WebScreen>();
-            web.mainView = (RectTransform)new GameObject("MainView", typeof(RectTransform)).transform;
-            web.mainView.SetParent(webObject.transform, false);
-            Set(web, "background", web.mainView.gameObject.AddComponent<Image>());
-            Set(web, "importScreenTemplate", ImportScreenTemplate());
-            ui.webScreen = web;
+            run.StartInASpace();
             port.msg.Add<SnackbarOptions>("WS_ShowSnackbar", o => snackbars.Add(o));
-            screen.SetActive(true);
-            web.Init(ui);
-            Player.Frame();
-            return (team.id, team.folder);
         }
 
-        Wild.Assets.FileRegistry registry;
-
-        bool Frames(Func<bool> until, float seconds = 20f) => Player.FramesUntil(() => { registry?.Update(); registry?.LateUpdate(); return until(); }, seconds);
-
-        ImporterScreen Screen => Get<ImporterScreen>(web, "importScreen");
+        ImporterScreen Screen => Get<ImporterScreen>(Object.FindObjectOfType<WebScreen>(), "importScreen");
 
         // what the server holds under a folder: each child's record (name, type, refs to uploaded assets)
         List<System.Text.Json.Nodes.JsonNode> Children(string folder)
@@ -221,10 +70,6 @@ namespace Tests.Import
         }
 
         byte[] Asset(string id) => new System.Net.Http.HttpClient().GetByteArrayAsync(si.url + "/assets/" + id).Result;
-
-        readonly List<SnackbarOptions> snackbars = new List<SnackbarOptions>();
-
-        void Command(string name, string json) => port.RunCommands("[{\"" + name + "\":" + json + "}]");
 
         // ---- files ----------------------------------------------------------------------------------------------------
 
@@ -269,7 +114,7 @@ namespace Tests.Import
             Assert.Equal(ImporterScreen.Stage.IMPORT, screen.currentStage);
             var viewer = Get<ModelViewer>(screen, "viewer");
             Assert.True(Frames(() => viewer.currentModel != null || screen.currentStage == ImporterScreen.Stage.NONE), "no preview");
-            Assert.True(viewer.currentModel != null, Log());
+            Assert.True(viewer.currentModel != null, "the preview shows no model");
             return viewer;
         }
 
@@ -296,11 +141,7 @@ namespace Tests.Import
         public void GltfImportIsPreviewedThenCreatedAndUploaded()
         {
             PlayerPrefs.DeleteKey("Wild_Import_Units"); // a player that has not imported before (the screen keeps the units last picked)
-            using var run = new InSpace.Running(si, null);
-            run.StartInASpace();
-            sdk = Object.FindObjectOfType<PortSdk>();
-            web = Object.FindObjectOfType<WebScreen>();
-            port.msg.Add<SnackbarOptions>("WS_ShowSnackbar", o => snackbars.Add(o));
+            Start();
             var team = run.team;
             var file = WriteGltf("wall.gltf");
             run.Send("open_import", "{\"path\":" + Path1((team.folder, "Site Crew")) + ",\"filename\":\"" + file + "\",\"import_as\":\"asset\"}");
@@ -309,7 +150,7 @@ namespace Tests.Import
             Assert.Equal(Wild.Prop.PropType.MODEL, viewer.currentMode);
 
             Save();
-            Assert.True(snackbars.Any(o => o.message == "Your asset has been created."), string.Join("; ", snackbars.Select(o => o.message)) + "\n" + Log());
+            Assert.True(snackbars.Any(o => o.message == "Your asset has been created."), string.Join("; ", snackbars.Select(o => o.message)));
             var asset = Assert.Single(Children(team.folder), c => (string)c["wname"] == "wall");
             Assert.Equal("MODEL", (string)asset["proptype"]);
             Assert.StartsWith("p.", (string)asset["wid"]);
@@ -328,16 +169,17 @@ namespace Tests.Import
         [Fact]
         public void ReplacingAnAssetPutsTheNewModelOnTheSameContent()
         {
-            var team = Start();
-            Command("open_import", "{\"path\":" + Path1((team.folder, "Drawing Office")) + ",\"filename\":\"" + WriteGltf("chair.gltf") + "\",\"import_as\":\"asset\"}");
+            Start();
+            var team = run.team;
+            run.Send("open_import", "{\"path\":" + Path1((team.folder, "Site Crew")) + ",\"filename\":\"" + WriteGltf("chair.gltf") + "\",\"import_as\":\"asset\"}");
             Preview();
             Save();
-            var before = Assert.Single(Children(team.folder));
+            var before = Assert.Single(Children(team.folder), c => (string)c["wid"] != run.spaceId); // beside the space the program is in
             string id = (string)before["wid"], oldGltf = (string)before["wref-GLTFX"]["wref"];
             snackbars.Clear();
 
             var brick = WritePng("brick.png", 4, 2, Color.blue);
-            Command("replace_asset", "{\"path\":" + Path1((team.folder, "Drawing Office"), (id, "chair")) + "}");
+            run.Send("replace_asset", "{\"path\":" + Path1((team.folder, "Site Crew"), (id, "chair")) + "}");
             var panel = FileBrowserInstance.current;
             Assert.NotNull(panel);
             panel.Submit(brick);
@@ -345,8 +187,8 @@ namespace Tests.Import
             Assert.Equal(ModelViewer.ViewMode.Image, viewer.currentViewMode);
             Save();
 
-            Assert.True(snackbars.Any(o => o.message == "Your asset has been updated."), string.Join("; ", snackbars.Select(o => o.message)) + "\n" + Log());
-            var after = Assert.Single(Children(team.folder));
+            Assert.True(snackbars.Any(o => o.message == "Your asset has been updated."), string.Join("; ", snackbars.Select(o => o.message)));
+            var after = Assert.Single(Children(team.folder), c => (string)c["wid"] != run.spaceId);
             Assert.Equal(id, (string)after["wid"]);
             Assert.NotEqual(oldGltf, (string)after["wref-GLTFX"]["wref"]);
             Assert.Equal("IMAGE", (string)after["proptype"]);
@@ -356,16 +198,17 @@ namespace Tests.Import
         [Fact]
         public void BulkImageImportUploadsEachImageAndAsksTheServerToImportIt()
         {
-            var team = Start();
+            Start();
+            var team = run.team;
             var red = WritePng("red.png", 2, 2, Color.red);
             var green = WritePng("green tile.png", 3, 1, Color.green);
             int before = si.Record("import").Count;
-            Command("open_import2d", "{\"path\":" + Path1((team.folder, "Drawing Office")) + "}");
+            run.Send("open_import2d", "{\"path\":" + Path1((team.folder, "Site Crew")) + "}");
             var panel = FileBrowserInstance.current;
             Assert.NotNull(panel);
             panel.Submit(red, green);
 
-            Assert.True(Frames(() => si.Record("import").Count >= before + 2), "the images were not imported\n" + Log());
+            Assert.True(Frames(() => si.Record("import").Count >= before + 2), "the images were not imported");
             var imports = si.Record("import").Skip(before).ToList();
             Assert.All(imports, i => Assert.Equal("pipeline.import.image", (string)i["key"]));
             Assert.All(imports, i => Assert.Equal(team.folder, (string)i["payload"]["parent_id"]));
@@ -382,64 +225,41 @@ namespace Tests.Import
         [InlineData(true)]
         public void MissingOrBadFileFailsTheImportAndCreatesNothing(bool exists)
         {
-            using var run = new Tests.InSpace.Running(si, null);
             run.StartInASpace();
             var file = Path.Combine(dir, "broken.gltf");
             if (exists) File.WriteAllText(file, "{ this is not json");
             string Import(string f) => "{\"path\":" + Path1((run.team.folder, "Site Crew")) + ",\"filename\":\"" + f + "\",\"import_as\":\"asset\"}";
             run.Send("open_import", Import(file));
-            var screen = Get<ImporterScreen>(Object.FindObjectOfType<WebScreen>(), "importScreen");
-            Assert.True(Tests.InSpace.Running.Frames(() => screen.currentStage == ImporterScreen.Stage.NONE), "the import did not end");
+            var screen = Screen;
+            Assert.True(Frames(() => screen.currentStage == ImporterScreen.Stage.NONE), "the import did not end");
             // the screen shows its own words for an error that carries no message for the user
             var shown = Object.FindObjectOfType<ScreenUI>().snackbarManager.GetComponentsInChildren<Snackbar>();
             Assert.Equal("An unknown error occurred.", Assert.Single(shown).text);
             Assert.Null(Get<ModelViewer>(screen, "viewer").currentModel);
             IList<Content> children = null;
             run.port.QueryContentChildren(run.team.folder, r => children = r.content);
-            Assert.True(Tests.InSpace.Running.Frames(() => children != null));
+            Assert.True(Frames(() => children != null));
             Assert.DoesNotContain(children, c => c.name == "broken");
 
             run.Send("open_import", Import(WriteGltf("chair.gltf")));
-            Assert.True(Tests.InSpace.Running.Frames(() => Get<ModelViewer>(screen, "viewer").currentModel != null), "the next import was refused");
+            Assert.True(Frames(() => Get<ModelViewer>(screen, "viewer").currentModel != null), "the next import was refused");
         }
 
-        // export_comments: WebScreen asks (ws_SpReqE) for the space's comments; ScreenUI has the space loaded for
-        // export (WildspaceController.BeginExport: the program's start, example/) and runs CommentRenderer on it, as
-        // ScreenUI.RunExportComments does here: a picture per comment and an index go into a zip (SharpZipLib), which
-        // is uploaded and handed to the server's export job.
+        // export_comments from the page, in the space: WebScreen asks (ws_SpReqE) for the space's comments; ScreenUI has the
+        // space loaded for export (WildspaceController.BeginExport) and runs CommentRenderer on it (RunExportComments): a
+        // picture per comment and an index go into a zip (SharpZipLib), which is uploaded and handed to the server's export
+        // job; the screen says the export is complete.
         [Fact]
         public void CommentsAreExportedToAZipAndHandedToTheServer()
         {
-            var team = Start();
-            var space = new SpaceUpdate();
-            space.name.Set("Room");
-            space.parentid.Set(team.folder);
-            var room = port.CreateContent(space);
-            var comment = new AnnotationUpdate();
-            comment.parentid.Set(room.id);
-            comment.text.Set("Move this wall");
-            var annotation = (Annotation)port.CreateContent(comment);
-
-            ExportRequestParams request = null;
-            port.msg.Add<ExportRequestParams>("ws_SpReqE", r => request = r);
-            Command("export_comments", "{\"ids\":[{\"wid\":\"" + room.id + "\",\"wname\":\"Room\"}]}");
-            Assert.NotNull(request);
-            Assert.Equal(room.id, request.id);
-            Assert.Equal(ExportRequestMode.Comments, request.mode);
-
-            var root = new GameObject("Room");
-            var vc = new GameObject("comment").AddComponent<AnnotationVC>();
-            vc.transform.SetParent(root.transform, false);
-            vc.transform.localPosition = new Vector3(1, 1.5f, 2);
-            typeof(AnnotationVC).GetProperty("content").SetValue(vc, annotation);
+            Content annotation = null;
+            var space = run.StartInASpace(r => { var comment = new AnnotationUpdate(); comment.text = "Move this wall"; annotation = r.Make(comment, "comment"); });
+            Assert.True(Frames(() => space.FindObject(annotation.id) is AnnotationVC), "the comment has no view");
             int jobs = si.Record("jobs").Count;
-            WildTask finished = null;
-            var renderer = new GameObject("Comment Renderer").AddComponent<CommentRenderer>();
-            renderer.OnFinished = (task, file, erp) => finished = task;
-            renderer.FetchComments(root.transform, request);
+            run.Send("export_comments", "{\"ids\":[{\"wid\":\"" + run.spaceId + "\",\"wname\":\"Site Visit\"}]}");
 
-            Assert.True(Frames(() => finished != null, 30f), "the export did not finish\n" + Log());
-            Assert.Equal(WildTask.Status.Success, finished.status);
+            var popup = Object.FindObjectOfType<ScreenUI>().modalPopup;
+            Assert.True(Frames(() => popup.messageText == "Export Complete", 30f), "the export did not finish: " + popup.messageText);
             // the job is posted as the export finishes; it reaches the server a moment later
             Assert.True(Frames(() => si.Record("jobs").Count > jobs), "no export job");
             var job = Assert.Single(si.Record("jobs").Skip(jobs));
@@ -457,20 +277,17 @@ namespace Tests.Import
             }
         }
 
-        // a space without comments: nothing is uploaded, the export ends with the reason
+        // export_comments of a space without comments: nothing is uploaded, the export ends with the reason shown
         [Fact]
         public void ASpaceWithoutCommentsExportsNothing()
         {
-            Start();
+            run.StartInASpace();
             int jobs = si.Record("jobs").Count;
-            WildTask finished = null;
-            var renderer = new GameObject("Comment Renderer").AddComponent<CommentRenderer>();
-            renderer.OnFinished = (task, file, erp) => finished = task;
-            renderer.FetchComments(new GameObject("Empty Room").transform, new ExportRequestParams { id = "s.none", name = "Empty Room", mode = ExportRequestMode.Comments });
+            run.Send("export_comments", "{\"ids\":[{\"wid\":\"" + run.spaceId + "\",\"wname\":\"Site Visit\"}]}");
 
-            Assert.True(Frames(() => finished != null), "the export did not finish\n" + Log());
-            Assert.Equal(WildTask.Status.Error, finished.status);
-            Assert.Equal("There are no comments to export", finished.statusMessage);
+            var snackbars = Object.FindObjectOfType<ScreenUI>().snackbarManager;
+            Assert.True(Frames(() => snackbars.GetComponentsInChildren<Snackbar>().Length > 0), "the export did not finish");
+            Assert.Equal("There are no comments to export", Assert.Single(snackbars.GetComponentsInChildren<Snackbar>()).text);
             Assert.Equal(jobs, si.Record("jobs").Count);
         }
     }
