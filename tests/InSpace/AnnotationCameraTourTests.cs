@@ -209,7 +209,7 @@ namespace Tests.InSpace
             Press("tourButton");
             Assert.True(run.Both(() => ws.PresentationActive && room.IsPresenter), "ann's tour did not start");
             Assert.Equal("You are guiding a tour", Status());
-            Assert.Equal("END GUIDED TOUR", TourButton());
+            Assert.True(run.Both(() => TourButton() == "END GUIDED TOUR"), "the tour button reads " + TourButton());
             var first = ws.PresentationViewId;
             Assert.Contains(first, views);
             Press("nextButton");
@@ -226,7 +226,7 @@ namespace Tests.InSpace
             run.other.api.WriteSpaceSessionSettings(session);
             Assert.True(run.Both(() => ws.PresentationActive && ws.HasPresenter(bobId) && !room.IsPresenter), "bob's tour did not reach ann");
             Assert.Equal("Tour in progress", Status());
-            Assert.Equal("JOIN AS GUIDE", TourButton());
+            Assert.True(run.Both(() => TourButton() == "JOIN AS GUIDE"), "the tour button reads " + TourButton());
             Assert.False(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport)); // held: no teleporting while following
             Assert.True(run.Both(() => room.ViewpointId == views[1]), "ann was not taken to bob's view");
             Press("tourButton"); // join
@@ -261,8 +261,8 @@ namespace Tests.InSpace
             Assert.True(run.Both(() => room.ViewpointId == view), "ann was not taken to bob's view");
             var tourCamera = Object.FindObjectOfType<DesktopTourCamera>();
             Assert.NotNull(tourCamera);
-            var target = ws.spaceTransform.TransformPoint(room.viewpoint.Position);
-            Assert.True(run.Both(() => (tourCamera.transform.position - target).magnitude < 0.01f), "the tour camera did not fly to the view");
+            Assert.True(run.Both(() => room.viewpoint != null && (tourCamera.transform.position - ws.spaceTransform.TransformPoint(room.viewpoint.Position)).magnitude < 0.01f),
+                "the tour camera did not fly to the view: " + tourCamera.transform.position + ", ann at " + room.ViewpointId);
             var status = (GameObject)typeof(PlayerHud).GetField("statusUI", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .GetValue(Object.FindObjectsOfType<PlayerHud>().Single(h => !(h is VRHud)));
             Assert.True(status.activeInHierarchy, "the nav bar's hud shows no tour status");
