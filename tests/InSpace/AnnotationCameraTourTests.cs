@@ -72,6 +72,13 @@ namespace Tests.InSpace
             run.port.msg.Send<InputEvent, VR.DeviceType>(route, new Axis2InputEvent(InputEvent.Source.Trackpad, InputEvent.Action.Up, 0, 0), hand);
         }
 
+        // a hud's tour status while it is shown (none when hidden)
+        static string Status(PlayerHud hud)
+        {
+            var status = (GameObject)typeof(PlayerHud).GetField("statusUI", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(hud);
+            return status.activeInHierarchy ? status.GetComponentInChildren<TMPro.TextMeshProUGUI>().text : null;
+        }
+
         ToursController Tours() => run.controller.TryGetInterface<IToursController>("TO", out var tours) ? (ToursController)tours : null;
 
         IEnumerable<T> Contents<T>() where T : Content
@@ -192,8 +199,7 @@ namespace Tests.InSpace
             T Part<T>(string name) => (T)typeof(ToursUIBinding).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel);
             void Press(string button) { ExecuteEvents.Execute(Part<UIPanelButtonVC>(button).gameObject, new PointerEventData(panel.GetComponentInParent<EventSystem>()) { pointerId = 0 }, ExecuteEvents.pointerClickHandler); Player.Frames(1); }
             string TourButton() => Part<TMPro.TextMeshProUGUI>("tourButtonText").text;
-            var status = (GameObject)typeof(PlayerHud).GetField("statusUI", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindObjectOfType<VRHud>());
-            string Status() => status.activeInHierarchy ? status.GetComponentInChildren<TMPro.TextMeshProUGUI>().text : null; // the headset's hud: its tour status, while shown
+            var hud = Object.FindObjectOfType<VRHud>(); // the headset's hud
             Press("tourButton"); // no viewpoint yet
             Player.Frames(30);
             Assert.False(ws.PresentationActive);
@@ -208,7 +214,7 @@ namespace Tests.InSpace
 
             Press("tourButton");
             Assert.True(run.Both(() => ws.PresentationActive && room.IsPresenter), "ann's tour did not start");
-            Assert.Equal("You are guiding a tour", Status());
+            Assert.Equal("You are guiding a tour", Status(hud));
             Assert.True(run.Both(() => TourButton() == "END GUIDED TOUR"), "the tour button reads " + TourButton());
             var first = ws.PresentationViewId;
             Assert.Contains(first, views);
@@ -225,7 +231,7 @@ namespace Tests.InSpace
             session.Set("tourid", TypedDocument.NewSet(views[1]));
             run.other.api.WriteSpaceSessionSettings(session);
             Assert.True(run.Both(() => ws.PresentationActive && ws.HasPresenter(bobId) && !room.IsPresenter), "bob's tour did not reach ann");
-            Assert.Equal("Tour in progress", Status());
+            Assert.Equal("Tour in progress", Status(hud));
             Assert.True(run.Both(() => TourButton() == "JOIN AS GUIDE"), "the tour button reads " + TourButton());
             Assert.False(room.toolPermissions.HasFlag(RoomController.ToolPermissions.Teleport)); // held: no teleporting while following
             Assert.True(run.Both(() => room.ViewpointId == views[1]), "ann was not taken to bob's view");
@@ -263,10 +269,7 @@ namespace Tests.InSpace
             Assert.NotNull(tourCamera);
             Assert.True(run.Both(() => room.viewpoint != null && (tourCamera.transform.position - ws.spaceTransform.TransformPoint(room.viewpoint.Position)).magnitude < 0.01f),
                 "the tour camera did not fly to the view: " + tourCamera.transform.position + ", ann at " + room.ViewpointId);
-            var status = (GameObject)typeof(PlayerHud).GetField("statusUI", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .GetValue(Object.FindObjectsOfType<PlayerHud>().Single(h => !(h is VRHud)));
-            Assert.True(status.activeInHierarchy, "the nav bar's hud shows no tour status");
-            Assert.Equal("Tour in progress", status.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            Assert.Equal("Tour in progress", Status(Object.FindObjectsOfType<PlayerHud>().Single(h => !(h is VRHud)))); // the nav bar's hud
         }
     }
 }
