@@ -87,15 +87,20 @@ namespace Tests.InSpace
             Assert.True(Frames(() => vc.GetComponentInChildren<LoadingPropView>(true) == null), "the prop is still loading");
         }
 
-        // the program's error report (the page asking for a space before sign-in) and its metric of the sign-in reach the backend
+        // the program's error report (the page asking for a space before sign-in) and its metric of the sign-in reach the
+        // backend; the refused space is not entered, so the space asked for after sign-in is (23.4)
         [Fact]
         public void TheProgramsReportsAndMetricsReachTheBackend()
         {
+            run.MakeSpace();
             run.Start();
-            run.Send("open_space", "{\"id\":\"s.elsewhere\"}");
+            run.Send("open_space", "{\"id\":\"" + run.spaceId + "\"}");
             Assert.True(Frames(() => run.si.Record("reports").Any(x => x["project"].ToString() == "1" && x["body"].ToString().Contains("Not logged in"))), "no report");
             run.SignIn(run.me.name, run.me.password);
             Assert.True(Frames(() => run.si.Record("metrics").Any(x => x["db"].ToString() == "api" && x["line"].ToString().StartsWith("login,") && x["line"].ToString().Contains("userid=" + run.me.id))), "no metric");
+            Assert.NotNull(run.EnterTheSpace());
+            Player.Frames(10);
+            Assert.False(run.Logged("Exception: "), "the space asked for before sign-in broke the sign-in");
         }
     }
 }

@@ -176,12 +176,23 @@ namespace Tests.InSpace
         // starts the program, signs in, chooses the team and enters a new space of it holding what `fill` makes
         public WorkspaceVC StartInASpace(Action<Running> fill = null)
         {
+            MakeSpace(fill);
+            Start();
+            SignIn(me.name, me.password);
+            return EnterTheSpace();
+        }
+
+        // bob makes the team's space, holding what `fill` makes
+        public void MakeSpace(Action<Running> fill = null)
+        {
             spaceId = other.api.CreateContent(In(new SpaceUpdate(), team.folder, "Site Visit")).id;
             fill?.Invoke(this);
             other.Pump(300);
+        }
 
-            Start();
-            SignIn(me.name, me.password);
+        // signed in: chooses the team and opens its space on the web screen, as the page does
+        public WorkspaceVC EnterTheSpace()
+        {
             Assert.True(Frames(() => { var found = false; port.teams.Walk(t => found |= t.id == team.id); return found; }), "no team list");
             Send("change_team", "{\"id\":\"" + team.id + "\"}");
             Assert.True(Frames(() => port.team?.id == team.id), "the team was not chosen");

@@ -523,7 +523,7 @@ namespace Wild
                 };
             }
 
-            port.msg.Send("ws_SpReqS", id);
+            if (errOpts == null) port.msg.Send("ws_SpReqS", id);
 
             if (errOpts != null)
             {
