@@ -85,6 +85,7 @@ namespace Example
             controller.globalAssets.NotifcationSoundFX = new[] { Silence("PersonEnter"), Silence("PersonExit") };
             controller.globalAssets.deviceModelTemplates = new[] { "Oculus", "Vive", "WMR" } // a headset's hand controllers as others see them, by VR.ControllerModel
                 .Select(m => Fill(Template(m + "Controller").AddComponent<ControllerModelVC>()).gameObject).ToArray();
+            controller.globalAssets.customAvatarParts = AvatarParts();
             controller.xrAssets = Assets(ScriptableObject.CreateInstance<IxmeViaAssets>());
             controller.xrAssets.xrPluginTrackedDevices = XRTrackedDevicesTemplate();
 
@@ -251,6 +252,39 @@ namespace Example
             return go;
         }
 
+        // the custom avatars' parts (WildAssets.customAvatarParts: the avatar editor's pages, Tailor.Dress): three in each
+        // category the code reads (ids "1".."3"; a new person's description takes "1"), blank meshes and sprites, and the
+        // colours: the body's skin ("SC"), the hair's ("HC"), the mouth's ("MC"), clothing's and glasses' own
+        static Wild.Avatars.PartList AvatarParts()
+        {
+            var list = ScriptableObject.CreateInstance<Wild.Avatars.PartList>();
+            var blank = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+            Wild.Avatars.ColorPalette Palette(string id, params Color[] colors)
+            {
+                var palette = ScriptableObject.CreateInstance<Wild.Avatars.ColorPalette>();
+                Set(palette, "id", id);
+                Set(palette, "colors", colors);
+                list.colorPalettes.Add(palette);
+                return palette;
+            }
+            // a part with its tile's icon: a mesh (worn), a sprite (drawn on the face) or neither (the body: its shape)
+            void Parts(List<Wild.Avatars.Part> parts, string name, Wild.Avatars.ColorPalette palette, bool mesh = false, bool sprite = false)
+            {
+                for (var i = 1; i <= 3; i++)
+                    parts.Add(new Wild.Avatars.Part(i.ToString(), blank, mesh ? new Mesh { name = name + i } : null, sprite ? blank : null, null, palette, default));
+            }
+            var hair = Palette("HC", new Color(0.1f, 0.09f, 0.09f), new Color(0.45f, 0.3f, 0.15f), new Color(0.85f, 0.7f, 0.4f));
+            Parts(list.bodyParts, "Body", Palette("SC", new Color(0.95f, 0.8f, 0.7f), new Color(0.8f, 0.6f, 0.5f), new Color(0.45f, 0.3f, 0.2f)));
+            Parts(list.clothingParts, "Clothing", Palette("CC", Color.white, new Color(0.2f, 0.4f, 0.8f), new Color(0.8f, 0.2f, 0.2f)), mesh: true);
+            Parts(list.eyesParts, "Eyes", null, sprite: true);
+            Parts(list.browsParts, "Brows", null, sprite: true);
+            Parts(list.mouthParts, "Mouth", Palette("MC", new Color(0.5f, 0.15f, 0.2f), new Color(0.7f, 0.3f, 0.3f), Color.black), sprite: true);
+            Parts(list.hairParts, "Hair", hair, mesh: true);
+            Parts(list.facialHairParts, "FacialHair", hair, mesh: true);
+            Parts(list.glassesParts, "Glasses", Palette("GC", Color.black, new Color(0.6f, 0.6f, 0.6f), new Color(0.5f, 0.3f, 0.1f)), mesh: true);
+            return list;
+        }
+
         static AudioClip Silence(string name) => AudioClip.Create(name, 4410, 1, 44100, false);
 
         // a component of the program's that is internal to it
@@ -326,6 +360,7 @@ namespace Example
             (typeof(PortalView), typeof(MeshDeformer), typeof(MeshDeformer)), // the portal's face, bent as the head goes through
             (Own("UIViewBinder"), Own("UIViewPrefab"), Own("UIViewVC")), // a panel's binding beside its view
             (Own("FrameItem"), Own("UIViewPrefab"), Own("UIViewPrefab")),
+            (Own("SimpleRadioButtonWidgetVC"), Own("UIViewPrefab"), Own("UIViewPrefab")), // a tile or swatch bound as an instance of its page (AvatarCategoryPage.InstantiateTiles, CentralMenuUIBinding)
         };
 
         // the objects that fields name (templates, children), by the component the code looks up on them
@@ -496,6 +531,15 @@ namespace Example
             }
             if (Own("UIPanelButtonVC").IsInstanceOfType(component) && !(Own("UIPanelButtonVC").GetField("style", Fields).GetValue(component) is Object)) // a panel button's style asset
                 Set(component, "style", ScriptableObject.CreateInstance<UIPanelStyle>());
+            if (component.GetType() == Own("CustomAvatarVC") && !(Own("CustomAvatarVC").GetField("hairMaterial", Fields).GetValue(component) is Material)) // the custom avatar's materials, blank (CustomAvatarVC.InstantiateMaterials): the body wears clothing and skin, the head and hands skin
+            {
+                Material Blank(string name) => new Material(Shader.Find("Standard")) { name = name };
+                var skin = Blank("Skin"); var clothing = Blank("Clothing");
+                Set(component, "skinMaterial", skin); Set(component, "clothingMaterial", clothing); Set(component, "hairMaterial", Blank("Hair"));
+                ((Renderer)Own("CustomAvatarVC").GetField("bodyMeshRenderer", Fields).GetValue(component)).sharedMaterials = new[] { clothing, skin };
+                foreach (var r in new[] { "headMeshRenderer", "handMeshRenderer" }) ((Renderer)Own("CustomAvatarVC").GetField(r, Fields).GetValue(component)).sharedMaterial = skin;
+                Set(component, "talkSprites", new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) }); // the mouth's shape while speaking (SetSpeechParam), blank
+            }
             if (component.GetType() == Own("ToursUIBinding")) // the tours panel's frames: the binding gives the group its items (none are children of the prefab)
                 Set(Own("ToursUIBinding").GetField("frameGroup", Fields).GetValue(component), "prepopulatedRadioGroup", false);
             if (component is Wild.VRUI.ToolUI2VC toolUI && (toolUI.ButtonLayouts?.Length ?? 0) == 0) // its button layouts by the count of buttons shown (ToolUIVCManager: the trackpad's 1, 2 and 4, the joystick's 4); no icon overlays

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Port;
 using Tests.Server;
 using UnityEngine;
@@ -165,10 +166,17 @@ namespace Tests.InSpace
         // 7 (issue 18). the avatar editor the nav bar opens (NavBarScreenVR.ToggleAvatarEditor, the editor's own host with the
         //    player's "AVUI"): its "legacy avatar" checkbox is the setting Config.Avatar.CustomAvatar (inverted), and a toggle
         //    in the panel reaches it.
+        // 22.2 in a team with the avatars feature (f.avatars on the team) the space is entered, one's avatar the custom one; a
+        //    body and a skin colour chosen on the editor's first page reach the avatar description sent (bob's device hears it)
+        //    and stored (ann's user, as bob reads the team's members)
         [Fact]
-        public void AvatarEditorChoiceReachesItsConfig()
+        public void AvatarEditorChoicesReachTheAvatarAndItsConfig()
         {
-            run.StartInASpace();
+            run.team = run.si.NewTeam("Avatar Crew", new JsonObject { ["wfeatures"] = new JsonArray("f.avatars") }, run.me.id, run.bob.id);
+            var ws = run.StartInASpace();
+            var bob = run.other.api;
+            bob.EnterSpace(run.spaceId);
+            Assert.True(run.Both(() => bob.spaceid == run.spaceId && ws.playerVC?.GetComponentInChildren<CustomAvatarVC>(true) != null), "no custom avatar");
             var config = Assert.IsType<ConfigBool>(Config.GetVariable("Config.Avatar.CustomAvatar"));
             var custom = config.Value;
             var nav = Object.FindObjectOfType<NavBarScreenVR>();
@@ -176,7 +184,20 @@ namespace Tests.InSpace
             Player.Frames(2);
             var editor = nav.uivcTransform.GetComponentInChildren<Wild.Avatars.AvatarCustomizationUIBinding>();
             Assert.NotNull(editor);
-            var legacy = (CheckboxVC)typeof(Wild.Avatars.AvatarCustomizationUIBinding).GetField("legacyAvatarCheckbox", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(editor);
+            object Field(object o, string name) => o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o);
+            var body = Field(editor, "bodyPage");
+            SimpleRadioButtonWidgetVC Choice(string group, int i) => ((RadioGroupVC)Field(body, group)).GetComponentsInChildren<SimpleRadioButtonWidgetVC>()[i];
+            Choice("partTileGroup", 1).ControllerSelect(); // the second body
+            Choice("swatchGroup", 2).ControllerSelect(); // its third skin colour
+            bool Chosen(string code) => AvatarDescription.FromCode(code ?? "") is var d && d.body == "2" && d.skinColor == 2;
+            Assert.True(run.Both(() => bob.GetPerson(run.port.deviceid)?.GetData("A") is CustomAvatarDescSerializer a && Chosen(a.desc)), "bob did not hear the choice");
+            string stored = null; var asking = false;
+            Assert.True(run.Both(() =>
+            {
+                if (!asking) { asking = true; bob.GetTeamMembers(run.team.id, r => { stored = r.users?.Find(u => u.userId == run.me.id)?.avatarDescription; asking = false; }); }
+                return Chosen(stored);
+            }), "the choice was not stored: " + stored);
+            var legacy = (CheckboxVC)Field(editor, "legacyAvatarCheckbox");
             legacy.ControllerToggleValue();
             Assert.Equal(!custom, config.Value);
             config.Value = custom;

@@ -24,7 +24,7 @@ namespace Tests.InSpace
         public readonly StandIn si;
         public readonly Sdk other;
         public readonly (string id, string name, string password) me, bob;
-        public readonly (string id, string folder) team;
+        public (string id, string folder) team; // the team chosen (a test may give another before the start)
         public WildspaceController controller;
         public Api port;
         public Browser browser;

@@ -147,11 +147,14 @@ namespace Tests.Server
             return (u["wid"].ToString(), name, "pw-" + who);
         }
 
-        public (string id, string folder) NewTeam(string name, params string[] members)
+        public (string id, string folder) NewTeam(string name, params string[] members) => NewTeam(name, null, members);
+
+        // a team with fields of its own as the backend sends them (e.g. its features: "wfeatures": ["f.avatars"])
+        public (string id, string folder) NewTeam(string name, JsonObject fields, params string[] members)
         {
             var a = new JsonArray();
             foreach (var m in members) a.Add(m);
-            var t = Post("standin/teams", new JsonObject { ["name"] = name, ["members"] = a });
+            var t = Post("standin/teams", new JsonObject { ["name"] = name, ["members"] = a, ["fields"] = fields });
             return (t["wid"].ToString(), t["wcontent"].ToString());
         }
 
