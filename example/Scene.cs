@@ -61,6 +61,10 @@ namespace Example
             UnityEngine.StandIn.Assets.RegisterResource("ZFLibraryBrowser", BrowserTemplate());
             UnityEngine.StandIn.Assets.RegisterResource("ZF3DBrowser", Browser3DTemplate());
             UnityEngine.StandIn.Assets.RegisterResource("SpaceObject\\Axis", Template("Axis")); // the axis a grab under an axis lock shows (Wildspace.axisPrefab)
+            var measurement = Template("Measurement").AddComponent<MeasurementBoxVC>(); // a content's measurement box (Wildspace.measurementPrefab): a distance on each side, its label and its line (DistanceVC.Awake finds them)
+            measurement.distanceTemplate = Template("Distance").AddComponent<DistanceVC>();
+            foreach (var part in new[] { typeof(TMPro.TextMeshPro), typeof(Jalvofen.LineObject) }) new GameObject(part.Name, part).transform.SetParent(measurement.distanceTemplate.transform, false);
+            UnityEngine.StandIn.Assets.RegisterResource("SpaceObject\\Measurement", measurement);
             foreach (var name in new[] { "NormalMapAGToRGB", "MetallicRGlossAToMetallicRoughnessBG" }) // the material converter's blit materials
                 UnityEngine.StandIn.Assets.RegisterResource(name, new Material(Shader.Find("Hidden/" + name)) { name = name });
         }
@@ -540,6 +544,14 @@ namespace Example
                 foreach (var r in new[] { "headMeshRenderer", "handMeshRenderer" }) ((Renderer)Own("CustomAvatarVC").GetField(r, Fields).GetValue(component)).sharedMaterial = skin;
                 Set(component, "talkSprites", new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) }); // the mouth's shape while speaking (SetSpeechParam), blank
             }
+            if (component.GetType() == Own("GeneralSettingsUIBinding") && ((Component)Own("GeneralSettingsUIBinding").GetField("radioGroupUnits", Fields).GetValue(component)).transform.childCount == 0) // the settings panel's choices: each group's items are its children (RadioGroupVC takes them as it wakes, each item its index from its place); handedness right, left; units metric, imperial (GrabSettingsUIBinding.UnitsOnChanged)
+                foreach (var (group, items) in new[] { ("handednessGroup", new[] { "Right", "Left" }), ("radioGroupUnits", new[] { "Metric", "Imperial" }) })
+                    foreach (var name in items)
+                    {
+                        var item = new GameObject(name, typeof(RectTransform));
+                        item.transform.SetParent(((Component)Own("GeneralSettingsUIBinding").GetField(group, Fields).GetValue(component)).transform, false);
+                        Set(Add(item, Own("RadioItemEventVC")), "useChildIndexValue", true);
+                    }
             if (component.GetType() == Own("ToursUIBinding")) // the tours panel's frames: the binding gives the group its items (none are children of the prefab)
                 Set(Own("ToursUIBinding").GetField("frameGroup", Fields).GetValue(component), "prepopulatedRadioGroup", false);
             if (component is Wild.VRUI.ToolUI2VC toolUI && (toolUI.ButtonLayouts?.Length ?? 0) == 0) // its button layouts by the count of buttons shown (ToolUIVCManager: the trackpad's 1, 2 and 4, the joystick's 4); no icon overlays

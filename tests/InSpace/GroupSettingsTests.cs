@@ -145,10 +145,12 @@ namespace Tests.InSpace
 
         // 6 (issue 18). the nav bar's settings button (its onClick: NavBarScreenVR.ToggleProtoUI) opens the general settings
         //    panel; its tooltips checkbox, toggled, reaches the player's settings ("UGS"); pressed again the panel closes.
+        // 22.3 its units item "imperial" chosen reaches the player's units setting, and a measurement shown after it (bob's
+        //    cube measured, in a metric space) labels its sides in feet; "left" chosen, the handedness
         [Fact]
         public void NavBarSettingsPanelOpensAndAChoiceReachesTheSettings()
         {
-            run.StartInASpace();
+            run.StartInASpace(r => { var metric = new SpaceUpdate(r.spaceId); metric.units.Set(Port.Units.UNITS_METRIC); r.other.api.UpdateAtomicContent(metric, null); });
             var nav = Object.FindObjectOfType<NavBarScreenVR>();
             nav.ToggleProtoUI();
             Player.Frames(2);
@@ -158,6 +160,15 @@ namespace Tests.InSpace
             var tips = settings.showTooltips.Value;
             ((CheckboxVC)typeof(GeneralSettingsUIBinding).GetField("showTooltips", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel)).ControllerToggleValue();
             Assert.Equal(!tips, settings.showTooltips.Value);
+            RadioItemEventVC Item(string group, int i) => ((RadioGroupVC)typeof(GeneralSettingsUIBinding).GetField(group, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel)).GetComponentsInChildren<RadioItemEventVC>()[i];
+            Item("radioGroupUnits", 1).ControllerSelect();
+            Assert.Equal(1u, settings.units.Value);
+            var cube = new CubeUpdate(); cube.measuring.Set(true);
+            run.Make(cube, "Measured");
+            string[] Labels() => Object.FindObjectsOfType<MeasurementBoxVC>().SelectMany(m => m.GetComponentsInChildren<TMPro.TextMeshPro>()).Select(t => t.text).ToArray();
+            Assert.True(Running.Frames(() => Labels().Length == 3 && Labels().All(l => l.EndsWith(" ft"))), "the measurement's labels: " + string.Join(", ", Labels()));
+            Item("handednessGroup", 1).ControllerSelect();
+            Assert.Equal(GeneralSettings.Handedness.Left, run.controller.playerController.CurrentHandedness);
 
             nav.ToggleProtoUI();
             Assert.False(panel.gameObject.activeSelf);
