@@ -12,7 +12,7 @@ namespace Tests.InSpace
 {
     // The hand's pointer (2), axis lock while moving and throwing (3), face editing and array copies with the massing tool
     // (5) and ungrouping (12) of issue 13, in a space entered from the start, with the hands of a VR user as Running drives
-    // them (the throw with a headset's tracked hand).
+    // them (the pointer and the throw with a headset's tracked hand).
     [Collection("StandIn")]
     public class ToolEditTests : IDisposable
     {
@@ -23,44 +23,45 @@ namespace Tests.InSpace
 
         DeviceController hand => run.controller.playerController.hands.hand2;
 
-        // what the tool hand's cursor sends when its pointer ray meets a collider, or leaves it (CursorController.SetRayHitTarget,
-        // from the raycast TriggerController makes each few frames while a headset's hand is tracked)
-        readonly RayHitInputEvent ray = new RayHitInputEvent();
-        void Point(Collider at)
-        {
-            RaycastHit? hit = null;
-            ColliderData data = null;
-            if (at != null && at.Raycast(hand.tool.rootCursor.pointerWorldRay, out var h, 100f)) { hit = h; data = at.GetComponent<ColliderData>() ?? at.attachedRigidbody?.GetComponent<ColliderData>(); }
-            if (ray.Update(hit, data)) run.port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)Running.ToolHand, ray, VR.DeviceType.None);
-            Player.Frames(1);
-        }
-
-        // 2. the hand's pointer ray on a web page in the space: the trigger presses the page's mouse button where the ray
-        //    meets it, and lets go. Pulled while the ray meets nothing, the trigger presses nothing.
+        // 2. (and 23.3) the hand's pointer ray on a web page in the space, with a headset on (its tracked controller aimed, its trigger
+        //    pulled): the trigger presses the page's mouse button where the ray meets it, and lets go. Pulled while the ray
+        //    meets nothing, the trigger presses nothing.
         [Fact]
         public void ThePointerClicksAWebPageInTheSpace()
         {
+            var right = Running.Headset().right;
             Content page = null;
             var ws = run.StartInASpace(r => { var u = new BrowserUpdate(); u.url.Set(r.si.url + "/standin/health"); u.xres.Set(800); u.yres.Set(600); page = r.Make(u, "Plan page"); });
             Assert.True(Running.Frames(() => ws.FindObject(page.id) != null), "the page is not in the space");
             var view = ws.FindObject(page.id);
             var mouse = (ZenFulcrum.EmbeddedBrowser.IBrowserUI)view.GetComponentInChildren<ZenFulcrum.EmbeddedBrowser.Browser>().UIHandler;
-            var cursor = hand.tool.rootCursor.transform;
-            cursor.position = view.transform.position + new Vector3(0.01f, 0.02f, 0.5f); // the hand before the page, pointing at it
-            cursor.rotation = Quaternion.LookRotation(-Vector3.forward);
+            var box = view.GetComponentInChildren<BoxCollider>();
+            var at = view.transform.position + new Vector3(0.02f, 0.12f, 0.4f); // the hand before the page, clear of the table (a touch of its grab ray stops the pointer ray: TriggerController.UpdateRaycastFocus)
+            void Aim(Vector3 towards) // the controller's pose (in the room's space), turned until its cursor's ray goes towards
+            {
+                var turn = Quaternion.LookRotation(towards);
+                for (var i = 0; i < 2; i++, turn = Quaternion.FromToRotation(hand.tool.rootCursor.pointerWorldRay.direction, towards) * turn)
+                {
+                    XRRuntime.SetFeatureValue(right, CommonUsages.devicePosition, hand.room.transform.InverseTransformPoint(at));
+                    XRRuntime.SetFeatureValue(right, CommonUsages.deviceRotation, Quaternion.Inverse(hand.room.transform.rotation) * turn);
+                    Player.Frames(4);
+                }
+            }
+            void Pull(bool on) { XRRuntime.SetFeatureValue(right, CommonUsages.trigger, on ? 1f : 0f); Player.Frames(2); }
 
-            run.Trigger(InputEvent.Action.Down);
-            Player.Frames(2);
+            Aim(Vector3.forward); // away from the page
+            Pull(true);
             Assert.Equal(0, (int)mouse.MouseButtons);
-            run.Trigger(InputEvent.Action.Up);
+            Pull(false);
 
-            Point(view.GetComponentInChildren<BoxCollider>());
-            run.Trigger(InputEvent.Action.Down);
-            Player.Frames(2);
+            Aim(view.transform.TransformPoint(new Vector3(0.3f, 0.25f, 0)) - at); // at the page's upper left, as the hand sees it
+            Assert.True(box.Raycast(hand.tool.rootCursor.pointerWorldRay, out var hit, 1f), "the hand does not point at the page");
+            var spot = box.transform.InverseTransformPoint(hit.point); // seen from before its +z face, the page's left is its +x
+            Pull(true);
             Assert.Equal(ZenFulcrum.EmbeddedBrowser.MouseButton.Left, mouse.MouseButtons);
-            output.WriteLine("pressed at " + mouse.MousePosition);
-            run.Trigger(InputEvent.Action.Up);
-            Player.Frames(2);
+            var seen = new Vector2(0.5f - spot.x / box.size.x, 0.5f + spot.y / box.size.y); // the page's mouse: (0, 0) at its lower left
+            Assert.True((mouse.MousePosition - seen).magnitude < 0.01f, "pressed at " + mouse.MousePosition + ", not where the ray meets the page " + seen);
+            Pull(false);
             Assert.Equal(0, (int)mouse.MouseButtons);
         }
 
