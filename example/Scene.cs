@@ -308,6 +308,8 @@ namespace Example
             (typeof(CubitVC), typeof(CubitMesh), typeof(CubitMesh)),
             (Own("BrowserVC"), typeof(ColliderData), typeof(ColliderData)), // the web page's pointer target: the hand's pointer ray finds its abilities through it (TriggerController)
             (Own("MassitToolController"), typeof(MassCreatorController), typeof(MassCreatorController)),
+            (typeof(MassitToolVC), typeof(MeshModifierVC), typeof(MeshModifierVC)), // the massing tool's handles view (MassitToolVC.Attach)
+            (typeof(MassitToolVC), typeof(Animator), typeof(Animator)), // its reload animation, played when a massing ends (MassitToolVC.UpdateData)
             (typeof(MaterialVC), typeof(Collider), typeof(SphereCollider)), // the material swatch's ball, touched to take its material
             (typeof(PropVC), typeof(PropView), typeof(PropView)),
             (typeof(PropVC), typeof(SpaceObjectEffects), typeof(PropEffects)), // the prop's effects: PropView hands them a loaded model's LOD renderers
@@ -347,8 +349,11 @@ namespace Example
             (Own("ToursUIBinding"), "frameItem", Own("FrameItem")), // a viewpoint's item in the tours panel, copied from a prefab of its own
             (typeof(PlayerHud), "statusUI", typeof(TMPro.TextMeshProUGUI)), // the hud's tour status: its text
             (typeof(WildAssets), "protoUIViewVC", Own("GeneralSettingsUIBinding")), // the nav bar's settings panel: the general settings
+            (typeof(WildAssets), "vrGrabSettingsUIViewVC", Own("GrabSettingsUIBinding")), // the massing tool's settings panel ("GS", MassitToolController.Attach): the grab settings
+            (typeof(WildAssets), "measureToolSettingsVC", Own("MeasureUIBinding")), // the measure tool's settings panel ("MTS", MeasureToolController.Attach)
             (typeof(ToolVC), "trackpadUITemplate", typeof(Wild.VRUI.ToolUI2VC)), // a tool's buttons on a headset controller's trackpad or joystick (ToolVC.SpawnUIForController)
             (typeof(ToolVC), "joystickUITemplate", typeof(Wild.VRUI.ToolUI2VC)),
+            (typeof(MeshModifierVC), "graphics", typeof(MeshModifierTriggerable)), // the handles' graphics, touched by the hand (MeshModifierVC.Init inits their Triggerable)
         };
 
         // a component as the editor adds it: with what it needs beside it, renderers with a blank material
@@ -461,6 +466,16 @@ namespace Example
                 button.sharedMesh = Quad; // a button's blank face: a unit quad
             if (component is CubitMesh cubit && cubit.filter && !cubit.filter.sharedMesh) // the massing cube's box, the mesh CubitMesh.CreateBoxMesh makes
                 cubit.filter.sharedMesh = CubitMesh.CreateBoxMesh();
+            if (component is MassitToolVC massit && massit.cubeCursor && massit.cubeCursor.GetComponentInChildren<MeshRenderer>() == null) // the massing tool's cube cursor: its box's renderer (MassitToolVC.UpdateUI colours it)
+                Add(massit.cubeCursor.gameObject, typeof(MeshRenderer));
+            if (component is MeasureToolVC && !(typeof(MeasureToolVC).GetField("resources", Fields).GetValue(component) is Object)) // the measure tool's look: its ray, cursor and readout (MeasureToolVC.ShowRaycast, ShowRaycastCursor, ShowReadout)
+            {
+                var look = ScriptableObject.CreateInstance<MeasureToolVCResources>();
+                look.cursorPrefab = Template("MeasureCursor");
+                look.raycastPrefab = Fill(Add(Template("MeasureRaycast"), typeof(ToolRaycastVC)), depth - 1).gameObject;
+                look.readoutPrefab = (TextView)Fill(Add(Template("MeasureReadout", typeof(RectTransform)), typeof(Wild.VRUI.ToolUITooltipVC)), depth - 1);
+                Set(component, "resources", look);
+            }
             if (component is GrabToolVC grabVC && (grabVC.graphicStates?.Length ?? 0) == 0) // the grab tool's look (GrabToolSerializer.state stays 0: one)
             {
                 var idle = new GameObject("Idle");

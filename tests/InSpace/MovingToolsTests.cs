@@ -99,7 +99,7 @@ namespace Tests.InSpace
             Assert.False(QuickAccessOpen(player), "choosing a tool did not close quick access");
         }
 
-        static PortfolioItemGrabbable FindItem(string key)
+        internal static PortfolioItemGrabbable FindItem(string key)
         {
             foreach (var g in UnityEngine.Object.FindObjectsOfType<PortfolioItemGrabbable>())
                 if (g.type == Portfolio.ItemType.TOOL && (string)typeof(PortfolioItemGrabbable).GetField("itemId", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(g) == key) return g;

@@ -144,6 +144,65 @@ namespace Tests.InSpace
             output.WriteLine("carried " + start + " -> " + put + " -> " + (put + carry));
         }
 
+        // 23.1 the massing tool with a headset: Ma chosen on the tool belt (quick access, the hand's trigger on its item), both
+        //      controllers' triggers held and the hands drawn apart mass a cube that reaches the server; Mts chosen the same way
+        //      after it, the hand pointing at one cube's face and then clicking again measures the gap to the other; the tool
+        //      changes again. Nothing throws.
+        [Fact]
+        public void MassesACubeAndThenMeasuresWithAHeadset()
+        {
+            var (_, left, right) = Running.Headset();
+            Content west = null, east = null;
+            var ws = run.StartInASpace(r =>
+            {
+                var a = new CubeUpdate(); a.position.Set(new Vec3(4, 0.5f, 0)); a.scale.Set(new Vec3(1, 1, 1)); west = r.Make(a, "West");
+                var b = new CubeUpdate(); b.position.Set(new Vec3(7.5f, 0.5f, 0)); b.scale.Set(new Vec3(1, 1, 1)); east = r.Make(b, "East");
+            });
+            Assert.True(Running.Frames(() => ws.FindObject(west.id) is CubitVC && ws.FindObject(east.id) is CubitVC), "the cubes have no views");
+            var room = hand.room.transform;
+            void Pose(InputDevice d, Vector3 at, Vector3 look) { XRRuntime.SetFeatureValue(d, CommonUsages.devicePosition, room.InverseTransformPoint(at)); XRRuntime.SetFeatureValue(d, CommonUsages.deviceRotation, Quaternion.LookRotation(room.InverseTransformDirection(look))); }
+            void Hold(InputDevice d, bool on) { XRRuntime.SetFeatureValue(d, CommonUsages.trigger, on ? 1f : 0f); Player.Frames(2); }
+            void Choose(string key, Tool.Type tool)
+            {
+                run.port.msg.Send("ws_quickAccess");
+                Player.Frames(2);
+                var item = MovingToolsTests.FindItem(key);
+                run.Touch(item);
+                Hold(right, true);
+                Hold(right, false);
+                run.port.msg.Send<IAbility, Triggerable>(Wildspace.Events.TriggerExit + hand.tool.rootCursor.id, item, null); // put away, the item stays touched no more (Triggerable.FixedUpdate)
+                Player.Frames(2);
+                Assert.Equal(tool, ((ToolBodyController)hand.tool).attachedToolType);
+            }
+            Distance[] Distances() => run.port.FindContent(run.spaceId).children.OfType<Distance>().ToArray();
+            Content3d[] Cubes() => run.port.FindContent(run.spaceId).children.OfType<Cube>().Where(c => c.id != west.id && c.id != east.id).ToArray();
+
+            Choose("Ma", Tool.Type.MASSIT);
+            var start = room.TransformPoint(new Vector3(0.1f, 1f, 0.3f));
+            Pose(left, start - new Vector3(0.1f, 0.1f, 0.1f), Vector3.forward);
+            Pose(right, start, Vector3.forward);
+            Player.Frames(2);
+            Hold(left, true);
+            Hold(right, true);
+            for (var i = 1; i <= 5; i++) { Pose(right, start + i * new Vector3(0.03f, 0.03f, 0.03f), Vector3.forward); Player.Frames(1); }
+            Hold(right, false);
+            Hold(left, false);
+            Assert.True(Running.Frames(() => Cubes().Length == 1 && run.Served(Cubes()[0].id) is Cube), "no cube was massed");
+            output.WriteLine("massed " + Cubes()[0].position + " " + Cubes()[0].scale);
+
+            Choose("Mts", Tool.Type.MEASURE);
+            var w = ws.FindObject(west.id).transform.position; var e = ws.FindObject(east.id).transform.position;
+            Pose(right, (w + e) / 2, w - e); // between the cubes, pointing at west's face
+            Player.Frames(2);
+            Hold(right, true); Hold(right, false);
+            Assert.True(Running.Frames(() => Distances().Length == 1 && run.Served(Distances()[0].id) != null), "picking a face started no measurement");
+            Hold(right, true); Hold(right, false);
+            var d = Distances()[0];
+            Assert.True(Running.Frames(() => run.Served(d.id) is Distance s && Mathf.Abs(s.length - 2.5f) < 1e-3f, 10f), "the measurement did not reach the server");
+            Choose("Ma", Tool.Type.MASSIT); // and changed again
+            Assert.False(run.Logged("Exception: "), "the tools threw");
+        }
+
         // 5. face editing with the massing tool: the hand touching a cube offers the edit button (context); pressed, the
         //    cube's faces are edited: the trigger takes the face the hand is at and drawing the hand out pulls it, the cube
         //    growing on that side only; the new size and place reach the server. Pressed while the hand holds the cube,
