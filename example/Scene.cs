@@ -308,6 +308,7 @@ namespace Example
             (typeof(CubitVC), typeof(CubitMesh), typeof(CubitMesh)),
             (Own("BrowserVC"), typeof(ColliderData), typeof(ColliderData)), // the web page's pointer target: the hand's pointer ray finds its abilities through it (TriggerController)
             (Own("MassitToolController"), typeof(MassCreatorController), typeof(MassCreatorController)),
+            (typeof(PersonVC), typeof(RoomVC), typeof(RoomVC)), // a person's own object is its room, the head and hands inside it (RoomVC.UpdateData moves it; TeleportToolVC.Layout reads the room's parent)
             (typeof(MassitToolVC), typeof(MeshModifierVC), typeof(MeshModifierVC)), // the massing tool's handles view (MassitToolVC.Attach)
             (typeof(MassitToolVC), typeof(Animator), typeof(Animator)), // its reload animation, played when a massing ends (MassitToolVC.UpdateData)
             (typeof(MaterialVC), typeof(Collider), typeof(SphereCollider)), // the material swatch's ball, touched to take its material

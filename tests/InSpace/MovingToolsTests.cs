@@ -5,6 +5,7 @@ using Port;
 using Tests.Server;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.XR;
 using Wild;
 using Xunit;
 
@@ -161,6 +162,33 @@ namespace Tests.InSpace
             Assert.InRange(Vector3.Dot(moved, room.transform.forward), 0.3f, 1.5f); // ahead, where the arc meets the floor
             Assert.Equal(0f, moved.y, 3);
             Assert.True(teleported[0].workshop);
+        }
+
+        // 23.2 teleport with a headset: the tool hand's stick pushed ahead while the controller points ahead and down draws the
+        // arc from the hand to the floor where it points; let go, the player stands there. Nothing throws.
+        [Fact]
+        public void TeleportsWithAHeadsetAlongTheArcDrawnFromTheHand()
+        {
+            var right = Running.Headset().right;
+            var ws = run.StartInASpace();
+            var player = run.controller.playerController;
+            var hand = player.hands.hand2.transform;
+            XRRuntime.SetFeatureValue(right, CommonUsages.devicePosition, Vector3.up); // the controller's pose, in the room's space
+            XRRuntime.SetFeatureValue(right, CommonUsages.deviceRotation, Quaternion.LookRotation(Vector3.forward - Vector3.up));
+            XRRuntime.SetFeatureValue(right, CommonUsages.primary2DAxis, Vector2.up);
+            Player.Frames(3);
+
+            var line = ws.playerVC.hands.hand2.GetComponentInChildren<TeleportToolVC>()?.arc.line;
+            Assert.True(line?.positionCount > 1, "no arc is drawn while aiming");
+            var end = line.GetPosition(line.positionCount - 1);
+            Assert.True((line.GetPosition(0) - hand.position).magnitude < 1e-3f, "the arc does not start at the hand: " + line.GetPosition(0) + ", the hand at " + hand.position);
+            Assert.Equal(0f, end.y, 3); // on the floor
+            Assert.True(Vector3.Dot(end - hand.position, hand.forward) > 0.5f, "the arc does not go where the hand points: " + end);
+
+            XRRuntime.SetFeatureValue(right, CommonUsages.primary2DAxis, Vector2.zero);
+            var head = player.head.transform;
+            Assert.True(Running.Frames(() => Vector3.ProjectOnPlane(head.position - end, Vector3.up).magnitude < 0.01f, 5f), "the player is not where the arc ended: " + head.position);
+            Assert.False(run.Logged("Exception: "), "teleporting threw");
         }
     }
 }
