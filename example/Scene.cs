@@ -181,6 +181,11 @@ namespace Example
             go.AddComponent<WalkieRecorder>(); // the microphone beside the player (registers "AUDS", announces the voice format)
             go.AddComponent<AxisConstraints>(); // the axis lock a grab follows (PlayerController.axis)
             Fill(player);
+            // the head camera's object: the camera, the head and the desktop's motor on one (MrController.SetDevice finds them together;
+            // HeadController sets vrCamera's local pose as the head's, HeadMotor.position is its own local position)
+            Object.DestroyImmediate(player.head.vrCamera.gameObject); Object.DestroyImmediate(player.motor.gameObject);
+            player.head.vrCamera = player.head.gameObject.AddComponent<Camera>();
+            player.motor = Fill(player.head.gameObject.AddComponent<HeadMotor>());
             player.head.vrCamera.gameObject.AddComponent<Skybox>().material = new Material(Shader.Find("Skybox/Procedural")); // the head camera's sky (HeadController reads it)
             foreach (var c in go.GetComponents<MonoBehaviour>()) Fill(c);
             var portal = new GameObject("Portal");
@@ -281,6 +286,7 @@ namespace Example
             (typeof(AudioManagerController), typeof(AudioSource), typeof(AudioSource)),
             (typeof(Wild.Audio.Unity.DirectStreamPlayer), typeof(AudioSource), typeof(AudioSource)), // a speaker's player: the volume and settings beside it
             (typeof(HeadVC), typeof(Triggerable), typeof(Triggerable)),
+            (typeof(PersonVC), typeof(RoomVC), typeof(RoomVC)), // a person's room is his own object: RoomVC places it in the space, his head, hands and avatar with it (HeadVC.SetData poses the head in it)
             (typeof(CursorVC), typeof(Triggerable), typeof(Triggerable)), // a hand's cursor as others see it: what it touches
             (typeof(HeadController), typeof(TriggerController), typeof(TriggerController)),
             (typeof(DropdownSwitchVC), typeof(Switchable), typeof(DropdownSwitchable)),

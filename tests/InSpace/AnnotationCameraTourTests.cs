@@ -169,7 +169,7 @@ namespace Tests.InSpace
         }
 
         // 11. the tours panel ("TO"), which the camera tool hands to the other hand, shown there as a headset's user sees it
-        // (the wrist turned over) and its buttons pressed as the panel's input module presses them (UIPanelVRInputModule): the
+        // (the wrist up to the head) and its buttons pressed as the panel's input module presses them (UIPanelVRInputModule): the
         // tour button with no viewpoint starts nothing; with two it starts a presentation led by ann, the hud saying so,
         // moved on by the next button and ended; then, bob leading, the hud says a tour is on, ann is held from teleporting
         // and taken to his view, and the button (now "join") makes her a guide beside him
@@ -179,11 +179,11 @@ namespace Tests.InSpace
             var (head, left, right) = Running.Headset();
             var space = run.StartInASpace();
             var player = run.controller.playerController;
-            for (var i = 0; i < 10; i++) // the hands tracked, the left one's wrist turned over towards the head
+            for (var i = 0; i < 10; i++) // the hands tracked, the left one's wrist (its back) up towards the head above it
             {
                 XRRuntime.SetFeatureValue(head, CommonUsages.devicePosition, new Vector3(0, 1.6f, i * 0.001f));
                 XRRuntime.SetFeatureValue(left, CommonUsages.devicePosition, new Vector3(-0.2f, 1.2f, 0.3f + i * 0.01f));
-                XRRuntime.SetFeatureValue(left, CommonUsages.deviceRotation, Quaternion.Euler(0, 0, 180));
+                XRRuntime.SetFeatureValue(left, CommonUsages.deviceRotation, Quaternion.identity);
                 XRRuntime.SetFeatureValue(right, CommonUsages.devicePosition, new Vector3(0.2f, 1.2f, 0.3f + i * 0.01f));
                 Player.Frame();
             }

@@ -22,6 +22,8 @@ namespace Tests.InSpace
 
         // 14. another person comes into the space (speaking in a known voice format): announced, shown with his name and his
         //     avatar, which follows him as he walks; he leaves and is gone
+        // 22.1 his head and avatar go with his room: he walks as ann's program walks (W held 4 s, then D 2 s; her room and
+        //     head pose as her program publishes them, replayed as his), shown where she stands, his head at head height
         [Fact]
         public void AnotherPersonIsShownWithHisAvatarAndLeaves()
         {
@@ -43,10 +45,28 @@ namespace Tests.InSpace
             Assert.True(run.Both(() => entered.Count > 0), "bob's coming in was not announced");
             Assert.True(run.Both(() => person.GetComponentInChildren<LegacyAvatarVC>(true) != null), "bob has no avatar");
             Assert.True(run.Both(() => person.GetComponentInChildren<TMPro.TextMeshPro>(true)?.text == "Bob B"), "bob's name is not shown");
-            bob.UpdatePersonData("Hs", new StringSerializer { value = run.spaceId });
-            bob.UpdatePersonData("H", new DeviceSerializer { online = true, validPose = true, position = new Vector3(2f, 1.6f, 3f), rotation = Quaternion.identity });
+
+            // he walks as ann's program walks (W held 4 s, then D 2 s): what her program publishes of her room and head, sent on as his
+            Assert.True(Running.Frames(() => !ScreenUI.mainMenuOverlayed), "the menu still covers the space");
+            Port.Person ann = null;
+            Assert.True(run.Both(() => (ann = bob.GetPerson(run.port.deviceid)) != null), "bob does not see ann");
+            var walked = new[] { run.spaceId + "R", "Hs", "H" };
+            void Walk() { foreach (var k in walked) if (ann.GetData(k) is ISerializer s) bob.UpdatePersonData(k, s); }
+            var stood = run.controller.playerController.room.transform.position;
+            foreach (var (axis, seconds) in new[] { ("Vertical", 4f), ("Horizontal", 2f) }) // the Input Manager's axes W and D drive
+            {
+                InputState.SetAxis(axis, 1f);
+                var until = Time.time + seconds;
+                run.Both(() => { Walk(); return Time.time >= until; });
+                InputState.SetAxis(axis, 0f);
+            }
+            Assert.True(run.Both(() => Vector3.Distance(((RoomSerializer)ann.GetData(walked[0])).transform.position, stood) > 0.01f), "ann's room did not move");
+            Assert.InRange(((DeviceSerializer)ann.GetData("H")).position.y, 1.2f, 2f); // her head as her program publishes it: at head height in her room
+            var own = run.controller.playerController.head.transform;
             var avatar = person.GetComponentInChildren<LegacyAvatarVC>(true).ik.transform;
-            Assert.True(run.Both(() => Vector3.Distance(avatar.position, new Vector3(2f, avatar.position.y, 3f)) < 0.01f), "bob's avatar did not follow him: " + avatar.position);
+            Assert.True(run.Both(() => { Walk(); return Vector3.Distance(person.head.transform.position, own.position) < 0.01f; }), "bob's head is not where he walked: " + person.head.transform.position + ", ann's at " + own.position);
+            Assert.InRange(person.head.transform.position.y - person.roomVC.transform.position.y, 1.2f, 2f); // at head height above his floor
+            Assert.True(run.Both(() => Vector3.Distance(avatar.position, new Vector3(own.position.x, person.roomVC.transform.position.y, own.position.z)) < 0.01f), "bob's avatar did not follow him: " + avatar.position + ", his head at " + own.position);
 
             bob.LeaveSpace();
             Assert.True(run.Both(() => !ws.people.players.ContainsKey(bob.deviceid)), "bob is still shown after leaving");
