@@ -324,7 +324,7 @@ namespace Example
             (typeof(AudioManagerController), typeof(AudioSource), typeof(AudioSource)),
             (typeof(Wild.Audio.Unity.DirectStreamPlayer), typeof(AudioSource), typeof(AudioSource)), // a speaker's player: the volume and settings beside it
             (typeof(HeadVC), typeof(Triggerable), typeof(Triggerable)),
-            (typeof(PersonVC), typeof(RoomVC), typeof(RoomVC)), // a person's room is his own object: RoomVC places it in the space, his head, hands and avatar with it (HeadVC.SetData poses the head in it)
+            (typeof(PersonVC), typeof(RoomVC), typeof(RoomVC)), // a person's room is his own object: RoomVC places it in the space, his head, hands and avatar with it (HeadVC.SetData poses the head in it; TeleportToolVC.Layout reads the room's parent)
             (typeof(CursorVC), typeof(Triggerable), typeof(Triggerable)), // a hand's cursor as others see it: what it touches
             (typeof(HeadController), typeof(TriggerController), typeof(TriggerController)),
             (typeof(DropdownSwitchVC), typeof(Switchable), typeof(DropdownSwitchable)),
@@ -352,7 +352,6 @@ namespace Example
             (typeof(CubitVC), typeof(CubitMesh), typeof(CubitMesh)),
             (Own("BrowserVC"), typeof(ColliderData), typeof(ColliderData)), // the web page's pointer target: the hand's pointer ray finds its abilities through it (TriggerController)
             (Own("MassitToolController"), typeof(MassCreatorController), typeof(MassCreatorController)),
-            (typeof(PersonVC), typeof(RoomVC), typeof(RoomVC)), // a person's own object is its room, the head and hands inside it (RoomVC.UpdateData moves it; TeleportToolVC.Layout reads the room's parent)
             (typeof(MassitToolVC), typeof(MeshModifierVC), typeof(MeshModifierVC)), // the massing tool's handles view (MassitToolVC.Attach)
             (typeof(MassitToolVC), typeof(Animator), typeof(Animator)), // its reload animation, played when a massing ends (MassitToolVC.UpdateData)
             (typeof(MaterialVC), typeof(Collider), typeof(SphereCollider)), // the material swatch's ball, touched to take its material
