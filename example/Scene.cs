@@ -35,6 +35,8 @@ namespace Example
             UnityEngine.StandIn.Layers.Set(8, "BaseSpace");
             UnityEngine.StandIn.Layers.Set(9, "Wall");
             for (var i = 10; i < 32; i++) UnityEngine.StandIn.Layers.Set(i, "x" + i); // the layers handed out to spaces
+            UnityEngine.StandIn.InputState.DefineAxis("Horizontal", KeyCode.A, KeyCode.D); // the Input Manager's walking axes (KeyboardInputController)
+            UnityEngine.StandIn.InputState.DefineAxis("Vertical", KeyCode.S, KeyCode.W);
             var pipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
             pipeline.name = "UniversalRP";
             GraphicsSettings.renderPipelineAsset = pipeline;

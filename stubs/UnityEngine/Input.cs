@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Input, KeyCode and Cursor: there are no devices; the state is what a host
 // sets through UnityEngine.StandIn.InputState (keys, buttons, axes, mouse, touch count). A key pressed between two
-// frames is "down" during the next frame only, as Unity reports it.
+// frames is "down" during the next frame only, as Unity reports it. The Input Manager's key axes (project settings,
+// given by the host) read their keys: -1, 0 or 1, unsmoothed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -68,6 +69,7 @@ namespace UnityEngine.StandIn
         static readonly Dictionary<KeyCode, (bool held, int downFrame, int upFrame)> keys = new Dictionary<KeyCode, (bool, int, int)>();
         static readonly Dictionary<string, (bool held, int downFrame, int upFrame)> buttons = new Dictionary<string, (bool, int, int)>();
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
+        static readonly Dictionary<string, (KeyCode negative, KeyCode positive)> keyAxes = new Dictionary<string, (KeyCode, KeyCode)>();
         static (Vector2 delta, int frame) scroll;
 
         public static Vector3 mousePosition { get; set; }
@@ -83,6 +85,7 @@ namespace UnityEngine.StandIn
         public static void PressButton(string name) { if (!Held(name)) buttons[name] = (true, NextFrame, -1); }
         public static void ReleaseButton(string name) { if (Held(name)) buttons[name] = (false, buttons[name].downFrame, NextFrame); }
         public static void SetAxis(string name, float value) => axes[name] = value;
+        public static void DefineAxis(string name, KeyCode negative, KeyCode positive) => keyAxes[name] = (negative, positive); // the Input Manager's
         public static void Scroll(Vector2 delta) => scroll = (delta, NextFrame);
         public static void Reset()
         {
@@ -96,7 +99,8 @@ namespace UnityEngine.StandIn
         internal static bool Held(string b) => buttons.TryGetValue(b, out var s) && s.held;
         internal static bool Down(string b) => buttons.TryGetValue(b, out var s) && s.downFrame == Time.frameCount;
         internal static bool Up(string b) => buttons.TryGetValue(b, out var s) && s.upFrame == Time.frameCount;
-        internal static float Axis(string name) => axes.TryGetValue(name, out var v) ? v : 0f;
+        internal static float Axis(string name) => axes.TryGetValue(name, out var v) ? v
+            : keyAxes.TryGetValue(name, out var k) ? (Held(k.positive) ? 1f : 0f) - (Held(k.negative) ? 1f : 0f) : 0f;
         internal static Vector2 ScrollThisFrame => scroll.frame == Time.frameCount ? scroll.delta : Vector2.zero;
     }
 }

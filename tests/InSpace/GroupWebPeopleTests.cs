@@ -53,12 +53,12 @@ namespace Tests.InSpace
             var walked = new[] { run.spaceId + "R", "Hs", "H" };
             void Walk() { foreach (var k in walked) if (ann.GetData(k) is ISerializer s) bob.UpdatePersonData(k, s); }
             var stood = run.controller.playerController.room.transform.position;
-            foreach (var (axis, seconds) in new[] { ("Vertical", 4f), ("Horizontal", 2f) }) // the Input Manager's axes W and D drive
+            foreach (var (key, seconds) in new[] { (KeyCode.W, 4f), (KeyCode.D, 2f) })
             {
-                InputState.SetAxis(axis, 1f);
+                InputState.Press(key);
                 var until = Time.time + seconds;
                 run.Both(() => { Walk(); return Time.time >= until; });
-                InputState.SetAxis(axis, 0f);
+                InputState.Release(key);
             }
             Assert.True(run.Both(() => Vector3.Distance(((RoomSerializer)ann.GetData(walked[0])).transform.position, stood) > 0.01f), "ann's room did not move");
             Assert.InRange(((DeviceSerializer)ann.GetData("H")).position.y, 1.2f, 2f); // her head as her program publishes it: at head height in her room
