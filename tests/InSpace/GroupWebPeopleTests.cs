@@ -60,7 +60,7 @@ namespace Tests.InSpace
                 run.Both(() => { Walk(); return Time.time >= until; });
                 InputState.Release(key);
             }
-            Assert.True(run.Both(() => Vector3.Distance(((RoomSerializer)ann.GetData(walked[0])).transform.position, stood) > 0.01f), "ann's room did not move");
+            Assert.True(run.Both(() => Vector3.Distance(((RoomSerializer)ann.GetData(walked[0])).transform.position, stood) > 0.5f), "ann's room did not move from " + stood);
             Assert.InRange(((DeviceSerializer)ann.GetData("H")).position.y, 1.2f, 2f); // her head as her program publishes it: at head height in her room
             var own = run.controller.playerController.head.transform;
             var avatar = person.GetComponentInChildren<LegacyAvatarVC>(true).ik.transform;

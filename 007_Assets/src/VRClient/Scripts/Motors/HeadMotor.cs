@@ -312,15 +312,15 @@ namespace Wild {
       if (roomTransform.position != targetPos) {
         switch (smoothingMode) {
           case SmoothingMode.None:
-            player.room.TeleportRoom(targetPos, roomTransform.rotation);
+            player.room.TeleportRoom(targetPos, roomTransform.rotation, false);
             break;
           case SmoothingMode.Exponential:
             var lambdaF = Mathf.Pow(0.050000012f, 100);
             var t = 1 - Mathf.Pow(lambdaF, Time.deltaTime);
-            player.room.TeleportRoom(Vector3.Lerp(roomTransform.position, targetPos, t), roomTransform.rotation);
+            player.room.TeleportRoom(Vector3.Lerp(roomTransform.position, targetPos, t), roomTransform.rotation, false);
             break;
           case SmoothingMode.Legacy:
-            player.room.TeleportRoom(Vector3.Lerp(roomTransform.position, targetPos, Time.deltaTime * moveLerpMod), roomTransform.rotation);
+            player.room.TeleportRoom(Vector3.Lerp(roomTransform.position, targetPos, Time.deltaTime * moveLerpMod), roomTransform.rotation, false);
             break;
         }      }
 
