@@ -398,6 +398,8 @@ namespace Example
             (typeof(WildAssets), "protoUIViewVC", Own("GeneralSettingsUIBinding")), // the nav bar's settings panel: the general settings
             (typeof(WildAssets), "vrGrabSettingsUIViewVC", Own("GrabSettingsUIBinding")), // the massing tool's settings panel ("GS", MassitToolController.Attach): the grab settings
             (typeof(WildAssets), "measureToolSettingsVC", Own("MeasureUIBinding")), // the measure tool's settings panel ("MTS", MeasureToolController.Attach)
+            (typeof(WildAssets), "vrPaintUIViewVC", Own("PaintUIBinding")), // the paint tool's settings panel ("PA", PaintToolController.Attach): its swatches
+            (typeof(WildAssets), "vrSketchUIViewVC", Own("SketchUIBinding")), // the sketch tool's settings panel ("SK", SketchToolController.Attach): its colours and modes
             (typeof(ToolVC), "trackpadUITemplate", typeof(Wild.VRUI.ToolUI2VC)), // a tool's buttons on a headset controller's trackpad or joystick (ToolVC.SpawnUIForController)
             (typeof(ToolVC), "joystickUITemplate", typeof(Wild.VRUI.ToolUI2VC)),
             (typeof(MeshModifierVC), "graphics", typeof(MeshModifierTriggerable)), // the handles' graphics, touched by the hand (MeshModifierVC.Init inits their Triggerable)

@@ -117,6 +117,43 @@ namespace Tests.InSpace
             Assert.Single(Sketches());
         }
 
+        // 23.1 the paint and sketch tools with a headset (as the massing and measure tools in ToolEditTests): Pa chosen on the tool
+        //      belt (quick access), the hand touching a cube and pulling the trigger paints it in the panel's swatch; St chosen
+        //      after it, the trigger held while the controller moves draws a stroke that reaches the server; the tool changes
+        //      again. Nothing throws (their settings panels, PA and SK, are shown on the other hand).
+        [Fact]
+        public void PaintsAndSketchesWithAHeadset()
+        {
+            var (_, left, right) = Running.Headset();
+            Content block = null;
+            var ws = run.StartInASpace(r => block = r.Make(new CubeUpdate(), "Block"));
+            Assert.True(Running.Frames(() => ws.FindObject(block.id) is CubitVC), "the cube has no view");
+            void Pose(UnityEngine.XR.InputDevice d, Vector3 at) => XRRuntime.SetFeatureValue(d, UnityEngine.XR.CommonUsages.devicePosition, at); // in the room's space
+            void Hold(bool on) { XRRuntime.SetFeatureValue(right, UnityEngine.XR.CommonUsages.trigger, on ? 1f : 0f); Player.Frames(2); }
+            var at = new Vector3(0.2f, 1f, 0.3f);
+            Pose(left, new Vector3(-0.2f, 1f, 0.3f)); Pose(right, at); // the controllers tracked: their hands are shown
+
+            run.Choose("Pa", Tool.Type.PAINT, right);
+            Assert.True(run.controller.TryGetInterface<IPaintController>("PA", out var swatches), "the paint tool has no panel");
+            swatches.colorIndex.Value = 2; // the panel's third swatch
+            var chosen = run.controller.playerController.room.materialPack.currentColor;
+            var view = ws.FindObject(block.id);
+            run.Touch(view);
+            Hold(true); Hold(false);
+            Assert.True(Running.Frames(() => run.Served(block.id) is ContentPainted p && Same(p.color, chosen), 10f), "the paint did not reach the server");
+            run.Touch(view, false);
+
+            run.Choose("St", Tool.Type.SKETCH, right);
+            XRRuntime.SetFeatureValue(right, UnityEngine.XR.CommonUsages.trigger, 1f);
+            Assert.True(Running.Frames(() => Sketches().Length == 1 && run.Served(Sketches()[0].id) != null), "the stroke was not started at the server");
+            for (var i = 1; i <= 5; i++) { Pose(right, at + new Vector3(0.05f * i, 0.02f * i, 0)); Running.Frames(() => false, 0.1f); }
+            Hold(false);
+            var sketch = Sketches()[0];
+            Assert.True(Running.Frames(() => run.Served(sketch.id) is SketchMesh m && m.state == SketchMeshUpdate.SketchState.End && m.vertices.points.Count > 2, 10f), "the finished stroke did not reach the server");
+            run.Choose("Ma", Tool.Type.MASSIT, right);
+            Assert.False(run.Logged("Exception: "), "the tools threw");
+        }
+
         // the hand held at a point, pointing at another (the measure tool casts from its ray frame, on the hand)
         void Point(Vector3 from, Vector3 at)
         {

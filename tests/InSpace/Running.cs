@@ -106,6 +106,21 @@ namespace Tests.InSpace
             Player.Frames(2);
         }
 
+        // a tool chosen on the tool belt with a headset on: quick access opened, the tool hand touching the tool's item and its
+        // controller's trigger pulled and let go; then the item put away (it stays touched no more: Triggerable.FixedUpdate)
+        public void Choose(string key, Tool.Type tool, InputDevice right)
+        {
+            port.msg.Send("ws_quickAccess");
+            Player.Frames(2);
+            var item = MovingToolsTests.FindItem(key);
+            Touch(item);
+            foreach (var pulled in new[] { 1f, 0f }) { XRRuntime.SetFeatureValue(right, CommonUsages.trigger, pulled); Player.Frames(2); }
+            var hand = controller.playerController.hands.hand2;
+            port.msg.Send<IAbility, Triggerable>(Wildspace.Events.TriggerExit + hand.tool.rootCursor.id, item, null);
+            Player.Frames(2);
+            Assert.Equal(tool, ((ToolBodyController)hand.tool).attachedToolType);
+        }
+
         public void Trigger(InputEvent.Action action, float value = 1f, VR.DeviceType hand = ToolHand)
         {
             port.msg.Send<InputEvent, VR.DeviceType>(Wildspace.Events.Input + (int)hand, new Axis1InputEvent(InputEvent.Source.Trigger, action, action == InputEvent.Action.Up ? 0f : value), hand);

@@ -163,22 +163,10 @@ namespace Tests.InSpace
             var room = hand.room.transform;
             void Pose(InputDevice d, Vector3 at, Vector3 look) { XRRuntime.SetFeatureValue(d, CommonUsages.devicePosition, room.InverseTransformPoint(at)); XRRuntime.SetFeatureValue(d, CommonUsages.deviceRotation, Quaternion.LookRotation(room.InverseTransformDirection(look))); }
             void Hold(InputDevice d, bool on) { XRRuntime.SetFeatureValue(d, CommonUsages.trigger, on ? 1f : 0f); Player.Frames(2); }
-            void Choose(string key, Tool.Type tool)
-            {
-                run.port.msg.Send("ws_quickAccess");
-                Player.Frames(2);
-                var item = MovingToolsTests.FindItem(key);
-                run.Touch(item);
-                Hold(right, true);
-                Hold(right, false);
-                run.port.msg.Send<IAbility, Triggerable>(Wildspace.Events.TriggerExit + hand.tool.rootCursor.id, item, null); // put away, the item stays touched no more (Triggerable.FixedUpdate)
-                Player.Frames(2);
-                Assert.Equal(tool, ((ToolBodyController)hand.tool).attachedToolType);
-            }
             Distance[] Distances() => run.port.FindContent(run.spaceId).children.OfType<Distance>().ToArray();
             Content3d[] Cubes() => run.port.FindContent(run.spaceId).children.OfType<Cube>().Where(c => c.id != west.id && c.id != east.id).ToArray();
 
-            Choose("Ma", Tool.Type.MASSIT);
+            run.Choose("Ma", Tool.Type.MASSIT, right);
             var start = room.TransformPoint(new Vector3(0.1f, 1f, 0.3f));
             Pose(left, start - new Vector3(0.1f, 0.1f, 0.1f), Vector3.forward);
             Pose(right, start, Vector3.forward);
@@ -191,7 +179,7 @@ namespace Tests.InSpace
             Assert.True(Running.Frames(() => Cubes().Length == 1 && run.Served(Cubes()[0].id) is Cube), "no cube was massed");
             output.WriteLine("massed " + Cubes()[0].position + " " + Cubes()[0].scale);
 
-            Choose("Mts", Tool.Type.MEASURE);
+            run.Choose("Mts", Tool.Type.MEASURE, right);
             var w = ws.FindObject(west.id).transform.position; var e = ws.FindObject(east.id).transform.position;
             Pose(right, (w + e) / 2, w - e); // between the cubes, pointing at west's face
             Player.Frames(2);
@@ -200,7 +188,7 @@ namespace Tests.InSpace
             Hold(right, true); Hold(right, false);
             var d = Distances()[0];
             Assert.True(Running.Frames(() => run.Served(d.id) is Distance s && Mathf.Abs(s.length - 2.5f) < 1e-3f, 10f), "the measurement did not reach the server");
-            Choose("Ma", Tool.Type.MASSIT); // and changed again
+            run.Choose("Ma", Tool.Type.MASSIT, right); // and changed again
             Assert.False(run.Logged("Exception: "), "the tools threw");
         }
 
