@@ -622,7 +622,7 @@ namespace Example
                     _ => t.ToString()[0] + t.ToString().Substring(1).ToLowerInvariant() + "Tool" } + suffix;
                 var tool = (T)Add(Template(name), Own(name));
                 Set(tool, "_type", t);
-                if (tool is VRToolController || tool is VRToolVC) // a hand's cursor (ToolController.Attach, ToolVC.Init find it)
+                if (tool is VRToolController || tool is VRToolVC || tool is DesktopToolController) // a hand's cursor, the desktop tool's the mouse's (ToolController.Attach, ToolVC.Init find it; the head hands none, DeviceController.AttachTool; DesktopTeleportController aims it)
                 {
                     var cursor = new GameObject("Cursor");
                     cursor.transform.SetParent(tool.transform, false);
