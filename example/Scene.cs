@@ -124,6 +124,15 @@ namespace Example
         {
             var screen = Template("ScreenController", typeof(RectTransform)).AddComponent<ScreenController>();
             Fill(screen);
+            // the screen is an overlay canvas with its raycaster; behind the rest, the 3D view: a blank image over the
+            // whole window whose View3DUIHandler says when the pointer enters or leaves it ("ws_mouseinview": HeadMotor, DesktopTeleportController)
+            screen.gameObject.AddComponent<Canvas>();
+            screen.gameObject.AddComponent<GraphicRaycaster>();
+            var view = new GameObject("View3D", typeof(RectTransform), typeof(Image), Own("View3DUIHandler"));
+            view.transform.SetParent(screen.transform, false);
+            view.transform.SetAsFirstSibling();
+            var rt = (RectTransform)view.transform; rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero;
+            view.GetComponent<Image>().color = Color.clear;
             return screen.gameObject;
         }
 

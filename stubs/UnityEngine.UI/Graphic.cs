@@ -1,7 +1,9 @@
-// Stand-in for UnityEngine.UI's graphics (Graphic, MaskableGraphic, Image, RawImage, Text) and
-// GraphicRegistry: nothing is drawn; colour, sprite/texture and fill are stored and read back, the
-// graphics of a canvas are found from the hierarchy in drawing order, and raycasts hit enabled graphics.
+// Stand-in for UnityEngine.UI's graphics (Graphic, MaskableGraphic, Image, RawImage, Text),
+// GraphicRegistry and GraphicRaycaster: nothing is drawn; colour, sprite/texture and fill are stored and read
+// back, the graphics of a canvas are found from the hierarchy in drawing order, and raycasts hit enabled graphics;
+// a canvas's GraphicRaycaster gives the event system the graphics under the pointer, front first.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -67,6 +69,39 @@ namespace UnityEngine.UI
             foreach (var g in canvas.GetComponentsInChildren<Graphic>())
                 if (g.IsActive() && g.canvas == canvas) result.Add(g);
             return result;
+        }
+    }
+
+    // a canvas's raycaster: its raycast-target graphics whose rect holds the pointer (on the screen for an overlay
+    // canvas, else where the event camera's ray meets the graphic), the one drawn last first
+    [RequireComponent(typeof(Canvas))]
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        public override Camera eventCamera { get { var c = GetComponent<Canvas>(); return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera; } }
+
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        {
+            var canvas = GetComponent<Canvas>();
+            if (canvas == null) return;
+            var cam = eventCamera;
+            var hits = new List<Graphic>();
+            foreach (var g in GraphicRegistry.GetGraphicsForCanvas(canvas))
+                if (g.raycastTarget && !g.canvasRenderer.cull && Contains(g.rectTransform, eventData.position, cam) && g.Raycast(eventData.position, cam)) hits.Add(g);
+            foreach (var g in hits.OrderByDescending(g => g.depth))
+                resultAppendList.Add(new RaycastResult { gameObject = g.gameObject, module = this, depth = g.depth, sortingLayer = canvas.sortingLayerID, sortingOrder = canvas.sortingOrder, screenPosition = eventData.position, index = resultAppendList.Count });
+        }
+
+        static bool Contains(RectTransform rt, Vector2 screen, Camera cam)
+        {
+            var world = new Vector3(screen.x, screen.y, rt.position.z);
+            if (cam != null)
+            {
+                var ray = cam.ScreenPointToRay(screen);
+                if (!new Plane(rt.rotation * Vector3.back, rt.position).Raycast(ray, out var distance)) return false;
+                world = ray.GetPoint(distance);
+            }
+            var local = rt.InverseTransformPoint(world);
+            return rt.rect.Contains(new Vector2(local.x, local.y));
         }
     }
 }

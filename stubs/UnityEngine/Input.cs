@@ -90,7 +90,7 @@ namespace UnityEngine.StandIn
         public static void Reset()
         {
             keys.Clear(); buttons.Clear(); axes.Clear();
-            touchCount = 0; scroll = default;
+            touchCount = 0; scroll = default; mousePosition = default;
         }
 
         internal static bool Held(KeyCode k) => keys.TryGetValue(k, out var s) && s.held;

@@ -190,5 +190,38 @@ namespace Tests.InSpace
             Assert.True(Running.Frames(() => Vector3.ProjectOnPlane(head.position - end, Vector3.up).magnitude < 0.01f, 5f), "the player is not where the arc ended: " + head.position);
             Assert.False(run.Logged("Exception: "), "teleporting threw");
         }
+
+        // 23.3 the desktop's mouse teleport: the mouse comes into the window over the 3D view (the event system tells the
+        // program it is in the view) and double-clicks the floor ahead and to the right: the player stands where it clicked.
+        // The head's desktop tool has its cursor: nothing is logged about a missing root cursor at the space's entry.
+        [Fact]
+        public void TeleportsWhereTheMouseDoubleClicksTheFloor()
+        {
+            InputState.mousePosition = new Vector3(-1, -1); // outside the window
+            run.StartInASpace();
+            Assert.True(Running.Frames(() => !ScreenUI.mainMenuOverlayed), "the menu still covers the space");
+            var player = run.controller.playerController;
+            var room = player.room;
+            var teleported = new List<(bool workshop, float scale)>();
+            run.port.msg.Add<bool, float>("ws_ptel_", (w, s) => teleported.Add((w, s)));
+            var inView = new List<bool>();
+            run.port.msg.Add<bool>("ws_mouseinview", inView.Add);
+            var from = room.transform.position;
+
+            InputState.mousePosition = new Vector3(Screen.width * 0.7f, Screen.height * 0.2f);
+            Player.Frames(2);
+            Assert.Equal(new[] { true }, inView);
+            var aim = player.head.vrCamera.ScreenPointToRay(InputState.mousePosition);
+            new Plane(Vector3.up, Vector3.zero).Raycast(aim, out var d);
+            var reach = Vector3.ProjectOnPlane(aim.direction * d, Vector3.up); // to where the mouse's ray meets the floor
+            Key(KeyCode.Mouse0); Key(KeyCode.Mouse0);
+            Assert.True(Running.Frames(() => teleported.Count > 0), "the double click moved nothing");
+            var moved = room.transform.position - from;
+            Assert.Equal(0f, moved.y, 3);
+            Assert.InRange(Vector3.Angle(moved, reach), 0f, 2f); // towards where the mouse points
+            Assert.InRange(moved.magnitude, reach.magnitude * 0.5f, reach.magnitude * 1.05f); // the arc from the eye lands a little short of the ray
+            Assert.False(run.Logged("no root cursor"), "the desktop tool has no cursor");
+            Assert.False(run.Logged("Exception: "), "teleporting threw");
+        }
     }
 }
