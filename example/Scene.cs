@@ -37,6 +37,8 @@ namespace Example
             for (var i = 10; i < 32; i++) UnityEngine.StandIn.Layers.Set(i, "x" + i); // the layers handed out to spaces
             UnityEngine.StandIn.InputState.DefineAxis("Horizontal", KeyCode.A, KeyCode.D); // the Input Manager's walking axes (KeyboardInputController)
             UnityEngine.StandIn.InputState.DefineAxis("Vertical", KeyCode.S, KeyCode.W);
+            UnityEngine.StandIn.InputState.DefineMouseAxis("Mouse X", 0, 0.1f); // and its mouse axes (KeyboardInputController, HeadMotor: mouse look)
+            UnityEngine.StandIn.InputState.DefineMouseAxis("Mouse Y", 1, 0.1f);
             var pipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
             pipeline.name = "UniversalRP";
             GraphicsSettings.renderPipelineAsset = pipeline;

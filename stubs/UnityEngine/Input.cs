@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Input, KeyCode and Cursor: there are no devices; the state is what a host
 // sets through UnityEngine.StandIn.InputState (keys, buttons, axes, mouse, touch count). A key pressed between two
-// frames is "down" during the next frame only, as Unity reports it. The Input Manager's key axes (project settings,
-// given by the host) read their keys: -1, 0 or 1, unsmoothed.
+// frames is "down" during the next frame only, as Unity reports it. The Input Manager's axes (project settings, given
+// by the host): a key axis reads its keys (-1, 0 or 1, unsmoothed), a mouse axis the pointer's move since the last frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -70,6 +70,8 @@ namespace UnityEngine.StandIn
         static readonly Dictionary<string, (bool held, int downFrame, int upFrame)> buttons = new Dictionary<string, (bool, int, int)>();
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         static readonly Dictionary<string, (KeyCode negative, KeyCode positive)> keyAxes = new Dictionary<string, (KeyCode, KeyCode)>();
+        static readonly Dictionary<string, (int axis, float sensitivity)> mouseAxes = new Dictionary<string, (int, float)>();
+        static Vector3 mouseBefore, mouseMove;
         static (Vector2 delta, int frame) scroll;
 
         public static Vector3 mousePosition { get; set; }
@@ -86,12 +88,16 @@ namespace UnityEngine.StandIn
         public static void ReleaseButton(string name) { if (Held(name)) buttons[name] = (false, buttons[name].downFrame, NextFrame); }
         public static void SetAxis(string name, float value) => axes[name] = value;
         public static void DefineAxis(string name, KeyCode negative, KeyCode positive) => keyAxes[name] = (negative, positive); // the Input Manager's
+        public static void DefineMouseAxis(string name, int axis, float sensitivity) => mouseAxes[name] = (axis, sensitivity);
         public static void Scroll(Vector2 delta) => scroll = (delta, NextFrame);
         public static void Reset()
         {
             keys.Clear(); buttons.Clear(); axes.Clear();
-            touchCount = 0; scroll = default; mousePosition = default;
+            touchCount = 0; scroll = default; mousePosition = mouseBefore = mouseMove = default;
         }
+
+        // a frame begins: the pointer's move since the last one
+        internal static void NewFrame() { mouseMove = mousePosition - mouseBefore; mouseBefore = mousePosition; }
 
         internal static bool Held(KeyCode k) => keys.TryGetValue(k, out var s) && s.held;
         internal static bool Down(KeyCode k) => keys.TryGetValue(k, out var s) && s.downFrame == Time.frameCount;
@@ -100,7 +106,8 @@ namespace UnityEngine.StandIn
         internal static bool Down(string b) => buttons.TryGetValue(b, out var s) && s.downFrame == Time.frameCount;
         internal static bool Up(string b) => buttons.TryGetValue(b, out var s) && s.upFrame == Time.frameCount;
         internal static float Axis(string name) => axes.TryGetValue(name, out var v) ? v
-            : keyAxes.TryGetValue(name, out var k) ? (Held(k.positive) ? 1f : 0f) - (Held(k.negative) ? 1f : 0f) : 0f;
+            : keyAxes.TryGetValue(name, out var k) ? (Held(k.positive) ? 1f : 0f) - (Held(k.negative) ? 1f : 0f)
+            : mouseAxes.TryGetValue(name, out var m) ? mouseMove[m.axis] * m.sensitivity : 0f;
         internal static Vector2 ScrollThisFrame => scroll.frame == Time.frameCount ? scroll.delta : Vector2.zero;
     }
 }

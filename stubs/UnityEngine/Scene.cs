@@ -248,6 +248,7 @@ namespace UnityEngine
         internal static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
+            StandIn.InputState.NewFrame();
             // Start before a behaviour's first Update: those made during another's Start are started in this pass too
             for (var more = true; more;)
             {

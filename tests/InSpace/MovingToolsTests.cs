@@ -223,5 +223,25 @@ namespace Tests.InSpace
             Assert.False(run.Logged("no root cursor"), "the desktop tool has no cursor");
             Assert.False(run.Logged("Exception: "), "teleporting threw");
         }
+
+        // the desktop's mouse look: the left button held over the 3D view and the mouse drawn to the right turns the head
+        // to the right (the Input Manager's mouse axes, KeyboardInputController's mouse movement, HeadMotor.Look)
+        [Fact]
+        public void TheMouseHeldOverTheViewTurnsTheHead()
+        {
+            InputState.mousePosition = new Vector3(-1, -1); // outside the window
+            run.StartInASpace();
+            Assert.True(Running.Frames(() => !ScreenUI.mainMenuOverlayed), "the menu still covers the space");
+            var head = run.controller.playerController.head.transform;
+            InputState.mousePosition = new Vector3(Screen.width * 0.2f, Screen.height * 0.2f); // over the view, clear of the screen's panels
+            Player.Frames(2);
+            var yaw = head.eulerAngles.y;
+            InputState.Press(KeyCode.Mouse0);
+            Player.Frames(2);
+            for (var i = 0; i < 20; i++) { InputState.mousePosition += new Vector3(10, 0); Player.Frames(1); }
+            InputState.Release(KeyCode.Mouse0);
+            Player.Frames(60);
+            Assert.InRange(Mathf.DeltaAngle(yaw, head.eulerAngles.y), 5f, 90f);
+        }
     }
 }
