@@ -92,6 +92,8 @@ namespace Example
             controller.globalAssets.deviceModelTemplates = new[] { "Oculus", "Vive", "WMR" } // a headset's hand controllers as others see them, by VR.ControllerModel
                 .Select(m => Fill(Template(m + "Controller").AddComponent<ControllerModelVC>()).gameObject).ToArray();
             controller.globalAssets.customAvatarParts = AvatarParts();
+            controller.globalAssets.centralMenuItems.centralMenuItems.AddRange(new[] { ("CM.Settings", "Settings"), ("CM.People", "People"), ("CM.Library", "Library"), ("CM.Tools", "Tools"), // the central menu's items, by the ids
+                ("CM.Avatar", "Avatar"), ("CM.Workshop", "Workshop"), ("CM.ExitSpace", "Exit") }.Select(i => new CentralMenuItem { id = i.Item1, name = i.Item2 })); // CentralMenuUIBinding.BindMenuItems binds (no icons)
             controller.xrAssets = Assets(ScriptableObject.CreateInstance<IxmeViaAssets>());
             controller.xrAssets.xrPluginTrackedDevices = XRTrackedDevicesTemplate();
 
@@ -187,6 +189,7 @@ namespace Example
                 if (go.GetComponent(t) == null) go.AddComponent(t); // those PlayerController requires are there already
             go.AddComponent<WalkieRecorder>(); // the microphone beside the player (registers "AUDS", announces the voice format)
             go.AddComponent<AxisConstraints>(); // the axis lock a grab follows (PlayerController.axis)
+            go.AddComponent<CentralMenuController>(); // the headset's central menu beside the player (PlayerController.Init: centralMenuController; the controller's menu button, VRToolController.OnInputEvent)
             Fill(player);
             // the head camera's object: the camera, the head and the desktop's motor on one (MrController.SetDevice finds them together;
             // HeadController sets vrCamera's local pose as the head's, HeadMotor.position is its own local position)
@@ -374,6 +377,9 @@ namespace Example
             (typeof(PortalView), typeof(MeshDeformer), typeof(MeshDeformer)), // the portal's face, bent as the head goes through
             (Own("UIViewBinder"), Own("UIViewPrefab"), Own("UIViewVC")), // a panel's binding beside its view
             (Own("FrameItem"), Own("UIViewPrefab"), Own("UIViewPrefab")),
+            (Own("DropdownItemVC"), Own("UIViewPrefab"), Own("UIViewPrefab")), // a dropdown's item (the audio settings' microphones), bound as an instance of its page and pressed as a panel button (DropdownVC.BuildDropdownList)
+            (Own("DropdownItemVC"), Own("UIPanelButtonVC"), Own("UIPanelButtonVC")),
+            (Own("CollaboratorItem"), Own("UIViewPrefab"), Own("UIViewPrefab")), // a person's item bound as an instance of the people page (CollaboratorsUIBinding.SyncCollaboratorsItems)
             (Own("SimpleRadioButtonWidgetVC"), Own("UIViewPrefab"), Own("UIViewPrefab")), // a tile or swatch bound as an instance of its page (AvatarCategoryPage.InstantiateTiles, CentralMenuUIBinding)
         };
 
@@ -400,6 +406,11 @@ namespace Example
             (typeof(WildAssets), "measureToolSettingsVC", Own("MeasureUIBinding")), // the measure tool's settings panel ("MTS", MeasureToolController.Attach)
             (typeof(WildAssets), "vrPaintUIViewVC", Own("PaintUIBinding")), // the paint tool's settings panel ("PA", PaintToolController.Attach): its swatches
             (typeof(WildAssets), "vrSketchUIViewVC", Own("SketchUIBinding")), // the sketch tool's settings panel ("SK", SketchToolController.Attach): its colours and modes
+            (typeof(WildAssets), "vrCentralMenuUIViewVC", Own("CentralMenuUIBinding")), // the headset's central menu ("CM", CentralMenuController): its items, beside its view
+            (Own("CentralMenuUIBinding"), "centralMenuButtonPrefab", Own("SimpleRadioButtonWidgetVC")), // a central menu item, a button on the panel (CentralMenuUIBinding.InitializeMenuItems)
+            (typeof(WildAssets), "vrSettingsUIViewVC", Own("SettingsUIBinding")), // the central menu's settings page ("VRS", CentralMenuController.OnToggleSettings): its tabs
+            (typeof(WildAssets), "vrCollaboratorsUIViewVC", Own("CollaboratorsUIBinding")), // the central menu's people page ("VRC", CentralMenuController.OnTogglePeople): the people in the space
+            (Own("CollaboratorsUIBinding"), "collaboratorItem", Own("CollaboratorItem")), // a person's item in the people page, copied from a prefab of its own
             (typeof(ToolVC), "trackpadUITemplate", typeof(Wild.VRUI.ToolUI2VC)), // a tool's buttons on a headset controller's trackpad or joystick (ToolVC.SpawnUIForController)
             (typeof(ToolVC), "joystickUITemplate", typeof(Wild.VRUI.ToolUI2VC)),
             (typeof(MeshModifierVC), "graphics", typeof(MeshModifierTriggerable)), // the handles' graphics, touched by the hand (MeshModifierVC.Init inits their Triggerable)
@@ -577,6 +588,21 @@ namespace Example
                         item.transform.SetParent(((Component)Own("GeneralSettingsUIBinding").GetField(group, Fields).GetValue(component)).transform, false);
                         Set(Add(item, Own("RadioItemEventVC")), "useChildIndexValue", true);
                     }
+            if (component.GetType() == Own("CentralMenuUIBinding") && Own("CentralMenuUIBinding").GetField("centralMenuButtonPrefab", Fields).GetValue(component) is GameObject menuItem && menuItem.GetComponent(Own("UIPanelButtonVC")) == null) // a central menu item is pressed as a panel button (CentralMenuUIBinding.BindMenuItemButtonVC)
+                Fill(Add(menuItem, Own("UIPanelButtonVC"), depth), depth - 1);
+            if (component.GetType() == Own("SettingsUIBinding") && Own("SettingsUIBinding").GetField("settingsMenu", Fields).GetValue(component) is Component tabs && tabs.transform.childCount == 0) // the settings page's tabs (RadioGroupVC takes its items as it wakes) and the pages its switch shows, parts of the page: the general and the audio settings (AudioSettingsUIBinding is shown nowhere else)
+            {
+                var pages = (Component)Own("SettingsUIBinding").GetField("tabSwitch", Fields).GetValue(component);
+                Set(pages, "cases", new[] { ("General", Own("GeneralSettingsUIBinding")), ("Audio", Own("AudioSettingsUIBinding")) }.Select(tab =>
+                {
+                    var item = new GameObject(tab.Item1, typeof(RectTransform));
+                    item.transform.SetParent(tabs.transform, false);
+                    Set(Add(item, Own("RadioItemEventVC")), "useChildIndexValue", true);
+                    var page = Fill(Add(Template(tab.Item1 + "Settings", typeof(RectTransform), Own("UIViewPrefab")), tab.Item2, depth), depth - 1).gameObject; // made apart: its parts are its own
+                    page.transform.SetParent(pages.transform, false);
+                    return page;
+                }).ToArray());
+            }
             if (component.GetType() == Own("ToursUIBinding")) // the tours panel's frames: the binding gives the group its items (none are children of the prefab)
                 Set(Own("ToursUIBinding").GetField("frameGroup", Fields).GetValue(component), "prepopulatedRadioGroup", false);
             if (component is Wild.VRUI.ToolUI2VC toolUI && (toolUI.ButtonLayouts?.Length ?? 0) == 0) // its button layouts by the count of buttons shown (ToolUIVCManager: the trackpad's 1, 2 and 4, the joystick's 4); no icon overlays

@@ -3,7 +3,9 @@ using System.Linq;
 using Port;
 using Tests.Server;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
+using UnityEngine.XR;
 using Wild;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -98,6 +100,56 @@ namespace Tests.InSpace
             run.port.msg.Send("ws_cm"); // the central menu opened: the closed panel stays closed
             Player.Frames(5);
             Assert.Null(Panel());
+        }
+
+        // 23.3 the central menu with a headset: the left controller's menu button opens it (VRToolController: "ws_cm"); its items
+        //     pressed as the panel's input module presses them: Settings opens the settings page (its general settings: a choice
+        //     there reaches them; its audio tab), People the people page listing ann (first) and bob; the button again closes it
+        [Fact]
+        public void TheCentralMenuOpensItsSettingsAndPeople()
+        {
+            var (_, left, right) = Running.Headset();
+            var ws = run.StartInASpace();
+            XRRuntime.SetFeatureValue(left, CommonUsages.devicePosition, new Vector3(-0.2f, 1f, 0.3f)); // the controllers tracked: their hands are shown
+            XRRuntime.SetFeatureValue(right, CommonUsages.devicePosition, new Vector3(0.2f, 1f, 0.3f));
+            var bob = run.other.api;
+            bob.EnterSpace(run.spaceId);
+            Assert.True(run.Both(() => ws.people.players.ContainsKey(bob.deviceid)), "bob is not in the space");
+            var self = ws.playerVC;
+            void Menu() { foreach (var down in new[] { true, false }) { XRRuntime.SetFeatureValue(left, CommonUsages.menuButton, down); Player.Frames(2); } }
+            T Part<T>(Component c, string name) => (T)c.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(c);
+            CentralMenuUIBinding menu = null;
+            void Press(string item)
+            {
+                var button = menu.GetComponentsInChildren<UIPanelButtonVC>().Single(b => b.name == item);
+                ExecuteEvents.Execute(button.gameObject, new PointerEventData(button.GetComponentInParent<EventSystem>()) { pointerId = 0 }, ExecuteEvents.pointerClickHandler);
+                Player.Frames(2);
+            }
+
+            Menu();
+            Assert.True(Running.Frames(() => (menu = self.GetComponentInChildren<CentralMenuUIBinding>())?.centralMenuAnimator.GetBool("Enable") == true), "the central menu did not open");
+            Assert.False(menu.centralMenuAnimator.GetBool("Hidden"));
+            Press("CM.Settings");
+            SettingsUIBinding settings = null;
+            Assert.True(Running.Frames(() => (settings = self.GetComponentInChildren<SettingsUIBinding>()) != null), "no settings page");
+            var general = settings.GetComponentInChildren<GeneralSettingsUIBinding>(); // its first tab
+            Assert.True(run.controller.TryGetInterface<IGeneralSettingsView>("UGS", out var chosen), "no general settings");
+            Part<RadioGroupVC>(general, "radioGroupUnits").GetComponentsInChildren<RadioItemEventVC>()[1].ControllerSelect(); // imperial
+            Assert.Equal(1u, chosen.units.Value);
+            Part<RadioGroupVC>(settings, "settingsMenu").GetComponentsInChildren<RadioItemEventVC>()[1].ControllerSelect(); // the audio tab
+            Assert.True(Running.Frames(() => settings.GetComponentInChildren<AudioSettingsUIBinding>() != null && !general.gameObject.activeInHierarchy), "the audio tab is not shown");
+
+            Press("CM.People");
+            CollaboratorsUIBinding people = null;
+            Assert.True(Running.Frames(() => (people = self.GetComponentInChildren<CollaboratorsUIBinding>()) != null), "no people page");
+            Assert.Null(self.GetComponentInChildren<SettingsUIBinding>());
+            Assert.True(Running.Frames(() => people.GetComponentsInChildren<CollaboratorItem>().Select(i => i.DeviceId).SequenceEqual(new[] { run.port.deviceid, bob.deviceid })), "the people page does not list ann and bob");
+            Assert.Equal("People (2)", Part<TMPro.TextMeshProUGUI>(people, "headerText").text);
+
+            Menu();
+            Assert.True(Running.Frames(() => !menu.centralMenuAnimator.GetBool("Enable")), "the central menu did not close");
+            Assert.Null(self.GetComponentInChildren<CollaboratorsUIBinding>());
+            Assert.False(run.Logged("Exception: "), "the central menu threw");
         }
 
         static ZenFulcrum.EmbeddedBrowser.JSONNode Js(string json) => ZenFulcrum.EmbeddedBrowser.JSONNode.Parse(json);
