@@ -102,7 +102,7 @@ namespace Tests.InSpace
             Assert.Null(Panel());
         }
 
-        // 23.3 the central menu with a headset: the left controller's menu button opens it (VRToolController: "ws_cm"); its items
+        // 23 the central menu with a headset: the left controller's menu button opens it (VRToolController: "ws_cm"); its items
         //     pressed as the panel's input module presses them: Settings opens the settings page (its general settings: a choice
         //     there reaches them; its audio tab), People the people page listing ann (first) and bob; the button again closes it
         [Fact]

@@ -117,7 +117,7 @@ namespace Tests.InSpace
             Assert.Single(Sketches());
         }
 
-        // 23.1 the paint and sketch tools with a headset (as the massing and measure tools in ToolEditTests): Pa chosen on the tool
+        // 23 the paint and sketch tools with a headset (as the massing and measure tools in ToolEditTests): Pa chosen on the tool
         //      belt (quick access), the hand touching a cube and pulling the trigger paints it in the panel's swatch; St chosen
         //      after it, the trigger held while the controller moves draws a stroke that reaches the server; the tool changes
         //      again. Nothing throws (their settings panels, PA and SK, are shown on the other hand).
