@@ -193,9 +193,10 @@ namespace Tests.InSpace
 
         // 23.3 the desktop's mouse teleport: the mouse comes into the window over the 3D view (the event system tells the
         // program it is in the view) and double-clicks the floor ahead and to the right: the player stands where it clicked.
-        // The head's desktop tool has its cursor: nothing is logged about a missing root cursor at the space's entry.
+        // The head's desktop tool has its cursor: nothing is logged about a missing root cursor at the space's entry. Then
+        // the mouse looks around.
         [Fact]
-        public void TeleportsWhereTheMouseDoubleClicksTheFloor()
+        public void TeleportsWhereTheMouseDoubleClicksTheFloorAndLooksAround()
         {
             InputState.mousePosition = new Vector3(-1, -1); // outside the window
             run.StartInASpace();
@@ -221,20 +222,12 @@ namespace Tests.InSpace
             Assert.InRange(Vector3.Angle(moved, reach), 0f, 2f); // towards where the mouse points
             Assert.InRange(moved.magnitude, reach.magnitude * 0.5f, reach.magnitude * 1.05f); // the arc from the eye lands a little short of the ray
             Assert.False(run.Logged("no root cursor"), "the desktop tool has no cursor");
-            Assert.False(run.Logged("Exception: "), "teleporting threw");
-        }
 
-        // the desktop's mouse look: the left button held over the 3D view and the mouse drawn to the right turns the head
-        // to the right (the Input Manager's mouse axes, KeyboardInputController's mouse movement, HeadMotor.Look)
-        [Fact]
-        public void TheMouseHeldOverTheViewTurnsTheHead()
-        {
-            InputState.mousePosition = new Vector3(-1, -1); // outside the window
-            run.StartInASpace();
-            Assert.True(Running.Frames(() => !ScreenUI.mainMenuOverlayed), "the menu still covers the space");
-            var head = run.controller.playerController.head.transform;
-            InputState.mousePosition = new Vector3(Screen.width * 0.2f, Screen.height * 0.2f); // over the view, clear of the screen's panels
-            Player.Frames(2);
+            // the left button held over the view and the mouse drawn to the right turns the head to the right (the Input
+            // Manager's mouse axes, KeyboardInputController's mouse movement, HeadMotor.Look)
+            var head = player.head.transform;
+            InputState.mousePosition = new Vector3(Screen.width * 0.2f, Screen.height * 0.2f); // clear of the screen's panels
+            Player.Frames(60); // past the double click's time
             var yaw = head.eulerAngles.y;
             InputState.Press(KeyCode.Mouse0);
             Player.Frames(2);
@@ -242,6 +235,7 @@ namespace Tests.InSpace
             InputState.Release(KeyCode.Mouse0);
             Player.Frames(60);
             Assert.InRange(Mathf.DeltaAngle(yaw, head.eulerAngles.y), 5f, 90f);
+            Assert.False(run.Logged("Exception: "), "teleporting or looking threw");
         }
     }
 }
