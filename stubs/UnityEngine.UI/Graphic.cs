@@ -3,7 +3,6 @@
 // back, the graphics of a canvas are found from the hierarchy in drawing order, and raycasts hit enabled graphics;
 // a canvas's GraphicRaycaster gives the event system the graphics under the pointer, front first.
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -84,11 +83,13 @@ namespace UnityEngine.UI
             var canvas = GetComponent<Canvas>();
             if (canvas == null) return;
             var cam = eventCamera;
-            var hits = new List<Graphic>();
-            foreach (var g in GraphicRegistry.GetGraphicsForCanvas(canvas))
-                if (g.raycastTarget && !g.canvasRenderer.cull && Contains(g.rectTransform, eventData.position, cam) && g.Raycast(eventData.position, cam)) hits.Add(g);
-            foreach (var g in hits.OrderByDescending(g => g.depth))
-                resultAppendList.Add(new RaycastResult { gameObject = g.gameObject, module = this, depth = g.depth, sortingLayer = canvas.sortingLayerID, sortingOrder = canvas.sortingOrder, screenPosition = eventData.position, index = resultAppendList.Count });
+            var graphics = GraphicRegistry.GetGraphicsForCanvas(canvas); // in drawing order: a graphic's depth is its place here
+            for (var depth = graphics.Count - 1; depth >= 0; depth--)
+            {
+                var g = graphics[depth];
+                if (g.raycastTarget && !g.canvasRenderer.cull && Contains(g.rectTransform, eventData.position, cam) && g.Raycast(eventData.position, cam))
+                    resultAppendList.Add(new RaycastResult { gameObject = g.gameObject, module = this, depth = depth, sortingLayer = canvas.sortingLayerID, sortingOrder = canvas.sortingOrder, screenPosition = eventData.position, index = resultAppendList.Count });
+            }
         }
 
         static bool Contains(RectTransform rt, Vector2 screen, Camera cam)
