@@ -593,12 +593,7 @@ namespace Example
             }
             if (component.GetType() == Own("GeneralSettingsUIBinding") && ((Component)Own("GeneralSettingsUIBinding").GetField("radioGroupUnits", Fields).GetValue(component)).transform.childCount == 0) // the settings panel's choices: each group's items are its children (RadioGroupVC takes them as it wakes, each item its index from its place); handedness right, left; units metric, imperial (GrabSettingsUIBinding.UnitsOnChanged)
                 foreach (var (group, items) in new[] { ("handednessGroup", new[] { "Right", "Left" }), ("radioGroupUnits", new[] { "Metric", "Imperial" }) })
-                    foreach (var name in items)
-                    {
-                        var item = new GameObject(name, typeof(RectTransform));
-                        item.transform.SetParent(((Component)Own("GeneralSettingsUIBinding").GetField(group, Fields).GetValue(component)).transform, false);
-                        Set(Add(item, Own("RadioItemEventVC")), "useChildIndexValue", true);
-                    }
+                    foreach (var name in items) RadioItem(((Component)Own("GeneralSettingsUIBinding").GetField(group, Fields).GetValue(component)).transform, name);
             if (component.GetType() == Own("CentralMenuUIBinding") && Own("CentralMenuUIBinding").GetField("centralMenuButtonPrefab", Fields).GetValue(component) is GameObject menuItem && menuItem.GetComponent(Own("UIPanelButtonVC")) == null) // a central menu item is pressed as a panel button (CentralMenuUIBinding.BindMenuItemButtonVC)
                 Fill(Add(menuItem, Own("UIPanelButtonVC"), depth), depth - 1);
             if (component.GetType() == Own("SettingsUIBinding") && Own("SettingsUIBinding").GetField("settingsMenu", Fields).GetValue(component) is Component tabs && tabs.transform.childCount == 0) // the settings page's tabs (RadioGroupVC takes its items as it wakes) and the pages its switch shows, parts of the page: the general and the audio settings (AudioSettingsUIBinding is shown nowhere else)
@@ -606,9 +601,7 @@ namespace Example
                 var pages = (Component)Own("SettingsUIBinding").GetField("tabSwitch", Fields).GetValue(component);
                 Set(pages, "cases", new[] { ("General", Own("GeneralSettingsUIBinding")), ("Audio", Own("AudioSettingsUIBinding")) }.Select(tab =>
                 {
-                    var item = new GameObject(tab.Item1, typeof(RectTransform));
-                    item.transform.SetParent(tabs.transform, false);
-                    Set(Add(item, Own("RadioItemEventVC")), "useChildIndexValue", true);
+                    RadioItem(tabs.transform, tab.Item1);
                     var page = Fill(Add(Template(tab.Item1 + "Settings", typeof(RectTransform), Own("UIViewPrefab")), tab.Item2, depth), depth - 1).gameObject; // made apart: its parts are its own
                     page.transform.SetParent(pages.transform, false);
                     return page;
@@ -630,6 +623,14 @@ namespace Example
             if (component is Wild.VRUI.ToolUIElementVC && !(typeof(Wild.VRUI.ToolUIElementVC).GetField("style", Fields).GetValue(component) is Object)) // the tool UI's style asset
                 Set(component, "style", ScriptableObject.CreateInstance<Wild.VRUI.ToolUIStyle>());
             return component;
+        }
+
+        // a radio group's item, a child of the group that takes its index from its place (RadioGroupVC takes its children as it wakes)
+        static void RadioItem(Transform group, string name)
+        {
+            var item = new GameObject(name, typeof(RectTransform));
+            item.transform.SetParent(group, false);
+            Set(Add(item, Own("RadioItemEventVC")), "useChildIndexValue", true);
         }
 
         // the portfolio's modes (PortfolioController's): the tools, library, people and sharing lists, the edit and confirm panels
