@@ -147,6 +147,7 @@ namespace Tests.InSpace
         //    panel; its tooltips checkbox, toggled, reaches the player's settings ("UGS"); pressed again the panel closes.
         // 22.3 its units item "imperial" chosen reaches the player's units setting, and a measurement shown after it (bob's
         //    cube measured, in a metric space) labels its sides in feet; "left" chosen, the handedness
+        // 26.1 "metric" chosen after it, the next cube measured labels its sides in metres
         [Fact]
         public void NavBarSettingsPanelOpensAndAChoiceReachesTheSettings()
         {
@@ -167,6 +168,10 @@ namespace Tests.InSpace
             run.Make(cube, "Measured");
             string[] Labels() => Object.FindObjectsOfType<MeasurementBoxVC>().SelectMany(m => m.GetComponentsInChildren<TMPro.TextMeshPro>()).Select(t => t.text).ToArray();
             Assert.True(Running.Frames(() => Labels().Length == 3 && Labels().All(l => l.EndsWith(" ft"))), "the measurement's labels: " + string.Join(", ", Labels()));
+            Item("radioGroupUnits", 0).ControllerSelect(); // metric (issue 26.1)
+            cube = new CubeUpdate(); cube.measuring.Set(true);
+            run.Make(cube, "Measured too");
+            Assert.True(Running.Frames(() => Labels().Length == 6 && Labels().Count(l => l.EndsWith(" m")) == 3), "the measurements' labels: " + string.Join(", ", Labels()));
             Item("handednessGroup", 1).ControllerSelect();
             Assert.Equal(GeneralSettings.Handedness.Left, run.controller.playerController.CurrentHandedness);
 

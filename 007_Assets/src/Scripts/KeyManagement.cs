@@ -91,10 +91,10 @@ namespace Wild {
             var units = Port.Units.Inches;
             switch ((uint)this.units.Value) {
                 case 0:
-                    units = Port.Units.Feet;
+                    units = Port.Units.Metric;
                     break;
                 case 1:
-                    units = Port.Units.Inches;
+                    units = Port.Units.Imperial;
                     break;
             }
             return units;
