@@ -37,6 +37,9 @@ namespace Example
             for (var i = 10; i < 32; i++) UnityEngine.StandIn.Layers.Set(i, "x" + i); // the layers handed out to spaces
             UnityEngine.StandIn.InputState.DefineAxis("Horizontal", KeyCode.A, KeyCode.D); // the Input Manager's walking axes (KeyboardInputController)
             UnityEngine.StandIn.InputState.DefineAxis("Vertical", KeyCode.S, KeyCode.W);
+            UnityEngine.StandIn.InputState.DefineAxis("Horizontal_Arrow", KeyCode.LeftArrow, KeyCode.RightArrow); // the presentation's
+            UnityEngine.StandIn.InputState.DefineAxis("Vertical_Arrow", KeyCode.DownArrow, KeyCode.UpArrow); // third-person camera
+            UnityEngine.StandIn.InputState.DefineAxis("Depth", KeyCode.Q, KeyCode.E); // (ThirdPersonCamera: turn, raise/lower)
             UnityEngine.StandIn.InputState.DefineMouseAxis("Mouse X", 0, 0.1f); // and its mouse axes (KeyboardInputController, HeadMotor: mouse look)
             UnityEngine.StandIn.InputState.DefineMouseAxis("Mouse Y", 1, 0.1f);
             var pipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();

@@ -191,6 +191,27 @@ namespace Tests.InSpace
             Assert.False(run.Logged("Exception: "), "teleporting threw");
         }
 
+        // 26.3 presentation mode with a headset: F2 shows the third-person camera; the right arrow held turns it, E (the Input
+        // Manager's Depth) raises it; F2 again puts it away.
+        [Fact]
+        public void ThePresentationsThirdPersonCameraTurnsAndRisesWithTheKeys()
+        {
+            Running.Headset();
+            run.StartInASpace();
+            var third = run.controller.playerController.presentation.thirdPerson;
+            var cam = third.GetComponentInChildren<UnityEngine.Camera>().transform;
+            Key(KeyCode.F2);
+            Assert.True(third.gameObject.activeInHierarchy, "F2 did not show the third-person camera");
+            Player.Frames(30);
+            var (yaw, height) = (cam.localEulerAngles.y, cam.localPosition.y);
+            foreach (var key in new[] { KeyCode.RightArrow, KeyCode.E }) { InputState.Press(key); Player.Frames(30); InputState.Release(key); }
+            Player.Frames(30);
+            Assert.InRange(Mathf.DeltaAngle(yaw, cam.localEulerAngles.y), 2f, 20f);
+            Assert.InRange(cam.localPosition.y - height, 1f, 5f);
+            Key(KeyCode.F2);
+            Assert.False(third.gameObject.activeInHierarchy, "F2 again did not put the third-person camera away");
+        }
+
         // 23.3 the desktop's mouse teleport: the mouse comes into the window over the 3D view (the event system tells the
         // program it is in the view) and double-clicks the floor ahead and to the right: the player stands where it clicked.
         // The head's desktop tool has its cursor: nothing is logged about a missing root cursor at the space's entry. Then
