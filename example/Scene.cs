@@ -138,9 +138,23 @@ namespace Example
             var view = new GameObject("View3D", typeof(RectTransform), typeof(Image), Own("View3DUIHandler"));
             view.transform.SetParent(screen.transform, false);
             view.transform.SetAsFirstSibling();
-            var rt = (RectTransform)view.transform; rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero;
+            Fills(view.transform);
             view.GetComponent<Image>().color = Color.clear;
+            // the screen's layout (ScreenUI.UpdateLayout): the screen UI fills the window and its webScreenRT is the web screen's
+            // own rect, over the whole window while the menu is up and moved up off it, above the nav bar's height, after;
+            // its mainView (where the browser's image goes) and its background fill it
+            var ui = screen.ui;
+            Object.DestroyImmediate(ui.webScreenRT.gameObject);
+            ui.webScreenRT = (RectTransform)ui.webScreen.transform;
+            foreach (var t in new[] { ui.transform, ui.webScreenRT, ui.webScreen.mainView, ((Graphic)typeof(WebScreen).GetField("background", Fields).GetValue(ui.webScreen)).transform }) Fills(t);
+            ui.webScreenRT.pivot = new Vector2(0.5f, 0);
             return screen.gameObject;
+        }
+
+        // a rect that fills its parent's
+        static void Fills(Transform t)
+        {
+            var rt = (RectTransform)t; rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero;
         }
 
         // the web view's prefab: the browser and the image it draws into
@@ -150,6 +164,7 @@ namespace Example
             var browser = go.AddComponent<Browser>();
             var image = new GameObject("Image", typeof(RectTransform)).AddComponent<RawImage>();
             image.transform.SetParent(go.transform, false);
+            Fills(go.transform); Fills(image.transform); // the page fills the web screen's main view
             Set(go.AddComponent<ZFLibraryBrowserHandler>(), "browser", browser);
             return go;
         }

@@ -212,27 +212,30 @@ namespace Tests.InSpace
             Assert.False(third.gameObject.activeInHierarchy, "F2 again did not put the third-person camera away");
         }
 
-        // 23.3 the desktop's mouse teleport: the mouse comes into the window over the 3D view (the event system tells the
-        // program it is in the view) and double-clicks the floor ahead and to the right: the player stands where it clicked.
+        // 23.3 the desktop's mouse teleport: the mouse rests in the window from the start, over the page; the page slides away
+        // as the space is entered (26.2), so the event system tells the program it is in the 3D view, and it double-clicks the
+        // floor ahead and to the right: the player stands where it clicked.
         // The head's desktop tool has its cursor: nothing is logged about a missing root cursor at the space's entry. Then
         // the mouse looks around.
         [Fact]
         public void TeleportsWhereTheMouseDoubleClicksTheFloorAndLooksAround()
         {
-            InputState.mousePosition = new Vector3(-1, -1); // outside the window
-            run.StartInASpace();
+            InputState.mousePosition = new Vector3(Screen.width * 0.7f, Screen.height * 0.2f); // in the window from the start, over the page
+            var inView = new List<bool>();
+            run.MakeSpace();
+            run.Start();
+            run.port.msg.Add<bool>("ws_mouseinview", inView.Add);
+            run.SignIn(run.me.name, run.me.password);
+            run.EnterTheSpace();
             Assert.True(Running.Frames(() => !ScreenUI.mainMenuOverlayed), "the menu still covers the space");
+            Player.Frames(2);
+            Assert.Equal(new[] { true }, inView); // the page slid away from under it
             var player = run.controller.playerController;
             var room = player.room;
             var teleported = new List<(bool workshop, float scale)>();
             run.port.msg.Add<bool, float>("ws_ptel_", (w, s) => teleported.Add((w, s)));
-            var inView = new List<bool>();
-            run.port.msg.Add<bool>("ws_mouseinview", inView.Add);
             var from = room.transform.position;
 
-            InputState.mousePosition = new Vector3(Screen.width * 0.7f, Screen.height * 0.2f);
-            Player.Frames(2);
-            Assert.Equal(new[] { true }, inView);
             var aim = player.head.vrCamera.ScreenPointToRay(InputState.mousePosition);
             new Plane(Vector3.up, Vector3.zero).Raycast(aim, out var d);
             var reach = Vector3.ProjectOnPlane(aim.direction * d, Vector3.up); // to where the mouse's ray meets the floor
