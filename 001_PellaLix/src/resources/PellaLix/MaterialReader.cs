@@ -121,7 +121,7 @@ namespace pellalix
                     mat.Metallic = GetFlag(materials, "generic_is_metal");
                     mat.DoubleSided = !GetFlag(materials, "generic_backface_cull");
 
-                    bool transparent = (bool)materials["transparent"];
+                    bool transparent = (bool?)materials["transparent"] ?? false;
                     if (transparent)
                     {
                         float transparency = GetScalar(materials, "generic_transparency", 0.0f);
@@ -155,7 +155,7 @@ namespace pellalix
 
         private static bool GetFlag(JObject from, string which)
         {
-            return from["properties"]["booleans"] != null && (bool)from["properties"]["booleans"][which];
+            return from["properties"]["booleans"] != null && ((bool?)from["properties"]["booleans"][which] ?? false);
         }
 
         private static float GetScalar(JObject from, string which, float defaultVal)
