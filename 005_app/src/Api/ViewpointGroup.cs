@@ -7,7 +7,7 @@ namespace Port {
 
         public ViewpointGroup(ViewpointGroupUpdate update) : base(update) { }
 
-        public override Content Clone() { return new ViewpointGroup(this.viewpointGroup); }
+        public override Content Clone() { return new ViewpointGroup(new ViewpointGroupUpdate(this.viewpointGroup)); }
         public override string IdType() { return "vpg"; }
     }
 
