@@ -81,8 +81,8 @@ namespace Tests.Server
             return f.file;
         }
 
-        // 7. upload a file into a content's refs and a thumbnail, download them back (ranged), then from the local cache;
-        //    uploading to content one may not edit is refused
+        // 7. upload a file into a content's refs and a thumbnail, download them back (ranged), then from the local cache; a big raw
+        //    file goes up in parts and comes back whole; uploading to content one may not edit is refused
         [Fact]
         public void UploadDownloadThumbnailAndCache()
         {
@@ -112,6 +112,17 @@ namespace Tests.Server
                 // the second time it comes from the local cache: no request reaches the server
                 Assert.Equal(file, Download(a, assetid));
                 Assert.Equal(gets.Count, si.Record("downloads").Count(x => x["asset"].ToString() == assetid));
+
+                // a file of more than four of the server's parts (its multimin) goes up in parts, the last one shorter
+                var big = new byte[4 * 1024 * 1024 + 1000];
+                new Random(8).NextBytes(big);
+                var bigPath = Path.Combine(a.dir, "big.bin");
+                File.WriteAllBytes(bigPath, big);
+                UploadRawFileOutput raw = null;
+                a.api.UploadRawFile(UploadRawFileInput.NewFile(bigPath), (r, e) => { raw = r; err = e; });
+                Assert.True(a.Until(() => raw != null || !err.IsOk), "the upload in parts did not finish");
+                Assert.True(err.IsOk, err.ToString());
+                Assert.Equal(big, File.ReadAllBytes(Download(a, raw.fileinfo.id)));
 
                 // a thumbnail: the picture becomes the content's "thumbnail" ref and is served as the content's thumbnail
                 var png = new byte[] { 0x89, 0x50, 0x4e, 0x47, 1, 2, 3, 4 };

@@ -31,8 +31,14 @@ internal class UploadMulti : UploadFileI {
 		using (var file = _args.GetStream()) {
 			byte[] bfr = new byte[request.multiMin];
 			int index = 0;
-			while (file.Read(bfr, 0, bfr.Length) > 0) {
-				PartResponse part = UploadPart(args, request, bfr, info, index);
+			int read;
+			while ((read = file.Read(bfr, 0, bfr.Length)) > 0) {
+				byte[] chunk = bfr;
+				if (read < bfr.Length) {
+					chunk = new byte[read];
+					Array.Copy(bfr, chunk, read);
+				}
+				PartResponse part = UploadPart(args, request, chunk, info, index);
 				request.RemoveHeaders();
 				if (!part.isValid) { // Failed - aborting
 					error = new Error(Error.Status.UploadFailed);
