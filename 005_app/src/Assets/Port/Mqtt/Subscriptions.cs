@@ -32,7 +32,11 @@ namespace Port.Mqtt
 					}
 				}
 
-				_subs.Add(SanitizeTopic(topic), q);
+				string key = SanitizeTopic(topic);
+				if (!_subs.ContainsKey(key))
+				{
+					_subs.Add(key, q);
+				}
 			}
 		}
 
