@@ -143,7 +143,7 @@ namespace Port.AudioIo
         {
             for (int i = 0; i < data.Length; i++)
             {
-                float sample = data[i];
+                float sample = Math.Max(-1f, Math.Min(1f, data[i]));
                 short pcm16 = (short)(sample * 32767.0f + (sample >= 0f ? .5f : -.5f));
                 writer.Write(pcm16);
             }

@@ -122,7 +122,7 @@ namespace Wild.Audio
 		{
 			for(int i = 0; i < data.Length; i++)
 			{
-				float f = data[i];
+				float f = System.Math.Max(-1f, System.Math.Min(1f, data[i]));
 				
 				short s = (short)(f * 32767 + (f >= 0 ? 0.5f : -0.5f));
 				

@@ -198,7 +198,7 @@ namespace Port.Microservices2
 			const float max16 = short.MaxValue;
 			for (int i = 0; i < slen; i++)
 			{
-				len16[i] = (short)(samples[i] * max16);
+				len16[i] = (short)(Math.Max(-1f, Math.Min(1f, samples[i])) * max16);
 				BitConverter.GetBytes(len16[i]).CopyTo(b, i * 2);
 			}
 			return b;
