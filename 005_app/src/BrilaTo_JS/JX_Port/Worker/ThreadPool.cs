@@ -156,7 +156,16 @@ namespace Port.Worker
 
                         runner._profHooks?.onWorkStarted?.Invoke(op);
                         ThreadDebug.Push(op);
-                        var running = op.Run(runargs);
+                        Running running;
+                        try
+                        {
+                            running = op.Run(runargs);
+                        }
+                        catch (Exception ex)
+                        {
+                            Api.Logger.LogError("ThreadPool.Run error=" + ex.Message);
+                            running = Running.Finished;
+                        }
                         ThreadDebug.Pop(op);
                         runner._profHooks?.onWorkStopped?.Invoke(op);
                         if (running == Running.Finished)
