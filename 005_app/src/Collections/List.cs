@@ -100,6 +100,7 @@ namespace Port.Collections
 
 			Node n = head;
 			head = head.next;
+			if ( head == null ) tail = null;
 			n.next = null;
 
 			return n;
