@@ -62,17 +62,17 @@ namespace Port
                     int bytes;
                     var buffer = new byte[0x2000];
                     var fi = new FileInfo(sourceFileName);
-                    int restBytes = (int)fi.Length;
+                    long restBytes = fi.Length;
                     int bufWidth = buffer.Length;
                     if (bufWidth > restBytes)
-                        bufWidth = restBytes;
+                        bufWidth = (int)restBytes;
 
                     while (bufWidth > 0 && (bytes = fs.Read(buffer, 0, bufWidth)) > 0) {
                         stream.Write(buffer, 0, bytes);
                         restBytes -= bytes;
                         bufWidth = buffer.Length;
                         if (bufWidth > restBytes)
-                            bufWidth = restBytes;
+                            bufWidth = (int)restBytes;
                     }
                 }
             }
