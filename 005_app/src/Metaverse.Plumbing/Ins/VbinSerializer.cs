@@ -134,7 +134,7 @@ namespace Port {
 			if (_stream.Read(s, 0, len) != len) {
 				throw new Exception("Failed reading string");
 			}
-			return Encoding.Default.GetString(s);
+			return Encoding.UTF8.GetString(s);
 		}
 
 		public byte[] ReadBytes(int length)
@@ -201,10 +201,11 @@ namespace Port {
 				WriteInt16(len);
 				return;
 			}
-			WriteInt16(v.Length);
-			if (v.Length > 0) {
+			var bytes = Encoding.UTF8.GetBytes(v);
+			WriteInt16(bytes.Length);
+			if (bytes.Length > 0) {
 				var bufidx = 0;
-				foreach (var c in v) {
+				foreach (var c in bytes) {
 					_buffer[bufidx] = (byte)c;
 					if (++bufidx >= _buffer.Length) {
 						_stream.Write(_buffer, 0, _buffer.Length);
