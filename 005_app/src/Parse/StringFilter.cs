@@ -57,7 +57,7 @@ namespace Port.Parse
 			if ( !string.IsNullOrEmpty(p))
 			{
 				p = p.ToLower().Trim();
-				_patterns = p.Split(' ');
+				_patterns = p.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			}
 		}
 	}
