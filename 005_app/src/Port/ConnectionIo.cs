@@ -210,8 +210,6 @@ namespace Port
 
         private static void ReadMqtt(JSONNode n, ref Connection conn)
         {
-            conn.mqtt = new MqttConnection();
-
             JSONNode value = n["mqtt"];
             if (value == null)
                 return;
