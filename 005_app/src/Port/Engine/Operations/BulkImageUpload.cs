@@ -29,7 +29,8 @@ namespace Port.Operations {
       }
     }
 
-    public System.Exception Exception { get { return null; } }
+    internal System.Exception exception;
+    public System.Exception Exception { get { return exception; } }
 
     public void Update(Api api) {
       if (cancellationToken.IsCancellationRequested) {
@@ -133,6 +134,9 @@ namespace Port.Operations {
     }
 
     public override void Run(Api api) {
+      if (exception != null && op.exception == null) {
+        op.exception = exception;
+      }
       op.EndSegment(segmentId);
     }
   }
