@@ -28,7 +28,15 @@ namespace Port.Rest
 			var contentList = new List<ContentUpdate>();
 			foreach (var id in contentids)
 			{
-				ContentUpdate root = GetContent(args, request, id);
+				ContentUpdate root = null;
+				try
+				{
+					root = GetContent(args, request, id);
+				}
+				catch (Exception ex) when (!Request.IsLostConnection(ex) && Request.GetStatusCodeFor(ex) != System.Net.HttpStatusCode.Unauthorized)
+				{
+					// a root that cannot be fetched is skipped; the others are still delivered
+				}
                 if (root != null)
                 {
                     contentList.Add(root);
