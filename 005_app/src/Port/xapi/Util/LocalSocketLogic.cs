@@ -94,6 +94,17 @@ namespace Port
         void AddBrowserService(Browser b)
         {
             b.output = this.output;
+            b.OriginValidator = IsLocalOrigin;
+        }
+
+        static bool IsLocalOrigin(string origin)
+        {
+            if (string.IsNullOrEmpty(origin))
+            {
+                return true;
+            }
+            Uri uri;
+            return Uri.TryCreate(origin, UriKind.Absolute, out uri) && uri.IsLoopback;
         }
 
         class Browser : WebSocketBehavior
