@@ -426,6 +426,9 @@ namespace Port
         }
 
         private void UpdateParent(string prevparentid, string newparentid, Content content) {
+            if (string.IsNullOrEmpty(prevparentid)) {
+                this.tree._children.Remove(content.id);
+            }
             var oldparent = this.registry.Find(prevparentid);
             if (oldparent != null) {
                 oldparent._children.Remove(content.id);
@@ -434,6 +437,10 @@ namespace Port
             var newparent = this.registry.Find(newparentid);
             if (newparent != null) {
                 newparent.AddChild(content, true, true);
+            }
+            if (string.IsNullOrEmpty(newparentid)) {
+                this.tree.AddChild(content, true, true);
+                content.parent = null;
             }
         }
 
