@@ -243,7 +243,11 @@ namespace Port.Microservices2
 				{
 					var w = MakeWsTransport(ws);
 					if (w != null)
-						holder.SetState(new RunningState(_api, holder, ws, protocols, w));
+					{
+						var rs = new RunningState(_api, holder, ws, protocols, w);
+						holder.SetState(rs);
+						rs.PushMessage(m);
+					}
 					return;
 				}
 
@@ -251,7 +255,11 @@ namespace Port.Microservices2
 				{
 					var m2 = MakeMqttTransport(mqtt);
 					if (m2 != null)
-						holder.SetState(new RunningState(_api, holder, mqtt, protocols, m2));
+					{
+						var rs = new RunningState(_api, holder, mqtt, protocols, m2);
+						holder.SetState(rs);
+						rs.PushMessage(m);
+					}
 					return;
 				}
 
@@ -265,13 +273,17 @@ namespace Port.Microservices2
 
 				if (wt == null)
 				{
-					holder.SetState(new RunningState(_api, holder, mqtt, protocols, mt));
+					var rs = new RunningState(_api, holder, mqtt, protocols, mt);
+					holder.SetState(rs);
+					rs.PushMessage(m);
 					return;
 				}
 
 				if (mt == null)
 				{
-					holder.SetState(new RunningState(_api, holder, ws, protocols, wt));
+					var rs = new RunningState(_api, holder, ws, protocols, wt);
+					holder.SetState(rs);
+					rs.PushMessage(m);
 					return;
 				}
 
@@ -279,6 +291,7 @@ namespace Port.Microservices2
 				var next = new RunningState(_api, holder, ws, protocols, wt);
 				var ps = new PendingState(_api, holder, current, next, wt);
 				holder.SetState(ps);
+				ps.PushMessage(m);
 			}
 
 			public override ConnectionState Update()
