@@ -414,7 +414,8 @@ namespace Port.Msg
                     readerWriterLock.EnterWriteLock();
                     try
                     {
-                        _channels[topic] = channel = new ChannelSafe<T0>(topic, readerWriterLock);
+                        if (!_channels.TryGetValue(topic, out channel))
+                            _channels[topic] = channel = new ChannelSafe<T0>(topic, readerWriterLock);
                     }
                     finally
                     {
@@ -451,7 +452,7 @@ namespace Port.Msg
                 readerWriterLock.EnterUpgradeableReadLock();
                 try
                 {
-                    handler.Invoke(to);
+                    handler?.Invoke(to);
                 }
                 finally
                 {
