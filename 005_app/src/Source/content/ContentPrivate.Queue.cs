@@ -194,6 +194,14 @@ namespace Port.ContentPrivate
             foreach (Record r in list)
             {
                 Notify(r.operation, r.update, r.rules, r.mqttMeta);
+                if (r.update != null && r.callback != null)
+                {
+                    Content c = _logic.FindContent(r.update.id);
+                    if (c != null)
+                    {
+                        r.callback(new QueryContentResponse(c.id, c, Error.ok));
+                    }
+                }
             }
         }
 
