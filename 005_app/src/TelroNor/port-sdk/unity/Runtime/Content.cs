@@ -164,6 +164,9 @@ namespace Port
 		
 		internal void ApplyTo(Api api, Ref dst)
 		{
+			if (dst.wref != wref)
+				dst._content = null;
+			dst.wref = wref;
 			dst._metadata = metadata;
 		}
 
