@@ -206,7 +206,7 @@ namespace Port
 						{
 							throw new Exception("missing key or value");
 						}
-						var data = FindDataFor(key);
+						var data = FindDataFor(kv.Key);
 						if (data != null)
 						{
 							data.DeserializeFromJson(val);
