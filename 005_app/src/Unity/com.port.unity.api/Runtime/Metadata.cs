@@ -70,7 +70,7 @@ namespace Port
 			if (n == null)
 				return;
 
-			var bytes = Encoding.ASCII.GetBytes(n.ToString());
+			var bytes = Encoding.UTF8.GetBytes(n.ToString());
 			bytes = Compress.CompressData(bytes);
 			_data[key] = Convert.ToBase64String(bytes);
 		}
@@ -116,7 +116,7 @@ namespace Port
 			try {
 				var bytes = Convert.FromBase64String(Get(key));
 				bytes = Compress.DecompressData(bytes);
-				return JSON.Parse(Encoding.ASCII.GetString(bytes));
+				return JSON.Parse(Encoding.UTF8.GetString(bytes));
 			}
 			catch (Exception)
 			{
