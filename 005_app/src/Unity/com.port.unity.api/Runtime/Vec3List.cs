@@ -108,9 +108,12 @@ namespace Port
 				{
 					var len = bs.ReadInt();
 					for(var i = 0; i < len; ++i) {
+						var point = i < points.Count ? points[i] : new Vec3();
+						point.DeserializeFromBytes(bs);
 						if( i >= points.Count)
-							break;
-						points[i].DeserializeFromBytes(bs);
+							points.Add(point);
+						else
+							points[i] = point;
 					}
 				}
 					break;
