@@ -87,6 +87,7 @@ public class ContentUpdate {
 		ownerid = that.ownerid;
 		parentid = that.parentid;
 		srcid = that.srcid;
+		fault = that.fault;
 		teamid = that.teamid;
 
 		_childCount = that._childCount;
