@@ -166,7 +166,7 @@ internal class Client : ICloser, IUpdater {
 	public void PublishString(Qos qos, string topic, string _payload, PublishFlags flags = PublishFlags.None) {
 		byte[] payload = null;
 		if (!string.IsNullOrEmpty(_payload)) {
-			payload = Encoding.ASCII.GetBytes(_payload);
+			payload = Encoding.UTF8.GetBytes(_payload);
 		}
 		PublishData (qos, topic, payload, flags);
 	}
