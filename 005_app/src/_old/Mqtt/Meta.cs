@@ -56,7 +56,10 @@ namespace Port.Mqtt {
 			if (s.Length != _s.Length - 2) { return false; }
 			Clear();
 			var flds = s.Split(new char[1] { ',' });
+			var pos = 0;
 			foreach (var fld in flds) {
+				var start = pos;
+				pos += fld.Length + 1;
 				if (string.IsNullOrEmpty(fld)) { continue; }
 				if (fld.StartsWith("d=")) {
 					deviceid = fld.Substring(2);
@@ -71,7 +74,7 @@ namespace Port.Mqtt {
 					}
 				} else if (fld.StartsWith("u=")) {
 					// must be processed last
-					userMetadata = fld.Substring(2);
+					userMetadata = s.Substring(start + 2);
 					return true;
 				}
 				
