@@ -79,6 +79,11 @@ namespace Port.Storage
             catch (Exception e)
             {
                 Api.Logger?.LogError("Storage.File read " + path + " error=" + e.Message);
+                if (!(e is JsonException))
+                {
+                    values = null;
+                    return new Dictionary<string, string>();
+                }
             }
             return values;
         }
@@ -87,6 +92,8 @@ namespace Port.Storage
         {
             if (transactions > 0)
                 return true;
+            if (values == null)
+                return false;
             try
             {
                 var dir = Path.GetDirectoryName(path);
