@@ -88,6 +88,7 @@ namespace Port.Rest {
 				if (callback != null) {
 					callback(new QueryContentResponse(contentid, null, error));
 				}
+				return;
 			}
 			var rules = ContentReceiveRules.AlwaysCreate;
 			if (noisy) {
