@@ -89,7 +89,15 @@ namespace Port.Shm {
 					while (!token.IsCancellationRequested) {
 						waiter.WaitOne();
 						if (!token.IsCancellationRequested) {
-							HandleFrame(mmf);
+							try {
+								mutex.WaitOne();
+							} catch (AbandonedMutexException) {
+							}
+							try {
+								HandleFrame(mmf);
+							} finally {
+								mutex.ReleaseMutex();
+							}
 						}
 					}
 				}
