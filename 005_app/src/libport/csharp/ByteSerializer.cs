@@ -53,7 +53,7 @@ public class ByteSerializer {
         if(length > maxbufferstring) throw new System.Exception("String is too long to read (currently limited to " + maxbufferstring + " bytes)");
         byte[] data = new byte[length];
         if(_stream.Read(data, 0, length) != length) throw new System.Exception("Failed reading string");
-        return System.Text.Encoding.Default.GetString(data);
+        return System.Text.Encoding.UTF8.GetString(data);
     }
 
     public byte[] ReadBytes(int length) {
@@ -89,11 +89,12 @@ public class ByteSerializer {
             return;
         }
 
-        WriteInt16(v.Length);
-        if(v.Length > 0) {
+        byte[] encoded = System.Text.Encoding.UTF8.GetBytes(v);
+        WriteInt16(encoded.Length);
+        if(encoded.Length > 0) {
             int index = 0;
-            foreach(char c in v) {
-                _buffer[index] = (byte)c;
+            foreach(byte c in encoded) {
+                _buffer[index] = c;
                 ++index;
                 if(index >= _buffer.Length) {
                     _stream.Write(_buffer, 0, _buffer.Length);
