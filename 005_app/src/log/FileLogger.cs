@@ -130,7 +130,7 @@ namespace Port.Log
         {
           foreach (var val in entries)
           {
-            if (data.filterBlock != null && !data.filterBlock.Accept(val))
+            if (data.filterBlock == null || !data.filterBlock.Accept(val))
             {
               data.filterBlock?.Flush(w);
               HandleMessage(val, w);
