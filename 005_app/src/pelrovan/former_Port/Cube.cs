@@ -42,7 +42,7 @@ namespace Port
     public CubeUpdate(CubeUpdate that) : base(that)
     {
       measuring = that.measuring;
-      vertices = that.vertices.value == null ? null : new Corners(that.vertices.value);
+      vertices = !that.vertices.isSet || that.vertices.value == null ? that.vertices : (UpdateValue<Corners>)new Corners(that.vertices.value);
     }
 
     internal override Content AsContent(Api api)
