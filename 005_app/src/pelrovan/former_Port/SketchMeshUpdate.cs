@@ -40,6 +40,7 @@ namespace Port
       state = that.state;
       center = that.center;
       extents = that.extents;
+      vertexStart = that.vertexStart;
     }
 
     internal override void SetIncrementalEditsHack(bool on)
@@ -72,6 +73,13 @@ namespace Port
       {
         MergeIncrementalVertices(dst);
       }
+
+      if (state.isNotIgnore)
+        dst.state = state;
+      if (center.isNotIgnore)
+        dst.center = center;
+      if (extents.isNotIgnore)
+        dst.extents = extents;
     }
 
     internal override void ApplyTo(Api api, ContentUpdate _dst, bool addToMe = false)
