@@ -175,7 +175,7 @@ namespace Port.Rest
         public byte[] HttpDo(string url, Method method, string body)
         {
             if (string.IsNullOrEmpty(body)) { return HttpDo(url, method, _emptyData); }
-            return HttpDo(url, method, System.Text.Encoding.Default.GetBytes(body));
+            return HttpDo(url, method, System.Text.Encoding.UTF8.GetBytes(body));
         }
         public byte[] HttpDo(string _url, Method method, byte[] body)
         {
@@ -203,8 +203,8 @@ namespace Port.Rest
         public string HttpDoAsString(string url, Method method, string sbody = "")
         {
             var body = _emptyData;
-            if (!string.IsNullOrEmpty(sbody)) { body = System.Text.Encoding.Default.GetBytes(sbody); }
-            return System.Text.Encoding.Default.GetString(HttpDo(url, method, body));
+            if (!string.IsNullOrEmpty(sbody)) { body = System.Text.Encoding.UTF8.GetBytes(sbody); }
+            return System.Text.Encoding.UTF8.GetString(HttpDo(url, method, body));
         }
 
         public void DownloadAsset(string assetid, string query, string destination_file)

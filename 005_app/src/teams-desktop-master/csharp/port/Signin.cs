@@ -153,7 +153,7 @@ namespace Port.Rest
         static JObject ReadResponseBody(byte[] body)
         {
             if (body == null || body.Length == 0) { return null; }
-            var v = Encoding.Default.GetString(body);
+            var v = Encoding.UTF8.GetString(body);
             return JObject.Parse(v);
         }
 

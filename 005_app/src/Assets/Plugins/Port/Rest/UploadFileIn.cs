@@ -77,7 +77,7 @@ internal class UploadFileIn : RequestInput {
 				fin = Error.ok;
 			}
 			if (results != null) {
-				up = ContentIo.ReadNew(SimpleJSON.JSON.Parse(Encoding.Default.GetString(results)));
+				up = ContentIo.ReadNew(SimpleJSON.JSON.Parse(Encoding.UTF8.GetString(results)));
 				if (up != null) { up.RefsFromUpdates(); }
 			}
 		} catch (Exception ex) {

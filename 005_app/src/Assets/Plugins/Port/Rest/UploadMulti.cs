@@ -83,7 +83,7 @@ internal class UploadMulti : UploadFileI {
 				request.SetHeader("Ws-Content-Length", buffer.Length.ToString());
 				byte[] results = request.UploadData("upload/part", buffer);
 				if (results != null) {
-					return PartResponse.FromJson(JSON.Parse(Encoding.Default.GetString(results)));
+					return PartResponse.FromJson(JSON.Parse(Encoding.UTF8.GetString(results)));
 				}
 			} catch (Exception) { }
 			if (i < 9) { System.Threading.Thread.Sleep(100); }

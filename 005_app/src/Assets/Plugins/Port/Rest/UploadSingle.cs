@@ -62,7 +62,7 @@ internal class UploadSingle : UploadFileI {
 			}
 			if (results != null) {
 				fin = Error.ok;
-				info = RemoteFileInfoIo.FromJson(JSON.Parse(Encoding.Default.GetString(results)));
+				info = RemoteFileInfoIo.FromJson(JSON.Parse(Encoding.UTF8.GetString(results)));
 			}
 		} catch (Exception ex) {
 			HttpStatusCode code = Request.GetStatusCodeFor(ex);
