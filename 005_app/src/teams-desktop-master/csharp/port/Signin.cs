@@ -107,7 +107,8 @@ namespace Port.Rest
 
                 if (response == null) { throw new LoginFailedException("There was no response"); }
                 byte[] respBody = response.Content.ReadAsByteArrayAsync().Result;
-                responseBody = ReadResponseBody(respBody);
+                try { responseBody = ReadResponseBody(respBody); }
+                catch (Newtonsoft.Json.JsonReaderException) when (!response.IsSuccessStatusCode) { responseBody = null; }
                 if (!response.IsSuccessStatusCode)
                 {
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
