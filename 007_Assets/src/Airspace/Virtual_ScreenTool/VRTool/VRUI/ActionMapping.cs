@@ -96,6 +96,7 @@ namespace Wild
         {
             if(boundAction == action)
             {
+                pendingAction = null;
                 return;
             }
             if (immediately)
