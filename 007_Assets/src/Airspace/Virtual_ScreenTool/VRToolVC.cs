@@ -160,7 +160,10 @@ namespace Wild
                 cursor.UpdateData(toolSerializer.cursor);
             }
 
-            UpdateUIAxis(toolSerializer.mdl.trackpadAxis);
+            if (toolSerializer.mdl != null)
+            {
+                UpdateUIAxis(toolSerializer.mdl.trackpadAxis);
+            }
 
             if (allowTooltips)
             {
