@@ -67,6 +67,7 @@ namespace Wild
                 {
                     rows = new List<VisibilityRowSerializer>();
                 }
+                rows.Clear();
                 JSONNode rows_node = node["rows"];
                 for (int i = 0; i < rows_node.Count; i++)
                 {
@@ -137,6 +138,7 @@ namespace Wild
                 case 6:
                 {
                     int count = bs.ReadInt();
+                    rows.Clear();
                     for(int i=0; i<count; i++)
                     {
                         VisibilityRowSerializer serializer = new VisibilityRowSerializer();

@@ -79,6 +79,7 @@ namespace Wild
                 {
                     rows = new List<VisibilityGroupSerializer>();
                 }
+                rows.Clear();
                 JSONNode rows_node = node["rows"];
                 for (int i = 0; i < rows_node.Count; i++)
                 {
@@ -168,6 +169,7 @@ namespace Wild
                 case 8:
                 {
                     int count = bs.ReadInt();
+                    rows.Clear();
                     for(int i=0; i<count; i++)
                     {
                         VisibilityGroupSerializer serializer = new VisibilityGroupSerializer();

@@ -61,6 +61,7 @@ namespace Wild
                 {
                     groups = new List<VisibilityGroupSerializer>();
                 }
+                groups.Clear();
                 JSONNode groups_node = node["groups"];
                 for (int i = 0; i < groups_node.Count; i++)
                 {
@@ -115,6 +116,7 @@ namespace Wild
                 case 1:
                 {
                     int count = bs.ReadInt();
+                    groups.Clear();
                     for(int i=0; i<count; i++)
                     {
                         VisibilityGroupSerializer serializer = new VisibilityGroupSerializer();

@@ -59,6 +59,7 @@ namespace Wild
 				if ( handles == null ) {
 					handles = new List<MeshHandleSerializer>();
 				}
+				handles.Clear();
 				{
 					JSONNode arr = node["handles"];
 					for ( var i=0; i < arr.Count; i++ ) {
@@ -114,6 +115,7 @@ namespace Wild
 				} break;
 				case 2: {
 					int cnt = bs.ReadInt();
+					handles.Clear();
 					for ( var i=0; i < cnt; i++ ) {
 						var elm = new MeshHandleSerializer();
 						elm.DeserializeFromBytes( bs );

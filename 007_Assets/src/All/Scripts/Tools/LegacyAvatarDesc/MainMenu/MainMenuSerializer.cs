@@ -112,6 +112,7 @@ namespace Wild
                 {
                     this.items = new List<LibraryItemSerializer>();
                 }
+                this.items.Clear();
                 JSONNode _items = node["items"];
                 for (int _items_I = 0; (_items_I < _items.Count); _items_I = (_items_I + 1))
                 {
@@ -259,6 +260,7 @@ namespace Wild
                 case 7:
                     _items = bs.ReadInt();
                     _itemsc = 0;
+                    this.items.Clear();
                     for (
                     ; (_itemsc < _items); 
                     _itemsc = (_itemsc + 1))
