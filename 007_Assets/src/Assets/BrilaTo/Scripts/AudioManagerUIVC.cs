@@ -53,6 +53,7 @@ namespace Wild
             }
             inputDeviceList.ClearOptions();
             inputDeviceList.AddOptions(inputOptions);
+            inputDeviceList.onValueChanged.RemoveListener(OnNewInputValue);
             inputDeviceList.onValueChanged.AddListener(OnNewInputValue);
 
 
@@ -63,6 +64,7 @@ namespace Wild
             }
             outputDeviceList.ClearOptions();
             outputDeviceList.AddOptions(outputOptions);
+            outputDeviceList.onValueChanged.RemoveListener(OnNewOutputValue);
             outputDeviceList.onValueChanged.AddListener(OnNewOutputValue);
         }
 
