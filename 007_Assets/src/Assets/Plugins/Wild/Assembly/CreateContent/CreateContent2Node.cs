@@ -171,8 +171,14 @@ namespace Wild.Pipeline {
             outPins[(int)OutPins.IMPORTTAG_STRING].data = string.Empty;
           }
 
-          if(UpdateContent(contentMeta, parentId)) {
-            UpdateChildContent(contentMeta.gameObject.transform, contentMeta);
+          try {
+            if(UpdateContent(contentMeta, parentId)) {
+              UpdateChildContent(contentMeta.gameObject.transform, contentMeta);
+            }
+          }
+          catch(Exception e) {
+            Finish(new NodeResult(e));
+            yield break;
           }
 
           if(updateCommands.count > 0) {
@@ -181,8 +187,10 @@ namespace Wild.Pipeline {
           }
 
           args.coroutineRunner.StartCoroutine(RunCommands(obj));
+          yield break;
         }
       }
+      Finish(new NodeResult(new PipelineException("Import object has no content metadata.")));
     }
 
     void _Run(RunArgs args, GameObject obj, string parentId) {
