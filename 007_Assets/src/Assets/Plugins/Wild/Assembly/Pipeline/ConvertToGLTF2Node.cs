@@ -26,13 +26,24 @@ namespace Wild.Pipeline {
       var stopwatch = System.Diagnostics.Stopwatch.StartNew();
       var timeLimit = Importer.configCoroutineTimeLimit.Value;
 
-      string gltfPath = System.IO.Path.Combine(Importer.tempPath, "GLTF");
-      string glbPath = System.IO.Path.Combine(Importer.tempPath, "GLB");
-      CreateDir(gltfPath);
-      CreateDir(glbPath);
-
-      var importMetadata   = obj.GetComponent<ImportMetadata>();
+      string gltfPath = null;
+      ImportMetadata importMetadata = null;
       Exception err        = null;
+      try {
+        gltfPath = System.IO.Path.Combine(Importer.tempPath, "GLTF");
+        string glbPath = System.IO.Path.Combine(Importer.tempPath, "GLB");
+        CreateDir(gltfPath);
+        CreateDir(glbPath);
+
+        importMetadata = obj.GetComponent<ImportMetadata>();
+      }
+      catch(Exception e) {
+        err = e;
+      }
+      if(err != null) {
+        Finish(new NodeResult(err));
+        yield break;
+      }
       var sourcePropList   = obj.GetSourceProps();
       int propIndex        = 0;
       int sourcePropCount  = sourcePropList.Count;
