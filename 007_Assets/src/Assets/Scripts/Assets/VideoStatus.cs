@@ -72,8 +72,12 @@ namespace Wild.Assets
 					SetOk();
 				};
 				this.videoPlayer.prepareCompleted += prepareHandler;
+				this.videoPlayer.Prepare();
 			}
-			this.videoPlayer.Prepare();
+			else
+			{
+				this.videoPlayer.Play();
+			}
 		}
 
 		public void AddListener(Callback cb)
