@@ -34,7 +34,7 @@ namespace Wild
 			foreach (var v in transform)
 			{
 				var child = (v as Transform).GetComponent<ContentMetadata>();
-				var space = child.GetSpace();
+				var space = child ? child.GetSpace() : null;
 				if (space)
 				{
 					return space;
@@ -54,6 +54,7 @@ namespace Wild
 			foreach (var v in transform)
 			{
 				var child = (v as Transform).GetComponent<ContentMetadata>();
+				if (!child) continue;
 				if (child.IsCollection)
 				{
 					child.GetLibraryItems(collection);
