@@ -45,7 +45,7 @@ namespace Wild
 			var xf = cam.transform;
 
 			// Calculate device velocity.
-			this.velocity += this.position - xf.localPosition;
+			this.velocity += xf.localPosition - this.position;
 			this.velocity /= 2f;
 
 			// Update transform.
