@@ -179,6 +179,11 @@ namespace Wild
             {
                 settingsPanelTemplates[i].rootT.gameObject.SetActive(false);
             }
+            if (tabI >= 0 && tabI < settingsPanelTemplates.Length)
+            {
+                settingsPanelTemplates[tabI].rootT.gameObject.SetActive(true);
+            }
+            currentOpenTab = tabI;
         }
 
         void CollectTabVCs()
