@@ -203,10 +203,15 @@ namespace Tests.InSpace
             object Field(object o, string name) => o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o);
             var body = Field(editor, "bodyPage");
             SimpleRadioButtonWidgetVC Choice(string group, int i) => ((RadioGroupVC)Field(body, group)).GetComponentsInChildren<SimpleRadioButtonWidgetVC>()[i];
-            Choice("partTileGroup", 1).ControllerSelect(); // the second body
-            Choice("swatchGroup", 2).ControllerSelect(); // its third skin colour
             bool Chosen(string code) => AvatarDescription.FromCode(code ?? "") is var d && d.body == "2" && d.skinColor == 2;
-            Assert.True(run.Both(() => bob.GetPerson(run.port.deviceid)?.GetData("A") is CustomAvatarDescSerializer a && Chosen(a.desc)), "bob did not hear the choice");
+            bool Heard(Func<string, bool> holds) => run.Both(() => bob.GetPerson(run.port.deviceid)?.GetData("A") is CustomAvatarDescSerializer a && holds(a.desc));
+            // bob knows ann's avatar first; then one choice after the other is heard, as a person makes them (each choice is
+            // stored as it is made, and two made in the same frame go to the server side by side, to be stored in either order)
+            Assert.True(Heard(code => code != null), "bob does not know ann's avatar");
+            Choice("partTileGroup", 1).ControllerSelect(); // the second body
+            Assert.True(Heard(code => AvatarDescription.FromCode(code ?? "").body == "2"), "bob did not hear the body");
+            Choice("swatchGroup", 2).ControllerSelect(); // its third skin colour
+            Assert.True(Heard(Chosen), "bob did not hear the choice");
             string stored = null; var asking = false;
             Assert.True(run.Both(() =>
             {

@@ -47,7 +47,7 @@ namespace Wild
                 var newItems = radioItems = value;
 
                 if (newItems != null) {
-                    Count = newItems.Count;
+                    count = newItems.Count;
                     if (oldIndex >= 0 && oldIndex < newItems.Count) {
                         newItems[oldIndex].Selected = true;
                     }                
