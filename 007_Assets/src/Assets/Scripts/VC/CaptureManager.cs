@@ -486,7 +486,7 @@ namespace Wild
                     var job = viewpointThumbnailUpdateQueue.Dequeue();
                     if (job.job.source.IsCancellationRequested)
                     {
-                        break;
+                        continue;
                     }
                     var viewpointId = job.viewpointId;
                     IViewpoint viewpoint;
@@ -496,17 +496,22 @@ namespace Wild
                         continue;
                     }
                     SetupThumbnailCameraForViewpoint(viewpoint);
+                    Texture2D capturedTex = null;
                     var captureEnumerator = DoCapture(
                         this.thumbnailCamera,
                         ViewpointThumbnailCaptureParams,
                         renderTexture,
                         resultTexture,
-                        (tex) => OnViewpointThumbnailReady(job, tex));
+                        (tex) => { capturedTex = tex; OnViewpointThumbnailReady(job, tex); });
                     while (captureEnumerator.MoveNext())
                     {
                         yield return captureEnumerator.Current;
                     }
                     yield return waitUntilCaptureFinished;
+                    if (capturedTex != null)
+                    {
+                        Destroy(capturedTex);
+                    }
                 }
                 Destroy(resultTexture);
                 Destroy(renderTexture);
@@ -550,6 +555,7 @@ namespace Wild
             RenderTexture.active = renderTex;
             copyTex.ReadPixels(new Rect(0, 0, dims.x, dims.y), 0, 0, false);
             RenderTexture.active = null;
+            Destroy(renderTex);
             yield return waitForEndOfFrame;
             finishedCallback.Invoke(copyTex);
         }
