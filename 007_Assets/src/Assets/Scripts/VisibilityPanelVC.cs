@@ -266,7 +266,7 @@ namespace Wild
 
         void UpdateScroll()
         {
-            if (visibilityUIdata.scrolling)
+            if (visibilityUIdata != null && visibilityUIdata.scrolling)
             {
                 if (visibilityGroupsParent.rect.height > scrollViewRect.rect.height)
                 {

@@ -211,7 +211,7 @@ namespace Wild
 
         private void UpdateScroll()
         {
-            if (accordionUIdata.scrolling)
+            if (accordionUIdata != null && accordionUIdata.scrolling)
             {
                 if (accordionGroupsParent.rect.height > scrollViewRect.rect.height)
                 {
