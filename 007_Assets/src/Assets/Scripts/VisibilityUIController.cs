@@ -217,8 +217,8 @@ namespace Wild
                 foreach (VisibilityNode child in node.children)
                 {
                     var groupSerializer = new VisibilityGroupSerializerEx { node = child };
-                    BindVisibilityGroup(child, groupSerializer);
                     groupSerializer.groupIndex = serializer.groups.Count;
+                    BindVisibilityGroup(child, groupSerializer);
                     serializer.groups.Add(groupSerializer);
                 }
                 SortGroups(serializer.groups);
@@ -259,6 +259,7 @@ namespace Wild
             {
                 var rowSerializer = new VisibilityRowSerializerEx { node = child };
                 rowSerializer.rowIndex = vrgs.rows.Count;
+                rowSerializer.groupIndex = vrgs.groupIndex;
                 vrgs.rows.Add(rowSerializer);
                 BindVisibilityRow(child, rowSerializer);
             }
@@ -295,6 +296,7 @@ namespace Wild
                     var rowSerializer = new VisibilityRowSerializerEx { node = child };
                     BindVisibilityRow(child, rowSerializer);
                     rowSerializer.rowIndex = serializer.rows.Count;
+                    rowSerializer.groupIndex = serializer.groupIndex;
                     serializer.rows.Add(rowSerializer);
                 }
                 SortRows(serializer.rows);
