@@ -170,7 +170,7 @@ namespace Wild
         public readonly static long MOUSE_AXIS = InputEvent.GetKey(InputEvent.Type.Axis2, InputEvent.Source.MouseMovement);
         public readonly static long TRACKPAD = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.Trackpad);
         public readonly static long TRIGGER = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.Trigger);
-        public readonly static long TRIGGER_TOUCH = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.Trigger);
+        public readonly static long TRIGGER_TOUCH = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.TriggerTouch);
         public readonly static long GRIP = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.Grip);
         public readonly static long MENU = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.Menu);
         public readonly static long KEYBOARD = InputEvent.GetKey(InputEvent.Type.Key, InputEvent.Source.KeyboardKey);
