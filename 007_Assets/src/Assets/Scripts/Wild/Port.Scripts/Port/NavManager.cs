@@ -47,7 +47,13 @@ namespace Wild
             var content = Encoding.UTF8.GetString(bytes);
             var rootNode = SimpleJSON.JSON.Parse(content);
 
-            foreach (var kvp in rootNode as SimpleJSON.JSONClass)
+            var rootClass = rootNode as SimpleJSON.JSONClass;
+            if (rootClass == null)
+            {
+                return;
+            }
+
+            foreach (var kvp in rootClass)
             {
                 switch (kvp.Key)
                 {
