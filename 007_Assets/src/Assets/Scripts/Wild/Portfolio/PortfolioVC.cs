@@ -369,6 +369,11 @@ namespace Wild
 			scrollBckButton.DeInit();
 			
 			CloseVideoPlayer(true);
+
+			if (person != null && person.roomVC != null)
+			{
+				person.roomVC.OnViewpointStateChanged -= UpdateVisibility;
+			}
 		}
 
 		private void CloseVideoPlayer(bool destroy)

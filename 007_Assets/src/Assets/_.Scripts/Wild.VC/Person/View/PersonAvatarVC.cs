@@ -176,6 +176,12 @@ namespace Wild
             SetDesktopGraphics(false);
         }
 
+        void OnDestroy()
+        {
+            if (person != null && person.roomVC != null)
+                person.roomVC.OnViewpointStateChanged -= Room_OnViewpointStateChanged;
+        }
+
         void SetDesktopGraphics(bool isOn)
         {
             if (baseAvatarVC)
