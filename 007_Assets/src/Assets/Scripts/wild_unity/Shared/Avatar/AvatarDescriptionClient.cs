@@ -216,6 +216,7 @@ namespace Wild
         {
             AvatarDescription desc = new AvatarDescription();
             Parser.Read(code, desc);
+            desc._code = code;
             desc.dirty = false;
             return desc;
         }
