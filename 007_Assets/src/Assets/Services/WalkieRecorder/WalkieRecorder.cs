@@ -109,7 +109,7 @@ namespace Wild
 
             if (pause)
             {
-                SetVoice(null);
+                SetVoice(Voice.LocalVoice.Dummy);
                 lastMicrophone = string.Empty;
             }
         }
@@ -153,7 +153,7 @@ namespace Wild
             {
                 lastMicrophone = nextMicrophone;
 
-                SetVoice(null); // Close current mic
+                SetVoice(Voice.LocalVoice.Dummy); // Close current mic
                 var deviceStream = WildAudioWrapper.OpenInputStream(nextMicrophone, samplingRate, (int)settings.FrameDuration, aec);
 
                 if (!deviceStream.Enabled)
@@ -177,7 +177,7 @@ namespace Wild
             }
             else
             {
-                lastMicrophone = null;
+                lastMicrophone = nextMicrophone;
 
                 audio = new AudioClipWrapper(AudioClip);
                 numChannels = AudioClip.channels;
@@ -231,6 +231,7 @@ namespace Wild
                 _voice.RemoveSelf();
             }
             _voice = voice;
+            audioSettingsAdapter.SetLocalVoice(voice);
         }
 
         private static string DefaultMicrophone()
@@ -326,6 +327,11 @@ namespace Wild
             public IBoolView inputDeviceMuted => muteVC;
 
             public IFloatView inputDeviceLevel => walkieLevelsView;
+
+            public void SetLocalVoice(Voice.LocalVoice voice)
+            {
+                muteVC.LocalVoice = voice;
+            }
 
             public void SetInputDeviceByName(string deviceName)
             {
@@ -487,7 +493,7 @@ namespace Wild
 
                 public void OnWalkieToggle(bool on)
                 {
-                    OnChanged?.Invoke(on);
+                    OnChanged?.Invoke(!on);
                 }
 
                 // IBoolView
