@@ -400,6 +400,8 @@ namespace Wild {
 			if (currentLayerSet.Count > 0) {
 				prop.inheritedLayers = new int[currentLayerSet.Count];
 				currentLayerSet.CopyTo(prop.inheritedLayers);
+			} else {
+				prop.inheritedLayers = new int[0];
 			}
 
 			prop.defaultLayer = DEFAULT_LAYER_INDEX;
@@ -534,6 +536,8 @@ namespace Wild {
 			if (currentLayerSet.Count > 0) {
 				prop.inheritedLayers = new int[currentLayerSet.Count];
 				currentLayerSet.CopyTo(prop.inheritedLayers);
+			} else {
+				prop.inheritedLayers = new int[0];
 			}
 
 			prop.defaultLayer = DEFAULT_LAYER_INDEX;
@@ -590,6 +594,8 @@ namespace Wild {
 			if (currentLayerSet.Count > 0) {
 				prop.inheritedLayers = new int[currentLayerSet.Count];
 				currentLayerSet.CopyTo(prop.inheritedLayers);
+			} else {
+				prop.inheritedLayers = new int[0];
 			}
 			prop.defaultLayer = DEFAULT_LAYER_INDEX;
 
