@@ -114,6 +114,11 @@ namespace Wild
         {
             port.msg.Remove<bool>("ws_userui", OnUsernameUIActive);
             port.msg.Remove<bool>("ws_passui", OnPasswordUIActive);
+            if (person != null)
+            {
+                person.roomVC.OnViewpointStateChanged -= UpdateVisibility;
+                keyboard.keyPressed -= OnKeyPressed;
+            }
         }
 
     }
