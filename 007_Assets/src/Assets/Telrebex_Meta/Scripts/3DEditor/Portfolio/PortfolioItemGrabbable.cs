@@ -170,6 +170,7 @@ namespace Wild {
 			pos.z = Mathf.Clamp(z, -pushDepth, 0);
 			
 			if (readyToPush && pos.z <= -pushDepth) {
+				readyToPush = false;
 				Select();
 				return;
 			}
@@ -261,7 +262,7 @@ namespace Wild {
 				return;
 			}
 
-			if (currentCursor.player.Id != personId) {
+			if (lastActiveCursor.player.Id != personId) {
 				return;
 			}
 

@@ -46,6 +46,7 @@ namespace Wild
             Vector3 newPos = grabTransform.localPosition;
             newPos.z = Mathf.Clamp(flatZ, -pushDepth, hoverOffset);
             if (readyToPush && newPos.z <= -pushDepth) {
+                readyToPush = false;
                 Select();
                 return;
             }
