@@ -115,7 +115,10 @@ namespace Wild
             foreach(var kvp in collaboratorItems)
             {
                 kvp.Value.GetComponent<UIViewPrefab>().Unbind();
+                Destroy(kvp.Value.gameObject);
             }
+
+            collaboratorItems.Clear();
         }
 
         private void SyncCollaboratorsItems()
