@@ -97,6 +97,12 @@ namespace Wild
             surfaceSnap.Controller = null;
             stayupright.Controller = null;
             axisalign.Controller = null;
+
+            if (generalSettingsView != null)
+            {
+                generalSettingsView.units.OnChanged -= UnitsOnChanged;
+                generalSettingsView = null;
+            }
         }
     }
 }
