@@ -43,11 +43,14 @@ namespace Wild
 
         public override void Unbind()
         {
-            adapterViewMeasureMode.Source = null;
-            measureTypeGroup.View = null;
+            if (adapterViewMeasureMode != null)
+            {
+                adapterViewMeasureMode.Source = null;
+                measureTypeGroup.View = null;
 
-            adapterViewMeasureUnits.Source = null;
-            unitsGroup.View = null;
+                adapterViewMeasureUnits.Source = null;
+                unitsGroup.View = null;
+            }
 
             if (measureController != null)
             {
