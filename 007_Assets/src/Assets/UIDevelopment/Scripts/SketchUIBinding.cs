@@ -37,7 +37,8 @@ namespace Wild
 
         public override void Unbind()
         {
-            adapterViewSketchMode.Source = null;
+            if (adapterViewSketchMode != null)
+                adapterViewSketchMode.Source = null;
             colorGroup.View = null;
             modeGroup.View = null;
 
