@@ -25,6 +25,7 @@ namespace Wild
         public override void SetUserIconTexture(Texture2D tex)
         {
             rawImage.texture = tex;
+            userIconTexture = tex;
         }
 
         public override void SetWalkieLevels(WalkieLevels levels)

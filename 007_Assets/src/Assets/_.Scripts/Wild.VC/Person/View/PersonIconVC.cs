@@ -40,6 +40,7 @@ namespace Wild
                 instanceMaterial = quadRenderer.material;
             }
             instanceMaterial.mainTexture = tex;
+            userIconTexture = tex;
         }
 
         void UpdateInternalLocalPos(Vector3 pos)
