@@ -28,6 +28,14 @@ namespace Wild
             UpdateVisibility();
         }
 
+        void OnDestroy()
+        {
+            if (person != null && person.roomVC != null)
+            {
+                person.roomVC.OnViewpointStateChanged -= UpdateVisibility;
+            }
+        }
+
         void UpdateVisibility()
         {
             var visible = deviceVisible && (!person.roomVC.IsViewpointParticipant || person.isSelf);
