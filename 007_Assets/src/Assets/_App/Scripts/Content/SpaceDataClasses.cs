@@ -115,6 +115,9 @@ namespace Wild
 
                     var meshSubdata = renderer.GetComponent<MeshSubdata>();
                     var meshRuntimeData = meshSubdata?.runtimeData;
+
+                    // Always call InitMetadataHighlight once for each subobject
+                    meshRuntimeData?.InitMetadataHighlight(this, meshSubdata);
                     
                     for (var i = 0; i < originalMats.Length; ++i)
                     {
@@ -123,8 +126,6 @@ namespace Wild
                         ComputeBuffer metadataIndexBuffer = null;
                         if (meshRuntimeData != null)
                         {
-                            // Always call InitMetadataHighlight once for each subobject / original material
-                            meshRuntimeData.InitMetadataHighlight(this, meshSubdata);
                             metadataIndexBuffers[j] = metadataIndexBuffer = meshRuntimeData.metadataIndexBuffer;
 
                             highlightMat.enableInstancing = false;
