@@ -10,12 +10,12 @@ namespace Wild
         protected override void SyncItems(List<PortfolioItemSerializer> items)
         {
             const int itemsPerRow = 6;
-            if (items.Count == 0) return;
+            if (items.Count == 0 && itemLookup.Count == 0) return;
             updatedFlag = !updatedFlag;
             int count = items.Count;
 
             int maxRow = (count + itemsPerRow - 1) / itemsPerRow;
-            rows = maxRow;
+            rows = Mathf.Max(1, maxRow);
 
             int j = items.Count - 1;
             foreach (PortfolioItemSerializer data in items)
