@@ -36,6 +36,12 @@ namespace Wild
             gameObject.SetActive(shouldBeActive);
         }
 
+        private void OnDestroy()
+        {
+            if (person != null && person.roomVC != null)
+                person.roomVC.OnViewpointStateChanged -= UpdateVisibility;
+        }
+
         public void UpdateStateData(ISerializer newData)
         {
             var openState = newData as BoolSerializer;
