@@ -48,7 +48,7 @@ namespace Wild.Pipeline
 					smr.BakeMesh(mesh);
 					var go = smr.gameObject;
 					var materials = smr.sharedMaterials;
-					Object.Destroy(smr);
+					Object.DestroyImmediate(smr);
 					var mf = go.GetComponent<MeshFilter>();
 					if (!mf)
 						mf = go.AddComponent<MeshFilter>();
