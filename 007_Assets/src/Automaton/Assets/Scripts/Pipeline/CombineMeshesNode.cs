@@ -190,8 +190,8 @@ namespace Wild.Pipeline
 						for(int i = 0; i < obj.transform.childCount; i++)
 							UnityEngine.Object.Destroy(obj.transform.GetChild(i).gameObject);
 
-						for (int i = 0; i < baked.transform.childCount; i++)
-							baked.transform.GetChild(i).SetParent(obj.transform, false);
+						while (baked.transform.childCount > 0)
+							baked.transform.GetChild(0).SetParent(obj.transform, false);
 
 						UnityEngine.Object.DestroyImmediate(baked);
 						baked = obj;
