@@ -126,7 +126,7 @@ namespace Wild
         {
             if (isActiveAndEnabled && parentContext != null)
             {
-                if (partTileButtons == null)
+                if (partTileButtons == null || partTileButtons.Count == 0)
                 {
                     InstantiateTiles();
                 }
@@ -145,7 +145,7 @@ namespace Wild
             if (partTilePrefab)
             {
                 Transform rbParent = partTileGroup.transform;
-                if (parts.Count >= 0)
+                if (parts != null && parts.Count >= 0)
                 {
                     if (partTileButtons == null)
                     {
@@ -251,6 +251,7 @@ namespace Wild
         public override void Unbind()
         {
             DestroyItems();
+            paletteDirty = true;
 
             partTileGroup.OnWantSelection -= OnWantPartIndex;
             swatchGroup.OnWantSelection -= OnWantPartOption;
