@@ -19,7 +19,7 @@ namespace Wild {
 
     public void Init(DeviceVC device) {
       base.Init(device.person);
-      graphics.GetComponentInChildren<Triggerable>().Init(device.person.id, device.deviceType);
+      graphics.GetComponentInChildren<Triggerable>(true).Init(device.person.id, device.deviceType);
     }
 
     private void OnDestroy() {
