@@ -298,9 +298,9 @@ namespace Wild
 
         void PerformCallback(string cbid, ISerializer s)
         {
-            if (s != null)
+            if (s != null && this.callbacks.TryGetValue(cbid, out var callback))
             {
-                this.callbacks[cbid](s);
+                callback(s);
             }
         }
 
