@@ -450,6 +450,7 @@ namespace Wild.Assets
                         needBufferCount++;
                     }
                     coord.SetBufferCount( needBufferCount);
+                    needBufferCount += this.buffers.Count;
 
                     foreach (var buf in root.Buffers)
                     {
@@ -464,7 +465,7 @@ namespace Wild.Assets
                     }
                 }
 
-                if (this.localBuffers || (this.buffers.Count >= this.needBufferCount))
+                if (this.buffers.Count >= this.needBufferCount)
                 {
                     this.RunSceneWork(api);
                 }
@@ -1059,6 +1060,10 @@ namespace Wild.Assets
                     if (primitive.Indices != null)
                     {
                         int bufferId = primitive.Indices.Value.BufferView.Value.Buffer.Id;
+                        if (this._assetCache.BufferCache[bufferId] == null)
+                        {
+                            this.ConstructBuffer(primitive.Indices.Value.BufferView.Value.Buffer.Value, bufferId);
+                        }
 
                         GLTF.AttributeAccessor indexBuilder = new GLTF.AttributeAccessor
                         {
