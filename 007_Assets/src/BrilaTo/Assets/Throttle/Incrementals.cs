@@ -31,11 +31,15 @@ namespace Wild.Assets.Throttle
 			{
 				bool again = incrementals[i].Increment(api);
 				long end = (int)stopwatch.ElapsedMilliseconds;
-				if (again || end > 1)
+				if (again)
 				{
 					break;
 				}
 				i++;
+				if (end > 1)
+				{
+					break;
+				}
 			}
 
 			if (i > 0)
