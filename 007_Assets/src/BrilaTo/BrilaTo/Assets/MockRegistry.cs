@@ -29,6 +29,7 @@ namespace Wild.Assets
 		List<TextureStatus.ListenerHandle> textureListeners = new List<TextureStatus.ListenerHandle>();
 		HashSet<UnityEngine.Mesh> meshSet = new HashSet<UnityEngine.Mesh>();
 		int texturesLoaded = 0;
+		int texturesRequested = 0;
 		uint meshGPUMemoryEstimate = 0;
 
 		/// <summary>
@@ -99,8 +100,8 @@ namespace Wild.Assets
 					SetMaterialTexture(unityMat, param, status.texture);
 				}
 				++texturesLoaded;
-				OnTextureProgress?.Invoke(texturesLoaded / (float)this.textureIdMap.Count);
-				if (texturesLoaded == this.textureIdMap.Count)
+				OnTextureProgress?.Invoke(texturesLoaded / (float)this.texturesRequested);
+				if (texturesLoaded == this.texturesRequested)
 				{
 					OnTextureProgress = null;
 					OnFinished?.Invoke();
@@ -115,6 +116,7 @@ namespace Wild.Assets
 				textureIdMap[mockTex] = textureId = textureIdMap.Count;
 			}
 			string wref = wrefBase + "/images/" + textureId;
+			++texturesRequested;
 			var handle = fileRegistry.AddTextureListener(wref, mockTex, new ResampleParams() { maxWidth = 16384, maxHeight = 16384 }, (TextureStatus s) =>
 			{
 				OnTextureStatus(unityMat, param, s);
