@@ -81,7 +81,8 @@ namespace Wild
         {
             base.OnDestroy();
 
-            this.personView.UserIcon.OnChanged -= this.UserIconOnOnChanged;
+            if (this.personView != null)
+                this.personView.UserIcon.OnChanged -= this.UserIconOnOnChanged;
         }
 
         private void UserIconOnOnChanged(Texture iconTexture)
