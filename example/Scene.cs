@@ -72,7 +72,7 @@ namespace Example
             measurement.distanceTemplate = Template("Distance").AddComponent<DistanceVC>();
             foreach (var part in new[] { typeof(TMPro.TextMeshPro), typeof(Jalvofen.LineObject) }) new GameObject(part.Name, part).transform.SetParent(measurement.distanceTemplate.transform, false);
             UnityEngine.StandIn.Assets.RegisterResource("SpaceObject\\Measurement", measurement);
-            foreach (var name in new[] { "NormalMapAGToRGB", "MetallicRGlossAToMetallicRoughnessBG" }) // the material converter's blit materials
+            foreach (var name in new[] { "NormalMapAGToRGB", "MetallicRGlossAToMetallicRoughnessBG", "SpecularRGBGlossAToSpecularGlossRGBA" }) // the material converter's blit materials
                 UnityEngine.StandIn.Assets.RegisterResource(name, new Material(Shader.Find("Hidden/" + name)) { name = name });
         }
 

@@ -366,7 +366,7 @@ namespace Wild.Pipeline
                         specularGloss = new Texture2D(width, height, TextureFormat.RGBA32, true, false);
                         texturesToConvert[tp] = specularGloss;
                     }
-                    replacement.SetTexture("_SpecularGlossMap", specularGloss);
+                    replacement.SetTexture("_SpecGlossMap", specularGloss);
                 }
             }
         }
@@ -450,6 +450,16 @@ namespace Wild.Pipeline
                 if (!s_metallicRGlossAToMetallicRoughnessBGMaterial)
                 {
                     Finish(new NodeResult(new Exception("Couldn't load material MetallicRGlossAToMetallicRoughnessBG")));
+                    return false;
+                }
+            }
+
+            if (!s_specularRGBGlossAToSpecularGlossRGBA)
+            {
+                s_specularRGBGlossAToSpecularGlossRGBA = Resources.Load<Material>(specularRGBGlossAToSpecularGlossRGBA);
+                if (!s_specularRGBGlossAToSpecularGlossRGBA)
+                {
+                    Finish(new NodeResult(new Exception("Couldn't load material SpecularRGBGlossAToSpecularGlossRGBA")));
                     return false;
                 }
             }
