@@ -68,6 +68,7 @@ public class UnityGameObject : Object
 		if(mockMesh == null) {
 			return;
 		}
+		bool hasColors = mockMesh.colors != null;
 		var m = mockMesh.EngineMesh(readOnly, readOnly);
 		if(m == null) {
 			return;
@@ -79,7 +80,7 @@ public class UnityGameObject : Object
 			matId = mockMesh.materialIds[0];
 		}
 
-		mrend.sharedMaterial = p.materialRegistry.GetMaterial(matId, mockMesh.colors != null);
+		mrend.sharedMaterial = p.materialRegistry.GetMaterial(matId, hasColors);
 
 		var mfilt = parent.AddComponent<MeshFilter>();
 		mfilt.sharedMesh = m;
