@@ -47,7 +47,7 @@ namespace Wild
 
             maxVel = Mathf.Min(maxVel + maxVelDeltaLimit, absVelY);
 
-            float valQuotient = Mathf.Pow(value / maxValue, 2);
+            float valQuotient = Mathf.Max(Mathf.Pow(value / maxValue, 2), maxVelDeltaLimit);
 
             // accelerate in said direction
             int sign = velY > 0 ? -1 : 1;
