@@ -332,6 +332,7 @@ namespace Wild.Pipeline
                 process.Exited += ExitHandler;
                 process.Start();
                 process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
             }
 
             public void Stop()
@@ -377,7 +378,10 @@ namespace Wild.Pipeline
 
             private void ErrorHandler(object sender, DataReceivedEventArgs e)
             {
-                outputQueue.Push(ProcessMessage.Error(e.Data));
+                if (!string.IsNullOrEmpty(e.Data))
+                {
+                    outputQueue.Push(ProcessMessage.Error(e.Data));
+                }
             }
 
             private void ExitHandler(object sender, EventArgs e)
