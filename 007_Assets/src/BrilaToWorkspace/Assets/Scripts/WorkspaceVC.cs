@@ -124,6 +124,7 @@ namespace Wild
       if (workspaceController.isReady)
       {
         captureManager.Init(viewpointManager, (1 << layer));
+        captureManager.StartProcessing();
       }
       else
       {
