@@ -394,6 +394,7 @@ namespace Wild
       {
         Jalvofen.Singleton<WildspaceController>.Instance.StopCoroutine(realtimeRenderRoutine);
         realtimeRenderRoutine = null;
+        previewCamera.enabled = false;
       }
     }
 
