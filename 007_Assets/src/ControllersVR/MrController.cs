@@ -16,14 +16,6 @@ namespace Wild
 			base.SetDevice(device);
 			UpdateShow();
 
-			if (mrCam != null)
-			{
-				int cullingMask = room.head.vrCamera.cullingMask;
-				vrOverlayCam.cullingMask = cullingMask;
-				mrCam.cullingMask = cullingMask | (1 << (int)LayerManager.DEFAULT);
-				mrCam.enabled = true;
-			}
-
 			if (room != null && room.head != null && mrCam == null)
 			{
 				mrCam = GetComponentInChildren<Camera>();
@@ -35,6 +27,14 @@ namespace Wild
 					Destroy(mrCam.gameObject.GetComponent<HeadMotor>());
 					Destroy(mrCam.gameObject.GetComponent<HeadController>());
 				}
+			}
+
+			if (mrCam != null && room != null && room.head != null)
+			{
+				int cullingMask = room.head.vrCamera.cullingMask;
+				vrOverlayCam.cullingMask = cullingMask;
+				mrCam.cullingMask = cullingMask | (1 << (int)LayerManager.DEFAULT);
+				mrCam.enabled = true;
 			}
 		}
 
