@@ -27,7 +27,7 @@ namespace Wild {
         public override SpaceObject.Type contentType { get { return SpaceObject.Type.GROUP; } }
 
         public override void Init( SpaceVC space, Content3d group, Content3dUpdate update, Content3d link3d, InitParams initParams = null) {
-            base.Init(space, group, update, link3d);
+            base.Init(space, group, update, link3d, initParams);
             ability = gameObject.GetComponent<GroupAbilities>();
         }
 
@@ -78,7 +78,6 @@ namespace Wild {
             foreach(var soVC in children) {
                 if(first) {
                     bounds = soVC.GetBounds();
-                    bounds.center = soVC.transform.position;
                     first = false;
                 } else {
                     bounds.Encapsulate(soVC.GetBounds());
