@@ -62,6 +62,7 @@ namespace Wild
         public Content3d hierarchyContent { get; private set; }
 
         SpaceObjectGrabbable grabbable;
+        bool appliedTransformLock;
 
         protected bool boundsValid;
         Bounds _localBounds;
@@ -120,7 +121,7 @@ namespace Wild
                     CreateRigid();
                 }
                 
-                if (_parent == null)
+                if (_parent != null)
                 {
                     OnGrouped();
                 } else
@@ -353,10 +354,11 @@ namespace Wild
                 grabbable.lockMovement = transformLocked;
             }
 
-            if (hierarchyContent.transformLocked == transformLocked)
+            if (appliedTransformLock == transformLocked)
             {
                 return;
             }
+            appliedTransformLock = transformLocked;
 
             GrabStateChange(currentGrabState, null);  // This will trigger UpdateMaterial
 
