@@ -100,6 +100,7 @@ namespace Wild.Pipeline {
                     }
                 } else {
                     Debug.LogError("No content metadata on input object");
+                    Finish(new NodeResult(new InvalidOperationException("No content metadata on input object")));
                 }
             } catch(Exception e) {
                 Finish(new NodeResult(e));
