@@ -1164,6 +1164,7 @@ namespace Wild
 			}
 			catch (Exception e)
 			{
+				currentStage = Stage.NONE;
 				ExitImportContext();
 				port.Report(new Port.Report(e, Port.Report.Level.Error));
 				ShowSimpleSnackbar(SnackbarOptions.SnackbarType.Error, GetErrorMessage(e));
