@@ -52,6 +52,8 @@ namespace Wild.Mock.Unity
             this.width = width;
             this.height = height;
             mipmapCount = mipChain ? MipCount(Math.Max(width, height)) : 1;
+            colors32 = null;
+            colors32mips = null;
             return true;
         }
 
