@@ -185,7 +185,7 @@ namespace Wild.Pipeline
                 string directory = System.IO.Path.GetDirectoryName(modelFile);
                 foreach (var buffer in root.Buffers)
                 {
-                    string bufferPath = System.Uri.UnescapeDataString(buffer.Uri);
+                    string bufferPath = buffer.Uri == null ? null : System.Uri.UnescapeDataString(buffer.Uri);
                     if (!string.IsNullOrEmpty(bufferPath))
                     {
                         bufferPath = System.IO.Path.Combine(directory, bufferPath);
@@ -200,7 +200,7 @@ namespace Wild.Pipeline
 
                 foreach (var image in root.Images)
                 {
-                    var imgPath = System.Uri.UnescapeDataString(image.Uri);
+                    var imgPath = image.Uri == null ? null : System.Uri.UnescapeDataString(image.Uri);
                     if (!string.IsNullOrEmpty(imgPath))
                     {
                         imgPath = System.IO.Path.Combine(directory, imgPath);
