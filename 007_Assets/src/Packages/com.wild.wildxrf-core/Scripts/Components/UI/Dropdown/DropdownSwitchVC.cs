@@ -71,6 +71,15 @@ namespace Wild
                     options.Add(opt);
                 }
             }
+            else
+            {
+                for(int i = 0; i < newOptions.Count; i++)
+                {
+                    ((VCComponent)options[i]).UpdateData(newOptions[i]);
+                }
+            }
+
+            UpdateSelection(data.index);
         }
 
         private void RemoveOptions()
