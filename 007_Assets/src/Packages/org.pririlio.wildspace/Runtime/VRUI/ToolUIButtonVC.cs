@@ -128,7 +128,10 @@ namespace Wild.VRUI
                 {
                     icon.isEnabled = value;
 
-                    tooltipView.Visible = ShouldShowTooltip;
+                    if (tooltipView != null)
+                    {
+                        tooltipView.Visible = ShouldShowTooltip;
+                    }
                 }
             }
         }
