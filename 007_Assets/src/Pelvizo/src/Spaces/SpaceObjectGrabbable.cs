@@ -195,7 +195,7 @@ namespace Wild {
                 var update = new Content3dUpdate(hierarchyContent.id);
                 update.transformLocked = !value;
                 port.UpdateAtomicContent(update);
-                base.enabled = !value;
+                base.enabled = value;
             }
         }
 
