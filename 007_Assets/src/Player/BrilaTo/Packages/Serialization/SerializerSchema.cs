@@ -818,6 +818,7 @@ namespace Wild
 				if( this.viewThumbs == null ) {
 					this.viewThumbs = new List<string>();
 				}
+				this.viewThumbs.Clear();
 				JSONNode view_thumbs_arr = node["viewThumbs"];
 				for( int n = 0; n < view_thumbs_arr.Count; n++ ) {
 					this.viewThumbs.Add(view_thumbs_arr[n].Value);
@@ -855,6 +856,7 @@ namespace Wild
 					this.tourState = bs.ReadInt();
 					break;
 				case 3:
+					this.viewThumbs.Clear();
 					 {int obj_num = bs.ReadInt(); for (int obj_n = 0; obj_n < obj_num; obj_n++) {this.viewThumbs.Add(bs.ReadString());}}
 					break;
 			}
