@@ -347,7 +347,7 @@ namespace Wild
             // If Id is null or empty, just return the first value in the list
             if (string.IsNullOrEmpty(id))
             {
-                if (orderedViewpointList.Count > 0)
+                if (orderedViewpointList != null && orderedViewpointList.Count > 0)
                 {
                     viewpoint = orderedViewpointList[0];
                     return true;
@@ -368,13 +368,13 @@ namespace Wild
             // If Id is null or empty, just return the first value in the list
             if (string.IsNullOrEmpty(id))
             {
-                if (orderedViewpointList.Count > 0)
+                if (orderedViewpointList != null && orderedViewpointList.Count > 0)
                 {
                     viewpoint = orderedViewpointList[0];
                     return true;
                 }
             }
-            else if (viewpointMap.TryGetValue(id, out var v))
+            else if (viewpointMap != null && viewpointMap.TryGetValue(id, out var v))
             {
                 if (wrap)
                 {
@@ -401,13 +401,13 @@ namespace Wild
             // If Id is null or empty, just return the last value
             if (string.IsNullOrEmpty(id))
             {
-                if (orderedViewpointList.Count > 0)
+                if (orderedViewpointList != null && orderedViewpointList.Count > 0)
                 {
                     viewpoint = orderedViewpointList[orderedViewpointList.Count-1];
                     return true;
                 }
             }
-            else if (viewpointMap.TryGetValue(id, out var v))
+            else if (viewpointMap != null && viewpointMap.TryGetValue(id, out var v))
             {
                 if (wrap)
                 {
