@@ -84,6 +84,7 @@ namespace Wild {
             if (currentParentId == parentId) {
                 return;
             }
+            string previousParentId = currentParentId;
             currentParentId = parentId;
             Transform parent = null;
             if (inWorkshop) {
@@ -97,6 +98,7 @@ namespace Wild {
                 }
             }
             if (parent == null) {
+                currentParentId = previousParentId;
                 Debug.LogWarning("Can't find parent: " + parentId);
                 return;
             }
