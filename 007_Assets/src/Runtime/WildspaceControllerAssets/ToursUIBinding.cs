@@ -185,9 +185,12 @@ namespace Wild
                 tourButton.onClick.RemoveListener(tourController.DoTourButtonAction);
             }
 
-            tourView.viewThumbs.OnChanged -= ViewThumbsOnChanged;
-            tourView.activeView.OnChanged -= ActiveViewOnChanged;
-            tourView.tourButtonState.OnChanged -= TourButtonStateOnChanged;
+            if (tourView != null)
+            {
+                tourView.viewThumbs.OnChanged -= ViewThumbsOnChanged;
+                tourView.activeView.OnChanged -= ActiveViewOnChanged;
+                tourView.tourButtonState.OnChanged -= TourButtonStateOnChanged;
+            }
             frameGroup.View = null;
             frameGroup.Controller = null;
         }
