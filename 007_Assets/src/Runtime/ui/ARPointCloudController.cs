@@ -46,7 +46,7 @@ public class ARPointCloudController : ControllerComponent
              currentPS = Instantiate(pointCloudParticlePrefab);
              frameUpdated = false;
          }
-         else if (usingPlanes)
+         if (usingPlanes)
          {
              unityARAnchorManager = new UnityARAnchorManager();
              UnityARUtility.InitializePlanePrefab(planePrefab);
