@@ -99,4 +99,8 @@ public class TouchKit
     {
         if (!recognizers.Contains(recognizer)) recognizers.Add(recognizer);
     }
+    public static void removeGestureRecognizer(TKAbstractGestureRecognizer recognizer)
+    {
+        recognizers.Remove(recognizer);
+    }
 }

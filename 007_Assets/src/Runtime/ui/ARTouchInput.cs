@@ -154,6 +154,19 @@ public class TouchscreenInputController : WildspaceComponent
         StartCoroutine(InitCoroutine());
     }
 
+    void OnDestroy()
+    {
+        if (touchGesture == null)
+        {
+            return;
+        }
+        TouchKit.removeGestureRecognizer(touchGesture.gesture);
+        TouchKit.removeGestureRecognizer(doubleTapGesture.gesture);
+        TouchKit.removeGestureRecognizer(panGesture.gesture);
+        TouchKit.removeGestureRecognizer(pinchGesture.gesture);
+        TouchKit.removeGestureRecognizer(rotateGesture.gesture);
+    }
+
     void CaptureEvent(GenericTouchInput gesture, InputEvent.Action action = InputEvent.Action.Empty){
         GenericTouchEvent( gesture , action );
     }
