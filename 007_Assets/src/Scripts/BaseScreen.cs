@@ -80,6 +80,11 @@ namespace Wild
                         exiting = false;
                         } );
             }
+            else
+            {
+                setProgress(0, TRANSITION_OFFSET);
+                exiting = false;
+            }
         }
 
         protected void SetFocus(InputField field) {
