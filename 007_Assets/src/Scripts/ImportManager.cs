@@ -262,7 +262,8 @@ namespace Wild
                     var err = resp.error;
                     if (!err.IsOk)
                     {
-                        throw new Exception("Can't find space");
+                        PipeReplyError(req.reply, "updatespace", ctx, new Exception("Can't find space"));
+                        return;
                     }
 
                     var spaceName = resp.content.name;
