@@ -40,7 +40,7 @@ namespace Wild.Location
 
         public static void Initialize()
         {
-            TextAsset ta = Resources.Load("Location\\en") as TextAsset;
+            TextAsset ta = Resources.Load("Location/en") as TextAsset;
             if (ta == null)
                 Debug.Log("language asset is null");
             else
