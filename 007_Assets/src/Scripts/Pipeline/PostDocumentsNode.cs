@@ -54,6 +54,7 @@ namespace Wild.Pipeline {
             }
             if (err != null) {
                 Finish(new NodeResult(err));
+                return;
             }
             progress.SetSegment(progressSegment, ++requestsCompleted / (double)assetMap.Count);
             ++maxConcurrentRequests;
