@@ -41,6 +41,7 @@ internal class FrameItem : RadioItemEventVC {
     buttonDown.onClick.RemoveAllListeners();
     buttonDelete.onClick.RemoveAllListeners();
     thumbnailLoader?.Dispose();
+    thumbnailLoader = null;
   }
 
   protected override void OnDestroy() {
