@@ -704,8 +704,9 @@ namespace Sketchup.Unity
             catch (Exception e)
             {
                 errorLog.Add(("An error occured while loading image " + filename, e));
-                engineTex.Resize(errorTexture.width, errorTexture.height);
-                engineTex.SetPixels32Mock(errorTexture.GetPixels32());
+                engineTex.Resize(2, 2);
+                engineTex.SetPixels32Mock(errorTextureData);
+                engineTex.Apply(updateMipmaps: true, makeNoLongerReadable: true);
             }
         }
 
