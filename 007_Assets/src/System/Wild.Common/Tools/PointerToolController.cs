@@ -155,6 +155,10 @@ namespace Wild
                     UpdateUIFocus(null, null);
                 }
             }
+            else if (hasPointerRayAbility && oldPointerRayAbility != pointerRayAbility)
+            {
+                UpdateUIFocus(pointerRayAbility as IResetable, pointerRayAbility as IScrollable);
+            }
         }
         public override ToolController OnInputEvent(InputArgs args)
         {
