@@ -143,8 +143,9 @@ namespace Wild
 
 				if (pendingRequest != null)
 				{
-					pendingRequest.Cancel();
+					var pending = pendingRequest;
 					pendingRequest = null;
+					pending.Cancel();
 				}
 
 				foreach (var request in staleRequests)
@@ -535,6 +536,7 @@ namespace Wild
 				var original = pair.original;
 				var copy = pair.copy;
 
+				original.shader = copy.shader;
 				original.CopyPropertiesFromMaterial(copy);
 
 				//is the open material?
