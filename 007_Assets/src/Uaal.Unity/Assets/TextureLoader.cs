@@ -68,7 +68,7 @@ namespace Wild
 			onNewTexture?.Invoke(newTex);
 
 			// Release the old texture (if any)
-			if (loadedStatusHandle)
+			if (loadedStatusHandle && (pendingStatusHandle || !loadCompleted))
 				fileRegistry.RemoveTextureListener(loadedStatusHandle);
 
 			// Rearrange handles -- the pending handle becomes the loaded handle; the pending handle is invalidated
@@ -77,7 +77,7 @@ namespace Wild
 				loadedStatusHandle = pendingStatusHandle;
 				pendingStatusHandle.Invalidate();
 			}
-			else
+			else if (!loadCompleted)
 			{
 				// No pending, but someone called back with new result -- clear old one
 				loadedStatusHandle.Invalidate();
