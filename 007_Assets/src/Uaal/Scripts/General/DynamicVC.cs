@@ -71,7 +71,7 @@ namespace Wild
 		{
 			if (this.obj)
 			{
-				serializedVC.Unbind();
+				serializedVC?.Unbind();
 				UnityEngine.Object.Destroy(this.obj);
 				this.obj = null;
 				this.serializedVC = null;
