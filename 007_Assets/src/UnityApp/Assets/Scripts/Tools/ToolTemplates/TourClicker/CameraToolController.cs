@@ -90,6 +90,8 @@ namespace Wild
             toolBody.SetHelpVideoURL("https://downloads.vendor.example/product/help/CAMERA", (string)howtoCameraTip);
 
             player.OnRoomSwitch += OnRoomSwitch;
+            if (toursController != null)
+                Singleton<WildspaceController>.Instance.RegisterInterface("TO", toursController);
             OnNewRoom(player.primaryRoom);
 
             data.showTooltips = !PlayerController.GetCameraToolLearned(port.userid);
@@ -127,6 +129,8 @@ namespace Wild
             {
                 newRoom.OnPresentationRoleChanged += OnPresentationRoleChanged;
                 newRoom.space.OnPresentationStateChanged += OnPresentationStateChanged;
+                if (toursController != null)
+                    newRoom.OnViewpointNav += toursController.UpdateActiveViewId;
                 UpdatePresentationState(newRoom);
 
                 var space = newRoom.space;
