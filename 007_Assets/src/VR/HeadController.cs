@@ -58,6 +58,10 @@ namespace Wild
 		{
 			set
 			{
+				if (overrideCam && overrideCam != value)
+				{
+					overrideCam.enabled = false;
+				}
 				if (value)
 				{
 					vrCamera.enabled = false;
