@@ -430,7 +430,7 @@ namespace Wild {
           plane = new Plane(up, hit.point);
         }
         else {
-          plane = new Plane(Vector3.up, Vector3.Dot(screenRay.origin, Vector3.up) - 1);
+          plane = new Plane(Vector3.up, 1 - Vector3.Dot(screenRay.origin, Vector3.up));
         }
 
         grabTargetStart = targetPos;
@@ -778,7 +778,7 @@ namespace Wild {
             local = v * 0.01f * currentHeightSpeedMod;
           }
           else {
-            local = referenceTransform.TransformDirection(v * 0.01f);
+            local = referenceTransform.TransformDirection(v * 0.01f * currentHeightSpeedMod);
           }
 
           local.y = 0;
