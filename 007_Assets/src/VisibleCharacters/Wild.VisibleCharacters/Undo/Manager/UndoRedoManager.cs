@@ -92,7 +92,9 @@ namespace Wild
 		{
 			foreach(string str in actionNode.Value.actionType)
 			{
-				List<LinkedListNode<UndoRedoAction>> nodeList = matchingItems[str];
+				List<LinkedListNode<UndoRedoAction>> nodeList;
+				if(!matchingItems.TryGetValue(str, out nodeList))
+					continue;
 				nodeList.Remove(actionNode);
 				if(nodeList.Count == 0)
 					matchingItems.Remove(str);
@@ -148,7 +150,8 @@ namespace Wild
 				if(!matchingItems.TryGetValue(str, out nodeList))
 					nodeList = new List<LinkedListNode<UndoRedoAction>>();
 				matchingItems[str] = nodeList;
-				nodeList.Add(undoStep);
+				if(!nodeList.Contains(undoStep))
+					nodeList.Add(undoStep);
 			}
 		}
 
