@@ -392,7 +392,7 @@ namespace Wild
 				bool makeTriggers = GrabToolController.configRaycastGrab.Value;
 				bool convertAllColliders = makeTriggers;
 				{
-					MeshFilter[] filters = gameObject.GetComponentsInChildren<MeshFilter>();
+					MeshFilter[] filters = graphics.GetComponentsInChildren<MeshFilter>();
 					float meshColliderMinBounds = configAddMeshCollidersMinBounds.Value;
 					float xScale = transform.lossyScale.x; // should be pretty uniform.
 					foreach (MeshFilter filter in filters) {
