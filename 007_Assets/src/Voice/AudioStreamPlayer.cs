@@ -96,6 +96,7 @@ namespace Wild.Audio.Unity
                 playStartPos = playSamplePos;
                 playStartTime = Time.realtimeSinceStartup;
                 source.Play();
+                source.timeSamples = playSamplePos % bufferSamples;
             }
 
             BufferHealth = playDelaySamples > 0 ? (float)(streamSamplePos - playSamplePos) / playDelaySamples : 0;
