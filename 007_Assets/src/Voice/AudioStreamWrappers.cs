@@ -99,6 +99,7 @@ namespace Wild
             {
                 stream.Close();
                 stream = null;
+                FreeBuffers();
             }
 
             enabled = false;
