@@ -307,6 +307,8 @@ namespace Wild
 				{
 					// If we got no filename back, treat this as a cancellation
 					task.Cancel();
+					task.Finish(WildTask.Status.Error, "Export cancelled");
+					return;
 				}
 
 				// Mark task as successful
