@@ -288,6 +288,9 @@ namespace Wild
                 }
                 // not ready, wait for it
                 this.spaceLoadedCallback = spaceLoadedCallback;
+                if (finishedInitialLoad) {
+                    StartAssetWaiting();
+                }
                 return;
             }
 
