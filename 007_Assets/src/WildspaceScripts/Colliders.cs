@@ -14,6 +14,7 @@ namespace Wild
         public class Collider3D
         {
             private Transform root;
+            private SphereCollider sphere;
 
             public Colliders owner { get; private set; }
 
@@ -34,7 +35,7 @@ namespace Wild
 
             public void CreateSphereCollider(float diameter)
             {
-                var sphere = this.root.gameObject.AddComponent<SphereCollider>();
+                sphere = this.root.gameObject.AddComponent<SphereCollider>();
                 sphere.isTrigger = owner.makeTriggers;
                 sphere.radius = diameter / 2;
             }
@@ -97,6 +98,8 @@ namespace Wild
 
             public void Destroy()
             {
+                if (sphere != null)
+                    UnityEngine.Object.Destroy(sphere);
                 if (collider != null)
                 {
                     if (hasRotation)
@@ -111,10 +114,15 @@ namespace Wild
                 if (obj.transform == root)
                     return;
 
+                bool isSphere = sphere != null;
+                float diameter = isSphere ? sphere.radius * 2 : 0;
                 Destroy();
                 collider = null;
                 root = obj.transform;
-                CreateBoxCollider(data);
+                if (isSphere)
+                    CreateSphereCollider(diameter);
+                else
+                    CreateBoxCollider(data);
             }
         }
 
@@ -286,8 +294,8 @@ namespace Wild
 
             if (_ignoreRaycastColliders)
             {
-                Destroy(_ignoreCursorColliders);
-                _ignoreCursorColliders = null;
+                Destroy(_ignoreRaycastColliders);
+                _ignoreRaycastColliders = null;
             }
         }
 
