@@ -47,7 +47,7 @@ namespace Wild
 			if (!online) return;
 
 			// Calculate device velocity.
-			this.velocity += this.position - transform.localPosition;
+			this.velocity += transform.localPosition - this.position;
 			this.velocity /= 2f;
 
 			// Update transform.
