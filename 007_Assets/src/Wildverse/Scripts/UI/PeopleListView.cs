@@ -107,6 +107,7 @@ internal class PeopleListView : IPeopleListView {
       case CrowdManaged.Modes.Removed:
         if (peopleDictionary.TryGetValue(person.Id, out var person2)) {
           person2.Dispose();
+          peopleDictionary.Remove(person.Id);
         }
         UpdatePeopleList();
         break;
