@@ -105,6 +105,8 @@ namespace Wild
             if (mouseOver)
             {
                 distance = Mathf.Max(distance * (1f - Input.mouseScrollDelta.y * zoomSpeed), currentCamera.nearClipPlane);
+                float radius = Mathf.Max(modelBounds.extents.magnitude * currentView.stage.lossyScale.x, 0.01f);
+                currentCamera.farClipPlane = distance + radius * 4f;
             }
             UpdateCamera();
         }
