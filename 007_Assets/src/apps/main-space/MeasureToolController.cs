@@ -163,6 +163,7 @@ namespace Wild
         {
             rootTool.RemoveAction<float>(InputKey.TRIGGER_AXIS, measureTriggerAction);
             raycastEnabled = false;
+            CancelActiveMeasurement();
             ClearPending();
             port.msg.Remove<Port.Content>("_leavespace", OnLeaveSpace);
             port.msg.Remove<string>("_cntdel", OnContentDeleted);
@@ -286,7 +287,7 @@ namespace Wild
         void UpdateMeasurement()
         {
             // Update tracking info in freeform mode
-            if(settings.mode == Wildspace.MeasureMode.Freeform) {
+            if(settings.mode == Wildspace.MeasureMode.Freeform && state != ToolState.Measuring) {
                 startWorldPos    = hitPoint;
                 startWorldNormal = hitNormal;
                 // Save spaceTransform quantities
