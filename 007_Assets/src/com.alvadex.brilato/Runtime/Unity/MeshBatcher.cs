@@ -319,7 +319,7 @@ namespace Wild.Unity {
                 int metadataId = meshSubdata ? meshSubdata.metadataId : -1;
                 var metadataIds = meshSubdata ? meshSubdata.metadataIds : null;
                 Matrix4x4 relTransform = inverseParentTransform * renderer.transform.localToWorldMatrix;
-                Mesh mesh = renderer.GetComponent<MeshFilter>()?.mesh;
+                Mesh mesh = renderer.GetComponent<MeshFilter>()?.sharedMesh;
 
                 if (mesh && mesh.subMeshCount > 1 && metadataIds != null) {
                     Debug.LogWarning("Encountered a mesh with > 1 submesh and a metadata ID map.  The results will most likely be incorrect.");
