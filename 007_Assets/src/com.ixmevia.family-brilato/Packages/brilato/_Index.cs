@@ -469,7 +469,7 @@ namespace Wild
             {
                 if (!_axisPrefab && !axisPrefabNotFound)
                 {
-                    _axisPrefab = LoadResource<GameObject>("SpaceObject\\Axis", ref axisPrefabNotFound);
+                    _axisPrefab = LoadResource<GameObject>("SpaceObject/Axis", ref axisPrefabNotFound);
                     if (axisPrefabNotFound)
                     {
                         _axisPrefab = resourceNotFoundObject;
@@ -488,7 +488,7 @@ namespace Wild
             {
                 if (!_measurementPrefab && !measurementPrefabNotFound)
                 {
-                    _measurementPrefab = LoadResource<MeasurementBoxVC>("SpaceObject\\Measurement", ref measurementPrefabNotFound);
+                    _measurementPrefab = LoadResource<MeasurementBoxVC>("SpaceObject/Measurement", ref measurementPrefabNotFound);
                 }
 
                 return _measurementPrefab;
