@@ -234,6 +234,7 @@ namespace Wild
                 data.tooltipVidUrl = null;
 
                 GameObject.Destroy(toolHead.gameObject);
+                toolHead = null;
             }
         }
 
