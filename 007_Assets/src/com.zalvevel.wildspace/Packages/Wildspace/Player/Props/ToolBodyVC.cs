@@ -47,7 +47,7 @@ namespace Wild
 					tooltipVideoSwitch.gameObject.SetActive(false);
 				}
 			}
-			else
+			else if (tooltipVideoSwitch != null)
 			{
 				tooltipVideoSwitch.transform.parent.gameObject.SetActive(false);
 			}
