@@ -123,12 +123,18 @@ namespace Wild
 
             if (baseStates)
             {
+                currentVertices = basicCubeVertices;
                 if (!hasPaintColor && transform.localScale == Vector3.one)
                 {
                     SetBoxMesh();
                 }
                 else
                 {
+                    if (filter.sharedMesh != originalMesh)
+                    {
+                        filter.sharedMesh.vertices = originalMesh.vertices;
+                        filter.sharedMesh.RecalculateBounds();
+                    }
                     updateUVs();
                 }
 
@@ -339,10 +345,7 @@ namespace Wild
             {
                 boxCollision.enabled = false;
             }
-            if (canCollide)
-            {
-                collision.enabled = true;
-            }
+            collision.enabled = canCollide;
         }
 
         public Vector3 GetNormal(int faceI)
