@@ -69,7 +69,7 @@ namespace Wild.Assets
 				UInt32 size;
 				if (withMips)
 				{
-					size = 0;
+					size = w * h;
 					while (w > 1 || h > 1)
 					{
 						w = Math.Max(1, w >> 1);
