@@ -67,11 +67,11 @@ namespace Wild
         public void UpdateAccordionData(AccordionUISerializer accordionUI)
         {
             accordionUIdata = accordionUI;
-            bool accordionChanged = CacheAndCheckSelected(accordionUIdata.groups);
+            bool accordionChanged = CacheAndCheckSelected(accordionUIdata?.groups);
             if (accordionUIdata == null || string.IsNullOrEmpty(accordionUIdata.objectId))
             {
                 selectedObjectId = "";
-                if (accordionUIdata.objectNotSupported)
+                if (accordionUIdata != null && accordionUIdata.objectNotSupported)
                 {
                     ShowVRUI(true);
                     ShowFallbackState(true);
