@@ -88,9 +88,9 @@ namespace Tests.InSpace
             // router would otherwise keep calling into in the next test
             run.Select(Tool.Type.GROUP);
         }
-            // 12. the inspect tool: its ray pointed at a cube (no imported metadata) picks it and the other hand's panel says
-        //     it can't be inspected (the one harmless case reachable: pointed past everything, the ray meets the table's
-        //     collider, which has neither ColliderData nor a rigidbody, and TryGetSpaceObjectVC throws; see the report).
+            // 12. the inspect tool: pointed past everything (the ray meets the table's collider, which has neither
+        //     ColliderData nor a rigidbody) it picks nothing and nothing throws; its ray pointed at a cube (no imported
+        //     metadata) picks it and the other hand's panel says it can't be inspected (the one harmless case reachable).
         [Fact]
         public void InspectsACubeWithoutMetadata()
         {
@@ -102,6 +102,9 @@ namespace Tests.InSpace
             var picked = (InspectToolSerializer)inspect.serializer;
 
             void Pull() { run.Trigger(InputEvent.Action.Down); run.Trigger(InputEvent.Action.HeldDown); run.Trigger(InputEvent.Action.Up); Player.Frames(2); }
+            Pull();
+            Assert.False(run.Logged("Exception: "), "pointing past everything threw");
+            Assert.True(string.IsNullOrEmpty(picked.selectedId));
             var cube = run.Make(new CubeUpdate(), "Block");
             Assert.True(Running.Frames(() => ws.FindObject(cube.id) is CubitVC), "the cube has no view");
             var view = ws.FindObject(cube.id).transform;

@@ -170,10 +170,12 @@ namespace Wild
         //attempt can be made.
         private SpaceObjectVC TryGetSpaceObjectVC(Collider c)
         {
-            var spaceObjectVC = collider.GetComponent<SpaceObjectVC>();
+            var spaceObjectVC = c.GetComponent<SpaceObjectVC>();
             if (spaceObjectVC)
                 return spaceObjectVC;
-            spaceObjectVC = collider.attachedRigidbody.GetComponent<SpaceObjectVC>();
+            if (!c.attachedRigidbody)
+                return null;
+            spaceObjectVC = c.attachedRigidbody.GetComponent<SpaceObjectVC>();
             return spaceObjectVC;
         }
 
@@ -204,6 +206,7 @@ namespace Wild
                 //Metadata ID. Note, we consider the Controller to have Metadata IDs for
                 //Hull targets.
                 metadataId = -1;
+                metadataIndex = -1;
 
                 var spaceObjectVC = colliderData?.spaceObjectVC;
                 if (!spaceObjectVC)
