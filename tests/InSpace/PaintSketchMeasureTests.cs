@@ -115,6 +115,11 @@ namespace Tests.InSpace
             run.Trigger(InputEvent.Action.Up);
             Player.Frames(30);
             Assert.Single(Sketches());
+
+            // the stroke undone right after the click (its group still open) goes from the program and the server
+            run.controller.playerController.primaryRoom.undoRedoMgr.Undo();
+            Assert.True(Running.Frames(() => Sketches().Length == 0 && run.Served(sketch.id).parentid.StartsWith("*"), 10f), "the stroke was not undone"); // (the server marks a deleted item's parent)
+            Assert.False(run.Logged("Exception: "), "the undo threw");
         }
 
         // 23 the paint and sketch tools with a headset (as the massing and measure tools in ToolEditTests): Pa chosen on the tool

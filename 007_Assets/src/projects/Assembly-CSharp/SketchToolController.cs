@@ -630,6 +630,8 @@ namespace Wild
                     {
                         PortSdk.Instance.port.Unlock(contentId);
                         PortSdk.Instance.port.DeleteContent(contentId);
+                        autoGroupContent = openAutoGroupContent;
+                        openAutoGroupContent = null;
                     }
                 }
             }
