@@ -56,6 +56,10 @@ namespace Wild.Assets
                 foreach (var kv in variantMap)
                 {
                     var variantList = kv.Value;
+                    if (!object.ReferenceEquals(variantList[0], kv.Key))
+                    {
+                        continue;
+                    }
                     int variantCount = variantList.Count;
                     for (int i = 0; i < variantCount; i++)
                     {
@@ -69,6 +73,10 @@ namespace Wild.Assets
         {
             get
             {
+                if (variantMap == null)
+                {
+                    return null;
+                }
                 variantMap.TryGetValue(source, out var variants);
                 return variants;
             }
