@@ -82,7 +82,9 @@ namespace Wild.Assets
 
         public string errorMsg => (error != null ? (error.Message) : String.Empty);
 
-        public bool cancelRequested { get; private set; }
+        bool cancelled;
+        // a cancel holds until the asset is asked for again
+        public bool cancelRequested => cancelled && refCount == 0;
 
         public enum State
         {
@@ -222,11 +224,11 @@ namespace Wild.Assets
         /// Request cancelling this asset.
         public void Cancel()
         {
-            if (!finished)
+            if (finished)
             {
                 return;
             }
-            cancelRequested = true;
+            cancelled = true;
         }
     }
 
