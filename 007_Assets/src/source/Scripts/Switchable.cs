@@ -185,9 +185,11 @@ namespace Wild
         {
             eventType = ButtonEventType.OnTouch;
             this.personId = personId;
+            bool mine = port.GetMyPerson().Id == personId;
+            isMine = mine;
             Init(type);
 
-            isMine = port.GetMyPerson().Id == personId;
+            isMine = mine;
         }
 
 
