@@ -574,7 +574,8 @@ namespace Wild
 		private void UpdatePresentationState(bool presentationActive, bool isPresenter)
 		{
 			var newLocked = presentationActive && !isPresenter;
-			if (locked != newLocked)
+			var lockChanged = locked != newLocked;
+			if (lockChanged)
 			{
 				locked = newLocked;
 				if (newLocked)
@@ -595,12 +596,12 @@ namespace Wild
 			{
 				IsPresenter = newIsPresenter;
 				OnPresentationRoleChanged?.Invoke(newIsPresenter);
+			}
 
-				// If we enter a space that's already in presentation mode, we need to navigate to the correct viewpoint
-				if(presentationActive && !isPresenter)
-				{
-					NavigateToViewpointId(space.PresentationViewId, false);
-				}
+			// If we enter a space that's already in presentation mode, we need to navigate to the correct viewpoint
+			if(lockChanged && newLocked)
+			{
+				NavigateToViewpointId(space.PresentationViewId, false);
 			}
 		}
 		
@@ -694,7 +695,7 @@ namespace Wild
 
 		void TeleportHeadToWorldCore(Vector3 headWorldPos, Quaternion headWorldRot)
 		{
-			UprightRoomTransformFromHeadTransform(headWorldPos, headWorldRot, this.transform.localScale.x,
+			UprightRoomTransformFromHeadTransform(headWorldPos, headWorldRot, this.transform.lossyScale.x,
 				out var roomWorldPos, out var roomWorldRot);
 			TeleportRoom(roomWorldPos, roomWorldRot);
 		}
