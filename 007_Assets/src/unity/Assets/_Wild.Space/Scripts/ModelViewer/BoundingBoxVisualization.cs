@@ -184,7 +184,7 @@ namespace Wild
                         boxCollider.center.z + positionOffset.z * mask.z
                     );
 
-                    labelText[i].text = GetFormattedDisplayText(boxCollider.transform.lossyScale.x, boxCollider.size[i]);
+                    labelText[i].text = GetFormattedDisplayText(boxCollider.transform.lossyScale[i], boxCollider.size[i]);
 
                     var labelPos = boxCollider.transform.TransformPoint(localLabelPos);
                     labelObjects[i].transform.position = labelPos;
