@@ -440,7 +440,7 @@ namespace Wild.Gltf
                 ByteStream chunk = new ByteStream();
 
                 string json = _doc.ToJSON(0);
-                byte[] encoded = Encoding.ASCII.GetBytes(json);
+                byte[] encoded = Encoding.UTF8.GetBytes(json);
                 int pad = ByteStream.CalculatePad(encoded.Length);
                 chunk.WriteUint32(encoded.Length + pad);
                 chunk.Write((uint)ChunkFormat.JSON);
