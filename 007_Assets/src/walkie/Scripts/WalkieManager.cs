@@ -5,6 +5,7 @@ using Wild.Audio;
 using Wild.Voice;
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.Serialization;
 
 namespace Wild
 {
@@ -257,7 +258,20 @@ namespace Wild
             using (var ms = new System.IO.MemoryStream(data, false))
             {
                 var bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                bf.Binder = new PrimitiveOnlyBinder();
                 return bf.Deserialize(ms);
+            }
+        }
+
+        private sealed class PrimitiveOnlyBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type t = Type.GetType(typeName + ", " + assemblyName, false);
+                if (t != null && t.Assembly == typeof(object).Assembly &&
+                    (t.IsPrimitive || t == typeof(string) || (t.IsArray && t.GetElementType().IsPrimitive)))
+                    return t;
+                throw new SerializationException("Type not allowed in voice packet: " + typeName);
             }
         }
 
