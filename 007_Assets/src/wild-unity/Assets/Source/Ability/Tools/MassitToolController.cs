@@ -226,7 +226,7 @@ namespace Wild
 
         void OnDeviceLayerJumped(string layer)
         {
-            StopCreate(null);
+            StopCreate(currentPartner);
         }
 
 		void Update() {
