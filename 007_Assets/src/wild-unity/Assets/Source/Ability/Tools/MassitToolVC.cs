@@ -79,13 +79,13 @@ namespace Wild
 
 			if (editingCubitVC != oldVC)
 			{
-				if (editingCubitVC != null && !faceEditPreview)
-				{
-					CreateHandle(editingCubitVC.transform);
-				}
-				else if(faceEditPreview)
+				if(faceEditPreview)
 				{
 					DestroyHandle();
+				}
+				if (editingCubitVC != null)
+				{
+					CreateHandle(editingCubitVC.transform);
 				}
 			}
 
