@@ -96,13 +96,13 @@ public class LayerController : IVisibilityNodeController {
     }
 
     void OnRegisterLayerGroupMember(string groupId, int layerIndex, ILayerMember member) {
-      LayerRecord grp = GetLayer(groupId, true);
+      layerRegistry.TryGetValue(groupId, out LayerRecord grp);
       if (grp == null) {
         return;
       }
 
-      LayerGroupRecord gr = groupRegistry[groupId];
-      if (gr.layerNames == null || layerIndex >= gr.layerNames.Length) {
+      groupRegistry.TryGetValue(groupId, out LayerGroupRecord gr);
+      if (gr == null || gr.layerNames == null || layerIndex >= gr.layerNames.Length) {
         return;
       }
 
