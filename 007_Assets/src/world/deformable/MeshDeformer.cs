@@ -92,7 +92,7 @@ namespace Wild
           return;
         }
       }
-      var localPos = new Vector3(transform.localPosition.x, transform.localPosition.y, point.z);
+      var localPos = point;
       if (dir != Direction.NONE)
       {
         if ((dir == Direction.FORWARD && localPos.z > 0) || (dir == Direction.REVERSE && localPos.z < 0))
@@ -100,7 +100,7 @@ namespace Wild
           localPos.z *= -1;
         }
       }
-      var globalDiff = (transform.localPosition - localPos);
+      var globalDiff = (originalVertices[i] - localPos);
       var diff = new Vector3(
         globalDiff.x * transform.localScale.x,
         globalDiff.y * transform.localScale.y,
