@@ -54,6 +54,11 @@ namespace Wild
       this.port.msg.Send<IAbility>("ws_abl_dstr", this);
     }
 
+    void OnEnable()
+    {
+      OnEnabled();
+    }
+
     void OnEnabled()
     {
       this.CancelThrow();
