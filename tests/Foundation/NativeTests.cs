@@ -10,7 +10,7 @@ using AudioNative = Wild.Audio.Native;
 
 namespace Tests.Foundation
 {
-    // The managed side of ws_native_image (008) over its native stand-in (stubs/native).
+    // The managed side of ws_native_image over its native stand-in (stubs/native).
     public class NativeTests
     {
         // the native side reads its own environment, which Environment.SetEnvironmentVariable doesn't reach

@@ -15,7 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests.InSpace
 {
-    // Jobs 9–11 of issue 13 in a space entered from the start: comments (typed and dictated), cameras and photos,
+    // In a space entered from the start: comments (typed and dictated), cameras and photos,
     // tours and presentation mode. The hand's controller is what XRInputDevice sends on "ws_input_<device>"; a tool is
     // chosen as the portfolio's tool item chooses it (ToolControllerManager.SelectToolHead).
     [Collection("StandIn")]
@@ -87,7 +87,7 @@ namespace Tests.InSpace
             return space == null ? Enumerable.Empty<T>() : space.children.OfType<T>().ToList();
         }
 
-        // 9. a comment typed by bob shows with its text; one dictated with the comment tool (trigger held,
+        // a comment typed by bob shows with its text; one dictated with the comment tool (trigger held,
         // words said, trigger let go) is made where the tool points and reaches bob; a press with nothing said makes none
         [Fact]
         public void CommentsTypedAndDictated()
@@ -124,7 +124,7 @@ namespace Tests.InSpace
             Assert.True(run.Both(() => run.other.api.FindContent(said.id) is Annotation a && a.text == "hello world" && a.userId == run.port.userid), "bob did not get the comment");
         }
 
-        // 10. the camera tool's context button (the bottom of the trackpad) makes a camera where the hand is: a viewpoint
+        // the camera tool's context button (the bottom of the trackpad) makes a camera where the hand is: a viewpoint
         // of the space's tour, with its view, a thumbnail rendered, uploaded and set on it, and bob gets it; the tours
         // panel ("TO") lists it. Without the tool the button makes nothing.
         [Fact]
@@ -168,7 +168,7 @@ namespace Tests.InSpace
             finally { File.Delete(saved); }
         }
 
-        // 11. the tours panel ("TO"), which the camera tool hands to the other hand, shown there as a headset's user sees it
+        // the tours panel ("TO"), which the camera tool hands to the other hand, shown there as a headset's user sees it
         // (the wrist up to the head) and its buttons pressed as the panel's input module presses them (UIPanelVRInputModule): the
         // tour button with no viewpoint starts nothing; with two it starts a presentation led by ann, the hud saying so,
         // moved on by the next button and ended; then, bob leading, the hud says a tour is on, ann is held from teleporting
@@ -240,7 +240,7 @@ namespace Tests.InSpace
             Assert.False(run.Logged("Exception: "), "the tour threw");
         }
 
-        // 12. on the desktop, bob leading a tour from his own device: ann follows, held from teleporting, her desktop tour
+        // on the desktop, bob leading a tour from his own device: ann follows, held from teleporting, her desktop tour
         // camera flying to the view, the nav bar's hud saying a tour is on
         [Fact]
         public void ATourLedByAnotherIsFollowedOnTheDesktop()

@@ -11,7 +11,7 @@ using Transform = UnityEngine.Transform;
 
 namespace Tests.InSpace
 {
-    // Grab, move and two-handed scale (3) and massing cubes on the grid (5) in a space entered from the start, with the
+    // Grab, move and two-handed scale and massing cubes on the grid in a space entered from the start, with the
     // hands of a VR user; axis lock, throwing (with a headset's tracked hand), face editing and array copies are in ToolEditTests.
     [Collection("StandIn")]
     public class GrabBuildTests : IDisposable
@@ -54,7 +54,7 @@ namespace Tests.InSpace
             }
         }
 
-        // 3. A massing cube of bob's, grabbed with the hand and moved, then taken with the other hand too and grown by
+        // A massing cube of bob's, grabbed with the hand and moved, then taken with the other hand too and grown by
         // drawing the hands apart: the new place and size reach the server and bob
         [Fact]
         public void ACubeGrabbedMovedAndGrownReachesTheOtherClient()
@@ -95,7 +95,7 @@ namespace Tests.InSpace
                 "bob does not see the cube moved and grown: " + (run.other.api.FindContent(cube.id) as Content3d)?.position + " " + (run.other.api.FindContent(cube.id) as Content3d)?.scale + " here " + local + " " + size);
         }
 
-        // 5. Massing: the massing tool on the tool hand, both triggers held and the hands drawn apart make a cube between
+        // Massing: the massing tool on the tool hand, both triggers held and the hands drawn apart make a cube between
         // them, snapped to the grid; letting go leaves it in the space, on the server and with bob
         [Fact]
         public void TwoHandsDrawAMassingCubeThatReachesTheOtherClient()

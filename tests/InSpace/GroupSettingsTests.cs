@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests.InSpace
 {
-    // Group, inspect, visibility and layers (12) and the space's settings (16) of issue 13 in a space entered from the
+    // Group, inspect, visibility and layers and the space's settings in a space entered from the
     // start. The hand's controller is what XRInputDevice sends on "ws_input_<device>"; a tool is chosen as the
     // portfolio's tool item chooses it (ToolControllerManager.SelectToolHead); the hand touching an object is what its
     // Triggerable sends when the physics engine reports the contact ("ws_te_<cursor>").
@@ -26,7 +26,7 @@ namespace Tests.InSpace
         const VR.DeviceType Hand = VR.DeviceType.Hand2;
         DeviceController hand => run.controller.playerController.hands.hand2;
 
-        // 12. two cubes picked with the group tool (trigger held, the hand passing over them) and grouped with the context
+        // two cubes picked with the group tool (trigger held, the hand passing over them) and grouped with the context
         //     button: the server keeps them in a new group. A locked cube passed over is not picked.
         [Fact]
         public void GroupsTwoCubesAndLeavesALockedOneOut()
@@ -57,7 +57,7 @@ namespace Tests.InSpace
             Assert.Equal(run.spaceId, run.Served(fixedOne.id).parentid);
         }
 
-        // 12. the visibility tool: the other hand's panel lists the space's layers; the masses' visibility button pressed
+        // the visibility tool: the other hand's panel lists the space's layers; the masses' visibility button pressed
         //     hides the cubes here and keeps the hidden layer in the space on the server. A press by someone else's
         //     panel (another person's id) changes nothing.
         [Fact]
@@ -88,7 +88,7 @@ namespace Tests.InSpace
             // router would otherwise keep calling into in the next test
             run.Select(Tool.Type.GROUP);
         }
-            // 12. the inspect tool: pointed past everything (the ray meets the table's collider, which has neither
+            // the inspect tool: pointed past everything (the ray meets the table's collider, which has neither
         //     ColliderData nor a rigidbody) it picks nothing and nothing throws; its ray pointed at a cube (no imported
         //     metadata) picks it and the other hand's panel says it can't be inspected (the one harmless case reachable).
         [Fact]
@@ -119,7 +119,7 @@ namespace Tests.InSpace
             Assert.Equal(cube.id, picked.selectedId);
             run.Select(Tool.Type.GROUP); // (lets go of its messages, as above)
         }
-            // 16. the nav bar's full screen button (its onClick: NavBarScreenVR.ToggleFullscreen) puts the window in full
+            // the nav bar's full screen button (its onClick: NavBarScreenVR.ToggleFullscreen) puts the window in full
         //     screen at the monitor's size and the window manager tells the nav bar (its icon); pressed again the window goes
         //     back to its size.
         [Fact]
@@ -146,11 +146,11 @@ namespace Tests.InSpace
             Assert.Equal(new[] { true, false }, heard);
         }
 
-        // 6 (issue 18). the nav bar's settings button (its onClick: NavBarScreenVR.ToggleProtoUI) opens the general settings
+        // the nav bar's settings button (its onClick: NavBarScreenVR.ToggleProtoUI) opens the general settings
         //    panel; its tooltips checkbox, toggled, reaches the player's settings ("UGS"); pressed again the panel closes.
-        // 22.3 its units item "imperial" chosen reaches the player's units setting, and a measurement shown after it (bob's
+        // its units item "imperial" chosen reaches the player's units setting, and a measurement shown after it (bob's
         //    cube measured, in a metric space) labels its sides in feet; "left" chosen, the handedness
-        // 26.1 "metric" chosen after it, the next cube measured labels its sides in metres
+        // "metric" chosen after it, the next cube measured labels its sides in metres
         [Fact]
         public void NavBarSettingsPanelOpensAndAChoiceReachesTheSettings()
         {
@@ -171,7 +171,7 @@ namespace Tests.InSpace
             run.Make(cube, "Measured");
             string[] Labels() => Object.FindObjectsOfType<MeasurementBoxVC>().SelectMany(m => m.GetComponentsInChildren<TMPro.TextMeshPro>()).Select(t => t.text).ToArray();
             Assert.True(Running.Frames(() => Labels().Length == 3 && Labels().All(l => l.EndsWith(" ft"))), "the measurement's labels: " + string.Join(", ", Labels()));
-            Item("radioGroupUnits", 0).ControllerSelect(); // metric (issue 26.1)
+            Item("radioGroupUnits", 0).ControllerSelect(); // metric
             cube = new CubeUpdate(); cube.measuring.Set(true);
             run.Make(cube, "Measured too");
             Assert.True(Running.Frames(() => Labels().Length == 6 && Labels().Count(l => l.EndsWith(" m")) == 3), "the measurements' labels: " + string.Join(", ", Labels()));
@@ -182,10 +182,10 @@ namespace Tests.InSpace
             Assert.False(panel.gameObject.activeSelf);
         }
 
-        // 7 (issue 18). the avatar editor the nav bar opens (NavBarScreenVR.ToggleAvatarEditor, the editor's own host with the
+        // the avatar editor the nav bar opens (NavBarScreenVR.ToggleAvatarEditor, the editor's own host with the
         //    player's "AVUI"): its "legacy avatar" checkbox is the setting Config.Avatar.CustomAvatar (inverted), and a toggle
         //    in the panel reaches it.
-        // 22.2 in a team with the avatars feature (f.avatars on the team) the space is entered, one's avatar the custom one; a
+        // in a team with the avatars feature (f.avatars on the team) the space is entered, one's avatar the custom one; a
         //    body and a skin colour chosen on the editor's first page reach the avatar description sent (bob's device hears it)
         //    and stored (ann's user, as bob reads the team's members)
         [Fact]
@@ -226,7 +226,7 @@ namespace Tests.InSpace
             Assert.Equal(!custom, config.Value);
             config.Value = custom;
         }
-            // 16. the table's menu shows the space's name, and follows a rename made by another person (bob's device); a
+            // the table's menu shows the space's name, and follows a rename made by another person (bob's device); a
         //     change of the space's units (no name in it) leaves the title as it is.
         [Fact]
         public void TableMenuShowsTheSpacesNameAndFollowsARename()
@@ -249,7 +249,7 @@ namespace Tests.InSpace
             run.other.Pump(200);
             Assert.True(Running.Frames(() => menu.spaceTitle.text == "ROOF SURVEY"), "the table's menu does not show the new name");
         }
-            // 16. notifications: another person coming in shows "… is here" on the player's HUD, going away "… left"; each
+            // notifications: another person coming in shows "… is here" on the player's HUD, going away "… left"; each
         //     goes after its few seconds.
         [Fact]
         public void HudNotifiesOfAPersonComingAndGoing()

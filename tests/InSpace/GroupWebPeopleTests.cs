@@ -22,9 +22,9 @@ namespace Tests.InSpace
         public GroupWebPeopleTests(StandIn si, Xunit.Abstractions.ITestOutputHelper output) { run = new Running(si, output); }
         public void Dispose() { run.Dispose(); InputState.Reset(); }
 
-        // 14. another person comes into the space (speaking in a known voice format): announced, shown with his name and his
+        // another person comes into the space (speaking in a known voice format): announced, shown with his name and his
         //     avatar, which follows him as he walks; he leaves and is gone
-        // 22.1 his head and avatar go with his room: he walks as ann's program walks (W held 4 s, then D 2 s; her room and
+        // his head and avatar go with his room: he walks as ann's program walks (W held 4 s, then D 2 s; her room and
         //     head pose as her program publishes them, replayed as his), shown where she stands, his head at head height
         [Fact]
         public void AnotherPersonIsShownWithHisAvatarAndLeaves()
@@ -75,7 +75,7 @@ namespace Tests.InSpace
             Assert.NotEmpty(exited);
         }
 
-        // 14. avatar customization: the central menu's avatar button (ws_ac) opens the panel with a likeness of oneself, bob's
+        // avatar customization: the central menu's avatar button (ws_ac) opens the panel with a likeness of oneself, bob's
         //     device hears it open; pressed again it closes. Closing what is not open (a teleport closes it) changes nothing.
         [Fact]
         public void AvatarCustomizationOpensAndCloses()
@@ -102,7 +102,7 @@ namespace Tests.InSpace
             Assert.Null(Panel());
         }
 
-        // 23 the central menu with a headset: the left controller's menu button opens it (VRToolController: "ws_cm"); its items
+        // the central menu with a headset: the left controller's menu button opens it (VRToolController: "ws_cm"); its items
         //     pressed as the panel's input module presses them: Settings opens the settings page (its general settings: a choice
         //     there reaches them; its audio tab), People the people page listing ann (first) and bob; the button again closes it
         [Fact]
@@ -154,7 +154,7 @@ namespace Tests.InSpace
 
         static ZenFulcrum.EmbeddedBrowser.JSONNode Js(string json) => ZenFulcrum.EmbeddedBrowser.JSONNode.Parse(json);
 
-        // 13. web pages in a space: each shows its address; the pages talk through the program (SdkBackend: init, subscribe,
+        // web pages in a space: each shows its address; the pages talk through the program (SdkBackend: init, subscribe,
         //     event); a page followed to another address is kept for everyone (bob's device gets the new address).
         //     A command without a topic or name is let be.
         [Fact]

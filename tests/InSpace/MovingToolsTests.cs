@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests.InSpace
 {
-    // Moving about a space, choosing tools and undoing, from the start (issue 13, jobs 1, 2 and 4; issue 19, job 5), driven as a
+    // Moving about a space, choosing tools and undoing, from the start, driven as a
     // desktop user drives them: keys through the stand-in's input, the messages the UI sends, and bob (another
     // client) sending what his program sends.
     [Collection("StandIn")]
@@ -23,7 +23,7 @@ namespace Tests.InSpace
 
         void Key(KeyCode key) { InputState.Press(key); Player.Frames(2); InputState.Release(key); Player.Frames(2); }
 
-        // 1. R takes the desktop user to the table (recenter); bob gathers her into the space (immersive, life size); the Y button goes back to the workshop
+        // R takes the desktop user to the table (recenter); bob gathers her into the space (immersive, life size); the Y button goes back to the workshop
         [Fact]
         public void RecentersGathersIntoTheSpaceAndReturnsToTheWorkshop()
         {
@@ -65,7 +65,7 @@ namespace Tests.InSpace
             Assert.True(view.lossyScale.y < inside, "the workshop does not show the space smaller than its inside: " + view.lossyScale.y + " / " + inside);
         }
 
-        // 2. a TOOL item of the portfolio (here in quick access, opened by its message) grabbed by the hand chooses its tool head; quick access closes
+        // a TOOL item of the portfolio (here in quick access, opened by its message) grabbed by the hand chooses its tool head; quick access closes
         [Fact]
         public void APortfolioToolItemChoosesTheHandsToolHeadAndClosesQuickAccess()
         {
@@ -110,7 +110,7 @@ namespace Tests.InSpace
         static bool QuickAccessOpen(PlayerController p)
             => (bool)typeof(QuickAccessController).GetProperty("open", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p.quickAccess);
 
-        // 4. a change registered for undo (as the tools register theirs) is undone and redone by the room's undo manager; bob sees each
+        // a change registered for undo (as the tools register theirs) is undone and redone by the room's undo manager; bob sees each
         [Fact]
         public void UndoesAndRedoesAChangeThatBobSees()
         {
@@ -140,7 +140,7 @@ namespace Tests.InSpace
             Assert.True(BobSees("Table"), "the redo did not reach bob");
         }
 
-        // issue 19, 5: the tool hand's trackpad top held while the hand points down and ahead at the workshop's floor, then
+        // the tool hand's trackpad top held while the hand points down and ahead at the workshop's floor, then
         // let go: the player stands where it pointed
         [Fact]
         public void TeleportsWhereTheToolHandPointsAtTheFloor()
@@ -164,7 +164,7 @@ namespace Tests.InSpace
             Assert.True(teleported[0].workshop);
         }
 
-        // 23.2 teleport with a headset: the tool hand's stick pushed ahead while the controller points ahead and down draws the
+        // teleport with a headset: the tool hand's stick pushed ahead while the controller points ahead and down draws the
         // arc from the hand to the floor where it points; let go, the player stands there. Nothing throws.
         [Fact]
         public void TeleportsWithAHeadsetAlongTheArcDrawnFromTheHand()
@@ -191,7 +191,7 @@ namespace Tests.InSpace
             Assert.False(run.Logged("Exception: "), "teleporting threw");
         }
 
-        // 26.3 presentation mode with a headset: F2 shows the third-person camera; the right arrow held turns it, E (the Input
+        // presentation mode with a headset: F2 shows the third-person camera; the right arrow held turns it, E (the Input
         // Manager's Depth) raises it; F2 again puts it away.
         [Fact]
         public void ThePresentationsThirdPersonCameraTurnsAndRisesWithTheKeys()
@@ -212,7 +212,7 @@ namespace Tests.InSpace
             Assert.False(third.gameObject.activeInHierarchy, "F2 again did not put the third-person camera away");
         }
 
-        // 23.3 the desktop's mouse teleport: the mouse rests in the window from the start, over the page; the page slides away
+        // the desktop's mouse teleport: the mouse rests in the window from the start, over the page; the page slides away
         // as the space is entered (26.2), so the event system tells the program it is in the 3D view, and it double-clicks the
         // floor ahead and to the right: the player stands where it clicked.
         // The head's desktop tool has its cursor: nothing is logged about a missing root cursor at the space's entry. Then

@@ -12,7 +12,7 @@ using Color = UnityEngine.Color;
 
 namespace Tests.InSpace
 {
-    // Paint and materials (6), sketch (7) and measure (8) of issue 13 in a space entered from the start. The hand's
+    // Paint and materials, sketch and measure in a space entered from the start. The hand's
     // controller is what XRInputDevice sends on "ws_input_<device>"; a tool is chosen as the portfolio's tool item
     // chooses it (ToolControllerManager.SelectToolHead); the hand touching an object is what its Triggerable sends
     // when the physics engine reports the contact ("ws_te_<cursor>", Wildspace.Events.TriggerEnter).
@@ -122,7 +122,7 @@ namespace Tests.InSpace
             Assert.False(run.Logged("Exception: "), "the undo threw");
         }
 
-        // 23 the paint and sketch tools with a headset (as the massing and measure tools in ToolEditTests): Pa chosen on the tool
+        // the paint and sketch tools with a headset (as the massing and measure tools in ToolEditTests): Pa chosen on the tool
         //      belt (quick access), the hand touching a cube and pulling the trigger paints it in the panel's swatch; St chosen
         //      after it, the trigger held while the controller moves draws a stroke that reaches the server; the tool changes
         //      again. Nothing throws (their settings panels, PA and SK, are shown on the other hand).

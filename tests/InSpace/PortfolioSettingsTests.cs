@@ -93,7 +93,7 @@ namespace Tests.InSpace
             Assert.True(Frames(() => !Portfolio().gameObject.activeInHierarchy), "the portfolio did not close");
         }
 
-        // 15. a team whose trial has run out (its status on the server: trialing, the expiry passed), chosen on the web
+        // a team whose trial has run out (its status on the server: trialing, the expiry passed), chosen on the web
         //     page: the portfolio shows the inactive-subscription gate and hides its switches but the team's; a team still
         //     in its trial is let in
         [Fact]
@@ -117,7 +117,7 @@ namespace Tests.InSpace
             Assert.Equal("Your subscription is not currently active.", Text(Portfolio(), "licensePrimaryText"));
         }
 
-        // 16. the table menu's size knob, taken by the hand (the grab tool's trigger on it) and let go: the size is written
+        // the table menu's size knob, taken by the hand (the grab tool's trigger on it) and let go: the size is written
         //     to the space as a whole ratio (1:33 for bob's 0.03), while held only as a preview that the table ignores (the
         //     workshop's scale -1); the sun, taken and moved by the hand, moves in the space on the server. A space with no
         //     sun position shows its sun at the default place.

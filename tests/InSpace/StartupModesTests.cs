@@ -113,7 +113,7 @@ namespace Tests.InSpace
             }
         }
 
-        // 17. The app update check: the launcher's folders hold settings/update.json (the update offered on the channel)
+        // The app update check: the launcher's folders hold settings/update.json (the update offered on the channel)
         // and the updater in StreamingAssets; the check at start finds the update, the "Update" scene downloads it
         // (progress bar) and installs it, and the program quits for the installer.
         [Fact]
@@ -200,7 +200,7 @@ namespace Tests.InSpace
             }
         }
 
-        // 18. The Igloo room: started with WILD_IGLOO set (the platform bundle holds the Igloo prefab); in a space the
+        // The Igloo room: started with WILD_IGLOO set (the platform bundle holds the Igloo prefab); in a space the
         // desktop user presses I: the Igloo rig follows the head with its cameras showing what the head shows; P
         // switches their post-processing; I again takes the rig down. P before the Igloo is on does nothing.
         [Fact]
@@ -240,7 +240,7 @@ namespace Tests.InSpace
             Assert.Empty(Exceptions("Igloo"));
         }
 
-        // 19. AR mode: the start makes the XR manager with XRManager.Create, which only gives the XR plug-in manager; on the
+        // AR mode: the start makes the XR manager with XRManager.Create, which only gives the XR plug-in manager; on the
         // desktop that is PlatformMode.NONE, so the player is the VR/desktop one and no AR part (ARPlayerController,
         // ARPointCloudController, touch input) is made. The AR calibration message that the audio panel sends
         // (AudioManagerController.CalibrateAR) then has no AR listener and changes nothing.

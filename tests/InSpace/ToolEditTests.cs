@@ -10,8 +10,8 @@ using Xunit;
 
 namespace Tests.InSpace
 {
-    // The hand's pointer (2), axis lock while moving and throwing (3), face editing and array copies with the massing tool
-    // (5) and ungrouping (12) of issue 13, in a space entered from the start, with the hands of a VR user as Running drives
+    // The hand's pointer, axis lock while moving and throwing, face editing and array copies with the massing tool
+    // and ungrouping, in a space entered from the start, with the hands of a VR user as Running drives
     // them (the pointer and the throw with a headset's tracked hand).
     [Collection("StandIn")]
     public class ToolEditTests : IDisposable
@@ -23,7 +23,7 @@ namespace Tests.InSpace
 
         DeviceController hand => run.controller.playerController.hands.hand2;
 
-        // 2. (and 23.3) the hand's pointer ray on a web page in the space, with a headset on (its tracked controller aimed, its trigger
+        // the hand's pointer ray on a web page in the space, with a headset on (its tracked controller aimed, its trigger
         //    pulled): the trigger presses the page's mouse button where the ray meets it, and lets go. Pulled while the ray
         //    meets nothing, the trigger presses nothing.
         [Fact]
@@ -65,7 +65,7 @@ namespace Tests.InSpace
             Assert.Equal(0, (int)mouse.MouseButtons);
         }
 
-        // 3. axis lock: a cube held by the tool hand and moved on a slant follows the hand; the other (empty) hand's trigger
+        // axis lock: a cube held by the tool hand and moved on a slant follows the hand; the other (empty) hand's trigger
         //    held a moment locks the move to one axis: the cube goes on along the hand's main direction only, on the line
         //    through where it was taken, and that place reaches the server. The holding hand's own trigger locks nothing.
         [Fact]
@@ -103,7 +103,7 @@ namespace Tests.InSpace
             run.Trigger(InputEvent.Action.Up);
         }
 
-        // 3. throwing: with a headset on (XR Management starts it, the hands are its tracked controllers), a cube held by the
+        // throwing: with a headset on (XR Management starts it, the hands are its tracked controllers), a cube held by the
         //    tool hand and let go while the hand swings flies on the way it was carried, its places reaching the server, and is
         //    deleted when the throw ends (a throw deletes: SpaceObjectGrabbable.StartThrow). Let go once the hand has slowed
         //    (only the last 0.07 s of its speed counts), it is put down where it is and stays.
@@ -145,7 +145,7 @@ namespace Tests.InSpace
             output.WriteLine("carried " + start + " -> " + put + " -> " + (put + carry));
         }
 
-        // 23.1 the massing tool with a headset: Ma chosen on the tool belt (quick access, the hand's trigger on its item), both
+        // the massing tool with a headset: Ma chosen on the tool belt (quick access, the hand's trigger on its item), both
         //      controllers' triggers held and the hands drawn apart mass a cube that reaches the server; Mts chosen the same way
         //      after it, the hand pointing at one cube's face and then clicking again measures the gap to the other; the tool
         //      changes again. Nothing throws.
@@ -192,7 +192,7 @@ namespace Tests.InSpace
             Assert.False(run.Logged("Exception: "), "the tools threw");
         }
 
-        // 5. face editing with the massing tool: the hand touching a cube offers the edit button (context); pressed, the
+        // face editing with the massing tool: the hand touching a cube offers the edit button (context); pressed, the
         //    cube's faces are edited: the trigger takes the face the hand is at and drawing the hand out pulls it, the cube
         //    growing on that side only; the new size and place reach the server. Pressed while the hand holds the cube,
         //    the edit button starts nothing.
@@ -231,7 +231,7 @@ namespace Tests.InSpace
             Assert.NotEqual(Massit.Mode.EDITING_FACES, Mode());
         }
 
-        // 5. array copies with the massing tool: the copy button (context, the hand touching nothing) on, the trigger on a
+        // array copies with the massing tool: the copy button (context, the hand touching nothing) on, the trigger on a
         //    cube starts a copy that follows the hand; let go, the copy stays where it was drawn to, on the server too, and
         //    the cube stays put. A cube locked in place is not copied.
         [Fact]
@@ -270,7 +270,7 @@ namespace Tests.InSpace
             Assert.Equal(0f, ((Content3d)run.Served(cube.id)).position.X);
         }
 
-        // 12. ungrouping: the group tool's hand touching a cube of a group touches the group (the cube's collider is one
+        // ungrouping: the group tool's hand touching a cube of a group touches the group (the cube's collider is one
         //     body with the group's); picked with the trigger, the context button ungroups it: on the server the cubes are
         //     back in the space and the group is gone. A lone cube picked offers no ungrouping.
         [Fact]

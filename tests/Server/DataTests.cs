@@ -38,7 +38,7 @@ namespace Tests.Server
             return d;
         }
 
-        // 6. documents: set then get; a trail with no document answers with an error
+        // documents: set then get; a trail with no document answers with an error
         [Fact]
         public void DocumentsSetAndGet()
         {
@@ -81,7 +81,7 @@ namespace Tests.Server
             return f.file;
         }
 
-        // 7. upload a file into a content's refs and a thumbnail, download them back (ranged), then from the local cache; a big raw
+        // upload a file into a content's refs and a thumbnail, download them back (ranged), then from the local cache; a big raw
         //    file goes up in parts and comes back whole; uploading to content one may not edit is refused
         [Fact]
         public void UploadDownloadThumbnailAndCache()
@@ -146,7 +146,7 @@ namespace Tests.Server
 
         static ContentUpdate Prop(string parent, string name) { var u = new PropUpdate(); u.name.Set(name); u.parentid.Set(parent); return u; }
 
-        // 8. search: local (the content this device holds) and remote (an integration's team, searched by the server);
+        // search: local (the content this device holds) and remote (an integration's team, searched by the server);
         //    recents: spaces created and visited. A search without a filter is refused.
         [Fact]
         public void SearchAndRecents()
@@ -185,7 +185,7 @@ namespace Tests.Server
             Assert.Equal(new[] { red.id }, recents.Value.responses[1].content.Select(c => c.id)); // the newest one
         }
 
-        // 9. locks: take, reported to others, release; a lock another device holds is refused and edits under it too
+        // locks: take, reported to others, release; a lock another device holds is refused and edits under it too
         [Fact]
         public void LocksTakeReportRelease()
         {

@@ -26,7 +26,7 @@ namespace Tests.Server
             return false;
         }
 
-        // 10. presence: announce, the people list, person data, a direct message, a crowd notification; empty topics are refused
+        // presence: announce, the people list, person data, a direct message, a crowd notification; empty topics are refused
         [Fact]
         public void PresenceAcrossDevices()
         {
@@ -58,7 +58,7 @@ namespace Tests.Server
             }
         }
 
-        // 11. connection quality: REST (ping) and MQTT healthy; the broker drops and comes back, the SDK reconnects and
+        // connection quality: REST (ping) and MQTT healthy; the broker drops and comes back, the SDK reconnects and
         //     live changes flow again; a server that does not answer shows as an error
         [Fact]
         public void ConnectionQualityAndReconnect()

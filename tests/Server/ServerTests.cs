@@ -14,7 +14,7 @@ namespace Tests.Server
         readonly StandIn si;
         public ServerTests(StandIn si) { this.si = si; }
 
-        // 1. sign in, remember me, PIN sign-in, sign out; wrong password and a disallowed name are refused
+        // sign in, remember me, PIN sign-in, sign out; wrong password and a disallowed name are refused
         [Fact]
         public void SignInRememberPinAndSignOut()
         {
@@ -71,7 +71,7 @@ namespace Tests.Server
             }
         }
 
-        // 2. teams: list, switch, members; members of a team one is not in are refused
+        // teams: list, switch, members; members of a team one is not in are refused
         [Fact]
         public void TeamsListSwitchAndMembers()
         {
@@ -107,7 +107,7 @@ namespace Tests.Server
             var u = new PropUpdate(); u.name.Set(name); u.parentid.Set(parent); return u;
         }
 
-        // 3. enter and leave a space; a space that isn't there is refused
+        // enter and leave a space; a space that isn't there is refused
         [Fact]
         public void EnterAndLeaveSpace()
         {
@@ -134,7 +134,7 @@ namespace Tests.Server
             Assert.False(err.IsOk);
         }
 
-        // 4. content: read a space's tree; live create/update/delete from another device arrive over MQTT
+        // content: read a space's tree; live create/update/delete from another device arrive over MQTT
         [Fact]
         public void ContentTreeAndLiveChanges()
         {
@@ -167,7 +167,7 @@ namespace Tests.Server
 
         bool Has(string id) { try { return si.Get("standin/content/" + id) != null; } catch (Exception) { return false; } }
 
-        // 5. edit content: create, copy, update, delete, metadata, batched commands; edits outside one's teams are refused
+        // edit content: create, copy, update, delete, metadata, batched commands; edits outside one's teams are refused
         [Fact]
         public void EditContent()
         {

@@ -17,7 +17,7 @@ namespace Tests.Server
 
         static ContentUpdate Space(string parent, string name) { var u = new SpaceUpdate(); u.name.Set(name); u.parentid.Set(parent); return u; }
 
-        // 12. user settings, space session settings, sharing roles, jobs, integrations; each with the refusal its code reads
+        // user settings, space session settings, sharing roles, jobs, integrations; each with the refusal its code reads
         [Fact]
         public void SettingsSharingJobsIntegrations()
         {
@@ -82,7 +82,7 @@ namespace Tests.Server
             Assert.Null(new global::Port.Rest.GetIntegrationAccessToken(b.api, "bim360").GetIntegration(default));
         }
 
-        // 13. logs: to a file (refused on a machine not on the SDK's allow list), sent over MQTT while remote logging is on;
+        // logs: to a file (refused on a machine not on the SDK's allow list), sent over MQTT while remote logging is on;
         //     a failing metrics endpoint reported as an error to the Sentry DSN (the upload of logs, reports and metrics
         //     reaching the backend are tested from the program's start: tests/InSpace/AccountServicesTests)
         [Fact]
@@ -119,7 +119,7 @@ namespace Tests.Server
             }
         }
 
-        // 14. the local control socket (websocket) when its port is set: commands from a browser reach the app, sign-out
+        // the local control socket (websocket) when its port is set: commands from a browser reach the app, sign-out
         //     signs out; what is not a command list is refused
         [Fact]
         public void LocalControlSocket()
@@ -154,7 +154,7 @@ namespace Tests.Server
             Assert.True(a.Until(() => a.api.loginState.IsLoggedOut), "not signed out");
         }
 
-        // 15. speech to text through the microservice transport (websocket): the device's audio goes to the backend's
+        // speech to text through the microservice transport (websocket): the device's audio goes to the backend's
         //     speech service and its text comes back; without an audio format nothing starts
         [Fact]
         public void SpeechToText()
