@@ -18,7 +18,7 @@ namespace Wild {
         [SerializeField] protected Color idleColor = Color.white;
         [SerializeField] protected Color selectedColor = Color.black;
 
-        protected SwitchSerializer kr = new SwitchSerializer();
+        protected SwitchSerializer switchData = new SwitchSerializer();
 
         private static MaterialPropertyBlock sharedPropertyBlock;
 
@@ -132,9 +132,9 @@ namespace Wild {
 
         public virtual void UpdateData(SwitchSerializer newData)
         {
-            kr = newData;
-            UpdateState(kr.active);
-            SetValue(kr.value);
+            switchData = newData;
+            UpdateState(switchData.active);
+            SetValue(switchData.value);
         }
 
         public virtual void SetValue(float value)

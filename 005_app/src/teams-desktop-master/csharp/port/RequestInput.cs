@@ -104,8 +104,8 @@ namespace Port.Rest
 
         private struct Reconnecter
         {
-            private bool lw;
-            internal bool stopped { get { return lw; } set { lw = value; } }
+            private bool isStopped;
+            internal bool stopped { get { return isStopped; } set { isStopped = value; } }
             private readonly bool attempt;
             private System.Diagnostics.Stopwatch stopwatch;
             private long expirationMs;
@@ -113,7 +113,7 @@ namespace Port.Rest
             public Reconnecter(bool attempt)
             {
                 this.attempt = attempt;
-                lw = false;
+                isStopped = false;
                 stopwatch = null;
                 expirationMs = 10 * 1000;
                 stopped = false;

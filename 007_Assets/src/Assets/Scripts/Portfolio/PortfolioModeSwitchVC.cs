@@ -33,7 +33,7 @@ namespace Wild
             base.UpdateData(newData);
             if (txt != null)
             {
-                txt.color = kr.active ? Color.white : textColor;
+                txt.color = switchData.active ? Color.white : textColor;
             }
         }
     }

@@ -145,8 +145,8 @@ namespace Wild
         }
 
         public void ControllerSetValue(uint val) {
-            int xx = (int)val;
-            if (xx >= 0 && xx < Count) {
+            int index = (int)val;
+            if (index >= 0 && index < Count) {
                 if (Controller != null) {
                     Controller.Value = val;
                 }

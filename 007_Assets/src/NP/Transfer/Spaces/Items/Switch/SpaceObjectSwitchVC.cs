@@ -35,7 +35,7 @@ namespace Wild
             newData.DeserializeFromJson(jsonNode);
             if (activeStateFromContent)
             {
-                newData.active = kr.active;
+                newData.active = switchData.active;
             }
             this.UpdateData(newData);
         }
