@@ -1,7 +1,0 @@
-namespace Port
-{
-    public interface IKeyFilter
-    {
-        bool Accept(string key);
-    }
-}
