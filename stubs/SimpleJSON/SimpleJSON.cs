@@ -1,5 +1,5 @@
 // Stand-in for SimpleJSON, the old API (JSONNode/JSONClass/JSONArray/JSONData, JSON.Parse), written from its callers.
-// JSONBinaryTag is the one in 005_app/src/app/Main/Source/ThirdParty/SimpleJSON.cs, compiled in here.
+// JSONBinaryTag is the one in src/SimpleJSON/SimpleJSON.cs, compiled in here.
 using System;
 using System.Collections;
 using System.Collections.Generic;

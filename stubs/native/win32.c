@@ -1,4 +1,4 @@
-/* Stand-ins for the Windows system libraries Kernel32 and User32 (003_argh's declarations): LoadLibraryA/W
+/* Stand-ins for the Windows system libraries Kernel32 and User32 (src/Wild/Windows/Api.cs's declarations): LoadLibraryA/W
  * load a shared library with dlopen and fail with errno set as Windows would; MessageBoxA/W write the box's
  * caption and text to standard error, and append them to the file named by WS_MESSAGEBOX_LOG when set, then
  * answer IDOK as if the user pressed OK. One source, built twice (libKernel32.so, libUser32.so). */

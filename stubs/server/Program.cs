@@ -1,4 +1,4 @@
-// Stands in for the backend that Port.Api (005_app) talks to: ASP.NET Core on 127.0.0.1, state in memory.
+// Stands in for the backend that Port.Api (src/Port) talks to: ASP.NET Core on 127.0.0.1, state in memory.
 // It answers from what it was sent and what it stores; content changes made through REST go out over MQTT
 // (Debian's mosquitto is the broker) in the topics the SDK's Mqtt.Router reads.
 // Usage: dotnet Server.dll --urls http://127.0.0.1:PORT [--mqtt 127.0.0.1:1883] [--channel p]

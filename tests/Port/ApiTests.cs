@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests.SdkApi
 {
-    // The Port SDK (005_app) on its own: no backend here, the server address is loopback.
+    // The Port SDK (src/Port) on its own: no backend here, the server address is loopback.
     public class ApiTests : IDisposable
     {
         class Logger : ILogger
