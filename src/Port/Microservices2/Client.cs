@@ -243,11 +243,7 @@ namespace Port.Microservices2
 				{
 					var w = MakeWsTransport(ws);
 					if (w != null)
-					{
-						var rs = new RunningState(_api, holder, ws, protocols, w);
-						holder.SetState(rs);
-						rs.PushMessage(m);
-					}
+						Start(new RunningState(_api, holder, ws, protocols, w));
 					return;
 				}
 
@@ -255,11 +251,7 @@ namespace Port.Microservices2
 				{
 					var m2 = MakeMqttTransport(mqtt);
 					if (m2 != null)
-					{
-						var rs = new RunningState(_api, holder, mqtt, protocols, m2);
-						holder.SetState(rs);
-						rs.PushMessage(m);
-					}
+						Start(new RunningState(_api, holder, mqtt, protocols, m2));
 					return;
 				}
 
@@ -273,25 +265,27 @@ namespace Port.Microservices2
 
 				if (wt == null)
 				{
-					var rs = new RunningState(_api, holder, mqtt, protocols, mt);
-					holder.SetState(rs);
-					rs.PushMessage(m);
+					Start(new RunningState(_api, holder, mqtt, protocols, mt));
 					return;
 				}
 
 				if (mt == null)
 				{
-					var rs = new RunningState(_api, holder, ws, protocols, wt);
-					holder.SetState(rs);
-					rs.PushMessage(m);
+					Start(new RunningState(_api, holder, ws, protocols, wt));
 					return;
 				}
 
 				var current = new RunningState(_api, holder, mqtt, protocols, mt);
 				var next = new RunningState(_api, holder, ws, protocols, wt);
 				var ps = new PendingState(_api, holder, current, next, wt);
-				holder.SetState(ps);
-				ps.PushMessage(m);
+				Start(ps);
+
+				// the state that takes over sends the message that came while waiting
+				void Start(ConnectionState state)
+				{
+					holder.SetState(state);
+					state.PushMessage(m);
+				}
 			}
 
 			public override ConnectionState Update()
