@@ -74,12 +74,8 @@ namespace UnityEngine
         public bool isPlaying => startedAt >= 0 && clip != null && (loop || Now - startedAt < clip.length);
         public void Play() { if (clip != null) startedAt = Now; }
         public void Stop() => startedAt = -1;
-        // the play position in sample frames; setting it moves the playing source there
-        public int timeSamples
-        {
-            get => isPlaying ? (int)((Now - startedAt) * clip.frequency) % clip.samples : 0;
-            set { if (isPlaying) startedAt = Now - (double)value / clip.frequency; }
-        }
+        // the play position in sample frames: setting it moves the playing source there
+        public int timeSamples { set { if (isPlaying) startedAt = Now - (double)value / clip.frequency; } }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves[type];
