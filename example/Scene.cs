@@ -67,11 +67,11 @@ namespace Example
                 });
             UnityEngine.StandIn.Assets.RegisterResource("ZFLibraryBrowser", BrowserTemplate());
             UnityEngine.StandIn.Assets.RegisterResource("ZF3DBrowser", Browser3DTemplate());
-            UnityEngine.StandIn.Assets.RegisterResource("SpaceObject\\Axis", Template("Axis")); // the axis a grab under an axis lock shows (Wildspace.axisPrefab)
+            UnityEngine.StandIn.Assets.RegisterResource("SpaceObject/Axis", Template("Axis")); // the axis a grab under an axis lock shows (Wildspace.axisPrefab)
             var measurement = Template("Measurement").AddComponent<MeasurementBoxVC>(); // a content's measurement box (Wildspace.measurementPrefab): a distance on each side, its label and its line (DistanceVC.Awake finds them)
             measurement.distanceTemplate = Template("Distance").AddComponent<DistanceVC>();
             foreach (var part in new[] { typeof(TMPro.TextMeshPro), typeof(Jalvofen.LineObject) }) new GameObject(part.Name, part).transform.SetParent(measurement.distanceTemplate.transform, false);
-            UnityEngine.StandIn.Assets.RegisterResource("SpaceObject\\Measurement", measurement);
+            UnityEngine.StandIn.Assets.RegisterResource("SpaceObject/Measurement", measurement);
             foreach (var name in new[] { "NormalMapAGToRGB", "MetallicRGlossAToMetallicRoughnessBG", "SpecularRGBGlossAToSpecularGlossRGBA" }) // the material converter's blit materials
                 UnityEngine.StandIn.Assets.RegisterResource(name, new Material(Shader.Find("Hidden/" + name)) { name = name });
         }
