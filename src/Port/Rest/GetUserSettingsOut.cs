@@ -21,6 +21,10 @@ namespace Port.Rest
 
 		public override void Run(Api api)
 		{
+			if (canceleable != null && canceleable.IsCanceled())
+			{
+				return;
+			}
 			cb?.Invoke(new UserSettingsResponse(doc, ex));
 		}
 	}
