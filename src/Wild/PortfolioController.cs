@@ -353,6 +353,7 @@ namespace Wild
                         ToMode(Portfolio.Mode.SHARING);
                         break;
                     case Portfolio.Switch.MATERIALS:
+                        if (!modes.ContainsKey(Portfolio.Mode.MATERIALS)) { break; }
                         SelectActiveSwitch(sw);
                         ToMode(Portfolio.Mode.MATERIALS);
                         break;

@@ -70,6 +70,8 @@ namespace Tests.InSpace
             Press(Wild.Portfolio.Switch.COLLECTION); // collections only
             Assert.True(Frames(() => Tiles(library).SequenceEqual(new[] { piers })), "collections: " + string.Join(",", Tiles(library)));
             Press(Wild.Portfolio.Switch.ALL);
+            Press(Wild.Portfolio.Switch.MATERIALS); // the portfolio has no materials list: the library stays
+            Assert.True(library.gameObject.activeInHierarchy);
 
             // search, typed on the VR keyboard a moment after the project opened (the SDK indexes what it loads once a
             // second): the team's space whose name matches, not the cube of that name inside a space (never indexed)
