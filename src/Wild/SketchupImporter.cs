@@ -419,7 +419,7 @@ namespace Wild {
 			PropMetadata prop, result;
 
 			var key = new Tuple<UIntPtr, Material, Matrix4x4>(definitionId, overrideMaterial, affineTransform);
-			if (propMapMinimal.TryGetValue(key, out result)) {
+			if (definitionId != UIntPtr.Zero && propMapMinimal.TryGetValue(key, out result)) {
 				go = UnityEngine.Object.Instantiate(result.gameObject);
 				go.name = src.name;
 				prop = go.GetComponent<PropMetadata>();
@@ -456,11 +456,11 @@ namespace Wild {
 													GameObject src,
 													Similarity localTransform,
 													Matrix4x4 affineTransform) {
-			PropMetadata cached, prop;
+			PropMetadata cached = null, prop;
 
 			GameObject go;
 			var key = new Tuple<UIntPtr, Material>(definitionId, overrideMaterial);
-			if (propMapShim.TryGetValue(key, out cached)) {
+			if (definitionId != UIntPtr.Zero && propMapShim.TryGetValue(key, out cached)) {
 				go = UnityEngine.Object.Instantiate(cached.modelRoot.gameObject);
 				go.name = cached.name;
 				prop = go.GetComponent<PropMetadata>();
