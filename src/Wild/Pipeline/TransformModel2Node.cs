@@ -67,11 +67,7 @@ namespace Wild.Pipeline
                 verts[i] *= scale;
             }
             mesh.vertices = verts;
-
-            UnityEngine.Bounds bds = mesh.bounds;
-            bds.center *= scale;
-            bds.size *= scale;
-            mesh.bounds = bds;
+            mesh.RecalculateBounds();
         }
 
         // Scale vertices of mesh referenced by this transform's MeshFilter, but not its children.
@@ -99,11 +95,7 @@ namespace Wild.Pipeline
                 verts[i] *= scale;
             }
             mesh.vertices = verts;
-
-            UnityEngine.Bounds bds = mesh.bounds;
-            bds.center *= scale;
-            bds.size *= scale;
-            mesh.bounds = bds;
+            mesh.RecalculateBounds();
         }
 
         private void AdjustBoxColliders(UnityEngine.Transform t, UnityEngine.Vector3 offset, float scale)
