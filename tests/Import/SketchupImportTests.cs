@@ -96,6 +96,8 @@ namespace Tests.Import
                 Assert.NotEmpty(meshes);
                 Assert.Contains(meshes, m => m.vertices.Any(v => Math.Abs(v.z + 2) < 1e-4));
                 Assert.Contains(Tree(scene.transform), t => t.gameObject.name == "Walls" && t.gameObject.GetComponent<Mock.NodeData>()?.layerIndex == 1);
+                // the model lists its faces: the chair's (its definition's and its placed copy's) and the loose triangle's
+                Assert.Equal(new[] { "Chair", "chair one", "Scene" }, model.faces.Select(f => f.gameObject.transform.parent.gameObject.name));
 
                 // materials: red is opaque and red; glass is blended
                 var materials = converter.GetMaterials();

@@ -1053,6 +1053,7 @@ namespace Sketchup.Unity
                         foreach (var facesObject in facesObjectList)
                         {
                             var faceComponent = facesObject.AddComponent<Unity.Sketchup.SketchupFaces>();
+                            facesList.Add(faceComponent);
                             sketchupFaces = sketchupFaces ? sketchupFaces : faceComponent;
                             faceComponent.source = sketchupFaces;
                         }
