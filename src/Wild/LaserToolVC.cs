@@ -22,11 +22,11 @@ namespace Wild
 			{
 				currentState = data.state;
 				line.gameObject.SetActive(data.state != 0);
+			}
 
-				if (data.state != 0)
-				{
-					line.setLine(startT.position, data.endPoint);
-				}
+			if (data.state != 0)
+			{
+				line.setLine(startT.position, data.endPoint);
 			}
 		}
 	}
