@@ -970,9 +970,9 @@ namespace Wild
             if (holdingAxisConstraints != on) {
                 holdingAxisConstraints = on;
                 port.msg.Send<bool>("ws_AxisToggle", on);
-                if (!on) {
-                    axisHoldTime = 0;
-                }
+            }
+            if (!on) {
+                axisHoldTime = 0;
             }
         }
 

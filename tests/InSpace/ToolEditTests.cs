@@ -67,7 +67,8 @@ namespace Tests.InSpace
 
         // axis lock: a cube held by the tool hand and moved on a slant follows the hand; the other (empty) hand's trigger
         //    held a moment locks the move to one axis: the cube goes on along the hand's main direction only, on the line
-        //    through where it was taken, and that place reaches the server. The holding hand's own trigger locks nothing.
+        //    through where it was taken, and that place reaches the server. The holding hand's own trigger locks nothing,
+        //    nor do brief presses.
         [Fact]
         public void AnAxisLockedMoveReachesTheServer()
         {
@@ -87,6 +88,12 @@ namespace Tests.InSpace
             var free = vc.localPosition;
             Assert.False(axis.constraintsOn);
             Assert.True(free.y > 0.85f && free.x > 0.3f, "the held cube does not follow the hand: " + free);
+            for (var press = 0; press < 2; press++) // pressed briefly, again and again: each press's hold is counted anew
+            {
+                Other(InputEvent.Action.Down);
+                for (var i = 0; i < 8; i++) { Other(InputEvent.Action.HeldDown); Assert.False(axis.constraintsOn, "brief presses lock the move"); }
+                Other(InputEvent.Action.Up);
+            }
 
             Other(InputEvent.Action.Down);
             Move(true);
