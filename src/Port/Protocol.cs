@@ -321,6 +321,7 @@ namespace Port
 					else
 					{
 						Api.Logger.Log("no key byte " + b + " str " + kvkey);
+						return; // its payload's length is not sent: what follows can't be read
 					}
 				}
 			}
