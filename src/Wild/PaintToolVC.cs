@@ -134,7 +134,7 @@ namespace Wild
 
         public override void UpdateData(ISerializer newData)
         {
-            var requestIndex = ++pendingRequestIndex;
+            var requestIndex = pendingRequestIndex + 1;
 
             data = newData as PaintToolSerializer;
 
@@ -143,6 +143,7 @@ namespace Wild
                 if (setMaterialId != data.materialId)
                 {
                     setMaterialId = data.materialId;
+                    pendingRequestIndex = requestIndex;
                     var contentRef = port.FindContent(setMaterialId)?.FindRef("GLTFX");
                     if (contentRef != null)
                     {
@@ -161,7 +162,7 @@ namespace Wild
             }
             else
             {
-                currentRequestIndex = requestIndex;
+                currentRequestIndex = pendingRequestIndex = requestIndex;
 
                 ReleaseResources();
 
