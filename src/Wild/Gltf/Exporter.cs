@@ -78,7 +78,7 @@ namespace Wild.Gltf
                         continue;
                     }
 
-                    string filepath = Path.Combine(directory, uri);
+                    string filepath = Path.Combine(directory, Uri.UnescapeDataString(uri));
                     if (!IsInsideDirectory(directory, filepath))
                     {
                         throw new Exception("File is outside the model folder: " + filepath);
