@@ -144,6 +144,7 @@ namespace Wild.Assets
 									header = Image.GetHeader(ptrToDecodedImage);
 									if (!header.IsValid())
 									{
+										Image.Destroy(ptrToDecodedImage);
 										throw new Exception("Native.Image.GetHeader() invalid");
 									}
 
@@ -153,6 +154,7 @@ namespace Wild.Assets
 									{
 										Image.Decompress(ptrToDecodedImage, Image.TextureFormat.RGBA32, (byte*)colorsp, header.width * 4);
 									}
+									Image.Destroy(ptrToDecodedImage);
 								}
 							} // unsafe
 
